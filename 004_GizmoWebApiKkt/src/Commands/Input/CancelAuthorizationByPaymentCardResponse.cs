@@ -1,0 +1,14 @@
+namespace Gizmo.Web.Api.Kkt.Commands.Input
+{
+    using Gizmo.Web.Api.Kkt.Commands.Input.Common;
+
+    /// <summary>
+    /// Result of cancelling a card authorization.
+    /// </summary>
+    internal sealed class CancelAuthorizationByPaymentCardResponse : CommandResponse
+    {
+        public string UniversalID { get; set; } = string.Empty;
+        public decimal Amount { get; set; }
+        public string Slip { get; set; } = string.Empty;
+    }
+}

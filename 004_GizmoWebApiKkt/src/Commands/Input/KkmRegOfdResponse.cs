@@ -1,0 +1,11 @@
+namespace Gizmo.Web.Api.Kkt.Commands.Input
+{
+    using Gizmo.Web.Api.Kkt.Commands.Input.Common;
+
+    /// <summary>
+    /// Carries only the common response fields.
+    /// </summary>
+    internal sealed class KkmRegOfdResponse : CommandResponse
+    {
+    }
+}

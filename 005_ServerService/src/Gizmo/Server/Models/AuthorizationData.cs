@@ -1,0 +1,7 @@
+namespace Gizmo.Server.Models;
+
+internal sealed class AuthorizationData
+{
+    public int Result;
+    public SignedLicense License;
+}

@@ -1,0 +1,32 @@
+using System.Threading.Tasks;
+using Microsoft.AspNetCore.Http;
+
+namespace Gizmo.Server.Web.MiddleWare
+{
+    public sealed class GlobalExceptionMiddleWare
+    {
+        private readonly RequestDelegate _next;
+
+        public GlobalExceptionMiddleWare(RequestDelegate next)
+        {
+            _next = next;
+        }
+
+        public async Task Invoke(HttpContext context)
+        {
+            try
+            {
+                await _next(context);
+            }
+            catch
+            {
+                throw;
+            }
+        }
+
+        private Task HandleExceptionAsync(HttpContext context, System.Exception exception)
+        {
+            throw exception;
+        }
+    }
+}

@@ -1,0 +1,6 @@
+namespace Gizmo.Server.Web.View.Models
+{
+    public class ConfirmationCodeMessageModel : ConfirmationCodeModelBase
+    {
+    }
+}

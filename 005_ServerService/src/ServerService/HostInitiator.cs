@@ -1,0 +1,11 @@
+using System.Net.Http;
+
+namespace ServerService
+{
+    /// <summary>
+    /// Empty placeholder type.
+    /// </summary>
+    public class HostInitiator
+    {
+    }
+}

@@ -1,0 +1,19 @@
+using ServerService.DTO;
+using System.Collections.Generic;
+
+namespace ServerService
+{
+    /// <summary>
+    /// Host lookup and monitoring messages.
+    /// </summary>
+    public interface IHostService
+    {
+        bool HostIsExists(string hostName);
+
+        bool HostIsExists(int hostId);
+
+        IEnumerable<HRHost> GetHosts();
+
+        void HostSendMessageToMonitoring(int hostId, string message);
+    }
+}

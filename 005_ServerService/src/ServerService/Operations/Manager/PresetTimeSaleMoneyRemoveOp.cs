@@ -1,0 +1,33 @@
+using Microsoft.Extensions.Localization;
+using Gizmo.Server.Shared;
+using Gizmo.Server.Shared.Operations;
+using Gizmo.Server.Shared.Utils;
+using Serilog;
+using SharedLib.Commands;
+
+namespace ServerService.Operations.Manager;
+
+/// <summary>
+/// Removes the money time preset whose id is at index 1.
+/// </summary>
+internal class PresetTimeSaleMoneyRemoveOp : ManagerOpBase
+{
+    public PresetTimeSaleMoneyRemoveOp(IDispatcherCommand cmd) : base(cmd)
+    {
+    }
+
+    public override void Execute()
+    {
+        try
+        {
+            RaiseStarted();
+            var presetId = GetParameterAt<int>(1);
+            Service.PresetTimeSaleMoneyRemove(presetId);
+            RaiseCompleted();
+        }
+        catch (Exception ex)
+        {
+            RaiseFailed(ex);
+        }
+    }
+}

@@ -1,0 +1,53 @@
+using Gizmo.DAL.Contexts;
+using Gizmo.DAL.Entities;
+using System;
+using System.Linq;
+using Gizmo.Shared;
+using Gizmo.Web.Api.Models;
+
+namespace ServerService
+{
+    public partial class Service : IGizmoService
+    {
+        /// <summary>
+        /// Builds one customer's totals in a single query. Every sum uses DefaultIfEmpty, so a
+        /// customer with no deposits, points, sessions or invoice lines gets zero instead of a
+        /// failed aggregate.
+        /// </summary>
+        public UserGeneralReport UserGeneralReportGet(int userId)
+        {
+            using var dbContext = GetDbNonProxyContext();
+
+            // Fails early for an unknown id, so the First call below always finds the row.
+            dbContext.DemandFind<UserMember>(userId);
+
+            // TotalDeposits also counts refunds paid back to the balance (refund method -3),
+            // unless the payment was itself made with method -3. Voided lines are left out of
+            // every spending total. Bundle product lines are left out of TotalSpent only, not
+            // TotalProductSpent.
+            return dbContext.UsersMember.Where(user => user.Id == userId)
+                .Select(user => new UserGeneralReport
+                {
+                    UserId = user.Id,
+                    Created = user.CreatedTime,
+
+                    TotalDeposits = user.Deposits.Where(tr => tr.Type == DepositTransactionType.Deposit).Select(tr => tr.Amount).DefaultIfEmpty().Sum()
+                    + dbContext.Refunds.Where(refund => refund.Payment.UserId == user.Id && refund.RefundMethodId == -3 && refund.Payment.PaymentMethodId != -3).Select(a => a.Amount).DefaultIfEmpty().Sum(),
+                    TotalWitdrawals = user.Deposits.Where(tr => tr.Type == DepositTransactionType.Withdraw).Select(tr => tr.Amount).DefaultIfEmpty().Sum(),
+                    TotalPoints = user.LoayalityPoints.Where(tr => tr.Type == PointTransactionType.Loaded).Select(tr => tr.Amount).DefaultIfEmpty().Sum(),
+                    TotalPointsRedeemed = user.LoayalityPoints.Where(tr => tr.Type == PointTransactionType.Redeemed).Select(tr => tr.Amount).DefaultIfEmpty().Sum(),
+
+                    TotalSessionTime = user.UserSessions.Select(session => session.Span).DefaultIfEmpty().Sum(),
+
+                    TotalSpent = user.InvoiceLines.Where(il => !il.IsVoided && dbContext.InvoiceLineProduct.Where(a => a.Id == il.Id && a.Product is ProductBundle).Count() == 0).Select(il => il.Total).DefaultIfEmpty().Sum(),
+
+                    TotalProductSpent = user.InvoiceLines.OfType<InvoiceLineProduct>().Where(il => !il.IsVoided).Select(il => il.Total).DefaultIfEmpty().Sum(),
+                    TotalSessionSpent = user.InvoiceLines.OfType<InvoiceLineSession>().Where(il => !il.IsVoided).Select(il => il.Total).DefaultIfEmpty().Sum(),
+                    TotalTimeProductSpent = user.InvoiceLines.OfType<InvoiceLineTime>().Where(il => !il.IsVoided).Select(il => il.Total).DefaultIfEmpty().Sum(),
+                    TotalFixedTimeSpent = user.InvoiceLines.OfType<InvoiceLineTimeFixed>().Where(il => !il.IsVoided).Select(il => il.Total).DefaultIfEmpty().Sum(),
+
+                    TotalSessions = user.UserSessions.Count,
+                }).First();
+        }
+    }
+}

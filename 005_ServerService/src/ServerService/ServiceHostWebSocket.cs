@@ -1,0 +1,50 @@
+using Gizmo.DAL.Entities;
+using Gizmo.DAL.Filters;
+using Gizmo.DAL.Interfaces;
+using Gizmo.Server.Services.Repositories;
+using Microsoft.AspNetCore.Http;
+using System.Data.Entity;
+
+namespace ServerService
+{
+    public partial class Service
+    {
+        #region Public Methods
+        public DateTime? ACTIVE_SESSION_START_TIME { get; private set; }
+
+
+        /// <summary>
+        /// When one host appears several times in the batch, only its last entry is applied.
+        /// </summary>
+        public async Task UpdateHostStateAsync(IList<CtxState> state, int eventSource)
+        {
+            using (var cx = GetDbNonProxyContext())
+            {
+                var hosts = await cx.Hosts.ToListAsync();
+
+                foreach (var hostState in state.GroupBy(x => x.HostId, (hostId, hosts) => hosts.LastOrDefault()))
+                {
+                    var host = hosts.First(x => x.Id == hostState.HostId);
+                    // This is a query object and never null, so the check below always returns
+                    // before any host is changed or saved.
+                    var lastOtherSource = hosts.Where(x => x.EventSource != 0 && x.EventSource != eventSource);
+
+                    if (lastOtherSource != null) return;
+
+                    host.State = hostState.State;
+                    host.ActiveSessionId = hostState.AcitveSessionId;
+                    host.ActiveSessionStartTime = hostState.ActieveSessionStartTime;
+                    host.EventSource = eventSource;
+                }
+
+                // Records the session start time of the last entry; an empty list makes this
+                // throw.
+                var ACTIVE_HOST = state.LastOrDefault();
+                ACTIVE_SESSION_START_TIME = ACTIVE_HOST.ActieveSessionStartTime;
+
+                await cx.SaveChangesAsync(eventSource);
+            }
+        }
+        #endregion
+    }
+}

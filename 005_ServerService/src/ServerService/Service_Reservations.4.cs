@@ -1,0 +1,90 @@
+#nullable enable
+using System;
+using System.Data.Entity;
+using System.Linq;
+using System.Threading.Tasks;
+using Gizmo.DAL;
+using Gizmo.DAL.Entities;
+using Gizmo.Server.Exceptions;
+using Microsoft.Extensions.Hosting;
+using SharedLib;
+
+namespace ServerService;
+
+public partial class Service : IHostedService
+{
+    /// <summary>
+    /// Removes a user from a reservation.
+    /// </summary>
+    public async Task ReservationUserRemoveAsync(int userId, int entityId)
+    {
+        try
+        {
+            using (var dbContext = GetDbNonProxyContext())
+            {
+                // check if user exists
+                if (!await dbContext.UsersMember.AnyAsync(user => user.Id == userId))
+                    throw new EntityNotFoundException(userId, typeof(UserMember));
+
+                // Set<T>() returns the same tracked sets the context uses, so the stub below is
+                // deleted through this context.
+                var reservations = dbContext.Set<Reservation>();
+                var reservationUsers = dbContext.Set<ReservationUser>();
+
+                // get the reservation and check if the user is on it
+                var reservation = await reservations
+                    .Where(reservation => reservation.Id == entityId)
+                    .AsQueryable()
+                    .Select(reservation => new
+                    {
+                        reservation.Id,
+                        reservation.Status,
+                        reservation.UserId,
+                        // check if any user of the reservation corresponds to the user in the criteria
+                        IsUserPresent = reservation.Users.Any(user => user.UserId == userId)
+                    })
+                    .FirstOrDefaultAsync();
+
+                // check if the reservation exists
+                if (reservation == null)
+                    throw new EntityNotFoundException(entityId, typeof(Reservation));
+
+                // check if the reservation can be edited
+                if (reservation.Status != ReservationStatus.Pending)
+                    throw new HostReservationException(ReservationExceptionErrorCode.ReservationIsClosed);
+
+                // checks if a user is present in the reservation
+                if (!reservation.IsUserPresent)
+                    throw new HostReservationException(ReservationExceptionErrorCode.UserIsNotOnReservation);
+
+                // remove the user from the reservation
+                ReservationUser reservationUser = new() { UserId = userId, ReservationId = entityId };
+                // A stub with only the key fields is attached as Deleted, so the row is removed by
+                // key without loading it first; SaveChanges fails if no row matches that key.
+                dbContext.Entry(reservationUser).State = EntityState.Deleted;
+                // save changes to database
+                await dbContext.SaveChangesAsync();
+            }
+
+            // Raised only after the context is disposed and the save succeeded, so listeners never
+            // see a change that was not stored.
+            OnReservationChanged(entityId);
+        }
+        catch (HostReservationException)
+        {
+            // Reservation and not-found errors are expected outcomes and go back to the caller
+            // without tracing.
+            throw;
+        }
+        catch (EntityNotFoundException)
+        {
+            throw;
+        }
+        catch (Exception ex)
+        {
+            // Any other failure, including a failed save, is traced and then rethrown unchanged.
+            TraceException(ex);
+            throw;
+        }
+    }
+}

@@ -1,0 +1,24 @@
+using System.IO;
+using ServerService.Reporting;
+
+namespace ServerService.Services
+{
+    public sealed class ReportToTabDelimitedFileService : IReportExporter
+    {
+        public MemoryStream Export(ExportDTO export)
+        {
+            var stream = new MemoryStream();
+            // The header line comes first, then one line per row, with each line's values joined
+            // by tab characters.
+            using (var w = new StreamWriter(stream))
+            {
+                w.WriteLine(string.Join("\t", export.Headers));
+                foreach (var r in export.Rows)
+                {
+                    w.WriteLine(string.Join("\t", r.Columns));
+                }
+            }
+            return stream;
+        }
+    }
+}
