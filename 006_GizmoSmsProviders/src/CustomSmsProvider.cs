@@ -57,8 +57,8 @@ public sealed class CustomSmsProvider : SmsProviderBase<CustomSmsProviderOptions
         apiUrl = apiUrl.Replace("{FROM}", from);
         apiUrl = apiUrl.Replace("{TO}", to);
 
-        (await HttpClient.PostAsync(apiUrl,null, cancellationToken)).EnsureSuccessStatusCode();
         // Only a success status code is checked; the response body is not inspected.
+        (await HttpClient.SendAsync(new HttpRequestMessage(Options.RequestMethod == HttpRequestMethod.Get ? HttpMethod.Get : HttpMethod.Post, apiUrl), cancellationToken)).EnsureSuccessStatusCode();
         return new SMSResult();
     }
 }

@@ -41,24 +41,24 @@ public static class Extensions
         // enumerated as ISmsProvider and still get their typed HttpClient.
         serviceCollection.AddTransient<ISmsProvider, TwilioSmsProvider>(sp => sp.GetRequiredService<TwilioSmsProvider>());
         // Creates http client for Smsc instance.
-        serviceCollection.AddHttpClient<SmscProvider>(client
-            => client.BaseAddress = new Uri("https://smsc.ru/sys/send.php?pp549585"));
+        serviceCollection.AddHttpClient<SmscProvider>((sp, client)
+            => client.BaseAddress = new Uri(sp.GetRequiredService<IOptions<SmscProviderOptions>>().Value.ApiUrl ?? "https://smsc.ru/sys/send.php?pp549585"));
         // Creates http client for SmsAero instance.
         serviceCollection.AddHttpClient<SmsAeroProvider>((sp, client) =>
         {
             // The trailing slash is required, or relative request paths would replace the "v2"
             // segment instead of appending to it.
-            client.BaseAddress = new Uri("https://gate.smsaero.ru/v2/");
             // Credentials are read from IOptions each time a client is configured, so the Basic
             // header carries "Login:ApiKey" encoded as UTF-8 and then Base64.
             var options = sp.GetRequiredService<IOptions<SmsAeroProviderOptions>>();
+            client.BaseAddress = new Uri(options.Value.ApiUrl ?? "https://gate.smsaero.ru/v2/");
             var bytes = System.Text.Encoding.UTF8.GetBytes($"{options.Value.Login}:{options.Value.ApiKey}");
             client.DefaultRequestHeaders.Authorization =
                   new AuthenticationHeaderValue("Basic", Convert.ToBase64String(bytes));
         });
         // Creates http client for RedSms instance.
-        serviceCollection.AddHttpClient<RedSmsProvider>(client
-            => client.BaseAddress = new Uri("https://cp.redsms.ru/api/"));
+        serviceCollection.AddHttpClient<RedSmsProvider>((sp, client)
+            => client.BaseAddress = new Uri(sp.GetRequiredService<IOptions<RedSmsProviderOptions>>().Value.ApiUrl ?? "https://cp.redsms.ru/api/"));
         // Creates http client for Custom instance.
         serviceCollection.AddHttpClient<CustomSmsProvider>();
         // Twilio has no fixed base address; it depends on the account SID from options.
@@ -67,7 +67,7 @@ public static class Extensions
             var options = sp.GetRequiredService<IOptions<TwilioSmsProviderOptions>>();
             // The SID is part of the path and the trailing slash keeps relative request paths
             // under the account.
-            client.BaseAddress = new Uri($"https://api.twilio.com/2010-04-01/Accounts/{options.Value.AccountSID}/");
+            client.BaseAddress = new Uri($"{options.Value.ApiUrl ?? "https://api.twilio.com/"}2010-04-01/Accounts/{options.Value.AccountSID}/");
             // Basic authentication uses "AccountSID:AuthToken" encoded as ASCII and then Base64.
             var authStringBytes = System.Text.Encoding.ASCII.GetBytes($"{options.Value.AccountSID}:{options.Value.AuthToken}");
             var authString = System.Convert.ToBase64String(authStringBytes);

@@ -15,4 +15,9 @@ public abstract class SmsProviderOptionsBase : IStoreOptions
     [ExtendedDescription("Specifies delivery method", "COMMON_OPTION_DESCRIPTION_DELIVERY_METHOD")]
     [StoreOptionKey("DELIVERY_METHOD"), StoreOptionsAllowedValues(SMSProviderDeliveryMethod.FlashCall), StoreOptionsAllowedValues(SMSProviderDeliveryMethod.SMS)]
     public virtual SMSProviderDeliveryMethod DeliveryMethod { get; init; } = SMSProviderDeliveryMethod.SMS;
+
+    /// <summary>
+    /// Gets the gateway address, read from configuration only; null means the gateway's public address.
+    /// </summary>
+    public string ApiUrl { get; init; }
 }

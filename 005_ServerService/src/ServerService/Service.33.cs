@@ -28,14 +28,6 @@ namespace ServerService;
 [Export]
 public partial class Service: IApplicationExecutablesRepository, IProductsRepository, IHostedService, IGizmoService, IHostService, IGizmoServiceLog, ILicenseManagmentService, IConfigurableService, IUserService, IGizmoDbContextProvider, IReportsService, IBackupService, ISettingsService, IDBRepository, IGizmoDbContextProviderConcrete, IEventSource, IClientEventMessageProcessorService, IDatabaseLogService, IDatabaseTransactionsService
 {
-    /// <summary>
-    /// Length limit for mobile phone numbers.
-    /// </summary>
-    private const int MOBILE_PHONE_LENGTH = 10;
-    /// <summary>
-    /// localization
-    /// </summary>
-    public ResourceManager ResourceManager { get; }
     
     #region reporting
 

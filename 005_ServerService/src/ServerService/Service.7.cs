@@ -57,7 +57,7 @@ namespace ServerService
     [Export]
     [Export(typeof(IGizmoDbContextProvider))]
     [Export(typeof(IGizmoDbContextProviderConcrete))]
-    public class Service :  IApplicationExecutablesRepository,IProductsRepository, IHostedService, IGizmoService, IHostService, IGizmoServiceLog, ILicenseManagmentService, IConfigurableService, IUserService, IGizmoDbContextProvider, IReportsService, IBackupService, ISettingsService, IDBRepository, IGizmoDbContextProviderConcrete, IEventSource ,IClientEventMessageProcessorService,
+    public partial class Service :  IApplicationExecutablesRepository,IProductsRepository, IHostedService, IGizmoService, IHostService, IGizmoServiceLog, ILicenseManagmentService, IConfigurableService, IUserService, IGizmoDbContextProvider, IReportsService, IBackupService, ISettingsService, IDBRepository, IGizmoDbContextProviderConcrete, IEventSource ,IClientEventMessageProcessorService,
         IDatabaseLogService, IDatabaseTransactionsService
     {
         private const string EXPAND_OPTION_PAYMENTS = "InvoicePayments";

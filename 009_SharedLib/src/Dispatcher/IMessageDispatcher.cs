@@ -1,0 +1,18 @@
+namespace SharedLib.Dispatcher
+{
+    using SharedLib.Commands;
+
+    /// <summary>
+    /// Sends commands to the other end of a connection and runs the commands it receives.
+    /// </summary>
+    public interface IMessageDispatcher
+    {
+        int Id { get; }
+
+        bool IsValid { get; }
+
+        ISyncOperation CreateSyncOperation(CommandType type, params object[] parameters);
+
+        ISyncOperation CreateSyncOperationWithParam(CommandType type, int timeout, object param);
+    }
+}
