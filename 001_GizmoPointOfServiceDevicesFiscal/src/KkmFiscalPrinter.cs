@@ -1,4 +1,3 @@
-using Atol.Drivers10.Fptr;
 using Gizmo.PointOfService.Devices.FiscalPrinters.FiscalPrinterDrivers;
 using Gizmo.PointOfService.Enums;
 using Gizmo.PointOfService.Enums.FiscalPrinters;
@@ -7,7 +6,6 @@ using Gizmo.Web.Api.Kkt;
 using Gizmo.Web.Api.Kkt.Models;
 using Gizmo.Web.Api.Kkt.Models.Input;
 using Gizmo.Web.Api.Kkt.Models.Input.Common;
-using Gizmo.Web.Api.Kkt.Models.Input.Common.CustomProperty;
 using Gizmo.Web.Api.Kkt.Models.Input.Common.Enums;
 using Gizmo.Web.Api.Kkt.Models.Output;
 using Gizmo.Web.Api.Kkt.Models.Output.Common;
@@ -21,18 +19,13 @@ using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Web;
-using BarCodeType = Gizmo.Web.Api.Kkt.Models.Input.Common.Enums.BarCodeType;
 using CalculationItemType = Gizmo.Web.Api.Kkt.Models.Input.Common.Enums.CalculationItemType;
 using FiscalPrinterReceiptCorrectionTypes = Gizmo.PointOfService.Enums.FiscalPrinters.FiscalPrinterReceiptCorrectionTypes;
 using FiscalPrinterReceiptTypes = Gizmo.PointOfService.Enums.FiscalPrinterReceiptTypes;
-using GtinFormatType = Gizmo.Web.Api.Kkt.Models.Input.Common.Enums.GtinFormatType;
-using ProcessingModeType = Gizmo.Web.Api.Kkt.Models.Input.Common.Enums.ProcessingModeType;
 using RegisterCheckCorrectionType = Gizmo.Web.Api.Kkt.Models.Input.Common.Enums.RegisterCheckCorrectionType;
 using RegisterCheckType = Gizmo.Web.Api.Kkt.Models.Input.Common.Enums.RegisterCheckType;
 using ResponseStatus = Gizmo.Web.Api.Kkt.Models.Output.Common.Enums.ResponseStatus;
 using SessionState = Gizmo.Web.Api.Kkt.Models.Output.Common.Enums.SessionState;
-using SubjectCalculationType = Gizmo.Web.Api.Kkt.Models.Input.Common.Enums.SubjectCalculationType;
-using SubjectPaymentType = Gizmo.Web.Api.Kkt.Models.Input.Common.Enums.SubjectPaymentType;
 using TaxVariantType = Gizmo.Web.Api.Kkt.Models.Input.Common.Enums.TaxVariantType;
 using VatRateType = Gizmo.Web.Api.Kkt.Models.Input.Common.Enums.VatRateType;
 #pragma warning disable CS8669
@@ -133,14 +126,11 @@ namespace Gizmo.PointOfService.Devices.FiscalPrinters
                 // before a shift is opened.
                 OpenShiftRequest request = new(_deviceFilter)
                 {
-                    Print = true,
-                    ProcessPostprocessingQueue = true,
                     CashierName = _cashier.Name,
-                    CashierVatIn = _cashier.INN,
-                    ProcessingMode = ProcessingModeType.AsynchronouslyWithQueue
+                    CashierVatIn = _cashier.INN
                 };
                 OpenShiftResponse result = await GetValidatedResponse(_kkmServer.OpenShift, request, ct);
-                return new FiscalPrinterReceiptResult { ReceiptNumber = result.Data.DocNumber };
+                return new FiscalPrinterReceiptResult { ReceiptNumber = result.CheckNumber };
             }
             catch (FiscalPrinterException e)
             {
@@ -164,11 +154,10 @@ namespace Gizmo.PointOfService.Devices.FiscalPrinters
                 CloseShiftRequest request = new(_deviceFilter)
                 {
                     CashierName = _cashier?.Name,
-                    CashierVatIn = _cashier?.INN,
-                    Print = true
+                    CashierVatIn = _cashier?.INN
                 };
                 CloseShiftResponse result = await GetValidatedResponse(_kkmServer.CloseShift, request, ct);
-                return new FiscalPrinterReceiptResult { ReceiptNumber = result.Data.DocNumber };
+                return new FiscalPrinterReceiptResult { ReceiptNumber = result.CheckNumber };
             }
             catch (FiscalPrinterException e)
             {
@@ -185,16 +174,16 @@ namespace Gizmo.PointOfService.Devices.FiscalPrinters
         {
             PaymentCashRequest request = new(_deviceFilter) { Amount = amount };
             FillRequestFromCashier(request);
-            PaymentCashResponse result = await GetValidatedResponse(_kkmServer.PaymentCash, request, ct);
-            return new FiscalPrinterReceiptResult { ReceiptNumber = result.Data.DocNumber };
+            PaymentCashResponse result = await GetValidatedResponse(_kkmServer.PrintWithdrawalReceipt, request, ct);
+            return new FiscalPrinterReceiptResult { ReceiptNumber = result.CheckNumber };
         }
 
         public async Task<FiscalPrinterReceiptResult> CashIncomeAsync(decimal amount, CancellationToken ct = default)
         {
             DepositingCashRequest request = new(_deviceFilter) { Amount = amount };
             FillRequestFromCashier(request);
-            DepositingCashResponse result = await GetValidatedResponse(_kkmServer.DepositingCash, request, ct);
-            return new FiscalPrinterReceiptResult { ReceiptNumber = result.Data.DocNumber };
+            DepositingCashResponse result = await GetValidatedResponse(_kkmServer.PrintDepositReceipt, request, ct);
+            return new FiscalPrinterReceiptResult { ReceiptNumber = result.CheckNumber };
         }
 
         /// <summary>
@@ -203,11 +192,11 @@ namespace Gizmo.PointOfService.Devices.FiscalPrinters
         /// </summary>
         public async Task<FiscalPrinterStatusInfo> GetPrinterStatus()
         {
-            GetDataKktResponse result = await _kkmServer.GetDataAsync(new GetDataKktRequest(_deviceFilter), default);
+            GetDataKktResponse result = await _kkmServer.GetCurrentKKTStatus(new GetDataKktRequest(_deviceFilter), default);
             return new FiscalPrinterStatusInfo
             {
-                LastReceiptNumber = result.Data.CounterReceipt,
-                ShiftNumber = result.Data.NumberShift,
+                LastReceiptNumber = result.CheckNumber,
+                ShiftNumber = result.SessionNumber,
                 ShiftStatus = ToFiscalPrinterShiftStatus(result.Data.SessionState),
                 ReceiptDate = null
             };
@@ -215,44 +204,35 @@ namespace Gizmo.PointOfService.Devices.FiscalPrinters
 
         public async Task<FiscalPrinterReceiptResult> PrintReceiptAsync(POSReceipt receipt, CancellationToken ct = default)
         {
-            // Contact info containing '@' is sent as an e-mail address, any other non-empty value
-            // as a phone number, and null or empty sends no client information.
+            // Contact info (an e-mail address or a phone number) is sent as the client address, and
+            // null or empty sends no client information.
             RegisterCheckRequest request = new(_deviceFilter)
             {
-                ReceiptAmount = receipt.Amount,
-                PrintCheck = receipt.Print ? PrintCheckType.Paper : PrintCheckType.None,
-                CheckType = ToRegisterCheckType(receipt.Type),
-                ProcessCheckQueue = true,
-                ProcessingMode = ProcessingModeType.AsynchronouslyWithQueue,
-                TaxVariant = ToTaxVariantType(receipt.VATSystem),
+                NotPrint = !receipt.Print,
+                TypeCheck = ToRegisterCheckType(receipt.ReceiptType),
+                DeviceFilter = { TaxVariants = [ToTaxVariantType(receipt.TaxSystemType)] },
                 CashierName = _cashier.Name!,
                 CashierVatIn = _cashier.INN!,
-                ClientInformation = receipt.CustomerContactInfo switch
-                {
-                    not { Length: > 0 } => null,
-                    _ when receipt.CustomerContactInfo.Contains('@') => new ClientInformation { ClientEmail = receipt.CustomerContactInfo },
-                    _ => new ClientInformation { ClientPhone = receipt.CustomerContactInfo },
-                }
+                ClientAddress = string.IsNullOrEmpty(receipt.CustomerContactInfo) ? null : receipt.CustomerContactInfo
             };
-            request.CheckString = receipt.Items.Select(x => new CheckString
+            request.CheckStrings = receipt.Items.Select(x => new CheckString
             {
-                Register = new RegisterCheckRequestUnit
+                Register = new CheckStringRegister
                 {
-                    Name = x.Name,
-                    Count = x.Quantity,
-                    ItemType = ToCalculationItemType(x.EntryType),
-                    PaymentSubjectType = SubjectCalculationType.Product,
-                    BarCode = x.GoodCode,
-                    Price = x.Price,
-                    VatType = ToCustomVatRateType(ToCalculationItemType(request.CheckType == RegisterCheckType.SaleReturn
+                    Name = x.UnitName,
+                    Quantity = x.Quantity,
+                    SignCalculationObject = ToCalculationItemType(x.ItemType),
+                    SignMethodCalculation = PaymentMethodType.Full,
+                    GoodCodeData = string.IsNullOrEmpty(x.GoodCode) ? null : new CheckStringRegisterGoodCodeData { BarCode = x.GoodCode },
+                    Price = x.UnitPrice,
+                    Tax = ToCustomVatRateType(ToCalculationItemType(request.TypeCheck == RegisterCheckType.SaleReturn
                         ? ItemEntryType.GoodsReturn
-                        : x.EntryType), _options, receipt.VATSystem),
-                    Total = x.Amount
+                        : x.ItemType), _options, receipt.VATSystem),
+                    Amount = x.Total
                 }
-            }).ToArray();
+            }).ToList();
 
-            request.PaymentByCardMoneyUnits = receipt.Payments
-                .Select(x => new POSReceiptPaymentEntry { PaymentMethod = FiscalPrinterPaymentMethods.ElectronicPayment, Amount = x.Amount }).ToArray();
+            request.ElectronicPayment = receipt.Payments.Sum(x => x.Amount);
 
             // Set only after a card charge succeeds, so the reversal below runs only when money
             // has really been taken; a failure on the first charge reverses nothing.
@@ -269,17 +249,17 @@ namespace Gizmo.PointOfService.Devices.FiscalPrinters
                         continue;
                     }
 
-                    await GetValidatedResponse(_kkmServer.PayByPaymentCard, new PayByPaymentCardRequest(_deviceFilter) { Amount = payment.Amount }, ct);
+                    await GetValidatedResponse(_kkmServer.PayWithCard, new PayByPaymentCardRequest(_deviceFilter) { Amount = payment.Amount }, ct);
                     isPaidByCard = true;
                 }
 
                 RegisterCheckResponse result = await GetValidatedResponse(async (x, ct) =>
                 {
-                    var sendReceiptResult = await _kkmServer.RegisterCheckDataAsync(x, ct);
+                    var sendReceiptResult = await _kkmServer.PrintReceipt(x, ct);
                     return sendReceiptResult;
 
                 }, request, ct);
-                return new FiscalPrinterReceiptResult { ReceiptNumber = result.Data.DocNumber, FiscalSign = GetRegisterCheckSign(result.Data.Url ?? string.Empty) };
+                return new FiscalPrinterReceiptResult { ReceiptNumber = result.CheckNumber, FiscalSign = GetRegisterCheckSign(result.Url ?? string.Empty) };
             }
             catch (Exception)
             {
@@ -288,7 +268,7 @@ namespace Gizmo.PointOfService.Devices.FiscalPrinters
                 // the reversal itself fails, that new exception replaces the original one.
                 if (isPaidByCard)
                 {
-                    await GetValidatedResponse(_kkmServer.EmergencyReversal, new EmergencyReversalRequest(_deviceFilter), ct);
+                    await GetValidatedResponse(_kkmServer.EmergencyCancelOperation, new EmergencyReversalRequest(_deviceFilter), ct);
                 }
 
                 throw;
@@ -303,31 +283,27 @@ namespace Gizmo.PointOfService.Devices.FiscalPrinters
         {
             RegisterCheckRequest request = new(_deviceFilter)
             {
-                PrintCheck = PrintCheckType.Paper,
-                CheckType = ToRegisterCheckType(receipt.Type),
-                ProcessCheckQueue = true,
-                ProcessingMode = ProcessingModeType.AsynchronouslyWithQueue,
-                TaxVariant = ToTaxVariantType(receipt.VATSystem),
+                TypeCheck = ToRegisterCheckType(receipt.ReceiptType),
+                DeviceFilter = { TaxVariants = [ToTaxVariantType(receipt.TaxSystemType)] },
                 CashierName = _cashier.Name!,
                 CashierVatIn = _cashier.INN!,
-                ClientInformation = new ClientInformation { ClientEmail = receipt.Email },
-                CheckString = [new CheckString
+                ClientAddress = receipt.ElectronicReceiptData?.CustomerEmail,
+                CheckStrings = [new CheckString
                 {
-                    Register = new RegisterCheckRequestUnit
+                    Register = new CheckStringRegister
                     {
                         Name = "Аванс",
-                        Count = 1,
-                        ItemType = CalculationItemType.Payment,
-                        PaymentSubjectType = SubjectCalculationType.Payment,
-                        Price = receipt.Amount,
-                        VatType = ToCustomVatRateType(ToCalculationItemType(ItemEntryType.Service), _options, receipt.VATSystem),
-                        Total = receipt.Amount
+                        Quantity = 1,
+                        SignCalculationObject = CalculationItemType.Payment,
+                        SignMethodCalculation = PaymentMethodType.Advance,
+                        Price = receipt.DepositAmount,
+                        Tax = ToCustomVatRateType(ToCalculationItemType(ItemEntryType.Service), _options, receipt.VATSystem),
+                        Amount = receipt.DepositAmount
                     }
                 }]
             };
 
-            request.PaymentByCardMoneyUnits = receipt.Payments
-                .Select(x => new POSReceiptPaymentEntry { PaymentMethod = FiscalPrinterPaymentMethods.ElectronicPayment, Amount = x.Amount }).ToArray();
+            request.ElectronicPayment = receipt.Payments.Sum(x => x.Amount);
 
             bool isPaidByCard = false;
             try
@@ -341,18 +317,18 @@ namespace Gizmo.PointOfService.Devices.FiscalPrinters
                         continue;
                     }
 
-                    await GetValidatedResponse(_kkmServer.PayByPaymentCard, new PayByPaymentCardRequest(_deviceFilter) { Amount = payment.Amount }, ct);
+                    await GetValidatedResponse(_kkmServer.PayWithCard, new PayByPaymentCardRequest(_deviceFilter) { Amount = payment.Amount }, ct);
                     isPaidByCard = true;
                 }
 
-                RegisterCheckResponse result = await GetValidatedResponse(_kkmServer.RegisterCheckDataAsync, request, ct);
-                return new FiscalPrinterReceiptResult { ReceiptNumber = result.Data.DocNumber, FiscalSign = GetRegisterCheckSign(result.Data.Url ?? string.Empty) };
+                RegisterCheckResponse result = await GetValidatedResponse(_kkmServer.PrintReceipt, request, ct);
+                return new FiscalPrinterReceiptResult { ReceiptNumber = result.CheckNumber, FiscalSign = GetRegisterCheckSign(result.Url ?? string.Empty) };
             }
             catch (Exception)
             {
                 if (isPaidByCard)
                 {
-                    await GetValidatedResponse(_kkmServer.EmergencyReversal, new EmergencyReversalRequest(_deviceFilter), ct);
+                    await GetValidatedResponse(_kkmServer.EmergencyCancelOperation, new EmergencyReversalRequest(_deviceFilter), ct);
                 }
 
                 throw;
@@ -361,8 +337,8 @@ namespace Gizmo.PointOfService.Devices.FiscalPrinters
 
         public async Task<decimal> GetCashInRegisterAsync()
         {
-            GetCountersResponse result = await GetValidatedResponse(_kkmServer.GetCounters, new GetCountersRequest(_deviceFilter), default);
-            return result.Data.CashSum;
+            GetCountersResponse result = await GetValidatedResponse(_kkmServer.GetFiscalStorageCounters, new GetCountersRequest(_deviceFilter), default);
+            return result.Items.Sum(x => x.Cash);
         }
 
         /// <summary>
@@ -374,24 +350,21 @@ namespace Gizmo.PointOfService.Devices.FiscalPrinters
             RegisterCheckRequest request = new(_deviceFilter)
             {
                 CorrectionBaseDate = correctionData.DocumentDate,
-                CorrectionBaseName = correctionData.CorrectionReason.ToString(),
+                AdditionalAttribute = correctionData.CorrectionReason.ToString(),
                 CorrectionBaseNumber = correctionData.DocumentNumber,
                 CorrectionType = ToRegisterCheckCorrectionType(correctionData.CorrectionReason),
-                PrintCheck = PrintCheckType.Paper,
-                CheckType = ToRegisterCheckType(correctionType),
-                ProcessCheckQueue = true,
-                ProcessingMode = ProcessingModeType.AsynchronouslyWithQueue,
-                TaxVariant = ToTaxVariantType(correctionData.VATSystem),
+                TypeCheck = ToRegisterCheckType(correctionType),
+                DeviceFilter = { TaxVariants = [ToTaxVariantType(correctionData.VATSystem)] },
                 CashierName = _cashier.Name!,
                 CashierVatIn = _cashier.INN!
             };
-            RegisterCheckResponse result = await GetValidatedResponse(_kkmServer.RegisterCheckDataAsync, request, ct);
-            return new FiscalPrinterReceiptResult { ReceiptNumber = result.Data.DocNumber, FiscalSign = GetRegisterCheckSign(result.Data.Url ?? string.Empty) };
+            RegisterCheckResponse result = await GetValidatedResponse(_kkmServer.PrintReceipt, request, ct);
+            return new FiscalPrinterReceiptResult { ReceiptNumber = result.CheckNumber, FiscalSign = GetRegisterCheckSign(result.Url ?? string.Empty) };
         }
 
         public async Task CancelReceiptAsync()
         {
-            await GetValidatedResponse(_kkmServer.EmergencyReversal, new EmergencyReversalRequest(_deviceFilter), default);
+            await GetValidatedResponse(_kkmServer.EmergencyCancelOperation, new EmergencyReversalRequest(_deviceFilter), default);
         }
 
         /// <summary>
@@ -408,8 +381,8 @@ namespace Gizmo.PointOfService.Devices.FiscalPrinters
             // only currently supported case
             return receipt.Amount switch
             {
-                > 0 => new FiscalPrinterReceiptResult { ReceiptNumber = (await GetValidatedResponse(_kkmServer.DepositingCash, POSDepositReceipt(receipt), ct)).Data.DocNumber },
-                < 0 => new FiscalPrinterReceiptResult { ReceiptNumber = (await GetValidatedResponse(_kkmServer.PaymentCash, POSPaymentReceipt(receipt), ct)).Data.DocNumber },
+                > 0 => new FiscalPrinterReceiptResult { ReceiptNumber = (await GetValidatedResponse(_kkmServer.PrintDepositReceipt, POSDepositReceipt(receipt), ct)).CheckNumber },
+                < 0 => new FiscalPrinterReceiptResult { ReceiptNumber = (await GetValidatedResponse(_kkmServer.PrintWithdrawalReceipt, POSPaymentReceipt(receipt), ct)).CheckNumber },
                 _ => throw new NotSupportedException($"Transaction receipt is not supported.")
             };
 
@@ -444,7 +417,7 @@ namespace Gizmo.PointOfService.Devices.FiscalPrinters
 
         public async Task PrintReceiptCopyAsync(int receiptNumber, CancellationToken ct = default)
         {
-            await GetValidatedResponse(_kkmServer.GetDataCheck, new GetDataCheckRequest(_deviceFilter), default);
+            await GetValidatedResponse(_kkmServer.GetReceiptDataByNumber, new GetDataCheckRequest(_deviceFilter) { FiscalNumber = receiptNumber }, default);
         }
 
         public void Dispose()
@@ -785,7 +758,7 @@ namespace Gizmo.PointOfService.Devices.FiscalPrinters
         }
 
         /// <summary>
-        /// Turns every status except Ready into an exception; only one known server error text is
+        /// Turns every status except Ok into an exception; only one known server error text is
         /// mapped to a FiscalPrinterException code, and any other error text becomes a
         /// NotSupportedException that carries the raw message.
         /// </summary>
@@ -795,11 +768,11 @@ namespace Gizmo.PointOfService.Devices.FiscalPrinters
             _logger.LogDebug("KKM command: '{Command}'. Id: '{CommandId}'. Validation...", response.Result.Command, response.Result.CommandId);
             switch (response.Result.Status)
             {
-                case ResponseStatus.Ready:
+                case ResponseStatus.Ok:
                     return response;
-                case ResponseStatus.InProgress:
+                case ResponseStatus.Run:
                     throw new InvalidOperationException($"KKM command: '{response.Result.Command}'. Id: '{response.Result.CommandId}'. Is already running.");
-                case ResponseStatus.NotExecuted:
+                case ResponseStatus.NotRun:
                     throw new InvalidOperationException($"KKM command: '{response.Result.Command}'. Id: '{response.Result.CommandId}'. Has not started yet.");
                 case ResponseStatus.NotFound:
                     throw new InvalidOperationException($"KKM command: '{response.Result.Command}'. Id: '{response.Result.CommandId}'. Device is not found.");
@@ -887,16 +860,16 @@ namespace Gizmo.PointOfService.Devices.FiscalPrinters
                 {
                     var response = await _kkmServer.CheckCommandStatus<TResponse>(request, ct);
                     // Both the outer poll status and the status of the wrapped command reply are
-                    // checked; only when neither is InProgress or NotExecuted is the wrapped reply
+                    // checked; only when neither is Run or NotRun is the wrapped reply
                     // taken as final, whatever its status.
-                    if (response.Result.Status == ResponseStatus.InProgress || response.Result.Status == ResponseStatus.NotExecuted)
+                    if (response.Result.Status == ResponseStatus.Run || response.Result.Status == ResponseStatus.NotRun)
                     {
                         // skip
                     }
                     else switch (response.Data.Result.Status)
                         {
-                            case ResponseStatus.InProgress:
-                            case ResponseStatus.NotExecuted:
+                            case ResponseStatus.Run:
+                            case ResponseStatus.NotRun:
                                 // skip
                                 break;
                             default:

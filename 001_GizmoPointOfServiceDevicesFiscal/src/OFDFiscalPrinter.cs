@@ -296,7 +296,7 @@ namespace Gizmo.PointOfService.Devices.FiscalPrinters
                 var depositPay = receipt.Payments.FirstOrDefault(payment => payment.PaymentMethod == FiscalPrinterPaymentMethods.Deposit)?.Amount ?? decimal.Zero;
 
                 // This running total of the printed lines is never compared with the receipt
-                // total. The close call uses receipt.Total.
+                // total. The close call uses receipt.AmountTotal.
                 decimal totalEntryPrice = default;
 
                 var receiptData = new FiscalPrinterOpenReceiptData
@@ -309,15 +309,15 @@ namespace Gizmo.PointOfService.Devices.FiscalPrinters
                 await _driver.OpenReceiptAsync(receiptData, cancellationToken).ConfigureAwait(false);
 
                 // Marked entries are printed before unmarked ones, so the printed line order can
-                // differ from the order of receipt.Entries.
-                foreach (var entry in receipt.Entries.Where(@do => !string.IsNullOrWhiteSpace(@do.Mark)))
+                // differ from the order of receipt.Items.
+                foreach (var entry in receipt.Items.Where(@do => !string.IsNullOrWhiteSpace(@do.Mark)))
                 {
                     await _driver.PrintReceiptPositionLineWithMarksAsync(entry, receipt.TaxSystemType).ConfigureAwait(false);
 
                     totalEntryPrice += entry.Total;
                 }
 
-                foreach (var entry in receipt.Entries.Where(@in => string.IsNullOrWhiteSpace(@in.Mark)))
+                foreach (var entry in receipt.Items.Where(@in => string.IsNullOrWhiteSpace(@in.Mark)))
                 {
                     await _driver.PrintReceiptPositionLineAsync(entry, receipt.TaxSystemType).ConfigureAwait(false);
 
@@ -330,7 +330,7 @@ namespace Gizmo.PointOfService.Devices.FiscalPrinters
                 await PayByCreditCardAsync(cardPay);
                 await PayByCashAsync(cashPay);
 
-                return await _driver.CloseReceiptAsync(receipt.Total, cancellationToken).ConfigureAwait(false);
+                return await _driver.CloseReceiptAsync(receipt.AmountTotal, cancellationToken).ConfigureAwait(false);
             }
             catch (FiscalPrinterDriverException exception)
             {
@@ -406,7 +406,7 @@ namespace Gizmo.PointOfService.Devices.FiscalPrinters
             if (receipt == null)
                 throw new ArgumentNullException(nameof(receipt));
 
-            if (!receipt.Entries.Any())
+            if (!receipt.Items.Any())
                 throw new FiscalPrinterException(FiscalPrinterErrorCodes.EMPTY_RECEIPT, _exceptionLang);
 
             if (!receipt.Payments.Any())
@@ -416,7 +416,7 @@ namespace Gizmo.PointOfService.Devices.FiscalPrinters
             if (receipt.ElectronicReceiptData != null && string.IsNullOrWhiteSpace(receipt.ElectronicReceiptData.CustomerEmail) && string.IsNullOrWhiteSpace(receipt.ElectronicReceiptData.CustomerPhone))
                 throw new FiscalPrinterException(FiscalPrinterErrorCodes.EMPTY_CUSTOMER_CONTACT, _exceptionLang);
 
-            if (receipt.Payments.Sum(payment => payment.Amount) < receipt.Total)
+            if (receipt.Payments.Sum(payment => payment.Amount) < receipt.AmountTotal)
                 throw new FiscalPrinterException(FiscalPrinterErrorCodes.LESS_PAYMENTS, _exceptionLang);
 
             var cardPayments = receipt.Payments.FirstOrDefault(payment => payment.PaymentMethod == FiscalPrinterPaymentMethods.Card)?.Amount ?? decimal.Zero;
@@ -424,7 +424,7 @@ namespace Gizmo.PointOfService.Devices.FiscalPrinters
             // When every payment is by card, the first card payment must equal the total exactly.
             // For example, with a total of 100, a single card payment of 120 is rejected, though
             // it passes the sum check above.
-            if (receipt.Payments.All(payment => payment.PaymentMethod == FiscalPrinterPaymentMethods.Card) && cardPayments != receipt.Total)
+            if (receipt.Payments.All(payment => payment.PaymentMethod == FiscalPrinterPaymentMethods.Card) && cardPayments != receipt.AmountTotal)
                 throw new FiscalPrinterException(FiscalPrinterErrorCodes.ONLY_CARD_PAYMENT_INCORRECT_TOTAL, _exceptionLang);
 
             // A return must name the fiscal sign of the receipt it reverses.

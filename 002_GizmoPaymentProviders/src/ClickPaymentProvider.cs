@@ -201,10 +201,10 @@ public sealed class ClickPaymentProvider : PaymentProviderBase<ClickPaymentProvi
 
         var result = validationResult.State switch
         {
-            PaymentValidationResultState.NotFound => ClickResultCode.TransactionNotFound,
-            PaymentValidationResultState.Declined => ClickResultCode.TransactionAlreadyCancelled,
-            PaymentValidationResultState.Processed => ClickResultCode.TransactionAlreadyConfirmed,
-            PaymentValidationResultState.Ready => ClickResultCode.Success,
+            PaymentValidationResultState.InvalidPayment => ClickResultCode.TransactionNotFound,
+            PaymentValidationResultState.PaymentError => ClickResultCode.TransactionAlreadyCancelled,
+            PaymentValidationResultState.AlreadyProcessed => ClickResultCode.TransactionAlreadyConfirmed,
+            PaymentValidationResultState.ValidPayment => ClickResultCode.Success,
             _ => ClickResultCode.RequestError
         };
 
@@ -313,7 +313,7 @@ public sealed class ClickPaymentProvider : PaymentProviderBase<ClickPaymentProvi
 
         var paymentEvent = new PaymentEvent
         {
-            Type = PaymentEventType.Success,
+            Type = PaymentEventType.Completed,
             Provider = ProviderGuids.ClickGuid,
             Amount = amount.Value,
             PaymentIntent = merchantTransId.Value,
@@ -325,10 +325,10 @@ public sealed class ClickPaymentProvider : PaymentProviderBase<ClickPaymentProvi
         // update error.
         var result = await PaymentEventProcessAsync(paymentEvent, cToken) switch
         {
-            PaymentEventProcessResult.PaymentIntentNotFound => ClickResultCode.TransactionNotFound,
-            PaymentEventProcessResult.AlreadyProcessed => ClickResultCode.TransactionAlreadyConfirmed,
+            PaymentEventProcessResult.PaymentNotFound => ClickResultCode.TransactionNotFound,
+            PaymentEventProcessResult.PaymentAlreadyCompleted => ClickResultCode.TransactionAlreadyConfirmed,
             PaymentEventProcessResult.Success => ClickResultCode.Success,
-            PaymentEventProcessResult.InvalidAmount => ClickResultCode.InvalidPaymentAmount,
+            PaymentEventProcessResult.PaymentAmountInvalid => ClickResultCode.InvalidPaymentAmount,
             _ => ClickResultCode.UserDataUpdateError
         };
 

@@ -363,7 +363,7 @@ public class CloudPaymentsProvider
         {
             Amount = paymentAmount,
             Provider = ProviderGuids.CloudPaymentGuid,
-            Type = isSuccess ? PaymentEventType.Paid : PaymentEventType.Failed,
+            Type = isSuccess ? PaymentEventType.Completed : PaymentEventType.Failed,
             PaymentIntent = paymentIntent,
             TransactionId = transactionId,
             TransactionTime = transactionTime,

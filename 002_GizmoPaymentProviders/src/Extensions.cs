@@ -37,7 +37,7 @@ public static class Extensions
             using var scope = serviceProvider.CreateScope();
             var stripePaymentProviderOptions = scope.ServiceProvider.GetRequiredService<IOptionsSnapshot<StripePaymentProviderOptions>>();
             return new Stripe.StripeClient(stripePaymentProviderOptions.Value.SecretKey,
-                null, systemNetHttpClient, null, null, null);
+                null, systemNetHttpClient, stripePaymentProviderOptions.Value.ApiUrl, null, null);
         });
         // These services hold the IStripeClient they were built with, so they share its key and
         // retry settings.
@@ -69,11 +69,10 @@ public static class Extensions
         serviceCollection.AddHttpClient<TinkoffPaymentProvider>((serviceProvider, client) =>
         {
             using var scope = serviceProvider.CreateScope();
-            // The resolved value is discarded; resolving it only makes the options get built while
-            // the scope is alive.
-            scope.ServiceProvider.GetRequiredService<IOptionsSnapshot<TinkoffPaymentProviderOptions>>(); //force option configuration
+            // The options are read while the scope is alive; they supply the gateway address.
+            var options = scope.ServiceProvider.GetRequiredService<IOptionsSnapshot<TinkoffPaymentProviderOptions>>(); //force option configuration
 
-            client.BaseAddress = new Uri("https://securepay.tinkoff.ru");
+            client.BaseAddress = new Uri(options.Value.ApiUrl ?? "https://securepay.tinkoff.ru");
         });
         #endregion
 
@@ -93,7 +92,7 @@ public static class Extensions
             string authInfo = cloudPaymentsOptions.Value.PublicId + ":" + cloudPaymentsOptions.Value.Password;
             authInfo = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(authInfo));
 
-            client.BaseAddress = new Uri("https://api.cloudpayments.ru");
+            client.BaseAddress = new Uri(cloudPaymentsOptions.Value.ApiUrl ?? "https://api.cloudpayments.ru");
             client.DefaultRequestHeaders.Add("Authorization", "Basic " + authInfo);
         });
         #endregion
@@ -111,24 +110,23 @@ public static class Extensions
             // options.
             var cloudPaymentsOptions = scope.ServiceProvider.GetRequiredService<IOptionsSnapshot<PaySelectionProviderOptions>>();
 
-            client.BaseAddress = new Uri("https://webform.payselection.com");
+            client.BaseAddress = new Uri(cloudPaymentsOptions.Value.ApiUrl ?? "https://webform.payselection.com");
             client.DefaultRequestHeaders.Add("X-SITE-ID", cloudPaymentsOptions.Value.SiteId);
         });
         #endregion
 
         #region OPay Provider
 
-        // OPay is not added as IPaymentProvider, so it is only reachable through
-        // IOPayPaymentProvider or its concrete type.
         serviceCollection.AddTransient<OPayPaymentProvider>();
         serviceCollection.AddTransient<IOPayPaymentProvider>(provider => provider.GetRequiredService<OPayPaymentProvider>());
+        serviceCollection.AddTransient<IPaymentProvider>(provider => provider.GetRequiredService<OPayPaymentProvider>());
 
         serviceCollection.AddHttpClient<OPayPaymentProvider>((serviceProvider, client) =>
         {
             using var scope = serviceProvider.CreateScope();
             var options = scope.ServiceProvider.GetRequiredService<IOptionsSnapshot<OPayPaymentProviderOptions>>();
 
-            client.BaseAddress = new Uri("https://api.opaycheckout.com/api/v1/international/");
+            client.BaseAddress = new Uri(options.Value.ApiUrl ?? "https://api.opaycheckout.com/api/v1/international/");
             // The public key is sent as a bearer token; the private key is not used for this
             // client.
             client.DefaultRequestHeaders.Add("Authorization", "Bearer " + options.Value.PublicKey);
@@ -145,7 +143,8 @@ public static class Extensions
         serviceCollection.AddHttpClient<KaspiPaymentProvider>((serviceProvider, client) =>
         {
             using var scope = serviceProvider.CreateScope();
-            client.BaseAddress = new Uri("https://kaspi.kz");
+            var options = scope.ServiceProvider.GetRequiredService<IOptionsSnapshot<KaspiPaymentProviderOptions>>();
+            client.BaseAddress = new Uri(options.Value.ApiUrl ?? "https://kaspi.kz");
         });
         #endregion
 

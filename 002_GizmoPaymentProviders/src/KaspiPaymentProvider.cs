@@ -4,7 +4,7 @@ using System.Net.Http.Json;
 using System.Runtime.InteropServices;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using Gizmo.PaymentProviders.Enums.KaspiEnums;
+using static Gizmo.PaymentProviders.Enums.KaspiEnums;
 using Gizmo.PaymentProviders.Models;
 using Gizmo.PaymentProviders.Models.Kaspi;
 using Microsoft.AspNetCore.Http;
@@ -84,7 +84,7 @@ public sealed class KaspiPaymentProvider : PaymentProviderBase<KaspiPaymentProvi
             _ => throw new ArgumentException($"'command' parameter is invalid.")
         };
 
-        return new OkObjectResult(new JsonResult(response, _serializerOptions));
+        return new JsonResult(response, _serializerOptions);
     }
 
     private async Task<GizmoToKaspiPaymentResponse> CreatePayment(PaymentProviderRequestCreateParameters parameters, CancellationToken cToken)
@@ -127,13 +127,13 @@ public sealed class KaspiPaymentProvider : PaymentProviderBase<KaspiPaymentProvi
             {
                 Result = status.State switch
                 {
-                    PaymentValidationResultState.NotFound => KaspiToGizmoResultCode.NotFound,
-                    PaymentValidationResultState.Declined => KaspiToGizmoResultCode.Declined,
-                    PaymentValidationResultState.Processed => KaspiToGizmoResultCode.Paid,
-                    PaymentValidationResultState.Ready => KaspiToGizmoResultCode.Success,
+                    PaymentValidationResultState.InvalidPayment => KaspiToGizmoResultCode.NotFound,
+                    PaymentValidationResultState.PaymentError => KaspiToGizmoResultCode.Declined,
+                    PaymentValidationResultState.AlreadyProcessed => KaspiToGizmoResultCode.Paid,
+                    PaymentValidationResultState.ValidPayment => KaspiToGizmoResultCode.Success,
                     _ => KaspiToGizmoResultCode.Error,
                 },
-                Sum = status.State == PaymentValidationResultState.Ready ? status.Amount ?? throw new InvalidOperationException("Amount is required to be set.") : decimal.Zero,
+                Sum = status.State == PaymentValidationResultState.ValidPayment ? status.Amount ?? throw new InvalidOperationException("Amount is required to be set.") : decimal.Zero,
                 TxnId = txtId,
                 Comment = status.Message,
             };
@@ -163,7 +163,7 @@ public sealed class KaspiPaymentProvider : PaymentProviderBase<KaspiPaymentProvi
 
             PaymentEvent paymentEvent = new()
             {
-                Type = PaymentEventType.Success,
+                Type = PaymentEventType.Completed,
                 Provider = ProviderGuids.KaspiGuid,
                 Amount = sum,
                 PaymentIntent = paymentIntent,
@@ -177,8 +177,8 @@ public sealed class KaspiPaymentProvider : PaymentProviderBase<KaspiPaymentProvi
                 Result = status switch
                 {
                     PaymentEventProcessResult.Success => KaspiToGizmoResultCode.Success,
-                    PaymentEventProcessResult.AlreadyProcessed => KaspiToGizmoResultCode.Paid,
-                    PaymentEventProcessResult.PaymentIntentNotFound => KaspiToGizmoResultCode.NotFound,
+                    PaymentEventProcessResult.PaymentAlreadyCompleted => KaspiToGizmoResultCode.Paid,
+                    PaymentEventProcessResult.PaymentNotFound => KaspiToGizmoResultCode.NotFound,
                     _ => KaspiToGizmoResultCode.Error,
                 },
                 Sum = sum,

@@ -27,4 +27,9 @@ public sealed class KaspiPaymentProviderOptions : IStoreOptions
     [StringLength(1024, MinimumLength = 3)]
     [StoreOptionKey("REFERER_HOST")]
     public string RefererHost { get; set; } = string.Empty;
+
+    /// <summary>
+    /// Gateway API address, read from configuration only; null means the gateway's public address.
+    /// </summary>
+    public string? ApiUrl { get; init; }
 }

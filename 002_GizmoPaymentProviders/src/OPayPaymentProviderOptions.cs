@@ -44,5 +44,10 @@ namespace Gizmo.PaymentProviders
         [StringLength(255, MinimumLength = 1)]
         [StoreOptionKey("MERCHANT_ID")]
         public string MerchantId { get; init; } = string.Empty;
+
+        /// <summary>
+        /// Gateway API address, read from configuration only; null means the gateway's public address.
+        /// </summary>
+        public string? ApiUrl { get; init; }
     }
 }

@@ -119,7 +119,7 @@ public class OPayPaymentProvider : PaymentProviderBase<OPayPaymentProviderOption
         
         var evt = new PaymentEvent()
         {
-            Type = string.Compare(paymentStatus, "SUCCESS", ignoreCase: true) == 0 ? PaymentEventType.Success : PaymentEventType.Canceled,
+            Type = string.Compare(paymentStatus, "SUCCESS", ignoreCase: true) == 0 ? PaymentEventType.Completed : PaymentEventType.Canceled,
             Amount = payload.Payload.Amount / 100,
             PaymentIntent = Guid.Parse(payload.Payload.Reference),
             Provider = ProviderGuids.OPayGuid,

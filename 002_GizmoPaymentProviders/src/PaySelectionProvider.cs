@@ -33,8 +33,7 @@ public class PaySelectionProvider : PaymentProviderBase<PaySelectionProviderOpti
     private readonly IOptionsMonitor<PaySelectionProviderOptions> _options;
 
     /// <summary>
-    /// These options are used for the outgoing request body; the signature is computed over a
-    /// separate serialization with default options.
+    /// These options are used for the outgoing request body, which the signature is computed over.
     /// </summary>
     private readonly JsonSerializerOptions _serializerOptions = new()
     {
@@ -221,14 +220,13 @@ public class PaySelectionProvider : PaymentProviderBase<PaySelectionProviderOpti
         //Add the query headers
         _httpClient.DefaultRequestHeaders.Add("X-REQUEST-ID", parameters.PaymentIntent.ToString());
         // Headers are added to the shared client's DefaultRequestHeaders, so they stay on the
-        // client for later calls. The signed text is serialized with default options, not with
-        // _serializerOptions used for the posted body.
+        // client for later calls. The signed text is the posted body.
+        var body = JsonSerializer.Serialize(paySelectionPaymentRequest, _serializerOptions);
         _httpClient.DefaultRequestHeaders.Add("X-REQUEST-SIGNATURE",
-            CalcSignature(JsonSerializer.Serialize(paySelectionPaymentRequest), _options.CurrentValue.SecretKey));
+            CalcSignature(body, _options.CurrentValue.SecretKey));
 
         //Send request for the creating a new payment
-        var response = await _httpClient.PostAsJsonAsync(PaymentApiEndpoint, paySelectionPaymentRequest,
-            _serializerOptions, cancellationToken);
+        var response = await _httpClient.PostAsync(PaymentApiEndpoint, new StringContent(body, Encoding.UTF8, "application/json"), cancellationToken);
 
         // Only 201 Created counts as success; any other status is read as an error body.
         if (response.StatusCode != HttpStatusCode.Created)
@@ -345,14 +343,14 @@ public class PaySelectionProvider : PaymentProviderBase<PaySelectionProviderOpti
             return OkResult();
         }
 
-        // Event is always "Payment" at this point, so Type is always Success here.
+        // Event is always "Payment" at this point, so Type is always Completed here.
         var evt = new PaymentEvent
         {
             Amount = amount,
             PaymentIntent = paymentIntent,
             Type = notificationResponse.Event == "Payment"
-                ? PaymentEventType.Success
-                : PaymentEventType.Failure,
+                ? PaymentEventType.Completed
+                : PaymentEventType.Failed,
             Provider = ProviderGuids.PaySelectionGuid,
             TransactionId = notificationResponse.TransactionId,
         };

@@ -35,4 +35,9 @@ public class PaySelectionProviderOptions : IStoreOptions
         get;
         init;
     } = string.Empty;
+
+    /// <summary>
+    /// Gateway API address, read from configuration only; null means the gateway's public address.
+    /// </summary>
+    public string? ApiUrl { get; init; }
 }

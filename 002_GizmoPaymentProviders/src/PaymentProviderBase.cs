@@ -67,9 +67,9 @@ public abstract class PaymentProviderBase<TOptions> : IPaymentProvider
     /// <returns>An <see cref="IActionResult"/></returns>
     protected IActionResult CreateResult(PaymentEventProcessResult processResult)
     {
-        // Only InternalError maps to a failure status; every other result, including non-success
+        // Only InvalidState (a processing error) maps to a failure status; every other result, including non-success
         // outcomes, is acknowledged as received.
-        if (processResult == PaymentEventProcessResult.InternalError)
+        if (processResult == PaymentEventProcessResult.InvalidState)
         {
             return FailResult();
         }

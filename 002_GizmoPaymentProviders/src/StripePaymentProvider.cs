@@ -194,15 +194,15 @@ public class StripePaymentProvider : PaymentProviderBase<StripePaymentProviderOp
                     Logger.LogInformation("Checkout session completed with payment status {status}.", session.PaymentStatus);
                     return OkResult();
                 }
-                eventType = PaymentEventType.Success;
+                eventType = PaymentEventType.Completed;
                 break;
 
             case "checkout.session.async_payment_succeeded":
-                eventType = PaymentEventType.Success;
+                eventType = PaymentEventType.Completed;
                 break;
 
             case "checkout.session.async_payment_failed":
-                eventType = PaymentEventType.Failure;
+                eventType = PaymentEventType.Failed;
                 break;
 
             case "checkout.session.expired":

@@ -38,4 +38,9 @@ public class StripePaymentProviderOptions : IStoreOptions
         get;
         init;
     } = string.Empty;
+
+    /// <summary>
+    /// Gateway API address, read from configuration only; null means the gateway's public address.
+    /// </summary>
+    public string? ApiUrl { get; init; }
 }

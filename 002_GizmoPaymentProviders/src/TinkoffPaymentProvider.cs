@@ -198,7 +198,7 @@ public class TinkoffPaymentProvider : PaymentProviderBase<TinkoffPaymentProvider
         {
             Amount = (decimal)notificationResponse.Amount / KopecksMul,
             PaymentIntent = guid,
-            Type = notificationResponse.PayStatus == TinkoffPaymentStatus.Confirmed ? PaymentEventType.Success : PaymentEventType.Refunded,
+            Type = notificationResponse.PayStatus == TinkoffPaymentStatus.Confirmed ? PaymentEventType.Completed : PaymentEventType.Refunded,
             Provider = ProviderGuids.TinkoffGuid,
             TransactionId = notificationResponse.PaymentId.ToString(),
         };
@@ -314,7 +314,7 @@ public class TinkoffPaymentProvider : PaymentProviderBase<TinkoffPaymentProvider
             receipt = new TinkoffReceipt
             {
                 Taxation = taxation,
-                Items = new() { item },
+                Items = new List<TinkoffReceiptItems> { item },
                 Email = parameters.CustomerEmail ?? "unknown@unknown.com"
             };
         }

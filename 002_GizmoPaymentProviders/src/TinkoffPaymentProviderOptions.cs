@@ -27,5 +27,10 @@ namespace Gizmo.PaymentProviders
     [StoreOptionKey("PASSWORD")]
     [StringLength(maximumLength: 255, MinimumLength = 1)]
     public string Password { get; init; } = String.Empty;
+
+    /// <summary>
+    /// Gateway API address, read from configuration only; null means the gateway's public address.
+    /// </summary>
+    public string? ApiUrl { get; init; }
   }
 }

@@ -2,7 +2,6 @@ using System;
 using System.Net;
 using System.Runtime.Serialization;
 using System.Security.Policy;
-using System.Windows.Controls;
 
 namespace SharedLib
 {

@@ -2,7 +2,6 @@ using SharedLib.Management;
 using System;
 using System.Collections.Generic;
 using System.Runtime.Serialization;
-using SharedLib.ViewModels;
 
 namespace SharedLib
 {

@@ -113,7 +113,7 @@ namespace Gizmo.PointOfService.Devices.FiscalPrinters.FiscalPrinterDrivers
             // The counters are read after the close so they reflect the document just produced.
             return new FiscalPrinterReceiptResult
             {
-                DocumentNumber = _driver.getParamString(FPTR_LIBFPTR_PARAM_DOCUMENTS_COUNT),
+                DocumentNumber = (int)_driver.getParamInt(FPTR_LIBFPTR_PARAM_DOCUMENTS_COUNT),
                 ShiftNumber = _driver.getParamString(FPTR_LIBFPTR_PARAM_SHIFT_NUMBER),
                 FiscalSign = _driver.getParamString(FPTR_LIBFPTR_PARAM_FISCAL_SIGN)
             };
@@ -151,7 +151,7 @@ namespace Gizmo.PointOfService.Devices.FiscalPrinters.FiscalPrinterDrivers
 
             return new FiscalPrinterReceiptResult
             {
-                DocumentNumber = _driver.getParamString(FPTR_LIBFPTR_PARAM_DOCUMENTS_COUNT),
+                DocumentNumber = (int)_driver.getParamInt(FPTR_LIBFPTR_PARAM_DOCUMENTS_COUNT),
                 ShiftNumber = _driver.getParamString(FPTR_LIBFPTR_PARAM_SHIFT_NUMBER),
                 FiscalSign = _driver.getParamString(FPTR_LIBFPTR_PARAM_FISCAL_SIGN)
             };
@@ -195,7 +195,7 @@ namespace Gizmo.PointOfService.Devices.FiscalPrinters.FiscalPrinterDrivers
 
             return new FiscalPrinterReceiptResult
             {
-                DocumentNumber = _driver.getParamString(FPTR_LIBFPTR_PARAM_DOCUMENTS_COUNT),
+                DocumentNumber = (int)_driver.getParamInt(FPTR_LIBFPTR_PARAM_DOCUMENTS_COUNT),
                 ShiftNumber = _driver.getParamString(FPTR_LIBFPTR_PARAM_SHIFT_NUMBER),
                 FiscalSign = _driver.getParamString(FPTR_LIBFPTR_PARAM_FISCAL_SIGN)
             };
@@ -237,7 +237,7 @@ namespace Gizmo.PointOfService.Devices.FiscalPrinters.FiscalPrinterDrivers
 
             return new FiscalPrinterReceiptResult
             {
-                DocumentNumber = _driver.getParamString(FPTR_LIBFPTR_PARAM_DOCUMENTS_COUNT),
+                DocumentNumber = (int)_driver.getParamInt(FPTR_LIBFPTR_PARAM_DOCUMENTS_COUNT),
                 ShiftNumber = _driver.getParamString(FPTR_LIBFPTR_PARAM_SHIFT_NUMBER),
                 FiscalSign = _driver.getParamString(FPTR_LIBFPTR_PARAM_FISCAL_SIGN)
             };
@@ -317,14 +317,14 @@ namespace Gizmo.PointOfService.Devices.FiscalPrinters.FiscalPrinterDrivers
             _driver.setParam(1021, "Кассир /" + CashierName + "/"); // Кассир
             _driver.setParam(1203, CashierINN);                     // ИНН кассира
 
-            // The buyer's contact (tag 1008) is sent only when verification data is supplied.
-            if (openReceiptData.FieldVerification != null)
+            // The buyer's contact (tag 1008) is sent only when the receipt goes to the buyer electronically.
+            if (openReceiptData.ElectronicReceiptData != null)
             {
                 _driver.setParam(1057, 1);           // Выводить на экран покупателя + Оператор проверки чека
 
                 // Согласно 54-ФЗ и 161-ФЗ для возможности поиска чека оперативно-розыскными мероприятиями
                 // необходимо передавать значения Тега 1008 "Номер телефона или электронный адрес покупателя"
-                _driver.setParam(1008, openReceiptData.FieldVerification.ClientValue);
+                _driver.setParam(1008, openReceiptData.ElectronicReceiptData.CustomerEmail ?? openReceiptData.ElectronicReceiptData.CustomerPhone);
             }
 
             // Для печати чека коррекции так-же как и обычного чека
@@ -340,7 +340,7 @@ namespace Gizmo.PointOfService.Devices.FiscalPrinters.FiscalPrinterDrivers
 
             // Tag 1054 is the receipt operation type. Unrecognised receipt types fall back to 1,
             // the same value as Sale.
-            switch (openReceiptData.OpenReceiptType)
+            switch (openReceiptData.ReceiptType)
             {
                 case FiscalPrinterReceiptTypes.Sale:
                     {
@@ -450,7 +450,7 @@ namespace Gizmo.PointOfService.Devices.FiscalPrinters.FiscalPrinterDrivers
             await GetErrorMessageAsync();
 
             _driver.setParam(65633, (double)positionLine.Quantity);  // Кол-во товара
-            _driver.setParam(65610, positionLine.Name);             // Наименование товара
+            _driver.setParam(65610, positionLine.UnitName);             // Наименование товара
 
             // This overrides tag 1055 only for positions with no VAT, using the tax system from
             // the settings rather than the one passed in.
@@ -463,12 +463,12 @@ namespace Gizmo.PointOfService.Devices.FiscalPrinters.FiscalPrinterDrivers
                 // Agent details are folded into the printed name only for the KSN tax system with
                 // an agent-type register, for example "Coffee # Агент продавца товара: X ИНН
                 // Агента: 123 Себест.: 10.50".
-                _driver.setParam(1030, positionLine.Name + " # Агент продавца товара: " + CurrentSettings.SaleType.Agent.Name
+                _driver.setParam(1030, positionLine.UnitName + " # Агент продавца товара: " + CurrentSettings.SaleType.Agent.Name
                     + " ИНН Агента: " + CurrentSettings.SaleType.Agent.INN + " Себест.: " + positionLine.OriginalPrice.ToString("F2")); // Наименование товара
             }
             else
             {
-                _driver.setParam(1030, positionLine.Name); // Наименование товара
+                _driver.setParam(1030, positionLine.UnitName); // Наименование товара
             }
 
             // Tag 1163 is set only when the position carries a mark; empty or null marks are
@@ -501,7 +501,7 @@ namespace Gizmo.PointOfService.Devices.FiscalPrinters.FiscalPrinterDrivers
                 SendTag(FiscalPrinterTags.PaymentSubjectCommodityCode, CurrentSettings.SaleType.PaymentSubjectCommodityCode.Value.ToString());
             }
 
-            _driver.setParam(1079, (double)positionLine.Price);       // Цена товара
+            _driver.setParam(1079, (double)positionLine.UnitPrice);       // Цена товара
 
             // Tag 1199 (the tax rate) must be set last, right before registration(), which
             // consumes every pending position parameter.
@@ -559,7 +559,7 @@ namespace Gizmo.PointOfService.Devices.FiscalPrinters.FiscalPrinterDrivers
 
             return new FiscalPrinterReceiptResult
             {
-                DocumentNumber = _driver.getParamString(FPTR_LIBFPTR_PARAM_DOCUMENTS_COUNT),
+                DocumentNumber = (int)_driver.getParamInt(FPTR_LIBFPTR_PARAM_DOCUMENTS_COUNT),
                 ShiftNumber = _driver.getParamString(FPTR_LIBFPTR_PARAM_SHIFT_NUMBER),
                 FiscalSign = _driver.getParamString(FPTR_LIBFPTR_PARAM_FISCAL_SIGN)
             };

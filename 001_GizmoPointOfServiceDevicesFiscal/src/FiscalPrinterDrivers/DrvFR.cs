@@ -5,7 +5,7 @@ namespace Gizmo.PointOfService.Devices.FiscalPrinters.FiscalPrinterDrivers
     /// <summary>
     /// https://fs.atol.ru/ofd/dtm_protocol/all
     /// </summary>
-    internal class DrvFR
+    internal partial class DrvFR
     {
         /// <summary>
         /// Nothing is assigned here, so every property starts at its type default (0, false, empty

@@ -3,10 +3,7 @@ using Gizmo.PointOfService.Devices.Interfaces;
 using Gizmo.PointOfService.Enums;
 using Gizmo.PointOfService.Enums.FiscalPrinters;
 using Gizmo.PointOfService.Enums.ShtrihFiscalPrinter;
-using Gizmo.PointOfService.Exceptions.FiscalPrinters;
 using Gizmo.PointOfService.Models;
-using Gizmo.PointOfService.Models.FiscalPrinters.Responses;
-using Gizmo.PointOfService.Models.FiscalPrinters.Responses.Props;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using System;
@@ -275,18 +272,18 @@ namespace Gizmo.PointOfService.Devices.FiscalPrinters.FiscalPrinterDrivers
         /// <returns><see cref="Task"/>, представляющий результат асинхронной операции</returns>
         public async Task PrintReportAsync(FilscalPrinterReportTypes reportType, CancellationToken cancellationToken = default)
         {
-            // Only Z sends a command, and that command is PrintReportWithoutCleaning. X and all
-            // unknown report types return without printing anything.
+            // Only X sends a command: PrintReportWithoutCleaning is the report without clearing the
+            // shift. Z (the shift is closed by FNCloseSession) and unknown types print nothing.
             switch (reportType)
             {
-                case FilscalPrinterReportTypes.Z:
+                case FilscalPrinterReportTypes.X:
 
                     await ExecuteOnScheduler(() => _driver.Password = _cashierPassword);
 
                     await CheckResultCodeAsync(() => _driver.PrintReportWithoutCleaning());
 
                     break;
-                case FilscalPrinterReportTypes.X:
+                case FilscalPrinterReportTypes.Z:
                 default:
                     break;
             }

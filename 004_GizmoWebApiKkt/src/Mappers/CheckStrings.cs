@@ -1,7 +1,7 @@
+namespace Gizmo.Web.Api.Kkt.Mappers;
 using Models = Gizmo.Web.Api.Kkt.Models.Input;
 using Commands = Gizmo.Web.Api.Kkt.Commands.Output;
 
-namespace Gizmo.Web.Api.Kkt.Mappers;
 
 /// <summary>
 /// Extension methods that copy the back-office receipt line models into the command shapes sent to

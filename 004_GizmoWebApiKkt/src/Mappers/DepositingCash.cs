@@ -1,10 +1,10 @@
+namespace Gizmo.Web.Api.Kkt.Mappers;
 using Models = Gizmo.Web.Api.Kkt.Models.Input;
 using Commands = Gizmo.Web.Api.Kkt.Commands.Output;
 
 using ModelsOutput = Gizmo.Web.Api.Kkt.Models.Output;
 using CommandsInput = Gizmo.Web.Api.Kkt.Commands.Input;
 
-namespace Gizmo.Web.Api.Kkt.Mappers;
 
 /// <summary>
 /// Maps cash deposit requests and replies; the amount is passed through unchanged.
@@ -34,7 +34,8 @@ internal static class DepositingCash
     {
         var result = new ModelsOutput.DepositingCashResponse
         {
-            Result = ResponseResult.ToResult(command, true)
+            Result = ResponseResult.ToResult(command, true),
+            CheckNumber = command.CheckNumber
         };
 
         return result;

@@ -1,3 +1,4 @@
+namespace Gizmo.Web.Api.Kkt.Mappers;
 using System;
 
 using Models = Gizmo.Web.Api.Kkt.Models.Input;
@@ -6,7 +7,6 @@ using Commands = Gizmo.Web.Api.Kkt.Commands.Output;
 using ModelsOutput = Gizmo.Web.Api.Kkt.Models.Output;
 using CommandsInput = Gizmo.Web.Api.Kkt.Commands.Input;
 
-namespace Gizmo.Web.Api.Kkt.Mappers;
 
 /// <summary>
 /// Maps device data requests and replies, including the device info block.

@@ -1,10 +1,10 @@
+namespace Gizmo.Web.Api.Kkt.Mappers;
 using Models = Gizmo.Web.Api.Kkt.Models.Input;
 using Commands = Gizmo.Web.Api.Kkt.Commands.Output;
 
 using ModelsOutput = Gizmo.Web.Api.Kkt.Models.Output;
 using CommandsInput = Gizmo.Web.Api.Kkt.Commands.Input;
 
-namespace Gizmo.Web.Api.Kkt.Mappers;
 
 /// <summary>
 /// Maps product marking code lookups and their parsed results.

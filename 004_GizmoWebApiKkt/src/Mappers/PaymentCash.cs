@@ -3,8 +3,8 @@
 namespace Gizmo.Web.Api.Kkt.Mappers
 {
     /// <summary>
-    /// A cash payment sends the tax variant as well as the cashier's name and VATIN, and only the
-    /// result status comes back.
+    /// A cash payment sends the tax variant as well as the cashier's name and VATIN, and the result
+    /// status and the document number come back.
     /// </summary>
     internal static class PaymentCash
     {
@@ -24,7 +24,8 @@ namespace Gizmo.Web.Api.Kkt.Mappers
         public static PaymentCashResponse ToModel(this Commands.Input.PaymentCashResponse command) =>
             new()
             {
-                Result = command.ToResult(true)
+                Result = command.ToResult(true),
+                CheckNumber = command.CheckNumber
             };
     }
 }

@@ -1,6 +1,5 @@
 using Gizmo.Web.Api.Kkt.Commands.Input;
 using Gizmo.Web.Api.Kkt.Commands.Output;
-using Gizmo.Web.Api.Kkt.Extensions;
 using Gizmo.Web.Api.Kkt.Models.Output.Common;
 using Gizmo.Web.Api.Kkt.Models.Output.Common.Enums;
 

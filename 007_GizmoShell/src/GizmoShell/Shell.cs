@@ -18,12 +18,12 @@ using Guid = System.Guid;
 using Type = System.Type;
 
 
-using static Win32API.Headers.Shell32.Enumerations;
+using Win32API.Headers.Shell32.Enumerations;
 
 using Win32API.Com.Shell32;
 using Win32API.Headers;
 using Win32API.Headers.ShellApi.Structures;
-using Win32API.Headers.WinUser.Enumerations;
+using static Win32API.Headers.WinUser.Enumerations;
 using Win32API.Headers.WinUser.Structures;
 
 using Win32API.Modules;

@@ -4,14 +4,11 @@ using System.Windows.Media;
 
 using Win32API.Headers;
 using Win32API.Headers.Shell32.Enumerations;
-using Win32API.Headers.Shell32.Icons;
-using Win32API.Headers.Shlwapi.Marshaling;
-using Win32API.Headers.Shlwapi.Structures;
 using Win32API.Modules;
 
 using SharedLib;
 
-using static Win32API.Headers.Shlobj.Defenitions;
+using Win32API.Headers.Shlobj.Defenitions;
 
 using HRESULT = Win32API.Headers.HRESULT;
 

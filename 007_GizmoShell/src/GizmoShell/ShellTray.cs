@@ -7,13 +7,12 @@ using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using CoreLib.Tools;
-using DataInterfaces;
 using Gizmo.Shell;
 
 using Win32API.Headers;
 using Win32API.Headers.ShellApi.Structures;
 using Win32API.Headers.Shell32.Enumerations;
-using Win32API.Headers.WinUser.Enumerations;
+using static Win32API.Headers.WinUser.Enumerations;
 using Win32API.Headers.WinUser.Structures;
 using Win32API.Modules;
 namespace GizmoShell

@@ -4,7 +4,7 @@ using System.Globalization;
 using System.Text;
 using System.Windows.Forms;
 using Win32API.Headers;
-using Win32API.Headers.WinUser.Enumerations;
+using static Win32API.Headers.WinUser.Enumerations;
 using Win32API.Modules;
 using Point=System.Drawing.Point;
 using Rectangle=System.Drawing.Rectangle;

@@ -5,6 +5,7 @@ namespace SharedLib.Commands
 
     /// <summary>
     /// A request sent through a dispatcher that the caller waits on; Data holds the last reply.
+    /// The waits throw when the other side reports that the operation failed.
     /// </summary>
     public interface ISyncOperation
     {

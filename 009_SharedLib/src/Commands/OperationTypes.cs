@@ -472,5 +472,12 @@ namespace SharedLib.Commands
         MoveFile,
         Exists,
         GetFileAttributesEx,
+        ReadFile,
+        WriteFile,
+        SetFileLength,
+        GetFileLength,
+        CreateDirectory,
+        RemoveDirectory,
+        GetDiffList,
     }
 }

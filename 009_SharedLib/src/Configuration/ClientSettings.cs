@@ -1,4 +1,3 @@
-using Gizmo;
 using Microsoft.Win32;
 using System;
 using System.Collections.Generic;
@@ -8,7 +7,6 @@ using System.Runtime.Serialization;
 using System.Xml.Serialization;
 using TransformLib.Encryption;
 using Win32API.Headers.Shlobj.Defenitions;
-using ServerService;
 
 namespace SharedLib.Configuration
 {

@@ -1,7 +1,4 @@
-using BelvaZo.Core;
 using SharedLib.Management;
-using SharedLib.Plugins;
-using SharedLib.Tasks;
 using System;
 using System.ComponentModel;
 using System.Net;

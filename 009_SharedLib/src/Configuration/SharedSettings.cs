@@ -13,7 +13,6 @@ using System.Xml.Serialization;
 using SharedLib;
 using SharedLib.Management;
 using SharedLib.Tasks;
-using BelvaZo.Core;
 
 namespace SharedLib.Configuration
 {

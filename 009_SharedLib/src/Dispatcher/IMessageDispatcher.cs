@@ -11,6 +11,11 @@ namespace SharedLib.Dispatcher
 
         bool IsValid { get; }
 
+        /// <summary>
+        /// Name of the machine at the other end.
+        /// </summary>
+        string Hostname { get; }
+
         ISyncOperation CreateSyncOperation(CommandType type, params object[] parameters);
 
         ISyncOperation CreateSyncOperationWithParam(CommandType type, int timeout, object param);

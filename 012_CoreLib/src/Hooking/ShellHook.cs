@@ -1,8 +1,6 @@
-using GizmoShell;
 using System.ComponentModel;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
-using Win32API;
 using Win32API.Headers.Shell32.Enumerations;
 using Win32API.Modules;
 using static Win32API.Headers.WinUser.Enumerations;

@@ -1,4 +1,5 @@
 using System.IO;
+using System.Text;
 using System.Runtime.InteropServices;
 using System.Threading;
 using Microsoft.Win32.SafeHandles;
@@ -52,6 +53,12 @@ namespace Win32API.Modules
 
         [DllImport(DLL)]
         public static extern int GetCurrentThreadId();
+
+        [DllImport(DLL, SetLastError = true)]
+        public static extern SafeProcessHandle OpenProcess(uint dwDesiredAccess, bool bInheritHandle, int dwProcessId);
+
+        [DllImport(DLL, CharSet = CharSet.Unicode, SetLastError = true)]
+        public static extern bool QueryFullProcessImageName(SafeProcessHandle hProcess, uint dwFlags, StringBuilder lpExeName, ref int lpdwSize);
 
         [DllImport(DLL, CharSet = CharSet.Unicode, SetLastError = true)]
         public static extern IntPtr GetModuleHandle(string lpModuleName);

@@ -10,8 +10,11 @@ namespace Win32API.Modules
     {
         private const string DLL = "ole32.dll";
 
-        [DllImport(DLL)]
-        public static extern HRESULT CoCreateInstance(in Guid rclsid, [MarshalAs(UnmanagedType.IUnknown)] object pUnkOuter, CLSCTX dwClsContext,
-            in Guid riid, [MarshalAs(UnmanagedType.IUnknown)] out object ppv);
+        [DllImport(DLL, EntryPoint = "CoCreateInstance")]
+        private static extern int CoCreateInstanceNative(ref Guid rclsid, [MarshalAs(UnmanagedType.IUnknown)] object pUnkOuter, CLSCTX dwClsContext,
+            ref Guid riid, [MarshalAs(UnmanagedType.IUnknown)] out object ppv);
+
+        public static HRESULT CoCreateInstance(Guid rclsid, object pUnkOuter, CLSCTX dwClsContext, Guid riid, out object ppv)
+            => CoCreateInstanceNative(ref rclsid, pUnkOuter, dwClsContext, ref riid, out ppv);
     }
 }

@@ -28,7 +28,7 @@ namespace Win32API.Modules
         public static extern int SHFileOperation(ref SHFILEOPSTRUCT lpFileOp);
 
         [DllImport(DLL, CharSet = CharSet.Unicode)]
-        public static extern HRESULT SHParseDisplayName(string pszName, IntPtr pbc, out IntPtr ppidl, uint sfgaoIn, out uint psfgaoOut);
+        public static extern int SHParseDisplayName(string pszName, IntPtr pbc, out IntPtr ppidl, uint sfgaoIn, out uint psfgaoOut);
 
         /// <summary>
         /// With SHGFI.PIDL the path is an item id list; with SHGFI.SYSICONINDEX the result is the
@@ -38,6 +38,6 @@ namespace Win32API.Modules
         public static extern IntPtr SHGetFileInfo(IntPtr pszPath, uint dwFileAttributes, ref SHFILEINFO psfi, uint cbFileInfo, SHGFI uFlags);
 
         [DllImport(DLL, EntryPoint = "#727")]
-        public static extern HRESULT SHGetImageList(SHIL iImageList, in Guid riid, out IntPtr ppvObj);
+        public static extern int SHGetImageList(SHIL iImageList, ref Guid riid, out IntPtr ppvObj);
     }
 }

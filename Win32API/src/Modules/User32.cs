@@ -25,9 +25,6 @@ namespace Win32API.Modules
         public static extern bool RegisterShellHookWindow(IntPtr hWnd);
 
         [DllImport(DLL, SetLastError = true)]
-        public static extern bool DeregisterShellHookWindow(IntPtr hWnd);
-
-        [DllImport(DLL, SetLastError = true)]
         public static extern IntPtr SetWinEventHook(EVENT eventMin, EVENT eventMax, IntPtr hmodWinEventProc, WinEventProc lpfnWinEventProc,
             uint idProcess, uint idThread, WINEVENT dwFlags);
 

@@ -6,10 +6,10 @@ namespace Gizmo.PaymentProviders.Models.CloudPayments;
 public class CloudPaymentsCreateSubscriptionRequest
 {
     public string? Token { get; init; }
-    public string? AccountId { get; init; }
+    public string? AccountId { get; set; }
     public string? Description { get; init; }
-    public string? Email { get; init; }
-    public int Amount { get; init; }
+    public string? Email { get; set; }
+    public int Amount { get; set; }
     /// <summary>
     /// Defaults are "RUB" and a "Month" interval; Period sets how many intervals lie between
     /// charges.

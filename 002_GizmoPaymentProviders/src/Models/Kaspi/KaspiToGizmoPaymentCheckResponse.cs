@@ -1,4 +1,4 @@
-using Gizmo.PaymentProviders.Enums.KaspiEnums;
+using static Gizmo.PaymentProviders.Enums.KaspiEnums;
 
 namespace Gizmo.PaymentProviders.Models.Kaspi;
 

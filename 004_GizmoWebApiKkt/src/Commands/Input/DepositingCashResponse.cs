@@ -7,5 +7,6 @@ namespace Gizmo.Web.Api.Kkt.Commands.Input
     /// </summary>
     internal sealed class DepositingCashResponse : CommandResponse
     {
+        public int CheckNumber { get; set; }
     }
 }

@@ -44,4 +44,74 @@ public static class WindowsTrayHelper
 			Marshal.ReleaseComObject(data);
 		}
 	}
+
+	/// <summary>
+	/// Describes the icon's record together with the process that owns its window. Process values
+	/// that cannot be read stay null.
+	/// </summary>
+	public static TrayNotifyIconInfo CreateInfo(ref TrayNotifyIcon icon)
+	{
+		int? processId = null;
+		int? windowThreadId = null;
+		string? processName = null;
+		string? processFileName = null;
+		string? processNativeFileName = null;
+
+		if (icon.hWnd != nint.Zero)
+		{
+			int threadId = User32.GetWindowThreadProcessId(icon.hWnd, out int pid);
+			if (threadId != 0)
+				windowThreadId = threadId;
+
+			if (pid != 0)
+			{
+				processId = pid;
+
+				try
+				{
+					using var process = System.Diagnostics.Process.GetProcessById(pid);
+					processName = process.ProcessName;
+				}
+				catch (ArgumentException)
+				{
+				}
+				catch (InvalidOperationException)
+				{
+				}
+
+				using var handle = Kernel32.OpenProcess(PROCESS_QUERY_LIMITED_INFORMATION, false, pid);
+				if (!handle.IsInvalid)
+				{
+					processFileName = GetImageName(handle, 0);
+					processNativeFileName = GetImageName(handle, PROCESS_NAME_NATIVE);
+				}
+			}
+		}
+
+		return new TrayNotifyIconInfo
+		{
+			Uid = icon.uID,
+			Hwnd = icon.hWnd,
+			HIcon = icon.hIcon,
+			ProcessName = processName,
+			ProcessId = processId,
+			WindowThreadId = windowThreadId,
+			ProcessFileName = processFileName,
+			ProcessNativeFileName = processNativeFileName,
+			ExecutableName = icon.pszExeName,
+			Guid = icon.guidItem,
+			ToolTip = icon.pszTip,
+			Preference = icon.kPreference
+		};
+	}
+
+	private const uint PROCESS_QUERY_LIMITED_INFORMATION = 0x1000;
+	private const uint PROCESS_NAME_NATIVE = 0x1;
+
+	private static string? GetImageName(Microsoft.Win32.SafeHandles.SafeProcessHandle handle, uint flags)
+	{
+		var buffer = new System.Text.StringBuilder(1024);
+		int size = buffer.Capacity;
+		return Kernel32.QueryFullProcessImageName(handle, flags, buffer, ref size) ? buffer.ToString() : null;
+	}
 }

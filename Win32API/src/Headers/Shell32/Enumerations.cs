@@ -63,6 +63,11 @@ namespace Win32API.Headers.Shell32.Enumerations
     {
         New = 0,
         Remove = 1,
+        GetState = 4,
+        GetAutoHideBar = 7,
+        SetAutoHideBar = 8,
+        GetAutoHideBarEx = 11,
+        SetAutoHideBarEx = 12,
     }
 
     /// <summary>

@@ -21,8 +21,6 @@ namespace Win32API.Headers.WinUser
         public enum WINEVENT : uint
         {
             WINEVENT_OUTOFCONTEXT = 0x0000,
-            WINEVENT_SKIPOWNTHREAD = 0x0001,
-            WINEVENT_SKIPOWNPROCESS = 0x0002,
         }
 
         /// <summary>

@@ -1,0 +1,10 @@
+namespace Gizmo.PointOfService.Models
+{
+    /// <summary>
+    /// A deposit (advance) receipt: one line for the whole deposit amount.
+    /// </summary>
+    public class POSDepositReceipt : POSReceiptBase
+    {
+        public decimal DepositAmount { get; set; }
+    }
+}
