@@ -1,28 +1,16 @@
-using DataInterfaces.BackupManagment.Models;
 using Gizmo.DAL;
 using Gizmo.DAL.Contexts;
 using Gizmo.DAL.Entities;
-using Gizmo.DAL.Enums;
-using Gizmo.DAL.ViewModels;
-using Gizmo.Shared.Models;
 using Gizmo.Web.Api.Models;
 using Microsoft.Extensions.Configuration;
 using Microsoft.IdentityModel.Tokens;
 using Microsoft.Win32;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using os1;
 using SharedLib;
-using SharedLib.CachingProvider;
 using SharedLib.Commands;
-using SharedLib.CompareObjects;
-using SharedLib.DTOs;
-using SharedLib.Extentions;
-using SharedLib.Helpers;
-using SharedLib.Models;
 using SharedLib.ViewModels;
-using Syncfusion.EJ2.Linq;
-using System.Data.Entity;
+using Microsoft.EntityFrameworkCore;
 using System.Diagnostics.Eventing.Reader;
 using System.Net.Http.Headers;
 using System.Net.NetworkInformation;
@@ -33,10 +21,6 @@ using System.Xml.Linq;
 using CoreLib;
 
 using ServerService;
-using Gizmo.Web.Api.Models.Reports;
-using Gizmo.Server.UserSessions;
-using Gizmo.Web.Api.Extensions;
-using Gizmo.DAL.Assits;
 
 namespace ServerService
 {
@@ -58,7 +42,7 @@ namespace ServerService
             if (!billProfileId.HasValue)
                 return 0;
  
-            var billRates = cx.BillRates.Include(c => c.BillRateSteps).Include(rate => rate.Days.Select(time => time.Times)).Where(x => x.BillProfileId == billProfileId).ToDictionary(x => x.Id, y => y); 
+            var billRates = cx.BillRates.Include(c => c.BillRateSteps).Include(rate => rate.Days).ThenInclude(time => time.Times).Where(x => x.BillProfileId == billProfileId).ToDictionary(x => x.Id, y => y); 
             var billRateWeeklyMap = BillRateWeeklyMap(billRates.Values);
             var billRateMaxMap = BillRateMaxMap(billRates.Values);
             // The position in the week, in seconds, picks the rate that is running at startTime.

@@ -4,7 +4,7 @@ using Gizmo.DAL.Entities;
 using Gizmo.Web.Api.Models;
 using Gizmo.Web.Api.Models.Abstractions;
 using System;
-using System.Data.Entity;
+using Microsoft.EntityFrameworkCore;
 using System.Linq;
 using System.Threading.Tasks;
 

@@ -5,7 +5,7 @@ using Gizmo.Web.Api.Models;
 using Gizmo.Web.Api.Models.Abstractions;
 using System;
 using System.Collections.Generic;
-using System.Data.Entity;
+using Microsoft.EntityFrameworkCore;
 using System.Diagnostics.CodeAnalysis;
 using System.Linq;
 using System.Threading.Tasks;

@@ -1,25 +1,21 @@
 using System;
 using System.Collections.Generic;
-using System.Data.Entity;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Storage;
 using System.Linq;
 using AutoMapper;
 using Gizmo.DAL;
 using Gizmo.DAL.Entities;
-using Gizmo.Logger;
-using Gizmo.Logger.Extensions;
 using Gizmo.PointOfService.Enums;
 using Gizmo.Server.Exceptions;
-using Gizmo.Shared.Mapper;
 using Gizmo.PointOfService.Models;
-using Gizmo.Shared.Extensions;
 using Gizmo.Web.Api.Models;
 using ProductTime = Gizmo.DAL.Entities.ProductTime;
 using Register = Gizmo.DAL.Entities.Register;
 using System.ComponentModel.Composition;
 using SharedLib;
-using System.Data.Entity.Migrations;
 using System.Data;
-using System.Data.SqlClient;
+using MySqlConnector;
 
 namespace ServerService
 {
@@ -29,7 +25,7 @@ namespace ServerService
             ProductOrder order, 
             IEnumerable<Payment> payments, 
             Gizmo.DAL.Contexts.DefaultDbContext cx,
-            DbContextTransaction trx = null, 
+            IDbContextTransaction trx = null, 
             bool ensureShift = true, 
             bool receiptOverride = false,
             bool ignoreCredit = false)

@@ -1,18 +1,15 @@
 #pragma warning disable IDE0090
 
 using System.ComponentModel.Composition;
-using System.Data.Entity;
+using Microsoft.EntityFrameworkCore;
 using System.Web;
 using Gizmo;
-using Gizmo.BL;
-using Gizmo.Clients.Host;
 using Gizmo.DAL;
 using Gizmo.DAL.Contexts;
 using Gizmo.DAL.Entities;
 using Gizmo.Server.Exceptions;
 using Gizmo.Web.Api.Models;
 using Gizmo.Web.Api.Models.Abstractions;
-using HDMIDevice.Shared.Interface;
 using Microsoft.AspNetCore.Http.Connections.Features;
 using Microsoft.AspNetCore.SignalR;
 using Serilog;

@@ -1,10 +1,9 @@
-using System.Data.Entity;
+using Microsoft.EntityFrameworkCore;
 using System.Linq.Expressions;
 
 using Gizmo.DAL;
 using Gizmo.DAL.Contexts;
 using Gizmo.DAL.Entities;
-using Gizmo.Server.Exceptions;
 using Gizmo.Web.Api.Models;
 
 namespace ServerService
@@ -28,7 +27,7 @@ namespace ServerService
                 // A stub carrying only the key is attached as Deleted, so the row is removed
                 // without loading it; the AnyAsync check above is what makes a missing id fail
                 // with a not-found error.
-                cx.Entry(new App() { Id = id }).State = System.Data.Entity.EntityState.Deleted;
+                cx.Entry(new App() { Id = id }).State = Microsoft.EntityFrameworkCore.EntityState.Deleted;
 
                 await cx.SaveChangesAsync();
 

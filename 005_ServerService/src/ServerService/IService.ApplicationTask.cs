@@ -1,4 +1,4 @@
-using System.Data.Entity;
+using Microsoft.EntityFrameworkCore;
 using System.Linq.Expressions;
 
 using Gizmo;
@@ -243,7 +243,7 @@ namespace ServerService
 
                 // The loaded row is detached so a fresh entity with the same key can be attached
                 // as Modified; two tracked instances with one key would make EF throw.
-                cx.Entry(toUpdate).State = System.Data.Entity.EntityState.Detached;
+                cx.Entry(toUpdate).State = Microsoft.EntityFrameworkCore.EntityState.Detached;
                 // The type comes from the stored row, not the request, so an update can never
                 // change a task's kind. It defaults to junction when no other subtype matches.
                 TaskType taskType = TaskType.TaskJunction;
@@ -263,7 +263,7 @@ namespace ServerService
                 // Every mapped column is overwritten from the request, so fields left empty in it
                 // are saved as empty.
                 TaskBase entity = ApplicationTaskDTOToEntity(item, taskType);
-                cx.Entry(entity).State = System.Data.Entity.EntityState.Modified;
+                cx.Entry(entity).State = Microsoft.EntityFrameworkCore.EntityState.Modified;
                 // Guid is not part of the update model; excluding it stops the stored value being
                 // overwritten with an empty Guid.
                 cx.Entry(entity).Property(a => a.Guid).IsModified = false;

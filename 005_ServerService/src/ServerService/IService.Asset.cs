@@ -1,4 +1,4 @@
-using System.Data.Entity;
+using Microsoft.EntityFrameworkCore;
 
 using Gizmo.DAL;
 using Gizmo.DAL.Contexts;
@@ -179,7 +179,7 @@ namespace ServerService
 
                 // Attaching as Modified writes every mapped column from the request without
                 // loading the current row.
-                cx.Entry(entity).State = System.Data.Entity.EntityState.Modified;
+                cx.Entry(entity).State = Microsoft.EntityFrameworkCore.EntityState.Modified;
 
                 await cx.SaveChangesAsync();
 

@@ -1,10 +1,6 @@
 using iTextSharp.text;
 using iTextSharp.text.pdf;
 using Serilog;
-using Syncfusion.HtmlConverter;
-using Syncfusion.Pdf;
-using ESC_POS_USB_NET.Printer;
-using ServerService.Printing;
 
 namespace ServerService
 {

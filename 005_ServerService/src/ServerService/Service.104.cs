@@ -3,7 +3,7 @@ using Gizmo.DAL.Contexts;
 using Gizmo.DAL.Entities;
 using System;
 using System.Collections.Generic;
-using System.Data.Entity;
+using Microsoft.EntityFrameworkCore;
 using System.Linq;
 using System.Threading.Tasks;
 

@@ -9,7 +9,6 @@ using Gizmo.DAL;
 using Gizmo.DAL.Contexts;
 using Gizmo.DAL.Entities;
 using Gizmo.Shared;
-using Gizmo.Shared.Enums;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Hosting;
 using Serilog;
@@ -20,8 +19,6 @@ using Microsoft.Extensions.FileProviders;
 using Microsoft.Extensions.Primitives;
 using System.ComponentModel.Design;
 using System.Security.Principal;
-using ServerService.Extensions;
-using LicenseGenerator;
 using System.ComponentModel;
 
 namespace ServerService

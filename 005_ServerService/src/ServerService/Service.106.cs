@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.Data.Entity;
+using Microsoft.EntityFrameworkCore;
 using System.Linq;
 using System.Threading.Tasks;
 using Gizmo.DAL;
@@ -9,18 +9,10 @@ using Gizmo.DAL.Entities;
 using Gizmo.Server.Services;
 using Gizmo.Server.Services.Repositories;
 using Microsoft.Extensions.Hosting;
-using ServerService.MessageProcessorServices;
-using ServerService.Validation;
 using ServerService.Reporting;
 using ServerService.Reporting.Reports;
 using ServerService.Reporting.Reports.Applications;
-using ServerService.Repositories.Interfaces;
-using ServerService.Repositories;
 using ReportEngine.Converters;
-using Syncfusion.Pdf;
-using Syncfusion.Pdf.Graphics;
-using Syncfusion.Pdf.Grid;
-using Syncfusion.Pdf.Parsing;
 
 namespace ServerService
 {
@@ -68,14 +60,14 @@ namespace ServerService
                                     Executions = exe.AppExe.AppStats
                                     .Where(
                                         stat =>
-                                            DbFunctions.AddSeconds(stat.StartTime,(int)stat.Span) >= filters.DateFrom && 
+                                            stat.StartTime.AddSeconds((int)stat.Span) >= filters.DateFrom && 
                                             stat.StartTime < filters.DateTo
                                     )
                                     .Select(
                                         stat => new ExecutableExecutionInfoDTO() { 
                                             StartTime = stat.StartTime, 
                                             Span = stat.Span,  
-                                            EndTime = DbFunctions.AddSeconds(stat.StartTime, (int)stat.Span).Value
+                                            EndTime = stat.StartTime.AddSeconds((int)stat.Span)
                                         }
                                     )
                                     .ToList()

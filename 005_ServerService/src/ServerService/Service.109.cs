@@ -1,13 +1,10 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
-using System.Data.Entity;
-using System.Data.Entity.Core.EntityClient;
+using Microsoft.EntityFrameworkCore;
 using System.Linq;
 using System.Linq.Expressions;
 using System.Threading.Tasks;
-using Core.Entities;
-using Gizmo.API.Web.Model;
 using Gizmo.DAL;
 using Gizmo.DAL.Contexts;
 using Gizmo.DAL.Entities;
@@ -16,7 +13,6 @@ using Gizmo.Web.Api.Model;
 using IDatabaseLogService = Gizmo.Server.Services.Repositories.IDatabaseLogService;
 using IDatabaseTransactionsService = Gizmo.Server.Services.Repositories.IDatabaseTransactionsService;
 using IEventSource = Gizmo.Server.Services.Repositories.IEventSource;
-using Gizmo.DAL.Exceptions;
 using Gizmo.Server.Services.Repositories;
 
 namespace ServerService

@@ -4,15 +4,10 @@ using Gizmo;
 using Gizmo.DAL;
 using Gizmo.DAL.Contexts;
 using Gizmo.DAL.Entities;
-using Gizmo.DataInterfaces.Models;
-using Gizmo.DataInterfaces.Models.ComputerEvents;
-using Gizmo.DataInterfaces.Models.HardwareEvents;
 using Gizmo.Server.Services;
 using Gizmo.Server.Services.Repositories;
 using Gizmo.Shared;
-using Gizmo.Shared.ServerLoadBalancing;
 using Gizmo.Web.Api.Models;
-using Gizmo.Web.Controller.Models;
 
 using Microsoft.AspNetCore.Authentication.JwtBearer;
 using Microsoft.AspNetCore.Http;
@@ -27,20 +22,12 @@ using Microsoft.IdentityModel.Tokens;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Bson;
 
-using ServerService.Api;
 using ServerService.Reporting;
-using ServerService.Reporting.Contracts;
-using ServerService.Reporting.Grids.StockReport;
 using ServerService.Reporting.Reports;
-using ServerService.Reporting.Reports.Computers;
-using ServerService.Reporting.Reports.Payment;
-using ServerService.Reporting.Reports.Products;
 using ServerService.Reporting.Reports.Users;
 using ServerService.Service.Models.Reservation;
 using ServerService.Service.Repositories;
 
-using Syncfusion.HtmlConverter;
-using Syncfusion.Pdf.Parsing;
 
 using System.Collections.Concurrent;
 using System.ComponentModel.Composition;

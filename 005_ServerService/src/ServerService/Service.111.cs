@@ -1,14 +1,11 @@
 using Gizmo.DAL;
 using Gizmo.DAL.Contexts;
 using Gizmo.DAL.Entities;
-using Gizmo.Server.Database;
-using Gizmo.Server.Helpers;
 using Gizmo.Server.Models;
 using LinqKit;
-using System.Data.Entity;
+using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using MoreLinq.Extensions;
-using ServerService.Services.Repositories;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel.Composition;

@@ -2,10 +2,9 @@ namespace ServerService
 {
     using System;
     using System.Collections.Generic;
-    using System.Data.Entity;
+    using Microsoft.EntityFrameworkCore;
     using System.Linq;
     using System.Threading.Tasks;
-    using global::DataInterfaces;
     using Gizmo.Server.Services;
     using Gizmo.Server.Services.Repositories;
     using Gizmo.DAL;

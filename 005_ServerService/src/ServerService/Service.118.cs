@@ -1,27 +1,17 @@
-using Gizmo.Classes;
 using Gizmo.DAL;
 using Gizmo.DAL.Contexts;
 using Gizmo.DAL.Entities;
-using Gizmo.HDMI.Interfaces;
-using Gizmo.Helpers;
-using Gizmo.Interfaces;
-using Gizmo.Interfaces.Server;
-using Gizmo.Server.Managers;
 using ServerService.Reporting;
 using ServerService.Reporting.Reports;
-using ServerService.Reporting.Reports.Receipts;
-using ServerService.Reporting.Reports.Summery;
-using ServerService.Reporting.Reports.Transactions;
 using ServerService.Reporting.Reports.Users;
 using Gizmo.Server.Services;
 using Gizmo.Server.Services.Repositories;
-using Gizmo.Server.Shared.Logging;
 using Gizmo.Web.Api.Models;
 using Microsoft.AspNetCore.Mvc;
 using ServerService.Services;
 using System.Collections.Concurrent;
 using System.ComponentModel.Composition;
-using System.Data.Entity;
+using Microsoft.EntityFrameworkCore;
 using System.Globalization;
 using System.Linq;
 using System.Linq.Expressions;
@@ -182,7 +172,7 @@ namespace ServerService
                         using (var c = GetDbNonProxyContext())
                         {
                             var users = await c.UserMembers
-                            .Include(u => u.UserXfers.Select(ux => ux.Xf))
+                            .Include(u => u.UserXfers).ThenInclude(ux => ux.Xf)
                             .Where(u => u.GroupId <= 0)
                             .Export(filters, ct)
                             ;

@@ -1,10 +1,8 @@
 #pragma warning disable VSTHRD200 // Use "Async" suffix for async methods
 
-using Gizmo.Common.PubSub;
 using Gizmo.DAL;
 using Gizmo.DAL.Contexts;
 using Gizmo.DAL.Entities;
-using Gizmo.Server.Messages;
 using Gizmo.Server.Services;
 using Gizmo.Server.Services.Repositories;
 using Gizmo.Shared;
@@ -16,7 +14,7 @@ using SharedLib;
 using SharedLib.Dispatcher;
 using System;
 using System.Collections.Generic;
-using System.Data.Entity;
+using Microsoft.EntityFrameworkCore;
 using System.Linq;
 using System.Threading.Tasks;
 

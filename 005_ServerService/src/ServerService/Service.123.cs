@@ -5,7 +5,7 @@ using System;
 using Microsoft.Extensions.Hosting;
 using System.Threading.Tasks;
 using System.Collections.Generic;
-using System.Data.Entity;
+using Microsoft.EntityFrameworkCore;
 using Gizmo.DAL.Entities;
 using Gizmo.DAL.Contexts;
 using Gizmo.Server.Services;

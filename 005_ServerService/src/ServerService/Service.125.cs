@@ -7,10 +7,7 @@ using Serilog.Events;
 using Microsoft.Extensions.Hosting;
 using System.Threading.Tasks;
 using System.Linq;
-using Ninject;
-using Gizmo.Data.TCPInterface;
 using Gizmo.DAL.Contexts;
-using Gizmo.Framework;
 using Gizmo.Server.Services;
 using Gizmo.Server.Services.Repositories;
 
@@ -18,18 +15,14 @@ using System.Collections.Generic;
 using System.Reflection.Metadata;
 using Gizmo;
 using Gizmo.Shared;
-using Gizmo.Data.TCPInterface.Classes;
 
 using ServerService;
-using Gizmo.Framework.Entities;
 using System.Net.Http.Json;
 using System.Composition;
 using Gizmo.Web.Api.Models;
 using System.ComponentModel.Composition.Hosting;
-using Gizmo.Data;
 using ServerService.Reporting;
 using ServerService.Reporting.Reports.Financial;
-using ServerService.Reporting.Reports.Operational;
 using Microsoft.Extensions.Logging;
 using Microsoft.EntityFrameworkCore;
 

@@ -1,10 +1,7 @@
-using Gizmo.Identity.Stores.Json;
 using Gizmo.PointOfService;
 using Gizmo.PointOfService.Enums;
-using Gizmo.PointOfService.Extentions.FilExt;
 using Gizmo.PointOfService.Models;
 using Gizmo.Server.Models;
-using Gizmo.Sockets;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -15,7 +12,6 @@ using System.Threading.Tasks;
 using Gizmo.DAL;
 using Gizmo.DAL.Contexts;
 using Gizmo.DAL.Entities;
-using Gizmo.Server.Providers;
 using Gizmo.Server.Services;
 using Gizmo.Server.Services.Repositories;
 using Microsoft.Extensions.Hosting;

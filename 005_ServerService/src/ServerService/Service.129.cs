@@ -4,15 +4,13 @@ namespace ServerService
     using System.Collections.Generic;
     using System.ComponentModel.Composition;
     using System.Data;
-    using System.Data.Entity;
+    using Microsoft.EntityFrameworkCore;
     using System.IO;
     using System.Linq;
     using System.Security.Claims;
     using System.Security.Cryptography;
     using System.Threading;
     using System.Threading.Tasks;
-    using DataInterfaces;
-    using DataInterfaces.Sync;
     using Gizmo;
     using Gizmo.DAL;
     using Gizmo.DAL.Contexts;
@@ -20,7 +18,6 @@ namespace ServerService
     using Gizmo.PointOfService.Enums;
     using Gizmo.PointOfService.Models;
     using SharedLib;
-    using SharedLib.Sync;
     using IProductsRepository = Gizmo.Server.Services.IProductsRepository;
     using Microsoft.AspNetCore.Hosting;
     using Microsoft.AspNetCore.Builder;
@@ -42,10 +39,6 @@ namespace ServerService
     using System.Text.Json;
     using DB = Gizmo.DAL;
     using SonographerEntities = Gizmo.DAL.Sonographer.Entities;
-    using Syncfusion.Pdf;
-    using Syncfusion.HtmlConverter;
-    using Syncfusion.Drawing;
-    using Syncfusion.Pdf.Graphics;
     using System.Text.Json.Nodes;
     using System.Drawing.Imaging;
     using System.Security.Cryptography.X509Certificates;
@@ -53,16 +46,11 @@ namespace ServerService
     using System.Threading.Channels;
     using Microsoft.Extensions.Hosting.WindowsServices;
     using CommandLine;
-    using Gizmo.UpdaterShared;
-    using Gizmo.Server.Controllers;
     using Gizmo.Server.Services;
     using Gizmo.Server.Services.Repositories;
-    using Gizmo.DAL.Modified.Entities;
     using StatisticsUsageEntities = Gizmo.DAL.StatisticsUsage.Entities;
-    using Gizmo.Server.Services.DataSync;
     using Microsoft.AspNetCore.Http.Connections;
     using Microsoft.Extensions.Caching.Memory;
-    using Gizmo.Server.Services.Models;
     using Gizmo.Server.Models;
     using System.ServiceProcess;
 

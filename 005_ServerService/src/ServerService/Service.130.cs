@@ -1,5 +1,4 @@
 using Gizmo;
-using Shared;
 using System;
 using System.ComponentModel.Composition;
 using System.Net.Http;
@@ -8,19 +7,15 @@ using NLog;
 using System.Security.Cryptography.X509Certificates;
 using System.Collections.Generic;
 using System.Collections.Concurrent;
-using GizmoSoundPlayer;
 using Microsoft.Extensions.Hosting;
 using Serilog.Events;
 
-using Shared.EventSource;
 using Gizmo.Server;
 using Gizmo.Server.Services;
 using System.Text.Json;
 using Gizmo.Server.Models;
 using Gizmo.Server.Services.Repositories;
 using Gizmo.DAL.Entities;
-using Gizmo.Demo;
-using ServerService.Auth;
 using System.Threading.Tasks.Dataflow;
 using System.Collections.Concurrent;
 using System.Threading.Tasks;

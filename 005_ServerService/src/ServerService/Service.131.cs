@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.Data.Entity;
+using Microsoft.EntityFrameworkCore;
 using System.Diagnostics;
 using System.Linq;
 using System.Threading.Tasks;
@@ -10,7 +10,6 @@ using Gizmo.DAL.Contexts;
 using Gizmo.DAL.Entities;
 using Gizmo.Server.Services;
 using Gizmo.Server.Services.Repositories;
-using Gizmo.Shared;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using SharedLib;
@@ -84,7 +83,7 @@ namespace ServerService
 
 							using (var transaction = dbContext.Database.BeginTransaction())
 							{
-								dbContext.Configuration.AutoDetectChangesEnabled = false;
+								dbContext.ChangeTracker.AutoDetectChangesEnabled = false;
 
 								dbContext.IsEventsCached = true;
 								foreach (var unbilledSessionId in unbilledSessions)
@@ -128,7 +127,7 @@ namespace ServerService
 								{
 									var ids = String.Join(",", totalUpdatedSessionIds.OrderByDescending(e => e.Id).Select(e => e.Id));
 									var sql = string.Format("UPDATE UserSession SET BilledSpan=BilledSpan+{0} WHERE UserSessionId IN ({1});", BILL_CYCLE_SECONDS, ids);
-									await dbContext.Database.ExecuteSqlCommandAsync(sql);
+									await dbContext.Database.ExecuteSqlRawAsync(sql);
 
 									await dbContext.SaveChangesAsync();
 								}

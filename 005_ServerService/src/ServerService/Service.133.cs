@@ -1,17 +1,14 @@
 using Gizmo.DAL;
 using Gizmo.DAL.Contexts;
-using Gizmo.DAL.EntityObjects;
 using Gizmo.DAL.Entities;
 using Gizmo.Server.Exceptions;
 using Gizmo.Server.Services;
 using Gizmo.Server.Services.Repositories;
-using Gizmo.Shared.Interface.Api;
-using Gizmo.SharedClasses.Cqrs;
 using Microsoft.Extensions.Hosting;
 using System;
 using System.Collections.Concurrent;
 using System.ComponentModel.Composition;
-using System.Data.Entity;
+using Microsoft.EntityFrameworkCore;
 using System.Linq;
 using System.Threading.Tasks;
 

@@ -12,7 +12,7 @@ using Gizmo.Server.Services.Repositories;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using SharedLib;
-using System.Data.Entity;
+using Microsoft.EntityFrameworkCore;
 namespace ServerService
 {
     public partial class Service : IApplicationExecutablesRepository, IProductsRepository, IHostedService,

@@ -1,19 +1,15 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel.Composition;
-using System.Data.Entity;
+using Microsoft.EntityFrameworkCore;
 using System.Linq;
 using CoreLib;
-using DataInterfaces;
-using DataInterfaces.Extensions;
 using Gizmo.DAL;
 using Gizmo.DAL.Contexts;
 using Gizmo.DAL.Entities;
-using Gizmo.DAL.Extensions;
 using Gizmo.Server.Models;
 using Gizmo.Server.Services;
 using Gizmo.Server.Services.Repositories;
-using Gizmo.Shared;
 using Microsoft.Extensions.Hosting;
 using SharedLib;
 using Host = Gizmo.DAL.Entities.Host;
@@ -326,7 +322,7 @@ public partial class Service:  IApplicationExecutablesRepository, IProductsRepos
             var billProfile = cx.DemandFind<BillProfile>(billProfileId);
 
             var billRates = cx.BillRates
-                .Include(x => x.Days.Select(day => day.Times))
+                .Include(x => x.Days).ThenInclude(day => day.Times)
                 .Where(x => x.BillProfileId == billProfileId).ToList();
 
             var weeklyMap = BillRateWeeklyMap(billRates);
@@ -395,7 +391,7 @@ public partial class Service:  IApplicationExecutablesRepository, IProductsRepos
 
             // AsNoTracking keeps the priced rates detached, since they are only read here.
             var billRateDictionary = cx.BillRates.AsNoTracking().Include(x => x.BillRateSteps)
-                .Include(rate => rate.Days.Select(time => time.Times))
+                .Include(rate => rate.Days).ThenInclude(time => time.Times)
                 .Where(x => x.BillProfileId == billProfileId).ToDictionary(x => x.Id, y => y);
 
             var billRates = billRateDictionary.Values;

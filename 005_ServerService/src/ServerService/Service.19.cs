@@ -61,7 +61,7 @@ using SharedLib.Configuration;
 using SharedLib.Dispatcher;
 using System;
 using System.ComponentModel.Composition;
-using System.Data.Entity;
+using Microsoft.EntityFrameworkCore;
 using System.IO;
 using System.Linq;
 using System.Threading;

@@ -3,7 +3,6 @@ using Gizmo.DAL.Contexts;
 using Gizmo.DAL.Entities;
 using Gizmo.Server;
 using Gizmo.Server.Services;
-using Gizmo.Server.Services.Commands;
 using Gizmo.Server.Services.Repositories;
 using Gizmo.Web.Api.Model;
 using iTextSharp.text.pdf;
@@ -11,10 +10,6 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
 using Serilog;
-using ServerService.Context.Repositories;
-using ServerService.Context.Repositories.Extensions;
-using ServerService.DTO;
-using SharedLib.Models;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -22,22 +17,14 @@ using System.ComponentModel.Composition;
 using Microsoft.Extensions.Hosting;
 using System.Linq;
 using System.Net.NetworkInformation;
-using System.Data.Entity;
-using System.Data.Entity.Validation;
+using Microsoft.EntityFrameworkCore;
 
 using SharedLib;
 using System.Net.Http;
-using ServerService.Printing;
 using Constants = Gizmo.Server.Constants;
 using System.Collections.Concurrent;
 using System.Threading.Tasks.Dataflow;
-using Gizmo.Server.Services.CommandsReceiverListener;
-using DataInterfaces;
-using SplitTestAPIs;
-using Gizmo.Web.Api.Model.Notifications;
 using Gizmo.Web.Api;
-using Gizmo.Server.WebApiConsumer;
-using ServerService.DTO.HR;
 using FeatureManagerLib;
 
 namespace ServerService
@@ -144,7 +131,7 @@ namespace ServerService
 
                         // With auto-detect off, modified flags are set explicitly and
                         // DetectChanges runs once before save.
-                        db.Configuration.AutoDetectChangesEnabled = false;
+                        db.ChangeTracker.AutoDetectChangesEnabled = false;
 
                         if (newUserGroup == null)
                         {

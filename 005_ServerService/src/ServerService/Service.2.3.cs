@@ -5,7 +5,7 @@ using ServerService.Reporting.Reports.Users;
 using SharedLib;
 using System;
 using System.Collections.Generic;
-using System.Data.Entity;
+using Microsoft.EntityFrameworkCore;
 using System.Linq;
 using System.Threading.Tasks;
 
@@ -56,7 +56,7 @@ namespace ServerService
                             .Where(a => a.UserId == x.user.Id)
                             .OrderByDescending(a => a.Id)
                             .Select(a => a.Balance).FirstOrDefault(),
-                        Age = x.user.BirthDate == null ? 0 : DbFunctions.DiffYears(x.user.BirthDate, DateTime.Now).Value,
+                        Age = x.user.BirthDate == null ? 0 : EF.Functions.DateDiffYear(x.user.BirthDate.Value, DateTime.Now),
                         Points = cx.PointsTransaction
                             .Where(a => a.UserId == x.user.Id)
                             .OrderByDescending(a => a.Id)

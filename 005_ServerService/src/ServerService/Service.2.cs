@@ -3,7 +3,7 @@ using Gizmo.DAL.Contexts;
 using Gizmo.Server.Exceptions;
 using Gizmo.Server.Services;
 using Gizmo.Web.Api.Models;
-using System.Data.Entity;
+using Microsoft.EntityFrameworkCore;
 
 namespace ServerService
 {
@@ -310,7 +310,7 @@ namespace ServerService
 
                 // Marking it Modified writes every mapped column from the model, except the Guid
                 // excluded next.
-                cx.Entry(entity).State = System.Data.Entity.EntityState.Modified;
+                cx.Entry(entity).State = Microsoft.EntityFrameworkCore.EntityState.Modified;
                 // Without this line the Guid, never set on this fresh entity, would be written
                 // over the stored value.
                 cx.Entry(entity).Property(a => a.Guid).IsModified = false;
@@ -333,7 +333,7 @@ namespace ServerService
                 }
 
                 // A stub carrying just the id is enough to delete, so the group is not loaded.
-                cx.Entry(new Gizmo.DAL.Entities.AppGroup() { Id = id }).State = System.Data.Entity.EntityState.Deleted;
+                cx.Entry(new Gizmo.DAL.Entities.AppGroup() { Id = id }).State = Microsoft.EntityFrameworkCore.EntityState.Deleted;
                 await cx.SaveChangesAsync();
 
                 return new DeleteResult();

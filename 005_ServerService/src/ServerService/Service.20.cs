@@ -4,11 +4,8 @@ namespace ServerService
     using Gizmo.DAL;
     using Gizmo.DAL.Contexts;
     using Gizmo.DAL.Entities;
-    using Gizmo.PluginManager;
     using Gizmo.Server.Services;
     using Gizmo.Server.Services.Repositories;
-    using HDMIDevice.Shared;
-    using HDMIDevice.Shared.Capturing;
     using MessagePack;
     using Microsoft.AspNetCore.SignalR;
     using Microsoft.AspNetCore.SignalR.Client;
@@ -18,7 +15,7 @@ namespace ServerService
     using System;
     using System.Collections.Concurrent;
     using System.ComponentModel.Composition;
-    using System.Data.Entity;
+    using Microsoft.EntityFrameworkCore;
     using System.Diagnostics;
     using System.Globalization;
     using System.Security.Cryptography;
@@ -105,11 +102,11 @@ namespace ServerService
                 {
                     // A timeout of zero lets the trim wait as long as it needs, since a large Log
                     // table can take longer than the default command timeout.
-                    dbLog.Database.CommandTimeout = 0;
+                    dbLog.Database.SetCommandTimeout(0);
                     // Keeps only the newest MAX_DELETE rows by deleting the lowest LogId values
                     // first, e.g. 1500 rows with a cap of 1000 removes the 500 oldest. At or under
                     // the cap nothing is deleted.
-                    int totalDeleted = dbLog.Database.ExecuteSqlCommand(@"
+                    int totalDeleted = dbLog.Database.ExecuteSqlRaw(@"
 DECLARE @CURRENT_RECORDS AS INT = 0; 
 SELECT @CURRENT_RECORDS = COUNT(*) FROM Log;
 IF(@CURRENT_RECORDS > @MAX_RECORDS) 
@@ -119,7 +116,7 @@ IF @OVER_LIMIT > 0
 WITH LOG_EXPRESSION AS (SELECT TOP (@OVER_LIMIT) * FROM [Log] ORDER BY LogId ASC) DELETE FROM LOG_EXPRESSION;
 SELECT @OVER_LIMIT;
 END;",
-                        new System.Data.SqlClient.SqlParameter("MAX_RECORDS", MAX_DELETE));
+                        new MySqlConnector.MySqlParameter("MAX_RECORDS", MAX_DELETE));
                     // The returned count is the number of rows the batch affected, so zero means
                     // the table was already within the cap.
                     if (totalDeleted > 0)

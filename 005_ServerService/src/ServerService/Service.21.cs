@@ -21,9 +21,7 @@ using Serilog.Formatting.Json;
 
 using SharedLib;
 using SharedLib.Configuration;
-using SharedLib.Configuration.Bindings;
 
-using SyncfusionHelperLib;
 
 using System;
 using System.ComponentModel.Composition;
@@ -38,26 +36,17 @@ using System.Runtime.CompilerServices;
 using System.Diagnostics;
 using System.Diagnostics.CodeAnalysis;
 
-using Syncfusion.Licensing;
 
-using Gizmo.Server.Api.Shared;
 
 using Microsoft.Extensions.Logging;
 
 using HDMIDevice;
-using ConsoleHelperLib;
 using CoreLib.Diagnostics;
 using Serilog.Sinks.File;
-using SharedLib.BackendServiceModels;
-using CoreLib.Net;
-using CoreLib.Extensions;
 using Gizmo.DAL;
 using Gizmo.DAL.Contexts;
 using Microsoft.Extensions.Configuration.UserSecrets;
 using CoreLib;
-using SharedLib.Security.Policies;
-using Gizmo.DAL.Dtos;
-using IntegrationLib.Services;
 using Gizmo.Server;
 using Gizmo.Server.Models;
 using Gizmo.Server.Services;

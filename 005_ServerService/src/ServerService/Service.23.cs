@@ -3,7 +3,6 @@ using Gizmo;
 using Gizmo.DAL;
 using Gizmo.DAL.Contexts;
 using Gizmo.DAL.Entities;
-using Gizmo.DAL.SQLObjects;
 using Gizmo.Server.Web.Hubs;
 using IntegrationLib;
 using Microsoft.AspNetCore.Http;
@@ -26,7 +25,7 @@ using Swashbuckle.AspNetCore.SwaggerGen;
 using System.Collections.Concurrent;
 using System.ComponentModel.Composition;
 using System.Data.Common;
-using System.Data.Entity;
+using Microsoft.EntityFrameworkCore;
 using System.Linq;
 using System.Net.WebSockets;
 using System.Security.Claims;
@@ -65,7 +64,7 @@ namespace ServerService
                 return;
             }
             var entry = cx.Entry(entity);
-            System.Data.Entity.Infrastructure.DbPropertyEntry prop = null;
+            Microsoft.EntityFrameworkCore.ChangeTracking.PropertyEntry prop = null;
             // The switch must cover every type mapped above. A type that returns an entity but has
             // no case here leaves prop null, which throws at the assignment below.
             switch (receiptType)

@@ -12,7 +12,6 @@ using System.Threading.Channels;
 using Gizmo.DAL;
 using Gizmo.DAL.Contexts;
 using Gizmo.DAL.Entities;
-using Gizmo.DAL.Entities.Configuration;
 using Gizmo.Server;
 using Gizmo.Server.Services;
 using Gizmo.Server.Services.Repositories;
@@ -28,8 +27,6 @@ using Microsoft.Extensions.Hosting;
 using Serilog;
 using Microsoft.Extensions.Options;
 using Microsoft.Extensions.Logging;
-using Gizmo.Server.Shared.Hubs;
-using Gizmo.Server.Hubs;
 
 namespace ServerService
 {

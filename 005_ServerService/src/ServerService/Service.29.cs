@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.ComponentModel.Composition;
-using System.Data.Entity;
+using Microsoft.EntityFrameworkCore;
 using System.Linq;
 using System.Linq.Expressions;
 using CommandLine;
@@ -10,16 +10,13 @@ using Gizmo.DAL;
 using Gizmo.DAL.Contexts;
 using Gizmo.DAL.Entities;
 using Gizmo.Server;
-using Gizmo.Server.Controllers.Repositories;
 using Gizmo.Server.Services;
 using Gizmo.Server.Services.Repositories;
-using Gizmo.Server.Shared;
 using Gizmo.Shared;
 using HDMIDevice;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Localization;
 using ServerService.Services;
-using ServerService.Services.Implementations.Repositories;
 
 namespace ServerService
 {

@@ -2,10 +2,8 @@ using BoDi;
 using Gizmo.DAL;
 using Gizmo.DAL.Contexts;
 using Gizmo.DAL.Entities;
-using Gizmo.DAL.Extensions;
 using Gizmo.Server.Exceptions;
 using Gizmo.Server.Services;
-using Gizmo.Server.Services.Models;
 using Gizmo.Server.Services.Repositories;
 using Gizmo.Web.Api.Models;
 using Gizmo.Web.Api.Models.Abstractions;
@@ -15,7 +13,7 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel.Composition;
 using System.ComponentModel.DataAnnotations;
-using System.Data.Entity;
+using Microsoft.EntityFrameworkCore;
 using System.Linq;
 using System.Runtime.Loader;
 using System.Threading.Tasks;
@@ -55,7 +53,7 @@ namespace ServerService
             // Attaching a stub with only the key set and marking it Deleted issues the delete
             // without loading the full row; the existence check above is what turns a missing id
             // into EntityNotFoundException instead of a concurrency failure on save.
-            cx.Entry(new Asset() { Id = id }).State = System.Data.Entity.EntityState.Deleted;
+            cx.Entry(new Asset() { Id = id }).State = Microsoft.EntityFrameworkCore.EntityState.Deleted;
 
             await cx.SaveChangesAsync();
 
@@ -257,7 +255,7 @@ namespace ServerService
             {
                 // Marking a detached entity Modified attaches it and writes all of its properties
                 // without a prior read.
-                cx.Entry(entity).State = System.Data.Entity.EntityState.Modified;
+                cx.Entry(entity).State = Microsoft.EntityFrameworkCore.EntityState.Modified;
 
                 await cx.SaveChangesAsync();
 
@@ -276,7 +274,7 @@ namespace ServerService
 
             // Key-only stub delete; the prior existence check gives the not-found error a clear
             // type.
-            cx.Entry(new AssetType() { Id = id }).State = System.Data.Entity.EntityState.Deleted;
+            cx.Entry(new AssetType() { Id = id }).State = Microsoft.EntityFrameworkCore.EntityState.Deleted;
 
             await cx.SaveChangesAsync();
 
@@ -380,7 +378,7 @@ namespace ServerService
             {
                 // Same full-overwrite semantics as the asset type update: all mapped properties
                 // are written from the model, and a missing id fails on save.
-                cx.Entry(entity).State = System.Data.Entity.EntityState.Modified;
+                cx.Entry(entity).State = Microsoft.EntityFrameworkCore.EntityState.Modified;
 
                 await cx.SaveChangesAsync();
 
@@ -398,7 +396,7 @@ namespace ServerService
             }
 
             // Key-only stub delete, relying on the existence check above for the not-found case.
-            cx.Entry(new Attribute() { Id = id }).State = System.Data.Entity.EntityState.Deleted;
+            cx.Entry(new Attribute() { Id = id }).State = Microsoft.EntityFrameworkCore.EntityState.Deleted;
 
             await cx.SaveChangesAsync();
 

@@ -9,22 +9,10 @@ using CacheDictionaryList = System.Collections.Generic.Dictionary<string, List<S
 using Gizmo.DAL;
 using Gizmo.DAL.Contexts;
 using Gizmo.DAL.Entities;
-using System.Data.Entity;
+using Microsoft.EntityFrameworkCore;
 using ServerService.Reporting;
-using ServerService.Reporting.Reports.Account;
-using ServerService.Reporting.Reports.Activity;
-using ServerService.Reporting.Reports.Average;
-using ServerService.Reporting.Reports.Inventory;
-using ServerService.Reporting.Reports.Hour;
-using ServerService.Reporting.Reports.Local;
-using ServerService.Reporting.Reports.Printers;
-using ServerService.Reporting.Reports.Sales;
-using ServerService.Reporting.Reports.Sesion;
 using ServerService.Reporting.Reports.Users;
-using ServerService.Reporting.Reports.Voucher;
-using ReportEngine.Entities;
 using System.Threading.Tasks;
-using System.Data.Entity.Core.Objects;
 
 namespace ServerService
 {

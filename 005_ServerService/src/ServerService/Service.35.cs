@@ -1,14 +1,12 @@
 using Gizmo.DAL;
 using Gizmo.DAL.Contexts;
 using Gizmo.DAL.Entities;
-using Gizmo.Server.Events;
 using Gizmo.Server.Services;
 using Gizmo.Server.Services.Repositories;
 using Microsoft.Extensions.Hosting;
-using ServerService.Events;
 using ServerService.Reporting.Reports.Applications;
 using System.ComponentModel.Composition;
-using System.Data.Entity;
+using Microsoft.EntityFrameworkCore;
 using System.Linq.Expressions;
 using TransformLib;
 using Host = Gizmo.DAL.Entities.Host;

@@ -5,7 +5,7 @@ using Gizmo.Server.Services.Repositories;
 using SharedLib;
 using System; using System.Linq;
 using System.Collections.Generic;
-using System.Data.Entity;
+using Microsoft.EntityFrameworkCore;
 
 namespace ServerService
 {
@@ -165,10 +165,10 @@ namespace ServerService
             .Include(exe => exe.App.Publisher)
             .Include(exe => exe.App.Developer)
             .Include(exe => exe.AppExeCdImages)
-            .Include(exe => exe.Deployments.Select(dep => dep.Deployment))
-            .Include(exe => exe.Licenses.Select(lic => lic.License))
-            .Include(exe => exe.PersonalFiles.Select(puf => puf.PersonalFile))
-            .Include(exe => exe.Tasks.Select(task => task.TaskBase))
+            .Include(exe => exe.Deployments).ThenInclude(dep => dep.Deployment)
+            .Include(exe => exe.Licenses).ThenInclude(lic => lic.License)
+            .Include(exe => exe.PersonalFiles).ThenInclude(puf => puf.PersonalFile)
+            .Include(exe => exe.Tasks).ThenInclude(task => task.TaskBase)
             .SingleOrDefault();
 
         // An unknown id results in an exception rather than a null return.

@@ -37,19 +37,19 @@ namespace ServerService
                 {
                     // Add() marks the whole graph Added, so the referenced publisher would be
                     // inserted again; Unchanged makes it a reference to the existing row.
-                    cx.Entry(entity.Publisher).State = System.Data.Entity.EntityState.Unchanged;
+                    cx.Entry(entity.Publisher).State = Microsoft.EntityFrameworkCore.EntityState.Unchanged;
                 }
 
                 if (entity.Developer != null)
                 {
-                    cx.Entry(entity.Developer).State = System.Data.Entity.EntityState.Unchanged;
+                    cx.Entry(entity.Developer).State = Microsoft.EntityFrameworkCore.EntityState.Unchanged;
                 }
 
                 entity.AppExes.ToList().ForEach(x =>
                 {
                     if (x.DefaultDeployment != null)
                     {
-                        cx.Entry(x.DefaultDeployment).State = System.Data.Entity.EntityState.Unchanged;
+                        cx.Entry(x.DefaultDeployment).State = Microsoft.EntityFrameworkCore.EntityState.Unchanged;
                     }
                 });
 
@@ -58,10 +58,10 @@ namespace ServerService
                     // Deployments, personal files, licenses and tasks referenced by the executable
                     // are reset to Unchanged so only the link rows are inserted, not copies of
                     // these entities.
-                    x.Deployments.Where(d => d.Deployment != null).ToList().ForEach(d => { cx.Entry(d.Deployment).State = System.Data.Entity.EntityState.Unchanged; });
-                    x.PersonalFiles.Where(d => d.PersonalFile != null).ToList().ForEach(d => cx.Entry(d.PersonalFile).State = System.Data.Entity.EntityState.Unchanged);
-                    x.Licenses.Where(d => d.License != null).ToList().ForEach(d => cx.Entry(d.License).State = System.Data.Entity.EntityState.Unchanged);
-                    x.Tasks.Where(d => d.TaskBase != null).ToList().ForEach(d => cx.Entry(d.TaskBase).State = System.Data.Entity.EntityState.Unchanged);
+                    x.Deployments.Where(d => d.Deployment != null).ToList().ForEach(d => { cx.Entry(d.Deployment).State = Microsoft.EntityFrameworkCore.EntityState.Unchanged; });
+                    x.PersonalFiles.Where(d => d.PersonalFile != null).ToList().ForEach(d => cx.Entry(d.PersonalFile).State = Microsoft.EntityFrameworkCore.EntityState.Unchanged);
+                    x.Licenses.Where(d => d.License != null).ToList().ForEach(d => cx.Entry(d.License).State = Microsoft.EntityFrameworkCore.EntityState.Unchanged);
+                    x.Tasks.Where(d => d.TaskBase != null).ToList().ForEach(d => cx.Entry(d.TaskBase).State = Microsoft.EntityFrameworkCore.EntityState.Unchanged);
 
                     cx.AppExeDeployment.AddRange(x.Deployments);
                     cx.AppExePersonalFiles.AddRange(x.PersonalFiles);

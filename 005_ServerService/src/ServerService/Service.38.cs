@@ -3,11 +3,10 @@ using SharedLib;
 using System.Linq;
 using Gizmo.DAL;
 using Gizmo.DAL.Entities;
-using Gizmo.DAL.Exceptions;
 using System.Linq.Expressions;
 using System.Security.Cryptography;
 using System.IO;
-using System.Data.Entity;
+using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Caching.Memory;
 
 namespace ServerService
@@ -275,7 +274,7 @@ namespace ServerService
                 // The whole entity is marked Modified, so every column is written from the
                 // caller's copy, including columns the caller left at their default values.
                 context.PersonalFiles.Attach(entity);
-                context.Entry(entity).State = System.Data.Entity.EntityState.Modified;
+                context.Entry(entity).State = Microsoft.EntityFrameworkCore.EntityState.Modified;
                 context.SaveChanges();
             }
         }

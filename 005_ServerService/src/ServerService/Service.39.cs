@@ -2,10 +2,10 @@ using Gizmo.DAL;
 using Gizmo.DAL.Entities;
 using Gizmo.DAL.Contexts;
 using Gizmo.Server.Services.Repositories;
-using Gizmo.Shared.Services;
 using SharedLib;
 using System.Collections.Generic;
 using System.Linq;
+using Microsoft.EntityFrameworkCore;
 namespace ServerService
 {
     public partial class Service : IDBRepository, IGizmoServiceLog, IUserService, ISettingsService, IReportsService, IBackupService, IConfigurableService, IGizmoService
@@ -138,7 +138,7 @@ namespace ServerService
                 context.Deployments.Attach(entity);
                 // Marking the attached entity as Modified has every column written from the passed
                 // object, so values the caller left unset overwrite stored ones.
-                context.Entry(entity).State = System.Data.Entity.EntityState.Modified;
+                context.Entry(entity).State = Microsoft.EntityFrameworkCore.EntityState.Modified;
                 context.SaveChanges();
             }
         }

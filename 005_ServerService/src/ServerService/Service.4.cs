@@ -8,7 +8,7 @@ using Gizmo.Web.Api.Models.Abstractions;
 using SharedLib;
 using System;
 using System.Collections.Generic;
-using System.Data.Entity;
+using Microsoft.EntityFrameworkCore;
 using System.Linq;
 using System.Threading.Tasks;
 

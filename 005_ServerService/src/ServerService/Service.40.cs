@@ -3,53 +3,33 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.ComponentModel.Composition;
-using System.Data.Entity;
+using Microsoft.EntityFrameworkCore;
 using System.IO.Pipes;
 using System.Linq;
 using System.Linq.Expressions;
 using System.ServiceProcess;
 using Gizmo;
-using Gizmo.Common;
 using Gizmo.DAL;
 using Gizmo.DAL.Contexts;
 using Gizmo.DAL.Entities;
 using Serilog;
 using Gizmo.Web.Api;
 using Gizmo.Web.Api.Models;
-using Gizmo.Common.NotificationOperations;
-using SharedResources;
-using Gizmo.Web.Api.Filters;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Primitives;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.Filters;
 using Microsoft.AspNetCore.SignalR;
 using Microsoft.AspNetCore.Identity;
-using ServerService.Startup;
-using ServerService.Classes;
-using ServerService.RealTimeCommunication.SignalRServices;
-using ServerService.Services.Repositories;
-using PasswordManagement;
-using ServerService.Classes.CustomApiAuthorization;
 using Microsoft.AspNetCore.Hosting;
-using Gizmo.Common.ComplexLicensing;
 using System.Xml.Linq;
 using static FirewallManager;
-using Gizmo.Config;
-using ServerService.Configuration;
 using System.Net.WebSockets;
-using ServerService.Classes.RealTimeCommunication;
-using HDMIDevice.Shared;
 using Newtonsoft.Json;
-using System.Data.Entity.Infrastructure;
 using System.Security.Cryptography;
 using System.Threading.Channels;
 using Microsoft.AspNetCore.Connections;
 using Microsoft.AspNetCore.Builder;
-using ServerService.IOModule;
-using ServerService.IPCModule;
-using ServerService.WCFInformationCollection.Processes;
-using IniFileParser.Model;
 using System.Collections.Immutable;
 
 namespace ServerService
@@ -145,7 +125,7 @@ namespace ServerService
                 // Attaching and then marking the license Modified updates every scalar column from
                 // the supplied object, without reading the row first.
                 context.Licenses.Attach(entity);
-                context.Entry(entity).State = System.Data.Entity.EntityState.Modified;
+                context.Entry(entity).State = Microsoft.EntityFrameworkCore.EntityState.Modified;
 
                 context.SaveChanges();
             }
@@ -201,7 +181,7 @@ namespace ServerService
             {
                 // Setting the state to Added inserts the group along with any related objects
                 // reachable from it that are not yet tracked.
-                context.Entry(entity).State = System.Data.Entity.EntityState.Added;
+                context.Entry(entity).State = Microsoft.EntityFrameworkCore.EntityState.Added;
 
                 context.SaveChanges();
             }
@@ -214,7 +194,7 @@ namespace ServerService
             {
                 // Change detection is turned off so that each state set below stays exactly as
                 // assigned; DetectChanges is then run once, just before saving.
-                context.Configuration.AutoDetectChangesEnabled = false;
+                context.ChangeTracker.AutoDetectChangesEnabled = false;
                 // ToDictionary throws if the incoming group lists the same AppId twice.
                 var currentSet = entity.Apps.ToDictionary(x => x.AppId, y => y);
                 var dbSet = context.AppGroupApp.AsNoTracking()
@@ -239,7 +219,7 @@ namespace ServerService
                     item.AppGroupId = entity.Id;
                     // Links present on both sides are attached as Unchanged, so they are neither
                     // inserted again nor altered.
-                    context.Entry(item).State = System.Data.Entity.EntityState.Unchanged;
+                    context.Entry(item).State = Microsoft.EntityFrameworkCore.EntityState.Unchanged;
                 }
 
                 foreach (var relParentUpdate in toUpdate)
@@ -248,13 +228,13 @@ namespace ServerService
                     item.AppGroupId = entity.Id;
                     // Links that are new to the group are inserted, with their group key taken
                     // from the entity being saved.
-                    context.Entry(item).State = System.Data.Entity.EntityState.Added;
+                    context.Entry(item).State = Microsoft.EntityFrameworkCore.EntityState.Added;
                 }
 
 
                 // Marking the group Modified writes all of its own columns, not only the ones that
                 // changed.
-                context.Entry(entity).State = System.Data.Entity.EntityState.Modified;
+                context.Entry(entity).State = Microsoft.EntityFrameworkCore.EntityState.Modified;
                 context.ChangeTracker.DetectChanges();
                 context.SaveChanges();
             }

@@ -1,5 +1,4 @@
 using ServerService.Context.Repositories;
-using ServerService.Context.Repositories.Extensions;
 using ServerService.DTO;
 using System;
 using System.Collections;

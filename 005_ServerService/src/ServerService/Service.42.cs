@@ -10,8 +10,7 @@ using System.Linq;
 using System.Linq.Expressions;
 using Gizmo.Server.Services.Repositories;
 using Attribute = Gizmo.DAL.Entities.Attribute;
-using System.Data.Entity;
-using Gizmo.Shared;
+using Microsoft.EntityFrameworkCore;
 using Gizmo.Server.Services;
 
 namespace ServerService

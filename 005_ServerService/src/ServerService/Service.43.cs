@@ -6,13 +6,11 @@ using System.Linq;
 using System.Collections.Generic;
 using System.ComponentModel.Composition;
 using Gizmo.DAL.Entities;
-using Gizmo.DAL.Context;
 using Gizmo.DAL.Contexts;
 using Gizmo.DAL;
 using static NativeClient.Server;
 using System.Collections;
-using System.Data.Entity;
-using ServerService.Properties;
+using Microsoft.EntityFrameworkCore;
 using Gizmo.Web.Api.Models;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
@@ -20,19 +18,11 @@ using System.Text.Encodings.Web;
 using Microsoft.Extensions.Logging;
 using Gizmo.Server.Services.Repositories;
 using System.Data;
-using SharedLib.Reports;
-using DataInterfaces;
 using MessagePack;
-using Syncfusion.Pdf.Graphics;
-using Gizmo.Server.Exceptions;
-using System.Data.Entity.Infrastructure;
-using Gizmo.Server.Shared.Models;
 using Microsoft.Extensions.PlatformAbstractions;
 using Microsoft.Extensions.FileProviders;
 using ExpressionBuilder = System.Linq.Expressions.ExpressionBuilder;
 using GizmoDBModel = Gizmo.DAL.GizmoDBModel;
-using SharedLib.MvcDisplayAttributes;
-using System.Data.Entity.Core.Objects;
 
 namespace ServerService
 {
@@ -163,7 +153,7 @@ namespace ServerService
 
             using (var context = GetDbNonProxyContext())
             {
-                return context.Set(typeof(T)).Cast<T>().AsNoTracking().Where(exp).Count();
+                return context.Set<T>().AsNoTracking().Where(exp).Count();
             }
         }
 
@@ -188,7 +178,6 @@ namespace ServerService
 
             // Validation is turned off because a detached entity may have only some of its fields
             // filled, and only IsDeleted is written.
-            cx.Configuration.ValidateOnSaveEnabled = false;
 
             var set = cx.Set(entity.GetType());
             set.Attach(entity);

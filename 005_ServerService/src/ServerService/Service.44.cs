@@ -1,18 +1,16 @@
 using Gizmo.DAL;
 using Gizmo.DAL.Contexts;
-using Gizmo.DAL.DTO;
 using Gizmo.DAL.Entities;
 using Gizmo.Server;
 using Gizmo.Server.Services;
 using Gizmo.Server.Services.Repositories;
 using Microsoft.Extensions.Hosting;
 using SharedLib;
-using SharedLib.Models;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel.Composition;
 using System.Data;
-using System.Data.Entity;
+using Microsoft.EntityFrameworkCore;
 using System.Linq;
 using System.Linq.Expressions;
 
@@ -167,7 +165,7 @@ namespace ServerService
             {
                 // Automatic detection is off so that the Entry calls inside the loop do not scan
                 // the tracker each time; DetectChanges is called once before saving instead.
-                dbContext.Configuration.AutoDetectChangesEnabled = false;
+                dbContext.ChangeTracker.AutoDetectChangesEnabled = false;
                 var hgwFullSet = dbContext.Set<HostGroupWaitingLine>();
                 foreach (var WAITING_LINE in lines)
                 {
@@ -190,10 +188,9 @@ namespace ServerService
 
             using (var dbContext = GetDbNonProxyContext())
             {
-                dbContext.Configuration.AutoDetectChangesEnabled = false;
+                dbContext.ChangeTracker.AutoDetectChangesEnabled = false;
                 // Validation is off because the stubs leave other properties at their defaults,
                 // which would otherwise fail validation on save.
-                dbContext.Configuration.ValidateOnSaveEnabled = false;
                 var userGroupSet = dbContext.UserGroups;
                 // Dictionary keys are unique, so each group is attached at most once; a key with
                 // no matching group makes SaveChanges fail on the update.

@@ -1,9 +1,8 @@
 using System.ComponentModel.Composition;
 using Gizmo.DAL.Entities;
-using Gizmo.Reports;
 using System.Collections;
 using System.Collections.Generic;
-using System.Data.Entity;
+using Microsoft.EntityFrameworkCore;
 using System.Linq.Expressions;
 using Gizmo.DAL;
 using Gizmo.DAL.Contexts;
@@ -13,7 +12,6 @@ using System.Linq;
 using System.Security.Cryptography;
 using Gizmo.Server;
 using Gizmo.Server.Services.Repositories;
-using Gizmo.Server.Shared.Models.AuthorizeModel;
 using Gizmo.Server.Services;
 using Microsoft.Extensions.Caching.Memory;
 using Microsoft.Extensions.Hosting;
@@ -28,8 +26,8 @@ public partial class Service : IApplicationExecutablesRepository, IProductsRepos
         using var dbContext = GetDbNonProxyContext();
         // The context only reads here, so change detection is turned off to avoid its cost during
         // Load calls.
-        dbContext.Configuration.AutoDetectChangesEnabled = false;
-        var products = dbContext.Products.Include(p => p.Taxes.Select(tax => tax.Tax)).Include(p => p.Period).Include(p => p.Period.Days).Include(p => p.Period.Days.Select(day => day.Times)).Include(p => p.UserGroupPrices).Include(p => p.DisallowedUserGroups).Where(lambda).ToResultSet(filter);
+        dbContext.ChangeTracker.AutoDetectChangesEnabled = false;
+        var products = dbContext.Products.Include(p => p.Taxes).ThenInclude(tax => tax.Tax).Include(p => p.Period).Include(p => p.Period.Days).Include(p => p.Period.Days).ThenInclude(day => day.Times).Include(p => p.UserGroupPrices).Include(p => p.DisallowedUserGroups).Where(lambda).ToResultSet(filter);
         // Include on the ProductBase set cannot reach subclass-only navigations, so bundle and
         // time product relations are loaded explicitly per entity after the main query.
         foreach (var bundle in products.OfType<ProductBundle>())
@@ -59,10 +57,10 @@ public partial class Service : IApplicationExecutablesRepository, IProductsRepos
     public ProductBase ProductGet(int productId)
     {
         using var dbContext = GetDbNonProxyContext();
-        dbContext.Configuration.AutoDetectChangesEnabled = false;
+        dbContext.ChangeTracker.AutoDetectChangesEnabled = false;
         // Unlike the list query, the single product fetch also includes Images and
         // HiddenHostGroups.
-        var product = dbContext.Products.Where(product => product.Id == productId).Include(p => p.Taxes.Select(tax => tax.Tax)).Include(p => p.Period).Include(p => p.Period.Days).Include(p => p.Period.Days.Select(day => day.Times)).Include(p => p.UserGroupPrices).Include(p => p.DisallowedUserGroups).Include(p => p.Images).Include(p => p.HiddenHostGroups).SingleOrDefault();
+        var product = dbContext.Products.Where(product => product.Id == productId).Include(p => p.Taxes).ThenInclude(tax => tax.Tax).Include(p => p.Period).Include(p => p.Period.Days).Include(p => p.Period.Days).ThenInclude(day => day.Times).Include(p => p.UserGroupPrices).Include(p => p.DisallowedUserGroups).Include(p => p.Images).Include(p => p.HiddenHostGroups).SingleOrDefault();
         // An unknown id returns null rather than throwing.
         if (product == null)
             return null;

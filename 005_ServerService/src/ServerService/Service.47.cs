@@ -1,20 +1,13 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.Immutable;
-using System.Data.Entity;
+using Microsoft.EntityFrameworkCore;
 using System.Linq;
-using DataInterfaces;
 using Gizmo.DAL;
 using Gizmo.DAL.Contexts;
 using Gizmo.DAL.Entities;
 using Gizmo.Server.Services;
-using Gizmo.Server.Services.Models.Client;
-using Gizmo.Server.Services.Models.Configuration;
-using Gizmo.Server.Services.Models.Device;
-using Gizmo.Server.Services.Models.Entertainment;
 using Gizmo.Server.Services.Repositories;
-using Gizmo.Service.Models.Reports;
-using Gizmo.Service.Shared;
 using Microsoft.AspNetCore.SignalR;
 
 namespace ServerService;
@@ -306,7 +299,7 @@ public partial class Service
         context.BillRatePeriodDays.ToList();
         context.BillRatePeriodTimes.ToList();
 
-        return context.BillProfiles.Include(x => x.BillRates).Include(x => x.BillRates.Select(rate => rate.Days)).Include(x => x.BillRates.Select(rate => rate.BillRateSteps)).ToList();
+        return context.BillProfiles.Include(x => x.BillRates).Include(x => x.BillRates).ThenInclude(rate => rate.Days).Include(x => x.BillRates).ThenInclude(rate => rate.BillRateSteps).ToList();
     }
 
     public void BillProfileAdd(BillProfile entity)

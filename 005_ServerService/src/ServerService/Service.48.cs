@@ -1,14 +1,6 @@
 using Gizmo.DAL;
 using Gizmo.DAL.Contexts;
-using Gizmo.DAL.CreditCard;
 using Gizmo.DAL.Entities;
-using Gizmo.DAL.Reports;
-using Gizmo.DAL.Sales;
-using GizmoService.Models;
-using GizmoService.Models.Builders;
-using GizmoService.Models.Extensions;
-using GizmoService.Services;
-using GizmoService.Services.Repositories;
 using MessagePack.Resolvers;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
@@ -28,31 +20,18 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.ComponentModel.Composition;
 using System.Linq;
-using Syncfusion.Pdf;
 using System.Security.Claims;
-using GizmoService.Models.StatusUpdates;
-using GizmoService.Models.Bills;
-using GizmoService.Models.Sse;
-using Gizmo.DAL.CreditCard.Interfaces;
-using SharedLib.Models;
-using GizmoService.Models.HDMI;
 using Newtonsoft.Json;
 using System.Net.NetworkInformation;
 using CommandLine;
 using System.Runtime.Loader;
-using GizmoService.Updates;
-using SharedLib.Reports;
 using System.ComponentModel.DataAnnotations;
-using Z.EntityFramework.Plus;
-using DataInterfaces;
-using System.Data.Entity;
+using Microsoft.EntityFrameworkCore;
 using Microsoft.AspNetCore.Mvc;
 using System.Security.Cryptography;
-using GizmoService.Models.Result;
 using System.Linq.Expressions;
 using static Gizmo.DAL.Entities.Device;
 using static SharedLib.GeneralConstants;
-using GizmoService.Services.Shared;
 
 namespace ServerService
 {
@@ -80,7 +59,7 @@ namespace ServerService
 				// BillRates removes every rate of the profile.
 				foreach (var rate in rates.Where(rate => !currentRates.Contains(rate.Id)))
 				{
-					cx.Entry(rate).State = System.Data.Entity.EntityState.Deleted;
+					cx.Entry(rate).State = Microsoft.EntityFrameworkCore.EntityState.Deleted;
 				}
 
 				foreach (var rate in entity.BillRates)
@@ -91,14 +70,14 @@ namespace ServerService
 					var steps = cx.BillRateSteps.Where(x => x.BillRateId == rate.Id).AsNoTracking().ToList();
 					foreach (var step in steps.Where(step => !currentSteps.Contains(step.Id)))
 					{
-						cx.Entry(step).State = System.Data.Entity.EntityState.Deleted;
+						cx.Entry(step).State = Microsoft.EntityFrameworkCore.EntityState.Deleted;
 					}
 
 					foreach (var billRateStep in rate.BillRateSteps)
 					{
 						cx.Entry(billRateStep).State = billRateStep.Id == 0
-							? System.Data.Entity.EntityState.Added
-							: System.Data.Entity.EntityState.Modified;
+							? Microsoft.EntityFrameworkCore.EntityState.Added
+							: Microsoft.EntityFrameworkCore.EntityState.Modified;
 					}
 
 					foreach (var day in rate.Days)
@@ -124,32 +103,32 @@ namespace ServerService
 
 								dbBillRatePeriodDayTime.PeriodDayId = day.Id;
 
-								cx.Entry(dbBillRatePeriodDayTime).State = System.Data.Entity.EntityState.Added;
+								cx.Entry(dbBillRatePeriodDayTime).State = Microsoft.EntityFrameworkCore.EntityState.Added;
 							}
 
-							cx.Entry(day).State = System.Data.Entity.EntityState.Modified;
+							cx.Entry(day).State = Microsoft.EntityFrameworkCore.EntityState.Modified;
 						}
 						else
 						{
 							foreach (var dbBillRatePeriodDayTime in day.Times)
 							{
-								cx.Entry(dbBillRatePeriodDayTime).State = System.Data.Entity.EntityState.Added;
+								cx.Entry(dbBillRatePeriodDayTime).State = Microsoft.EntityFrameworkCore.EntityState.Added;
 							}
 
-							cx.Entry(day).State = System.Data.Entity.EntityState.Added;
+							cx.Entry(day).State = Microsoft.EntityFrameworkCore.EntityState.Added;
 						}
 					}
 
 					// The rate is marked last, after its children; a rate with Id 0 becomes an
 					// insert.
 					cx.Entry(rate).State = rate.Id == 0
-						? System.Data.Entity.EntityState.Added
-						: System.Data.Entity.EntityState.Modified;
+						? Microsoft.EntityFrameworkCore.EntityState.Added
+						: Microsoft.EntityFrameworkCore.EntityState.Modified;
 				}
 
 				// The profile itself is always treated as existing; an unsaved profile passed here
 				// is not inserted.
-				cx.Entry(entity).State = System.Data.Entity.EntityState.Modified;
+				cx.Entry(entity).State = Microsoft.EntityFrameworkCore.EntityState.Modified;
 				cx.SaveChanges();
 			}
 		}
@@ -216,7 +195,7 @@ namespace ServerService
 				// dereferences it.
 				var currentPaymentMethod = cx.PaymentMethods.AsNoTracking().Where(a => a.Id == entity.Id).FirstOrDefault();
 
-				cx.Entry(entity).State = System.Data.Entity.EntityState.Modified;
+				cx.Entry(entity).State = Microsoft.EntityFrameworkCore.EntityState.Modified;
 
 				// PaymentProvider is written only when both the stored and incoming values are
 				// set; it cannot be set from empty or cleared through this method.
@@ -250,14 +229,14 @@ namespace ServerService
 						currentMax++;
 						paymentMethod.Id = currentMax;
 
-						cx.Entry(paymentMethod).State = System.Data.Entity.EntityState.Added;
+						cx.Entry(paymentMethod).State = Microsoft.EntityFrameworkCore.EntityState.Added;
 					}
 					else
 					{
 						var currentEntity = cx.PaymentMethods.AsNoTracking().Where(a => a.Id == paymentMethod.Id)
 							.FirstOrDefault();
 
-						cx.Entry(paymentMethod).State = System.Data.Entity.EntityState.Modified;
+						cx.Entry(paymentMethod).State = Microsoft.EntityFrameworkCore.EntityState.Modified;
 
 						if (!currentEntity.PaymentProvider.HasValue || !paymentMethod.PaymentProvider.HasValue)
 						{
@@ -310,8 +289,8 @@ namespace ServerService
 			return cx.Orders.AsNoTracking()
 				.Include(filter)
 					.Include(po => po.Invoices)
-					.Include(po => po.Invoices.Select(iv => iv.Voids))
-					.Include(po => po.Invoices.Select(iv => iv.InvoicePayments))
+					.Include(po => po.Invoices).ThenInclude(iv => iv.Voids)
+					.Include(po => po.Invoices).ThenInclude(iv => iv.InvoicePayments)
 				.Where(expressionDatabase)
 				.OrderByDescending(x => x.CreatedTime).ToResultSet(filter, cx.Orders.Count());
 		}

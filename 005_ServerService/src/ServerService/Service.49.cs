@@ -1,18 +1,10 @@
 #region Usings //-=-=-
 
-using AccountsManagmentServiceLib;
-using DataLib;
-using DataserverRepositoryLib;
-using Gizmo.Containers;
 using Gizmo.DAL;
 using Gizmo.DAL.Contexts;
 using Gizmo.Server.Services;
 using Gizmo.Server.Services.Repositories;
 using IHostService = Gizmo.Server.Services.IHostService;
-using Gizmo.Services;
-using Gizmo.Shared;
-using HDMIDevice;
-using LicenseManagmentServiceLib;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Configuration.UserSecrets;
 using Microsoft.Extensions.DependencyInjection;
@@ -30,15 +22,12 @@ using System.Net.Sockets;
 using System.Runtime.Loader;
 using System.Security.Principal;
 using System.Text.Json;
-using tcpserver_diag;
 using static Gizmo.DAL.Contexts.DefaultDbContext;
 using Gizmo.DAL.Entities;
 using Microsoft.Extensions.Hosting;
-using DataInterfaces;
 using System.Management;
 using System.Security.Claims;
 using ServerService.Controllers;
-using ServerServiceV2.MiddleWare;
 #endregion
 
 namespace ServerService

@@ -1,24 +1,15 @@
-using Auth;
-using Configuration;
 using Gizmo;
-using Gizmo.Auth;
-using Gizmo.Communication;
 using Gizmo.DAL;
 using Gizmo.DAL.Contexts;
 using Gizmo.DAL.Entities;
 using Gizmo.Server;
-using Gizmo.Server.Database;
 using Gizmo.Server.Exceptions;
-using Gizmo.Server.Log;
 using Gizmo.Server.Services;
 using Gizmo.Server.Services.Repositories;
-using Gizmo.WebApi;
-using Gizmo.WebApi.Utility;
-using Hosting;
 using SharedLib;
 using System;
 using System.Collections.Generic;
-using System.Data.Entity;
+using Microsoft.EntityFrameworkCore;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -26,7 +17,6 @@ using Device = Gizmo.DAL.Entities.Device;
 using DeviceHost = Gizmo.DAL.Entities.DeviceHost;
 using Microsoft.Extensions.Hosting;
 using Gizmo.Server.Services.Reports;
-using EntityMappers.Entity2DTO;
 using Web = Gizmo.Web;
 
 namespace ServerService

@@ -10,8 +10,6 @@ using Gizmo.DAL.Contexts;
 using Gizmo.DAL.Entities;
 using Gizmo.Server.Services;
 using Gizmo.Server.Services.Repositories;
-using Gizmo.Server.Shared;
-using Gizmo.Shared;
 
 using Microsoft.Extensions.Hosting;
 

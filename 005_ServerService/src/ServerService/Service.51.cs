@@ -1,11 +1,8 @@
 using Gizmo.DAL;
 using Gizmo.DAL.Contexts;
 using Gizmo.DAL.Entities;
-using Gizmo.Server.Services.Multipliers;
 using Gizmo.Server.Services.Repositories;
 using Microsoft.EntityFrameworkCore;
-using ServerService.GizmoService;
-using ServerService.TerminalGateway;
 using System.Linq;
 
 namespace ServerService;

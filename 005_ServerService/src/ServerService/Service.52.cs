@@ -3,9 +3,6 @@ using System.Collections.Generic;
 using System.ComponentModel.Composition;
 using System.Linq;
 using Gizmo.DAL.Entities;
-using Gizmo.Validations;
-using HtmlToPdf;
-using HtmlToPdf.Interfaces;
 using k8s.Models;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
@@ -17,11 +14,7 @@ using SharedLib;
 
 namespace ServerService
 {
-    using Generic;
     using Gizmo.DAL;
-    using ServerService.Clustering;
-    using ServerService.Repositories;
-    using ServerService.Repositories.Miscellaneous;
     using GizmoDAL = Gizmo.DAL.Contexts;
 
     public partial class Service :

@@ -1,7 +1,6 @@
 using Gizmo.DAL;
 using Gizmo.DAL.Contexts;
 using Gizmo.DAL.Entities;
-using HardwareService;
 using Microsoft.EntityFrameworkCore;
 using OtpNet;
 using Renci.SshNet;
@@ -37,8 +36,7 @@ namespace ServerService
       try
       {
         // we dont need the save preprocessing and dectecting changes chekers here
-        db.Configuration.ValidateOnSaveEnabled = false;
-        db.Configuration.AutoDetectChangesEnabled = false;
+        db.ChangeTracker.AutoDetectChangesEnabled = false;
 
         foreach (var order in orderLines)
         {

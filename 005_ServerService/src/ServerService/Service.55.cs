@@ -1,13 +1,12 @@
 using System;
 using System.Collections.Generic;
-using System.Data.Entity;
+using Microsoft.EntityFrameworkCore;
 using System.Linq;
 using System.Linq.Expressions;
 using System.Threading.Tasks;
 using Gizmo.DAL;
 using Gizmo.DAL.Contexts;
 using Gizmo.DAL.Entities;
-using Gizmo.DAL.Services;
 using Gizmo.Server.Services;
 using Gizmo.Server.Services.Repositories;
 using Microsoft.Extensions.Hosting;
@@ -37,7 +36,7 @@ namespace ServerService
             IQueryable<Invoice> dbset = cx.Invoices
                 .AsNoTracking()
                 .Include(filters)
-                .Include(iv => iv.InvoicePayments.Select(ivp => ivp.Payment))
+                .Include(iv => iv.InvoicePayments).ThenInclude(ivp => ivp.Payment)
                 .Where(filterExpression);
 
             // Permission checks apply only when a manager principal is present; calls without one,

@@ -1,8 +1,7 @@
 using Gizmo.DAL.Entities;
-using SharedLib.Interfaces;
 using System;
 using System.Collections.Generic;
-using System.Data.Entity;
+using Microsoft.EntityFrameworkCore;
 using System.Linq;
 using System.Linq.Expressions;
 using System.Runtime.CompilerServices;

@@ -13,9 +13,7 @@ namespace ServerService
     using Microsoft.Extensions.Localization;
     using Serilog;
     using Configuration;
-    using Utils;
-    using System.Data.Entity;
-    using System.Data.Entity.Validation;
+    using Microsoft.EntityFrameworkCore;
     using Microsoft.AspNetCore.Hosting;
     using Microsoft.Extensions.Configuration;
     using Microsoft.Extensions.Configuration.UserSecrets;
@@ -23,7 +21,6 @@ namespace ServerService
     using Microsoft.Extensions.Caching.Memory;
     using Microsoft.Extensions.FileProviders.Embedded;
     using Microsoft.Extensions.FileProviders;
-    using SharedModule;
     using Microsoft.AspNetCore.Builder;
     using Microsoft.Extensions.DependencyInjection;
     using Microsoft.AspNetCore.Server.Kestrel.Core;
@@ -47,24 +44,15 @@ namespace ServerService
     using FinanceConfigurationProvider = Gizmo.Configuration.Service.Finance;
 
     using STEntities= Gizmo.DAL.Entities;
-    using System.Data.Entity.Migrations;
-    using Configuration.CommandLine;
     using System.Runtime.CompilerServices;
     using Gizmo.DAL;
     using Gizmo.DAL.Contexts;
-    using DataInterfaces;
-    using GizmoRewards;
     using Microsoft.AspNetCore.Authentication;
     using System.Security.Claims;
-    using Syncfusion.HtmlConverter;
-    using Syncfusion.Pdf;
     using Gizmo.Server.Services;
     using DAL = Gizmo.DAL.Entities;
-    using Gizmo.Web.Api.Security;
     using HDMIDevice;
-    using Gizmo.DataInterfaces;
     using Gizmo.Server.Services.Repositories;
-    using Gizmo.DataInterfaces.Models.Session;
 
     [Export(typeof(IGizmoService))]
     [Export(typeof(IHostService))]

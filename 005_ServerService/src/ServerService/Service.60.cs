@@ -1,8 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
-using System.Data.Entity;
-using System.Data.Entity.Infrastructure;
+using Microsoft.EntityFrameworkCore;
 using System.Linq;
 using System.Linq.Expressions;
 using System.Security.Claims;
@@ -12,13 +11,7 @@ using Gizmo;
 using Gizmo.DAL;
 using Gizmo.DAL.Contexts;
 using Gizmo.DAL.Entities;
-using Gizmo.DAL.Interfaces;
-using Gizmo.Interfaces.Dispatcher;
-using Gizmo.Server.Exceptions;
 using Gizmo.Server.Services;
-using Gizmo.Server.Services.Events;
-using Gizmo.Server.Shared;
-using ServerService.Core.Models;
 using SharedLib;
 using SharedLib.Dispatcher;
 using SharedLib.Dispatcher.Exceptions;
@@ -185,7 +178,7 @@ namespace ServerService
                             // refund the payment(s)
                             foreach (InvoicePayment invoicePayment in invoicePayments.Where(a=>a.Amount >= 0))
                             {
-                                Payment payment = await cx.Payments.FindAsync(ct, invoicePayment.PaymentId);
+                                Payment payment = await cx.Payments.FindAsync(new object[] { invoicePayment.PaymentId }, ct);
 
                                 // When points are redeemed => payment is of type POINTS
                                 // if it's a simple refund, the payment will be of type POINTS and REFUND OF POINTS IS SET TO TRUE.

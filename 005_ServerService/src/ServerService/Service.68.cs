@@ -2,14 +2,10 @@ using Microsoft.AspNetCore.SignalR;
 using Microsoft.EntityFrameworkCore.Storage;
 using Gizmo.DAL;
 using Gizmo.DAL.Entities;
-using Gizmo.DAL.Hubs;
-using Gizmo.Server.Interface;
 using Gizmo.Server.Services;
 using Gizmo.Web.Api.Models;
-using Gizmo.Web.Hubs;
 using Gizmo.DAL.Contexts;
 using System;
-using System.Activities;
 using System.Collections;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -27,16 +23,11 @@ using System.Security.Principal;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Text.Json.Nodes;
-using System.Data.Entity;
+using Microsoft.EntityFrameworkCore;
 using System.Transactions;
-using Gizmo.Common;
 using System.Data.Common;
 using static Gizmo.DAL.Entities.Invoice;
-using Hydrogen.Data;
-using Hydrogen;
-using Gizmo.DAL.Hydrogen;
 using Gizmo.Server.Exceptions;
-using System.Data.Entity.Infrastructure;
 using Microsoft.Extensions.FileProviders;
 using SystemIOFile = System.IO.File;
 using RestoreOptions = Gizmo.Server.Interface.RestoreOptions;
@@ -47,10 +38,8 @@ using Microsoft.AspNetCore.Routing;
 using Microsoft.AspNetCore.SignalR.Protocol;
 using static Gizmo.DAL.Entities.ProductOrder;
 using Exception = System.Exception;
-using EFDynamicContext;
 using Gizmo.Server.Services.Repositories;
 using SRepositories = Gizmo.Server.Services.Repositories;
-using Gizmo.RSAUtilities;
 
 namespace ServerService
 {
@@ -131,15 +120,15 @@ namespace ServerService
             cx.SaveChanges();
             // Detached so the bulk reassignment below, with change detection off, does not track
             // the guest entity as well.
-            cx.Entry(sourceUser).State = System.Data.Entity.EntityState.Detached;
+            cx.Entry(sourceUser).State = Microsoft.EntityFrameworkCore.EntityState.Detached;
 
             // Bypass EF problems
             var isEventsCached = cx.IsEventsCached;
             // Both settings are saved here and put back at the end. If anything between here and
             // the restore throws, the context keeps detection off and events cached. Callers that
             // reuse the context after a failure inherit that state.
-            var autoDetectChangesEnabled = cx.Configuration.AutoDetectChangesEnabled;
-            cx.Configuration.AutoDetectChangesEnabled = false;
+            var autoDetectChangesEnabled = cx.ChangeTracker.AutoDetectChangesEnabled;
+            cx.ChangeTracker.AutoDetectChangesEnabled = false;
             cx.IsEventsCached = true;
 
             // Resolved after the source guest is saved, because this may insert and save a new
@@ -248,7 +237,7 @@ namespace ServerService
 
             // Restore
             cx.IsEventsCached = isEventsCached;
-            cx.Configuration.AutoDetectChangesEnabled = autoDetectChangesEnabled;
+            cx.ChangeTracker.AutoDetectChangesEnabled = autoDetectChangesEnabled;
 
             return joinedGuestId;
         }
@@ -351,7 +340,7 @@ namespace ServerService
             using var cx = GetDbNonProxyContext();
             // Marks the whole entity modified, so every column is written from the passed object,
             // including ones the caller left unset.
-            cx.Entry(entity).State = System.Data.Entity.EntityState.Modified;
+            cx.Entry(entity).State = Microsoft.EntityFrameworkCore.EntityState.Modified;
             cx.SaveChanges();
         }
 

@@ -1,14 +1,9 @@
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using ServerService.Hubs;
-using ServerService.Properties;
 using ServerService.Services;
-using ServerService.Services.OLTimeDecrement;
-using ServerService.Setup;
-using ServerService.Utils;
 using System;
 using System.Collections.Concurrent;
-using System.Data.Entity;
+using Microsoft.EntityFrameworkCore;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -16,40 +11,24 @@ using Gizmo;
 using Gizmo.DAL;
 using Gizmo.DAL.Contexts;
 using Gizmo.DAL.Entities;
-using Gizmo.Server.Configuration;
 using Gizmo.Server.Exceptions;
-using UpdateUtility;
 using SharedLib;
 using SharedLib.Dispatcher;
 using IntegrationLib;
 using Gizmo.Server.Services;
 using Gizmo.Server.Services.Repositories;
-using Gizmo.Web.Services;
 using Microsoft.AspNetCore.Mvc;
 using MessagePack;
-using Gizmo.Web.Hubs;
 using Microsoft.Extensions.Localization;
 using System.Security.Claims;
-using BasicTypes;
-using CompleterLib;
-using DispatcherService;
-using FiscalPrinterLib;
-using Gizmo.DAL.Filters;
-using Gizmo.PrinterLib;
 using HDMIDevice;
-using HDMIDevice.Shared;
 using Microsoft.AspNetCore.Http;
-using ServerService.Licensing;
 using Microsoft.AspNetCore.SignalR;
 using Microsoft.AspNetCore.SignalR.Client;
 using Newtonsoft.Json;
 using Serilog;
-using WebApiReservation.Convertors;
-using Devices.FiscalPrinterLib;
 using Microsoft.Extensions.Configuration;
-using Gizmo.Server.Utils;
 using System.Security.Cryptography;
-using Devices.FiscalPrinterLib.Epson;
 using static Microsoft.AspNetCore.Http.StatusCodes;
 using FiscalStatus = Devices.FiscalPrinterLib.FiscalStatus;
 using FiscalStatusEventArgs = Devices.FiscalPrinterLib.FiscalStatusEventArgs;
@@ -415,7 +394,7 @@ namespace ServerService
 				var isHostReserved = await cx.Reservations
 					.Where(reservation => reservation.Status == ReservationStatus.Active)
 					.Where(reservation => reservation.Hosts.Any(host => host.HostId == newHost.HostId))
-					.Where(reservation => effectiveStart < DbFunctions.AddMinutes(reservation.Date, reservation.Duration) &&
+					.Where(reservation => effectiveStart < reservation.Date.Value.AddMinutes(reservation.Duration.Value) &&
 					                      effectiveEnd > reservation.Date).AnyAsync();
 
 				if (isHostReserved)

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections;
 using System.ComponentModel.Composition;
-using System.Data.Entity;
+using Microsoft.EntityFrameworkCore;
 using System.Linq;
 using System.Linq.Expressions;
 using System.Net.Sockets;
@@ -13,7 +13,6 @@ using System.Security.Cryptography;
 using System.Threading;
 
 using CoreLib;
-using CoreLib.CryptoProviders;
 
 using Gizmo;
 using Gizmo.DAL;
@@ -22,9 +21,7 @@ using Gizmo.DAL.Entities;
 using Gizmo.Server.Services;
 using Gizmo.Server.Services.Repositories;
 
-using HDMIDevice.Shared;
 
-using IdentityServer4.EntityFramework.Entities;
 
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Options;
@@ -33,7 +30,6 @@ using SharedLib;
 using SharedLib.Configuration;
 using SharedLib.Dispatcher;
 
-using SMM;
 
 
 namespace ServerService
@@ -67,7 +63,7 @@ namespace ServerService
 			var res = cx.Reservations
 						.Where(reservation => reservation.Status == ReservationStatus.Active)
 						.Where(reservation => reservation.Hosts.Any(host => host.HostId == hostId))
-						.Where(reservation => reservation.Date <= currentTime && DbFunctions.AddMinutes(reservation.Date, reservation.Duration) >= currentTime)
+						.Where(reservation => reservation.Date <= currentTime && reservation.Date.Value.AddMinutes(reservation.Duration.Value) >= currentTime)
 						.Select(reservation => new { reservation.Id, reservation.Pin, reservation.UserId, reservation.Date, Users = reservation.Users.Select(user => user.UserId).ToList() })
 						.FirstOrDefault();
 			if (res != null)

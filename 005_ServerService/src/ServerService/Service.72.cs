@@ -3,15 +3,13 @@ namespace ServerService
     using System;
     using System.Collections.Generic;
     using System.ComponentModel.Composition;
-    using System.Data.Entity;
+    using Microsoft.EntityFrameworkCore;
     using System.Linq;
     using System.Linq.Expressions;
     using Gizmo;
-    using Gizmo.Cloud;
     using Gizmo.DAL;
     using Gizmo.DAL.Contexts;
     using Gizmo.DAL.Entities;
-    using Gizmo.Security;
     using IntegrationLib;
     using SharedLib;
     using SharedLib.Dispatcher;

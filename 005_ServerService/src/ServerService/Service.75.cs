@@ -7,16 +7,13 @@ using SharedLib.Dispatcher;
 using Gizmo.Server.Services;
 using Gizmo.DAL;
 using Gizmo.DAL.Entities;
-using Gizmo.Server.Services.Json;
-using DataInterfaces;
 using Microsoft.Extensions.Configuration;
 using Microsoft.AspNetCore.Localization;
 using Microsoft.Extensions.Hosting;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Logging;
-using System.Data.Entity;
-using System.Data.Entity.Core.Objects;
+using Microsoft.EntityFrameworkCore;
 using System.Linq.Expressions;
 
 namespace ServerService
@@ -245,7 +242,7 @@ namespace ServerService
                     const string refresh_proc = @"
                         CALL `sp_user_session_refresh_all`();
                     ";
-                    cx.Database.ExecuteSqlCommand(refresh_proc);
+                    cx.Database.ExecuteSqlRaw(refresh_proc);
                 }
 
             }, 10, 100, 1000);
@@ -372,7 +369,7 @@ namespace ServerService
                             // notify span, remove span and two char values.
                             string form_str = string.Format(sql_query, now, notify_span, remove_span, default(char), default(char));
 
-                            cx.Database.ExecuteSqlCommand(form_str);
+                            cx.Database.ExecuteSqlRaw(form_str);
                         }
 
                     }), 10, 100, 1000);
@@ -465,8 +462,8 @@ namespace ServerService
                                 Where(x => 
                                     (
                                         x.State == SessionState.Starting
-                                        && EntityFunctions.AddSeconds(x.CreatedTime, (int)x.PendSpan) >= currentDateTime
-                                        && EntityFunctions.DiffSeconds(EntityFunctions.AddSeconds(x.CreatedTime, (int)x.PendSpan), currentDateTime) * 1.1 
+                                        && x.CreatedTime.Value.AddSeconds((int)x.PendSpan) >= currentDateTime
+                                        && EF.Functions.DateDiffSecond(x.CreatedTime.Value.AddSeconds((int)x.PendSpan), currentDateTime) * 1.1 
                                             /*factor 1.1, there is 250 milliseconds of carrera*/
                                        >= date_limit_span.TotalSeconds
                                     )

@@ -12,7 +12,7 @@ using SharedLib.Dispatcher.Exceptions;
 using SharedLib.Commands;
 using System;
 using System.Collections.Generic;
-using System.Data.Entity;
+using Microsoft.EntityFrameworkCore;
 using System.Linq;
 using System.Linq.Expressions;
 using System.Threading.Tasks;

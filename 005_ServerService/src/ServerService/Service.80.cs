@@ -1,19 +1,9 @@
 using CommandLine;
-using DataInterfaces;
 using Gizmo.DAL;
 using Gizmo.DAL.Contexts;
 using Gizmo.DAL.Entities;
-using Gizmo.Server.ServiceModels;
 using Gizmo.Server.Services;
 using Gizmo.Server.Services.Repositories;
-using Gizmo.Server.Shared;
-using Gizmo.Server.Shared.Updates;
-using Gizmo.Server.Shared.WsProtocol.GizmoService;
-using Gizmo.Server.Shared.WsProtocol.MessagePack;
-using Gizmo.Server.Shared.WsProtocol.Server;
-using GizmoServer.Models;
-using GizmoServer.WsProtocol.GizmoService;
-using HDMIDevice.Shared;
 using JetBrains.Annotations;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
@@ -30,18 +20,12 @@ using Newtonsoft.Json;
 using Serilog;
 using Serilog.Events;
 using Serilog.Exceptions;
-using Serilog.Sinks.Humio;
 using ServerService;
-using ServerService.Email;
-using ServerService.GoogleService;
-using ServerService.Plugins.BattleNetApi;
 using SharedLib;
 using System;
 using System.ComponentModel.Composition;
 using System.ComponentModel.DataAnnotations;
-using System.Data.Entity;
-using System.Data.Entity.Core.Objects;
-using System.Data.Entity.SqlServer;
+using Microsoft.EntityFrameworkCore;
 using System.Linq;
 using System.Linq.Expressions;
 using System.Net.WebSockets;
@@ -110,9 +94,7 @@ namespace ServerService
             // Saves here run with events cached and validation off; both settings are put back to
             // their prior values after the final save.
             bool prevIsModified = cx.IsEventsCached;
-            bool prevValidateOnSave = cx.Configuration.ValidateOnSaveEnabled;
             cx.IsEventsCached = true;
-            cx.Configuration.ValidateOnSaveEnabled = false;
 
             if (userGuestId == null)
             {
@@ -145,7 +127,6 @@ namespace ServerService
             cx.ClearEventCache();
 
             cx.IsEventsCached = prevIsModified;
-            cx.Configuration.ValidateOnSaveEnabled = prevValidateOnSave;
 
             return userGuestId.Value;
         }

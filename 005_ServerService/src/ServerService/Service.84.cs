@@ -1,13 +1,8 @@
 using Gizmo.DAL;
 using Gizmo.DAL.Entities;
-using Gizmo.DAL.Helpers;
 using Gizmo.Server.Exceptions;
 using Gizmo.Server.Services;
 using Gizmo.Server.Services.Repositories;
-using Gizmo.Server.Services.Vends;
-using Gizmo.Server.v2.BoxCommunication;
-using Gizmo.Server.v2.Drivers;
-using Gizmo.Server.v2.Services;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Serilog;
@@ -17,6 +12,7 @@ using System.Collections.Generic;
 using System.ComponentModel.Composition;
 using System.Data;
 using System.Linq;
+using Microsoft.EntityFrameworkCore;
 
 namespace ServerService
 {

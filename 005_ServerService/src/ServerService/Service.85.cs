@@ -2,9 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Linq.Expressions;
-using DataInterfaces;
 using Microsoft.Extensions.Hosting;
-using System.Data.Entity;
+using Microsoft.EntityFrameworkCore;
 using SharedLib;
 using Gizmo.DAL;
 using Gizmo.DAL.Contexts;
@@ -334,7 +333,7 @@ namespace ServerService
             {
                 // Loads every rate of the profile with its steps and day times, untracked, keyed
                 // by rate Id.
-                return cx.BillRates.Include(x => x.BillRateSteps).Include(rate => rate.Days.Select(time => time.Times)).AsNoTracking().
+                return cx.BillRates.Include(x => x.BillRateSteps).Include(rate => rate.Days).ThenInclude(time => time.Times).AsNoTracking().
                 Where(x => x.BillProfileId == y.BillProfileId).
                 ToDictionary(
                     rate => rate.Id,

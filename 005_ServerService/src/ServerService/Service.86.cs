@@ -3,8 +3,8 @@ using Gizmo.DAL.Contexts;
 using System;
 using System.Collections.Generic;
 using System.Data;
-using System.Data.Entity;
-using System.Data.SqlClient;
+using Microsoft.EntityFrameworkCore;
+using MySqlConnector;
 using System.Threading;
 using System.Linq;
 using Gizmo.Server.Models;
@@ -25,11 +25,11 @@ namespace ServerService
                 // counter update and the pending timeout check below.
                 using (var transaction = cx.Database.BeginTransaction(IsolationLevel.Serializable))
                 {
-                    cx.Configuration.AutoDetectChangesEnabled = false;
+                    cx.ChangeTracker.AutoDetectChangesEnabled = false;
                     // One UPDATE with OUTPUT adds the elapsed seconds and returns the new rows, so
                     // the counters and the list read back cannot drift apart. Only rows with bit 1
                     // of State set are touched; 5, 9 and 33 each carry that bit.
-                    var userSessions = await cx.Database.SqlQuery<UserSession>(@"UPDATE UserSession SET Span=Span+@SPAN, 
+                    var userSessions = await cx.Sessions.FromSqlRaw(@"UPDATE UserSession SET Span=Span+@SPAN, 
 PendSpan = CASE State WHEN 5 THEN PendSpan+@SPAN ELSE PendSpan END, 
 PendSpanTotal = CASE State WHEN 5 THEN PendSpanTotal+@SPAN ELSE PendSpanTotal END, 
 PauseSpan = CASE State WHEN 9 THEN PauseSpan+@SPAN ELSE PauseSpan END, 
@@ -56,7 +56,7 @@ INSERTED.GraceTime,
 INSERTED.GraceSpan,
 INSERTED.GraceSpanTotal
 WHERE State & 1 = 1;
-", new SqlParameter("span", elapsedSeconds)).ToListAsync();
+", new MySqlParameter("span", elapsedSeconds)).ToListAsync();
                     this.userSessions = userSessions;
 
                     if (TerminatePending)

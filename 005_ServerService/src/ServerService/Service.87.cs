@@ -7,7 +7,8 @@ using SharedLib;
 using System;
 using System.Collections.Generic;
 using System.Data;
-using System.Data.Entity;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Storage;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -50,12 +51,12 @@ namespace ServerService
                     .ToDictionary(ENTRY => ENTRY.EntryId, ENTRY => ENTRY);
                 var changedGroups = new HashSet<int>();
 
-                using (DbContextTransaction transaction = context.Database.BeginTransaction(IsolationLevel.RepeatableRead))
+                using (IDbContextTransaction transaction = context.Database.BeginTransaction(IsolationLevel.RepeatableRead))
                 {
                     // With automatic change detection off, each changed column is marked modified
                     // by hand below; the DetectChanges call before saving picks up anything not
                     // marked this way.
-                    context.Configuration.AutoDetectChangesEnabled = false;
+                    context.ChangeTracker.AutoDetectChangesEnabled = false;
 
                     var groupList = await groups.ToListAsync(ct);
 
@@ -136,13 +137,12 @@ namespace ServerService
             {
                 // Change detection and validation are off because the users are attached as stubs
                 // with only Id and two columns set.
-                context.Configuration.AutoDetectChangesEnabled = false;
-                context.Configuration.ValidateOnSaveEnabled = false;
+                context.ChangeTracker.AutoDetectChangesEnabled = false;
 
                 context.IsEventsCached = true;
 
                 List<int> items;
-                using (DbContextTransaction transaction = context.Database.BeginTransaction(IsolationLevel.RepeatableRead))
+                using (IDbContextTransaction transaction = context.Database.BeginTransaction(IsolationLevel.RepeatableRead))
                 {
                     // Only users that are disabled, not deleted and whose enable date has passed
                     // are selected.

@@ -10,7 +10,6 @@ namespace ServerService
     using Gizmo.Server;
     using Gizmo.DAL;
     using Gizmo.DAL.Contexts;
-    using Gizmo.BLL;
     using Gizmo;
     using Gizmo.Web.Api.Models;
     using Gizmo.DAL.Entities;
@@ -19,16 +18,11 @@ namespace ServerService
     using System.Security.Cryptography;
     using System.Security.Claims;
     using Gizmo.DAL.Repositories;
-    using Syncfusion.Pdf;
-    using Syncfusion.Pdf.Graphics;
-    using Syncfusion.HtmlConverter;
     using SharedLib;
     using CoreLib;
     using Gizmo.Server.Models;
     using Gizmo.Web;
-    using Gizmo.Plugins;
-    using Gizmo.Repositories;
-    using System.Data.Entity;
+    using Microsoft.EntityFrameworkCore;
     using Microsoft.Extensions.Configuration;
     using Gizmo.Server.Services;
 
@@ -36,9 +30,7 @@ namespace ServerService
 
     using Services;
     using Gizmo.Server.Services.Repositories;
-    using Gizmo.Services;
     using Microsoft.Extensions.Logging;
-    using Gizmo.Server.Controllers;
 
     [Export(typeof(IGizmoService))]
     [Export(typeof(IHostService))]
@@ -205,8 +197,8 @@ namespace ServerService
             {
                 // The database is created first so that a backup of a missing database still has
                 // something to back up.
-                cx.Database.CreateIfNotExists();
-                await BackupDatabase.BackupAsync(cx.Database.Connection.ConnectionString);
+                cx.Database.EnsureCreated();
+                await BackupDatabase.BackupAsync(cx.Database.GetDbConnection().ConnectionString);
             }
         }
 
@@ -321,7 +313,6 @@ namespace ServerService
                             // Validation is turned off only when reusing an existing guest, so
                             // saving just the reservation fields does not depend on the rest of
                             // that entity passing validation.
-                            cx.Configuration.ValidateOnSaveEnabled = false;
                         }
 
                         guestUser.IsReserved = true;
@@ -493,7 +484,6 @@ namespace ServerService
 
                     if (!createdNewGuest)
                     {
-                        cx.Configuration.ValidateOnSaveEnabled = false;
                     }
 
                     guestUser.IsReserved = true;

@@ -1,21 +1,13 @@
 using Gizmo.DAL.Entities;
 using Gizmo.DAL;
-using Gizmo.Server.Shared;
-using SharedServerService;
 using Gizmo.DAL.Contexts;
 using Gizmo.Server.Services;
 using Microsoft.EntityFrameworkCore;
-using ServerService.Reporting.Reports.AccountTransactions;
 using ServerService.Reporting;
 using ServerService.Reporting.Reports.Hosts;
-using ServerService.Reporting.Reports.Products;
 using Serilog;
 using Gizmo.Server.Services.Repositories;
-using Gizmo.DAL.Extensions;
-using Gizmo.Server.Services.HtmlRendering;
-using HtmlRendering.ReportDefinitions;
 using ServerService.Reporting.Reports.Financial;
-using ReportEngine.QueryFilters.Dynamic;
 
 namespace ServerService
 {

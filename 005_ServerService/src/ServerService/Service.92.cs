@@ -1,14 +1,12 @@
 using System;
 using System.Collections.Generic;
-using System.Data.Entity;
+using Microsoft.EntityFrameworkCore;
 using System.Linq;
 using System.Threading.Tasks;
 using Gizmo;
 using Gizmo.DAL;
 using Gizmo.DAL.Contexts;
 using Gizmo.DAL.Entities;
-using Gizmo.DAL.Shared.Repositories.ApplicationExecutablesRepository;
-using Gizmo.DAL.Shared.Repositories.ProductsRepository;
 using Gizmo.Server.Services;
 using Gizmo.Server.Services.Repositories;
 using Gizmo.Web.Api.Models;
@@ -200,7 +198,7 @@ namespace ServerService
 
 
 
-                var deviceHost = gizmoDbContextNonProxy.DevicesHosts.Add(new DeviceHost() { DeviceId = hostDevice.DeviceId, HostId = hostId });
+                var deviceHost = gizmoDbContextNonProxy.DevicesHosts.Add(new DeviceHost() { DeviceId = hostDevice.DeviceId, HostId = hostId }).Entity;
                 // The new link's Id is set only after SaveChangesAsync, so it is read afterwards.
                 await gizmoDbContextNonProxy.SaveChangesAsync();
 
@@ -227,7 +225,7 @@ namespace ServerService
                     if (!(await gizmoDbContextNonProxy.Users.AnyAsync(a => a.Id == productUserPrice.ClientId.Value))) throw new EntityNotFoundException(productUserPrice.ClientId, typeof(Gizmo.Web.Api.Models.ClientModel));
                 }
 
-                var productUserPriceEntity = gizmoDbContextNonProxy.ProductUserPrices.Add(new ProductUserPrice() { ProductId = id, UserId = productUserPrice.ClientId, Price = productUserPrice.Price });
+                var productUserPriceEntity = gizmoDbContextNonProxy.ProductUserPrices.Add(new ProductUserPrice() { ProductId = id, UserId = productUserPrice.ClientId, Price = productUserPrice.Price }).Entity;
                 // Id is assigned by the database on save and is returned as the created id.
                 await gizmoDbContextNonProxy.SaveChangesAsync();
 

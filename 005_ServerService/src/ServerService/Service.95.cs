@@ -1,5 +1,3 @@
-using ClientService;
-using Gizmo.Requests;
 using Gizmo.Web.Api.Models;
 using Microsoft.AspNetCore.Authentication;
 using Microsoft.AspNetCore.Http;
@@ -9,34 +7,21 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
-using Gizmo.Web.Api.Models.Filters;
-using NotificationHub;
-using ServerService.Reporting.UsersNotifications;
-using Gizmo.SqlServer;
-using NotificationHub.Notifications;
 using MessagePack;
 using Gizmo.Server.Services;
-using Gizmo.Requests.Base;
 using System.Linq.Expressions;
 using Gizmo.Web;
 using ServerService;
-using ServerService.Extensions;
-using Gizmo.DAL.Entities.RawSqlQueries;
-using Gizmo.DAL.Extensions;
-using Gizmo.Web.Api.Managers;
 using System.Collections.Concurrent;
-using Gizmo.Server.Services.Rests.Controllers;
-using Gizmo.Requests.Commands.Users;
 using System.Security.Claims;
 using Microsoft.AspNetCore.Authentication.Cookies;
 using ServerService.Reporting;
 using ServerService.Reporting.Reports.Applications;
-using System.Data.Entity;
+using Microsoft.EntityFrameworkCore;
 using Gizmo;
 using Gizmo.DAL;
 using Gizmo.DAL.Contexts;
 using Gizmo.DAL.Entities;
-using Gizmo.HostApplications;
 
 namespace ServerService
 {
@@ -84,7 +69,7 @@ namespace ServerService
         {
           DeviceId = deviceId,
           HostId = hostId,
-        });
+        }).Entity;
         // The new Id is only filled in once SaveChangesAsync has written the row, so it must be
         // read after this call.
         await db.SaveChangesAsync();

@@ -1,16 +1,10 @@
-using DataInterfaces;
 using Gizmo.DAL;
 using Gizmo.DAL.Contexts;
 using Gizmo.DAL.Entities;
 using Gizmo.Server.Models;
 using Gizmo.Server.Services;
 using Gizmo.Server.Services.Repositories;
-using Gizmo.Service;
-using Gizmo.Service.Models;
 using Gizmo.Web.Api.Models;
-using Gizmo.Web.Api.Services;
-using Gizmo.Web.Models;
-using Gizmo.Web.Services;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Configuration.UserSecrets;
 using Microsoft.Extensions.DependencyInjection;
@@ -21,7 +15,7 @@ using SharedLib;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel.Composition;
-using System.Data.Entity;
+using Microsoft.EntityFrameworkCore;
 using System.Linq;
 using System.Threading.Tasks;
 

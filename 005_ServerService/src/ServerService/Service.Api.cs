@@ -4,7 +4,7 @@ using Gizmo.DAL.Entities;
 using Gizmo.Web.Api.Models;
 using Gizmo.Server.Exceptions;
 using System.Collections.Generic;
-using System.Data.Entity;
+using Microsoft.EntityFrameworkCore;
 using System.Linq;
 using System.Threading.Tasks;
 

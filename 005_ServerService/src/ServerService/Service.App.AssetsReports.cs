@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using System.ComponentModel.Composition;
-using System.Data.Entity;
+using Microsoft.EntityFrameworkCore;
 using System.Linq;
 using System.Threading.Tasks;
 using ReportEngine.Converters;
@@ -9,8 +9,6 @@ using Gizmo.DAL.Contexts;
 using Gizmo.DAL.Entities;
 using System;
 using ServerService.Reporting;
-using ServerService.Reporting.Exceptions;
-using ServerService.Reporting.Reports.Assets;
 
 namespace ServerService
 {

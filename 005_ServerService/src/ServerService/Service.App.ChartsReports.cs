@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel.Composition;
-using System.Data.Entity;
+using Microsoft.EntityFrameworkCore;
 using System.Linq;
 using System.Globalization;
 using Gizmo.DAL;
@@ -9,8 +9,6 @@ using Gizmo.DAL.Contexts;
 using Gizmo.DAL.Entities;
 using ReportEngine.Converters;
 using ServerService.Reporting;
-using ServerService.Reporting.Exceptions;
-using ServerService.Reporting.Reports.Products;
 
 namespace ServerService
 {

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel.Composition;
-using System.Data.Entity;
+using Microsoft.EntityFrameworkCore;
 using System.Linq;
 using System.Threading.Tasks;
 using Gizmo.DAL;
@@ -9,10 +9,6 @@ using Gizmo.DAL.Contexts;
 using Gizmo.DAL.Entities;
 using ReportEngine.Converters;
 using ServerService.Reporting;
-using ServerService.Reporting.Exceptions;
-using ServerService.Reporting.Reports.Products;
-using ServerService.Reporting.Reports.Transactions;
-using ServerService.Reporting.Reports.Assets;
 
 namespace ServerService
 {

@@ -1,4 +1,4 @@
-using System.Data.Entity;
+using Microsoft.EntityFrameworkCore;
 
 using Gizmo.DAL;
 using Gizmo.DAL.Entities;

@@ -7,7 +7,7 @@ using Gizmo.Web.Api.Models.Abstractions;
 using System;
 using System.Collections.Generic;
 using System.Data;
-using System.Data.Entity;
+using Microsoft.EntityFrameworkCore;
 using System.Linq;
 using System.Threading.Tasks;
 

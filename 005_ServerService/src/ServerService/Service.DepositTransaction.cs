@@ -2,12 +2,9 @@ using Gizmo;
 using Gizmo.DAL;
 using Gizmo.DAL.Contexts;
 using Gizmo.DAL.Entities;
-using Gizmo.DAL.Printging;
 using Gizmo.Server.Exceptions;
 using Gizmo.Server.Services;
-using Gizmo.Server.Services.Cashier.Printing;
 using Gizmo.Server.Services.Repositories;
-using Gizmo.Server.WebApi;
 
 using SharedLib;
 
@@ -16,7 +13,8 @@ using System.Collections;
 using System.Collections.Generic;
 using System.ComponentModel.Composition;
 using System.Data;
-using System.Data.Entity;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Storage;
 using System.Linq;
 using System.Linq.Expressions;
 using System.Threading;
@@ -93,7 +91,7 @@ public partial class Service
         // step does not run under the stricter isolation.
         var (registerId, shiftId) = await EnsureRegisterAndShiftAsync(cx, ct); //Ensure a shift prior to
 
-        using DbContextTransaction trx = cx.Database.BeginTransaction(IsolationLevel.Serializable);
+        using IDbContextTransaction trx = cx.Database.BeginTransaction(IsolationLevel.Serializable);
 
         // Events are held back while the transaction is open and raised only after commit, so
         // listeners never see changes that could still roll back.
@@ -125,7 +123,7 @@ public partial class Service
 
         using var cx = GetDbNonProxyContext();
 
-        using DbContextTransaction trx = cx.Database.BeginTransaction(IsolationLevel.Serializable);
+        using IDbContextTransaction trx = cx.Database.BeginTransaction(IsolationLevel.Serializable);
         try
         {
             cx.IsEventsCached = true;

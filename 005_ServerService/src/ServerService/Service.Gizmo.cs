@@ -2,22 +2,19 @@ using Gizmo;
 using Gizmo.DAL;
 using Gizmo.DAL.Contexts;
 using Gizmo.DAL.Entities;
-using Gizmo.Server.Exceptions;
 using Gizmo.Server.Services.Repositories;
-using Gizmo.Server.Utilities;
-using Gizmo.Shared.Entities;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Options;
 using ObjectsComparer;
 using Serilog.Core;
 using SharedLib;
-using SharedStandard.EventsArgs;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel.Composition;
 using System.Data;
 using System.Linq;
+using Microsoft.EntityFrameworkCore;
 using System.Runtime;
 
 #nullable enable

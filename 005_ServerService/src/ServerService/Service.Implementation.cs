@@ -1,5 +1,3 @@
-using BackState;
-using DataInterfaces;
 using Gizmo.DAL;
 using Gizmo.DAL.Contexts;
 using Gizmo.DAL.Entities;
@@ -7,8 +5,6 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel.Composition;
 using System.Linq;
-using Gizmo.Shared.Utilities.Extensions;
-using Gizmo.Web.Api.Models.ManagerApi;
 using SharedLib;
 using SharedLib;
 using SharedLib;
@@ -17,7 +13,6 @@ using Microsoft.AspNetCore.SignalR.Protocol;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Hosting;
 using System.Security.Claims;
-using GizmoService.Api;
 using Microsoft.OpenApi.Models;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
@@ -33,9 +28,8 @@ using Microsoft.AspNetCore.Authorization;
 using Microsoft.Extensions.Localization;
 using Microsoft.AspNetCore.Mvc.DataAnnotations;
 using Microsoft.AspNetCore.Mvc.Localization;
-using System.Data.Entity;
+using Microsoft.EntityFrameworkCore;
 using System.Net.NetworkInformation;
-using Gizmo.Server.Commands;
 using Microsoft.AspNetCore.Http.Connections;
 using System.ComponentModel.DataAnnotations;
 using Gizmo.Server.Services.Repositories;
@@ -45,12 +39,8 @@ using Microsoft.AspNetCore.Mvc.Rendering;
 using Microsoft.Extensions.Caching.Memory;
 using Gizmo.Server;
 using Gizmo.Server.Services;
-using Gizmo.Server.Services.Workers;
 using FromBodyAttribute = Microsoft.AspNetCore.Mvc.FromBodyAttribute;
-using Gizmo.Server.Bootstrap;
 using WorkPeriodCalculator = Gizmo.DAL.Entities.WorkPeriodCalculator;
-using Gizmo.Server.Utilities;
-using Gizmo.Server.Reports;
 using System.Drawing.Drawing2D;
 using System.Drawing.Imaging;
 
@@ -83,7 +73,6 @@ namespace ServerService
                     // Events raised during the save are held back and only published by
                     // RaiseEventCache after the commit succeeds.
                     cx.IsEventsCached = true;
-                    cx.Configuration.ValidateOnSaveEnabled = false;
                     var previousStatus = order.Status;
                     var userId = new int?();
 

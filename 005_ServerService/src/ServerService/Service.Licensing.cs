@@ -1,6 +1,5 @@
 using Customers;
 using Gizmo.DAL.Entities;
-using Gizmo.Server.Properties;
 using Microsoft.AspNetCore.Http.Connections;
 using Microsoft.AspNetCore.SignalR.Client;
 using Microsoft.Extensions.Logging;

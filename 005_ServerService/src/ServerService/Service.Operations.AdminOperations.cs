@@ -2,13 +2,10 @@ using Gizmo;
 using Gizmo.DAL;
 using Gizmo.DAL.Contexts;
 using Gizmo.DAL.Entities;
-using Gizmo.DAL.Transactions;
 using Gizmo.Server;
 using Gizmo.Server.Exceptions;
 using Gizmo.Server.Logging;
-using Gizmo.Server.SerilogUtils;
 using Gizmo.Server.Services;
-using Gizmo.Web.Api.Controllers;
 using Gizmo.Web.Api.Models;
 using Microsoft.AspNetCore.Localization;
 using Microsoft.AspNetCore.SignalR;
@@ -17,21 +14,16 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Localization;
 using Microsoft.Extensions.Logging;
-using ServerService.Transactions;
 using SharedLib;
-using System.Data.Entity;
+using Microsoft.EntityFrameworkCore;
 using System.Net.WebSockets;
 using System.Transactions;
-using Syncfusion.HtmlConverter;
-using Syncfusion.Pdf;
-using Syncfusion.HtmlConverter.Shared;
 
 using static Syncfusion.HtmlConverter.BlinkConverterSettings;
 using IsolationLevel = System.Data.IsolationLevel;
 using ProductOrder = Gizmo.DAL.Entities.ProductOrder;
 using Microsoft.Extensions.Configuration.UserSecrets;
 using Microsoft.Extensions.Configuration;
-using HDMIDevice.Shared.Messages;
 
 namespace ServerService
 {

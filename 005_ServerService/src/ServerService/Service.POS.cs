@@ -11,7 +11,7 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel.Composition;
 using System.Data;
-using System.Data.Entity;
+using Microsoft.EntityFrameworkCore;
 using System.Linq;
 
 
@@ -20,12 +20,7 @@ namespace ServerService
     using Gizmo.DAL;
     using Gizmo.DAL.Contexts;
     using Gizmo.DAL.Entities;
-    using Gizmo.Exceptions;
     using Gizmo.Server.Exceptions;
-    using Gizmo.Server.Services.Common;
-    using Gizmo.Server.Services.Devices;
-    using Gizmo.Server.Services.Products;
-    using Gizmo.Server.Services.TranslationsCenter;
     using System.ComponentModel.Composition.Hosting;
     using System.Security.Cryptography.X509Certificates;
 
@@ -362,7 +357,6 @@ namespace ServerService
                         cx.IsEventsCached = true;
                         // Validation is turned off because the attached stub only carries Id and
                         // Status, and the other required fields would fail validation.
-                        cx.Configuration.ValidateOnSaveEnabled = false;
 
                         #region entity validation and update
 

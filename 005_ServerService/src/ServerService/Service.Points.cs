@@ -10,7 +10,8 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel.Composition;
 using System.Data;
-using System.Data.Entity;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Storage;
 using System.Linq;
 using System.Linq.Expressions;
 using System.Threading;
@@ -71,13 +72,13 @@ public partial class Service
             if (userIsGuest) { throw new NotSupportedException(); }
         }
 
-        using DbContextTransaction trx = cx.Database.BeginTransaction();
+        using IDbContextTransaction trx = cx.Database.BeginTransaction();
         try
         {
             cx.IsEventsCached = true;
             // Change detection is off while many rows are added and is run once before saving,
             // instead of on every add.
-            cx.Configuration.AutoDetectChangesEnabled = false;
+            cx.ChangeTracker.AutoDetectChangesEnabled = false;
             IQueryable<UserMember> query = cx.UsersMember.AsQueryable();
             if (userId is not null)
             {
@@ -127,7 +128,7 @@ public partial class Service
         // Runs one point transaction in its own serializable transaction. Events are raised only
         // after commit.
         using var cx = GetDbNonProxyContext();
-        using DbContextTransaction trx = cx.Database.BeginTransaction(IsolationLevel.Serializable);
+        using IDbContextTransaction trx = cx.Database.BeginTransaction(IsolationLevel.Serializable);
         try
         {
             cx.IsEventsCached = true;

@@ -4,7 +4,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using ServerService.Reporting;
 using ServerService.Reporting.Reports.Financial;
-using System.Data.Entity;
+using Microsoft.EntityFrameworkCore;
 using Gizmo.DAL.Entities;
 using SharedLib;
 using Gizmo.DAL;

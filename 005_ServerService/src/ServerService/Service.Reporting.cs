@@ -1,8 +1,6 @@
 using CommandLine;
 using Gizmo.DAL;
 using Gizmo.DAL.Entities;
-using Gizmo.Web.Api.Models.EndpointResponses;
-using Gizmo.Web.Api.Models.EndpointResponses.HelperModels;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.SignalR;

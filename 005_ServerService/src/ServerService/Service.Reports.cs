@@ -4,7 +4,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.ComponentModel.Composition;
 using System.Data;
-using System.Data.Entity;
+using Microsoft.EntityFrameworkCore;
 using System.Linq;
 using System.Threading.Tasks;
 
@@ -14,32 +14,20 @@ using Serilog;
 
 using Gizmo.Server;
 using Gizmo.DAL.Entities;
-using Gizmo.DAL.Models;
 using Gizmo.Server.Models;
 using static Gizmo.Shared.Constants;
-using Gizmo.Common;
 using static Serilog.Log;
 using Gizmo.DAL;
 using Gizmo.Server.Constants;
 using Gizmo.Web.Api.Models;
-using PrintReport;
 using ServerService.Reporting;
 using ServerService.Reporting.Reports.Applications;
-using ServerService.Reporting.Reports.Applications.FullDetails;
 using ReportEngine.Converters;
 using Serilog.Context;
-using Syncfusion.Pdf;
-using ServerService.Reporting.Reports.Assets;
 using Gizmo.DAL.Constants;
-using Gizmo.Server.Services.Applications;
-using Gizmo.Server.Services.Applications.Models;
 using ServerService.Reporting.Reports.Shifts;
 using Microsoft.AspNetCore.Mvc.Formatters;
-using HDMIDevice.Shared.Models;
 using System.Security.Policy;
-using Syncfusion.Pdf.Graphics;
-using Syncfusion.Drawing;
-using Gizmo.Server.HRDI.Backup;
 
 namespace ServerService
 {

@@ -4,7 +4,7 @@ using ReportEngine.Converters;
 using ServerService.Reporting;
 using ServerService.Reporting.Reports.Shifts;
 using System;
-using System.Data.Entity;
+using Microsoft.EntityFrameworkCore;
 using System.Linq;
 using System.Resources;
 using System.Threading.Tasks;

@@ -6,10 +6,9 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using System.Data.Entity;
+using Microsoft.EntityFrameworkCore;
 using Gizmo.DAL;
 using Gizmo.DAL.Contexts;
-using Gizmo.Server.Shared.Models;
 
 namespace ServerService
 {
@@ -93,7 +92,6 @@ namespace ServerService
                 Host host = await cx.DemandFindEntityAsync<Host>(hostId);
                 // Validation is turned off because only IsDeleted is written. The rest of the
                 // loaded entity is not checked.
-                cx.Configuration.ValidateOnSaveEnabled = false;
                 bool wasDeleted = host.IsDeleted;
                 host.IsDeleted = true;
                 // Only the IsDeleted column is sent in the UPDATE.
@@ -401,8 +399,8 @@ namespace ServerService
             {
                 // Attach returns the attached instance, which is then marked fully modified so
                 // every column is written.
-                AppCategory ex = cx.Categories.Attach(entity);
-                cx.Entry(ex).State = System.Data.Entity.EntityState.Modified;
+                AppCategory ex = cx.Categories.Attach(entity).Entity;
+                cx.Entry(ex).State = Microsoft.EntityFrameworkCore.EntityState.Modified;
                 cx.SaveChanges();
             }
         }
@@ -451,9 +449,9 @@ namespace ServerService
                 // Add doubles as upsert: Id 0 inserts a new row, and any other Id overwrites the
                 // existing one.
                 cx.Enterprises.Attach(entity);
-                System.Data.Entity.EntityState state = entity.Id == 0 ?
-                    System.Data.Entity.EntityState.Added :
-                    System.Data.Entity.EntityState.Modified;
+                Microsoft.EntityFrameworkCore.EntityState state = entity.Id == 0 ?
+                    Microsoft.EntityFrameworkCore.EntityState.Added :
+                    Microsoft.EntityFrameworkCore.EntityState.Modified;
                 cx.Entry(entity).State = state;
                 cx.SaveChanges();
             }
@@ -464,7 +462,7 @@ namespace ServerService
             ThrowIfEntityNull(entity);
             using (var cx = GetDbNonProxyContext())
             {
-                cx.Entry(entity).State = System.Data.Entity.EntityState.Modified;
+                cx.Entry(entity).State = Microsoft.EntityFrameworkCore.EntityState.Modified;
                 cx.SaveChanges();
             }
         }

@@ -6,7 +6,7 @@ using Gizmo.Server.Exceptions;
 using SharedLib;
 
 using System;
-using System.Data.Entity;
+using Microsoft.EntityFrameworkCore;
 using System.Threading;
 using System.Threading.Tasks;
 

@@ -4,15 +4,12 @@ using System.Web;
 using System.Linq;
 using System.Threading;
 using Gizmo.DAL.Entities;
-using System.Data.Entity;
-using Gizmo.WebSockets;
-using Gizmo.WebSockets.Messages;
+using Microsoft.EntityFrameworkCore;
 using Gizmo.Web.Api.Models;
 using Gizmo.Web.Api.Models.Abstractions;
 
 using AutoMapper.QueryableExtensions;
 
-using GzLicenses;
 using SharedLib;
 using Gizmo.DAL;
 using static ServerService.SharedModule;

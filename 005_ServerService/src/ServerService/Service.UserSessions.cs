@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Gizmo.DAL.Contexts;
 using Gizmo.DAL.Entities;
-using Gizmo.DAL.Extentions;
 using Gizmo.Server.Services;
 using Gizmo.Server.Services.Repositories;
 using SharedLib;

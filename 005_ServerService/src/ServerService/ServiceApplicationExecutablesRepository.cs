@@ -1,7 +1,7 @@
 using Gizmo.DAL;
 using Gizmo.DAL.Contexts;
 using Gizmo.DAL.Entities;
-using System.Data.Entity;
+using Microsoft.EntityFrameworkCore;
 
 namespace ServerService
 {

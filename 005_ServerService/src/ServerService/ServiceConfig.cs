@@ -1,13 +1,10 @@
 using Gizmo.DAL.Entities;
-using Gizmo.DAL.Filters;
 using Gizmo.Server;
 using Gizmo.Server.Services;
-using Gizmo.Server.Services.Internal;
 using Gizmo.Shared;
-using Gizmo.Shared.Interfaces;
 using System;
 using System.Collections.Generic;
-using System.Data.Entity;
+using Microsoft.EntityFrameworkCore;
 using static System.Reflection.Metadata.BlobBuilder;
 
 namespace ServerService

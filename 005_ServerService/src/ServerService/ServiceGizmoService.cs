@@ -1,15 +1,11 @@
 using Gizmo.DAL;
-using Gizmo.DAL.DTO;
 using Gizmo.DAL.Entities;
-using Gizmo.DAL.Filters;
-using Gizmo.DAL.Interfaces;
 using Gizmo.Server;
 using Gizmo.Server.Exceptions;
-using Gizmo.Server.Repositories;
 using Gizmo.Web.Api.Models;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Primitives;
-using System.Data.Entity;
+using Microsoft.EntityFrameworkCore;
 using static Gizmo.Server.Services.Internal.LoggerService.Host;
 
 namespace ServerService

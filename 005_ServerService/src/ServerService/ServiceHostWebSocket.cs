@@ -1,9 +1,7 @@
 using Gizmo.DAL.Entities;
-using Gizmo.DAL.Filters;
-using Gizmo.DAL.Interfaces;
 using Gizmo.Server.Services.Repositories;
 using Microsoft.AspNetCore.Http;
-using System.Data.Entity;
+using Microsoft.EntityFrameworkCore;
 
 namespace ServerService
 {

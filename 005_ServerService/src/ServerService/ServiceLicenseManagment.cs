@@ -1,5 +1,4 @@
 using Gizmo.DAL.Entities;
-using Gizmo.Server.Licensing;
 using Gizmo.Server.Services;
 using Gizmo.Web.Api.Models;
 using System;

@@ -1,10 +1,9 @@
 using Gizmo.DAL;
 using Gizmo.DAL.Contexts;
-using Gizmo.DAL.DTO;
 using Gizmo.DAL.Entities;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Primitives;
-using System.Data.Entity;
+using Microsoft.EntityFrameworkCore;
 using System.Linq.Expressions;
 
 namespace ServerService

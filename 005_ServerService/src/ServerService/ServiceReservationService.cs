@@ -1,15 +1,11 @@
 using Gizmo.DAL;
 using Gizmo.DAL.Contexts;
 using Gizmo.DAL.Entities;
-using Gizmo.Server.Controllers;
 using Gizmo.Server.Exceptions;
-using Gizmo.Server.Repositories;
 using Gizmo.Server.Services;
-using Gizmo.Server.Services.Internal;
 using Gizmo.Web.Api.Models;
-using Syncfusion.Pdf;
 using System.Data;
-using System.Data.Entity;
+using Microsoft.EntityFrameworkCore;
 using System.Linq.Expressions;
 
 namespace ServerService
@@ -61,7 +57,6 @@ namespace ServerService
             {
                 // Validation is off because the attached stub has only Id and Status set; full
                 // validation would reject its empty fields.
-                cx.Configuration.ValidateOnSaveEnabled = false;
 
                 var set = cx.Set<Reservation>();
                 var query = set.AsQueryable().Where(reservation => reservation.Id == entityId);

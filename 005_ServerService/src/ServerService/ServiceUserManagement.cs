@@ -1,13 +1,10 @@
 using Gizmo.DAL;
 using Gizmo.DAL.Contexts;
 using Gizmo.DAL.Entities;
-using Gizmo.DAL.Filters;
-using Gizmo.DAL.Interfaces;
 using Gizmo.Server;
-using Gizmo.Server.Repositories;
 using Gizmo.Web.Api.Models;
 using System.Data;
-using System.Data.Entity;
+using Microsoft.EntityFrameworkCore;
 
 namespace ServerService
 {

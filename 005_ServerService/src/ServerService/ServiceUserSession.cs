@@ -1,15 +1,11 @@
 using Gizmo.DAL;
 using Gizmo.DAL.Contexts;
 using Gizmo.DAL.Entities;
-using Gizmo.DAL.Filters;
-using Gizmo.DAL.Interfaces;
 using Gizmo.Server;
-using Gizmo.Server.Repositories;
 using Gizmo.Server.Services;
 using Gizmo.Web.Api.Models;
 using Microsoft.Extensions.Primitives;
-using System.Data.Entity;
-using System.Data.Entity.Infrastructure;
+using Microsoft.EntityFrameworkCore;
 using System.Linq.Expressions;
 using UsageDTO = Gizmo.DAL.Entities.Usage;
 
@@ -119,7 +115,7 @@ namespace ServerService
 
             using (var cx = GetDbNonProxyContext())
             {
-                DbQuery<UserSession> sessions = cx.Sessions.AsNoTracking();
+                IQueryable<UserSession> sessions = cx.Sessions.AsNoTracking();
 
                 // Only the needed columns are selected; an unknown session id leaves session null
                 // and building the result throws.

@@ -2,7 +2,7 @@ using Gizmo.DAL.Contexts;
 using Gizmo.DAL.Entities;
 using Gizmo.Web.Api.Models;
 using System.Data;
-using System.Data.Entity;
+using Microsoft.EntityFrameworkCore;
 using static Gizmo.DAL.Contexts.DefaultDbContext;
 using static Gizmo.Server.Services.Internal.LoggerService;
 using static Gizmo.Server.Services.Internal.LoggerService.ClientApp.Helpers;
@@ -133,7 +133,6 @@ namespace ServerService
         public async Task<int> IncrementHostDeviceClientServiceRestartCounterAsync(int deviceId)
         {
             using var cx = GetDbNonProxyContext();
-            cx.Configuration.ValidateOnSaveEnabled = false;
 
             using var dbTransaction = cx.Database.BeginTransaction(IsolationLevel.Serializable);
 

@@ -1,8 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Data.Entity;
-using System.Data.Entity.Infrastructure;
+using Microsoft.EntityFrameworkCore;
 using SharedLib;
 using Gizmo.DAL;
 using Gizmo.DAL.Contexts;
@@ -23,7 +22,7 @@ namespace ServerService
                     // Automatic change detection is off, so each fix below flags the changed
                     // property with IsModified. Changes made without that flag are picked up only
                     // by the DetectChanges call before saving.
-                    cx.Configuration.AutoDetectChangesEnabled = false;
+                    cx.ChangeTracker.AutoDetectChangesEnabled = false;
 
                     // A negative ChargeAfter is clamped to zero.
                     var billRatesToFix = cx.BillRates.Where(x => x.ChargeAfter < 0).ToList();

@@ -1,5 +1,5 @@
 using System;
-using System.Data.Entity;
+using Microsoft.EntityFrameworkCore;
 using System.Linq;
 
 namespace ServerService
@@ -55,7 +55,7 @@ namespace ServerService
 
                     // Attaching a stub with only the key values marks the link row for deletion
                     // without loading it first; the checks above guarantee that the row exists.
-                    db.Entry(deletedReservation).State = System.Data.Entity.EntityState.Deleted;
+                    db.Entry(deletedReservation).State = Microsoft.EntityFrameworkCore.EntityState.Deleted;
 
                     await db.SaveChangesAsync();
                 }

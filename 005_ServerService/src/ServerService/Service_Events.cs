@@ -1,25 +1,19 @@
 using Gizmo.DAL;
 using Gizmo.DAL.Contexts;
 using Gizmo.DAL.Entities;
-using Gizmo.Server.Ws.Messaging.Events;
 using Gizmo.Web.Api.Messaging;
-using Gizmo.Web.Api.Messaging.API;
-using Gizmo.Web.Api.Messaging.Events;
-using Gizmo.Web.Api.Messaging.Serialization;
 using Microsoft.Extensions.Caching.Memory;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Serilog;
-using ServerServiceShared;
 using SharedLib;
 using SharedLib.Commands;
-using SharedLib.Gpd;
 using System.Collections;
 using System.Collections.Concurrent;
 using System.Data;
-using System.Data.Entity.Core.Objects;
 using System.Reactive.Concurrency;
 using System.Reactive.Linq;
+using Microsoft.EntityFrameworkCore;
 using System.Reactive.Subjects;
 using System.Security.Principal;
 using System.Threading.Channels;
@@ -130,7 +124,7 @@ namespace ServerService
             // GetObjectType maps an Entity Framework proxy type back to its entity type. Only
             // events whose reported type is already the plain entity type are forwarded to
             // managers and to the added/removed handlers, so the same change is not handled twice.
-            var isBase = ObjectContext.GetObjectType(args.EntityType) == args.EntityType;
+            var isBase = DefaultDbContext.GetObjectType(args.EntityType) == args.EntityType;
 
             if (isBase)
             {

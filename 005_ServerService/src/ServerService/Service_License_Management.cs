@@ -1,8 +1,6 @@
-using Gizmo.DAL.Enums;
 using Gizmo.Server.Exceptions;
 using Gizmo.Server.Extensions;
 using Gizmo.Server.Models;
-using Gizmo.Server.Services.SignalR;
 using Gizmo.Web.Api.Models;
 using IntegrationLib;
 using Microsoft.AspNetCore.SignalR.Client;
@@ -14,6 +12,7 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel.Composition;
 using System.Linq;
+using Microsoft.EntityFrameworkCore;
 using System.Threading;
 using System.Threading.Tasks;
 using TransformLib.Encryption;

@@ -2,11 +2,8 @@ using Gizmo.DAL;
 using Gizmo.DAL.Contexts;
 using Gizmo.DAL.Entities;
 using Gizmo.Server.Common;
-using Gizmo.Server.Common.Helpers;
 using Gizmo.Server.Services;
 using Gizmo.Server.Services.Repositories;
-using Gizmo.Server.Shared;
-using Gizmo.Server.SharedTypes;
 using Microsoft.AspNetCore.Mvc.Infrastructure;
 using Microsoft.AspNetCore.SignalR;
 using Microsoft.Extensions.Configuration;
@@ -14,21 +11,17 @@ using Microsoft.Extensions.Localization;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Primitives;
 using NetLib;
-using NetLib.Security.Authentication;
 using Newtonsoft.Json;
 using SharedLib;
 using SharedLib.Commands;
-using SharedLib.Data;
 using SharedLib.Dispatcher;
-using SharedLib.Extensions;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Collections.Immutable;
 using System.ComponentModel.Composition;
-using System.Data.Entity;
-using System.Data.Entity.Infrastructure;
-using System.Data.SqlClient;
+using Microsoft.EntityFrameworkCore;
+using MySqlConnector;
 using System.Linq;
 using System.ServiceModel;
 using System.ServiceModel.Channels;
@@ -248,7 +241,7 @@ namespace ServerService
                 {
                     // Change detection is turned off while entries are added and run once through
                     // DetectChanges below, which avoids a scan per added entity.
-                    dx.Configuration.AutoDetectChangesEnabled = false;
+                    dx.ChangeTracker.AutoDetectChangesEnabled = false;
                     // Entity events raised during SaveChanges are held and only released by
                     // RaiseEventCache after the transaction commits.
                     dx.IsEventsCached = true;
@@ -277,7 +270,7 @@ namespace ServerService
                         // insert the table holds at most 1000 + batch rows, never fewer than the
                         // batch itself. Example: 900 new entries with 2500 stored gives a limit of
                         // 1900, deleting 600 rows before the 900 are added.
-                        dx.Database.ExecuteSqlCommand(CMD, new object[] { new SqlParameter("MAX_RECORDS", MAXIMUM_LOG_ENTRIES + entityCount) });
+                        dx.Database.ExecuteSqlRaw(CMD, new object[] { new MySqlParameter("MAX_RECORDS", MAXIMUM_LOG_ENTRIES + entityCount) });
 
                         dx.SaveChanges();
                         transaction.Commit();

@@ -3,11 +3,10 @@ using Gizmo.DAL.Contexts;
 using Gizmo.DAL.Entities;
 using Gizmo.Server;
 using Gizmo.Server.Exceptions;
-using Gizmo.Server.Extensions;
 using Gizmo.Server.Services.Repositories;
 using SharedLib;
 using System;
-using System.Data.Entity;
+using Microsoft.EntityFrameworkCore;
 using System.Linq;
 using System.Threading.Tasks;
 
@@ -30,7 +29,6 @@ namespace ServerService
             {
                 using (var context = this.GetDbNonProxyContext())
                 {
-                    context.Configuration.ValidateOnSaveEnabled = false;
 
                     // find reservation entry
 
@@ -133,7 +131,7 @@ namespace ServerService
                             .Where(reservation => (int)reservation.Status == (int)ReservationStatus.New)
                             .Where(reservation => reservation.Hosts.Any(host => host.HostId == newHost.HostId))
                             .Where(reservation =>
-                                effectiveStart < DbFunctions.AddMinutes(reservation.Date, reservation.Duration) &&
+                                effectiveStart < reservation.Date.Value.AddMinutes(reservation.Duration.Value) &&
                                 effectiveEnd > reservation.Date).AnyAsync())
                         {
                             // The first conflicting host aborts the whole update, so nothing is

@@ -1,6 +1,6 @@
 #nullable enable
 using System;
-using System.Data.Entity;
+using Microsoft.EntityFrameworkCore;
 using System.Linq;
 using System.Threading.Tasks;
 using Gizmo.DAL;

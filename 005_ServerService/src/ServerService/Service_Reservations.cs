@@ -7,7 +7,7 @@ using SharedLib;
 using SharedLib.Configuration;
 using System;
 using System.Collections.Generic;
-using System.Data.Entity;
+using Microsoft.EntityFrameworkCore;
 using System.Linq;
 using System.Linq.Expressions;
 using System.Threading.Tasks;
@@ -105,7 +105,7 @@ namespace ServerService
 
                 if (filter.End.HasValue)
                 {
-                    baseQuery = baseQuery.Where(reservation => DbFunctions.AddMinutes(reservation.Date, reservation.Duration) <= filter.End);
+                    baseQuery = baseQuery.Where(reservation => reservation.Date.Value.AddMinutes(reservation.Duration.Value) <= filter.End);
                 }
 
                 if (filter.UserId.HasValue)
@@ -169,7 +169,7 @@ namespace ServerService
                    .OrderBy(reservation => reservation.Date)
                    .Where(reservation => (int)reservation.Status == (int)ReservationStatus.Pending)
                    .Where(reservation => reservation.Hosts.Any(host => host.HostId == hostId))
-                   .Where(reservation => DbFunctions.AddMinutes(reservation.Date, reservation.Duration) > currentTime)
+                   .Where(reservation => reservation.Date.Value.AddMinutes(reservation.Duration.Value) > currentTime)
                    .Select(reservation => new ClientReservationData()
                    {
                        NextReservationId = reservation.Id,
@@ -203,7 +203,7 @@ namespace ServerService
                     // Unlike the async query, this version keeps bookings that overlap Start..End:
                     // they end at or after Start and start before End. Example: 18:00 for 90
                     // minutes (ending 19:30) is kept for a window of 19:00 to 20:00.
-                    baseQuery = baseQuery.Where(reservation => DbFunctions.AddMinutes(reservation.Date, reservation.Duration) >= filter.Start);
+                    baseQuery = baseQuery.Where(reservation => reservation.Date.Value.AddMinutes(reservation.Duration.Value) >= filter.Start);
                 }
 
                 if (filter.End.HasValue)

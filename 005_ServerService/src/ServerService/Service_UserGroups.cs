@@ -7,7 +7,7 @@ using Gizmo.Web.Api.Models;
 using ServerService;
 using System;
 using System.Collections.Generic;
-using System.Data.Entity;
+using Microsoft.EntityFrameworkCore;
 using System.Linq;
 using System.Linq.Expressions;
 using System.Threading.Tasks;

@@ -7,20 +7,18 @@ using IntegrationLib;
 using NetLib;
 using Serilog;
 using SharedLib;
-using SharedLib.Communication;
 using SharedLib.Commands;
 using SharedLib.Configuration;
 using SharedLib.Dispatcher;
 using System;
 using System.ComponentModel.Composition;
-using System.Data.Entity;
+using Microsoft.EntityFrameworkCore;
 using System.Linq;
 using System.Linq.Expressions;
 using System.Security.Principal;
 using System.Text.Json;
 using System.Threading.Tasks;
 using Gizmo.DAL.Contexts;
-using DataInterfaces.POCO;
 
 namespace ServerService
 {
@@ -148,7 +146,7 @@ namespace ServerService
                 Gizmo.DAL.Contexts.DefaultDbContext.RetryBeforeThrow(delegate
                 {
                     using var context = GetDbNonProxyContext();
-                    context.Configuration.AutoDetectChangesEnabled = false;
+                    context.ChangeTracker.AutoDetectChangesEnabled = false;
 
                     // save naked element so concurrency do not cause problem.
                     var dbHost = (from e in context.Hosts where e.Id == hostId select e).SingleOrDefault();
@@ -514,7 +512,7 @@ namespace ServerService
                     using var context = GetDbContext();
                     guestUser = default;
 
-                    context.Configuration.AutoDetectChangesEnabled = false;
+                    context.ChangeTracker.AutoDetectChangesEnabled = false;
 
                     // Each guest login creates a new guest user. It is saved before the session is
                     // built, because the session needs the user's generated Id.

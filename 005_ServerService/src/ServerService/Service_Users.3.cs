@@ -1,25 +1,20 @@
 using Gizmo.DAL;
 using Gizmo.DAL.Contexts;
 using Gizmo.DAL.Entities;
-using SharedLib.Web;
 using System;
 using IntegrationLib;
 using System.Collections.Generic;
-using System.Data.Entity;
+using Microsoft.EntityFrameworkCore;
 using System.Linq;
 using System.Security.Claims;
 
 using SharedLib;
 using SharedLib.Commands;
 using SharedLib.Dispatcher;
-using SharedLib.DTO;
-using SharedLib.Utilities;
-using SharedLib.Models;
 using System.ComponentModel.Composition;
 using SharedLib.Configuration;
 using System.Transactions;
 using Gizmo.Server.Services.Repositories;
-using Gizmo.Server.Configuration;
 
 namespace ServerService
 {

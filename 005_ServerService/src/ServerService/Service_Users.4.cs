@@ -1,27 +1,21 @@
 using System.Threading.Tasks;
 using BelvaZo.Core;
 using System.IO;
-using Gizmo.Web.Api.Messaging.EventMessages.Base;
 using Gizmo.Web.Api.Messaging;
 using Gizmo.Server.Services;
 using Microsoft.Extensions.DependencyInjection;
 using Gizmo.Server.Services.Repositories;
 using SharedLib;
-using Gizmo.Server.Classes;
 using Gizmo.DAL.Contexts;
 using Gizmo.DAL.Entities;
-using Gizmo.DAL.Entities.Operations;
 using SharedLib;
 using System;
 using Gizmo.Web.Api.Messaging;
-using Gizmo.Web.Api.Messaging.EventMessages;
-using System.Data.Entity;
+using Microsoft.EntityFrameworkCore;
 using System.Linq.Expressions;
 using Gizmo.Web.Api.Models;
 using CoreLib;
-using CoreLib.Windows;
 using static ServerService._Extensions;
-using Gizmo.Web.Api.EventMessages;
 
 
 #nullable enable
@@ -119,7 +113,7 @@ namespace ServerService
                     cx.Sessions.RemoveRange(user.UserSessions);
                     cx.SessionsChanges.RemoveRange(user.UserSessionsChanges);
                     cx.AppRatings.RemoveRange(user.AppRatings);
-                    cx.Entry(user).State = System.Data.Entity.EntityState.Deleted;
+                    cx.Entry(user).State = Microsoft.EntityFrameworkCore.EntityState.Deleted;
                     cx.SaveChanges();
                     OnPostUserRemove(userId);
                 }

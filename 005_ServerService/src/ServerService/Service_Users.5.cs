@@ -3,10 +3,9 @@ using System.Linq;
 using System.Threading.Tasks;
 using SharedLib;
 using Gizmo.DAL.Contexts;
-using IntegrationLib;
 using Gizmo.DAL.Entities;
 using System.Data;
-using System.Data.Entity;
+using Microsoft.EntityFrameworkCore;
 
 namespace ServerService
 {

@@ -5,7 +5,7 @@ using SharedLib;
 using System;
 using System.Collections.Generic;
 using System.Data;
-using System.Data.Entity;
+using Microsoft.EntityFrameworkCore;
 using System.Linq;
 using System.Threading.Tasks;
 
@@ -31,7 +31,7 @@ namespace ServerService
                 StartTime = null,
                 EndTime = null,
                 RemoteCommands = new List<GizmoCommand>()
-            });
+            }).Entity;
 
             // This save is fire-and-forget on the caller's context. Callers that later call
             // SaveChanges synchronously on the same context run it alongside this pending save.
@@ -330,7 +330,6 @@ namespace ServerService
 
                             // Validation is switched off so the partially loaded guest entity can
                             // be saved with only its reservation columns.
-                            db.Configuration.ValidateOnSaveEnabled = false;
 
                             guestUser.IsReserved = true;
                             guestUser.ReservedHostId = hostId;
@@ -463,7 +462,6 @@ namespace ServerService
                                 session.Slot = slot.Value;
                             }
 
-                            db.Configuration.ValidateOnSaveEnabled = false;
                             db.SaveChanges();
 
                             // The transfer runs in the background before Commit. Its failures are

@@ -14,23 +14,10 @@ namespace ServerService
     using System.Transactions;
     using System.Xml.Schema;
     using System.Xml.Serialization;
-    using DAL;
-    using DAL.Contexts;
-    using DAL.Entities;
     using Gizmo;
-    using Gizmo.Common;
     using Gizmo.DAL;
-    using Gizmo.Services.Client.UI.Controls.Model;
-    using Gizmo.Services.HostService;
-    using Gizmo.Services.LicenseManagmentService;
     using Gizmo.Web.Api.Models;
-    using HDMIDevice;
-    using Interfaces;
-    using LicensingMethodsExt;
     using Microsoft.Scripting;
-    using Properties;
-    using Services.Contracts;
-    using Setup;
     using ValueTypePair = System.Tuple<int, string>;
     using JsonApi = Gizmo.Web.Api.Models;
     using Microsoft.Extensions.DependencyInjection;
@@ -48,19 +35,14 @@ namespace ServerService
     using Microsoft.AspNetCore.SignalR.Protocol;
     using Microsoft.Extensions.DependencyInjection.Extensions;
     using Microsoft.Extensions.Hosting;
-    using Gizmo.Shared.Models;
-    using Gizmo.Shared.Models.Requests;
     using Microsoft.Extensions.Options;
     using Serilog.Settings.Configuration;
     using Microsoft.Extensions.Caching.Memory;
-    using Gizmo.Server.Shared.Models;
     using Microsoft.Extensions.Logging;
-    using System.Data.Entity;
-    using System.Data.Entity.Infrastructure;
+    using Microsoft.EntityFrameworkCore;
     using CliWrap;
     using Gizmo.Server.Services;
     using Gizmo.Server.Services.Repositories;
-    using Gizmo.Server.WebSocketForwarder;
     using SharedLib;
 
 #pragma warning disable CA1416

@@ -11,7 +11,6 @@ using Microsoft.Extensions.FileProviders.Physical;
 using Microsoft.OpenApi.Models;
 using Serilog;
 using Serilog.Events;
-using Gizmo.Web.MvcControllers.Base;
 
 namespace ServerService
 {

@@ -6,12 +6,11 @@ using User = Gizmo.DAL.Entities.User;
 using System.ComponentModel.Composition;
 using static SharedLib.UserActionsExtensions;
 using Gizmo.Server.Services.Repositories;
-using Gizmo.Server.Middleware;
 using Microsoft.Extensions.Hosting;
 using System.Collections.Generic;
 using System;
 using System.Linq;
-using System.Data.Entity;
+using Microsoft.EntityFrameworkCore;
 using Gizmo.Web.Api.Models;
 using System.Linq.Expressions;
 

@@ -4,8 +4,6 @@ using Gizmo.DAL.Contexts;
 using Gizmo.DAL.Entities;
 using Gizmo.Server.Services;
 using Gizmo.Server.Services.Repositories;
-using Gizmo.Shared.Services.Shared.SharedInterfaces;
-using GizmoService;
 using Microsoft.AspNetCore.SignalR;
 using Microsoft.Extensions.Hosting;
 using SharedLib;
@@ -18,12 +16,9 @@ using System.Threading.Tasks;
 using static Gizmo.Server.Services.Repositories.RepositoryObject;
 using static Gizmo.Server.Services.Repositories.RepositoryProduct;
 using static Gizmo.Server.Services.Repositories.RepositoryUser;
-using Gizmo.Server.Shared.Security;
 using System.Runtime.CompilerServices;
 using System.Data;
-using Gizmo.Shared.Device.DeviceData;
-using Gizmo.DAL.Contexts.LogDevice;
-using System.Data.Entity;
+using Microsoft.EntityFrameworkCore;
 
 #pragma warning disable IDE0130, AvoidNotUsedParams
 namespace ServerService

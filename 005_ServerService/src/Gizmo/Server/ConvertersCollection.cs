@@ -1,5 +1,4 @@
 using Gizmo.Web.Api.Model;
-using ServerService.Context.RepMappers;
 using ServerService.Context.Repositories;
 using System;
 

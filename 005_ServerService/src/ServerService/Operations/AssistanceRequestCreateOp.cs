@@ -1,4 +1,3 @@
-using Gizmo.Server.Domain.Repository;
 using Serilog;
 using SharedLib.Commands;
 using Gizmo.Web.Api.Models;

@@ -2,7 +2,6 @@ using Serilog;
 using SharedLib.Commands;
 using Gizmo.Client;
 using Gizmo.DAL.Entities;
-using Gizmo.Server.Domain.Repository;
 using SharedLib.Dispatcher;
 
 namespace ServerService.Operations;

@@ -1,5 +1,3 @@
-using Gizmo.Client.SignalR.DataInterfaces;
-using Gizmo.DAL.Base.Extensions;
 using Gizmo.DAL.Entities;
 using Gizmo.Server.Services.Repositories;
 using Gizmo.Web.Api.Models;

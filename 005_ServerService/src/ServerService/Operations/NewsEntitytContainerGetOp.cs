@@ -1,4 +1,3 @@
-using Gizmo.DAL.DTO;
 using Gizmo.DAL.Entities;
 using Gizmo.Web.Api;
 using Gizmo.Web.Api.Models;

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Client;
 using Gizmo.DAL.Entities;
 using SharedLib;
 using SharedLib.Commands;

@@ -1,4 +1,3 @@
-using IntegrationLib;
 using SharedLib.Commands;
 using SharedLib.Dispatcher;
 

@@ -1,6 +1,4 @@
 using Gizmo.DAL;
-using Gizmo.DAL.Base;
-using Gizmo.DAL.Base.Extensions;
 using Gizmo.DAL.Entities;
 using Microsoft.EntityFrameworkCore;
 using SharedLib;

@@ -4,7 +4,6 @@ using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json;
 using Gizmo.DAL;
 using Microsoft.EntityFrameworkCore;
-using Gizmo.DAL.Base;
 using Gizmo.DAL.Entities;
 using Serilog;
 using SharedLib;

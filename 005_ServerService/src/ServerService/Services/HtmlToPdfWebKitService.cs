@@ -1,7 +1,4 @@
 using ReportEngine.Converters;
-using Syncfusion.Drawing;
-using Syncfusion.HtmlConverter;
-using Syncfusion.Pdf;
 using System.Runtime.InteropServices;
 
 namespace ServerService.Services

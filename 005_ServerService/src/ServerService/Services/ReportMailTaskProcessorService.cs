@@ -1,17 +1,13 @@
 using CoreLib;
-using DataInterfaces;
 using Gizmo.DAL.Entities;
 using Gizmo.Server.Services;
 using Serilog;
 using ServerService.Reporting;
 using ServerService.Reporting.Reports.Applications;
-using ServerService.Reporting.Reports.Assets;
 using ServerService.Reporting.Reports.Financial;
 using ServerService.Reporting.Reports.Hosts;
 using ServerService.Reporting.Reports.Overview;
-using ServerService.Reporting.Reports.Products;
 using ServerService.Reporting.Reports.Shifts;
-using ServerService.Reporting.Reports.Transactions;
 using ServerService.Reporting.Reports.Users;
 using SharedLib;
 using SharedLib.Configuration;

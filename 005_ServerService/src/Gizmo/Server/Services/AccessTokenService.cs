@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
-using System.Data.Entity;
+using Microsoft.EntityFrameworkCore;
 using System.IdentityModel.Tokens.Jwt;
 using System.Linq;
 using System.Net;
@@ -125,7 +125,6 @@ namespace Gizmo.Server.Services
 
             using (var dbContext = _dbContextProvider.GetDbNonProxyContext())
             {
-                dbContext.Configuration.ValidateOnSaveEnabled = false;
                 using (var tran = dbContext.Database.BeginTransaction(IsolationLevel.RepeatableRead))
                 {
 
@@ -169,7 +168,6 @@ namespace Gizmo.Server.Services
 
                     refreshTokenEntry = null;
                 }
-                dbContext.Configuration.ValidateOnSaveEnabled = true;
 
                 var userEntry = await (from e in dbContext.UsersOperator
                                        where e.Id == tokenUserId
@@ -292,7 +290,6 @@ namespace Gizmo.Server.Services
 
             using (var dbContext = _dbContextProvider.GetDbNonProxyContext())
             {
-                dbContext.Configuration.ValidateOnSaveEnabled = false;
                 using (var tran = dbContext.Database.BeginTransaction(IsolationLevel.RepeatableRead))
                 {
 
@@ -335,7 +332,6 @@ namespace Gizmo.Server.Services
 
                     refreshTokenEntry = null;
                 }
-                dbContext.Configuration.ValidateOnSaveEnabled = true;
 
                 var userEntry = await (from e in dbContext.UsersMember
                                        where e.Id == tokenUserId

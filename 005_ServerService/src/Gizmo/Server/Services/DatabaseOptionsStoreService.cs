@@ -2,7 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.ComponentModel;
-using System.Data.Entity;
+using Microsoft.EntityFrameworkCore;
 using System.Diagnostics.CodeAnalysis;
 using System.Globalization;
 using System.Linq;
@@ -256,7 +256,7 @@ namespace Gizmo.Server.Services
 
                         // An Id of 0 marks an entity that was never stored, so it is inserted; any
                         // loaded row is updated in place.
-                        cx.Entry(settingEntity).State = settingEntity.Id == 0 ? System.Data.Entity.EntityState.Added : System.Data.Entity.EntityState.Modified;
+                        cx.Entry(settingEntity).State = settingEntity.Id == 0 ? Microsoft.EntityFrameworkCore.EntityState.Added : Microsoft.EntityFrameworkCore.EntityState.Modified;
 
                         settingEntity.Name = optionKey;
                         settingEntity.GroupName = groupAttribute.GroupName;

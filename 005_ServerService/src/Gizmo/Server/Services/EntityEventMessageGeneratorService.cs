@@ -1,5 +1,4 @@
 using System;
-using System.Data.Entity.Core.Objects;
 using System.Linq;
 using System.Reactive.Linq;
 using System.Reactive.Concurrency;
@@ -62,7 +61,7 @@ public sealed class EntityEventMessageGeneratorService : IHostedService
                     ent => new
                     {
                         EntityId = ent.Id,
-                        EntityType = ObjectContext.GetObjectType(ev.EntityType),
+                        EntityType = DefaultDbContext.GetObjectType(ev.EntityType),
                         Type = ev.Type
                     })))
 				.Subscribe

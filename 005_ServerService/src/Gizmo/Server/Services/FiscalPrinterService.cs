@@ -1,5 +1,4 @@
 using Gizmo.DAL.Contexts;
-using Gizmo.DAL.Utility;
 using Gizmo.PointOfService;
 using Gizmo.PointOfService.Enums;
 using Gizmo.PointOfService.Models;

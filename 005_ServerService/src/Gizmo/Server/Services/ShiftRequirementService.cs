@@ -3,11 +3,10 @@ using Gizmo.DAL.Contexts;
 using Microsoft.Extensions.Options;
 using Serilog;
 using System.Security.Claims;
-using System.Data.Entity;
+using Microsoft.EntityFrameworkCore;
 using Gizmo.DAL.Entities;
 using Gizmo.Web.Api.Models;
 using Gizmo.Server.Exceptions;
-using Gizmo.DAL.Abstractions;
 
 namespace Gizmo.Server.Services
 {

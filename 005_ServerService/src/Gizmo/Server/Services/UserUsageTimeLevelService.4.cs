@@ -5,7 +5,7 @@ using Gizmo.Web.Api.Models;
 using Microsoft.Extensions.Logging;
 using System;
 using System.Collections.Generic;
-using System.Data.Entity;
+using Microsoft.EntityFrameworkCore;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -337,7 +337,7 @@ namespace Gizmo.Server.Services
                 }
                 var billrates = dbContext.BillRates
                         .Include(x => x.BillRateSteps)
-                        .Include(x => x.Days.Select(day => day.Times))
+                        .Include(x => x.Days).ThenInclude(day => day.Times)
                         .Where(x => x.BillProfileId == billProfileId)
                         .ToList();
 

@@ -1,12 +1,11 @@
 using Gizmo.DAL.Contexts;
 using Gizmo.DAL.Entities;
 using Gizmo.Server.Models;
-using Gizmo.Server.Shared.Utilities;
 using Gizmo.Web.Api.Models;
 using Microsoft.Extensions.DependencyInjection;
 using Serilog;
 using SharedLib;
-using System.Data.Entity;
+using Microsoft.EntityFrameworkCore;
 
 
 namespace Gizmo.Server.Services

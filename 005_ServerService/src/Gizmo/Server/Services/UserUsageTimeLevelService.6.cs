@@ -2,7 +2,7 @@ using Microsoft.Extensions.DependencyInjection;
 using SharedLib;
 using System;
 using System.Collections.Generic;
-using System.Data.Entity;
+using Microsoft.EntityFrameworkCore;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;

@@ -1,5 +1,4 @@
 using Gizmo.Server.Models;
-using Gizmo.Server.Services.Pricing;
 
 namespace Gizmo.Server.Services
 {

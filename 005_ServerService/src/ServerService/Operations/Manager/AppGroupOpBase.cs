@@ -1,7 +1,6 @@
 using Gizmo.DAL.Entities;
 using SharedLib.Commands;
 using SharedLib.Dispatcher;
-using SharedLib.WebSocketRpc;
 
 namespace ServerService.Operations.Manager;
 

@@ -1,11 +1,8 @@
-using Gizmo.Server.Shared;
 using Microsoft.Extensions.Localization;
 using Serilog;
 using SharedLib.Commands;
 using SharedLib.Dispatcher;
 using System.Linq.Expressions;
-using Gizmo.Server.Shared.Operations;
-using Gizmo.Server.Shared.Utils;
 
 namespace ServerService.Operations.Manager;
 

@@ -1,8 +1,5 @@
 using Gizmo.DAL;
 using Gizmo.DAL.Entities;
-using Gizmo.Server.Shared;
-using Gizmo.Server.Shared.Operations;
-using Gizmo.Server.Shared.Utils;
 using Microsoft.Extensions.Localization;
 using Serilog;
 using SharedLib.Commands;

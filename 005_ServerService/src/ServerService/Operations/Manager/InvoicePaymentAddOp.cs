@@ -1,12 +1,8 @@
 using Gizmo.DAL.Entities;
-using Gizmo.Services.Common.Entity;
 using Microsoft.Extensions.Localization;
 using Serilog;
 using SharedLib.Commands;
 using SharedLib.Dispatcher;
-using Gizmo.Server.Shared;
-using Gizmo.Server.Shared.Operations;
-using Gizmo.Server.Shared.Utils;
 
 namespace ServerService.Operations.Manager;
 

@@ -1,11 +1,7 @@
-using Gizmo.Server.Shared;
 using Microsoft.Extensions.Localization;
 using Serilog;
 using SharedLib.Commands;
 using SharedLib.Dispatcher;
-using Gizmo.Server.Shared.Operations;
-using Gizmo.Server.Shared.Utils;
-using ServerService.Reporting;
 
 namespace ServerService.Operations.Manager;
 

@@ -1,11 +1,7 @@
-using Gizmo.Services.Common.Entity;
 using Microsoft.Extensions.Localization;
 using Serilog;
 using SharedLib.Commands;
 using SharedLib.Dispatcher;
-using Gizmo.Server.Shared;
-using Gizmo.Server.Shared.Operations;
-using Gizmo.Server.Shared.Utils;
 
 namespace ServerService.Operations.Manager;
 

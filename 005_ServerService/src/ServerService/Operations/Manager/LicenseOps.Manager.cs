@@ -1,6 +1,5 @@
 using Gizmo.DAL.Entities;
 using SharedLib.Commands;
-using SharedLib.Gizmo.Service;
 using System;
 
 

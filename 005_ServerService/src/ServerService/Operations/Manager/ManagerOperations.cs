@@ -8,14 +8,10 @@ using System.Collections.Generic;
 using System.Reflection;
 using static TransformLib.Transformation;
 using static SharedLib.SyncServices;
-using HDMILib;
 using CoreLib;
-using Gizmo.CoreCommunication.Messages;
-using Gizmo.DAL.Entities.SysCured;
 using Gizmo.Shared;
 using System.Security.Claims;
 using System.Security.Permissions;
-using SharedLib.Barcode;
 using System.Collections;
 
 namespace ServerService.Operations.Manager

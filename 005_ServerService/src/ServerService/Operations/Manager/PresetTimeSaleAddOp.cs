@@ -1,13 +1,9 @@
 using Gizmo.DAL.Entities;
-using Gizmo.Services.Common.Entity;
 using Microsoft.Extensions.Localization;
 using Serilog;
 using SharedLib.Commands;
 using SharedLib.Dispatcher;
 using System.Linq.Expressions;
-using Gizmo.Server.Shared;
-using Gizmo.Server.Shared.Operations;
-using Gizmo.Server.Shared.Utils;
 
 namespace ServerService.Operations.Manager;
 

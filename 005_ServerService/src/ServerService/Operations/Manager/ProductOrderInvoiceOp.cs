@@ -1,9 +1,5 @@
 using Microsoft.Extensions.Localization;
 using Gizmo.DAL.Entities;
-using Gizmo.Server.Shared;
-using Gizmo.Server.Shared.Operations;
-using Gizmo.Server.Shared.Utils;
-using Gizmo.Services.Common.Entity;
 using Serilog;
 using SharedLib.Commands;
 

@@ -1,11 +1,8 @@
 using Gizmo.DAL.Entities;
-using Gizmo.Server.Shared;
-using Gizmo.Services.Common.Entity;
 using Microsoft.Extensions.Localization;
 using Serilog;
 using SharedLib.Commands;
 using SharedLib.Dispatcher;
-using Gizmo.Server.Shared.Operations;
 
 namespace ServerService.Operations.Manager;
 

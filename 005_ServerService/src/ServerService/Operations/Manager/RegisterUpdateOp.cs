@@ -1,4 +1,3 @@
-using DataInterfaces;
 using Gizmo.DAL.Entities;
 using Gizmo.Web.Api.Models;
 using SharedLib;

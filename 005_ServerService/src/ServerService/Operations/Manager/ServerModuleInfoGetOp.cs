@@ -1,9 +1,7 @@
-using Gizmo.Server.Shared;
 using Microsoft.Extensions.Localization;
 using Serilog;
 using SharedLib.Commands;
 using SharedLib.Dispatcher;
-using Gizmo.Server.Shared.Operations;
 
 namespace ServerService.Operations.Manager;
 /// <summary>

@@ -1,8 +1,4 @@
 using Microsoft.Extensions.Localization;
-using Gizmo.Server.Shared;
-using Gizmo.Server.Shared.Operations;
-using Gizmo.Server.Shared.Utils;
-using Gizmo.Services.Common.Entity;
 using Serilog;
 using SharedLib.Commands;
 

@@ -1,7 +1,3 @@
-using Gizmo.Server.Shared;
-using Gizmo.Server.Shared.Operations;
-using Gizmo.Server.Shared.Utils;
-using Gizmo.Services.Common.Entity;
 using Microsoft.Extensions.Localization;
 using Serilog;
 using SharedLib.Commands;

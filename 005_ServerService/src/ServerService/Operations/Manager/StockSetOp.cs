@@ -1,7 +1,3 @@
-using Gizmo.Services.Common.Entity;
-using Gizmo.Server.Shared;
-using Gizmo.Server.Shared.Operations;
-using Gizmo.Server.Shared.Utils;
 using Microsoft.Extensions.Localization;
 using Serilog;
 using SharedLib.Commands;

@@ -1,8 +1,4 @@
 using Gizmo.DAL.Entities;
-using Gizmo.Services.Common.Entity;
-using Gizmo.Server.Shared;
-using Gizmo.Server.Shared.Operations;
-using Gizmo.Server.Shared.Utils;
 using Microsoft.Extensions.Localization;
 using Serilog;
 using SharedLib.Commands;

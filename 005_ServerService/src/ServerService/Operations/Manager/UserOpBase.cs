@@ -4,7 +4,6 @@ using Gizmo.DAL.Entities;
 using SharedLib;
 using SharedLib.Commands;
 using SharedLib.Dispatcher;
-using SharedLib.WebSocketRpc;
 
 namespace ServerService.Operations.Manager;
 

@@ -1,9 +1,7 @@
-using Gizmo.Server.Shared;
 using SharedLib.Commands;
 using Microsoft.Extensions.Localization;
 using Serilog;
 using SharedLib.Dispatcher;
-using Gizmo.Server.Shared.Operations;
 
 namespace ServerService.Operations.Manager;
 

@@ -5,7 +5,7 @@ using Gizmo.Web.Api.Messaging;
 using Gizmo.Web.Api.Models;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
-using System.Data.Entity;
+using Microsoft.EntityFrameworkCore;
 
 namespace Gizmo.Server.Services.Repositories
 {
@@ -243,8 +243,7 @@ namespace Gizmo.Server.Services.Repositories
             // Automatic change detection and save validation are turned off so that attaching a
             // stub with unset required members does not mark them changed or fail validation; only
             // Status is flagged as modified below.
-            cx.Configuration.AutoDetectChangesEnabled = false;
-            cx.Configuration.ValidateOnSaveEnabled = false;
+            cx.ChangeTracker.AutoDetectChangesEnabled = false;
 
             cx.AssistanceRequests.Attach(entity);
 

@@ -1,12 +1,11 @@
 using Gizmo.DAL.Contexts;
 using Gizmo.DAL.Entities;
-using Gizmo.Server.Services.Repositories.Abstractions;
 using Gizmo.Web.Api.Models;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using ServerService;
 using System;
-using System.Data.Entity;
+using Microsoft.EntityFrameworkCore;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -88,8 +87,7 @@ public sealed class AssistanceRequestTypeService : IAssistanceRequestTypeService
         await cx.DemandFindAsync<AssistanceRequestType, AssistanceRequestTypeModel>(updateModel.Id, cancellationToken);
         // With change detection and validation off, only properties explicitly flagged IsModified
         // are written.
-        cx.Configuration.AutoDetectChangesEnabled = false;
-        cx.Configuration.ValidateOnSaveEnabled = false;
+        cx.ChangeTracker.AutoDetectChangesEnabled = false;
 
         // Stub carrying just the key; attaching it marks it Unchanged, so no columns would be
         // saved without the IsModified lines below.
@@ -112,8 +110,7 @@ public sealed class AssistanceRequestTypeService : IAssistanceRequestTypeService
     {
         using var cx = _dbContextProvider.GetDbNonProxyContext();
         await cx.DemandFindAsync<AssistanceRequestType, AssistanceRequestTypeModel>(id, cancellationToken);
-        cx.Configuration.AutoDetectChangesEnabled = false;
-        cx.Configuration.ValidateOnSaveEnabled = false;
+        cx.ChangeTracker.AutoDetectChangesEnabled = false;
 
         // Soft delete: the row stays in the table and is only flagged, which is what lets
         // UnDeleteAsync restore it.
@@ -134,8 +131,7 @@ public sealed class AssistanceRequestTypeService : IAssistanceRequestTypeService
     {
         using var cx = _dbContextProvider.GetDbNonProxyContext();
         await cx.DemandFindAsync<AssistanceRequestType, AssistanceRequestTypeModel>(id, cancellationToken);
-        cx.Configuration.AutoDetectChangesEnabled = false;
-        cx.Configuration.ValidateOnSaveEnabled = false;
+        cx.ChangeTracker.AutoDetectChangesEnabled = false;
 
         // Mirror of DeleteAsync with the flag cleared; again only the IsDeleted column is written.
         var entity = new AssistanceRequestType { Id = id, IsDeleted = false };

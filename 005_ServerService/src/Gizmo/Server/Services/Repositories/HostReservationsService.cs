@@ -1,4 +1,4 @@
-using System.Data.Entity;
+using Microsoft.EntityFrameworkCore;
 using Gizmo.DAL;
 using Gizmo.DAL.Contexts;
 using Gizmo.DAL.Entities;
@@ -49,7 +49,7 @@ namespace Gizmo.Server.Services.Repositories
                 .OrderBy(reservation => reservation.Date)
                 .Where(reservation => reservation.Status == ReservationStatus.Booked &&
                                       reservation.Hosts.Any(host => host.HostId == hostId) &&
-                                      System.Data.Entity.DbFunctions.AddMinutes(reservation.Date, reservation.Duration) >
+                                      reservation.Date.Value.AddMinutes(reservation.Duration.Value) >
                                       currentTime)
                 .Select(reservation => new NextHostReservationModel
                 {

@@ -1,4 +1,4 @@
-using System.Data.Entity;
+using Microsoft.EntityFrameworkCore;
 using Gizmo.DAL;
 using Gizmo.DAL.Contexts;
 using Gizmo.DAL.Entities;
@@ -77,18 +77,18 @@ namespace Gizmo.Server.Services.Repositories
                         // Wildcards are added around the text for the Like pattern; any % or _
                         // already in the message text also acts as a wildcard.
                         var likeQuery = $"%{filter.Message}%";
-                        query = query.Where(e => System.Data.Entity.Core.Objects.EntityFunctions.Like(e.Message, likeQuery));
+                        query = query.Where(e => EF.Functions.Like(e.Message, likeQuery));
                         break;
                     case CompareStringOptions.Equals:
                         query = query.Where(e => e.Message!.Equals(filter.Message, StringComparison.InvariantCultureIgnoreCase));
                         break;
                     case CompareStringOptions.StartsWith:
                         var startsWithQuery = $"{filter.Message}%";
-                        query = query.Where(e => System.Data.Entity.Core.Objects.EntityFunctions.Like(e.Message, startsWithQuery));
+                        query = query.Where(e => EF.Functions.Like(e.Message, startsWithQuery));
                         break;
                     case CompareStringOptions.EndsWith:
                         var endsWithQuery = $"%{filter.Message}";
-                        query = query.Where(e => System.Data.Entity.Core.Objects.EntityFunctions.Like(e.Message, endsWithQuery));
+                        query = query.Where(e => EF.Functions.Like(e.Message, endsWithQuery));
                         break;
                     case CompareStringOptions.IsNullOrEmpty:
                         query = query.Where(e => string.IsNullOrEmpty(e.Message));
@@ -183,7 +183,7 @@ ALTER TABLE [LogException] ADD CONSTRAINT  ""FK_dbo.LogException_dbo.Log_LogId""
             // All four statements run inside one transaction, so a failure before the commit
             // leaves both tables and the constraint as they were.
             using var dbTransaction = dbContext.BeginTransaction();
-            await dbContext.Database.ExecuteSqlCommandAsync(query, cancellationToken);
+            await dbContext.Database.ExecuteSqlRawAsync(query, cancellationToken);
             dbTransaction.Commit();
             return UpdateResult.Default;
         }

@@ -1,5 +1,5 @@
 using System;
-using System.Data.Entity;
+using Microsoft.EntityFrameworkCore;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -8,7 +8,6 @@ using Gizmo.DAL.Contexts;
 using Gizmo.DAL.Entities;
 using Gizmo.PaymentProviders;
 using Gizmo.Server.Exceptions;
-using Gizmo.Server.Options;
 using Gizmo.Web.Api.Messaging;
 using Gizmo.Web.Api.Models;
 using Microsoft.Extensions.Logging;

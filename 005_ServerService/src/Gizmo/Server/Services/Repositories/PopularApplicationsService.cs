@@ -1,9 +1,6 @@
-using Gizmo.Shared.Info;
-using Gizmo.Shared.Types;
 using Gizmo.Web.Api.Models;
 using Gizmo.DAL.Contexts;
 using Microsoft.Extensions.Configuration;
-using Gizmo.DAL.Controllers;
 using Gizmo.DAL.Entities;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
@@ -11,7 +8,7 @@ using Microsoft.AspNetCore.SignalR;
 using Microsoft.Extensions.DependencyInjection;
 using System.Collections.Concurrent;
 using System.Text.Json;
-using System.Data.Entity;
+using Microsoft.EntityFrameworkCore;
 using Gizmo.Server.Services.Repositories;
 
 namespace Gizmo.Server.Services.Repositories

@@ -6,7 +6,7 @@ namespace Gizmo.Server.Services.Repositories
     using System.Threading.Tasks;
     using Microsoft.Extensions.Logging;
     using System.Collections.Generic;
-    using System.Data.Entity;
+    using Microsoft.EntityFrameworkCore;
     using System.Linq;
     using Gizmo.Web.Api.Models;
     using Gizmo.Web.Api.Models.Abstractions;

@@ -11,7 +11,7 @@ using Microsoft.Extensions.Options;
 using SharedLib;
 using SharedLib.Configuration;
 using System;
-using System.Data.Entity;
+using Microsoft.EntityFrameworkCore;
 using System.Linq;
 using System.Linq.Expressions;
 using System.Threading;
@@ -296,7 +296,6 @@ public sealed class RecoveryService : IRecoveryService
         {
             using (var cx = (DefaultDbContext)_dbContextProvider.GetDbNonProxyContext())
             {
-                cx.Configuration.ValidateOnSaveEnabled = false;
 
                 using (var transaction = cx.BeginTransaction())
                 {

@@ -1,4 +1,3 @@
-using Gizmo.Data;
 using Gizmo.DAL;
 using Gizmo.DAL.Contexts;
 using Gizmo.DAL.Entities;
@@ -7,7 +6,7 @@ using Gizmo.Web.Api.Models.Abstractions;
 using ServerService;
 using System;
 using System.Data;
-using System.Data.Entity;
+using Microsoft.EntityFrameworkCore;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -157,7 +156,6 @@ namespace Gizmo.Server.Services.Repositories
                 await cx.DemandFindAsync<Register, RegisterModel>(id, cancellationToken);
                 // Validation is off because the stub entity carries only Id and IsDeleted, so its
                 // other required members are unset and would fail entity validation on save.
-                cx.Configuration.ValidateOnSaveEnabled = false;
                 var entity = new Register
                 {
                     Id = id,
@@ -192,7 +190,6 @@ namespace Gizmo.Server.Services.Repositories
                 await cx.DemandFindAsync<Register, RegisterModel>(id, cancellationToken);
                 // See DeleteAsync: the stub holds only Id and IsDeleted, so validation would
                 // reject it.
-                cx.Configuration.ValidateOnSaveEnabled = false;
                 var entity = new Register
                 {
                     Id = id,

@@ -1,7 +1,6 @@
-using System.Data.Entity;
+using Microsoft.EntityFrameworkCore;
 using Gizmo.DAL.Contexts;
 using Gizmo.DAL.Entities;
-using Gizmo.Web.Api.Filters;
 using Gizmo.Web.Api.Models;
 using Microsoft.Extensions.DependencyInjection;
 

@@ -1,7 +1,6 @@
 using Gizmo.DAL.Contexts;
 using Gizmo.DAL.Entities;
 using Gizmo.Server.Exceptions;
-using Gizmo.Server.ServerService;
 using Gizmo.Web.Api.Messaging;
 using Gizmo.Web.Api.Models;
 using Microsoft.Extensions.DependencyInjection;
@@ -10,7 +9,7 @@ using SharedLib;
 using SharedLib.Configuration;
 using System;
 using System.Data;
-using System.Data.Entity;
+using Microsoft.EntityFrameworkCore;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;

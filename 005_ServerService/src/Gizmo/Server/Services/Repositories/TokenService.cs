@@ -1,6 +1,6 @@
 using Gizmo.DAL.Contexts;
 using SharedLib;
-using System.Data.Entity;
+using Microsoft.EntityFrameworkCore;
 
 namespace Gizmo.Server.Services.Repositories;
 

@@ -1,5 +1,5 @@
-using System.Data.Entity;
-using System.Data.SqlClient;
+using Microsoft.EntityFrameworkCore;
+using MySqlConnector;
 using Gizmo.DAL;
 using Gizmo.DAL.Contexts;
 using Gizmo.DAL.Entities;
@@ -158,7 +158,7 @@ public sealed class UserAgreementsService : IUserAgreementsService
             await cx.DemandFindAsync<UserAgreement, UserAgreementModel>(item.Id, ct);
             // The whole entity built from the update model is marked Modified, so every mapped
             // column is written, including Options rebuilt from the two flags alone.
-            cx.Entry(entity).State = System.Data.Entity.EntityState.Modified;
+            cx.Entry(entity).State = Microsoft.EntityFrameworkCore.EntityState.Modified;
             await cx.SaveChangesAsync(ct);
             return new UpdateResult();
         }
@@ -171,7 +171,7 @@ public sealed class UserAgreementsService : IUserAgreementsService
         // A stub holding only the key is attached as Deleted, so the delete runs without loading
         // the row into this context; the DemandFindAsync call above has already checked that the
         // row exists.
-        cx.Entry(new UserAgreement { Id = id }).State = System.Data.Entity.EntityState.Deleted;
+        cx.Entry(new UserAgreement { Id = id }).State = Microsoft.EntityFrameworkCore.EntityState.Deleted;
         await cx.SaveChangesAsync(ct);
         return new DeleteResult();
     }
@@ -181,14 +181,14 @@ public sealed class UserAgreementsService : IUserAgreementsService
         using var cx = _dbContextProvider.GetDbNonProxyContext();
         // Raw SQL removes every recorded acceptance for this agreement in one statement, with
         // nothing loaded and no change tracking; it returns normally even when no rows match.
-        await cx.Database.ExecuteSqlCommandAsync("DELETE FROM UserAgreementState WHERE UserAgreementId = @UserAgreementId", ct, new SqlParameter("UserAgreementId", userAgreementId));
+        await cx.Database.ExecuteSqlRawAsync("DELETE FROM UserAgreementState WHERE UserAgreementId = @UserAgreementId", new[] { new MySqlParameter("UserAgreementId", userAgreementId) }, ct);
         return new DeleteResult();
     }
     public async Task<DeleteResult> ResetUserAgreementUserStatesAsync(int userId, CancellationToken ct = default)
     {
         using var cx = _dbContextProvider.GetDbNonProxyContext();
         // Same bulk delete keyed by user, clearing that user's acceptances across all agreements.
-        await cx.Database.ExecuteSqlCommandAsync("DELETE FROM UserAgreementState WHERE UserId = @UserId", ct, new SqlParameter("UserId", userId));
+        await cx.Database.ExecuteSqlRawAsync("DELETE FROM UserAgreementState WHERE UserId = @UserId", new[] { new MySqlParameter("UserId", userId) }, ct);
         return new DeleteResult();
     }
 }

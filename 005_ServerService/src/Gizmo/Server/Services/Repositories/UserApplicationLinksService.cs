@@ -1,7 +1,7 @@
 using Gizmo.DAL;
 using Gizmo.DAL.Contexts;
 using Gizmo.Web.Api.Models;
-using System.Data.Entity;
+using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using ServerService;

@@ -1,4 +1,4 @@
-using System.Data.Entity;
+using Microsoft.EntityFrameworkCore;
 using Gizmo.DAL.Contexts;
 using Gizmo.DAL.Entities;
 using Gizmo.Web.Api.Models;

@@ -1,4 +1,4 @@
-using System.Data.Entity;
+using Microsoft.EntityFrameworkCore;
 using Gizmo.DAL;
 using Gizmo.DAL.Contexts;
 using Microsoft.Extensions.DependencyInjection;
@@ -37,7 +37,6 @@ public sealed class UserOperatorService : IUserOperatorService
 		_ = await dbContext.DemandFindAsync<E.UserOperator, M.OperatorModel>(id, cancellationToken);
 		// Only Password, Salt and Id are set on the credential, so entity validation on save could
 		// reject the other, unset properties.
-		dbContext.Configuration.ValidateOnSaveEnabled = false;
 		byte[] salt = dbContext.GetNewSalt();
 		byte[] password = dbContext.GetHashedPassword(model.Password, salt);
 		var credential = new E.UserCredential
@@ -56,8 +55,8 @@ public sealed class UserOperatorService : IUserOperatorService
 		// issues an UPDATE of the flagged columns for an existing row, Added inserts a new one.
 		// Setting Modified on a missing row would fail at save.
 		dbContext.Entry(credential).State = exists
-			? System.Data.Entity.EntityState.Modified
-			: System.Data.Entity.EntityState.Added;
+			? Microsoft.EntityFrameworkCore.EntityState.Modified
+			: Microsoft.EntityFrameworkCore.EntityState.Added;
 		await dbContext.SaveChangesAsync(cancellationToken);
 		return M.UpdateResult.Default;
 	}

@@ -1,9 +1,6 @@
 using Gizmo.DAL;
-using Gizmo.DAL.Cashiers;
-using Gizmo.DAL.Coupons;
 using Gizmo.DAL.Entities;
-using Gizmo.DAL.Users;
-using System.Data.Entity;
+using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Localization;
 using Serilog;
@@ -12,22 +9,11 @@ using System;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Linq;
-using Gizmo.DAL.Products;
 using Microsoft.AspNetCore.SignalR;
-using Gizmo.Server.Shared;
-using DAL.Products;
-using Gizmo.Server.SignalRHubs;
-using Gizmo.DAL.Relay;
-using Gizmo.DAL.Prepaids;
-using Gizmo.Server.Books;
 using System.Collections.Generic;
 using Gizmo.Web.Api.Models;
-using Gizmo.Web.Api.Result;
 using Serilog.Context;
 using System.Collections.Concurrent;
-using DAL;
-using Gizmo.DAL.TariffPricePlans;
-using Gizmo.Relay.Shared.Messages;
 
 namespace Gizmo.Server.Services.Repositories
 {

@@ -1,4 +1,3 @@
-using Gizmo.Server.Services.Models;
 using Gizmo.Web.Api.Models;
 using Microsoft.EntityFrameworkCore;
 
@@ -10,10 +9,6 @@ using System;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using Common;
-using Extensions;
-using Gizmo.Common;
-using Interfaces;
 
 #endregion
 

@@ -1,6 +1,5 @@
-using System.Data.Entity;
+using Microsoft.EntityFrameworkCore;
 
-using DataInterfaces;
 
 using Gizmo.DAL.Contexts;
 using Gizmo.DAL.Entities;

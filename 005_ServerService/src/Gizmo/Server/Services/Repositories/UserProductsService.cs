@@ -1,14 +1,12 @@
 using Microsoft.Extensions.Logging;
 using System.Reflection.Metadata;
 using Microsoft.Extensions.DependencyInjection;
-using Gizmo.Server.Services.Contracts;
 using Gizmo.Web.Api.Models;
 using System.Linq.Expressions;
-using Gizmo.Server.Services.ServerService;
 using Gizmo.DAL;
 using Gizmo.DAL.Contexts;
 using Gizmo.DAL.Entities;
-using System.Data.Entity;
+using Microsoft.EntityFrameworkCore;
 using SharedLib;
 
 namespace Gizmo.Server.Services.Repositories

@@ -5,12 +5,11 @@ using System.Linq;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Options;
 using Microsoft.Extensions.Logging;
-using System.Data.Entity;
+using Microsoft.EntityFrameworkCore;
 using System.Threading;
 using System.Threading.Tasks;
 using Gizmo.DAL.Entities;
 using Gizmo.DAL.Contexts;
-using Gizmo.Exceptions;
 using Gizmo.Web.Api.Models;
 using SharedLib;
 using SharedLib.Configuration;
@@ -242,7 +241,6 @@ namespace Gizmo.Server.Services.Repositories
                 {
                     // Stub entities attached later carry only a key and one property, so entity
                     // validation on save would reject them.
-                    cx.Configuration.ValidateOnSaveEnabled = false;
 
                     TokenInfo tokenInfo;
                     EmailVerificationInfo emailVerificationInfo;
@@ -553,7 +551,6 @@ namespace Gizmo.Server.Services.Repositories
 
                 using (var cx = _dbContextProvider.GetDbNonProxyContext())
                 {
-                    cx.Configuration.ValidateOnSaveEnabled = false;
 
                     TokenInfo tokenInfo;
                     MobilePhoneVerificationInfo mobileVerificationInfo;

@@ -1,9 +1,7 @@
 using Gizmo.DAL.Entities;
-using Gizmo.Server.Repository;
 using Gizmo.Server.Services;
 using Gizmo.Server.Services.Repositories;
 using Gizmo.Web.Api.Models;
-using Gizmo.Web.Api.Models.ApiProvider.V3;
 using Microsoft.AspNetCore.Localization;
 using Microsoft.AspNetCore.Mvc;
 using Newtonsoft.Json;
@@ -11,7 +9,6 @@ using Newtonsoft.Json.Serialization;
 using ServerService;
 using ServerService.Reporting;
 using ServerService.Web.Api.Controllers.Models;
-using ServerService.Web.MemberRegistration.Models;
 using SharedLib.Configuration;
 using System;
 using System.Collections.Generic;

@@ -1,5 +1,4 @@
 using Microsoft.AspNetCore.Mvc;
-using ServerService.Web.MemberRegistration.Models;
 using System;
 
 namespace Gizmo.Server.Web.Controllers

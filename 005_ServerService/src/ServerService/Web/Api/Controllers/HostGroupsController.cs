@@ -1,12 +1,10 @@
 using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;
-using System.Data.Entity;
+using Microsoft.EntityFrameworkCore;
 using System.Linq;
 using System.Threading.Tasks;
-using Gizmo.Server.Shared;
 using Gizmo.Server.Web.Api.Controllers;
 using Gizmo.Shared;
-using HDMIDevice.Shared;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using ServerService.Web.Api.Controllers.Models;

@@ -1,8 +1,5 @@
-using Gizmo.Server.BLL.Helpers;
-using Gizmo.Server.BLL.Interfaces;
 using Gizmo.Server.Web.Api.Controllers;
 using Microsoft.AspNetCore.Mvc;
-using ServerService.Web.Api.Controllers.Models;
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;

@@ -6,7 +6,7 @@ namespace ServerService.Web.Api.Controllers
     using SharedLib;
     using System;
     using System.Collections.Generic;
-    using System.Data.Entity;
+    using Microsoft.EntityFrameworkCore;
     using System.Linq;
     using System.Linq.Expressions;
     using System.Threading.Tasks;

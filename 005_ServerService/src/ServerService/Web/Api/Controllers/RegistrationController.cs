@@ -5,18 +5,14 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.DependencyInjection;
 
 using Gizmo;
-using Gizmo.Auth;
 using Gizmo.DAL.Entities;
 using Gizmo.DAL.Contexts;
 using Gizmo.Server.Services.Repositories;
 using Gizmo.Web.Api.Models;
 using Gizmo.Server.Web;
-using Gizmo.Server.Web.Api.Models.Validations;
 using Gizmo.Server.Web.Api.Controllers;
 using ServerService.Web.Api.Controllers.Models;
 using Microsoft.AspNetCore.SignalR;
-using Gizmo.Server.Web.SignalRHubs;
-using Gizmo.Server.Web.HubsCache;
 using Microsoft.AspNetCore.Authorization;
 
 namespace ServerService.Web.Api.Controllers

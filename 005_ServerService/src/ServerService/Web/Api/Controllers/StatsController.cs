@@ -1,10 +1,9 @@
 using Gizmo.DAL.Entities;
-using Gizmo.DAL.Enums;
 using Gizmo.Server.Web.Api.Controllers;
 using Microsoft.AspNetCore.Mvc;
 using ServerService.Web.Api.Controllers.Models;
 using System.ComponentModel.DataAnnotations;
-using System.Data.Entity;
+using Microsoft.EntityFrameworkCore;
 using System.Net;
 
 namespace ServerService.Web.Api.Controllers

@@ -1,5 +1,4 @@
 using Gizmo.Server.Web.Api.Controllers;
-using Gizmo.Server.Web.Services;
 using Microsoft.AspNetCore.Mvc;
 using System.Collections.Generic;
 using System.Linq;

@@ -5,7 +5,6 @@ using Gizmo.Web.Api.Models;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.SignalR;
 using ServerService.Web.Api.Controllers.Models;
-using ServerService.Web.Hubs;
 using System.ComponentModel.DataAnnotations;
 
 namespace ServerService.Web.Api.Controllers

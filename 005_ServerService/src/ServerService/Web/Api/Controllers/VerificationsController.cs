@@ -1,5 +1,4 @@
 using Gizmo;
-using Gizmo.LocaleResources;
 using Gizmo.Server.Services.Repositories;
 using Gizmo.Server.Web.Api.Controllers;
 using Gizmo.Web.Api.Models;

@@ -1,11 +1,8 @@
-using Gizmo.Exceptions;
 using Gizmo.Server.Exceptions;
 using Gizmo.Web.Api.Models;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.Filters;
-using System.Data.Entity.Infrastructure;
-using System.Data.Entity.Validation;
-using System.Data.SqlClient;
+using MySqlConnector;
 using System.Diagnostics.CodeAnalysis;
 using System.Net;
 using System.Reflection;
@@ -112,7 +109,7 @@ namespace Gizmo.Server.Web.Api.Controllers.Filters
             }
             // The exception is a DbEntityValidationException.
             // Meaning the data received isn't valid, we can still produce a bad request here, but the result won't be as valuable.
-            else if (exception is DbEntityValidationException)
+            else if (exception is System.ComponentModel.DataAnnotations.ValidationException)
             {
                 // Entity validation failures are reported as 500 with a fixed message, so the
                 // per-property details are not exposed.
@@ -123,7 +120,7 @@ namespace Gizmo.Server.Web.Api.Controllers.Filters
             else if (exception is DbUpdateException dbUpdateException)
             {
                 // Get SQL Exception
-                var sqlException = dbUpdateException.GetBaseException() as SqlException;
+                var sqlException = dbUpdateException.GetBaseException() as MySqlException;
 
                 // Reference constraints, removing a leaf that has a child (non-null foreign key)
                 if (sqlException is not null && sqlException.Number == 547)

@@ -1,4 +1,3 @@
-using Gizmo.Server.Extensibility;
 using Gizmo.Web.Api.Models;
 using Microsoft.AspNetCore.Mvc;
 

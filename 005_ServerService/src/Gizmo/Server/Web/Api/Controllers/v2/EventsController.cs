@@ -1,8 +1,5 @@
-using Gizmo.Server.Handlers;
 using Gizmo.Server.Services;
 using Gizmo.Web.Api.Messaging;
-using Gizmo.Web.Api.Messaging.Models;
-using Gizmo.Web.Api.Models.Settings;
 using MessagePack;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;

@@ -1,4 +1,3 @@
-using Gizmo.Server.ServerService;
 using Gizmo.Web.Api.Models;
 using Microsoft.AspNetCore.Mvc;
 using System.Threading.Tasks;

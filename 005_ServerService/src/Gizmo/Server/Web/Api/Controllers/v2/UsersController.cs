@@ -1,6 +1,5 @@
 using Gizmo.DAL.Entities;
 using Gizmo.Server.Services.Repositories;
-using Gizmo.Shared.Error;
 using Gizmo.Web.Api.Models;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;

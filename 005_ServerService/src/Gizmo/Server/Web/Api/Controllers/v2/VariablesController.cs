@@ -1,4 +1,3 @@
-using Gizmo.Shared.Error;
 using Gizmo.Web.Api.Models;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
