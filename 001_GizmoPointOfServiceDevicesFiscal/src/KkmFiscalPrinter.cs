@@ -204,8 +204,8 @@ namespace Gizmo.PointOfService.Devices.FiscalPrinters
 
         public async Task<FiscalPrinterReceiptResult> PrintReceiptAsync(POSReceipt receipt, CancellationToken ct = default)
         {
-            // Contact info (an e-mail address or a phone number) is sent as the client address, and
-            // null or empty sends no client information.
+            // The buyer's e-mail, else phone number, of an electronic receipt is sent as the client
+            // address; without electronic receipt data no client information is sent.
             RegisterCheckRequest request = new(_deviceFilter)
             {
                 NotPrint = !receipt.Print,
@@ -213,7 +213,7 @@ namespace Gizmo.PointOfService.Devices.FiscalPrinters
                 DeviceFilter = { TaxVariants = [ToTaxVariantType(receipt.TaxSystemType)] },
                 CashierName = _cashier.Name!,
                 CashierVatIn = _cashier.INN!,
-                ClientAddress = string.IsNullOrEmpty(receipt.CustomerContactInfo) ? null : receipt.CustomerContactInfo
+                ClientAddress = receipt.ElectronicReceiptData?.CustomerEmail ?? receipt.ElectronicReceiptData?.CustomerPhone
             };
             request.CheckStrings = receipt.Items.Select(x => new CheckString
             {

@@ -1,5 +1,4 @@
 using System.IO;
-using CoreLib.Extensions;
 
 namespace BelvaZo.Core
 {

@@ -5,7 +5,6 @@ using SharedLib.Dispatcher;
 using SharedLib.Commands;
 using Win32API.Headers.Winbase;
 using Win32API.Headers.Winbase.Structures;
-using Win32API.Helpers;
 
 namespace BelvaZo.Core
 {

@@ -4,7 +4,6 @@ using System.Linq;
 using System;
 using System.Threading;
 using System.Threading.Tasks;
-using BelvaZo.IO;
 using SharedLib.Commands;
 using SharedLib.Dispatcher;
 

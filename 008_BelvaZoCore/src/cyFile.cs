@@ -6,8 +6,6 @@ using System.IO;
 using System.IO.Enumeration;
 using System.Linq.Expressions;
 using System.Threading;
-using BelvaZo.IO;
-using BelvaZo.IO.Native;
 using Microsoft.Win32.SafeHandles;
 using SharedLib;
 using SharedLib.Commands;

@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Threading;
 using SharedLib;
-using CoreLib.Extensions;
 using CoreLib.Threading;
 
 namespace BelvaZo.Core

@@ -68,7 +68,7 @@ namespace BelvaZo.VFS {
                 return mountMediaTimeout;
             }
             set {
-                if (mountMediaTimeout < 0)
+                if (value < 0)
                     throw new ArgumentOutOfRangeException(nameof(MountMediaTimeout));
                 mountMediaTimeout = value;
             }
@@ -751,7 +751,7 @@ namespace BelvaZo.VFS {
 
             if (mountingPointsCount > 0) {
                 foreach (int index in Enumerable.Range(0, mountingPointsCount)) {
-                    this.FileSystem.RemoveMountingPoint(index, null, 0, 0);
+                    this.FileSystem.RemoveMountingPoint(mountingPointsCount - 1 - index, null, 0, 0);
                 }
             }
 

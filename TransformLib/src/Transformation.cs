@@ -9,18 +9,21 @@ namespace TransformLib
     /// </summary>
     public static class Transformation
     {
+        private static readonly MessagePackSerializerOptions Options = MessagePackSerializer.Typeless.DefaultOptions
+            .WithResolver(CompositeResolver.Create(SerializableFieldsResolver.Instance, TypelessContractlessStandardResolver.Instance));
+
         /// <summary>
         /// Serializes any object graph together with its type names, so DeSerialize gives back the
-        /// same types.
+        /// same types. The program's [Serializable] types are written by their fields.
         /// </summary>
         public static byte[] Serialize(object value)
         {
-            return MessagePackSerializer.Typeless.Serialize(value);
+            return MessagePackSerializer.Typeless.Serialize(value, Options);
         }
 
         public static T DeSerialize<T>(byte[] buffer)
         {
-            return (T)MessagePackSerializer.Typeless.Deserialize(buffer);
+            return (T)MessagePackSerializer.Typeless.Deserialize(buffer, Options);
         }
 
         /// <summary>

@@ -51,8 +51,8 @@ namespace Atol.Drivers10.Fptr
         private void NextDocument(string text)
         {
             DocumentNumber++;
-            // The fiscal sign is a check value over the document number, shift and text.
-            FiscalSign = ((uint)HashCode.Combine(DocumentNumber, ShiftNumber, text) % 4_000_000_000u).ToString("D10");
+            // The fiscal sign is a check value over the document number, shift and drawer.
+            FiscalSign = ((uint)(DocumentNumber * 2654435761L ^ ShiftNumber * 40503L ^ (long)(CashInDrawer * 100))).ToString("D10");
             Printed.Add(text);
         }
     }

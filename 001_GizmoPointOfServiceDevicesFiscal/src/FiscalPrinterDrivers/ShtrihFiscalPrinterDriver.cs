@@ -354,25 +354,25 @@ namespace Gizmo.PointOfService.Devices.FiscalPrinters.FiscalPrinterDrivers
                 // unchanged from the previous receipt.
                 switch (openReceiptData.TaxSystemType)
                 {
-                    case FiscalPrinterTaxSystemTypes.Simple:
+                    case FiscalPrinterTaxSystemTypes.SimplifiedIncome:
 
                         _driver.TaxType = 1;
 
                         break;
 
-                    case FiscalPrinterTaxSystemTypes.SimpleWithMinus:
+                    case FiscalPrinterTaxSystemTypes.SimplifiedIncomeOutcome:
 
                         _driver.TaxType = 10;
 
                         break;
 
-                    case FiscalPrinterTaxSystemTypes.Osn:
+                    case FiscalPrinterTaxSystemTypes.OSN:
 
                         _driver.TaxType = 100;
 
                         break;
 
-                    case FiscalPrinterTaxSystemTypes.Eshn:
+                    case FiscalPrinterTaxSystemTypes.ESHN:
 
                         _driver.TaxType = 100000;
 

@@ -286,7 +286,7 @@ namespace ServerService
                         }
                     }
 
-                    foreach (BelvaZo.Core.IcyFileSystemInfo file in strDif.GetFiles())
+                    foreach (BelvaZo.Core.IcyFileInfo file in strDif.GetFiles())
                     {
                         string objDestPath = BelvaZo.Core.cyPath.CombineWindows(destinationPath, file.RelativePath);
                         BelvaZo.Core.cyRemoteFileInfo objremoteItem = new BelvaZo.Core.cyRemoteFileInfo(objDestPath, dispatcher, true);

@@ -22,6 +22,13 @@ namespace SharedLib.Applications
     [Serializable]
     public class MountOptions : PropertyChangedNotificator
     {
-        public CDImageBase Container { get; set; }
+        [NonSerialized]
+        private CDImageBase container;
+
+        public CDImageBase Container
+        {
+            get { return container; }
+            set { container = value; }
+        }
     }
 }

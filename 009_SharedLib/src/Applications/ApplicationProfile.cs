@@ -1,4 +1,3 @@
-using CoreLib.Tools;
 using System;
 using System.Collections.ObjectModel;
 using System.Linq;

@@ -1,4 +1,3 @@
-using CoreLib.Tools;
 using System;
 using System.Collections.ObjectModel;
 using System.Diagnostics;
@@ -7,7 +6,6 @@ using System.Runtime.Serialization;
 using System.Windows.Forms;
 using System.Windows.Threading;
 using SharedLib.Tasks;
-using SharedLib.Deployment;
 
 namespace SharedLib.Applications
 {

@@ -49,12 +49,14 @@ namespace SharedLib.Commands
     }
 
     /// <summary>
-    /// Whether a command starts an exchange or answers one.
+    /// Whether a command starts an exchange or answers one. Authentication carries the credentials
+    /// of the connection (a dictionary of headers) to the other end's authentication handler.
     /// </summary>
     public enum RequestsType
     {
         Request = 0,
         Response = 1,
+        Authentication = 2,
     }
 
     /// <summary>

@@ -54,6 +54,7 @@ namespace SharedLib.Configuration
         public SMSGatewayConfig SMSGateway { get; set; }
         public ServiceFileSystemConfig FileSystem { get; set; }
         public FinancialConfig Finance { get; set; }
+        public SchedulerConfig Scheduler { get; set; }
 
         public override void SetDefaults()
         {
@@ -130,31 +131,35 @@ namespace SharedLib.Configuration
         public bool WithholdUnpaidSessionDeposits { get; set; }
         public bool? StartTimerOnDestinationPCIfCarriedOverFromANonBillingPC { get; set; }
         public AgeHourRestrictionsConfig AgeHourRestrictions { get; set; }
+        public bool ForceUserBalanceReprocess { get; set; }
 
-        /// <summary>
-        /// Creates missing auto invoice settings with their defaults.
-        /// </summary>
         public override void ResetInvalidProperties()
         {
-            if (GuestAutoInvoice == null)
-            {
-                GuestAutoInvoice = new AutoInvoiceConfig();
-                GuestAutoInvoice.SetDefaults();
-            }
-            GuestAutoInvoice.ResetInvalidProperties();
-            if (MemberAutoInvoice == null)
-            {
-                MemberAutoInvoice = new AutoInvoiceConfig();
-                MemberAutoInvoice.SetDefaults();
-            }
-            MemberAutoInvoice.ResetInvalidProperties();
             if (PendingSessionTimeout < 0)
                 PendingSessionTimeout = 0;
+            if (BubbleTimeout < 0)
+                BubbleTimeout = 0;
         }
     }
 
+    /// <summary>
+    /// Automatic invoicing of ended usage sessions.
+    /// </summary>
     public class AutoInvoiceConfig : ConfigBase
     {
+        public bool AutoInvoice { get; set; }
+        public bool AutoPay { get; set; }
+
+        /// <summary>
+        /// Minutes after the session end the invoice is made.
+        /// </summary>
+        public int AfterMinutes { get; set; }
+
+        public override void ResetInvalidProperties()
+        {
+            if (AfterMinutes < 0)
+                AfterMinutes = 0;
+        }
     }
 
     public class AgeHourRestrictionsConfig
@@ -175,14 +180,146 @@ namespace SharedLib.Configuration
 
     public class ServiceBackupConfig : ConfigBase
     {
+        public const int DEFAULT_MAX_FILES = 10;
+
+        /// <summary>
+        /// Time of day the daily backup runs; none means no scheduled backup.
+        /// </summary>
+        public TimeSpan? Time { get; set; }
+
+        /// <summary>
+        /// Folder of the backups; blank means the Backup folder under the data path.
+        /// </summary>
+        public string BackupFolder { get; set; }
+
+        public int MaxFiles { get; set; }
+
+        public override void SetDefaults()
+        {
+            MaxFiles = DEFAULT_MAX_FILES;
+        }
+
+        public override void ResetInvalidProperties()
+        {
+            if (MaxFiles <= 0)
+                MaxFiles = DEFAULT_MAX_FILES;
+        }
     }
 
     public class SMTPConfig : ConfigBase
     {
+        public const int DEFAULT_PORT = 25;
+
+        public bool IsEnabled { get; set; }
+        public string Host { get; set; }
+        public int Port { get; set; }
+        public SMTPSecurity SMTPSecurity { get; set; }
+        public bool EnableAuthentication { get; set; }
+        public string Username { get; set; }
+        public string Password { get; set; }
+        public string ReplyToAddress { get; set; }
+
+        public override void SetDefaults()
+        {
+            Port = DEFAULT_PORT;
+        }
+
+        public override void ResetInvalidProperties()
+        {
+            if (Port <= 0 || Port > ushort.MaxValue)
+                Port = DEFAULT_PORT;
+        }
     }
 
     public class SMSGatewayConfig : ConfigBase
     {
+        public bool IsEnabled { get; set; }
+
+        /// <summary>
+        /// Id of the SMS provider in use.
+        /// </summary>
+        public Guid? Current { get; set; }
+    }
+
+    /// <summary>
+    /// Report mails sent on a schedule.
+    /// </summary>
+    public class SchedulerConfig
+    {
+        public List<ReportScheduledTask> Tasks { get; set; }
+    }
+
+    public class ReportScheduledTask
+    {
+        public string Name { get; set; }
+        public bool IsActive { get; set; }
+
+        /// <summary>
+        /// Time of day the reports are sent.
+        /// </summary>
+        public TimeSpan? Time { get; set; }
+
+        public ReportPeriodTypes ReportPeriodType { get; set; }
+        public List<ReportRecipient> Recipients { get; set; } = new List<ReportRecipient>();
+        public List<ReportMailTask> ReportMailTasks { get; set; } = new List<ReportMailTask>();
+    }
+
+    public class ReportRecipient
+    {
+        public string Email { get; set; }
+        public bool IsActive { get; set; }
+    }
+
+    public class ReportMailTask
+    {
+        public ReportTypes ReportType { get; set; }
+
+        /// <summary>
+        /// Comma separated report parameters.
+        /// </summary>
+        public string Parameters { get; set; }
+    }
+
+    /// <summary>
+    /// Periods a scheduled report covers.
+    /// </summary>
+    [Flags]
+    public enum ReportPeriodTypes
+    {
+        Daily = 1,
+        Weekly = 2,
+        Monthly = 4,
+        Yearly = 8,
+    }
+
+    /// <summary>
+    /// Reports a scheduled report mail can carry.
+    /// </summary>
+    public enum ReportTypes
+    {
+        ApplicationReport,
+        ApplicationsReport,
+        AssetsLogReport,
+        BalanceReport,
+        HostUsageReport,
+        InvoiceReport,
+        InvoicesLogReport,
+        LicenseReport,
+        LicensesReport,
+        OverviewReport,
+        ProductReport,
+        ProductsReport,
+        ProductsLogReport,
+        SessionsLogReport,
+        ShiftsLogReport,
+        StockReport,
+        TopUsersReport,
+        TransactionsLogReport,
+        UserReport,
+        ZLogReport,
+        ZReport,
+        OrdersLogReport,
+        OrdersStatisticsReport,
     }
 
     public class ServiceFileSystemConfig : ConfigBase
@@ -225,6 +362,18 @@ namespace SharedLib.Configuration
     public class FinancialConfig : ConfigBase
     {
         public decimal TimeSaleVAT { get; set; }
+        public bool EnableFiscalPrinter { get; set; }
+        public GlobalTaxSystems GlobalTaxSystem { get; set; }
+
+        /// <summary>
+        /// Fiscal printer tax system of products and of services.
+        /// </summary>
+        public int ProductsTaxSystemType { get; set; }
+        public int ServicesTaxSystemType { get; set; }
+
+        public bool TreatDepositsAsService { get; set; }
+        public string DepositServiceName { get; set; }
+        public string BusinessVatId { get; set; }
 
         public override void ResetInvalidProperties()
         {
@@ -247,6 +396,14 @@ namespace SharedLib.Configuration
         public bool AllowCustomValue { get; set; }
         public decimal MinimumAmount { get; set; }
         public List<decimal> Presets { get; set; } = new List<decimal>();
+        public string PaymentSuccessUrl { get; set; }
+        public string PaymentCancelUrl { get; set; }
+
+        public override void ResetInvalidProperties()
+        {
+            if (MinimumAmount < 0)
+                MinimumAmount = 0;
+        }
     }
 
     public class ReservationConfig : ConfigBase
@@ -317,5 +474,15 @@ namespace SharedLib.Configuration
         public bool IsConcurrentExecutionLimitEnabled { get; set; }
         public RegistrationVerificationMethod VerificationMethod { get; set; }
         public UserRecoveryMethod RecoveryMethod { get; set; }
+        public int ConfirmationCodeLength { get; set; } = DEFAULT_CONFIRMATION_CODE_LENGTH;
+        public KeyGenerationCharacters ConfirmationCodeCharacters { get; set; }
+
+        public const int DEFAULT_CONFIRMATION_CODE_LENGTH = 6;
+
+        public override void ResetInvalidProperties()
+        {
+            if (ConfirmationCodeLength <= 0)
+                ConfirmationCodeLength = DEFAULT_CONFIRMATION_CODE_LENGTH;
+        }
     }
 }

@@ -1,5 +1,6 @@
 namespace SharedLib.Dispatcher
 {
+    using System;
     using SharedLib.Commands;
 
     /// <summary>
@@ -16,8 +17,32 @@ namespace SharedLib.Dispatcher
         /// </summary>
         string Hostname { get; }
 
+        /// <summary>
+        /// Raised when the connection of the dispatcher is made or lost. A dispatcher without a connection never raises it.
+        /// </summary>
+        event EventHandler<DispatcherStateEventArgs> ConnectionStateChanged { add { } remove { } }
+
         ISyncOperation CreateSyncOperation(CommandType type, params object[] parameters);
 
         ISyncOperation CreateSyncOperationWithParam(CommandType type, int timeout, object param);
+    }
+
+    /// <summary>
+    /// Connection state of a dispatcher.
+    /// </summary>
+    public enum DispatcherState
+    {
+        Disconnected,
+        Connected,
+    }
+
+    public class DispatcherStateEventArgs : EventArgs
+    {
+        public DispatcherStateEventArgs(bool isConnected)
+        {
+            IsConnected = isConnected;
+        }
+
+        public bool IsConnected { get; }
     }
 }

@@ -251,15 +251,6 @@ namespace SharedLib
     }
 
     /// <summary>
-    /// Operation of a point of sale receipt.
-    /// </summary>
-    public enum POSReceiptOperationType
-    {
-        Selling,
-        Returning,
-    }
-
-    /// <summary>
     /// Options of a payment method.
     /// </summary>
     [Flags]

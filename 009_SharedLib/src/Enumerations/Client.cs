@@ -67,4 +67,47 @@ namespace SharedLib
     public class TimeNotification
     {
     }
+
+    /// <summary>
+    /// Characters a generated confirmation code is made of.
+    /// </summary>
+    public enum KeyGenerationCharacters
+    {
+        NumbersOnly,
+    }
+
+    /// <summary>
+    /// Tax system the business works under.
+    /// </summary>
+    public enum GlobalTaxSystems
+    {
+        None,
+        Ru54Fz,
+    }
+
+    /// <summary>
+    /// Encryption of the SMTP connection.
+    /// </summary>
+    public enum SMTPSecurity
+    {
+        None,
+        StartTLS,
+        SSLTLS,
+    }
+
+    /// <summary>
+    /// When a personal file is restored and stored on a host.
+    /// </summary>
+    [Flags]
+    public enum PersonalFileActivationType
+    {
+    }
+
+    /// <summary>
+    /// Whether a fixed time order line is given as time or as money.
+    /// </summary>
+    public enum FixedTimeQuantityType
+    {
+        Time,
+    }
 }

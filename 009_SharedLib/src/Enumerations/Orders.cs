@@ -113,21 +113,6 @@ namespace SharedLib
     }
 
     /// <summary>
-    /// Kind of a sold item.
-    /// </summary>
-    public enum ItemEntryType
-    {
-        Product,
-        Service,
-        Deposit,
-        OpenBalance,
-        GoodsReturn,
-        Goods = Product,
-        Sale = Product,
-        SalesService = Service,
-    }
-
-    /// <summary>
     /// Kind of an invoice or order line.
     /// </summary>
     public enum LineType

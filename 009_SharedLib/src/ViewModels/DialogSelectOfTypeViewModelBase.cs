@@ -4,7 +4,6 @@ using System.Collections.Concurrent;
 using System.ComponentModel;
 using System.Windows;
 using static System.Net.Mime.MediaTypeNames;
-using SkinInterfaces;
 
 namespace SharedLib.ViewModels
 {

@@ -5,10 +5,6 @@ using System.ComponentModel;
 using System.Windows.Threading;
 using System.Windows;
 using static System.Net.Mime.MediaTypeNames;
-using SkinInterfaces;
-using DataInterfaces.ViewModels;
-using DataInterfaces;
-using DataInterfaces.Collections;
 
 namespace SharedLib.ViewModels
 {

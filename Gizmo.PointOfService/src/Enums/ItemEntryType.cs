@@ -11,7 +11,7 @@ namespace Gizmo.PointOfService.Enums
         Service = 4,
         SalesService = Service,
         Deposit = 10,
-        Sale = 11,
+        Sale = Product,
         OpenBalance = 12,
     }
 }

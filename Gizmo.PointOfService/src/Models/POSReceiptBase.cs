@@ -3,13 +3,10 @@ using Gizmo.PointOfService.Enums;
 namespace Gizmo.PointOfService.Models
 {
     /// <summary>
-    /// What every receipt sent to a fiscal printer carries: the cashier, the payments and the tax
-    /// system.
+    /// What every receipt sent to a fiscal printer carries: the payments and the tax system.
     /// </summary>
     public abstract class POSReceiptBase
     {
-        public FiscalPrinterCashier Cashier { get; set; }
-
         public List<POSReceiptPaymentEntry> Payments { get; set; } = new List<POSReceiptPaymentEntry>();
 
         public FiscalPrinterReceiptTypes ReceiptType { get; set; }
