@@ -50,4 +50,18 @@ namespace SharedLib
         FindNext,
         End,
     }
+
+    /// <summary>
+    /// Power state a manager sets on a host.
+    /// </summary>
+    public enum PowerStates
+    {
+    }
+
+    /// <summary>
+    /// Module state a manager sets on a host.
+    /// </summary>
+    public enum ModuleManagement
+    {
+    }
 }

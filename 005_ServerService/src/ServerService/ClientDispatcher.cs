@@ -64,7 +64,11 @@ namespace ServerService
 
         public void SetReady() => Call(ServiceToHostOpType.SetReady);
 
-        public void Rename(string hostname) => Call(ServiceToHostOpType.Rename, hostname);
+        public void Rename(string hostname)
+        {
+            Call(ServiceToHostOpType.Rename, hostname);
+            Hostname = hostname;
+        }
 
         public void UpdateModule(byte[] installer, byte[] updater) => Call(ServiceToHostOpType.UpdateModule, installer, updater);
 

@@ -80,6 +80,10 @@ namespace SharedLib.Commands
         UserUsageTimeLevelsGet,
         UserCreditLimitGet,
         Unlock,
+        StartSession,
+        Login,
+        Logout,
+        Grace,
     }
 
     /// <summary>

@@ -175,7 +175,25 @@ namespace SharedLib.Configuration
 
     public class ServiceWebConfig : ConfigBase
     {
+        public const int DEFAULT_PORT = 8080;
+
         public string TokenSecret { get; set; }
+
+        /// <summary>
+        /// Port of the web server (API, pages, hubs, web sockets).
+        /// </summary>
+        public int Port { get; set; } = DEFAULT_PORT;
+
+        public override void SetDefaults()
+        {
+            Port = DEFAULT_PORT;
+        }
+
+        public override void ResetInvalidProperties()
+        {
+            if (Port <= 0 || Port > ushort.MaxValue)
+                Port = DEFAULT_PORT;
+        }
     }
 
     public class ServiceBackupConfig : ConfigBase

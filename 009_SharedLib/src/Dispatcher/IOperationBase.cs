@@ -38,6 +38,12 @@ namespace SharedLib.Dispatcher
         public bool IsParameterAtEquals<T>(int index) =>
             index >= 0 && index < Command.ParamsArray.Length && Command.ParamsArray[index] is T;
 
+        /// <summary>
+        /// True when the index exists and holds null.
+        /// </summary>
+        public bool IsParameterAtEqualsNull(int index) =>
+            index >= 0 && index < Command.ParamsArray.Length && Command.ParamsArray[index] == null;
+
         public bool TryGetParameterAt<T>(int index, out T value)
         {
             if (IsParameterAtEquals<T>(index))

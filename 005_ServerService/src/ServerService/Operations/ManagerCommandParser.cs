@@ -770,7 +770,7 @@ namespace ServerService.Operations
                     cmd.Operation = new UserProductTimeGetOp(cmd);
                     return true;
                 case ManagerToServiceOpType.ChargeUserBalanceGet:
-                    cmd.Operation = new UserBalanceGetOp(cmd);
+                    cmd.Operation = new Manager.UserBalanceGetOp(cmd);
                     return true;
                 case ManagerToServiceOpType.ChargeUserMoneyForTimeGet:
                     cmd.Operation = new UserMoneyForTimeGetOp(cmd);
@@ -975,7 +975,7 @@ namespace ServerService.Operations
                     cmd.Operation = new StoreOptionsWriteOp(cmd);
                     return true;
                 case ManagerToServiceOpType.UserAgreementGet:
-                    cmd.Operation = new UserAgreementGetOp(cmd);
+                    cmd.Operation = new Manager.UserAgreementGetOp(cmd);
                     return true;
                 case ManagerToServiceOpType.UserAgreementCreate:
                     cmd.Operation = new UserAgreementCreateOp(cmd);
@@ -990,7 +990,7 @@ namespace ServerService.Operations
                     cmd.Operation = new UserAgreementResetStatesOp(cmd);
                     return true;
                 case ManagerToServiceOpType.AssistanceRequestTypesGet:
-                    cmd.Operation = new AssistanceRequestTypesGetOp(cmd);
+                    cmd.Operation = new Manager.AssistanceRequestTypesGetOp(cmd);
                     return true;
                 case ManagerToServiceOpType.AssistanceRequestTypesCreate:
                     cmd.Operation = new AssistanceRequestTypeCreateOp(cmd);
@@ -1085,7 +1085,7 @@ namespace ServerService.Operations
                     cmd.Operation = new DeviceEnableOp(cmd);
                     return true;
                 case ManagerToServiceOpType.DevicePower:
-                    cmd.Operation = new DeviceDeleteOp(cmd);
+                    cmd.Operation = new DeviceDisableOp(cmd);
                     return true;
                 #endregion
                 // Unknown or newer op codes return false without throwing and leave cmd.Operation
