@@ -64,4 +64,13 @@ namespace SharedLib
     public enum ModuleManagement
     {
     }
+
+    /// <summary>
+    /// Options of a user logout the manager requests.
+    /// </summary>
+    [System.Flags]
+    public enum UserLogoutFlags
+    {
+        None = 0,
+    }
 }

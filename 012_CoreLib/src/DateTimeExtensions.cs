@@ -21,5 +21,26 @@ namespace CoreLib
         {
             return (int)dayOfWeek * SECONDS_PER_DAY + daySecond;
         }
+
+        /// <summary>
+        /// Compares the two times cut to whole minutes, like <see cref="DateTime.CompareTo(DateTime)"/>.
+        /// </summary>
+        public static int CompareToMinute(this DateTime value, DateTime other)
+        {
+            return TruncateToMinute(value).CompareTo(TruncateToMinute(other));
+        }
+
+        /// <summary>
+        /// Gets the time with its fraction of a second dropped.
+        /// </summary>
+        public static DateTime WithoutMilliSeconds(this DateTime value)
+        {
+            return new DateTime(value.Ticks - value.Ticks % TimeSpan.TicksPerSecond, value.Kind);
+        }
+
+        private static DateTime TruncateToMinute(DateTime value)
+        {
+            return new DateTime(value.Ticks - value.Ticks % TimeSpan.TicksPerMinute, value.Kind);
+        }
     }
 }

@@ -6,17 +6,29 @@ namespace CoreLib.Tests;
 
 public class CoreProcessTests
 {
+    /// <summary>
+    /// Waits until the process is gone or a zombie (a killed grandchild may wait unreaped).
+    /// </summary>
     private static bool Exited(int processId)
     {
-        try
+        for (var i = 0; i < 200; i++)
         {
-            using var process = Process.GetProcessById(processId);
-            return process.WaitForExit(10_000);
+            var stat = $"/proc/{processId}/stat";
+            if (!File.Exists(stat))
+                return true;
+            try
+            {
+                var text = File.ReadAllText(stat);
+                if (text[text.LastIndexOf(')') + 2] == 'Z')
+                    return true;
+            }
+            catch (IOException)
+            {
+                return true;
+            }
+            Thread.Sleep(50);
         }
-        catch (ArgumentException)
-        {
-            return true;
-        }
+        return false;
     }
 
     private static bool Running(int processId)
@@ -99,11 +111,29 @@ public class CoreProcessTests
             dir.Delete(true);
         }
     }
+}
 
+public class DateTimeExtensionsTests
+{
     [Fact]
     public void WeeklySecond_CountsFromSunday()
     {
         // 2026-12-14 is a Monday.
         Assert.Equal(86400 + 3600 + 1, new DateTime(2026, 12, 14, 1, 0, 1).WeeklySecond());
+    }
+
+    [Fact]
+    public void CompareToMinute_IgnoresSecondsWithinTheMinute()
+    {
+        var time = new DateTime(2026, 12, 14, 10, 30, 5);
+        Assert.Equal(0, time.CompareToMinute(time.AddSeconds(50)));
+        Assert.True(time.CompareToMinute(time.AddSeconds(55)) < 0);
+    }
+
+    [Fact]
+    public void WithoutMilliSeconds_DropsTheFractionOfASecond()
+    {
+        var time = new DateTime(2026, 12, 14, 10, 30, 5, 999).AddTicks(7);
+        Assert.Equal(new DateTime(2026, 12, 14, 10, 30, 5), time.WithoutMilliSeconds());
     }
 }

@@ -1,0 +1,20 @@
+namespace Gizmo.DAL.Entities
+{
+    public partial class AppExeLicense : EntityBase
+    {
+        public virtual AppExe AppExe { get; set; }
+        public int AppExeId { get; set; }
+        public string Description { get; set; }
+        public DateTime ExpirationTime { get; set; }
+        public bool IsAdminOnly { get; set; }
+        public bool IsDisabled { get; set; }
+        public bool IsExpired { get; set; }
+        public bool IsForAllUsers { get; set; }
+        public virtual License License { get; set; }
+        public int LicenseId { get; set; }
+        public int SpanInMinutes { get; set; }
+        public string SpanOverSession { get; set; }
+        public string Title { get; set; }
+        public int UseOrder { get; set; }
+    }
+}

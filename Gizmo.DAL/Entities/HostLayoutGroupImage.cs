@@ -1,0 +1,7 @@
+namespace Gizmo.DAL.Entities
+{
+    public partial class HostLayoutGroupImage : EntityBase
+    {
+        public byte[] Image { get; set; }
+    }
+}

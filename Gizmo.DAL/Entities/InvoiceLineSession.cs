@@ -1,0 +1,9 @@
+namespace Gizmo.DAL.Entities
+{
+    public partial class InvoiceLineSession : InvoiceLine
+    {
+        public virtual ProductOLSession OrderLine { get; set; }
+        public int OrderLineId { get; set; }
+        public int UsageSessionId { get; set; }
+    }
+}

@@ -1,0 +1,12 @@
+namespace Gizmo.DAL.Entities
+{
+    public partial class LicenseKey : EntityBase
+    {
+        public int? AssignedHostId { get; set; }
+        public string Comment { get; set; }
+        public Guid Guid { get; set; }
+        public bool IsEnabled { get; set; }
+        public int LicenseId { get; set; }
+        public string Value { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Gizmo.DAL.Entities
+{
+    public partial class PaymentIntentDeposit : PaymentIntent
+    {
+        public int DepositPaymentId { get; set; }
+    }
+}

@@ -1,0 +1,6 @@
+namespace Gizmo.DAL.Entities
+{
+    public partial class Product : ProductBase
+    {
+    }
+}

@@ -1,0 +1,7 @@
+namespace Gizmo.DAL.Entities
+{
+    public partial class ProductImage : ImageBase
+    {
+        public int ProductId { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Gizmo.DAL.Entities
+{
+    public partial class ProductOLSession : ProductOL
+    {
+        public int UsageSessionId { get; set; }
+    }
+}

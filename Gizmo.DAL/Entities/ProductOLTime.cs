@@ -1,0 +1,7 @@
+namespace Gizmo.DAL.Entities
+{
+    public partial class ProductOLTime : ProductOLExtended
+    {
+        public int ProductTimeId { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Gizmo.DAL.Entities
+{
+    public partial class UsageTimeFixed : UsageUserSession
+    {
+        public virtual InvoiceLine InvoiceLine { get; set; }
+    }
+}

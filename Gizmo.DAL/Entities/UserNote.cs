@@ -1,0 +1,16 @@
+namespace Gizmo.DAL.Entities
+{
+    public partial class UserNote : EntityBase, IDeletable
+    {
+        public int CreatedById { get; set; }
+        public DateTime CreatedTime { get; set; }
+        public bool IsDeleted { get; set; }
+        public int ModifiedById { get; set; }
+        public DateTime ModifiedTime { get; set; }
+        public int Options { get; set; }
+        public global::SharedLib.NoteSeverity Sevirity { get; set; }
+        public string Text { get; set; }
+        public int UserId { get; set; }
+        public int UserNoteOptions { get; set; }
+    }
+}

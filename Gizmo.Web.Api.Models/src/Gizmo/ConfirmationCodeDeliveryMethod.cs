@@ -1,0 +1,13 @@
+namespace Gizmo;
+
+public enum ConfirmationCodeDeliveryMethod
+{
+    Undefined,
+    SMS,
+    FlashCall,
+    Auto,
+    UseResponseConfirmationCode,
+    Sms = SMS,
+    Text = SMS,
+    Default = Auto,
+}

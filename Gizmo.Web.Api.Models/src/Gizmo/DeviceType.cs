@@ -1,0 +1,8 @@
+namespace Gizmo;
+
+public enum DeviceType
+{
+    None,
+    Hdmi,
+    Video,
+}

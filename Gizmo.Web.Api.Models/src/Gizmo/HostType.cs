@@ -1,0 +1,7 @@
+namespace Gizmo;
+
+public enum HostType
+{
+    Computer,
+    Endpoint,
+}

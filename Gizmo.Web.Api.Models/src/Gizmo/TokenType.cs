@@ -1,0 +1,11 @@
+namespace Gizmo;
+
+public enum TokenType
+{
+    Default,
+    AccountCreation,
+    AccountActivation,
+    EmailVerification,
+    PhoneVerification,
+    PasswordRecovery,
+}

@@ -1,0 +1,11 @@
+namespace Gizmo;
+
+public enum UsageType
+{
+    Rate,
+    Fixed,
+    Offer,
+    Time = Rate,
+    TimeFixed = Fixed,
+    TimeOffer = Offer,
+}

@@ -1,0 +1,6 @@
+namespace Gizmo.Web.Api.Model;
+
+public enum HostCommandType
+{
+    Messaging,
+}

@@ -1,0 +1,5 @@
+namespace Gizmo.Web.Api.Model;
+
+public class StageVirtualPayment
+{
+}

@@ -1,0 +1,8 @@
+namespace Gizmo.Web.Api.Models;
+
+/// <summary>
+/// Filter of the application categories list.
+/// </summary>
+public class ApplicationCategoriesFilter
+{
+}

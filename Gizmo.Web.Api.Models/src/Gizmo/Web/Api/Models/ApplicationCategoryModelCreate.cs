@@ -1,0 +1,8 @@
+namespace Gizmo.Web.Api.Models;
+
+/// <summary>
+/// Data to create an application category.
+/// </summary>
+public class ApplicationCategoryModelCreate
+{
+}

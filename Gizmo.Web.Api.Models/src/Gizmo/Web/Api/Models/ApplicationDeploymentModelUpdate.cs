@@ -1,0 +1,8 @@
+namespace Gizmo.Web.Api.Models;
+
+/// <summary>
+/// Data to update an application deployment.
+/// </summary>
+public class ApplicationDeploymentModelUpdate
+{
+}

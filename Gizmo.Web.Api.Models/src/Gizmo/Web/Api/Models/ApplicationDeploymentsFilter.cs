@@ -1,0 +1,8 @@
+namespace Gizmo.Web.Api.Models;
+
+/// <summary>
+/// Filter of the application deployments list.
+/// </summary>
+public class ApplicationDeploymentsFilter
+{
+}

@@ -1,0 +1,13 @@
+namespace Gizmo.Web.Api.Models;
+
+/// <summary>
+/// An application enterprise as the web API returns it.
+/// </summary>
+public class ApplicationEnterpriseModel
+{
+    public Guid Guid { get; set; }
+
+    public int Id { get; set; }
+
+    public string Name { get; set; }
+}

@@ -1,0 +1,6 @@
+namespace Gizmo.Web.Api.Models;
+
+public class ApplicationExecutableModelImage
+{
+    public byte[] Image { get; set; }
+}

@@ -1,0 +1,15 @@
+using Gizmo.Web.Api.Models.Abstractions;
+
+namespace Gizmo.Web.Api.Models;
+
+/// <summary>
+/// An application group as the web API returns it.
+/// </summary>
+public class ApplicationGroupModel : IWebApiModel
+{
+    public Guid Guid { get; set; }
+
+    public int Id { get; set; }
+
+    public string Name { get; set; }
+}

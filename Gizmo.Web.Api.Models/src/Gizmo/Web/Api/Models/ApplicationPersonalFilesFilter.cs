@@ -1,0 +1,11 @@
+namespace Gizmo.Web.Api.Models;
+
+/// <summary>
+/// Filter of the application personal files list.
+/// </summary>
+public class ApplicationPersonalFilesFilter
+{
+    public string PersonalFileCaption { get; set; }
+
+    public string PersonalFileName { get; set; }
+}

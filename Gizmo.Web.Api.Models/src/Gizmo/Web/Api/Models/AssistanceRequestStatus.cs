@@ -1,0 +1,9 @@
+namespace Gizmo.Web.Api.Models;
+
+public enum AssistanceRequestStatus
+{
+    Pending,
+    Accepted,
+    Rejected,
+    Cancelled,
+}

@@ -1,0 +1,11 @@
+namespace Gizmo.Web.Api.Models;
+
+/// <summary>
+/// Data to create an assistance request type.
+/// </summary>
+public class AssistanceRequestTypeModelCreate
+{
+    public int DisplayOrder { get; set; }
+
+    public string Title { get; set; }
+}

@@ -1,0 +1,13 @@
+using Gizmo.Web.Api.Models.Abstractions;
+
+namespace Gizmo.Web.Api.Models;
+
+/// <summary>
+/// Data to create a billing profile.
+/// </summary>
+public class BillingProfileModelCreate : IBillingProfileModel
+{
+    public IBillingProfileRateModel DefaultRate { get; set; }
+
+    public string Name { get; set; }
+}

@@ -1,0 +1,7 @@
+namespace Gizmo.Web.Api.Models;
+
+[Flags]
+public enum CompareRangeOptions
+{
+    None = 0,
+}

@@ -1,0 +1,7 @@
+namespace Gizmo.Web.Api.Models;
+
+public enum CreateResultState
+{
+    Success,
+    Failed,
+}

@@ -1,0 +1,6 @@
+namespace Gizmo.Web.Api.Models;
+
+public class DeviceModelHdmi
+{
+    public string UniqueId { get; set; }
+}

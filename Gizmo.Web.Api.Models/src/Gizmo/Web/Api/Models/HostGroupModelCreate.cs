@@ -1,0 +1,19 @@
+using Gizmo.Web.Api.Models.Abstractions;
+
+namespace Gizmo.Web.Api.Models;
+
+/// <summary>
+/// Data to create a host group.
+/// </summary>
+public class HostGroupModelCreate : IHostGroupModel
+{
+    public int? ApplicationGroupId { get; set; }
+
+    public int? DefaultGuestGroupId { get; set; }
+
+    public string Name { get; set; }
+
+    public int? SecurityProfileId { get; set; }
+
+    public string SkinName { get; set; }
+}

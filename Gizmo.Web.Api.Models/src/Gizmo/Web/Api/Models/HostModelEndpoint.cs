@@ -1,0 +1,6 @@
+namespace Gizmo.Web.Api.Models;
+
+public class HostModelEndpoint
+{
+    public int MaximumUsers { get; set; }
+}

@@ -1,0 +1,5 @@
+namespace Gizmo.Web.Api.Models;
+
+public interface IStockTransactionsController
+{
+}

@@ -1,0 +1,6 @@
+namespace Gizmo.Web.Api.Models;
+
+public class ModelFilterOptions
+{
+    public IEnumerable<string> Expand { get; set; }
+}

@@ -1,0 +1,46 @@
+using Gizmo.Web.Api.Models.Abstractions;
+using SharedLib;
+
+namespace Gizmo.Web.Api.Models;
+
+/// <summary>
+/// Data to update an operator.
+/// </summary>
+public class OperatorModelUpdate : IModelIntIdentifier, IOperatorModel
+{
+    public string Address { get; set; }
+
+    public DateTime? BirthDate { get; set; }
+
+    public string City { get; set; }
+
+    public string Country { get; set; }
+
+    public string Email { get; set; }
+
+    public string FirstName { get; set; }
+
+    public int Id { get; set; }
+
+    public string Identification { get; set; }
+
+    public bool IsDeleted { get; set; }
+
+    public bool IsDisabled { get; set; }
+
+    public string LastName { get; set; }
+
+    public string MobilePhone { get; set; }
+
+    public string Password { get; set; }
+
+    public string Phone { get; set; }
+
+    public string PostCode { get; set; }
+
+    public Sex Sex { get; set; }
+
+    public string SmartCardUid { get; set; }
+
+    public string Username { get; set; }
+}

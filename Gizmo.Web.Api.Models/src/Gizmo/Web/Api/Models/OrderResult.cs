@@ -1,0 +1,13 @@
+namespace Gizmo.Web.Api.Models;
+
+public enum OrderResult
+{
+    Success,
+    Accepted,
+    Pending,
+    OnHold,
+    Completed,
+    Failure,
+    Exception,
+    Fail = Failure,
+}

@@ -1,0 +1,12 @@
+namespace Gizmo.Web.Api.Models;
+
+public enum PasswordRecoveryCompleteResultCode
+{
+    Success,
+    Exception,
+    OperationTerminated,
+    OperationTypeMismatch,
+    TokenActivated,
+    TokenCodeNotFound,
+    TokenExpired,
+}

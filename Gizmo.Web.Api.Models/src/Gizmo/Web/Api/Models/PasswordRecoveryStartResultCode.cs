@@ -1,0 +1,10 @@
+namespace Gizmo.Web.Api.Models;
+
+public enum PasswordRecoveryStartResultCode
+{
+    Success,
+    UserNotFound,
+    MobilePhoneInvalid,
+    SMSProviderDisabled,
+    Exception,
+}

@@ -1,0 +1,12 @@
+namespace Gizmo.Web.Api.Models;
+
+public class PasswordRecoveryStartResultModelByEmail
+{
+    public int CodeLength { get; set; }
+
+    public string Email { get; set; }
+
+    public PasswordRecoveryStartResultCode Result { get; set; }
+
+    public string Token { get; set; }
+}

@@ -1,0 +1,15 @@
+using MessagePack;
+
+namespace Gizmo.Web.Api.Models;
+
+[MessagePackObject(true)]
+public class PaymentIntentCreateResultModel
+{
+    public Guid PaymentIntent { get; set; }
+
+    public string PaymentUrl { get; set; }
+
+    public string Provider { get; set; }
+
+    public string QrImage { get; set; }
+}

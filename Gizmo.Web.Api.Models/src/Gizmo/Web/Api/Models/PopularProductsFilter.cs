@@ -1,0 +1,16 @@
+using MessagePack;
+
+namespace Gizmo.Web.Api.Models;
+
+/// <summary>
+/// Filter of the popular products list.
+/// </summary>
+[MessagePackObject(true)]
+public class PopularProductsFilter
+{
+    public DateTime? DateFrom { get; set; }
+
+    public int Limit { get; set; }
+
+    public int? UserId { get; set; }
+}

@@ -1,0 +1,7 @@
+namespace Gizmo.Web.Api.Models;
+
+[Flags]
+public enum ProductExpirationOptions
+{
+    Disabled = 1,
+}

@@ -1,0 +1,37 @@
+using SharedLib;
+
+namespace Gizmo.Web.Api.Models;
+
+/// <summary>
+/// A registration complete with token as the web API returns it.
+/// </summary>
+public class RegistrationCompleteWithTokenModel
+{
+    public string Address { get; set; }
+
+    public DateTime BirthDate { get; set; }
+
+    public string City { get; set; }
+
+    public string Country { get; set; }
+
+    public string Email { get; set; }
+
+    public string FirstName { get; set; }
+
+    public string LastName { get; set; }
+
+    public string MobilePhone { get; set; }
+
+    public string Password { get; set; }
+
+    public string Phone { get; set; }
+
+    public string PostCode { get; set; }
+
+    public Sex Sex { get; set; }
+
+    public string Token { get; set; }
+
+    public string Username { get; set; }
+}

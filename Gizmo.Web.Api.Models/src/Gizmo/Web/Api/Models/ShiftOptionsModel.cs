@@ -1,0 +1,8 @@
+using SharedLib;
+
+namespace Gizmo.Web.Api.Models;
+
+public class ShiftOptionsModel
+{
+    public ShiftOption Options { get; set; }
+}

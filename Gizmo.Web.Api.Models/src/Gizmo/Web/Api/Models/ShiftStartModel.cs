@@ -1,0 +1,11 @@
+namespace Gizmo.Web.Api.Models;
+
+/// <summary>
+/// A shift start as the web API returns it.
+/// </summary>
+public class ShiftStartModel
+{
+    public int RegisterId { get; set; }
+
+    public int StartCash { get; set; }
+}

@@ -1,0 +1,6 @@
+namespace Gizmo.Web.Api.Models;
+
+public class UserModelPicture
+{
+    public byte[]? Picture { get; set; }
+}

@@ -1,0 +1,9 @@
+namespace Gizmo.Web.Api.Models;
+
+/// <summary>
+/// Filter of the user payment methods list.
+/// </summary>
+public class UserPaymentMethodsFilter : IModelFilter<UserPaymentMethodModel>
+{
+    public ModelFilterPagination Pagination { get; set; }
+}

@@ -1,0 +1,16 @@
+using MessagePack;
+
+namespace Gizmo.Web.Api.Models;
+
+/// <summary>
+/// Filter of the user popular products list.
+/// </summary>
+[MessagePackObject(true)]
+public class UserPopularProductsFilter
+{
+    public bool CurrentUserOnly { get; set; }
+
+    public DateTime DateFrom { get; set; }
+
+    public int Limit { get; set; }
+}

@@ -1,0 +1,10 @@
+using Gizmo.Web.Api.Models.Abstractions;
+
+namespace Gizmo.Web.Api.Models;
+
+/// <summary>
+/// A user product group as the web API returns it.
+/// </summary>
+public class UserProductGroupModel : IWebApiModel
+{
+}

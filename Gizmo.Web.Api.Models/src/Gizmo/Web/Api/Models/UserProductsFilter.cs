@@ -1,0 +1,8 @@
+namespace Gizmo.Web.Api.Models;
+
+/// <summary>
+/// Filter of the user products list.
+/// </summary>
+public class UserProductsFilter
+{
+}

@@ -1,0 +1,8 @@
+namespace Gizmo.Web.Api.Models;
+
+public enum UserRecoverMethodGetResultCode
+{
+    Success,
+    UserNotFound,
+    Error,
+}

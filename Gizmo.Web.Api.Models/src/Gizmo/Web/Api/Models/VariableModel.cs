@@ -1,0 +1,21 @@
+using Gizmo.Web.Api.Models.Abstractions;
+
+namespace Gizmo.Web.Api.Models;
+
+/// <summary>
+/// A variable as the web API returns it.
+/// </summary>
+public class VariableModel : IWebApiModel
+{
+    public bool AvailableInClient { get; set; }
+
+    public bool AvailableInManager { get; set; }
+
+    public bool AvailableInServer { get; set; }
+
+    public int Id { get; set; }
+
+    public string Name { get; set; }
+
+    public string Value { get; set; }
+}
