@@ -28,6 +28,10 @@ BEGIN
     WHERE `State` & 1 = 1;
 END";
 
+        /// <summary>
+        /// Opens the database of the connection string, creating it with its first rows when it does not exist.
+        /// Every database type is opened with the MariaDB/MySQL provider, the one provider this server is built with.
+        /// </summary>
         public GizmoDatabase(DatabaseType dbType, string connectionString, int commandTimeout)
         {
             DbType = dbType;

@@ -73,4 +73,13 @@ namespace SharedLib
     {
         None = 0,
     }
+
+    /// <summary>
+    /// Sort direction of a filtered result.
+    /// </summary>
+    public enum FilterResultDirection
+    {
+        Asc,
+        Desc,
+    }
 }

@@ -21,6 +21,7 @@ namespace Gizmo.DAL.Contexts
             modelBuilder.Entity<ProductBase>().HasMany(product => product.Images).WithOne().HasForeignKey(image => image.ProductId);
             modelBuilder.Entity<ProductBase>().HasMany(product => product.Taxes).WithOne().HasForeignKey(tax => tax.ProductId);
             modelBuilder.Entity<ProductBase>().HasMany(product => product.DisallowedUserGroups).WithOne().HasForeignKey(disallowed => disallowed.ProductId);
+            modelBuilder.Entity<ProductBase>().HasMany(product => product.StockTransactions).WithOne().HasForeignKey(transaction => transaction.ProductId);
             modelBuilder.Entity<ProductBase>().HasMany(product => product.UserGroupPrices).WithOne().HasForeignKey(price => price.ProductId);
             // Usage of time lines refers to the line by InvoiceLineId; a usage session to its current usage by CurrentUsageId.
             modelBuilder.Entity<InvoiceLineTime>().HasMany(line => line.Usages).WithOne().HasForeignKey(usage => usage.InvoiceLineId);
@@ -28,10 +29,16 @@ namespace Gizmo.DAL.Contexts
             modelBuilder.Entity<UsageTime>().HasOne(usage => usage.InvoiceLine).WithMany().HasForeignKey(usage => usage.InvoiceLineId);
             modelBuilder.Entity<UsageTimeFixed>().HasOne(usage => usage.InvoiceLine).WithMany().HasForeignKey(usage => usage.InvoiceLineId);
             modelBuilder.Entity<UsageSession>().HasOne(session => session.CurrentUsage).WithMany().HasForeignKey(session => session.CurrentUsageId);
+            // Executables refer to their default deployment, deployments and licenses are linked to executables by link rows.
+            modelBuilder.Entity<Deployment>().HasMany(deployment => deployment.DefaultedAppExes).WithOne(exe => exe.DefaultDeployment).HasForeignKey(exe => exe.DefaultDeploymentId);
+            modelBuilder.Entity<Deployment>().HasMany(deployment => deployment.DependentAppExes).WithOne(link => link.Deployment).HasForeignKey(link => link.DeploymentId);
+            modelBuilder.Entity<License>().HasMany(license => license.AppExes).WithOne(link => link.License).HasForeignKey(link => link.LicenseId);
+            // Session changes refer to their session by UserSessionId.
+            modelBuilder.Entity<UserSession>().HasMany(session => session.UserSessionChanges).WithOne(change => change.UserSession).HasForeignKey(change => change.UserSessionId);
             // Day times refer to their day by PeriodDayId.
-            modelBuilder.Entity<BillRatePeriodDay>().HasMany(day => day.Times).WithOne().HasForeignKey(time => time.PeriodDayId);
-            modelBuilder.Entity<ProductPeriodDay>().HasMany(day => day.Times).WithOne().HasForeignKey(time => time.PeriodDayId);
-            modelBuilder.Entity<ProductTimePeriodDay>().HasMany(day => day.Times).WithOne().HasForeignKey(time => time.PeriodDayId);
+            modelBuilder.Entity<BillRatePeriodDay>().HasMany(day => day.Times).WithOne(time => time.Day).HasForeignKey(time => time.PeriodDayId);
+            modelBuilder.Entity<ProductPeriodDay>().HasMany(day => day.Times).WithOne(time => time.Day).HasForeignKey(time => time.PeriodDayId);
+            modelBuilder.Entity<ProductTimePeriodDay>().HasMany(day => day.Times).WithOne(time => time.Day).HasForeignKey(time => time.PeriodDayId);
         }
     }
 }

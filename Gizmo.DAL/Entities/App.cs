@@ -14,8 +14,8 @@ namespace Gizmo.DAL.Entities
         public DateTime CreatedTime { get; set; }
         public int DefaultExecutableId { get; set; }
         public string Description { get; set; }
-        public string Developer { get; set; }
-        public int DeveloperId { get; set; }
+        public virtual AppEnterprise Developer { get; set; }
+        public int? DeveloperId { get; set; }
         public Guid Guid { get; set; }
         public bool IgnoreCreatedUpdate { get; set; }
         public bool IgnoreUpdatedUpdate { get; set; }
@@ -23,8 +23,8 @@ namespace Gizmo.DAL.Entities
         public int ModifiedById { get; set; }
         public DateTime ModifiedTime { get; set; }
         public int Options { get; set; }
-        public string Publisher { get; set; }
-        public int PublisherId { get; set; }
+        public virtual AppEnterprise Publisher { get; set; }
+        public int? PublisherId { get; set; }
         public DateTime ReleaseDate { get; set; }
         public string Title { get; set; }
         public string Version { get; set; }

@@ -11,7 +11,7 @@ namespace Gizmo.DAL.Entities
         public string CommonExeName { get; set; }
         public string CompanyName { get; set; }
         public virtual Deployment DefaultDeployment { get; set; }
-        public int DefaultDeploymentId { get; set; }
+        public int? DefaultDeploymentId { get; set; }
         public virtual ICollection<AppExeDeployment> Deployments { get; set; } = new HashSet<AppExeDeployment>();
         public string Description { get; set; }
         public int DisplayOrder { get; set; }

@@ -4,6 +4,7 @@ namespace Gizmo.DAL.Entities
     {
         public virtual AppExe AppExe { get; set; }
         public DateTime CreatedTime { get; set; }
+        public DateTime? StopTime { get; set; }
         public int? UserId { get; set; }
     }
 }

@@ -8,7 +8,7 @@ namespace Gizmo.DAL.Entities
         public decimal? Span { get; set; }
         public DateTime StartTime { get; set; }
         public int TotalExecutions { get; set; }
-        public decimal TotalSpan { get; set; }
+        public decimal? TotalSpan { get; set; }
         public int UserId { get; set; }
     }
 }

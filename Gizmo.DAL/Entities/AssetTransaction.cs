@@ -6,7 +6,7 @@ namespace Gizmo.DAL.Entities
         public int? AssetTypeId { get; set; }
         public string AssetTypeName { get; set; }
         public DateTime CheckInTime { get; set; }
-        public int CheckedInById { get; set; }
+        public int? CheckedInById { get; set; }
         public int CreatedById { get; set; }
         public DateTime? CreatedTime { get; set; }
         public bool IsActive { get; set; }

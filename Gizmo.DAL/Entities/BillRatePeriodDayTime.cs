@@ -2,7 +2,7 @@ namespace Gizmo.DAL.Entities
 {
     public partial class BillRatePeriodDayTime : EntityBase
     {
-        public DateTime Day { get; set; }
+        public virtual BillRatePeriodDay Day { get; set; }
         public int EndSecond { get; set; }
         public int PeriodDayId { get; set; }
         public int StartSecond { get; set; }

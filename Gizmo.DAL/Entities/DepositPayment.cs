@@ -6,7 +6,7 @@ namespace Gizmo.DAL.Entities
         public string Deposit { get; set; }
         public virtual DepositTransaction DepositTransaction { get; set; }
         public int DepositTransactionId { get; set; }
-        public int FiscalReceiptId { get; set; }
+        public int? FiscalReceiptId { get; set; }
         public string FiscalReceiptStatus { get; set; }
         public bool IsVoided { get; set; }
         public int ModifiedById { get; set; }

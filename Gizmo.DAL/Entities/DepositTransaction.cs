@@ -20,6 +20,6 @@ namespace Gizmo.DAL.Entities
         public int TransactionType { get; set; }
         public global::SharedLib.DepositTransactionType Type { get; set; }
         public virtual User User { get; set; }
-        public int? UserId { get; set; }
+        public int UserId { get; set; }
     }
 }

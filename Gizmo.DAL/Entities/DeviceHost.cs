@@ -2,6 +2,7 @@ namespace Gizmo.DAL.Entities
 {
     public partial class DeviceHost : EntityBase
     {
+        public int ClientServiceRestartCounter { get; set; }
         public virtual Device Device { get; set; }
         public int DeviceHdmiId { get; set; }
         public int DeviceId { get; set; }

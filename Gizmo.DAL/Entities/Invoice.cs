@@ -8,6 +8,7 @@ namespace Gizmo.DAL.Entities
         public string Hash { get; set; }
         public DateTime InvoiceDate { get; set; }
         public virtual ISet<InvoiceLine> InvoiceLines { get; set; } = new HashSet<InvoiceLine>();
+        public virtual ICollection<InvoiceFiscalReceipt> FiscalReceipts { get; set; } = new HashSet<InvoiceFiscalReceipt>();
         public virtual ICollection<InvoicePayment> InvoicePayments { get; set; } = new HashSet<InvoicePayment>();
         public bool IsActive { get; set; }
         public bool IsClosed { get; set; }

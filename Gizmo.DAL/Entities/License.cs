@@ -2,6 +2,7 @@ namespace Gizmo.DAL.Entities
 {
     public partial class License : EntityBase
     {
+        public virtual ICollection<AppExeLicense> AppExes { get; set; } = new HashSet<AppExeLicense>();
         public string Assembly { get; set; }
         public string Expires { get; set; }
         public Guid Guid { get; set; }

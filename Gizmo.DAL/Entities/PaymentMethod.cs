@@ -14,7 +14,7 @@ namespace Gizmo.DAL.Entities
         public global::SharedLib.PaymentMethodOptionType Options { get; set; }
         [System.ComponentModel.DataAnnotations.Schema.NotMapped]
         public int PaymentMethodId { get => Id; set => Id = value; }
-        public string PaymentProvider { get; set; }
+        public Guid? PaymentProvider { get; set; }
         public virtual ICollection<Payment> Payments { get; set; } = new HashSet<Payment>();
     }
 }

@@ -36,7 +36,7 @@ namespace Gizmo.DAL.Entities
         public virtual ProductBase StockProduct { get; set; }
         public decimal StockProductAmount { get; set; }
         public int? StockProductId { get; set; }
-        public virtual StockTransaction StockTransactions { get; set; }
+        public virtual ICollection<StockTransaction> StockTransactions { get; set; } = new HashSet<StockTransaction>();
         public virtual ICollection<ProductTax> Taxes { get; set; } = new HashSet<ProductTax>();
         public virtual ICollection<ProductUserPrice> UserGroupPrices { get; set; } = new HashSet<ProductUserPrice>();
     }

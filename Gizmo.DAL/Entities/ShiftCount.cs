@@ -9,10 +9,11 @@ namespace Gizmo.DAL.Entities
         public string Note { get; set; }
         public decimal PayIns { get; set; }
         public decimal PayOuts { get; set; }
+        public virtual PaymentMethod PaymentMethod { get; set; }
         public int PaymentMethodId { get; set; }
         public decimal Refunds { get; set; }
         public decimal Sales { get; set; }
-        public int? ShiftId { get; set; }
+        public int ShiftId { get; set; }
         public decimal StartCash { get; set; }
         public decimal Voids { get; set; }
         public decimal Withdrawals { get; set; }

@@ -5,7 +5,7 @@ namespace Gizmo.DAL.Entities
         public string ConfirmationCode { get; set; }
         public int CreatedById { get; set; }
         public DateTime CreatedTime { get; set; }
-        public DateTime Expires { get; set; }
+        public DateTime? Expires { get; set; }
         public bool IgnoreCreatedUpdate { get; set; }
         public bool IgnoreUpdatedUpdate { get; set; }
         public int? ModifiedById { get; set; }

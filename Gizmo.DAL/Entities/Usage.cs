@@ -2,7 +2,7 @@ namespace Gizmo.DAL.Entities
 {
     public partial class Usage : EntityBase
     {
-        public DateTime? CreatedTime { get; set; }
+        public DateTime CreatedTime { get; set; }
         public int? InvoiceLineId { get; set; }
         public double Seconds { get; set; }
         public virtual UsageSession UsageSession { get; set; }

@@ -6,7 +6,7 @@ namespace Gizmo.DAL.Entities
         public virtual ICollection<AppRating> AppRatings { get; set; } = new HashSet<AppRating>();
         public virtual ICollection<UserAttribute> Attributes { get; set; } = new HashSet<UserAttribute>();
         public int Balance { get; set; }
-        public global::SharedLib.BillingOption BillingOptions { get; set; }
+        public global::SharedLib.BillingOption? BillingOptions { get; set; }
         public DateTime? BirthDate { get; set; }
         public string City { get; set; }
         public string Country { get; set; }

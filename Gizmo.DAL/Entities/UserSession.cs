@@ -54,7 +54,7 @@ namespace Gizmo.DAL.Entities
         public int UserId { get; set; }
         public string UserName { get; set; }
         public string UserNotes { get; set; }
-        public virtual UserSessionChange UserSessionChanges { get; set; }
+        public virtual ICollection<UserSessionChange> UserSessionChanges { get; set; } = new HashSet<UserSessionChange>();
         public string UserSessionSummary { get; set; }
         public bool WasAGuest { get; set; }
     }

@@ -13,6 +13,9 @@ namespace Gizmo.Web.Api.Messaging
 
         public PaymentIntentType PaymentIntentType { get; set; }
 
-        public string Provider { get; set; }
+        /// <summary>
+        /// Id of the payment provider.
+        /// </summary>
+        public Guid Provider { get; set; }
     }
 }

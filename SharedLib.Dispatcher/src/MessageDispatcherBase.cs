@@ -38,6 +38,7 @@ namespace SharedLib.Dispatcher
             Connection = connection ?? throw new ArgumentNullException(nameof(connection));
             Parsers = parsers?.ToArray() ?? Array.Empty<ICommandParser>();
             Id = Interlocked.Increment(ref lastId);
+            DispatcherPool.Add(this);
             Attach();
         }
 
@@ -150,6 +151,7 @@ namespace SharedLib.Dispatcher
             DetachCurrent();
             Reset();
             isDisposed = true;
+            DispatcherPool.Remove(this);
         }
 
         #endregion

@@ -16,25 +16,38 @@ namespace TransformLib
         /// Serializes any object graph together with its type names, so DeSerialize gives back the
         /// same types. The program's [Serializable] types are written by their fields.
         /// </summary>
-        public static byte[] Serialize(object value)
+        public static byte[] Serialize(this object value)
         {
             return MessagePackSerializer.Typeless.Serialize(value, Options);
         }
 
-        public static T DeSerialize<T>(byte[] buffer)
+        public static T DeSerialize<T>(this byte[] buffer)
         {
             return (T)MessagePackSerializer.Typeless.Deserialize(buffer, Options);
         }
 
         /// <summary>
-        /// Serializes a value in protocol buffers format (protobuf-net contracts).
+        /// Serializes a value in protocol buffers format: [ProtoContract] types by their contract,
+        /// other classes by their public read/write properties; a sequence goes as a list.
         /// </summary>
         public static byte[] ProtoSerialize(object value)
         {
             using (var stream = new MemoryStream())
             {
-                ProtoBuf.Serializer.NonGeneric.Serialize(stream, value);
+                ProtoContracts.Model.Serialize(stream, ProtoContracts.Prepare(value));
                 return stream.ToArray();
+            }
+        }
+
+        /// <summary>
+        /// Reads what ProtoSerialize wrote; a sequence is read as List&lt;T&gt; or T[].
+        /// </summary>
+        public static T ProtoDeSerialize<T>(byte[] buffer)
+        {
+            ProtoContracts.Ensure(typeof(T));
+            using (var stream = new MemoryStream(buffer))
+            {
+                return (T)ProtoContracts.Model.Deserialize(stream, null, typeof(T));
             }
         }
     }

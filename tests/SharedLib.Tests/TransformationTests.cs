@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using SharedLib;
 using SharedLib.Commands;
 using SharedLib.Configuration;
@@ -38,6 +39,31 @@ public class TransformationTests
         Assert.Equal(HostState.Locked, copy.State);
         Assert.Equal("child", Assert.Single(copy.Children).State);
         Assert.Equal("failed", Assert.IsType<InvalidOperationException>(reply[1]).Message);
+    }
+
+    public class EntityBase { public int Id { get; set; } }
+    public class Group : EntityBase { public string Name { get; set; } public Group Parent { get; set; } }
+    public class Member : EntityBase
+    {
+        public string Name { get; set; }
+        public DateTime? Birth { get; set; }
+        public HostState State { get; set; }
+        public decimal Balance { get; set; }
+        public Group Group { get; set; }
+        public List<Group> History { get; set; } = new List<Group>();
+    }
+
+    [Fact]
+    public void ProtoRepliesCarryClassesWithoutContracts()
+    {
+        var members = new[] { new Member { Id = 3, Name = "a", State = HostState.Locked | HostState.Online, Balance = 1.5m, Group = new Group { Id = 9, Name = "g" }, History = { new Group { Id = 1 } } } };
+
+        var copy = Transformation.ProtoDeSerialize<List<Member>>(Transformation.ProtoSerialize(members.Select(member => member)));
+
+        var member = Assert.Single(copy);
+        Assert.Equal((3, "a", HostState.Locked | HostState.Online, 1.5m, (DateTime?)null), (member.Id, member.Name, member.State, member.Balance, member.Birth));
+        Assert.Equal((9, "g"), (member.Group.Id, member.Group.Name));
+        Assert.Equal(1, Assert.Single(member.History).Id);
     }
 
     [Fact]

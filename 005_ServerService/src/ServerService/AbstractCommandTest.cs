@@ -1,4 +1,3 @@
-using Gizmo.Server.Services.Commands;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection.PortableExecutable;

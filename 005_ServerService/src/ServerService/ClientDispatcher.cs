@@ -73,13 +73,14 @@ namespace ServerService
         public void UpdateModule(byte[] installer, byte[] updater) => Call(ServiceToHostOpType.UpdateModule, installer, updater);
 
         /// <summary>
-        /// Tells the host that the server refuses its connection; a host that cannot be told is ignored.
+        /// Tells the host that the server refuses its connection, without waiting for an answer (the
+        /// connection is closed next and was never read); a host that cannot be told is ignored.
         /// </summary>
         public bool TryDenyConnections()
         {
             try
             {
-                Call(ServiceToHostOpType.DenyConnections);
+                CreateSyncOperation(CommandType.Operation, ServiceToHostOpType.DenyConnections).StartEx();
                 return true;
             }
             catch (Exception)

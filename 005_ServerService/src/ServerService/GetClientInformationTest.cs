@@ -1,5 +1,4 @@
 using Gizmo.DAL;
-using Gizmo.Server.Services.Commands;
 using Gizmo.Web.Api.Model;
 using Microsoft.Extensions.Configuration;
 using System;

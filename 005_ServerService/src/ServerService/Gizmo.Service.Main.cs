@@ -1,7 +1,6 @@
 using Gizmo.DAL;
 using Gizmo.DAL.Contexts;
 using Gizmo.DAL.Entities;
-using Gizmo.Server.Common;
 using Gizmo.Server.Services;
 using Gizmo.Server.Services.Repositories;
 using Microsoft.AspNetCore.Http.Connections;

@@ -9,7 +9,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using SharedLib;
 using SharedLib.Commands;
-using SharedLib.ViewModels;
 using Microsoft.EntityFrameworkCore;
 using System.Diagnostics.Eventing.Reader;
 using System.Net.Http.Headers;

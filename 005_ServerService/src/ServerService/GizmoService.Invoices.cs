@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Storage;
 using System.Linq;
-using AutoMapper;
 using Gizmo.DAL;
 using Gizmo.DAL.Entities;
 using Gizmo.PointOfService.Enums;

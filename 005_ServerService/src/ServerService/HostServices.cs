@@ -17,9 +17,9 @@ using SharedLib;
 
 namespace ServerService;
 
-public interface IHostService : IGizmoServiceProvider
+public partial interface IHostService : IGizmoServiceProvider
 {
-    Task<PagedList<DeviceModel>> GetDevicesAsync(DevicesFilter filter);
+    Task<PagedList<DeviceModel>> DeviceGetAsync(DevicesFilter filter);
     Task<UpdateResult> DeviceUpdateAsync(DeviceModelUpdate device);
     Task<CreateResult> DeviceHostAddAsync(int deviceId, int hostId);
     Task<DeleteResult> DeviceHostRemoveAsync(int deviceId, int hostId);

@@ -6,7 +6,7 @@ namespace ServerService
     /// <summary>
     /// Host lookup and monitoring messages.
     /// </summary>
-    public interface IHostService
+    public partial interface IHostService
     {
         bool HostIsExists(string hostName);
 

@@ -1,4 +1,3 @@
-using Gizmo.Server.Services.Commands;
 
 namespace ServerService
 {

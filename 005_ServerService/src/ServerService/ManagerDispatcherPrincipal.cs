@@ -13,5 +13,10 @@ namespace Gizmo.Web.Hubs
         }
 
         public int RegisterId { get; set; }
+
+        /// <summary>
+        /// The operator's identity (its user id and claims).
+        /// </summary>
+        public IntegrationLib.ClaimsUserIdentity UserIdentity => Identity as IntegrationLib.ClaimsUserIdentity;
     }
 }

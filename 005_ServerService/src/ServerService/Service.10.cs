@@ -20,7 +20,6 @@ using Microsoft.AspNetCore.SignalR;
 using Microsoft.Extensions.Hosting;
 using Newtonsoft.Json;
 using SharedLib;
-using UnitType = Gizmo.DAL.Entities.UnitType;
 
 
 namespace ServerService
@@ -349,39 +348,6 @@ namespace ServerService
                 {
                     Id = userPriceEntity.Id
                 };
-            }
-        }
-
-        /// <summary>
-        /// The update may move the price to another product, whose existence is checked only when
-        /// it differs from the current one; bundle targets are not rejected here.
-        /// </summary>
-        public async Task<UpdateResult> UpdateProductUserPriceAsync(ProductUserPriceModelUpdate productUserPrice)
-        {
-            using (var cx = GetDbNonProxyContext())
-            {
-                var entity =
-                    await cx.ProductUserPrices.Where(a => a.Id == productUserPrice.Id).FirstOrDefaultAsync();
-
-                if (entity == null)
-                    throw new EntityNotFoundException(productUserPrice.Id, typeof(ProductUserPriceModel));
-
-                if (entity.ProductId != productUserPrice.ProductId)
-                {
-                    var entity2 =
-                        await cx.Products.Where(a => a.Id == productUserPrice.ProductId).FirstOrDefaultAsync();
-
-                    if (entity2 == null)
-                        throw new EntityNotFoundException(productUserPrice.ProductId, typeof(ProductModel));
-                }
-
-                entity.ProductId = productUserPrice.ProductId;
-                entity.UserGroupId = productUserPrice.UserGroupId;
-                entity.Price = productUserPrice.Price;
-
-                await cx.SaveChangesAsync();
-
-                return new UpdateResult();
             }
         }
 

@@ -51,7 +51,7 @@ namespace ServerService
 
             var result = new InvoiceReportDTO();
 
-            result.Content = Convert.ToBase64String(printDocumentData.Print());
+            result.Content = System.Convert.ToBase64String(printDocumentData.Print());
 
             return result;
 

@@ -40,7 +40,6 @@ using Gizmo.DAL.Entities;
 using Microsoft.AspNetCore.SignalR.Client;
 using static ServerService.Reporting.Reports.Financial.InvoicesLogReportDTO;
 using System.Diagnostics.Eventing.Reader;
-using FirebirdSql.Data.FirebirdClient;
 using Gizmo.Server.Services;
 using Gizmo.Server.Services.Repositories;
 

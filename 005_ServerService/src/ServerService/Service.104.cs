@@ -15,7 +15,7 @@ public partial class Service
     /// Get Invoice Line
     /// </summary>
     /// <returns></returns>
-    public async Task<List<ServerService.Reporting.InvoiceLineDTO>> GetInvoiceLines(DateTime dateFrom, DateTime dateTo, int? operatorId, int? registerId)
+    public async Task<List<ServerService.Reporting.InvoiceLineDTO>> GetInvoicesWithinPeriodAsync(DateTime dateFrom, DateTime dateTo, int? operatorId = null, int? registerId = null)
     {
         // The context is disposed when this method returns, so the list is fully materialized by
         // ToListAsync before disposal.

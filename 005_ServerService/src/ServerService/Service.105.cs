@@ -39,15 +39,6 @@ namespace ServerService
 		,Gizmo.Server.Services.Repositories.IDatabaseLogService
 		,Gizmo.Server.Services.Repositories.IDatabaseTransactionsService
 	{
-		private async Task<List<ServerService.Reporting.InvoiceLineDTO>> getLinesOfAccountingInvoice(Gizmo.DAL.Entities.Shifts shift, CancellationToken cancellationToken)
-
-		{
-			// Invoice line collection is delegated to the reporting class, which queries through
-			// EFShifts.
-			ServerService.Reporting.Reports r = new ServerService.Reporting.Reports();
-			return await r.getLinesOfAccountingInvoice(shift, cancellationToken, EFShifts);
-		}
-
 		public async Task<ServerService.Reporting.Reports.Applications.LicenseReportDTO> LicenseReport(ServerService.Reporting.Reports.Applications.LicenseReportFilterDTO filters, CancellationToken cancellationToken)
 		{
 

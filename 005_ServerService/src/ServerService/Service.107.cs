@@ -37,7 +37,6 @@ using Microsoft.Extensions.Hosting;
 using Gizmo.Client;
 using Gizmo.Server.Services;
 using Gizmo.Server.Services.Repositories;
-using NCalc;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.Extensions.FileProviders;
 using Microsoft.Extensions.Primitives;

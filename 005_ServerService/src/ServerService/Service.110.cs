@@ -1,4 +1,3 @@
-using ClosedXML.Excel;
 
 using Gizmo;
 using Gizmo.DAL;
@@ -11,7 +10,6 @@ using Gizmo.Web.Api.Models;
 
 using Microsoft.AspNetCore.Authentication.JwtBearer;
 using Microsoft.AspNetCore.Http;
-using Microsoft.Data.SqlClient;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Storage;
 using Microsoft.Extensions.Configuration;
@@ -25,8 +23,6 @@ using Newtonsoft.Json.Bson;
 using ServerService.Reporting;
 using ServerService.Reporting.Reports;
 using ServerService.Reporting.Reports.Users;
-using ServerService.Service.Models.Reservation;
-using ServerService.Service.Repositories;
 
 
 using System.Collections.Concurrent;

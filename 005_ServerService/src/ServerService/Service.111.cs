@@ -2,10 +2,8 @@ using Gizmo.DAL;
 using Gizmo.DAL.Contexts;
 using Gizmo.DAL.Entities;
 using Gizmo.Server.Models;
-using LinqKit;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
-using MoreLinq.Extensions;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel.Composition;
@@ -26,12 +24,12 @@ namespace ServerService
         IApplicationExecutablesRepository, 
         IProductsRepository
     {
-        public async Task<Web.Api.Models.ProductStockModel> GetProductStockAvailability(int id)
+        public async Task<Gizmo.Web.Api.Models.ProductStockModel> GetProductStockAvailability(int id)
         {
             using var db = GetDbNonProxyContext();
             var product = await db.Products.Where(a => a.Id == id).FirstOrDefaultAsync();
 
-            if (product == null) throw new EntityNotFoundException(id, typeof(Web.Api.Models.ProductModel));
+            if (product == null) throw new EntityNotFoundException(id, typeof(Gizmo.Web.Api.Models.ProductModel));
             // Products without stock enabled have no availability to report, so this is refused
             // rather than returning a zero.
             if (!product.StockOptions.HasFlag(SharedLib.StockOptionType.EnableStock)) throw new Exceptions.StockException(Exceptions.StockExceptionErrorCodes.StockNotEnabled);
@@ -81,7 +79,7 @@ namespace ServerService
             // converted bundles know which products and quantities they hold.
             foreach (var item in productRawStock.Where(a => a.IsBundle))
             {
-                item.BundledProducts = await db.BundleProducts.Where(a => a.ProductBundleId == item.Id).Select(bp => new Web.Api.Models.ProductBundledModel()
+                item.BundledProducts = await db.BundleProducts.Where(a => a.ProductBundleId == item.Id).Select(bp => new Gizmo.Web.Api.Models.ProductBundledModel()
                 {
                     ProductId = bp.ProductId,
                     Quantity = bp.Quantity,
@@ -92,7 +90,7 @@ namespace ServerService
             // Only the requested product's converted entry is used; the other rows exist so the
             // converter can resolve targeted or bundled stock for it.
             var result = models.Where(a => a.Id == id).SingleOrDefault();
-            var m = new Web.Api.Models.ProductStockModel()
+            var m = new Gizmo.Web.Api.Models.ProductStockModel()
             {
                 Id = result.Id,
                 OnHand = result.OnHand,
@@ -101,7 +99,7 @@ namespace ServerService
             return m;
         }
 
-        public async Task<Web.Api.Models.PagedList<Web.Api.Models.ProductStockModel>> GetProductStockAvailability(Web.Api.Models.ProductsStockFilter filter)
+        public async Task<Gizmo.Web.Api.Models.PagedList<Gizmo.Web.Api.Models.ProductStockModel>> GetProductStockAvailability(Gizmo.Web.Api.Models.ProductsStockFilter filter)
         {
             using var db = GetDbNonProxyContext();
 
@@ -151,7 +149,7 @@ namespace ServerService
             // fetched rows.
             foreach (var item in productRawStock.Where(a => a.IsBundle))
             {
-                item.BundledProducts = await db.BundleProducts.Where(a => a.ProductBundleId == item.Id).Select(bp => new Web.Api.Models.ProductBundledModel()
+                item.BundledProducts = await db.BundleProducts.Where(a => a.ProductBundleId == item.Id).Select(bp => new Gizmo.Web.Api.Models.ProductBundledModel()
                 {
                     ProductId = bp.ProductId,
                     Quantity = bp.Quantity,
@@ -164,11 +162,11 @@ namespace ServerService
 
             // The list contains both the page's products and any target products pulled in for
             // them, one entry per distinct id.
-            return new Web.Api.Models.PagedList<Web.Api.Models.ProductStockModel>()
+            return new Gizmo.Web.Api.Models.PagedList<Gizmo.Web.Api.Models.ProductStockModel>()
             {
                 PageSize = filter.PageSize,
                 Query = filter.Query,
-                List = models.Select(item => new Web.Api.Models.ProductStockModel()
+                List = models.Select(item => new Gizmo.Web.Api.Models.ProductStockModel()
                 {
                     Id = item.Id,
                     Name = item.Name,

@@ -12,9 +12,7 @@ using Microsoft.Extensions.Configuration;
 using System.Windows;
 using System.Net;
 using System.Data;
-using Microsoft.Data.SqlClient;
 using System.ComponentModel.Composition.Hosting;
-using Context = Gizmo.DAL.Contexts.Context;
 using System.ServiceProcess;
 using System.Net.Http;
 using System.Net.Http.Json;
@@ -25,26 +23,19 @@ using Newtonsoft.Json.Linq;
 using Gizmo.Server.Services.Repositories;
 using Gizmo.DAL;
 using Gizmo.Server.Services;
-using Grpc.Net.ClientFactory;
-using Grpc.Net.Client;
 using System.Threading.Channels;
 using System.Runtime.CompilerServices;
-using Microsoft.Azure.Amqp.Serialization;
 using System.Runtime.InteropServices;
 using static System.Net.WebRequestMethods;
-using static Gizmo.Server.Services.Repositories.EventSource;
 using static ServerService.Service;
 using System.Text.Json;
 using System.Net.WebSockets;
 using Microsoft.AspNetCore.SignalR.Client;
 using System.Linq.Expressions;
-using AutoMapper;
 using System.Diagnostics.CodeAnalysis;
 using Microsoft.AspNetCore.Mvc.ModelBinding;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
-using Minio;
-using Minio.Exceptions;
 using Microsoft.AspNetCore.Mvc.Routing;
 using Microsoft.Extensions.Localization;
 using System.Security.Claims;
@@ -70,7 +61,7 @@ public partial class Service : IApplicationExecutablesRepository, IProductsRepos
             var data = dbContext.Reporting_GetUserSessionsDetailsReport(
                 filter.FromDate, filter.ToDate,
                 filter.UserIds != null ? String.Join(',', filter.UserIds) : null,
-                String.Join(',', filter.StatusIds.Select(statusId => Convert.ToInt32(statusId))), filter.PageNumber, filter.PageSize);
+                String.Join(',', filter.StatusIds.Select(statusId => System.Convert.ToInt32(statusId))), filter.PageNumber, filter.PageSize);
 
             // ToList runs the query while the context is still open; the mapping then works on the
             // loaded rows before the using block disposes the context.

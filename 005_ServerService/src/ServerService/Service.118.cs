@@ -23,7 +23,7 @@ namespace ServerService
 #pragma warning disable IDE1006 // Naming Styles
     public partial class Service : IApplicationExecutablesRepository, IProductsRepository, IGizmoDbContextProvider, IReportsService, IBackupService, ISettingsService, IDBRepository, IGizmoDbContextProviderConcrete, IEventSource, IClientEventMessageProcessorService, IDatabaseLogService, IDatabaseTransactionsService
     {
-        async Task<List<UserAgreementModelState>> IDBRepository.GetUserStateAgreements(int userId, CancellationToken ct)
+        async Task<List<UserAgreementModelState>> GetUserStateAgreements(int userId, CancellationToken ct)
         {
             using (var c = GetDbNonProxyContext())
             {
@@ -417,7 +417,7 @@ namespace ServerService
                 return si?.GetSchema<GizmoServerSettings>();
             }
         }
-        async Task<DbTableColumn[]> IDBRepository.GetSchema(CancellationToken ct)
+        async Task<DbTableColumn[]> GetSchema(CancellationToken ct)
         {
             using (var c = GetDbNonProxyContext())
             {

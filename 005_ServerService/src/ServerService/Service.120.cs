@@ -13,7 +13,6 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json.Linq;
-using Quartz;
 using Serilog;
 using ServerService.Reporting;
 using ServerService.Reporting.Reports.Users;

@@ -43,7 +43,7 @@ namespace ServerService
         /// operator who recorded the void or the register it was recorded on, not the one that
         /// created the invoice.
         /// </summary>
-        private async Task<List<InvoiceLineDTO>> GetInvoiceLines(DateTime dateFrom, DateTime dateTo, int? operatorId, int? registerId) 
+        private async Task<List<InvoiceLineDTO>> GetVoidedInvoicesWithinPeriodAsync(DateTime dateFrom, DateTime dateTo, int? operatorId = null, int? registerId = null) 
         {
             // The context is disposed when the method returns, so every value must be materialised
             // by ToListAsync before then.
@@ -108,6 +108,7 @@ namespace ServerService
                 })
                 .ToListAsync();
         }
+
 
     }
 }

@@ -43,22 +43,22 @@ namespace ServerService
                     // non-numeric parts throw FormatException.
                     var hms = closedZ.Value.Split(':');
                     yearFirstDay = new DateTime(filters.DateFrom.Year, 1, 1,
-                                                Convert.ToInt32(hms[0]), Convert.ToInt32(hms[1]), Convert.ToInt32(hms[2]));
+                                                System.Convert.ToInt32(hms[0]), System.Convert.ToInt32(hms[1]), System.Convert.ToInt32(hms[2]));
                     currentDay = new DateTime(filters.DateFrom.Year, 1, 1,
-                                                Convert.ToInt32(hms[0]), Convert.ToInt32(hms[1]), Convert.ToInt32(hms[2]));
+                                                System.Convert.ToInt32(hms[0]), System.Convert.ToInt32(hms[1]), System.Convert.ToInt32(hms[2]));
                     filters.DateFrom = new DateTime(filters.DateFrom.Year, filters.DateFrom.Month,
                                                 filters.DateFrom.Day,
-                                                Convert.ToInt32(hms[0]), Convert.ToInt32(hms[1]), Convert.ToInt32(hms[2]));
+                                                System.Convert.ToInt32(hms[0]), System.Convert.ToInt32(hms[1]), System.Convert.ToInt32(hms[2]));
                     filters.DateTo = new DateTime(filters.DateTo.Year, filters.DateTo.Month,
                                                 filters.DateTo.Day,
-                                                Convert.ToInt32(hms[0]), Convert.ToInt32(hms[1]), Convert.ToInt32(hms[2]));
+                                                System.Convert.ToInt32(hms[0]), System.Convert.ToInt32(hms[1]), System.Convert.ToInt32(hms[2]));
                     // The current day's business start is the upper bound, so today's still-open
                     // business day is never reported. With a 06:00:00 start, a run at 05:00 caps
                     // at 06:00 today, which can include a day that is still running.
                     var now = new DateTime(DateTime.Now.Year,
                                                 DateTime.Now.Month,
                                                 DateTime.Now.Day,
-                                                Convert.ToInt32(hms[0]), Convert.ToInt32(hms[1]), Convert.ToInt32(hms[2]));
+                                                System.Convert.ToInt32(hms[0]), System.Convert.ToInt32(hms[1]), System.Convert.ToInt32(hms[2]));
                     // DateTo is exclusive, so a DateTo of 3 March at 06:00:00 reports up to the
                     // day that opened 2 March at 06:00:00.
                     if (filters.DateTo > now)

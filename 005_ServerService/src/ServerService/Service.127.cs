@@ -18,7 +18,7 @@ namespace ServerService;
 
 public partial class Service : IApplicationExecutablesRepository, IProductsRepository, IHostedService, IGizmoService, IHostService, IGizmoServiceLog, ILicenseManagmentService, IConfigurableService, IUserService, IGizmoDbContextProvider, IReportsService, IBackupService, ISettingsService, IDBRepository, IGizmoDbContextProviderConcrete, Gizmo.Server.Services.Repositories.IEventSource, Gizmo.Server.Services.IClientEventMessageProcessorService, IDatabaseLogService, IDatabaseTransactionsService
 {
-    private async Task<ReceiptGenerateResult> GeneratePOSReceiptsAsync(long invoiceId, GizmoDbContext cx, CancellationToken ct)
+    private async Task<ReceiptGenerateResult> GeneratePOSReceiptsAsync(long invoiceId, DefaultDbContext cx, CancellationToken ct)
     {
         ThrowIfContextIsNull(cx);
 

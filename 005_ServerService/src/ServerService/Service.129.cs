@@ -18,12 +18,10 @@ namespace ServerService
     using Gizmo.PointOfService.Enums;
     using Gizmo.PointOfService.Models;
     using SharedLib;
-    using IProductsRepository = Gizmo.Server.Services.IProductsRepository;
     using Microsoft.AspNetCore.Hosting;
     using Microsoft.AspNetCore.Builder;
     using Microsoft.AspNetCore.Authentication.Cookies;
     using Microsoft.AspNetCore.Localization;
-    using Microsoft.Identity.Client;
     using System.Resources;
     using Microsoft.Extensions.Localization;
     using Microsoft.AspNetCore.SignalR;
@@ -38,7 +36,6 @@ namespace ServerService
     using System.Net.Http.Headers;
     using System.Text.Json;
     using DB = Gizmo.DAL;
-    using SonographerEntities = Gizmo.DAL.Sonographer.Entities;
     using System.Text.Json.Nodes;
     using System.Drawing.Imaging;
     using System.Security.Cryptography.X509Certificates;
@@ -48,7 +45,6 @@ namespace ServerService
     using CommandLine;
     using Gizmo.Server.Services;
     using Gizmo.Server.Services.Repositories;
-    using StatisticsUsageEntities = Gizmo.DAL.StatisticsUsage.Entities;
     using Microsoft.AspNetCore.Http.Connections;
     using Microsoft.Extensions.Caching.Memory;
     using Gizmo.Server.Models;
@@ -57,7 +53,7 @@ namespace ServerService
     public partial class Service : IApplicationExecutablesRepository, IProductsRepository, IHostedService, IGizmoService, IHostService, IGizmoServiceLog, ILicenseManagmentService, IConfigurableService, IUserService, IGizmoDbContextProvider, IReportsService, IBackupService, ISettingsService, IDBRepository, IGizmoDbContextProviderConcrete, IEventSource, IClientEventMessageProcessorService, IDatabaseLogService, IDatabaseTransactionsService
     {
         private async Task<ReceiptGenerateResult> GenerateReceiptsForProductsAsync(
-    int invoiceId, IGizmoDbContext dbContext, CancellationToken ct)
+    int invoiceId, DefaultDbContext dbContext, CancellationToken ct)
         {
             // Negative ids mark built-in payment methods. Only positive ids are queried below for
             // custom credit-card types.

@@ -42,9 +42,7 @@ using System.Threading.Channels;
 using System.Threading.Tasks;
 using BelvaZo.Security;
 using BelvaZo.Core;
-using Signal = ScreenSharingService.Signal;
 using ProtoBuf;
-using static MessagePack.ImmutableCollection.FormatterMap;
 using Gizmo.Server.Services;
 using System.Net.Http;
 using Microsoft.AspNetCore.Authorization;
@@ -59,7 +57,6 @@ using System.Runtime.CompilerServices;
 using Microsoft.Extensions.FileProviders.Physical;
 using Microsoft.Extensions.FileProviders.Embedded;
 using Microsoft.Extensions.FileProviders.Composite;
-using StackExchange.Redis;
 using Microsoft.AspNetCore.Connections;
 using System.Net.WebSockets;
 using System.Runtime.InteropServices.ComTypes;
@@ -284,7 +281,7 @@ namespace ServerService
                         }
                         catch (Exception ex)
                         {
-                            LogAddError("Could not create plugin instance.", ex);
+                            LogAddError("Could not create plugin instance.", ex, LogCategories.Plugins);
                         }
                     }
                 }

@@ -3,7 +3,6 @@ using System;
 using System.ComponentModel.Composition;
 using System.Net.Http;
 using System.Threading.Tasks;
-using NLog;
 using System.Security.Cryptography.X509Certificates;
 using System.Collections.Generic;
 using System.Collections.Concurrent;

@@ -110,7 +110,7 @@ namespace ServerService {
             var paginated = await Pagination.PaginateAsync<PointTransaction, PointTransactionModel>(query, filter, ct);
 
             // Rows are mapped to models after paging, so only the current page is converted.
-            var pagedModels = paginated.Data.Select(pt => new PointTransactionModel(pt)).ToList();
+            var pagedModels = paginated.Data.Select(pt => new PointTransactionModel() { Id = pt.Id, Amount = pt.Amount, Balance = pt.Balance, Date = pt.CreatedTime, IsVoided = pt.IsVoided, OperatorId = pt.CreatedById, RegisterId = pt.RegisterId, ShiftId = pt.ShiftId, Type = pt.Type, UserId = pt.UserId }).ToList();
 
             return new PagedList<PointTransactionModel>(pagedModels) { PrevCursor = paginated.PrevCursor, NextCursor = paginated.NextCursor };
         }

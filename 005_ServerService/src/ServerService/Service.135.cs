@@ -36,7 +36,7 @@ namespace ServerService
     [Export(typeof(IGizmoDbContextProviderConcrete))]
     public partial class Service : IApplicationExecutablesRepository, IProductsRepository, IHostedService, IGizmoService, IHostService, IGizmoServiceLog, ILicenseManagmentService, IConfigurableService, IUserService, IGizmoDbContextProvider, IReportsService, IBackupService, ISettingsService, IDBRepository, IGizmoDbContextProviderConcrete, IEventSource, IClientEventMessageProcessorService, IDatabaseLogService, IDatabaseTransactionsService
     {
-        private async Task TryCreateWebEventConnectionAsync(CancellationToken ct)
+        private async Task TryCreateWebEventConnectionAsync(CancellationToken ct = default)
         {
             #region Try early opt-out.
 
@@ -85,7 +85,7 @@ namespace ServerService
                     new HubConnectionBuilder()
                         .WithUrl(
                             SUBSCRIPTION_EVENT_HUB_URL,
-                            options => { options.AccessTokenProvider = () => Task.FromResult(customerToken.AccessToken)!; })
+                            options => { options.AccessTokenProvider = () => Task.FromResult(customerToken.Token)!; })
                         .AddJsonProtocol()
                         .Build();
 
@@ -95,7 +95,7 @@ namespace ServerService
                     {
                         // The hub callback sends no payload; every change notice leads to a full
                         // reactivation, keeping the current subscription registered.
-                        await ActivateCustomerSubscriptionAsync(ct, unregisterPreviousSubscription: false);
+                        await OnSubscriptionChageEvent(ct);
                     });
 
                 webEventsConnection.Closed += OnWebEventsConnectionClosed;
@@ -163,7 +163,7 @@ namespace ServerService
                         IQueryable<InvoiceLineTime> entireTimePurchases =
                             context.InvoiceLineTime
                             .Where(PURCHASE => !PURCHASE.User.IsDeleted)
-                            .Where(PURCHASE => PURCHASE.Product.ExpirationOptions != ProductExpirationOptions.Disabled);
+                            .Where(PURCHASE => PURCHASE.Product.ExpirationOptions != ProductTimeExpirationOptionType.None);
 
                         // A purchase counts only if it is not deleted, depleted or voided, its
                         // user is not deleted, and its product expiration is enabled.

@@ -24,7 +24,6 @@ using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Primitives;
 using Serilog;
 using Serilog.Events;
-using Serilog.Formatting.Compact;
 using ILogger = Gizmo.Server.Services.Repositories.IDatabaseLogService;
 
 namespace ServerService;
@@ -83,19 +82,6 @@ public partial class Service : IGizmoService, IHostService, IGizmoServiceLog, IL
         entity.PointsPrice = productUserPrice.PointsPrice;
         entity.PurchaseOptions = productUserPrice.PurchaseOptions;
         entity.IsEnabled = productUserPrice.IsEnabled;
-        await db.SaveChangesAsync();
-        return new UpdateResult();
-    }
-
-    public async Task<UpdateResult> UpdateUserNoteAsync(UserNoteModelUpdate userNote)
-    {
-        using var db = GetDbNonProxyContext();
-        var entity = await db.UserNotes.Where(a => a.Id == userNote.Id).FirstOrDefaultAsync();
-        if (entity == null)
-            throw new EntityNotFoundException(userNote.Id, typeof(UserNoteModel));
-
-        entity.Text = userNote.Text;
-        entity.Sevirity = userNote.Severity;
         await db.SaveChangesAsync();
         return new UpdateResult();
     }

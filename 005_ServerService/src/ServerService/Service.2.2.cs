@@ -1,11 +1,11 @@
 using Gizmo.DAL;
 using Gizmo.DAL.Contexts;
 using Gizmo.DAL.Entities;
+using SecurityProfile = Gizmo.DAL.Entities.SecurityProfile;
 using Gizmo.Server;
 using Gizmo.Server.Services;
 using Gizmo.Server.Services.Repositories;
 using Gizmo.Web.Api.Model;
-using iTextSharp.text.pdf;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
@@ -21,11 +21,9 @@ using Microsoft.EntityFrameworkCore;
 
 using SharedLib;
 using System.Net.Http;
-using Constants = Gizmo.Server.Constants;
 using System.Collections.Concurrent;
 using System.Threading.Tasks.Dataflow;
 using Gizmo.Web.Api;
-using FeatureManagerLib;
 
 namespace ServerService
 {

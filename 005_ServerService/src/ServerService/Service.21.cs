@@ -21,6 +21,7 @@ using Serilog.Formatting.Json;
 
 using SharedLib;
 using SharedLib.Configuration;
+using Syncfusion.Licensing;
 
 
 using System;
@@ -334,7 +335,7 @@ namespace ServerService {
 		{
 			try
 			{
-				var currentHostDevice = await GetDeviceWithHostsAsync(hostId);
+				var currentHostDevice = await GetDeviceWithHosts(hostId);
 				if (currentHostDevice != null)
 				{
 					// With no remaining users, or none with credited time, the device is sent 0.
@@ -394,7 +395,7 @@ namespace ServerService {
 				{
 					var messageDescriptor = await HDMIDeviceMessageExchangeService.Output.Reader.ReadAsync(ct);
 					Logger.LogInformation("Read device message Device Id: {did} Id: {id} Correlantion Id: {correlation}", messageDescriptor.DeviceId, messageDescriptor.Message.Id, messageDescriptor.Message.CorrelationId);
-					if (messageDescriptor.Message.Type == DeviceMessageType.Read)
+					if (messageDescriptor.Message.Type == global::HDMIDevice.DeviceMessageType.Read)
 					{
 						int totalTime = 0;
 						try

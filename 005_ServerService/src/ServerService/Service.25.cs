@@ -7,7 +7,6 @@ using Gizmo.Server.Services.Repositories;
 using HDMIDevice;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
-using ServerService.Configuration;
 using SharedLib;
 using System;
 using System.Linq.Expressions;

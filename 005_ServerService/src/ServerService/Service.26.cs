@@ -1,4 +1,5 @@
 using System;
+using SharedLib;
 using Microsoft.Extensions.Localization;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -10,6 +11,7 @@ using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Threading.Channels;
 using Gizmo.DAL;
+using Gizmo.Server.Services.Reports;
 using Gizmo.DAL.Contexts;
 using Gizmo.DAL.Entities;
 using Gizmo.Server;

@@ -37,7 +37,7 @@ namespace ServerService
     public partial class Service : IApplicationExecutablesRepository, IProductsRepository, IHostedService, IGizmoService,
         IHostService,
         IGizmoServiceLog, ILicenseManagmentService, IConfigurableService, IUserService, IGizmoDbContextProvider, IReportsService,
-        IBackupService, ISettingsService, IDBRepository, IGizmoDbContextProviderConcrete, IEventSource, IClientEventMessageProcessorService, IDatabaseLogService, IDatabaseTransactionsService
+        IBackupService, ISettingsService, IDBRepository, IGizmoDbContextProviderConcrete, Gizmo.Server.Services.Repositories.IEventSource, IClientEventMessageProcessorService, Gizmo.Server.Services.Repositories.IDatabaseLogService, Gizmo.Server.Services.Repositories.IDatabaseTransactionsService
     {
         /// <summary>
         /// Returns one ShiftReport per shift that matches the filters. Each report holds the

@@ -1,4 +1,3 @@
-using BoDi;
 using Gizmo.DAL;
 using Gizmo.DAL.Contexts;
 using Gizmo.DAL.Entities;
@@ -17,16 +16,13 @@ using Microsoft.EntityFrameworkCore;
 using System.Linq;
 using System.Runtime.Loader;
 using System.Threading.Tasks;
-using TimeZoneConverter;
-using static Gizmo.Server.Authentication.UserService;
 using Attribute = Gizmo.DAL.Entities.Attribute;
 using IAssetTypeModel = Gizmo.Web.Api.Models.Abstractions.IAssetTypeModel;
 using IAttributeModel = Gizmo.Web.Api.Models.Abstractions.IAttributeModel;
-using Permission = Gizmo.DAL.Entities.Permission;
 
 namespace ServerService
 {
-    public partial class Service : IApplicationExecutablesRepository, IProductsRepository, IHostedService, IGizmoService, IHostService, IGizmoServiceLog, ILicenseManagmentService, IConfigurableService,
+    public partial class Service : IApplicationExecutablesRepository, IProductsRepository, Microsoft.Extensions.Hosting.IHostedService, IGizmoService, IHostService, IGizmoServiceLog, ILicenseManagmentService, IConfigurableService,
         IUserService, IGizmoDbContextProvider, IReportsService, IBackupService, ISettingsService, IDBRepository, IGizmoDbContextProviderConcrete, IEventSource, IClientEventMessageProcessorService, IDatabaseLogService, 
         IDatabaseTransactionsService
     {

@@ -1,4 +1,5 @@
 using Gizmo.DAL.Contexts;
+using SharedLib;
 using Gizmo.DAL.Entities;
 using System;
 using System.Linq;

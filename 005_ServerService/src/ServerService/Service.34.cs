@@ -5,7 +5,6 @@ using System.Linq;
 using ReportEngine.Converters;
 using System.Dynamic;
 
-using CacheDictionaryList = System.Collections.Generic.Dictionary<string, List<ServerService.Reporting.ListItemDTO>>;
 using Gizmo.DAL;
 using Gizmo.DAL.Contexts;
 using Gizmo.DAL.Entities;

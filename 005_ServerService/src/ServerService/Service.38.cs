@@ -143,7 +143,7 @@ namespace ServerService
             using (var context = GetDbContext())
             {
                 var appExe = context.DemandFind<AppExe>(entityId);
-                return appExe.AppId;
+                return appExe.AppId ?? 0;
             }
         }
 

@@ -1,4 +1,3 @@
-using ServerService.Context.Repositories;
 using ServerService.DTO;
 using System;
 using System.Collections;

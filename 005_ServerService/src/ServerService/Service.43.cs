@@ -1,4 +1,5 @@
 using SharedLib;
+using Gizmo.Server.Exceptions;
 using System;
 using System.Reflection;
 using System.Linq.Expressions;
@@ -8,7 +9,6 @@ using System.ComponentModel.Composition;
 using Gizmo.DAL.Entities;
 using Gizmo.DAL.Contexts;
 using Gizmo.DAL;
-using static NativeClient.Server;
 using System.Collections;
 using Microsoft.EntityFrameworkCore;
 using Gizmo.Web.Api.Models;
@@ -19,10 +19,8 @@ using Microsoft.Extensions.Logging;
 using Gizmo.Server.Services.Repositories;
 using System.Data;
 using MessagePack;
-using Microsoft.Extensions.PlatformAbstractions;
 using Microsoft.Extensions.FileProviders;
 using ExpressionBuilder = System.Linq.Expressions.ExpressionBuilder;
-using GizmoDBModel = Gizmo.DAL.GizmoDBModel;
 
 namespace ServerService
 {

@@ -31,7 +31,6 @@ using Microsoft.AspNetCore.Mvc;
 using System.Security.Cryptography;
 using System.Linq.Expressions;
 using static Gizmo.DAL.Entities.Device;
-using static SharedLib.GeneralConstants;
 
 namespace ServerService
 {

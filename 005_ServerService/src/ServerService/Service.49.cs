@@ -4,7 +4,7 @@ using Gizmo.DAL;
 using Gizmo.DAL.Contexts;
 using Gizmo.Server.Services;
 using Gizmo.Server.Services.Repositories;
-using IHostService = Gizmo.Server.Services.IHostService;
+using IHostService = ServerService.IHostService;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Configuration.UserSecrets;
 using Microsoft.Extensions.DependencyInjection;

@@ -27,9 +27,9 @@ namespace ServerService
 
         #region Converters
 
-        private Web.Api.Models.DepositTransactionModel DepositTransactionEntityToDTO(DepositTransaction depositTransaction)
+        private Gizmo.Web.Api.Models.DepositTransactionModel DepositTransactionEntityToDTO(DepositTransaction depositTransaction)
         {
-            var dto = new Web.Api.Models.DepositTransactionModel
+            var dto = new Gizmo.Web.Api.Models.DepositTransactionModel
             {
                 Id = depositTransaction.Id,
                 Date = depositTransaction.CreatedTime,
@@ -46,7 +46,7 @@ namespace ServerService
 
         #endregion
 
-        public async Task<Web.Api.Models.PagedList<Web.Api.Models.DepositTransactionModel>> GetDepositTransactionsAsync(Web.Api.Models.DepositTransactionsFilter filter)
+        public async Task<Gizmo.Web.Api.Models.PagedList<Gizmo.Web.Api.Models.DepositTransactionModel>> GetDepositTransactionsAsync(Gizmo.Web.Api.Models.DepositTransactionsFilter filter)
         {
             using var cx = GetDbNonProxyContext();
             var queryEntity = cx.DepositTransactions.AsQueryable();
@@ -66,8 +66,8 @@ namespace ServerService
 
             // Paging runs on the database query; the per-item lookups below run once per returned
             // row, one extra query for each DepositPayment row.
-            var result = await queryEntity.PaginateAsync<DepositTransaction, Web.Api.Models.DepositTransactionModel>(filter);
-            var dtos = new List<Web.Api.Models.DepositTransactionModel>();
+            var result = await queryEntity.PaginateAsync<DepositTransaction, Gizmo.Web.Api.Models.DepositTransactionModel>(filter);
+            var dtos = new List<Gizmo.Web.Api.Models.DepositTransactionModel>();
             foreach (var item in result.Data)
             {
                 var dto = DepositTransactionEntityToDTO(item);
@@ -95,10 +95,10 @@ namespace ServerService
                 dtos.Add(dto);
             }
 
-            return new Web.Api.Models.PagedList<Web.Api.Models.DepositTransactionModel>(dtos) { PrevCursor = result.PrevCursor, NextCursor = result.NextCursor };
+            return new Gizmo.Web.Api.Models.PagedList<Gizmo.Web.Api.Models.DepositTransactionModel>(dtos) { PrevCursor = result.PrevCursor, NextCursor = result.NextCursor };
         }
 
-        public async Task<Web.Api.Models.DepositTransactionModel?> GetDepositTransactionByIdAsync(int id)
+        public async Task<Gizmo.Web.Api.Models.DepositTransactionModel?> GetDepositTransactionByIdAsync(int id)
         {
             using var cx = GetDbNonProxyContext();
             var queryEntity = cx.DepositTransactions.Where(a => a.Id == id);
@@ -108,7 +108,7 @@ namespace ServerService
             {
                 // A missing id throws instead of returning null, even though the return type is
                 // nullable.
-                throw new EntityNotFoundException(id, typeof(Web.Api.Models.DepositTransactionModel));
+                throw new EntityNotFoundException(id, typeof(Gizmo.Web.Api.Models.DepositTransactionModel));
             }
 
             var dto = DepositTransactionEntityToDTO(entity);
@@ -135,7 +135,7 @@ namespace ServerService
             return dto;
         }
 
-        public async Task<Web.Api.Models.CreateResult?> CreateDepositTransactionAsync(Web.Api.Models.DepositTransactionModelCreate depositTransaction)
+        public async Task<Gizmo.Web.Api.Models.CreateResult?> CreateDepositTransactionAsync(Gizmo.Web.Api.Models.DepositTransactionModelCreate depositTransaction)
         {
             // Zero and negative amounts are rejected before any lookup, whatever the transaction
             // type.
@@ -146,7 +146,7 @@ namespace ServerService
 
             switch (depositTransaction.Type)
             {
-                case Gizmo.DepositTransactionType.DepositAdd:
+                case DepositTransactionType.Deposit:
                     {
                         // validate
                         {
@@ -155,7 +155,7 @@ namespace ServerService
                             var userExists = await cx.Users.Where(a => a.Id == depositTransaction.UserId).AnyAsync();
                             if (!userExists)
                             {
-                                throw new EntityNotFoundException(depositTransaction.UserId, typeof(Web.Api.Models.UserModel));
+                                throw new EntityNotFoundException(depositTransaction.UserId, typeof(Gizmo.Web.Api.Models.UserModel));
                             }
 
                             if (depositTransaction.PaymentMethodId.HasValue)
@@ -163,7 +163,7 @@ namespace ServerService
                                 var paymentMethodExists = await cx.PaymentMethods.Where(a => a.Id == depositTransaction.PaymentMethodId).AnyAsync();
                                 if (!paymentMethodExists)
                                 {
-                                    throw new EntityNotFoundException(depositTransaction.PaymentMethodId.Value, typeof(Web.Api.Models.PaymentMethodModel));
+                                    throw new EntityNotFoundException(depositTransaction.PaymentMethodId.Value, typeof(Gizmo.Web.Api.Models.PaymentMethodModel));
                                 }
                             }
                         }
@@ -178,10 +178,10 @@ namespace ServerService
                         }
                         else
                         {
-                            return new Web.Api.Models.CreateResult { Id = depositPayment.Id };
+                            return new Gizmo.Web.Api.Models.CreateResult { Id = depositPayment.Id };
                         }
                     }
-                case Gizmo.DepositTransactionType.DepositWithdrawal:
+                case DepositTransactionType.Withdrawal:
                     {
                         {
                             using var cx = GetDbNonProxyContext();
@@ -189,7 +189,7 @@ namespace ServerService
                             var userExists = await cx.Users.Where(a => a.Id == depositTransaction.UserId).AnyAsync();
                             if (!userExists)
                             {
-                                throw new EntityNotFoundException(depositTransaction.UserId, typeof(Web.Api.Models.UserModel));
+                                throw new EntityNotFoundException(depositTransaction.UserId, typeof(Gizmo.Web.Api.Models.UserModel));
                             }
                         }
 
@@ -201,7 +201,7 @@ namespace ServerService
                         }
                         else
                         {
-                            return new Web.Api.Models.CreateResult { Id = depositTransactionEntity.Id };
+                            return new Gizmo.Web.Api.Models.CreateResult { Id = depositTransactionEntity.Id };
                         }
                     }
                 default:
@@ -212,7 +212,7 @@ namespace ServerService
             }
         }
 
-        public async Task VoidDepositPaymentAsync(int depositPaymentId, Web.Api.Models.DepositRefundOptions refundOptions)
+        public async Task VoidDepositPaymentAsync(int depositPaymentId, Gizmo.Web.Api.Models.DepositRefundOptions refundOptions)
         {
             // A missing refund method defaults to -1, the same default used when creating deposit
             // transactions. Methods -3 and -4 are rejected before any database work starts.
@@ -345,9 +345,9 @@ namespace ServerService
 
         #region Converters
 
-        private static Web.Api.Models.DeviceModel DeviceEntityToDTO(Device device)
+        private static Gizmo.Web.Api.Models.DeviceModel DeviceEntityToDTO(Device device)
         {
-            var dto = new Web.Api.Models.DeviceModel
+            var dto = new Gizmo.Web.Api.Models.DeviceModel
             {
                 Id = device.Id,
                 IsEnabled = device.IsEnabled,
@@ -360,7 +360,7 @@ namespace ServerService
             if (device is DeviceHdmi)
             {
                 dto.DeviceType = Gizmo.DeviceType.Hdmi;
-                dto.HdmiDevice = new Web.Api.Models.DeviceModelHdmi
+                dto.HdmiDevice = new Gizmo.Web.Api.Models.DeviceModelHdmi
                 {
                     UniqueId = (device as DeviceHdmi).UniqueId
                 };
@@ -369,7 +369,7 @@ namespace ServerService
             return dto;
         }
 
-        private static Device DeviceDTOToEntity(Web.Api.Models.Abstractions.IDeviceModel device, Gizmo.DeviceType deviceType)
+        private static Device DeviceDTOToEntity(Gizmo.Web.Api.Models.Abstractions.IDeviceModel device, Gizmo.DeviceType deviceType)
         {
             var entity = new DeviceHdmi();
 
@@ -385,7 +385,7 @@ namespace ServerService
 
             // The id is copied only when the model carries one, as update models do; create models
             // leave it at 0 so the database assigns it.
-            if (device is Web.Api.Models.Abstractions.IModelIntIdentifier identifier)
+            if (device is Gizmo.Web.Api.Models.Abstractions.IModelIntIdentifier identifier)
             {
                 entity.Id = identifier.Id;
             }
@@ -398,7 +398,7 @@ namespace ServerService
 
         #endregion
 
-        public async Task<Web.Api.Models.PagedList<Web.Api.Models.DeviceModel>> DeviceGetAsync(Web.Api.Models.DevicesFilter filter)
+        public async Task<Gizmo.Web.Api.Models.PagedList<Gizmo.Web.Api.Models.DeviceModel>> DeviceGetAsync(Gizmo.Web.Api.Models.DevicesFilter filter)
         {
             using var cx = GetDbNonProxyContext();
             var queryEntity = cx.Devices.AsQueryable();
@@ -414,13 +414,13 @@ namespace ServerService
                 }
             }
 
-            var result = await queryEntity.PaginateAsync<Device, Web.Api.Models.DeviceModel>(filter);
+            var result = await queryEntity.PaginateAsync<Device, Gizmo.Web.Api.Models.DeviceModel>(filter);
             var dtos = result.Data.Select(entity => DeviceEntityToDTO(entity)).ToList();
 
-            return new Web.Api.Models.PagedList<Web.Api.Models.DeviceModel>(dtos) { PrevCursor = result.PrevCursor, NextCursor = result.NextCursor };
+            return new Gizmo.Web.Api.Models.PagedList<Gizmo.Web.Api.Models.DeviceModel>(dtos) { PrevCursor = result.PrevCursor, NextCursor = result.NextCursor };
         }
 
-        public async Task<Web.Api.Models.PagedList<Web.Api.Models.DeviceHostModel>> DeviceHostGetAsync(Web.Api.Models.DeviceHostFilter filter)
+        public async Task<Gizmo.Web.Api.Models.PagedList<Gizmo.Web.Api.Models.DeviceHostModel>> DeviceHostGetAsync(Gizmo.Web.Api.Models.DeviceHostFilter filter)
         {
             using var cx = GetDbNonProxyContext();
             var queryEntity = cx.DevicesHosts.AsQueryable();
@@ -439,12 +439,12 @@ namespace ServerService
                 queryEntity = queryEntity.Where(deviceHost => deviceHost.DeviceId == filter.DeviceId);
             }
 
-            var result = await queryEntity.PaginateAsync<DeviceHost, Web.Api.Models.DeviceHostModel>(filter);
-            var dtos = result.Data.Select(deviceHost => new Web.Api.Models.DeviceHostModel { Id = deviceHost.Id, DeviceId = deviceHost.DeviceId, HostId = deviceHost.HostId }).ToList();
-            return new Web.Api.Models.PagedList<Web.Api.Models.DeviceHostModel>(dtos) { PrevCursor = result.PrevCursor, NextCursor = result.NextCursor };
+            var result = await queryEntity.PaginateAsync<DeviceHost, Gizmo.Web.Api.Models.DeviceHostModel>(filter);
+            var dtos = result.Data.Select(deviceHost => new Gizmo.Web.Api.Models.DeviceHostModel { Id = deviceHost.Id, DeviceId = deviceHost.DeviceId, HostId = deviceHost.HostId }).ToList();
+            return new Gizmo.Web.Api.Models.PagedList<Gizmo.Web.Api.Models.DeviceHostModel>(dtos) { PrevCursor = result.PrevCursor, NextCursor = result.NextCursor };
         }
 
-        public async Task<Web.Api.Models.CreateResult> DeviceCreateAsync(Web.Api.Models.DeviceModelCreate device)
+        public async Task<Gizmo.Web.Api.Models.CreateResult> DeviceCreateAsync(Gizmo.Web.Api.Models.DeviceModelCreate device)
         {
             var entity = DeviceDTOToEntity(device, device.DeviceType);
 
@@ -457,7 +457,7 @@ namespace ServerService
                 var hasError = await cx.Devices.Where(e => e.Name == device.Name).AnyAsync();
                 if (hasError)
                 {
-                    throw new NonUniqueEntityValueException(nameof(device.Name), device.Name, typeof(Web.Api.Models.DeviceModelCreate));
+                    throw new NonUniqueEntityValueException(nameof(device.Name), device.Name, typeof(Gizmo.Web.Api.Models.DeviceModelCreate));
                 }
 
                 // This reads device.HdmiDevice without a null check; the entity mapping above has
@@ -465,7 +465,7 @@ namespace ServerService
                 var hasDeviceError = await cx.DevicesHdmi.Where(e => e.UniqueId == device.HdmiDevice.UniqueId).AnyAsync();
                 if (hasDeviceError)
                 {
-                    throw new NonUniqueEntityValueException(nameof(device.HdmiDevice.UniqueId), device.HdmiDevice.UniqueId, typeof(Web.Api.Models.DeviceModelCreate));
+                    throw new NonUniqueEntityValueException(nameof(device.HdmiDevice.UniqueId), device.HdmiDevice.UniqueId, typeof(Gizmo.Web.Api.Models.DeviceModelCreate));
                 }
             }
 
@@ -475,7 +475,7 @@ namespace ServerService
             await cx.SaveChangesAsync();
 
             // The Id is assigned by the database during SaveChangesAsync.
-            return new Web.Api.Models.CreateResult { Id = entity.Id };
+            return new Gizmo.Web.Api.Models.CreateResult { Id = entity.Id };
         }
 
         #endregion

@@ -27,7 +27,7 @@ namespace ServerService
 	public partial class Service : IApplicationExecutablesRepository, IProductsRepository, IHostedService,
 		IGizmoService, IHostService, IGizmoServiceLog,
 		ILicenseManagmentService, IConfigurableService,
-		IUserService, IGizmoDbContextProvider, IReportsService, IBackupService, ISettingsService, IDBRepository, IGizmoDbContextProviderConcrete, IEventSource, IClientEventMessageProcessorService, IDatabaseLogService, IDatabaseTransactionsService
+		IUserService, IGizmoDbContextProvider, IReportsService, IBackupService, ISettingsService, IDBRepository, IGizmoDbContextProviderConcrete, IEventSource, Gizmo.Server.Services.IClientEventMessageProcessorService, IDatabaseLogService, IDatabaseTransactionsService
 	{
 		/// <summary>
 		/// Return the exit code.

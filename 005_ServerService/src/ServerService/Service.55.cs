@@ -13,7 +13,6 @@ using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using Serilog;
 using SharedLib;
-using BackupDatabaseService = Gizmo.DAL.Services.BackupDatabaseService;
 
 namespace ServerService
 {

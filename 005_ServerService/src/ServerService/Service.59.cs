@@ -1,6 +1,7 @@
 namespace ServerService
 {
     using System;
+    using SharedLib;
     using System.Linq;
     using System.Threading.Tasks;
     using System.Collections.Generic;
@@ -12,7 +13,6 @@ namespace ServerService
     using Microsoft.Extensions.Hosting;
     using Microsoft.Extensions.Localization;
     using Serilog;
-    using Configuration;
     using Microsoft.EntityFrameworkCore;
     using Microsoft.AspNetCore.Hosting;
     using Microsoft.Extensions.Configuration;
@@ -41,7 +41,6 @@ namespace ServerService
     using Microsoft.Extensions.Configuration.Memory;
     using Microsoft.AspNetCore.Authentication.Cookies;
 
-    using FinanceConfigurationProvider = Gizmo.Configuration.Service.Finance;
 
     using STEntities= Gizmo.DAL.Entities;
     using System.Runtime.CompilerServices;

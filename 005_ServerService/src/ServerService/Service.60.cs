@@ -1,4 +1,5 @@
 using System;
+using Gizmo.Server.Exceptions;
 using System.Collections.Generic;
 using System.Data;
 using Microsoft.EntityFrameworkCore;

@@ -1,4 +1,3 @@
-using AutoMapper;
 using Gizmo.DAL;
 using Gizmo.DAL.Contexts;
 using Gizmo.DAL.Entities;
@@ -103,7 +102,7 @@ public partial class Service : IApplicationExecutablesRepository, IProductsRepos
         return response;
     }
 
-    public async Task<DepositPayment> DepositPaymentTransactionAsync(DefaultDbContext cx, int userId, decimal amount, int paymentMethodId = (int)PaymentMethod.Id.Cash, bool receiptOverride = false, int? registerId = null, int? shiftId = null, CancellationToken ct = default)
+    public async Task<DepositPayment> DepositPaymentTransactionAsync(DefaultDbContext cx, int userId, decimal amount, int paymentMethodId = -1, bool receiptOverride = false, int? registerId = null, int? shiftId = null, CancellationToken ct = default)
     {
         // Zero and negative amounts are rejected before any payment or deposit row is created.
         if (amount <= 0)

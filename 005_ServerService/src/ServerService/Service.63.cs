@@ -15,7 +15,6 @@ using System.ComponentModel.Composition;
 using Microsoft.EntityFrameworkCore;
 using System.Linq;
 using System.Linq.Expressions;
-using LicenseState = Gizmo.Server.Shared.LicenseState;
 
 namespace ServerService
 {

@@ -1,8 +1,8 @@
+using Gizmo.DAL.Contexts;
 using Gizmo.DAL;
 using System.Collections.Generic;
 using Gizmo.DAL.Entities;
 using Newtonsoft.Json.Linq;
-using static Gizmo.Globals;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.AspNetCore.Http;
 using System.Diagnostics.CodeAnalysis;
@@ -12,48 +12,13 @@ using System.Text.Json;
 using Microsoft.Extensions.Configuration;
 using Microsoft.AspNetCore.Builder;
 
-using Serilog.Templates;
-using Serilog.Templates.Themes;
 using Serilog;
 using Microsoft.Win32;
 using Microsoft.Extensions.Localization;
 using System.ComponentModel.Composition;
-using SERVICE_LOG = Gizmo.IGizmoServiceLog;
-using SERVICE = Gizmo.IGizmoService;
+using SERVICE_LOG = ServerService.IGizmoServiceLog;
+using SERVICE = ServerService.IGizmoService;
 using Gizmo;
-using static PrintersExtensions;
-using static NetworkDevicesExtensions;
-using static ProductsExtensions;
-using static EmployeesExtensions;
-using static InternetProvidersExtensions;
-using static HostGroupsExtensions;
-using static HostsExtensions;
-using static HostUsersExtensions;
-using static ClientLogsExtensions;
-using static AccountTransactionsExtensions;
-using static CashRegistersExtensions;
-using static GroupsExtensions;
-using static InternetSessionsExtensions;
-using static OrdersExtensions;
-using static PrintJobsExtensions;
-using static PrintJobOrdersExtensions;
-using static SettlementsExtensions;
-using static TimeIntervalsExtensions;
-using static UserSessionsExtensions;
-using static UsersExtensions;
-using static NotificationFilesExtensions;
-using static NotificationFileTypesExtensions;
-using static ApplicationExecutablesExtensions;
-using static DiscountCardsExtensions;
-using static CardTransactionsExtensions;
-using static DeviceMemoryDataExtensions;
-using static RestaurantMenuCategoriesExtensions;
-using static VersionInformationExtensions;
-using static WebSessionsExtensions;
-using static WebSocketClientStatesExtensions;
-using static ReportsExtensions;
-using static BackupsExtensions;
-using static SettingsExtensions;
 
 #nullable enable
 
@@ -66,7 +31,7 @@ public partial class Service :
     IProductsRepository,
     IHostedService,
     SERVICE,
-    Gizmo.Web.Api.Models.IHostService,
+    IHostService,
     SERVICE_LOG,
     ILicenseManagmentService,
     IConfigurableService,
@@ -76,7 +41,7 @@ public partial class Service :
     IBackupService,
     ISettingsService,
     IDBRepository,
-    IGizmoDbContextProviderConcrete,
+    Gizmo.DAL.Contexts.IGizmoDbContextProviderConcrete,
     global::Gizmo.Server.Services.Repositories.IEventSource,
     global::Gizmo.Server.Services.IClientEventMessageProcessorService,
     global::Gizmo.Server.Services.Repositories.IDatabaseLogService,

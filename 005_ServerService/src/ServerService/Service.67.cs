@@ -25,8 +25,6 @@ using System.Xml.Linq;
 using static System.Net.Mime.MediaTypeNames;
 using CoreLib;
 using SharedLib;
-using BufferPool = Gizmo.Server.Helpers.BufferPool;
-using BitConverter = CoreLib.BitConverterEx;
 
 namespace ServerService
 {

@@ -30,7 +30,6 @@ using static Gizmo.DAL.Entities.Invoice;
 using Gizmo.Server.Exceptions;
 using Microsoft.Extensions.FileProviders;
 using SystemIOFile = System.IO.File;
-using RestoreOptions = Gizmo.Server.Interface.RestoreOptions;
 using Path = System.IO.Path;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Builder;

@@ -1,4 +1,5 @@
 using System;
+using Gizmo.Web.Hubs;
 using System.Collections.Generic;
 using System.ComponentModel.Composition;
 using System.Data;

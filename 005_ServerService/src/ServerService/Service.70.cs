@@ -30,10 +30,6 @@ using Serilog;
 using Microsoft.Extensions.Configuration;
 using System.Security.Cryptography;
 using static Microsoft.AspNetCore.Http.StatusCodes;
-using FiscalStatus = Devices.FiscalPrinterLib.FiscalStatus;
-using FiscalStatusEventArgs = Devices.FiscalPrinterLib.FiscalStatusEventArgs;
-using OfflineMode = Gizmo.Server.Configuration.OfflineMode;
-using TimeFixedPackage = Gizmo.Web.Api.Models.TimeFixedPackage;
 
 #pragma warning disable 219
 
@@ -362,8 +358,8 @@ namespace ServerService
 		public async Task<Reservation> ReservationAddAsync(Reservation entity)
 		{
 			ThrowIfEntityNull(entity);
-			DateTime effectiveStart = entity.Date;
-			DateTime effectiveEnd = effectiveStart.AddMinutes(entity.Duration);
+			DateTime effectiveStart = entity.Date.Value;
+			DateTime effectiveEnd = effectiveStart.AddMinutes(entity.Duration.Value);
 
 			// A zero or negative Duration gives an end at or before the start and is rejected
 			// here.

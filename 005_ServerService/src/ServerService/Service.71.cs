@@ -29,6 +29,8 @@ using Microsoft.Extensions.Options;
 using SharedLib;
 using SharedLib.Configuration;
 using SharedLib.Dispatcher;
+using Gizmo.Web.Hubs;
+using IntegrationLib;
 
 
 
@@ -290,7 +292,7 @@ namespace ServerService
 			return new IntegrationLib.AuthResult(IntegrationLib.LoginResult.Success, userIdentity) { RequiredInfo = default(UserInfoTypes) };
 		}
 
-		internal IntegrationLib.AuthResult UserAuthenticate(IDictionary<string, object> authHeaders, IMessageDispatcher dispatcher)
+		internal IntegrationLib.AuthResult UserAuthenticate(IDictionary<string, object> authHeaders, IMessageDispatcher dispatcher = null)
 		{
 			if (authHeaders == null)
 				throw new ArgumentNullException("authHeaders");

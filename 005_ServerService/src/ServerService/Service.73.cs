@@ -11,7 +11,6 @@ using Microsoft.EntityFrameworkCore.ValueGeneration.Internal;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Primitives;
-using RestSharp;
 using Serilog;
 using SharedLib;
 using System;

@@ -47,7 +47,7 @@ namespace ServerService
 
 
             IQueryable<HostGroupWaitingLineEntry> ACTIVE_USER_WAITING_LINE_ENTRY_QUERY = WAITING_LINE_ENTRY_SET
-                .Where(ENTRY => ENTRY.State == HostGroupWaitingLineEntryState.Waiting)
+                .Where(ENTRY => ENTRY.State == WaitingLineState.Waiting)
                 .Where(ENTRY => ENTRY.UserId == userId)
                 .AsQueryable();
 
@@ -121,7 +121,7 @@ namespace ServerService
 
                 var ENTRIES_FOR_QUEUE = WAITING_LINE_ENTRY_SET
                     .Where(ENTRY => ENTRY.HostGroupId == WAITING_LINE_ID)
-                    .Where(ENTRY => ENTRY.State == HostGroupWaitingLineEntryState.Waiting);
+                    .Where(ENTRY => ENTRY.State == WaitingLineState.Waiting);
 
                 var ENTRIES_TO_CHECK_POSITION = ENTRIES_FOR_QUEUE;
 
@@ -190,7 +190,7 @@ namespace ServerService
             // The whole body is retried, up to 100 times with 1000 ms between tries. A fresh
             // context is made on each attempt, so a failed try leaves no tracked state behind.
             return DefaultDbContext.RetryBeforeThrow(
-                Function: () =>
+                function: () =>
                 {
                     using var cx = GetDbNonProxyContext();
 
@@ -231,9 +231,9 @@ namespace ServerService
                     return REMOVED_USER_ENTRIES;
                 },
                 
-                ErrorCodes: MOBILE_PHONE_LENGTH,
-                MaximumRetries: 100,
-                MillisecondsDelay: 1000
+                tryCounts: 100,
+                tryDelaySeconds: 1000,
+                exceptionThrowDelaySeconds: 0
                 );
 
 

@@ -14,7 +14,6 @@ using System.Security.Cryptography.X509Certificates;
 using System.Collections.Generic;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using ILicenseManagementSystemService = LicenseManagment.SdkImpl.Service.ILicenseManagementSystemService;
 using Gizmo.Web.Api.Models;
 using Gizmo.Server.Services.Repositories;
 using System.ComponentModel.Composition;

@@ -69,7 +69,7 @@ namespace ServerService
                         .Select(USER_SESSION => USER_SESSION.UserId)
                     }),
                     ActiveLineEntries = HOST_GROUP.WaitingLineEntries
-                    .Where(ENTRY => ENTRY.State == WaitingLineEntryState.ACTIVE)
+                    .Where(ENTRY => ENTRY.State == WaitingLineState.Waiting)
                     .OrderBy(ENTRY => ENTRY.Position)
                 }).ToList().Select(hostGroup => new
                 {
@@ -273,7 +273,7 @@ namespace ServerService
                                         State = SessionState.ACTIVE,
                                         SessionType = this.DemandFind<Host>(hostId.Value, context).SessionType.AddFlag(UserSessionType.INDIVIDUAL),
                                         HostId = hostId.Value,
-                                        Slot = slot,
+                                        Slot = slot ?? 0,
                                     };
 
                                     UserReserveResult joinResult = this.JoinSession(newSession, hostId.Value, context, throwExceptions: false);

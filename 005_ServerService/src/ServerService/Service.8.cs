@@ -1,4 +1,5 @@
 using Gizmo;
+using SharedLib;
 using Gizmo.DAL;
 using Gizmo.DAL.Contexts;
 using Gizmo.DAL.Entities;
@@ -28,7 +29,6 @@ using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Web;
-using Version = Gizmo.Version;
 
 namespace ServerService
 {

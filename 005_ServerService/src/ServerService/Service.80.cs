@@ -19,7 +19,6 @@ using Microsoft.Extensions.Options;
 using Newtonsoft.Json;
 using Serilog;
 using Serilog.Events;
-using Serilog.Exceptions;
 using ServerService;
 using SharedLib;
 using System;

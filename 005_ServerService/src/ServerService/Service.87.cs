@@ -39,7 +39,7 @@ namespace ServerService
                     return;
 
                 var hg = context.Set<HostGroupWaitingLineEntry>()
-                    .Where(ENTRY => ENTRY.State == HostGroupWaitingStateKind.InLine);
+                    .Where(ENTRY => ENTRY.State == WaitingLineState.Waiting);
 
                 var groups = hg
                     .GroupBy(ENTRY => ENTRY.HostGroupId);

@@ -17,7 +17,6 @@ namespace ServerService
     using Gizmo.Shared;
     using System.Security.Cryptography;
     using System.Security.Claims;
-    using Gizmo.DAL.Repositories;
     using SharedLib;
     using CoreLib;
     using Gizmo.Server.Models;

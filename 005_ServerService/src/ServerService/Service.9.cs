@@ -1,4 +1,5 @@
 using Serilog;
+using Gizmo.DAL.Entities;
 using Serilog.Formatting.Json;
 using Gizmo.Server.Services.Repositories;
 using System.Collections.Generic;
@@ -42,15 +43,11 @@ using System.Net.WebSockets;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.FileProviders;
 using static System.Formats.Asn1.AsnWriter;
-using static Gizmo.DAL.NotForPublish.Migration;
 using System.Security;
-using Serilog.Exceptions;
 using SharedLib;
-using Serilog.Formatting.Compact;
 using Microsoft.Extensions.Configuration.UserSecrets;
 using MessagePack;
 using System.Xml.Serialization;
-using System.Linq.Dynamic;
 using System.Linq;
 
 

@@ -20,7 +20,6 @@ using Gizmo.DAL.Entities;
 using Microsoft.EntityFrameworkCore;
 using CoreLib;
 using SharedLib;
-using Dapper;
 using System.Resources;
 using Gizmo.Server.Services.Repositories;
 using Microsoft.AspNetCore.SignalR.Client;
@@ -33,15 +32,11 @@ using System.Security.AccessControl;
 using System.Reflection.Metadata.Ecma335;
 using System.Runtime.Loader;
 using Microsoft.Extensions.Localization;
-using ExcelDataReader;
 using Microsoft.Extensions.Primitives;
 using Microsoft.Extensions.FileProviders;
 using System.Net.WebSockets;
 using wsWebSocketMessageType = System.Net.WebSockets.WebSocketMessageType;
-using eWebSocketMessageType = Gizmo.Web.Api.Models.eWebSocketMessageType;
-using HotChocolate.Subscriptions;
 using System.Net.Mail;
-using EmailTemplate = ServerService.Misc.EmailTemplate;
 
 namespace ServerService;
 
@@ -403,7 +398,7 @@ public partial class Service : IApplicationExecutablesRepository
             // Remaining seconds are read before this tick is added to Seconds, so subtracting
             // spanSeconds predicts the balance after the tick. At or below zero the line is marked
             // depleted and is no longer offered.
-            double secondsAvaliable = InvoiceLineTimeGetAvaliable(usageTime.InvoiceLineId, cx);
+            double secondsAvaliable = InvoiceLineTimeGetAvaliable(usageTime.InvoiceLineId.Value, cx);
 
             secondsAvaliable -= spanSeconds;
 
@@ -418,7 +413,7 @@ public partial class Service : IApplicationExecutablesRepository
         }
         else if (result_currentRateUsage is UsageTimeFixed usageTimeFixed)
         {
-            double secondsAvaliable = InvoiceLineTimeFixedGetAvaliable(usageTimeFixed.InvoiceLineId, cx);
+            double secondsAvaliable = InvoiceLineTimeFixedGetAvaliable(usageTimeFixed.InvoiceLineId.Value, cx);
 
             secondsAvaliable -= spanSeconds;
 

@@ -1,4 +1,5 @@
 using System;
+using SharedLib;
 using System.Collections.Generic;
 using Microsoft.EntityFrameworkCore;
 using System.Linq;

@@ -10,7 +10,6 @@ using Gizmo;
 using Gizmo.DAL;
 using Gizmo.DAL.Contexts;
 using Gizmo.DAL.Entities;
-using static SharedLib.Extensions;
 using SharedLib;
 using Gizmo.Server.Services;
 using Microsoft.AspNetCore.Builder;

@@ -36,7 +36,6 @@ using System.Linq;
 using System.Net.Http.Json;
 using System.Net.Mime;
 using System.Net.Sockets;
-using System.Runtime.Caching;
 using System.Security.Claims;
 using System.Security.Cryptography;
 using System.Text.Encodings.Web;

@@ -20,12 +20,12 @@ using System.Security.Claims;
 
 namespace ServerService
 {
-    [Export(typeof(Gizmo.Server.Services.IGizmoService)),
-      Export(typeof(Gizmo.Server.Services.IHostService)),
+    [Export(typeof(ServerService.IGizmoService)),
+      Export(typeof(ServerService.IHostService)),
       Export(typeof(ILicenseManagmentService)),
       Export(typeof(IConfigurableService)),
       Export(typeof(IUserService)),
-      Export(typeof(Gizmo.Server.Services.IGizmoServiceLog)),
+      Export(typeof(ServerService.IGizmoServiceLog)),
       Export(typeof(Gizmo.DAL.IDBRepository)),      
       Export,
       Export(typeof(Gizmo.DAL.IGizmoDbContextProvider)),

@@ -12,9 +12,9 @@ namespace ServerService
         /// </summary>
         /// <param name="enterprise">The <see cref="AppEnterprise"/> DAL entity to be converted.</param>
         /// <returns>A new <see cref="ApplicationEnterpriseModel"/> DTO with the data in <paramref name="enterprise"/>.</returns>
-        private static Web.Api.Models.ApplicationEnterpriseModel ApplicationEnterpriseEntityToDTO(AppEnterprise enterprise)
+        private static Gizmo.Web.Api.Models.ApplicationEnterpriseModel ApplicationEnterpriseEntityToDTO(AppEnterprise enterprise)
         {
-            var result = new Web.Api.Models.ApplicationEnterpriseModel()
+            var result = new Gizmo.Web.Api.Models.ApplicationEnterpriseModel()
             {
                 Id = enterprise.Id,
                 Guid = enterprise.Guid,
@@ -29,13 +29,13 @@ namespace ServerService
         /// </summary>
         /// <param name="enterprise">The <see cref="IApplicationEnterpriseModel"/> DTO to be converted.</param>
         /// <returns>A <see cref="AppEnterprise"/> DAL entity based on the data in <paramref name="enterprise"/>.</returns>
-        private static AppEnterprise ApplicationEnterpriseDTOToEntity(Web.Api.Models.Abstractions.IApplicationEnterpriseModel enterprise)
+        private static AppEnterprise ApplicationEnterpriseDTOToEntity(Gizmo.Web.Api.Models.Abstractions.IApplicationEnterpriseModel enterprise)
         {
             var result = new AppEnterprise();
 
             // Only update models carry an identifier, so a create model leaves Id at 0 and the
             // database assigns the key on insert.
-            if (enterprise is Web.Api.Models.Abstractions.IModelIntIdentifier idModel)
+            if (enterprise is Gizmo.Web.Api.Models.Abstractions.IModelIntIdentifier idModel)
             {
                 result.Id = idModel.Id;
             }
@@ -51,7 +51,7 @@ namespace ServerService
         /// it's pagination options.
         /// </param>
         /// <returns>A collection of entities matching the filter in <paramref name="filter"/>.</returns>
-        public async Task<Web.Api.Models.PagedList<Web.Api.Models.ApplicationEnterpriseModel>> GetAppEnterprisesAsync(Web.Api.Models.ApplicationEnterprisesFilter filter)
+        public async Task<Gizmo.Web.Api.Models.PagedList<Gizmo.Web.Api.Models.ApplicationEnterpriseModel>> GetAppEnterprisesAsync(Gizmo.Web.Api.Models.ApplicationEnterprisesFilter filter)
         {
             using (var cx = GetDbNonProxyContext())
             {
@@ -62,14 +62,14 @@ namespace ServerService
                 // neighbouring pages.
                 var pagedResult = await Pagination.PaginateAsync(query, filter);
 
-                List<Web.Api.Models.ApplicationEnterpriseModel> data = new List<Web.Api.Models.ApplicationEnterpriseModel>();
+                List<Gizmo.Web.Api.Models.ApplicationEnterpriseModel> data = new List<Gizmo.Web.Api.Models.ApplicationEnterpriseModel>();
                 foreach (AppEnterprise application in pagedResult.Data)
                 {
                     data.Add(ApplicationEnterpriseEntityToDTO(application));
                 }
                 // Cursors are passed through unchanged so the caller can request the previous or
                 // next page.
-                var result = new Web.Api.Models.PagedList<Web.Api.Models.ApplicationEnterpriseModel>(data)
+                var result = new Gizmo.Web.Api.Models.PagedList<Gizmo.Web.Api.Models.ApplicationEnterpriseModel>(data)
                 {
                     PrevCursor = pagedResult.PrevCursor,
                     NextCursor = pagedResult.NextCursor
@@ -79,14 +79,14 @@ namespace ServerService
             }
         }
         /// <summary>
-        /// Retrieves an <see cref="Web.Api.Models.ApplicationEnterpriseModel"/> by its ID.
+        /// Retrieves an <see cref="Gizmo.Web.Api.Models.ApplicationEnterpriseModel"/> by its ID.
         /// </summary>
         /// <param name="id">The id of the <see cref="AppEnterprise"/> to be retrieved.</param>
         /// <returns>A <see cref="AppEnterprise"/> whose Id matches the one requested in <paramref name="id"/>.</returns>
         /// <exception cref="EntityNotFoundException">
         /// Thrown when no <see cref="AppEnterprise"/> exists with Id corresponding to <paramref name="id"/>.
         /// </exception>
-        public async Task<Web.Api.Models.ApplicationEnterpriseModel> GetApplicationEnterpriseByIdAsync(int id)
+        public async Task<Gizmo.Web.Api.Models.ApplicationEnterpriseModel> GetApplicationEnterpriseByIdAsync(int id)
         {
             using (var cx = GetDbNonProxyContext())
             {
@@ -96,7 +96,7 @@ namespace ServerService
                 AppEnterprise? application = await query.FirstOrDefaultAsync();
 
                 if (application == null)
-                    throw new EntityNotFoundException(id, typeof(Web.Api.Models.ApplicationEnterpriseModel));
+                    throw new EntityNotFoundException(id, typeof(Gizmo.Web.Api.Models.ApplicationEnterpriseModel));
 
                 var result = ApplicationEnterpriseEntityToDTO(application);
 
@@ -108,8 +108,8 @@ namespace ServerService
         /// Creates a new <see cref="AppEnterprise"/> entity in the database.
         /// </summary>
         /// <param name="item">A new <see cref="AppEnterprise"/> model with the parameters for the new enterprise.</param>
-        /// <returns>A <seealso cref="Web.Api.Models.CreateResult"/> containing the Id of the <see cref="AppEnterprise"/> created in the database.</returns>
-        public async Task<Web.Api.Models.CreateResult> CreateApplicationEnterpriseAsync(Web.Api.Models.ApplicationEnterpriseModelCreate item)
+        /// <returns>A <seealso cref="Gizmo.Web.Api.Models.CreateResult"/> containing the Id of the <see cref="AppEnterprise"/> created in the database.</returns>
+        public async Task<Gizmo.Web.Api.Models.CreateResult> CreateApplicationEnterpriseAsync(Gizmo.Web.Api.Models.ApplicationEnterpriseModelCreate item)
         {
             var entity = ApplicationEnterpriseDTOToEntity(item);
             // The Guid is set only on creation and never taken from the caller; update paths mark
@@ -120,7 +120,7 @@ namespace ServerService
             {
                 cx.Enterprises.Add(entity);
                 await cx.SaveChangesAsync();
-                return new Web.Api.Models.CreateResult() { Id = entity.Id };
+                return new Gizmo.Web.Api.Models.CreateResult() { Id = entity.Id };
             }
         }
 
@@ -132,8 +132,8 @@ namespace ServerService
         /// The <see cref="AppEnterprise.Id"/> property in <paramref name="item"/> will be used to determine
         /// which <see cref="AppEnterprise"/> entity will be updated.
         /// </param>
-        /// <returns>A <seealso cref="Web.Api.Models.UpdateResult"/>.</returns>
-        public async Task<Web.Api.Models.UpdateResult> UpdateApplicationEnterpriseAsync(Web.Api.Models.ApplicationEnterpriseModelUpdate item)
+        /// <returns>A <seealso cref="Gizmo.Web.Api.Models.UpdateResult"/>.</returns>
+        public async Task<Gizmo.Web.Api.Models.UpdateResult> UpdateApplicationEnterpriseAsync(Gizmo.Web.Api.Models.ApplicationEnterpriseModelUpdate item)
         {
             var entity = ApplicationEnterpriseDTOToEntity(item);
 
@@ -151,10 +151,10 @@ namespace ServerService
                 // Framework raises a concurrency exception because zero rows were affected.
                 await cx.SaveChangesAsync();
 
-                return new Web.Api.Models.UpdateResult();
+                return new Gizmo.Web.Api.Models.UpdateResult();
             }
         }
-        public async Task<Web.Api.Models.DeleteResult> DeleteApplicationEnterpriseAsync(int id)
+        public async Task<Gizmo.Web.Api.Models.DeleteResult> DeleteApplicationEnterpriseAsync(int id)
         {
             using (var cx = GetDbNonProxyContext())
             {
@@ -162,14 +162,14 @@ namespace ServerService
                 // of a concurrency exception from deleting zero rows.
                 var appEnterpriseExists = await cx.Enterprises.Where(a => a.Id == id).AnyAsync();
                 if (!appEnterpriseExists)
-                    throw new EntityNotFoundException(id, typeof(Web.Api.Models.ApplicationEnterpriseModel));
+                    throw new EntityNotFoundException(id, typeof(Gizmo.Web.Api.Models.ApplicationEnterpriseModel));
                 // A stub with only the key set is enough for Entity Framework to issue the DELETE
                 // without loading the row first.
                 cx.Entry(new AppEnterprise() { Id = id }).State = EntityState.Deleted;
 
                 await cx.SaveChangesAsync();
 
-                return new Web.Api.Models.DeleteResult();
+                return new Gizmo.Web.Api.Models.DeleteResult();
             }
         }
     }

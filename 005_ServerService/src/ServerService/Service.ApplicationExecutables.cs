@@ -14,16 +14,16 @@ namespace ServerService
         /// </summary>
         /// <param name="executable">The <see cref="AppExe"/> DAL entity to be converted.</param>
         /// <returns>A new <see cref="ApplicationExecutableModel"/> DTO with the data in <paramref name="executable"/>.</returns>
-        private static Web.Api.Models.ApplicationExecutableModel ApplicationExecutableEntityToDTO(AppExe executable)
+        private static Gizmo.Web.Api.Models.ApplicationExecutableModel ApplicationExecutableEntityToDTO(AppExe executable)
         {
-            var result = new Web.Api.Models.ApplicationExecutableModel()
+            var result = new Gizmo.Web.Api.Models.ApplicationExecutableModel()
             {
                 Id = executable.Id,
                 Guid = executable.Guid,
                 Accessible = executable.Accessible,
                 Caption = executable.Caption,
                 Description = executable.Description,
-                ApplicationModes = new Web.Api.Models.ApplicationModes()
+                ApplicationModes = new Gizmo.Web.Api.Models.ApplicationModes()
                 {
                     SinglePlayer = executable.Modes.HasFlag(SharedLib.ApplicationModes.SinglePlayer),
                     Online = executable.Modes.HasFlag(SharedLib.ApplicationModes.Online),
@@ -44,7 +44,7 @@ namespace ServerService
                 WorkingDirectory = executable.WorkingDirectory,
                 Arguments = executable.Arguments,
                 RunMode = executable.RunMode,
-                ExecutableOptions = new Web.Api.Models.ApplicationExecutableModelOptions()
+                ExecutableOptions = new Gizmo.Web.Api.Models.ApplicationExecutableModelOptions()
                 {
                     AutoLaunch = executable.Options.HasFlag(ExecutableOptionType.AutoLaunch),
                     MonitorChildren = executable.Options.HasFlag(ExecutableOptionType.MonitorChildren),
@@ -68,11 +68,11 @@ namespace ServerService
         /// </summary>
         /// <param name="executable">The <see cref="IApplicationExecutableModel"/> DTO to be converted.</param>
         /// <returns>A <see cref="AppExe"/> DAL entity based on the data in <paramref name="executable"/>.</returns>
-        private static AppExe ApplicationExecutableDTOToEntity(Web.Api.Models.Abstractions.IApplicationExecutableModel executable)
+        private static AppExe ApplicationExecutableDTOToEntity(Gizmo.Web.Api.Models.Abstractions.IApplicationExecutableModel executable)
         {
             var result = new AppExe();
 
-            if (executable is Web.Api.Models.Abstractions.IModelIntIdentifier idModel)
+            if (executable is Gizmo.Web.Api.Models.Abstractions.IModelIntIdentifier idModel)
             {
                 result.Id = idModel.Id;
             }
@@ -152,7 +152,7 @@ namespace ServerService
         /// it's pagination options.
         /// </param>
         /// <returns>A collection of entities matching the filter in <paramref name="filter"/>.</returns>
-        public async Task<Web.Api.Models.PagedList<Web.Api.Models.ApplicationExecutableModel>> GetApplicationExecutablesAsync(Web.Api.Models.ApplicationExecutablesFilter filter)
+        public async Task<Gizmo.Web.Api.Models.PagedList<Gizmo.Web.Api.Models.ApplicationExecutableModel>> GetApplicationExecutablesAsync(Gizmo.Web.Api.Models.ApplicationExecutablesFilter filter)
         {
             using (var cx = GetDbNonProxyContext())
             {
@@ -175,12 +175,12 @@ namespace ServerService
 
                 var pagedResult = await Pagination.PaginateAsync(query, filter);
 
-                List<Web.Api.Models.ApplicationExecutableModel> data = new List<Web.Api.Models.ApplicationExecutableModel>();
+                List<Gizmo.Web.Api.Models.ApplicationExecutableModel> data = new List<Gizmo.Web.Api.Models.ApplicationExecutableModel>();
                 foreach (AppExe application in pagedResult.Data)
                 {
                     data.Add(ApplicationExecutableEntityToDTO(application));
                 }
-                var result = new Web.Api.Models.PagedList<Web.Api.Models.ApplicationExecutableModel>(data)
+                var result = new Gizmo.Web.Api.Models.PagedList<Gizmo.Web.Api.Models.ApplicationExecutableModel>(data)
                 {
                     PrevCursor = pagedResult.PrevCursor,
                     NextCursor = pagedResult.NextCursor
@@ -191,14 +191,14 @@ namespace ServerService
         }
 
         /// <summary>
-        /// Retrieves an <see cref="Web.Api.Models.ApplicationExecutableModel"/> by its ID.
+        /// Retrieves an <see cref="Gizmo.Web.Api.Models.ApplicationExecutableModel"/> by its ID.
         /// </summary>
         /// <param name="id">The id of the <see cref="AppExe"/> to be retrieved.</param>
         /// <returns>A <see cref="AppExe"/> whose Id matches the one requested in <paramref name="id"/>.</returns>
         /// <exception cref="EntityNotFoundException">
         /// Thrown when no <see cref="AppExe"/> exists with Id corresponding to <paramref name="id"/>.
         /// </exception>
-        public async Task<Web.Api.Models.ApplicationExecutableModel> GetApplicationExecutableByIdAsync(int id)
+        public async Task<Gizmo.Web.Api.Models.ApplicationExecutableModel> GetApplicationExecutableByIdAsync(int id)
         {
             using (var cx = GetDbNonProxyContext())
             {
@@ -207,7 +207,7 @@ namespace ServerService
                 AppExe? user = await query.FirstOrDefaultAsync();
 
                 if (user == null)
-                    throw new EntityNotFoundException(id, typeof(Web.Api.Models.ApplicationExecutableModel));
+                    throw new EntityNotFoundException(id, typeof(Gizmo.Web.Api.Models.ApplicationExecutableModel));
 
                 var result = ApplicationExecutableEntityToDTO(user);
 
@@ -219,8 +219,8 @@ namespace ServerService
         /// Creates a new <see cref="AppExe"/> entity in the database.
         /// </summary>
         /// <param name="item">A new <see cref="AppExe"/> model with the parameters for the new executable.</param>
-        /// <returns>A <seealso cref="Web.Api.Models.CreateResult"/> containing the Id of the <see cref="AppExe"/> created in the database.</returns>
-        public async Task<Web.Api.Models.CreateResult> CreateApplicationExecutableAsync(Web.Api.Models.ApplicationExecutableModelCreate item)
+        /// <returns>A <seealso cref="Gizmo.Web.Api.Models.CreateResult"/> containing the Id of the <see cref="AppExe"/> created in the database.</returns>
+        public async Task<Gizmo.Web.Api.Models.CreateResult> CreateApplicationExecutableAsync(Gizmo.Web.Api.Models.ApplicationExecutableModelCreate item)
         {
             var entity = ApplicationExecutableDTOToEntity(item);
             entity.Guid = Guid.NewGuid();
@@ -231,11 +231,11 @@ namespace ServerService
                 // as not found rather than as a foreign-key failure on save.
                 var applicationExists = await cx.Applications.Where(a => a.Id == item.ApplicationId).AnyAsync();
                 if (!applicationExists)
-                    throw new EntityNotFoundException(item.ApplicationId, typeof(Web.Api.Models.ApplicationModel));
+                    throw new EntityNotFoundException(item.ApplicationId, typeof(Gizmo.Web.Api.Models.ApplicationModel));
 
                 cx.AppExes.Add(entity);
                 await cx.SaveChangesAsync();
-                return new Web.Api.Models.CreateResult() { Id = entity.Id };
+                return new Gizmo.Web.Api.Models.CreateResult() { Id = entity.Id };
             }
         }
 
@@ -247,8 +247,8 @@ namespace ServerService
         /// The <see cref="AppExe.Id"/> property in <paramref name="item"/> will be used to determine
         /// which <see cref="AppExe"/> entity will be updated.
         /// </param>
-        /// <returns>A <seealso cref="Web.Api.Models.UpdateResult"/>.</returns>
-        public async Task<Web.Api.Models.UpdateResult> UpdateApplicationExecutableAsync(Web.Api.Models.ApplicationExecutableModelUpdate item)
+        /// <returns>A <seealso cref="Gizmo.Web.Api.Models.UpdateResult"/>.</returns>
+        public async Task<Gizmo.Web.Api.Models.UpdateResult> UpdateApplicationExecutableAsync(Gizmo.Web.Api.Models.ApplicationExecutableModelUpdate item)
         {
             var entity = ApplicationExecutableDTOToEntity(item);
 
@@ -258,7 +258,7 @@ namespace ServerService
                 // application.
                 var applicationExists = await cx.Applications.Where(a => a.Id == item.ApplicationId).AnyAsync();
                 if (!applicationExists)
-                    throw new EntityNotFoundException(item.ApplicationId, typeof(Web.Api.Models.ApplicationModel));
+                    throw new EntityNotFoundException(item.ApplicationId, typeof(Gizmo.Web.Api.Models.ApplicationModel));
 
                 // Every mapped column except Guid is overwritten from the request, so fields left
                 // out of the model are reset (for example, DisplayOrder becomes 0 and Modes and
@@ -270,11 +270,11 @@ namespace ServerService
 
                 await cx.SaveChangesAsync();
 
-                return new Web.Api.Models.UpdateResult();
+                return new Gizmo.Web.Api.Models.UpdateResult();
             }
         }
 
-        public async Task<Web.Api.Models.DeleteResult> DeleteApplicationExecutableAsync(int id)
+        public async Task<Gizmo.Web.Api.Models.DeleteResult> DeleteApplicationExecutableAsync(int id)
         {
             using (var cx = GetDbNonProxyContext())
             {
@@ -282,17 +282,17 @@ namespace ServerService
                 // concurrency error.
                 var userExists = await cx.AppExes.Where(a => a.Id == id).AnyAsync();
                 if (!userExists)
-                    throw new EntityNotFoundException(id, typeof(Web.Api.Models.ApplicationExecutableModel));
+                    throw new EntityNotFoundException(id, typeof(Gizmo.Web.Api.Models.ApplicationExecutableModel));
                 // Deleting through a key-only stub avoids loading the row first.
                 cx.Entry(new AppExe() { Id = id }).State = EntityState.Deleted;
 
                 await cx.SaveChangesAsync();
 
-                return new Web.Api.Models.DeleteResult();
+                return new Gizmo.Web.Api.Models.DeleteResult();
             }
         }
 
-        public async Task<IEnumerable<Web.Api.Models.ApplicationExecutablePersonalFileModel>> GetApplicationExecutablePersonalFilesAsync(int id)
+        public async Task<IEnumerable<Gizmo.Web.Api.Models.ApplicationExecutablePersonalFileModel>> GetApplicationExecutablePersonalFilesAsync(int id)
         {
             using (var cx = GetDbNonProxyContext())
             {
@@ -305,14 +305,14 @@ namespace ServerService
                 AppExe? executable = await query.FirstOrDefaultAsync();
 
                 if (executable == null)
-                    throw new EntityNotFoundException(id, typeof(Web.Api.Models.ApplicationExecutableModel));
+                    throw new EntityNotFoundException(id, typeof(Gizmo.Web.Api.Models.ApplicationExecutableModel));
 
                 // The projection is deferred, but it reads only the collection already loaded in
                 // memory, so enumerating it after the context is disposed does not query the
                 // database.
                 var result = executable.PersonalFiles.Select(a =>
                 {
-                    return new Web.Api.Models.ApplicationExecutablePersonalFileModel()
+                    return new Gizmo.Web.Api.Models.ApplicationExecutablePersonalFileModel()
                     {
                         ApplicationExecutableId = a.AppExeId,
                         PersonalFileId = a.PersonalFileId,
@@ -323,7 +323,7 @@ namespace ServerService
                 return result;
             }
         }
-        public async Task<Web.Api.Models.CreateResult> CreateApplicationExecutablePersonalFileAsync(int id, Web.Api.Models.ApplicationExecutablePersonalFileModelCreate personalFile)
+        public async Task<Gizmo.Web.Api.Models.CreateResult> CreateApplicationExecutablePersonalFileAsync(int id, Gizmo.Web.Api.Models.ApplicationExecutablePersonalFileModelCreate personalFile)
         {
             using (var cx = GetDbNonProxyContext())
             {
@@ -334,12 +334,12 @@ namespace ServerService
                 AppExe? executable = await query.FirstOrDefaultAsync();
 
                 if (executable == null)
-                    throw new EntityNotFoundException(id, typeof(Web.Api.Models.ApplicationExecutableModel));
+                    throw new EntityNotFoundException(id, typeof(Gizmo.Web.Api.Models.ApplicationExecutableModel));
 
                 // A file may be linked to a given entry at most once; a second link is rejected
                 // rather than producing a duplicate pair.
                 if (executable.PersonalFiles.Where(a => a.PersonalFileId == personalFile.PersonalFileId).Count() > 0)
-                    throw new Gizmo.Server.Exceptions.EntityAlreadyReferencedException<Web.Api.Models.ApplicationPersonalFileModel, Web.Api.Models.ApplicationExecutableModel>(personalFile.PersonalFileId, id);
+                    throw new Gizmo.Server.Exceptions.EntityAlreadyReferencedException<Gizmo.Web.Api.Models.ApplicationPersonalFileModel, Gizmo.Web.Api.Models.ApplicationExecutableModel>(personalFile.PersonalFileId, id);
 
                 var applicationExecutablePersonalFileEntity = new AppExePersonalFile();
                 applicationExecutablePersonalFileEntity.AppExeId = id;
@@ -354,7 +354,7 @@ namespace ServerService
 
                 // The link has no identifier of its own, so the linked personal file's Id is
                 // returned; together with the entry Id it identifies the link.
-                return new Web.Api.Models.CreateResult() { Id = applicationExecutablePersonalFileEntity.PersonalFileId };
+                return new Gizmo.Web.Api.Models.CreateResult() { Id = applicationExecutablePersonalFileEntity.PersonalFileId };
             }
         }
     }

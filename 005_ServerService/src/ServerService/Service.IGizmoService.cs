@@ -24,7 +24,6 @@ using System.IO;
 using System.Linq;
 using System.Net.Sockets;
 using System.Reflection;
-using Unity;
 
 namespace ServerService
 {
@@ -149,7 +148,7 @@ namespace ServerService
         /// <summary>
         /// General network configuration
         /// </summary>
-        public Configuration.ConfigurationRoot Configuration { get; protected set; }
+        public SharedLib.Configuration.ConfigurationRoot Configuration { get; protected set; }
 
         public ServiceNetworkConfig NetworkConfiguration
         {
@@ -254,7 +253,7 @@ namespace ServerService
         /// </summary>
         private void OnConfigInit()
         {
-            Configuration = new Configuration.ConfigurationRoot();
+            Configuration = new SharedLib.Configuration.ConfigurationRoot();
             Configuration.SetDefaults();
 
             if (File.Exists(SETTINGS_CONFIGURATION_FILE_PATH))
@@ -273,7 +272,7 @@ namespace ServerService
                         // IgnoreAndPopulate together with the ignore settings lets members that
                         // are absent or null in the file take their default values.
                         jsonSerializer.DefaultValueHandling = DefaultValueHandling.IgnoreAndPopulate;
-                        Configuration = jsonSerializer.Deserialize<Configuration.ConfigurationRoot>(jsonReader);
+                        Configuration = jsonSerializer.Deserialize<SharedLib.Configuration.ConfigurationRoot>(jsonReader);
 
                         // The password is stored encrypted on disk. A decrypt failure is only
                         // logged, which leaves the stored text in place rather than stopping
@@ -442,12 +441,12 @@ namespace ServerService
 
         #region IConfigurableService
 
-        public Configuration.ConfigurationRoot ConfigurationGet()
+        public SharedLib.Configuration.ConfigurationRoot ConfigurationGet()
         {
             return Configuration;
         }
 
-        public void ConfigurationSet(Configuration.ConfigurationRoot configuration)
+        public void ConfigurationSet(SharedLib.Configuration.ConfigurationRoot configuration)
         {
             // The new object replaces Configuration before the save. It stays in use even if
             // writing the file fails.
@@ -531,7 +530,7 @@ namespace ServerService
             var settings = new ClientSettings
             {
                 Plugins = new System.Collections.ObjectModel.ObservableCollection<PluginConfiguration>(PluginLibGet(ModuleScopes.Client).Where(lib => lib.IsEnabled).Select(x => Convert(x))),
-                Variables = new System.Collections.ObjectModel.ObservableCollection<Variable>(VariableGet(ModuleScopes.Client).Select(x => Convert(x))),
+                Variables = new System.Collections.ObjectModel.ObservableCollection<SharedLib.Management.Variable>(VariableGet(ModuleScopes.Client).Select(x => Convert(x))),
                 Tasks = new System.Collections.ObjectModel.ObservableCollection<ITask>(ClientTaskGet().Select(x => Convert(x))),
                 Mappings = new System.Collections.ObjectModel.ObservableCollection<IMappingsConfiguration>(MappingGet().Select(x => Convert(x))),
                 Integration = new IntegrationSettings

@@ -33,14 +33,12 @@ using System.Net.NetworkInformation;
 using Microsoft.AspNetCore.Http.Connections;
 using System.ComponentModel.DataAnnotations;
 using Gizmo.Server.Services.Repositories;
-using System.ServiceModel.Channels;
 using System.Data;
 using Microsoft.AspNetCore.Mvc.Rendering;
 using Microsoft.Extensions.Caching.Memory;
 using Gizmo.Server;
 using Gizmo.Server.Services;
 using FromBodyAttribute = Microsoft.AspNetCore.Mvc.FromBodyAttribute;
-using WorkPeriodCalculator = Gizmo.DAL.Entities.WorkPeriodCalculator;
 using System.Drawing.Drawing2D;
 using System.Drawing.Imaging;
 

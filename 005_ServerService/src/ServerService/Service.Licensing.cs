@@ -1,4 +1,5 @@
 using Customers;
+using Gizmo.Server.Exceptions;
 using Gizmo.DAL.Entities;
 using Microsoft.AspNetCore.Http.Connections;
 using Microsoft.AspNetCore.SignalR.Client;
@@ -453,7 +454,7 @@ namespace ServerService
         /// </summary>
         private bool IsConnectionAllowed()
         {
-            License license = this.License;
+            var license = this.License;
             if (license == null)
             {
                 return false;

@@ -19,7 +19,6 @@ using Microsoft.EntityFrameworkCore;
 using System.Net.WebSockets;
 using System.Transactions;
 
-using static Syncfusion.HtmlConverter.BlinkConverterSettings;
 using IsolationLevel = System.Data.IsolationLevel;
 using ProductOrder = Gizmo.DAL.Entities.ProductOrder;
 using Microsoft.Extensions.Configuration.UserSecrets;
@@ -139,24 +138,6 @@ namespace ServerService
             }
 
             ProductOrderComplete(orderId);
-
-            return new UpdateResult();
-        }
-
-        public async Task<UpdateResult> CancelOrderAsync(int orderId)
-        {
-            using (var cx = GetDbNonProxyContext())
-            {
-                // The rules for whether an order can be cancelled live in
-                // GetOrderCancelExceptionCode. A null result means the order may be cancelled.
-                var notCancelableExceptionCode = OrderManagerExtentions.GetOrderCancelExceptionCode(cx, orderId);
-                if (notCancelableExceptionCode.HasValue)
-                {
-                    throw new OrderStatusException(notCancelableExceptionCode.Value);
-                }
-            }
-
-            ProductOrderCancel(orderId);
 
             return new UpdateResult();
         }

@@ -1,4 +1,5 @@
 using CommandLine;
+using Gizmo.Web.Api.Models;
 using Gizmo.Server.Exceptions;
 using Gizmo.Server.Services.Repositories;
 using Microsoft.Extensions.Configuration;

@@ -96,17 +96,17 @@ namespace ServerService
                         if((startDay != null) && (!string.IsNullOrEmpty(startDay.Value)))
                         {
                             var timeSplitted = startDay.Value.Split(':');
-                            yearFirstDay = new DateTime(filters.DateFrom.Year, 1, 1, Convert.ToInt32(timeSplitted[0]), Convert.ToInt32(timeSplitted[1]), Convert.ToInt32(timeSplitted[2]));
-                            currentDay = new DateTime(filters.DateFrom.Year, 1, 1, Convert.ToInt32(timeSplitted[0]), Convert.ToInt32(timeSplitted[1]), Convert.ToInt32(timeSplitted[2]));
+                            yearFirstDay = new DateTime(filters.DateFrom.Year, 1, 1, System.Convert.ToInt32(timeSplitted[0]), System.Convert.ToInt32(timeSplitted[1]), System.Convert.ToInt32(timeSplitted[2]));
+                            currentDay = new DateTime(filters.DateFrom.Year, 1, 1, System.Convert.ToInt32(timeSplitted[0]), System.Convert.ToInt32(timeSplitted[1]), System.Convert.ToInt32(timeSplitted[2]));
                             // Both ends move to the business-day start time on their own dates.
                             // For example, with a start of 06:00:00, a range from 3 May to 5 May
                             // becomes 3 May 06:00 up to 5 May 06:00, which covers two business
                             // days.
-                            filters.DateFrom = new DateTime(filters.DateFrom.Year, filters.DateFrom.Month, filters.DateFrom.Day, Convert.ToInt32(timeSplitted[0]), Convert.ToInt32(timeSplitted[1]), Convert.ToInt32(timeSplitted[2]));
-                            filters.DateTo = new DateTime(filters.DateTo.Year, filters.DateTo.Month, filters.DateTo.Day, Convert.ToInt32(timeSplitted[0]), Convert.ToInt32(timeSplitted[1]), Convert.ToInt32(timeSplitted[2]));
+                            filters.DateFrom = new DateTime(filters.DateFrom.Year, filters.DateFrom.Month, filters.DateFrom.Day, System.Convert.ToInt32(timeSplitted[0]), System.Convert.ToInt32(timeSplitted[1]), System.Convert.ToInt32(timeSplitted[2]));
+                            filters.DateTo = new DateTime(filters.DateTo.Year, filters.DateTo.Month, filters.DateTo.Day, System.Convert.ToInt32(timeSplitted[0]), System.Convert.ToInt32(timeSplitted[1]), System.Convert.ToInt32(timeSplitted[2]));
 
                             var localCurrent = DateTime.Now;
-                            DateTime currentden = new DateTime(localCurrent.Year, localCurrent.Month, localCurrent.Day, Convert.ToInt32(timeSplitted[0]), Convert.ToInt32(timeSplitted[1]), Convert.ToInt32(timeSplitted[2]));
+                            DateTime currentden = new DateTime(localCurrent.Year, localCurrent.Month, localCurrent.Day, System.Convert.ToInt32(timeSplitted[0]), System.Convert.ToInt32(timeSplitted[1]), System.Convert.ToInt32(timeSplitted[2]));
                             // DateTo is capped at today's business-day start, so a day that is
                             // still running never enters a Z report.
                             if (filters.DateTo > currentden)

@@ -18,13 +18,11 @@ using Gizmo.Server.Models;
 using static Gizmo.Shared.Constants;
 using static Serilog.Log;
 using Gizmo.DAL;
-using Gizmo.Server.Constants;
 using Gizmo.Web.Api.Models;
 using ServerService.Reporting;
 using ServerService.Reporting.Reports.Applications;
 using ReportEngine.Converters;
 using Serilog.Context;
-using Gizmo.DAL.Constants;
 using ServerService.Reporting.Reports.Shifts;
 using Microsoft.AspNetCore.Mvc.Formatters;
 using System.Security.Policy;
@@ -156,9 +154,9 @@ namespace ServerService
 
         public async Task<ShiftsLogReportDTO> GetShiftsLogReportAsync(ShiftsLogReportFilterDTO filters)
         {
-            // Logs the method name, then hands off to ReportsService.
-            Log.Information(MethodHelpers.GetCurrentMethodName());
-            return await ReportsService.GetShiftsLogReport(filters);
+            // Logs the method name, then hands off to the shifts log builder.
+            Serilog.Log.Information(nameof(GetShiftsLogReportAsync));
+            return await GenerateShiftsLogReportDataAsync(filters);
         }
 
         /// <summary>

@@ -1,6 +1,7 @@
 using Gizmo.DAL;
 using Gizmo.DAL.Entities;
 using ReportEngine.Converters;
+using Gizmo.Server.Services.Reports;
 using ServerService.Reporting;
 using ServerService.Reporting.Reports.Shifts;
 using System;

@@ -8,11 +8,9 @@ using Microsoft.EntityFrameworkCore;
 using Gizmo.Web.Api.Models;
 using Gizmo.Web.Api.Models.Abstractions;
 
-using AutoMapper.QueryableExtensions;
 
 using SharedLib;
 using Gizmo.DAL;
-using static ServerService.SharedModule;
 using Gizmo.DAL.Contexts;
 using System.ComponentModel.Composition;
 using System.Collections.Generic;
@@ -342,7 +340,7 @@ namespace ServerService
             using var dbContext = GetDbNonProxyContext();
             // The usage-time lookup is delegated to a separately resolved service. The context
             // opened above is not passed to it.
-            var service = _serviceProvider.GetRequiredService<UserUsageTimeLevelService>();
+            var service = _serviceProvider.GetRequiredService<Gizmo.Server.Services.UserUsageTimeLevelService>();
             var ret = await service.GetAsync(userId, hostGroupId, startTime, cToken);
             return ret;            
         }

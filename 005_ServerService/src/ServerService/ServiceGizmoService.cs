@@ -6,7 +6,6 @@ using Gizmo.Web.Api.Models;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Primitives;
 using Microsoft.EntityFrameworkCore;
-using static Gizmo.Server.Services.Internal.LoggerService.Host;
 
 namespace ServerService
 {

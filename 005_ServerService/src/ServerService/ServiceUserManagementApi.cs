@@ -4,7 +4,6 @@ using Gizmo.DAL.Entities;
 using Gizmo.Server.Services;
 using Gizmo.Web.Api.Models;
 using Microsoft.EntityFrameworkCore;
-using static Gizmo.DAL.ISpecification;
 
 namespace ServerService
 {

@@ -4,8 +4,6 @@ using Gizmo.Web.Api.Models;
 using System.Data;
 using Microsoft.EntityFrameworkCore;
 using static Gizmo.DAL.Contexts.DefaultDbContext;
-using static Gizmo.Server.Services.Internal.LoggerService;
-using static Gizmo.Server.Services.Internal.LoggerService.ClientApp.Helpers;
 
 namespace ServerService
 {

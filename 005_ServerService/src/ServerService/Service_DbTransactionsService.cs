@@ -11,7 +11,7 @@ namespace ServerService
         /// </summary>
         /// <param name="hostId"></param>
         /// <param name="entityId"></param>
-        private async System.Threading.Tasks.Task ReservationHostRemoveAsync(int hostId, int entityId)
+        internal async System.Threading.Tasks.Task ReservationHostRemoveAsync(int hostId, int entityId)
         {
             try
             {

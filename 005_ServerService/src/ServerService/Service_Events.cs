@@ -1,4 +1,6 @@
 using Gizmo.DAL;
+using CommandType = SharedLib.Commands.CommandType;
+using Gizmo;
 using Gizmo.DAL.Contexts;
 using Gizmo.DAL.Entities;
 using Gizmo.Web.Api.Messaging;

@@ -1,6 +1,6 @@
 using Gizmo.Server.Exceptions;
-using Gizmo.Server.Extensions;
 using Gizmo.Server.Models;
+using Gizmo.License;
 using Gizmo.Web.Api.Models;
 using IntegrationLib;
 using Microsoft.AspNetCore.SignalR.Client;
@@ -16,8 +16,6 @@ using Microsoft.EntityFrameworkCore;
 using System.Threading;
 using System.Threading.Tasks;
 using TransformLib.Encryption;
-using static SubscriptionClient.SubscriptionAuth;
-using static SubscriptionClient.Token;
 
 namespace ServerService
 {

@@ -1,7 +1,6 @@
 using Gizmo.DAL;
 using Gizmo.DAL.Contexts;
 using Gizmo.DAL.Entities;
-using Gizmo.Server.Common;
 using Gizmo.Server.Services;
 using Gizmo.Server.Services.Repositories;
 using Microsoft.AspNetCore.Mvc.Infrastructure;
@@ -24,7 +23,6 @@ using Microsoft.EntityFrameworkCore;
 using MySqlConnector;
 using System.Linq;
 using System.ServiceModel;
-using System.ServiceModel.Channels;
 using System.Text.Json.Serialization;
 using System.Threading;
 using System.Threading.Tasks;

@@ -1,5 +1,4 @@
 using CoreLib;
-using CoreLib.Tools;
 using BelvaZo.Security;
 using MessagePack;
 using Microsoft.AspNetCore.Http;
@@ -45,15 +44,12 @@ using Microsoft.AspNetCore.Hosting;
 using Serilog.Filters;
 using Microsoft.AspNetCore;
 using Gizmo.Server.Services;
-using Gizmo.Server.Extensions;
 using System.Threading.Channels;
 using Microsoft.AspNetCore.Razor;
 using System.Text.Encodings.Web;
 using Microsoft.AspNetCore.Http.Json;
 using Microsoft.AspNetCore.Http.Features;
 using static SharedLib.HostEventType;
-using static SharedLib.UserLogon.FailureReasonType;
-using static SharedLib.UserLogon.PasswordChangeResponseType;
 using static SharedLib.LogCategories;
 using Microsoft.AspNetCore.SignalR.Client;
 using System.Net.WebSockets;
@@ -402,10 +398,10 @@ namespace ServerService
                     // interrupted by a reinstall.
                     if (!IsUserLoggedOn(client))
                     {
-                        if (File.Exists(LOCAL_UPDATER_MODULE_PATH))
+                        if (System.IO.File.Exists(LOCAL_UPDATER_MODULE_PATH))
                         {
 
-                            if (File.Exists(LOCAL_CLIENT_INSTALLER_PATH))
+                            if (System.IO.File.Exists(LOCAL_CLIENT_INSTALLER_PATH))
                             {
                                 var serverModuleVersion = new Version(clientModuleInfo.ModuleVersion);
 

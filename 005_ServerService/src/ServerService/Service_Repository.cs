@@ -1,5 +1,6 @@
 using System;
 using Gizmo.DAL.Entities;
+using SecurityProfile = Gizmo.DAL.Entities.SecurityProfile;
 using System.Linq;
 using Gizmo.DAL.Contexts;
 using SharedLib;
@@ -10,7 +11,6 @@ using System.Xml.Serialization;
 using System.IO;
 using Microsoft.EntityFrameworkCore;
 using System.Net.NetworkInformation;
-using Quartz.Impl;
 using Gizmo.DAL;
 using Gizmo.Server.Services.Repositories;
 using System.ComponentModel.Composition;

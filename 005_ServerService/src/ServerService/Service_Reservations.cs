@@ -43,7 +43,7 @@ namespace ServerService
             {
                 throw;
             }
-            catch (DAL.EntityNotFoundException)
+            catch (Gizmo.DAL.EntityNotFoundException)
             {
                 throw;
             }
@@ -62,7 +62,7 @@ namespace ServerService
                 // status has the enum's zero value.
                 ReservationStatus? result = await cx.Reservations.Where(reservation => reservation.Id == entityId).Select(reservation=>(ReservationStatus?)reservation.Status).FirstOrDefaultAsync();
                 if (result.HasValue==false)
-                    throw new DAL.EntityNotFoundException(entityId, typeof(Reservation));
+                    throw new Gizmo.DAL.EntityNotFoundException(entityId, typeof(Reservation));
                 return result.GetValueOrDefault();
             }
         }
@@ -72,14 +72,9 @@ namespace ServerService
             // check covers a row that disappears between that lookup and the query.
             var result = (await ReservationInfoGetAsync(new ReservationFilter() { Id = entityId })).SingleOrDefault();
             if (result == null)
-                throw new DAL.EntityNotFoundException(entityId, typeof(Reservation));
+                throw new Gizmo.DAL.EntityNotFoundException(entityId, typeof(Reservation));
             return result;
         }
-        async Task<IEnumerable<ReservationInfo>> IDBRepository.ReservationInfoGetAsync(ReservationFilter filter)
-        {
-            return await ReservationInfoGetAsync(filter);
-        }
-
         public async Task<List<ReservationInfo>> ReservationInfoGetAsync(ReservationFilter filter)
         {
             if (filter == null)
@@ -157,7 +152,7 @@ namespace ServerService
                 // with no booking, which returns null.
                 bool isHostValid = await cx.Hosts.Where(host => host.Id == hostId).AnyAsync();
                 if (isHostValid == false)
-                    throw new DAL.EntityNotFoundException(hostId, typeof(Host));
+                    throw new Gizmo.DAL.EntityNotFoundException(hostId, typeof(Host));
 
                 // Without a global reservation section, default login block settings are sent.
                 var config = Configuration?.Global?.Reservation ?? new ReservationConfig();
@@ -272,7 +267,7 @@ namespace ServerService
             {
                 throw;
             }
-            catch (DAL.EntityNotFoundException)
+            catch (Gizmo.DAL.EntityNotFoundException)
             {
                 throw;
             }

@@ -171,7 +171,7 @@ namespace ServerService
                         session = new UserSession(context);
                         session.UserId = userId;
                         session.HostId = hostId;
-                        session.Slot = slot;
+                        session.Slot = slot ?? 0;
                         session.ReservationTime = DateTime.UtcNow;
                         createSession = true;
                     }
@@ -427,7 +427,7 @@ namespace ServerService
                 {
                     using var context = GetDbNonProxyContext();
                     if (context.Set<HostGroupWaitingLineEntry>()
-                        .Where(ENTRY => ENTRY.State == WaitingLineEntryState.Waiting)
+                        .Where(ENTRY => ENTRY.State == WaitingLineState.Waiting)
                         .Where(ENTRY => ENTRY.HostGroupId == hostGroupId.Value)
                         .Any())
                     {
@@ -526,7 +526,7 @@ namespace ServerService
                     var session = new UserSession(context);
                     session.UserId = guestUser.Id;
                     session.HostId = hostId;
-                    session.Slot = slot;
+                    session.Slot = slot ?? 0;
                     session.ReservationTime = DateTime.UtcNow;
 
                     // If saving the session fails, the guest user saved on the line above is

@@ -83,7 +83,7 @@ namespace ServerService
                 }
 
                 var hostComputer = host as HostComputer;
-                IMessageDispatcher dispatcher = null;
+                ClientDispatcher dispatcher = null;
                 if (hostComputer != null)
                 {
                     dispatcher = HostGetDispatcher(host.Id);

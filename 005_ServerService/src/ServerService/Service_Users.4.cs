@@ -15,7 +15,6 @@ using Microsoft.EntityFrameworkCore;
 using System.Linq.Expressions;
 using Gizmo.Web.Api.Models;
 using CoreLib;
-using static ServerService._Extensions;
 
 
 #nullable enable

@@ -14,39 +14,6 @@ namespace ServerService
     public partial class Service
     {
         /// <summary>
-        /// Adds the session to the context and saves it in the background. The returned entity may
-        /// not be persisted yet when the caller continues, and a save failure is only traced, never
-        /// reported to the caller.
-        /// </summary>
-        UserSession UserSessionCreate(int userId, int hostId, int? slot, SessionState state, DefaultDbContext db, int? userCreatingId = null)
-        {
-            var createdSession = db.Sessions.Add(new UserSession
-            {
-                HostId = hostId,
-                UserId = userId,
-                UserCreatingId = userCreatingId,
-                Slot = slot.GetValueOrDefault(),
-                State = state,
-                SessionType = SessionType.Active,
-                StartTime = null,
-                EndTime = null,
-                RemoteCommands = new List<GizmoCommand>()
-            }).Entity;
-
-            // This save is fire-and-forget on the caller's context. Callers that later call
-            // SaveChanges synchronously on the same context run it alongside this pending save.
-            _ = db.SaveChangesAsync().ContinueWith(task =>
-            {
-                if (task.IsFaulted)
-                {
-                    TraceException(task.Exception, "OnUserSessionCreated");
-                }
-            });
-
-            return createdSession;
-        }
-
-        /// <summary>
         /// Signs an existing user or guest into a slot on a host. The outcome is always queued to
         /// the events channel through the finally block, including on early returns and exceptions.
         /// If the host is missing, EUnknown is sent.
@@ -73,7 +40,7 @@ namespace ServerService
                     hostMaximumSessions = host.MaximumSessions;
                     hostComputer = host as HostComputer;
                 }
-                var dispatcher = GetClientDispatcher(hostId);
+                var dispatcher = HostGetDispatcher(hostId);
                 UserSession? userSession = null;
 
                 DefaultDbContext? db = null;
@@ -249,7 +216,7 @@ namespace ServerService
 
                 int hostMaximumSessions = host.MaximumSessions;
                 var hostComputer = host as HostComputer;
-                var dispatcher = GetClientDispatcher(hostId);
+                var dispatcher = HostGetDispatcher(hostId);
 
                 DefaultDbContext? db = null;
                 try
@@ -475,7 +442,7 @@ namespace ServerService
                             });
 
                             //Inform Previous Host Client to be watching for changes
-                            var clientDispatcher = GetClientDispatcher(hostCurrentId);
+                            var clientDispatcher = HostGetDispatcher(hostCurrentId);
                             // Each dispatcher is disposed after a single message. The old and new
                             // hosts are both sent SESSION_INACTIVE.
                             if(clientDispatcher != null)
@@ -485,7 +452,7 @@ namespace ServerService
                             }
 
                             //Inform New Host Client to be watching for changes
-                            clientDispatcher = GetClientDispatcher(hostId);
+                            clientDispatcher = HostGetDispatcher(hostId);
                             if (clientDispatcher != null)
                             {
                                 clientDispatcher.DispatchMessage("SESSION_INACTIVE", null);

@@ -1,5 +1,8 @@
 namespace ServerService
 {
+    using Gizmo.DAL.Entities;
+    using License = Gizmo.DAL.Entities.License;
+    using Gizmo.DAL.Contexts;
     using System;
     using System.Collections.Generic;
     using System.ComponentModel;
@@ -17,14 +20,12 @@ namespace ServerService
     using Gizmo;
     using Gizmo.DAL;
     using Gizmo.Web.Api.Models;
-    using Microsoft.Scripting;
     using ValueTypePair = System.Tuple<int, string>;
     using JsonApi = Gizmo.Web.Api.Models;
     using Microsoft.Extensions.DependencyInjection;
     using Microsoft.Extensions.Configuration.UserSecrets;
     using System.Text.Json;
     using Serilog;
-    using Serilog.Extensions.Logging.File;
     using Serilog.Debugging;
     using Microsoft.AspNetCore.Connections;
     using Microsoft.AspNetCore.Http.Connections;
@@ -36,18 +37,16 @@ namespace ServerService
     using Microsoft.Extensions.DependencyInjection.Extensions;
     using Microsoft.Extensions.Hosting;
     using Microsoft.Extensions.Options;
-    using Serilog.Settings.Configuration;
     using Microsoft.Extensions.Caching.Memory;
     using Microsoft.Extensions.Logging;
     using Microsoft.EntityFrameworkCore;
-    using CliWrap;
     using Gizmo.Server.Services;
     using Gizmo.Server.Services.Repositories;
     using SharedLib;
 
 #pragma warning disable CA1416
 
-    public partial class Service : IApplicationExecutablesRepository, IProductsRepository, IHostedService, IGizmoService, IHostService, IGizmoServiceLog, ILicenseManagmentService, IConfigurableService, IUserService, IGizmoDbContextProvider, IReportsService, IBackupService, ISettingsService, IDBRepository, IGizmoDbContextProviderConcrete, IEventSource, IClientEventMessageProcessorService, IDatabaseLogService, IDatabaseTransactionsService
+    public partial class Service : IApplicationExecutablesRepository, IProductsRepository, IHostedService, IGizmoService, IHostService, IGizmoServiceLog, ILicenseManagmentService, IConfigurableService, IUserService, IGizmoDbContextProvider, IReportsService, IBackupService, ISettingsService, IDBRepository, Gizmo.DAL.Contexts.IGizmoDbContextProviderConcrete, IEventSource, IClientEventMessageProcessorService, IDatabaseLogService, IDatabaseTransactionsService
     {
         public void AppUpdate(App entity)
         {

@@ -1,6 +1,7 @@
 using System;
 using System.Runtime.Serialization;
 using System.Security.Claims;
+using Gizmo.Server.Exceptions;
 
 namespace ServerService;
 

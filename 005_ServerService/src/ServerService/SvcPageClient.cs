@@ -584,7 +584,7 @@ namespace ServerService
                         Deposits = userBalance.Deposits,
                         OnInvoicedUsage = userBalance.OnInvoicedUsage,
                         OnInvoices = userBalance.OnInvoices,
-                        OnUninvoicedUsage = userBalance.OnUninvoicedUsage,
+                        OnUninvoicedUsage = userBalance.OnUncommitedUsage,
                         Points = userBalance.Points,
                         TimeFixed = userBalance.TimeFixed,
                         TimeProduct = userBalance.TimeProduct,

@@ -4,7 +4,6 @@ using Gizmo.DAL.Entities;
 using SharedLib;
 using User = Gizmo.DAL.Entities.User;
 using System.ComponentModel.Composition;
-using static SharedLib.UserActionsExtensions;
 using Gizmo.Server.Services.Repositories;
 using Microsoft.Extensions.Hosting;
 using System.Collections.Generic;

@@ -13,9 +13,6 @@ using System.Linq;
 using System.Linq.Expressions;
 using System.Threading;
 using System.Threading.Tasks;
-using static Gizmo.Server.Services.Repositories.RepositoryObject;
-using static Gizmo.Server.Services.Repositories.RepositoryProduct;
-using static Gizmo.Server.Services.Repositories.RepositoryUser;
 using System.Runtime.CompilerServices;
 using System.Data;
 using Microsoft.EntityFrameworkCore;
@@ -386,7 +383,7 @@ namespace ServerService
                 var currentTimeUsage = currentUserUsage as UsageTime;
                 if (currentTimeUsage != null)
                 {
-                    var avaliableTime = InvoiceLineTimeGetAvaliable(currentTimeUsage.InvoiceLineId, cx);
+                    var avaliableTime = InvoiceLineTimeGetAvaliable(currentTimeUsage.InvoiceLineId.Value, cx);
                     avaliableTime -= spanSeconds;
 
                     // When a package runs out, it is marked depleted and the session's current
@@ -404,7 +401,7 @@ namespace ServerService
                     var currentFixedTimeUsage = currentUserUsage as UsageTimeFixed;
                     if (currentFixedTimeUsage != null)
                     {
-                        var avaliableTime = InvoiceLineTimeFixedGetAvaliable(currentFixedTimeUsage.InvoiceLineId, cx);
+                        var avaliableTime = InvoiceLineTimeFixedGetAvaliable(currentFixedTimeUsage.InvoiceLineId.Value, cx);
                         avaliableTime -= spanSeconds;
 
                         if (avaliableTime <= 0)
@@ -763,7 +760,7 @@ namespace ServerService
                 var currentTimeUsage = currentUserUsage as UsageTime;
                 if (currentTimeUsage != null)
                 {
-                    var avaliableTime = InvoiceLineTimeGetAvaliable(currentTimeUsage.InvoiceLineId, cx);
+                    var avaliableTime = InvoiceLineTimeGetAvaliable(currentTimeUsage.InvoiceLineId.Value, cx);
                     avaliableTime -= spanSeconds;
 
                     if (avaliableTime <= 0)
@@ -779,7 +776,7 @@ namespace ServerService
                     var currentFixedTimeUsage = currentUserUsage as UsageTimeFixed;
                     if (currentFixedTimeUsage != null)
                     {
-                        var avaliableTime = InvoiceLineTimeFixedGetAvaliable(currentFixedTimeUsage.InvoiceLineId, cx);
+                        var avaliableTime = InvoiceLineTimeFixedGetAvaliable(currentFixedTimeUsage.InvoiceLineId.Value, cx);
                         avaliableTime -= spanSeconds;
 
                         if (avaliableTime <= 0)

@@ -489,6 +489,7 @@ namespace SharedLib.Configuration
         public bool IsAgeRatingsEnabled { get; set; }
         public bool IsOrderingEnabled { get; set; }
         public bool IsClientRegistrationEnabled { get; set; }
+        public bool IsWebRegistrationEnabled { get; set; }
         public bool IsConcurrentExecutionLimitEnabled { get; set; }
         public RegistrationVerificationMethod VerificationMethod { get; set; }
         public UserRecoveryMethod RecoveryMethod { get; set; }

@@ -4,7 +4,7 @@ namespace SharedLib.Dispatcher
 
     public static class DispatcherExtensions
     {
-        public static void ThrowDispatcherNull(IMessageDispatcher dispatcher)
+        public static void ThrowDispatcherNull(this IMessageDispatcher dispatcher)
         {
             if (dispatcher == null)
                 throw new ArgumentNullException(nameof(dispatcher));

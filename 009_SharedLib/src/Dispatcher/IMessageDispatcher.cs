@@ -1,6 +1,7 @@
 namespace SharedLib.Dispatcher
 {
     using System;
+    using System.Security.Principal;
     using SharedLib.Commands;
 
     /// <summary>
@@ -21,6 +22,14 @@ namespace SharedLib.Dispatcher
         /// Raised when the connection of the dispatcher is made or lost. A dispatcher without a connection never raises it.
         /// </summary>
         event EventHandler<DispatcherStateEventArgs> ConnectionStateChanged { add { } remove { } }
+
+        DispatcherState State => IsValid ? DispatcherState.Connected : DispatcherState.Disconnected;
+
+        /// <summary>
+        /// Sets the user of the connection (the principal its operations run under); null forgets it.
+        /// A dispatcher that keeps no principal refuses it.
+        /// </summary>
+        void SetPrincipal(IPrincipal principal) => throw new NotSupportedException("The dispatcher keeps no principal.");
 
         ISyncOperation CreateSyncOperation(CommandType type, params object[] parameters);
 

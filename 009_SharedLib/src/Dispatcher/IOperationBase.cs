@@ -66,6 +66,17 @@ namespace SharedLib.Dispatcher
             return (T)parameters[index];
         }
 
+        /// <summary>
+        /// Null or a missing index gives the default value passed.
+        /// </summary>
+        public T GetParameterAt<T>(int index, T defaultValue)
+        {
+            var parameters = Command.ParamsArray;
+            if (index < 0 || index >= parameters.Length || parameters[index] == null)
+                return defaultValue;
+            return (T)parameters[index];
+        }
+
         #endregion
 
         #region State
@@ -79,11 +90,11 @@ namespace SharedLib.Dispatcher
         public void RaiseFailed(params object[] parameters) => RaiseOperationStateChangeWithParam(OperationState.Failed, parameters);
 
         /// <summary>
-        /// Fails with an ArgumentException naming the invalid parameters.
+        /// Fails with an ArgumentException naming the invalid parameters (names or the rejected values).
         /// </summary>
-        public void RaiseInvalidParams(params string[] parameterNames) =>
+        public void RaiseInvalidParams(params object[] parameters) =>
             RaiseOperationStateChangeWithParam(OperationState.InvalidParameters,
-                new object[] { new ArgumentException("Invalid parameters.", string.Join(",", parameterNames ?? Array.Empty<string>())) });
+                new object[] { new ArgumentException("Invalid parameters.", string.Join(",", parameters ?? Array.Empty<object>())) });
 
         /// <summary>
         /// Throws UnauthorizedAccessException; the operation's catch reports it as failed.

@@ -43,13 +43,6 @@ namespace SharedLib
     }
 
     /// <summary>
-    /// State of an order line.
-    /// </summary>
-    public enum OrderLineState
-    {
-    }
-
-    /// <summary>
     /// Where an order was placed.
     /// </summary>
     public enum OrderSource

@@ -24,10 +24,12 @@ namespace SharedLib
         License,
         Subscription,
         Webserver,
+        SHEDULERS,
+        Management,
+        Support,
         DEFAULT = Generic,
         VALUE = Generic,
         SERVICE = Service,
-        SHEDULERS,
     }
 
     /// <summary>

@@ -5,7 +5,7 @@ namespace Gizmo.PointOfService.Models
     /// <summary>
     /// A cash-in or cash-out receipt of a register transaction.
     /// </summary>
-    public class POSTransactionReceipt
+    public class POSTransactionReceipt : POSReceiptBase
     {
         public FiscalPrinterTransactionTypes Type { get; set; }
 

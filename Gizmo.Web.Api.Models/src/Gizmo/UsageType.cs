@@ -2,10 +2,13 @@ namespace Gizmo;
 
 public enum UsageType
 {
+    Uknown,
     Rate,
     Fixed,
     Offer,
-    Time = Rate,
+    Time = Offer,
     TimeFixed = Fixed,
     TimeOffer = Offer,
+    RestrictedTime = Offer,
+    RegularTime = Fixed,
 }

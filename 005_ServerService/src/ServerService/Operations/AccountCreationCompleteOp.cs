@@ -29,9 +29,9 @@ namespace ServerService.Operations
                 TryGetParameterAt<System.Collections.Generic.List<Gizmo.Web.Api.Models.UserAgreementModelState>>(3, out var userAgreementStates);
 
                 var registrationService = Service.Current.ServiceProvider.GetRequiredService<RegistrationService>();
-                // userAgreements is passed by name because this overload places other optional
+                // agreementStates is passed by name because this overload places other optional
                 // parameters before it.
-                var result = registrationService.AccountCreationCompleteAsync(inputUser, secret, userAgreements: userAgreementStates).ConfigureAwait(false).GetAwaiter().GetResult();
+                var result = registrationService.AccountCreationCompleteAsync(inputUser, secret, agreementStates: userAgreementStates).ConfigureAwait(false).GetAwaiter().GetResult();
 
                 RaiseCompletedWithParam(result);
             }

@@ -45,7 +45,7 @@ namespace ServerService.Operations
                                     var startTime = GetParameterAt<DateTime>(4);
                                     // userId.Value is safe to read here only because the Try call
                                     // succeeded.
-                                    var a = new AppStat { HostId = hostId, Span = span, UserId = userId.Value, AppExeId = appExeId, StartTime = startTime, AppId = appId };
+                                    var a = new AppStat { HostId = hostId, Span = (decimal)span, UserId = userId.Value, AppExeId = appExeId, StartTime = startTime, AppId = appId };
                                     Service.Current.AppStatAdd(a);
                                     RaiseCompleted();
                                     break;

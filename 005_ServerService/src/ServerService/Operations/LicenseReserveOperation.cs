@@ -1,4 +1,5 @@
 using IntegrationLib;
+using SharedLib;
 using System;
 using SharedLib.Commands;
 using SharedLib.Dispatcher;

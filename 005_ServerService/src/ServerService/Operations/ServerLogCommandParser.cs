@@ -3,7 +3,6 @@ using SharedLib.Commands;
 using SharedLib.Dispatcher;
 using System;
 using System.ComponentModel.Composition;
-using static SharedLib.SyncServices;
 
 namespace ServerService.Operations
 {

@@ -1,7 +1,7 @@
 using CoreLib;
 using Gizmo;
 using Microsoft.AspNetCore.SignalR;
-using ServerService.Reports;
+using static ServerService.Reports;
 using SharedLib;
 using SharedLib.Configuration;
 
@@ -31,7 +31,7 @@ namespace ServerService.Services
             {
                 DateTime dtNow = DateTime.Now;
 
-                ConfigurationRoot configurationRoot = _service.ConfigurationGet();
+                SharedLib.Configuration.ConfigurationRoot configurationRoot = _service.ConfigurationGet();
 
                 var databaseBackupSettings = configurationRoot.Service.Backup;
 

@@ -1,4 +1,8 @@
 using ReportEngine.Converters;
+using Microsoft.Extensions.DependencyInjection;
+using Syncfusion.Drawing;
+using Syncfusion.HtmlConverter;
+using Syncfusion.Pdf;
 using System.Runtime.InteropServices;
 
 namespace ServerService.Services
@@ -7,6 +11,7 @@ namespace ServerService.Services
     /// Renders HTML strings or URLs to PDF with the Syncfusion WebKit engine. Each call returns a
     /// new MemoryStream for the caller to use and dispose.
     /// </summary>
+    [Register(typeof(IHtmlToPdfConverterService))]
     public sealed class HtmlToPdfWebKitService : IHtmlToPdfConverterService
     {
         /// <summary>

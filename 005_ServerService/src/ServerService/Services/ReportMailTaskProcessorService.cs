@@ -1,4 +1,5 @@
 using CoreLib;
+using Microsoft.Extensions.DependencyInjection;
 using Gizmo.DAL.Entities;
 using Gizmo.Server.Services;
 using Serilog;
@@ -11,6 +12,7 @@ using ServerService.Reporting.Reports.Shifts;
 using ServerService.Reporting.Reports.Users;
 using SharedLib;
 using SharedLib.Configuration;
+using ConfigurationRoot = SharedLib.Configuration.ConfigurationRoot;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -20,6 +22,7 @@ using System.Threading.Tasks;
 
 namespace ServerService.Services
 {
+    [Register(typeof(ISheduledTaskProcessorService))]
     public sealed class ReportMailTaskProcessorService : ISheduledTaskProcessorService
     {
         private readonly IGizmoService _service;

@@ -1,8 +1,10 @@
 using System.IO;
+using Microsoft.Extensions.DependencyInjection;
 using ServerService.Reporting;
 
 namespace ServerService.Services
 {
+    [Register(typeof(IReportExporter))]
     public sealed class ReportToTabDelimitedFileService : IReportExporter
     {
         public MemoryStream Export(ExportDTO export)

@@ -1,6 +1,6 @@
 namespace Gizmo.Server.Models;
 
-internal sealed class DeviceWithHosts
+public sealed class DeviceWithHosts
 {
     public int DeviceId { get; set; }
     public string UniqueDeviceId { get; set; }

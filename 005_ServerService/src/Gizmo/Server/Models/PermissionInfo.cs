@@ -1,6 +1,6 @@
 namespace Gizmo.Server.Models;
 
-internal sealed class PermissionInfo
+public sealed class PermissionInfo
 {
     public string Type { get; init; }
     public string Value { get; init; }

@@ -2,7 +2,7 @@ using Gizmo.PointOfService.Models;
 
 namespace Gizmo.Server.Models;
 
-internal sealed class ReceiptGenerateResult
+public sealed class ReceiptGenerateResult
 {
     public ReceiptGenerateState Status { get; set; }
 

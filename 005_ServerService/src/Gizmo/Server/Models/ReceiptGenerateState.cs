@@ -4,7 +4,7 @@ namespace Gizmo.Server.Models;
 /// Outcome codes for receipt generation. Every value other than Sucess and NotRequired names a
 /// reason a receipt could not be built.
 /// </summary>
-internal enum ReceiptGenerateState
+public enum ReceiptGenerateState
 {
     Sucess,
     NotRequired,

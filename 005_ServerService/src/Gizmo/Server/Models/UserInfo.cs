@@ -1,6 +1,6 @@
 namespace Gizmo.Server.Models;
 
-internal sealed class UserInfo
+public sealed class UserInfo
 {
     public int Id { get; init; }
 

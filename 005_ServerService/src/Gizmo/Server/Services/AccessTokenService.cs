@@ -20,7 +20,6 @@ using Microsoft.Extensions.Options;
 using Microsoft.IdentityModel.Tokens;
 using SharedLib;
 using SharedLib.Configuration;
-using TokenType = SharedLib.TokenType;
 
 namespace Gizmo.Server.Services
 {
@@ -387,7 +386,7 @@ namespace Gizmo.Server.Services
 
         private string GetJwtTokenSecret()
         {
-            return _webOptions.CurrentValue.TokenSecret ?? "TOKEN_SECRET_PLACEHOLDER";
+            return _webOptions.CurrentValue.TokenSecret ?? Web.WebStartup.DEFAULT_JWT_SECRET;
         }
 
         private static Token CreateTokenEntity(int userId, int? expiresAfterSeconds = null)

@@ -12,7 +12,7 @@ public interface IShiftRequirementService
     Task<int> ShiftRegisterCurrentEnsureAsync(CancellationToken cancellationToken = default);
 
     /// <summary>
-    /// Returns the operator id together with a shift id, which may be null.
+    /// Returns the current register id together with a shift id, which may be null.
     /// </summary>
-    Task<(int operatorId, int? shiftId)> ShiftEnsureAsync(CancellationToken cancellationToken = default);
+    Task<(int RegisterId, int? ShiftId)> ShiftEnsureAsync(CancellationToken cancellationToken = default);
 }

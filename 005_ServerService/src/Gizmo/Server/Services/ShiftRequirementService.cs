@@ -1,3 +1,4 @@
+using Gizmo.Web.Hubs;
 using Gizmo.DAL;
 using Gizmo.DAL.Contexts;
 using Microsoft.Extensions.Options;
@@ -32,7 +33,7 @@ namespace Gizmo.Server.Services
         /// </summary>
         private static ManagerDispatcherPrincipal? CurrentManagerPrincipal => Thread.CurrentPrincipal as ManagerDispatcherPrincipal;
 
-        public int? CurrentThreadOperatorId => Thread.CurrentThread.GetCurrentOperatorId();
+        public int? CurrentThreadOperatorId => Gizmo.DAL.Extenstions.GetCurrentOperatorId();
 
         public ClaimsPrincipal? User => Thread.CurrentPrincipal as ClaimsPrincipal;
 

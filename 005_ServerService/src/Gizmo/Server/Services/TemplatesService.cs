@@ -1,3 +1,4 @@
+using ServerService;
 namespace Gizmo.Server.Services
 {
     [Register(typeof(ITemplatesService))]

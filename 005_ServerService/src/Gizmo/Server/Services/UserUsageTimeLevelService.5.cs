@@ -18,7 +18,7 @@ namespace Gizmo.Server.Services
         /// Loads one user's active fixed-time purchases with bought and used seconds. Uses the
         /// supplied context rather than its own, so the caller owns its lifetime.
         /// </summary>
-        public async Task<IEnumerable<InvoiceLineTimeFixedState>> GetInvoiceLineWithUsedSecondsAsync(int userId, DefaultDbContext dbContext, CancellationToken cancellationToken)
+        internal async Task<IEnumerable<InvoiceLineTimeFixedState>> GetInvoiceLineWithUsedSecondsAsync(int userId, DefaultDbContext dbContext, CancellationToken cancellationToken)
         {
             // Quantity is taken as minutes, so a Quantity of 90 gives 5400 total seconds. The
             // Any() guard yields 0 for a purchase with no usages, since a SQL SUM over no rows is

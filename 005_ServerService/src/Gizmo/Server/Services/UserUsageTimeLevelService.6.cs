@@ -13,7 +13,7 @@ namespace Gizmo.Server.Services
     [Register(ServiceLifetimeScope.Singleton)]
     public sealed partial class UserUsageTimeLevelService
     {
-        public async Task<IEnumerable<InvoiceLineTimeState>> GetUserUnusedInvoiceLineTimesAndTotalSecondsAsync(int? userId, int? hostGroupId, DateTime currentTime, IDbContext dbContext, CancellationToken cancellationToken = default)
+        internal async Task<IEnumerable<InvoiceLineTimeState>> GetUserUnusedInvoiceLineTimesAndTotalSecondsAsync(int? userId, int? hostGroupId, DateTime currentTime, Gizmo.DAL.Contexts.DefaultDbContext dbContext, CancellationToken cancellationToken = default)
         {
             var filteredInvoiceLines = dbContext.InvoiceLineTime
                 .Where(x => x.UserId == userId)

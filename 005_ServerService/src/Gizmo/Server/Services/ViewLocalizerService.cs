@@ -1,3 +1,4 @@
+using ServerService;
 using Microsoft.Extensions.Localization;
 using System.Reflection;
 

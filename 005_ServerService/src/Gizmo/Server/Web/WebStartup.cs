@@ -31,6 +31,7 @@ using System.Security.Claims;
 using System.Text.Json.Serialization;
 using System.Text;
 using BelvaZo.Core;
+using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.Versioning;
 using Microsoft.AspNetCore.Mvc.Razor.RuntimeCompilation;
 using HDMIDevice;
@@ -50,6 +51,11 @@ using Gizmo.Server.Web.Hubs;
 using System.Globalization;
 using Gizmo.PaymentProviders;
 using Microsoft.AspNetCore.SignalR;
+using idunno.Authentication.Basic;
+using Microsoft.Extensions.DependencyInjection.Extensions;
+using Gizmo.Server.Web.Api.Controllers.Filters;
+using Gizmo.SmsProviders;
+using ServerService.Services;
 
 namespace Gizmo.Server.Web
     {
@@ -86,6 +92,25 @@ namespace Gizmo.Server.Web
             HttpAppServicesContext.AddSerivceAccessor(services);
             services.AddCors();
             services.AddSingleton<CompanionHubRequestHandler>();
+
+            // Filters the API controllers name through [ServiceFilter].
+            services.AddSingleton<ApiResponseWrapperActionFilter>();
+            services.AddSingleton<ApiExceptionFilter>();
+
+            // Online payment and SMS gateways with the options stored for each of them.
+            services.AddPaymentProviders();
+            services.ConfigurePaymentProviders(Configuration);
+            services.AddSmsProviders();
+            services.ConfigureSmsProviders(Configuration);
+
+            // Handlers of the raw web sockets mapped in Configure.
+            services.TryAddSingleton<ManagerWebSocketHandler>();
+            services.TryAddSingleton<ClientWebSocketHandler>();
+
+            // Scheduled database backups and report mails.
+            services.AddSingleton<ISheduledTaskProcessorService, DatabaseBackupTaskProcessorService>();
+            services.AddSingleton<ISheduledTaskProcessorService, ReportMailTaskProcessorService>();
+            services.AddHostedService<SchedulerService>();
             services.AddSignalR((options) =>
             {
                 options.EnableDetailedErrors = true;

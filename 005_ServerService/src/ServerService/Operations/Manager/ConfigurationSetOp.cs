@@ -19,7 +19,7 @@ namespace ServerService.Operations.Manager
         {
             try
             {
-                var conf = this.GetParameterAt<ConfigurationRoot>(1);
+                var conf = this.GetParameterAt<SharedLib.Configuration.ConfigurationRoot>(1);
 
                 // Any exception during the set is reported through RaiseFailed.
                 this.Service.ConfigurationSet(conf);

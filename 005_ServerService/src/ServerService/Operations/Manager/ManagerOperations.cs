@@ -7,7 +7,6 @@ using System.Linq.Expressions;
 using System.Collections.Generic;
 using System.Reflection;
 using static TransformLib.Transformation;
-using static SharedLib.SyncServices;
 using CoreLib;
 using Gizmo.Shared;
 using System.Security.Claims;
@@ -37,7 +36,7 @@ namespace ServerService.Operations.Manager
 			{
 				// Serialisation happens only when the concrete class carries
 				// ProtoSerializeAttribute. Classes without it send the raw object.
-				var atr = Attribute.GetCustomAttribute(GetType(), typeof(ProtoSerializeAttribute));
+				var atr = System.Attribute.GetCustomAttribute(GetType(), typeof(ProtoSerializeAttribute));
 				if (atr != null)
 				{
 					// The replaced param is what the base raises, so the caller receives bytes

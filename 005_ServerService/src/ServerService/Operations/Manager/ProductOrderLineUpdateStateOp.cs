@@ -1,5 +1,6 @@
 using Microsoft.Extensions.Localization;
 using Serilog;
+using SharedLib;
 using SharedLib.Commands;
 using SharedLib.Dispatcher;
 

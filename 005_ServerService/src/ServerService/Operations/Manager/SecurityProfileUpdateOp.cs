@@ -21,7 +21,7 @@ namespace ServerService.Operations.Manager
             {
                 this.RaiseStarted();
 
-                var sec = this.GetParameterAt<SecurityProfile>(1);
+                var sec = this.GetParameterAt<Gizmo.DAL.Entities.SecurityProfile>(1);
 
                 this.Service.SecurityProfileUpdate(sec);
 

@@ -1,3 +1,4 @@
+using ServerService;
 using Gizmo.DAL.Contexts;
 using Gizmo.DAL.Entities;
 using Gizmo.Server.Exceptions;

@@ -1,3 +1,4 @@
+using SharedLib;
 using Microsoft.EntityFrameworkCore;
 using Gizmo.DAL;
 using Gizmo.DAL.Contexts;

@@ -8,7 +8,9 @@ namespace Gizmo.Server.Services.Repositories
     /// </summary>
     public interface IDatabaseLogService
     {
-        void LogAddError(string message, Exception ex, LogCategories category);
+        void LogAddError(string message, Exception ex, LogCategories category = LogCategories.DEFAULT);
+
+        void LogAddError(string message, LogCategories category);
         /// <summary>
         /// Returns an exception for the caller to throw in place of ex.
         /// </summary>

@@ -1,3 +1,4 @@
+using Microsoft.Extensions.Logging;
 using Microsoft.EntityFrameworkCore;
 using Gizmo.DAL;
 using Gizmo.DAL.Contexts;
@@ -61,14 +62,14 @@ public sealed class NewsService : INewsService
         {
             // A null StartDate counts as open-ended, so such rows pass any start filter. The
             // parameter is read inside the lambda, so the query uses its value when it runs.
-            resultFilter = resultFilter.Where(a => a.StartDate >= filter.StartDate || a.StartDate is null);
+            resultFilter = resultFilter.Where(a => a.StartDate >= filter.StartDate || a.StartDate == null);
         }
 
         if (filter.EndDate.HasValue)
         {
             // A null EndDate also always passes, so announcements with no end date show up
             // whatever end filter is given.
-            resultFilter = resultFilter.Where(a => a.EndDate <= filter.EndDate || a.EndDate is null);
+            resultFilter = resultFilter.Where(a => a.EndDate <= filter.EndDate || a.EndDate == null);
         }
 
         // Paging uses the filter's cursor settings and hands back entities, which are mapped to

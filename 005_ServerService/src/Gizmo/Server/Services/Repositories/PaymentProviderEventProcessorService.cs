@@ -1,3 +1,4 @@
+using SharedLib;
 using Gizmo.DAL.Contexts;
 using Gizmo.DAL.Entities;
 using Gizmo.PaymentProviders;
@@ -62,7 +63,7 @@ public sealed class PaymentProviderEventProcessorService : IPaymentProviderEvent
         catch (Exception ex)
         {
             Logger.LogError(ex, "Failed to validate payment intent: {paymentIntent}", paymentIntentId);
-            return new PaymentValidationResult(PaymentValidationResultState.PaymentError, message: "Failed to validate payment intent.");
+            return new PaymentValidationResult(PaymentValidationResultState.PaymentError, Message: "Failed to validate payment intent.");
         }
     }
     /// <summary>

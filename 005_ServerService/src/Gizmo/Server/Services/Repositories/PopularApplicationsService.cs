@@ -1,3 +1,4 @@
+using Microsoft.Extensions.Logging;
 using Gizmo.Web.Api.Models;
 using Gizmo.DAL.Contexts;
 using Microsoft.Extensions.Configuration;

@@ -129,7 +129,7 @@ public sealed class ProductsService(
         if (product is ProductTime pt)
         {
             dto.ProductType = ProductType.Time;
-            dto.TimeProduct = new Web.Api.Models.ProductTime
+            dto.TimeProduct = new Gizmo.Web.Api.Models.ProductTimeModel
             {
                 Minutes = pt.Minutes,
                 ExpiresAfter = pt.ExpiresAfter,
@@ -146,7 +146,7 @@ public sealed class ProductsService(
         if (product is ProductBundle pb)
         {
             dto.ProductType = ProductType.Bundle;
-            dto.Bundle = new Web.Api.Models.Bundle
+            dto.Bundle = new Gizmo.Web.Api.Models.ProductBundleModel
             {
                 SelfStock = pb.BundleStockOptions.HasFlag(BundleStockOptionType.SelfStock)
             };

@@ -148,8 +148,8 @@ public sealed class RecoveryService : IRecoveryService
 
                 if (deliveryMethod == ConfirmationCodeDeliveryMethod.SMS)
                 {
-                    string template = await _templateService.GetTextTemplateAsync(TextTemplates.ConfirmationCode, cancellationToken);
-                    string message = _templateService.GetTitleTemplate(TitleTemplate.DefaultTitle);
+                    string template = await _templateService.GetTextTemplateAsync(TextTemplates.PasswordRecoveryByMobile, cancellationToken);
+                    string message = _templateService.GetTitleTemplate(TitleTemplate.BusinessName);
 
                     template = string.Format(template, tokenEntity.ConfirmationCode);
 
@@ -252,7 +252,7 @@ public sealed class RecoveryService : IRecoveryService
 
                 string emailAddress = matchResult.Email;
 
-                string SENDER_NAME = _templateService.GetTitleTemplate(TitleTemplate.DefaultTitle);
+                string SENDER_NAME = _templateService.GetTitleTemplate(TitleTemplate.BusinessName);
                 string SENDER = _emailDeliveryService.Options.CurrentValue.ReplyToAddress;
 
                 if (string.IsNullOrWhiteSpace(SENDER))
@@ -260,7 +260,7 @@ public sealed class RecoveryService : IRecoveryService
                     SENDER = _emailDeliveryService.Options.CurrentValue.Username;
                 }
 
-                string SUBJECT = _templateService.GetTitleTemplate(TitleTemplate.AutomaticTitle);
+                string SUBJECT = _templateService.GetTitleTemplate(TitleTemplate.PasswordRecovery);
 
                 // Create model
                 var confirmationCodeModel = new ConfirmationCodeMessageModel()
@@ -269,7 +269,7 @@ public sealed class RecoveryService : IRecoveryService
                 };
 
                 string emailMessage = await _templateService
-                    .GetRenderedViewTemplateAsync(ViewTemplates.ConfirmationCode, confirmationCodeModel);
+                    .GetRenderedViewTemplateAsync(ViewTemplates.PasswordRecoveryByEmail, confirmationCodeModel);
 
                 await _emailDeliveryService
                     .SendAsHtmlAsync(emailMessage, SENDER, SENDER_NAME, emailAddress, emailAddress, SUBJECT, cancellationToken);

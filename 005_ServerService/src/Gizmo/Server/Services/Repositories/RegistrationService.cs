@@ -222,7 +222,7 @@ namespace Gizmo.Server.Services.Repositories
 				{
 					deliveryMethod = smsProvider.DeliveryMethod switch
 					{
-						SMSProviderDeliveryMethod.Sms => ConfirmationCodeDeliveryMethod.Sms,
+						SMSProviderDeliveryMethod.SMS => ConfirmationCodeDeliveryMethod.Sms,
 						_ => ConfirmationCodeDeliveryMethod.FlashCall,
 					};
 				}

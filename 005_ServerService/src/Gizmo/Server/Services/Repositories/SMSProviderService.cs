@@ -1,3 +1,4 @@
+using Microsoft.Extensions.Logging;
 using Gizmo.DAL.Contexts;
 using Gizmo.DAL.Entities;
 using Gizmo.SmsProviders;

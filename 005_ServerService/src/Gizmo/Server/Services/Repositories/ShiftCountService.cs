@@ -1,3 +1,4 @@
+using ServerService;
 using Microsoft.EntityFrameworkCore;
 using Gizmo.DAL.Contexts;
 using Gizmo.DAL.Entities;

@@ -26,7 +26,7 @@ public sealed class TokenService : ITokenService
         // one or a code mismatch.
         return await dbContext.Tokens
             .Where(e => e.Status == default)
-            .Where(e => e.Type == (SharedLib.TokenType)tokenType)
+            .Where(e => e.Type == tokenType)
             .Where(e => e.Value.ToLower() == token.ToLower() && e.ConfirmationCode.ToLower() == confirmationCode.ToLower())
             .AnyAsync(cancellationToken);
     }

@@ -18,8 +18,6 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Gizmo.Web.Api;
-using static Gizmo.DAL.Entities.Enums;
-using static Gizmo.Server.ServerService;
 
 namespace Gizmo.Server.Services.Repositories;
 

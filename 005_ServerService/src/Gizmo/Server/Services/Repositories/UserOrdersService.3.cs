@@ -25,7 +25,7 @@ namespace Gizmo.Server.Services.Repositories
         /// quantity is zero or negative, if the product does not exist, or if a bundle is nested
         /// inside a bundle.
         /// </summary>
-        public async Task<IEnumerable<ProductOL>> OrderLineCreateAsync(int productId, int? productBundleId, int? userId, int? userGroupId, decimal quantity, OrderLinePayType payType, decimal? customPrice, GizmoDbContext cx, CancellationToken ct)
+        public async Task<IEnumerable<ProductOL>> OrderLineCreateAsync(int productId, int? productBundleId, int? userId, int? userGroupId, decimal quantity, OrderLinePayType payType, decimal? customPrice, Gizmo.DAL.Contexts.DefaultDbContext cx, CancellationToken ct)
         {
             if (quantity <= 0) { throw new ArgumentOutOfRangeException(nameof(quantity)); }
 

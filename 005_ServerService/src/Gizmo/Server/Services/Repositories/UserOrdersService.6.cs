@@ -1,3 +1,4 @@
+using Gizmo.Web.Api.Models;
 using Microsoft.EntityFrameworkCore;
 using System.Linq;
 using System.Threading;

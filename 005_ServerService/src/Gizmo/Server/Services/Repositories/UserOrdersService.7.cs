@@ -1,3 +1,4 @@
+using Gizmo.Web.Api.Models;
 using Microsoft.EntityFrameworkCore;
 
 

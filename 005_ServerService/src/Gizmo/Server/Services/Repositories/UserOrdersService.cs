@@ -120,7 +120,7 @@ namespace Gizmo.Server.Services.Repositories
             return dto;
         }
 
-        public async Task<Web.Api.Models.PagedList<UserOrderModel>> GetUserOrdersAsync(int userId, UserOrdersFilter filter, CancellationToken ct = default)
+        public async Task<Gizmo.Web.Api.Models.PagedList<UserOrderModel>> GetUserOrdersAsync(int userId, UserOrdersFilter filter, CancellationToken ct = default)
         {
             using var cx = _dbContextProvider.GetDbNonProxyContext();
             var query = cx.Orders

@@ -1,3 +1,11 @@
+using Gizmo.DAL;
+using Gizmo.DAL.Contexts;
+using Gizmo.DAL.Entities;
+using Gizmo.Web.Api.Models;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+using ServerService;
+using Microsoft.Extensions.Logging;
 namespace Gizmo.Server.Services.Repositories;
 
 /// <summary>

@@ -1,3 +1,4 @@
+using ServerService;
 using Microsoft.Extensions.Logging;
 using System.Reflection.Metadata;
 using Microsoft.Extensions.DependencyInjection;

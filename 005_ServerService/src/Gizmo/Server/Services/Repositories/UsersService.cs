@@ -1,3 +1,4 @@
+using SharedLib;
 using System;
 using Microsoft.EntityFrameworkCore;
 using System.Linq;

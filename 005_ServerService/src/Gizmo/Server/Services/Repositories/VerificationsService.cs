@@ -167,7 +167,7 @@ namespace Gizmo.Server.Services.Repositories
                 tokenEntity = new Token
                 {
                     UserId = userId,
-                    Type = SharedLib.TokenType.EmailVerification,
+                    Type = TokenType.EmailVerification,
                     Value = Guid.NewGuid().ToString("N"),
                     ConfirmationCode = KeyGenerator.GetUniqueKey(CONFIRMATION_CODE_LEN, CONFIRMATION_CODE_CHARACTERS),
                     Expires = InternalDate.Now.AddMinutes(30)
@@ -193,8 +193,8 @@ namespace Gizmo.Server.Services.Repositories
                     await cx.SaveChangesAsync(cancellationToken);
                 }
 
-                string SENDER_NAME = _templatesService.GetTitleTemplate(TitleTemplate.Company);
-                string SUBJECT = _templatesService.GetTitleTemplate(TitleTemplate.AccountConfirmationQuestion);
+                string SENDER_NAME = _templatesService.GetTitleTemplate(TitleTemplate.BusinessName);
+                string SUBJECT = _templatesService.GetTitleTemplate(TitleTemplate.Verification);
                 string SENDER = _emailDeliveryService.Options.CurrentValue.ReplyToAddress;
                 // The reply-to address is used as sender. When it is blank, the account username
                 // is used instead.
@@ -208,7 +208,7 @@ namespace Gizmo.Server.Services.Repositories
                     ConfirmationCode = tokenEntity.ConfirmationCode
                 };
 
-                var formattedMessage = await _templatesService.GetRenderedViewTemplateAsync(ViewTemplates.ConfirmationCodeMessage, model);
+                var formattedMessage = await _templatesService.GetRenderedViewTemplateAsync(ViewTemplates.VerificationByEmail, model);
                 string TEXT_MESSAGE = formattedMessage;
 
                 await _emailDeliveryService.SendAsHtmlAsync(TEXT_MESSAGE, SENDER, SENDER_NAME, emailAddress, emailAddress, SUBJECT, cancellationToken);
@@ -431,7 +431,7 @@ namespace Gizmo.Server.Services.Repositories
                 tokenEntity = new Token
                 {
                     UserId = userId,
-                    Type = SharedLib.TokenType.PhoneVerification,
+                    Type = TokenType.PhoneVerification,
                     Value = Guid.NewGuid().ToString("N"),
                     ConfirmationCode = KeyGenerator.GetUniqueKey(CONFIRMATION_CODE_LEN, CONFIRMATION_CODE_CHARACTERS), 
                     Expires = InternalDate.Now.AddMinutes(30)
@@ -465,7 +465,7 @@ namespace Gizmo.Server.Services.Repositories
                 // FlashCall for everything else.
                 if (confirmationCodeDeliveryMethod == ConfirmationCodeDeliveryMethod.Undefined)
                 {
-                    deliveryMethod = smsProvider.DeliveryMethod == SMSProviderDeliveryMethod.Text ? ConfirmationCodeDeliveryMethod.Text : ConfirmationCodeDeliveryMethod.FlashCall;
+                    deliveryMethod = smsProvider.DeliveryMethod == SMSProviderDeliveryMethod.SMS ? ConfirmationCodeDeliveryMethod.Text : ConfirmationCodeDeliveryMethod.FlashCall;
                 }
                 else
                 {
@@ -474,8 +474,8 @@ namespace Gizmo.Server.Services.Repositories
 
                 if (deliveryMethod == ConfirmationCodeDeliveryMethod.Text)
                 {
-                    string SENDER = _templatesService.GetTitleTemplate(TitleTemplate.Company);
-                    string formattedMessage = await _templatesService.GetTextTemplateAsync(TextTemplates.ConfrimationCodeMessage, cancellationToken);
+                    string SENDER = _templatesService.GetTitleTemplate(TitleTemplate.BusinessName);
+                    string formattedMessage = await _templatesService.GetTextTemplateAsync(TextTemplates.VerificationByMobile, cancellationToken);
                     string TEXT_MESSAGE = (string)formattedMessage;
                     // The template takes the code as {0}. Any literal braces in the template must
                     // be doubled, or Format throws.

@@ -130,7 +130,7 @@ namespace Gizmo.Server.Web.Controllers
 
 
                 var userGroups = _service.UserGroupGet().AsQueryable();
-                UserGroup defaultGroup = null;
+                Gizmo.DAL.Entities.UserGroup defaultGroup = null;
                 // The first group flagged IsDefault sets the required user fields; with no default
                 // group, RequiredUserInfo is left at its default.
                 foreach (var item in userGroups)
@@ -308,7 +308,7 @@ namespace Gizmo.Server.Web.Controllers
             }
             else
             {
-                var newUser = new UserMember
+                var newUser = new Gizmo.DAL.Entities.UserMember
                 {
                     Username = model.Username,
                     FirstName = model.FirstName,

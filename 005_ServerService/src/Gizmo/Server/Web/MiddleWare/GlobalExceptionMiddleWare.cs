@@ -12,7 +12,7 @@ namespace Gizmo.Server.Web.MiddleWare
             _next = next;
         }
 
-        public async Task Invoke(HttpContext context)
+        public async Task Invoke(Microsoft.AspNetCore.Http.HttpContext context)
         {
             try
             {
@@ -24,7 +24,7 @@ namespace Gizmo.Server.Web.MiddleWare
             }
         }
 
-        private Task HandleExceptionAsync(HttpContext context, System.Exception exception)
+        private Task HandleExceptionAsync(Microsoft.AspNetCore.Http.HttpContext context, System.Exception exception)
         {
             throw exception;
         }

@@ -1,4 +1,5 @@
 using Gizmo.Server.Web.Api.Controllers;
+using ServerService.Web.Api.Controllers.Models;
 using Microsoft.AspNetCore.Mvc;
 using System;
 using System.Collections.Generic;

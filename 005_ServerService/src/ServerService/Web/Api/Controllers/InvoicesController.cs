@@ -30,11 +30,11 @@ namespace ServerService.Web.Api.Controllers
             {
                 // Ordering by Id comes before any Skip or Take because Entity Framework 6 rejects
                 // Skip on an unordered query, and it keeps pages stable between calls.
-                IQueryable<Invoice> query = cx.Invoices.AsQueryable().OrderBy(invoice => invoice.Id);
+                IQueryable<Gizmo.DAL.Entities.Invoice> query = cx.Invoices.AsQueryable().OrderBy(invoice => invoice.Id);
                 if (userId != null) {
                     // When a user id is given, the user member must exist first, so an unknown id
                     // gives a lookup failure instead of an empty list.
-                    await cx.DemandFindAsync<UserMember>(userId.Value);
+                    await cx.DemandFindAsync<Gizmo.DAL.Entities.UserMember>(userId.Value);
                     query = query.Where(invoice => invoice.UserId == userId);
                 }
                 if (status != null)
@@ -65,7 +65,7 @@ namespace ServerService.Web.Api.Controllers
             {
                 // The existence check comes first so a missing invoice fails there, before the
                 // summary query runs.
-                await cx.DemandFindAsync<Invoice>(invoiceId);
+                await cx.DemandFindAsync<Gizmo.DAL.Entities.Invoice>(invoiceId);
                 var query = cx.Invoices.Where(invoice => invoice.Id == invoiceId)
                     .AsQueryable();
                 var list = await InvoiceQuery(query);
@@ -112,7 +112,7 @@ namespace ServerService.Web.Api.Controllers
         /// Every endpoint projects through here so the database returns only the summary columns,
         /// and the caller's filters, order and paging all run as one SQL query.
         /// </summary>
-        private Task<List<InvoiceInfo>> InvoiceQuery(IQueryable<Invoice> baseQuery)
+        private Task<List<InvoiceInfo>> InvoiceQuery(IQueryable<Gizmo.DAL.Entities.Invoice> baseQuery)
         {
             return baseQuery
                 .Select(invoice => new InvoiceInfo

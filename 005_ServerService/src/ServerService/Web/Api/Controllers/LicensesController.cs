@@ -1,3 +1,4 @@
+using Gizmo.Web.Api.Models;
 using Gizmo.DAL.Entities;
 using System.Collections.Generic;
 using System.Net.Http;

@@ -38,7 +38,7 @@ namespace ServerService.Web.Api.Controllers
             using (var sdc = this.Service.GetDbNonProxyContext())
             {
 
-                Expression<Func<PointTransaction, int>> orderByExpr = transaction => transaction.Id;
+                Expression<Func<Gizmo.DAL.Entities.PointTransaction, int>> orderByExpr = transaction => transaction.Id;
                 // Ordering by Id before any filter gives Skip and Take a stable order, so paging
                 // returns the same rows for the same arguments. Entity Framework 6 also refuses
                 // Skip on a query that has no ordering.
@@ -48,7 +48,7 @@ namespace ServerService.Web.Api.Controllers
                 if (userId != null)
                 {
                     // The member is looked up before filtering, but its result is not used.
-                    await sdc.DemandFindAsync<UserMember>(userId.Value);
+                    await sdc.DemandFindAsync<Gizmo.DAL.Entities.UserMember>(userId.Value);
                     exp = exp.Where(tr => tr.UserId == userId);
                 }
 

@@ -63,7 +63,7 @@ namespace ServerService.Web.Api.Controllers
         [HttpPost]
         public async Task<ActionResult<AccountCreationCompleteResultModelByToken>> Complete([FromQuery]RegistrationCompleteWithTokenModel model)
         {
-            var user = new UserMember()
+            var user = new Gizmo.DAL.Entities.UserMember()
             {
                 Username = model.Username,
                 FirstName = model.FirstName,

@@ -5,6 +5,7 @@ using Microsoft.EntityFrameworkCore;
 using System.Linq;
 using System.Threading.Tasks;
 using Gizmo.DAL.Entities;
+using SharedLib;
 using Gizmo.Server.Web.Api.Controllers;
 using Microsoft.AspNetCore.Mvc;
 using ServerService.Reporting;

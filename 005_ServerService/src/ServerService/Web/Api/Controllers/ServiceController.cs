@@ -106,7 +106,7 @@ namespace ServerService.Web.Api.Controllers
         /// <response code="200">The service application settings</response>
         [Route("[action]")]
         [HttpGet]
-        public ConfigurationRoot Settings()
+        public SharedLib.Configuration.ConfigurationRoot Settings()
         {
            return Service.Configuration;
         }

@@ -23,13 +23,13 @@ namespace ServerService.Web.Api.Controllers
         {
             using var db = Service.GetDbNonProxyContext();
             // Guest sessions are left out of every member statistic in this controller.
-            var query = db.Sessions.Where(session => session.User is not UserGuest).AsQueryable();
+            var query = db.Sessions.Where(session => !(session.User is UserGuest)).AsQueryable();
 
             if (userId.HasValue)
             {
                 // This check runs before the filter, so an unknown or non-member id fails here
                 // rather than producing an empty list.
-                await db.DemandFindAsync<UserMember>(userId.Value);
+                await db.DemandFindAsync<Gizmo.DAL.Entities.UserMember>(userId.Value);
                 query = query.Where(x => x.UserId == userId);
             }
 
@@ -67,7 +67,7 @@ namespace ServerService.Web.Api.Controllers
         public async Task<ActionResult<int>> UserLoginsUniqueAsync(DateTime? start, DateTime? end)
         {
             using var db = Service.GetDbNonProxyContext();
-            var query = db.Sessions.Where(session => session.User is not UserGuest).AsQueryable();
+            var query = db.Sessions.Where(session => !(session.User is UserGuest)).AsQueryable();
 
             if (start.HasValue) query = query.Where(x => x.CreatedTime >= start.Value);
             if (end.HasValue) query = query.Where(x => x.CreatedTime <= end.Value);
@@ -81,7 +81,7 @@ namespace ServerService.Web.Api.Controllers
         public async Task<ActionResult<int>> UserLoginsAsync(DateTime? start, DateTime? end)
         {
             using var db = Service.GetDbNonProxyContext();
-            var query = db.Sessions.Where(session => session.User is not UserGuest).AsQueryable();
+            var query = db.Sessions.Where(session => !(session.User is UserGuest)).AsQueryable();
 
             if (start.HasValue) query = query.Where(x => x.CreatedTime >= start.Value);
             if (end.HasValue) query = query.Where(x => x.CreatedTime <= end.Value);
@@ -158,7 +158,7 @@ namespace ServerService.Web.Api.Controllers
                 if (userGroupId.HasValue)
                     if (!db.UserGroups.Where(USER_GROUP => USER_GROUP.Id == userGroupId).Any()) return StatusCode((int)HttpStatusCode.NotFound);
 
-                IQueryable<UserSession> query = db.Sessions.AsNoTracking().AsQueryable();
+                IQueryable<Gizmo.DAL.Entities.UserSession> query = db.Sessions.AsNoTracking().AsQueryable();
                 if (hostGroupId.HasValue) query = query.Where(SESSION => SESSION.Host.HostGroupId == hostGroupId.Value);
                 if (userGroupId.HasValue) query = query.Where(SESSION => SESSION.User.UserGroupId == userGroupId.Value);
                 if (start.HasValue) query = query.Where(SESSION => SESSION.CreatedTime >= start.Value);

@@ -5,4 +5,7 @@ namespace Gizmo.Web.Api.Models;
 /// </summary>
 public class ApplicationCategoryModelCreate
 {
+    public string Name { get; set; }
+
+    public int? ParentId { get; set; }
 }

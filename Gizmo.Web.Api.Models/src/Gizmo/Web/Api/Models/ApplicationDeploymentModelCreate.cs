@@ -5,4 +5,11 @@ namespace Gizmo.Web.Api.Models;
 /// </summary>
 public class ApplicationDeploymentModelCreate
 {
+    public string Destination { get; set; }
+
+    public string Name { get; set; }
+
+    public SharedLib.DeployOptionType Options { get; set; }
+
+    public string Source { get; set; }
 }

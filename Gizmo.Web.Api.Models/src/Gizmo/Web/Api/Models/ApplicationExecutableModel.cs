@@ -1,9 +1,10 @@
+using Gizmo.Web.Api.Models.Abstractions;
 namespace Gizmo.Web.Api.Models;
 
 /// <summary>
 /// An application executable as the web API returns it.
 /// </summary>
-public class ApplicationExecutableModel
+public class ApplicationExecutableModel : IWebApiModel
 {
     public bool Accessible { get; set; }
 
@@ -15,7 +16,7 @@ public class ApplicationExecutableModel
 
     public string Caption { get; set; }
 
-    public int DefaultDeploymentId { get; set; }
+    public int? DefaultDeploymentId { get; set; }
 
     public string Description { get; set; }
 
@@ -29,7 +30,7 @@ public class ApplicationExecutableModel
 
     public int Id { get; set; }
 
-    public int ReservationType { get; set; }
+    public SharedLib.LicenseReservationType ReservationType { get; set; }
 
     public int RunMode { get; set; }
 

@@ -17,7 +17,7 @@ public class ApplicationExecutableModelCreate : IApplicationExecutableModel
 
     public string Caption { get; set; }
 
-    public int DefaultDeploymentId { get; set; }
+    public int? DefaultDeploymentId { get; set; }
 
     public string Description { get; set; }
 
@@ -27,7 +27,7 @@ public class ApplicationExecutableModelCreate : IApplicationExecutableModel
 
     public string ExecutablePath { get; set; }
 
-    public int ReservationType { get; set; }
+    public SharedLib.LicenseReservationType ReservationType { get; set; }
 
     public int RunMode { get; set; }
 

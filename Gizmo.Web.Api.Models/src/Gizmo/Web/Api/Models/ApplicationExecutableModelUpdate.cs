@@ -17,7 +17,7 @@ public class ApplicationExecutableModelUpdate : IModelIntIdentifier, IApplicatio
 
     public string Caption { get; set; }
 
-    public int DefaultDeploymentId { get; set; }
+    public int? DefaultDeploymentId { get; set; }
 
     public string Description { get; set; }
 
@@ -29,7 +29,7 @@ public class ApplicationExecutableModelUpdate : IModelIntIdentifier, IApplicatio
 
     public int Id { get; set; }
 
-    public int ReservationType { get; set; }
+    public SharedLib.LicenseReservationType ReservationType { get; set; }
 
     public int RunMode { get; set; }
 

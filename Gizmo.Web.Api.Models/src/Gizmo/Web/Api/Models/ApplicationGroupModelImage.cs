@@ -2,4 +2,5 @@ namespace Gizmo.Web.Api.Models;
 
 public class ApplicationGroupModelImage
 {
+    public byte[] Image { get; set; }
 }

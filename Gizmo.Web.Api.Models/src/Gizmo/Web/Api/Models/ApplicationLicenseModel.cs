@@ -1,9 +1,10 @@
+using Gizmo.Web.Api.Models.Abstractions;
 namespace Gizmo.Web.Api.Models;
 
 /// <summary>
 /// An application license as the web API returns it.
 /// </summary>
-public class ApplicationLicenseModel
+public class ApplicationLicenseModel : IWebApiModel
 {
     public string Assembly { get; set; }
 

@@ -1,9 +1,10 @@
+using Gizmo.Web.Api.Models.Abstractions;
 namespace Gizmo.Web.Api.Models;
 
 /// <summary>
 /// An application as the web API returns it.
 /// </summary>
-public class ApplicationModel
+public class ApplicationModel : IWebApiModel
 {
     public int AgeRating { get; set; }
 

@@ -15,9 +15,9 @@ public class ApplicationModelCreate : IApplicationModel
 
     public string Description { get; set; }
 
-    public int DeveloperId { get; set; }
+    public int? DeveloperId { get; set; }
 
-    public int PublisherId { get; set; }
+    public int? PublisherId { get; set; }
 
     public DateTime ReleaseDate { get; set; }
 

@@ -15,11 +15,11 @@ public class ApplicationModelUpdate : IModelIntIdentifier, IApplicationModel
 
     public string Description { get; set; }
 
-    public int DeveloperId { get; set; }
+    public int? DeveloperId { get; set; }
 
     public int Id { get; set; }
 
-    public int PublisherId { get; set; }
+    public int? PublisherId { get; set; }
 
     public DateTime ReleaseDate { get; set; }
 

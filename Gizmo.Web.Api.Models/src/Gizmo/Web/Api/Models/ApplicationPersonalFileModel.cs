@@ -1,3 +1,4 @@
+using Gizmo.Web.Api.Models.Abstractions;
 using SharedLib;
 
 namespace Gizmo.Web.Api.Models;
@@ -5,11 +6,11 @@ namespace Gizmo.Web.Api.Models;
 /// <summary>
 /// An application personal file as the web API returns it.
 /// </summary>
-public class ApplicationPersonalFileModel
+public class ApplicationPersonalFileModel : IWebApiModel
 {
     public bool Accessible { get; set; }
 
-    public int Activation { get; set; }
+    public SharedLib.PersonalFileActivationType Activation { get; set; }
 
     public string Caption { get; set; }
 

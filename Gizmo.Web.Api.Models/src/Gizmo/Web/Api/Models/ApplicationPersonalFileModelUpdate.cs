@@ -10,7 +10,7 @@ public class ApplicationPersonalFileModelUpdate : IModelIntIdentifier, IApplicat
 {
     public bool Accessible { get; set; }
 
-    public int Activation { get; set; }
+    public SharedLib.PersonalFileActivationType Activation { get; set; }
 
     public string Caption { get; set; }
 

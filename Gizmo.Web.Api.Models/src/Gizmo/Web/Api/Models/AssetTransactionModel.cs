@@ -11,7 +11,7 @@ public class AssetTransactionModel : IWebApiModel
 
     public int? AssetTypeId { get; set; }
 
-    public int CheckInOperatorId { get; set; }
+    public int? CheckInOperatorId { get; set; }
 
     public DateTime CheckInTime { get; set; }
 

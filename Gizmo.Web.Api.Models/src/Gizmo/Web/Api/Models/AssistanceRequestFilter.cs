@@ -5,9 +5,10 @@ namespace Gizmo.Web.Api.Models;
 /// <summary>
 /// Filter of the assistance request list.
 /// </summary>
-public class AssistanceRequestFilter
+public class AssistanceRequestFilter : IModelFilter<AssistanceRequestModel>
 {
-    public ReservationStatus? Status { get; set; }
+    public ModelFilterPagination Pagination { get; set; }
+    public AssistanceRequestStatus? Status { get; set; }
 
     public int? UserId { get; set; }
 }

@@ -1,9 +1,10 @@
+using Gizmo.Web.Api.Models.Abstractions;
 using MessagePack;
 
 namespace Gizmo.Web.Api.Models;
 
 [MessagePackObject(true)]
-public class AssistanceRequestModel
+public class AssistanceRequestModel : IWebApiModel
 {
     public int AssistanceRequestTypeId { get; set; }
 

@@ -5,4 +5,8 @@ public class BillingProfileRateModelStep
     public DateTime? ChangeAt { get; set; }
 
     public int Rate { get; set; }
+    public int Minute { get; set; }
+    public SharedLib.BillingRateStepAction Action { get; set; }
+    public decimal Charge { get; set; }
+    public int TargetMinute { get; set; }
 }

@@ -4,4 +4,5 @@ namespace Gizmo.Web.Api.Models;
 public enum CompareRangeOptions
 {
     None = 0,
+    Equal = 1,
 }

@@ -1,9 +1,10 @@
+using Gizmo.Web.Api.Models.Abstractions;
 namespace Gizmo.Web.Api.Models;
 
 /// <summary>
 /// A host group as the web API returns it.
 /// </summary>
-public class HostGroupModel
+public class HostGroupModel : IWebApiModel
 {
     public int? ApplicationGroupId { get; set; }
 

@@ -4,7 +4,7 @@ namespace Gizmo.Web.Api.Models;
 
 public class InvoiceModelLine
 {
-    public int BundleLineId { get; set; }
+    public int? BundleLineId { get; set; }
 
     public decimal? Cost { get; set; }
 

@@ -8,9 +8,9 @@ namespace Gizmo.Web.Api.Models;
 [MessagePackObject(true)]
 public class NextHostReservationModel
 {
-    public string NextReservationDuration { get; set; }
+    public int? NextReservationDuration { get; set; }
 
     public int NextReservationId { get; set; }
 
-    public DateTime NextReservationTime { get; set; }
+    public DateTime? NextReservationTime { get; set; }
 }

@@ -10,15 +10,19 @@ public class OrderLineModel
     public int? BundleLineId { get; set; }
 
     public decimal? Cost { get; set; }
+    public decimal CustomPrice { get; set; }
 
     public decimal DeliveredQuantity { get; set; }
 
+    public OrderLineFixedTimeModel FixedTime { get; set; }
     public int Id { get; set; }
+    public bool IsCustomPrice { get; set; }
 
     public bool IsDelivered { get; set; }
 
     public LineType LineType { get; set; }
 
+    public string Mark { get; set; }
     public OrderLinePayType PayType { get; set; }
 
     public int PointsAwardTotal { get; set; }

@@ -9,7 +9,7 @@ public class PaymentIntentCreateResultModel
 
     public string PaymentUrl { get; set; }
 
-    public string Provider { get; set; }
+    public Guid Provider { get; set; }
 
     public string QrImage { get; set; }
 }

@@ -18,7 +18,7 @@ public class PaymentIntentModel : IWebApiModel
 
     public int? PaymentMethodId { get; set; }
 
-    public string Provider { get; set; }
+    public Guid Provider { get; set; }
 
     public PaymentIntentState State { get; set; }
 

@@ -1,9 +1,11 @@
+using Gizmo.Web.Api.Models.Abstractions;
+
 namespace Gizmo.Web.Api.Models;
 
 /// <summary>
 /// A product bundled as the web API returns it.
 /// </summary>
-public class ProductBundledModel
+public class ProductBundledModel : IProductBundledModel
 {
     public int Id { get; set; }
 

@@ -19,7 +19,7 @@ public class ReservationsFilter : IModelFilter<ReservationModel>
 
     public bool HideReservationsWithPin { get; set; }
 
-    public string Hosts { get; set; }
+    public List<int> Hosts { get; set; }
 
     public ModelFilterPagination Pagination { get; set; }
 

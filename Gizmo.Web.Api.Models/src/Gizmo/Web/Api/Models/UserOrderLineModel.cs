@@ -17,6 +17,7 @@ public class UserOrderLineModel
 
     public OrderLinePayType PayType { get; set; }
 
+    public int PointsAwardTotal { get; set; }
     public int PointsTotal { get; set; }
 
     public int ProductId { get; set; }

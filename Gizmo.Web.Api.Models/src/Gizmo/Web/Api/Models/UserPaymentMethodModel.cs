@@ -7,4 +7,10 @@ namespace Gizmo.Web.Api.Models;
 /// </summary>
 public class UserPaymentMethodModel : IWebApiModel
 {
+    public int Id { get; set; }
+    public string Name { get; set; }
+    public int DisplayOrder { get; set; }
+    public bool IsOnline { get; set; }
+    public bool IsEnabled { get; set; }
+    public bool IsDeleted { get; set; }
 }

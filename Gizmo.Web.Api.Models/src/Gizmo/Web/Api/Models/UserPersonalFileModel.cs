@@ -9,4 +9,11 @@ namespace Gizmo.Web.Api.Models;
 [MessagePackObject(true)]
 public class UserPersonalFileModel : IWebApiModel
 {
+    public int Id { get; set; }
+    public string Name { get; set; }
+    public string Caption { get; set; }
+    public bool Accessible { get; set; }
+    public string Source { get; set; }
+    public int MaxQuota { get; set; }
+    public int CompressionLevel { get; set; }
 }

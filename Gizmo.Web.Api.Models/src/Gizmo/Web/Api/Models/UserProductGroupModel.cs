@@ -7,4 +7,8 @@ namespace Gizmo.Web.Api.Models;
 /// </summary>
 public class UserProductGroupModel : IWebApiModel
 {
+    public int Id { get; set; }
+    public string Name { get; set; }
+    public int SortOption { get; set; }
+    public int DisplayOrder { get; set; }
 }

@@ -17,7 +17,7 @@ public interface IApplicationExecutableModel
 
     string Caption { get; set; }
 
-    int DefaultDeploymentId { get; set; }
+    int? DefaultDeploymentId { get; set; }
 
     string Description { get; set; }
 
@@ -27,7 +27,7 @@ public interface IApplicationExecutableModel
 
     string ExecutablePath { get; set; }
 
-    int ReservationType { get; set; }
+    SharedLib.LicenseReservationType ReservationType { get; set; }
 
     int RunMode { get; set; }
 

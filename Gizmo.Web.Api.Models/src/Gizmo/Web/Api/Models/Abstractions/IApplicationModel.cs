@@ -13,9 +13,9 @@ public interface IApplicationModel
 
     string Description { get; set; }
 
-    int DeveloperId { get; set; }
+    int? DeveloperId { get; set; }
 
-    int PublisherId { get; set; }
+    int? PublisherId { get; set; }
 
     DateTime ReleaseDate { get; set; }
 

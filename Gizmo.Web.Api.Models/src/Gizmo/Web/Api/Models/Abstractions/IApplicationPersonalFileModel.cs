@@ -10,7 +10,7 @@ public interface IApplicationPersonalFileModel
 {
     bool Accessible { get; set; }
 
-    int Activation { get; set; }
+    SharedLib.PersonalFileActivationType Activation { get; set; }
 
     string Caption { get; set; }
 

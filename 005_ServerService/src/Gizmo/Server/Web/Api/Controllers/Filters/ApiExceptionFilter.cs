@@ -1,7 +1,9 @@
+using Microsoft.Extensions.Logging;
 using Gizmo.Server.Exceptions;
 using Gizmo.Web.Api.Models;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.Filters;
+using Microsoft.EntityFrameworkCore;
 using MySqlConnector;
 using System.Diagnostics.CodeAnalysis;
 using System.Net;

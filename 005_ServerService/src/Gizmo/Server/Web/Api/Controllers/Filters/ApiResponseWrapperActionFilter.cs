@@ -1,3 +1,4 @@
+using Microsoft.Extensions.Logging;
 using System.Linq;
 using Gizmo.Server.Exceptions;
 using Gizmo.Web.Api.Models;

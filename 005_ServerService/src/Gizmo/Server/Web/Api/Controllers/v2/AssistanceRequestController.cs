@@ -9,7 +9,7 @@ namespace Gizmo.Server.Web.Api.Controllers.v2
     /// </summary>
     [ApiVersion("2.0")]
     [Route("api/v{version:apiVersion}/[controller]")]
-    public sealed class AssistanceRequestController : Server.Web.Controllers.API.Base.SecuredApiControllerBase
+    public sealed class AssistanceRequestController : SecuredApiControllerBase
     {
         private readonly IAssistanceRequestService _assistanceRequestService;
         public AssistanceRequestController(IAssistanceRequestService assistanceRequestService)

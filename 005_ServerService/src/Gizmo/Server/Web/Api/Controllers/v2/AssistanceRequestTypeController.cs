@@ -9,7 +9,7 @@ namespace Gizmo.Server.Web.Api.Controllers.v2
     /// </summary>
     [ApiVersion("2.0")]
     [Route("api/v{version:apiVersion}/[controller]")]
-    public class AssistanceRequestTypeController : Server.Web.Controllers.API.Base.SecuredApiControllerBase
+    public class AssistanceRequestTypeController : SecuredApiControllerBase
     {
         private readonly IAssistanceRequestTypeService _assistanceRequestTypeService;
         public AssistanceRequestTypeController(IAssistanceRequestTypeService assistanceRequestTypeService)

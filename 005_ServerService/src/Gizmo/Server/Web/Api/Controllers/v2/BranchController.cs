@@ -11,7 +11,7 @@ namespace Gizmo.Server.Web.Api.Controllers.v2
     [ApiVersion("2.0")]
     [Route("api/v{version:apiVersion}/[controller]")]
     [ApiExplorerSettings(IgnoreApi = true)]
-    public sealed class BranchController : Server.Web.Controllers.API.Base.SecuredApiControllerBase
+    public sealed class BranchController : SecuredApiControllerBase
     {
         private readonly IBranchService _repository;
         public BranchController(IBranchService repository)

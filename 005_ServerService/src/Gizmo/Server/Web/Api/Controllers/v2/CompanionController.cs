@@ -13,7 +13,7 @@ namespace Gizmo.Server.Web.Api.Controllers.v2
     /// </summary>
     [ApiVersion("2.0")]
     [Route("api/v{version:apiVersion}/[controller]")]
-    public class CompanionController : Server.Web.Controllers.API.Base.SecuredApiControllerBase
+    public class CompanionController : SecuredApiControllerBase
     {
         private readonly IHubContext<CompanionHub> _hubContext;
         public CompanionController(IHubContext<CompanionHub> hubContext)

@@ -1,5 +1,5 @@
 using Microsoft.AspNetCore.Mvc;
-using ServerService = Gizmo.Server.Services.Service;
+using Gizmo.Web.Api.Models;
 
 namespace Gizmo.Server.Web.Api.Controllers.v2
 {

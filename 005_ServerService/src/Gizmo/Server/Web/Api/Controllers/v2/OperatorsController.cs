@@ -2,7 +2,7 @@ using Gizmo.Server.Services;
 using Gizmo.Server.Services.Repositories;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
-using ServerService = Gizmo.Server.Services.Service;
+using Gizmo.Web.Api.Models;
 namespace Gizmo.Server.Web.Api.Controllers.v2
 {
     /// <summary>

@@ -1,5 +1,5 @@
 using Microsoft.AspNetCore.Mvc;
-using ServerService = Gizmo.Server.Services.Service;
+using Gizmo.Web.Api.Models;
 namespace Gizmo.Server.Web.Api.Controllers.v2
 {
     /// <summary>
@@ -17,7 +17,7 @@ namespace Gizmo.Server.Web.Api.Controllers.v2
         [HttpGet]
         public Task<PagedList<OrderModel>> Get([FromQuery] OrdersFilter filter)
         {
-            return Service.GetOrdersAsync(filter);
+            return Service.GetOrders(filter);
         }
 
         [HttpGet]

@@ -1,7 +1,6 @@
 using Gizmo.Server.Services.Repositories;
 using Gizmo.Web.Api.Models;
 using Microsoft.AspNetCore.Mvc;
-using ServerService = Gizmo.Server.Services.Service;
 
 namespace Gizmo.Server.Web.Api.Controllers.v2
 {

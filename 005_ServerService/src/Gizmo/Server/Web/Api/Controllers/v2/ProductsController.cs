@@ -3,7 +3,6 @@ using Microsoft.AspNetCore.Mvc;
 using Gizmo.Server.Services.Repositories;
 using System.Threading.Tasks;
 using System.Collections.Generic;
-using ServerService = Gizmo.Server.Services.Service;
 
 namespace Gizmo.Server.Web.Api.Controllers.v2
 {

@@ -1,7 +1,6 @@
 using Gizmo.Web.Api.Models;
 using Microsoft.AspNetCore.Mvc;
 using System.Threading.Tasks;
-using ServerService = Gizmo.Server.Services.Service;
 
 namespace Gizmo.Server.Web.Api.Controllers.v2
 {
@@ -21,14 +20,14 @@ namespace Gizmo.Server.Web.Api.Controllers.v2
         [HttpGet]
         public Task<PagedList<ProductStockModel>> Get([FromQuery]ProductsStockFilter filter)
         {
-            return Service.GetProductStocksAsync(filter);
+            return Service.GetProductStockAvailability(filter);
         }
 
         [Route("{id:int}")]
         [HttpGet]
         public Task<ProductStockModel> GetById(int id)
         {
-            return Service.GetProductStockAsync(id);
+            return Service.GetProductStockAvailability(id);
         }
 
         /// <summary>
@@ -38,7 +37,7 @@ namespace Gizmo.Server.Web.Api.Controllers.v2
         [HttpPut]
         public Task<UpdateResult> Update([FromBody]StockTransactionCreateModel item)
         {
-            return Service.UpdateProductStockAsync(item);
+            return Service.UpdateStockTransaction(item);
         }
 
     }

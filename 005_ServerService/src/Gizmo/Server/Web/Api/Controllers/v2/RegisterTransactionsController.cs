@@ -1,7 +1,6 @@
 using Gizmo.Web.Api.Models;
 using Microsoft.AspNetCore.Mvc;
 using System.Threading.Tasks;
-using ServerService = Gizmo.Server.Services.Service;
 
 namespace Gizmo.Server.Web.Api.Controllers.v2
 {

@@ -1,3 +1,4 @@
+using ServerService;
 using Gizmo.DAL.Entities;
 using Gizmo.Server.Services.Repositories;
 using Gizmo.Web.Api.Models;

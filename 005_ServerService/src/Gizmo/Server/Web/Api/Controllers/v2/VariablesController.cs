@@ -1,3 +1,4 @@
+using ServerService;
 using Gizmo.Web.Api.Models;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;

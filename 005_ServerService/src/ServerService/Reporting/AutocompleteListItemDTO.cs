@@ -1,0 +1,8 @@
+namespace ServerService.Reporting
+{
+    public class AutocompleteListItemDTO
+    {
+        public string value { get; set; }
+        public string label { get; set; }
+    }
+}

@@ -1,0 +1,8 @@
+namespace ServerService.Reporting
+{
+    public class ChartRecordDTO
+    {
+        public string Name { get; set; }
+        public decimal Value { get; set; }
+    }
+}

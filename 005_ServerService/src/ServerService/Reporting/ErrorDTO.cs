@@ -1,0 +1,7 @@
+namespace ServerService.Reporting
+{
+    public class ErrorDTO
+    {
+        public string ErrorMessage { get; set; }
+    }
+}

@@ -1,0 +1,13 @@
+using System;
+using ServerService.Reporting.Reports.Hosts;
+
+namespace ServerService.Reporting
+{
+    public class HostUsageReportFilterDTO
+    {
+        public DateTime? DateTo { get; set; }
+        public DateTime? DateFrom { get; set; }
+        public HostUsageReportTypes HostUsageReportType { get; set; }
+        public int? HostGroupId { get; set; }
+    }
+}

@@ -1,0 +1,8 @@
+namespace ServerService.Reporting
+{
+    public class ListItemDTO
+    {
+        public int Id { get; set; }
+        public string Name { get; set; }
+    }
+}

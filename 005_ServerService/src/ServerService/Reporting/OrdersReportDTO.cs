@@ -1,0 +1,6 @@
+namespace ServerService.Reporting
+{
+    public class OrdersReportDTO
+    {
+    }
+}

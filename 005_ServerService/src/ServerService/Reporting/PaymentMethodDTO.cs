@@ -1,0 +1,7 @@
+namespace ServerService.Reporting
+{
+    public class PaymentMethodDTO
+    {
+        public string Init { get; set; }
+    }
+}

@@ -1,0 +1,12 @@
+namespace ServerService.Reporting
+{
+    public class PeriodUtilizationChartRecordDTO
+    {
+        public string Name { get; set; }
+        public int TotalSeconds { get; set; }
+        public int UsedSeconds { get; set; }
+        public decimal Value { get; set; }
+        public string Maximum { get; set; }
+        public decimal Total { get; set; }
+    }
+}

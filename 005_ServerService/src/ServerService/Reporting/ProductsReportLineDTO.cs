@@ -1,0 +1,7 @@
+namespace ServerService.Reporting
+{
+    public class ProductsReportLineDTO
+    {
+        public string Name { get; set; }
+    }
+}

@@ -1,0 +1,19 @@
+using System;
+using Gizmo.DAL.Entities;
+using SharedLib;
+using SharedLib.Configuration;
+
+namespace ServerService.Reporting
+{
+    public class RegisterTransactionDTO
+    {
+        public string PaymentMethodName { get; set; }
+        public RegisterTransactionType TransactionType { get; set; }
+        public int Quantity { get; set; }
+        public int Total { get; set; }
+        public int Amount { get; set; }
+        public int Value { get; set; }
+        public int OperatorId { get; set; }
+        public DateTime CreatedTime { get; set; }
+    }
+}

@@ -1,0 +1,13 @@
+using System;
+using System.Collections.Generic;
+
+namespace ServerService.Reporting.Reports.Applications
+{
+    public class LicensesReportDTO
+    {
+        public string License { get; set; }
+        public string LicenseType { get; set; }
+        public DateTime Date { get; set; }
+        public List<object> HostsReports { get; set; }
+    }
+}

@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace ServerService.Reporting.Reports
+{
+    public class DepositTransactionsTemplate
+    {
+        public List<object> Transactions { get; set; }
+    }
+}

@@ -1,0 +1,26 @@
+using System;
+using System.Collections.Generic;
+using ServerService.Reporting;
+
+namespace ServerService.Reporting.Reports.Financial
+{
+    public class InvoiceReportDTO
+    {
+        public DateTime DateFrom { get; set; }
+        public DateTime DateTo { get; set; }
+        public int InvoiceId { get; set; }
+        public InvoiceDTO Invoice { get; set; }
+        public List<object> SoldProducts { get; set; }
+        public List<object> Payments { get; set; }
+        public List<object> Refunds { get; set; }
+        public string Content { get; set; }
+        public string GamingMachineLabel { get; set; }
+        public string InvoicePrimaryCurrencyName { get; set; }
+        public string InvoiceHash { get; set; }
+        public int InvoiceID { get; set; }
+        public string CustomerFirstName { get; set; }
+        public string CustomerLastName { get; set; }
+        public decimal InvoiceTotalAmount { get; set; }
+        public DateTime InvoiceDate { get; set; }
+    }
+}

@@ -1,0 +1,14 @@
+using System;
+
+namespace ServerService.Reporting.Reports.Financial
+{
+    public class OrdersReportFilterDTO
+    {
+        public string UserFingerprint { get; set; }
+        public DateTime DateFrom { get; set; }
+        public DateTime DateTo { get; set; }
+        public string Buyer { get; set; }
+        public int? OperatorId { get; set; }
+        public int? UserId { get; set; }
+    }
+}

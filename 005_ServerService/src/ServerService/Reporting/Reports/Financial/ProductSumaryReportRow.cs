@@ -1,0 +1,6 @@
+namespace ServerService.Reporting.Reports.Financial
+{
+    public class ProductSumaryReportRow
+    {
+    }
+}

@@ -1,0 +1,13 @@
+using Gizmo.DAL.Entities;
+using SharedLib;
+using SharedLib.Configuration;
+
+namespace ServerService.Reporting.Reports.Hosts
+{
+    public enum ExportTypes
+    {
+        PlainText,
+        Html,
+        Pdf,
+    }
+}

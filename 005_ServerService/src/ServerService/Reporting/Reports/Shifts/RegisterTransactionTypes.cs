@@ -1,0 +1,12 @@
+using Gizmo.DAL.Entities;
+using SharedLib;
+using SharedLib.Configuration;
+
+namespace ServerService.Reporting.Reports.Shifts
+{
+    public enum RegisterTransactionTypes
+    {
+        Cashin,
+        Cashout,
+    }
+}

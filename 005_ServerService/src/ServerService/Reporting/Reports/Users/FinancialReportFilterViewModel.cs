@@ -1,0 +1,15 @@
+using System.Collections.Generic;
+using ServerService.Reporting;
+
+namespace ServerService.Reporting.Reports.Users
+{
+    public class FinancialReportFilterViewModel : FinancialReportFilterDTO
+    {
+        public string BusinessStartWeekDay { get; set; }
+        public string BusinessDayStart { get; set; }
+        public List<ListItemDTO> Operators { get; set; }
+        public List<ListItemDTO> Registers { get; set; }
+        public bool? Pdf { get; set; }
+        public bool? Partial { get; set; }
+    }
+}

@@ -1,0 +1,15 @@
+using System.Collections.Generic;
+using ServerService.Reporting;
+
+namespace ServerService.Reporting.Reports.Users
+{
+    public class ProductsReportFilterViewModel : ProductsReportFilterDTO
+    {
+        public string BusinessStartWeekDay { get; set; }
+        public List<ListItemDTO> Products { get; set; }
+        public bool HideUnused { get; set; }
+        public int? ProductId { get; set; }
+        public bool? Pdf { get; set; }
+        public bool? Partial { get; set; }
+    }
+}

@@ -1,0 +1,17 @@
+using System;
+
+namespace ServerService.Reporting.Reports.Users
+{
+    public class SessionsLogReportDTO
+    {
+        public DateTime DateFrom { get; set; }
+        public DateTime DateTo { get; set; }
+        public int UserId { get; set; }
+        public string UserName { get; set; }
+        public int? HostId { get; set; }
+        public string HostName { get; set; }
+        public int? OperatorId { get; set; }
+        public string OperatorName { get; set; }
+        public int Sessions { get; set; }
+    }
+}

@@ -1,0 +1,23 @@
+using System;
+using System.Collections.Generic;
+using ServerService.Reporting;
+
+namespace ServerService.Reporting.Reports.Users
+{
+    public class TopUsersReportDTO
+    {
+        public string TimeRange { get; set; }
+        public List<object> TopUsers { get; set; }
+        public DateTime? DateFrom { get; set; }
+        public DateTime? DateTo { get; set; }
+        public int TopUsersNumber { get; set; }
+        public List<TopUsersReportUserGroupDTO> TopSessions { get; set; }
+        public List<TopUsersReportUserGroupDTO> TopSessionDuration { get; set; }
+        public List<TopUsersReportUserGroupDTO> TopSpenders { get; set; }
+        public List<TopUsersReportUserGroupDTO> TopPointEarners { get; set; }
+        public List<TopUsersReportUserGroupDTO> TopPointSpenders { get; set; }
+        public MemberCountersDTO MemberCounters { get; set; }
+        public List<object> Rows { get; set; }
+        public string ResultsSummary { get; set; }
+    }
+}

@@ -1,0 +1,11 @@
+using System.Collections.Generic;
+using ServerService.Reporting;
+
+namespace ServerService.Reporting.Reports.Users
+{
+    public class TopUsersReportUserGroupDTO
+    {
+        public string UserGroupName { get; set; }
+        public List<TopUserInfoDTO> TopUsers { get; set; }
+    }
+}

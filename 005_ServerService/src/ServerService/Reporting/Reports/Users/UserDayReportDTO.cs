@@ -1,0 +1,6 @@
+namespace ServerService.Reporting.Reports.Users
+{
+    public class UserDayReportDTO
+    {
+    }
+}

@@ -1,0 +1,11 @@
+using System;
+
+namespace ServerService.Reporting.Reports.Users
+{
+    public class UserReportFilterBaseDTO
+    {
+        public int UserId { get; set; }
+        public DateTime DateFrom { get; set; }
+        public DateTime DateTo { get; set; }
+    }
+}

@@ -1,0 +1,12 @@
+using System;
+
+namespace ServerService.Reporting.Reports.Users
+{
+    public class UserReportFilterDTO : UserReportFilterBaseDTO
+    {
+        public int? UserId { get; set; }
+        public DateTime? FilterDateFrom { get; set; }
+        public DateTime? FilterDateTo { get; set; }
+        public string? UserName { get; set; }
+    }
+}

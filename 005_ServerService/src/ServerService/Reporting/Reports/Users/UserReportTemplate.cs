@@ -1,0 +1,7 @@
+namespace ServerService.Reporting.Reports.Users
+{
+    public class UserReportTemplate
+    {
+        public UserReportDTO UserReport { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace ServerService.Reporting
+{
+    public class ReportsUtils
+    {
+        public string GetCulture { get; set; }
+    }
+}

@@ -1,0 +1,10 @@
+using System;
+
+namespace ServerService.Reporting
+{
+    public class StockReportFilterDTO
+    {
+        public DateTime? DateFrom { get; set; }
+        public DateTime? DateTo { get; set; }
+    }
+}

@@ -1,0 +1,8 @@
+namespace ServerService.Web.Api.Controllers.Models
+{
+    public enum AppInfoOrderBy
+    {
+        Rating,
+        Use
+    }
+}

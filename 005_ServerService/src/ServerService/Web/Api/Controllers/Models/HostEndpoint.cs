@@ -1,0 +1,7 @@
+namespace ServerService.Web.Api.Controllers.Models
+{
+    public class HostEndpoint : Host
+    {
+        public int MaximumUsers { get; set; }
+    }
+}
