@@ -6,6 +6,7 @@ namespace Gizmo.DAL.Entities
         public string Caption { get; set; }
         public string Description { get; set; }
         public int DisplayOrder { get; set; }
+        public Guid Guid { get; set; }
         public string Url { get; set; }
     }
 }

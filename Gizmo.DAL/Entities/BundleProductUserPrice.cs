@@ -3,7 +3,7 @@ namespace Gizmo.DAL.Entities
     public partial class BundleProductUserPrice : EntityBase
     {
         public int BundleProductId { get; set; }
-        public decimal Price { get; set; }
+        public decimal? Price { get; set; }
         public int? UserGroupId { get; set; }
     }
 }

@@ -10,5 +10,21 @@ namespace Gizmo.DAL.Entities
         public DateTime? UpdatedTime { get; set; }
         public int? UpdatedUserId { get; set; }
         public int UserId { get; set; }
+
+        /// <summary>
+        /// The credit state of the user; no credit row gives no info.
+        /// </summary>
+        public static explicit operator global::Gizmo.Web.Api.Models.UserCreditInfo(CreditEntity credit)
+        {
+            if (credit == null)
+                return null;
+            return new global::Gizmo.Web.Api.Models.UserCreditInfo
+            {
+                UserId = credit.UserId,
+                Credit = credit.Credit,
+                MinimumOverdraft = credit.MinimumOverdraft,
+                MaximumOverdraft = credit.MaximumOverdraft
+            };
+        }
     }
 }

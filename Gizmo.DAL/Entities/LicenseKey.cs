@@ -6,6 +6,7 @@ namespace Gizmo.DAL.Entities
         public string Comment { get; set; }
         public Guid Guid { get; set; }
         public bool IsEnabled { get; set; }
+        public virtual License License { get; set; }
         public int LicenseId { get; set; }
         public string Value { get; set; }
     }

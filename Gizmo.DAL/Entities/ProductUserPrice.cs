@@ -4,7 +4,7 @@ namespace Gizmo.DAL.Entities
     {
         public bool IsEnabled { get; set; }
         public int? PointsPrice { get; set; }
-        public decimal Price { get; set; }
+        public decimal? Price { get; set; }
         public int ProductId { get; set; }
         public global::SharedLib.PurchaseOptionType? PurchaseOptions { get; set; }
         public int? UserGroupId { get; set; }

@@ -4,7 +4,7 @@ namespace Gizmo.DAL.Entities
     {
         public DateTime BeginProcessingDateTime { get; set; }
         public double BilledSpan { get; set; }
-        public decimal Charge { get; set; }
+        public decimal? Charge { get; set; }
         public int ComputerId { get; set; }
         public int? CreatedById { get; set; }
         public DateTime? CreatedTime { get; set; }
@@ -36,8 +36,8 @@ namespace Gizmo.DAL.Entities
         public int PendSpan { get; set; }
         public decimal PendSpanTotal { get; set; }
         public DateTime? PendTime { get; set; }
-        public string PrepaidFixed { get; set; }
-        public DateTime PrepaidProdutTime { get; set; }
+        public double? PrepaidFixed { get; set; }
+        public double? PrepaidProdutTime { get; set; }
         public DateTime ReservationTime { get; set; }
         public string RowVersion { get; set; }
         public global::SharedLib.SessionType SessionType { get; set; }

@@ -517,7 +517,7 @@ namespace ServerService
             this.OnUserSetDisabled(userId, disable, enableDate);
         }
 
-        public void UserNegativeBalanceEnable(int userId, bool? enable)
+        public void UserNegativeBalanceEnable(int userId, bool? enable = null)
         {
             this.OnUserAllowNegativeBalance(userId, enable);
         }

@@ -122,6 +122,106 @@ namespace ServerService
     }
 
     /// <summary>
+    /// A user was moved to another user group.
+    /// </summary>
+    public class UserGroupChangedEventArgs : UserProfileChangeEventArgs
+    {
+        public UserGroupChangedEventArgs(int userId, int oldGroupId, int newGroupId) : base(userId, UserChangeType.Update)
+        {
+            OldGroupId = oldGroupId;
+            NewGroupId = newGroupId;
+        }
+
+        public int OldGroupId { get; }
+
+        public int NewGroupId { get; }
+    }
+
+    /// <summary>
+    /// A user's password was set.
+    /// </summary>
+    public class UserPasswordChangedEventArgs : UserProfileChangeEventArgs
+    {
+        public UserPasswordChangedEventArgs(int userId, string password) : base(userId, UserChangeType.Update)
+        {
+            Password = password;
+        }
+
+        public string Password { get; }
+    }
+
+    /// <summary>
+    /// A user's picture was set or removed.
+    /// </summary>
+    public class UserPictureChangedEventArgs : UserProfileChangeEventArgs
+    {
+        public UserPictureChangedEventArgs(int userId, byte[] oldPicture, byte[] newPicture) : base(userId, UserChangeType.Update)
+        {
+            OldPicture = oldPicture;
+            NewPicture = newPicture;
+        }
+
+        public byte[] OldPicture { get; }
+
+        public byte[] NewPicture { get; }
+    }
+
+    /// <summary>
+    /// A user's smart card was set or removed.
+    /// </summary>
+    public class UserSmartCardChangedEventArgs : UserProfileChangeEventArgs
+    {
+        public UserSmartCardChangedEventArgs(int userId, string smartCardUID) : base(userId, UserChangeType.Update)
+        {
+            SmartCardUID = smartCardUID;
+        }
+
+        public string SmartCardUID { get; }
+    }
+
+    /// <summary>
+    /// A user's name was changed.
+    /// </summary>
+    public class UserRenamedEventArgs : UserProfileChangeEventArgs
+    {
+        public UserRenamedEventArgs(int userId, string oldUserName, string newUserName) : base(userId, UserChangeType.Update)
+        {
+            OldUserName = oldUserName;
+            NewUserName = newUserName;
+        }
+
+        public string OldUserName { get; }
+
+        public string NewUserName { get; }
+    }
+
+    /// <summary>
+    /// A user's negative balance permission was set (null: as the user group says).
+    /// </summary>
+    public class UserEnableNegativeBalanceEventArgs : UserProfileChangeEventArgs
+    {
+        public UserEnableNegativeBalanceEventArgs(int userId, bool? enable) : base(userId, UserChangeType.Update)
+        {
+            Enable = enable;
+        }
+
+        public bool? Enable { get; }
+    }
+
+    /// <summary>
+    /// A user's billing options were set (null: as the user group says).
+    /// </summary>
+    public class BillingOptionsChangedEventArgs : UserProfileChangeEventArgs
+    {
+        public BillingOptionsChangedEventArgs(int userId, BillingOption? billingOptions) : base(userId, UserChangeType.Update)
+        {
+            BillingOptions = billingOptions;
+        }
+
+        public BillingOption? BillingOptions { get; }
+    }
+
+    /// <summary>
     /// A user's e-mail address was changed.
     /// </summary>
     public class UserEmailChangedEventArgs : UserProfileChangeEventArgs

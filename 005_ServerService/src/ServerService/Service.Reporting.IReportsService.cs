@@ -16,9 +16,5 @@ namespace ServerService
         Task<InvoiceReportDTO> GetInvoiceReport(long iD);
         Task<InvoicesLogReportDTO> GetInvoicesLogReport(InvoicesLogReportFilterDTO filters);
         Task<ExportDTO> GetUserExportData(UserExportFilterDTO filters);
-        Task<TopUsersReportDTO> TopUsers(TopUsersReportFilterDTO filters, CancellationToken ct);
-        Task<ExportDTO> Export(ExportFilterDTO filters, List<ExportFilterValueDTO> filterValues, CancellationToken ct);
-        Task<TransactionsLogReportDTO> TransactionsLog(TransactionsLogReportFilterDTO filters, CancellationToken ct);
-        Task<ExportDTO> ReceiptReport(ReceiptReportFilterDTO? filters, string? language, OperatingSystem? os, CancellationToken ct);
     }
 }

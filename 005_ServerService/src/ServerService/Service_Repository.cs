@@ -197,7 +197,7 @@ namespace ServerService
         {
             LogAdd(message, category, EventTypes.Information);
         }
-        public void LogAddWarning(string message, LogCategories category)
+        public void LogAddWarning(string message, LogCategories category = LogCategories.Generic)
         {
             LogAdd(message, category, EventTypes.Warning);
         }
@@ -210,7 +210,7 @@ namespace ServerService
             LogAdd(informationMessage, category, EventTypes.Error, hostName, null, DateTime.Now, new ApplicationModule(true), ex);
         }
 
-        public void LogAddError(string message, Exception ex, LogCategories category)
+        public void LogAddError(string message, Exception ex, LogCategories category = LogCategories.Generic)
         {
             LogAdd(message, category, EventTypes.Error, Environment.MachineName, null, DateTime.Now, new ApplicationModule(true), ex);
         }

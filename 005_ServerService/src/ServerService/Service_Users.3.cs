@@ -22,7 +22,7 @@ namespace ServerService
 
     public partial class Service
     {
-        public IntegrationLib.LoginResult OnUserMove(int userId, int hostId, int? slot, bool waitForClient = false)
+        public IntegrationLib.LoginResult OnUserMove(int userId, int hostId, int? slot = null, bool waitForClient = false)
         {
             try
             {
@@ -100,611 +100,58 @@ namespace ServerService
                 var result = LoginResult.Success;
 
 
+                // The whole delegate can run more than once, so every attempt opens its own context
+                // and sets result on every path.
                 DefaultDbContext.RetryBeforeThrow(() =>
                 {
-                    using (var distDbContext = Service.Current.GetDbContext())
-                    using (var trans = distDbContext.Database.BeginTransaction(System.Data.IsolationLevel.Serializable))
+                    result = LoginResult.Success;
+
+                    using var context = GetDbNonProxyContext();
+                    using var trans = context.Database.BeginTransaction(System.Data.IsolationLevel.Serializable);
+
+                    // the user's active session is the one that moves
+                    var session = context.Sessions.Where(s => s.UserId == user.Id && s.State.HasFlag(SessionState.Active)).SingleOrDefault();
+                    if (session == null)
                     {
-                        {
-
-                            var session = distDbContext.UserSessions
-                                            .Include(ENTITY => ENTITY.User)
-                                            .Include(ENTITY => ENTITY.Host)
-                                            .Where(c => c.UserId == user.Id)
-                                             .FirstOrDefault();
-
-
-                            if (session != null)
-                            {
-                                
-                                previousHostId = session.HostId;
-                                previousSlot = session.Slot;
-                                newSlot = previousSlot;
-
-                                
-                                if (slot != null)
-                                {
-                                    if (slot == session.Slot)
-                                    {
-                                        result = LoginResult.SameUserInSameSlot;
-                                        return;
-                                    }
-
-
-                                    newSlot = slot.Value;
-                                }
-                            }
-                            else
-                                newSlot = slot == null ? 0 : slot.Value;
-
-
-                            UserMember trackedUser;
-
-                            trackedUser = distDbContext.UsersMember.AsNoTracking().Where(u => u.Id == user.Id).FirstOrDefault();
-
-
-                            if (trackedUser == null)
-                            {
-                                Trace($"OnUserMove cannot find SmartCardUID for userId {user.Id}", MessageType.Warning);
-                                result = LoginResult.FailedDiagnosticsNotifyAdministrator;
-                                return;
-                            }
-
-                            let_end_presentValue = trackedUser.Balance;
-                            let_end_billingType = null;
-                            
-
-
-#if !VIP
-                            {
-                                let_dfch0zlt_b = trackedUser.IsNegativeBalanceAllowed;
-                                let_dfch0zlt_presentValue = trackedUser.Balance;
-                                let_dfch0zlt_presentValue = (decimal)Math.Floor((double)let_dfch0zlt_presentValue);
-
-                                bool startTimerOnDestIfCarriedOverFromOrdigon = Configuration.Service.General.StartTimerOnDestinationPCIfCarriedOverFromANonBillingPC.HasValue ? Configuration.Service.General.StartTimerOnDestinationPCIfCarriedOverFromANonBillingPC.Value : false;
-
-                                if (!isGuest)
-                                {
-                                    if (previousHostId > 0)
-                                    {
-                                        if (trackedUser.Balance <= 0 && !isGuest)
-                                        {
-                                            if (!startTimerOnDestIfCarriedOverFromOrdigon)
-                                            {
-                                                result = LoginResult.UserHasNoCreditAvailable;
-                                                return;
-                                            }
-                                        }
-                                    }
-                                }
-                            }
-#endif
-
-                            if (slot == null)
-                            {
-                                //find first empty slot
-                                var sessionInfo = distDbContext.UserSessions.Where(session => session.HostId == hostId).Select(session => session.Slot).ToList().GroupBy(c => c).OrderBy(c => c.Key).ToList();
-                                int countt = sessionInfo.Count;
-                                for (int i = 0; i < countt; i++)
-                                {
-                                    var sessionLive = sessionInfo.Where(g => g.Key == i).SingleOrDefault();
-                                    if (sessionLive == null)
-                                    {
-                                        newSlot = i;
-                                        slot = newSlot;
-                                        break;
-                                    }
-                                }
-                            }
-
-                            //none committed user yet
-                            if (session == null)
-                            {
-                                UserSession userSession = new UserSession();
-
-                                userSession.UserId = trackedUser.Id;
-                                userSession.UserName = trackedUser.Username;
-                                userSession.Slot = newSlot;
-
-                                if (hostComputer != null)
-                                {
-                                    userSession.HostId = hostComputer.Id;
-                                    userSession.HostName = hostComputer.Name;
-                                    userSession.HostComputerId = hostComputer.Id;
-                                    userSession.HostComputerName = hostComputer.Name;
-                                }
-                                else if (host is HostPrinter)
-                                {
-                                    userSession.HostId = host.Id;
-                                    userSession.HostName = host.Name;
-                                    userSession.HostComputerId = null;
-                                    userSession.HostComputerName = null;
-                                }
-                                else if (host is HostEndpoint)
-                                {
-                                    userSession.HostId = host.Id;
-                                    userSession.HostName = host.Name;
-                                }
-
-                                userSession.StartTime = GetTimeNow();
-                                userSession.StartTimeUTC = GetTimeNowUTC();
-
-                                userSession.HostUpTime = host.Uptime;
-                                userSession.WasAGuest = isGuest;
-
-                                bool locked_byRestriction = false;
-                                if (trackedUser.IsNegativeBalanceAllowed == true && trackedUser.Balance <= 0)
-                                    userSession.EndTime = GetTimeNow();
-                                else
-                                {
-                                    userSession.EndTime = GetCalculatedSessionEndTimeDateTime(userSession.StartTime, (trackedUser.Balance / 60));
-
-                                    DateTime endTime = host.ReservedEndDateTime;
-                                    var endtimeFromCredit = userSession.EndTime;
-                                    if (endTime > DateTime.MinValue.Add(OldProtocolLimitPeriod))
-                                    {
-                                        if (endTime < endtimeFromCredit)
-                                            userSession.EndTime = endTime;
-                                        result = LoginResult.LoggedInHostWasReserved;
-                                    }
-
-                                    if ((userSession.HostId > 0) && (userSession.HostComputerId == null))
-                                    {
-                                        if (userSession.HostId > 0)
-                                        {
-                                            if (host != null)
-                                            {
-                                                endTime = host.ReservedEndDateTime;
-                                                if (endTime > DateTime.MinValue.Add(OldProtocolLimitPeriod))
-                                                {
-                                                    if (endTime < userSession.EndTime)
-                                                    {
-                                                        userSession.EndTime = endTime;
-                                                        result = LoginResult.LoggedInHostWasReserved;
-                                                    }
-                                                }
-                                            }
-                                        }
-                                    }
-
-
-                                    var endTimeFromHostRestrictionOptions = DateTime.MaxValue;
-                                    var gap = trackedUser.IsNegativeBalanceAllowed == true ? new TimeSpan(BILLING_BUBBLE_INTERVAL_IN_MINS, 0, 0) : TimeSpan.FromSeconds(5);
-                                    AppLogger.LogMessage(String.Format("OnUserMove logging1 gap:{0},restriction-minutes:{1},restriction-minute10:{2},restriction-minute30:{3}",
-                                        gap.TotalSeconds, 
-                                        AppSettingHelper.GetAppSettingByKeyValue<int>("restriction-minutes"),
-                                        AppSettingHelper.GetAppSettingByKeyValue<int>("restriction-minute10"),
-                                        AppSettingHelper.GetAppSettingByKeyValue<int>("restriction-minute30")));
-                                    if (AppSettingHelper.GetAppSettingByKeyValue<int>("restriction-minutes") > 0 
-                                        && DateTime.Compare(user.StartTime + gap, GetTimeNow()) <= 0)
-                                    {
-                                        endTimeFromHostRestrictionOptions = user.StartTime.Add(new TimeSpan(0, AppSettingHelper.GetAppSettingByKeyValue<int>("restriction-minutes"), 0));
-                                        let_end_presentValue = (trackedUser.Balance / 60);
-                                        locked_byRestriction = true;
-                                    }
-                                    var gap1 = trackedUser.IsNegativeBalanceAllowed == true ? new TimeSpan(0, AppSettingHelper.GetAppSettingByKeyValue<int>("restriction-minute10"), 0) : TimeSpan.FromSeconds(10);
-                                    AppLogger.LogMessage(String.Format("OnUserMove logging2 gap:{0}", gap1.TotalSeconds));
-                                    if (AppSettingHelper.GetAppSettingByKeyValue<int>("restriction-minute10") > 0
-                                        && DateTime.Compare(user.StartTime + gap1, GetTimeNow()) <= 0)
-                                    {
-                                        endTimeFromHostRestrictionOptions = user.StartTime.Add(new TimeSpan(0, AppSettingHelper.GetAppSettingByKeyValue<int>("restriction-minute10"), 0));
-                                        var let_end_presentValue_new = 10;
-                                        let_end_presentValue = let_end_presentValue > let_end_presentValue_new ? let_end_presentValue_new : let_end_presentValue;
-                                        locked_byRestriction = true;
-                                    }
-                                    var gap2 = trackedUser.IsNegativeBalanceAllowed == true ? new TimeSpan(0, AppSettingHelper.GetAppSettingByKeyValue<int>("restriction-minute30"), 0) : TimeSpan.FromSeconds(30);
-                                    AppLogger.LogMessage(String.Format("OnUserMove logging3 gap:{0}", gap2.TotalSeconds));
-                                    if (AppSettingHelper.GetAppSettingByKeyValue<int>("restriction-minute30") > 0
-                                        && DateTime.Compare(user.StartTime + gap2, GetTimeNow()) <= 0)
-                                    {
-                                        endTimeFromHostRestrictionOptions = user.StartTime.Add(new TimeSpan(0, AppSettingHelper.GetAppSettingByKeyValue<int>("restriction-minute30"), 0));
-                                        var let_end_presentValue_new = 30;
-                                        let_end_presentValue = let_end_presentValue > let_end_presentValue_new ? let_end_presentValue_new : let_end_presentValue;
-                                        locked_byRestriction = true;
-                                    }
-                                    AppLogger.LogMessage(String.Format($"OnUserMove logging endTimeFromHostRestrictionOptions-1:({endTimeFromHostRestrictionOptions})"));
-                                    AppLogger.LogMessage(String.Format($"OnUserMove logging userSession.EndTime1:({userSession.EndTime})"));
-                                    if (endTimeFromHostRestrictionOptions < userSession.EndTime)
-                                    {
-                                        userSession.EndTime = endTimeFromHostRestrictionOptions;
-                                    }
-                                    AppLogger.LogMessage(String.Format($"OnUserMove logging userSession.EndTime2:({userSession.EndTime})"));
-                                }
-
-                                distDbContext.UserSessions.Add(userSession);
-
-
-                                if (user.IsNegativeBalanceAllowed == true)
-                                {
-                                    user.BillingOptionSet(null);
-                                    user.IsNegativeBalanceAllowed = false;
-                                    distDbContext.Users.Attach(user);
-                                    distDbContext.Entry<UserMember>(user).State = EntityState.Modified;
-                                }
-
-                                distDbContext.SaveChanges();
-
-                                if (locked_byRestriction)
-                                {
-                                    try
-                                    {
-                                        NotifyInvoicePreview(Enums.PaymentIntent.Usage,
-                                            userSession.UserId,
-                                            host.Id,
-                                            userSession.Slot,
-                                            new DateTime((DateTime.Now.Ticks / TimeSpan.TicksPerMinute) * TimeSpan.TicksPerMinute), 
-                                            new DateTime((DateTime.Now.Add(new TimeSpan(0,(int)let_end_presentValue,0)).Ticks / TimeSpan.TicksPerMinute) * TimeSpan.TicksPerMinute));
-                                    }
-                                    catch (Exception e)
-                                    {
-                                        TraceException(e, "OnUserMove");
-                                    }
-                                }
-
-
-                                if (userSession.HostComputerId != null)
-                                {
-                                    if (!keepSession)
-                                    {
-                                        userSession.User.Balance = let_fdutr_presentValue_y;
-                                    }
-
-                                    if ((trackedUser.IsNegativeBalanceAllowed == false) || userSession.IsFreeUsage == true)
-                                    {
-                                        LogAdd(new SharedLib.Log("New Balance after adding bubble = " + userSession.User.Balance), LogCategories.General);
-                                        if (!keepSession)
-                                        {
-                                            distDbContext.Users.Attach(userSession.User);
-                                            distDbContext.Entry<UserMember>(userSession.User).State = EntityState.Modified;
-                                            wasmodified = true;
-
-                                            DateTime calculatedEndTime = GetCalculatedSessionEndTimeDateTime(userSession.StartTime, (int)userSession.User.Balance);
-                                            ServerAddSeatBooking(calculatedEndTime, userSession.HostId, false, distDbContext);
-
-                                            if (userSession.EndTime == DateTime.MaxValue)
-                                            {
-                                                userSession.EndTime = calculatedEndTime;
-
-                                                // Save the tracked entity's values to the database
-                                                distDbContext.UserSessions.Attach(userSession);
-                                                distDbContext.Entry<UserSession>(userSession).State = EntityState.Modified;
-                                            }
-                                        }
-                                        else
-                                        {
-                                            var seatBooking = distDbContext.ComputerPermissions.Where(c => c.HostComputerId != null && c.HostId == userSession.HostId).FirstOrDefault();
-                                            if (seatBooking == null)
-                                            {
-                                                var sessionReservedOnDesti = distDbContext.UserGroupHostRestrictedSessions.Where(s => s.HostId == userSession.HostId).FirstOrDefault();
-                                                if (sessionReservedOnDesti != null && sessionReservedOnDesti.ReservationPeriod == -1)
-                                                {
-                                                    userSession.EndTime = default(DateTime);
-                                                    distDbContext.Users.Attach(userSession.User);
-                                                    distDbContext.Entry<UserMember>(userSession.User).State = EntityState.Modified;
-
-                                                    wasmodified = true;
-                                                }
-                                            }
-                                            //update sessionstarting time due to freeruntime used
-                                            userSession.StartTime = GetTimeNow();
-                                            userSession.StartTimeUTC = GetTimeNowUTC();
-                                            var gap3 = trackedUser.IsNegativeBalanceAllowed == true ? new TimeSpan(0, AppSettingHelper.GetAppSettingByKeyValue<int>("restriction-minute30"), 0) : TimeSpan.FromSeconds(30);
-                                            if(AppSettingHelper.GetAppSettingByKeyValue<int>("restriction-minute30") > 0
-                                                && (DateTime.Compare(previousHost.LastLoggedinTime + gap3, host.LastLoggedinTime) > 0))
-                                            {
-                                                userSession.StartTime = previousHost.LastLoggedinTime + gap3;
-                                            }
-
-                                            wasmodified = true;
-                                        }
-
-
-                                        userSession.HasUsedFreeTime = false;
-                                        userSession.End();
-
-                                        distDbContext.UserSessions.Attach(userSession);
-                                        if (wasmodified)
-                                        {
-                                            distDbContext.Entry<UserSession>(userSession).State = EntityState.Modified;
-                                            wasmodified = false;
-                                        }
-
-                                        distDbContext.SaveChanges();
-                                    }
-
-
-                                    if (dispatcher != null && dispatcher.State == DispatcherState.Connected)
-                                    {
-                                        if (!string.IsNullOrEmpty(userSession.User.SmartCardUID))
-                                            dispatcher.SmartCardReaderSettingsSet(userSession.User.SmartCardUID);
-
-                                        dispatcher.SmartCardInstantLoginSettingsSet(userSession.User.IsInstantLoginEnabled == true, userSession.User.SmartCardUID, userSession.User.Username);
-
-                                        {
-                                            var isEnabled = userSession.User.ScreenRecordingSetting == BillingOption.CheckFirst ? false : true;
-
-                                            var _user_settings_str = host.GetCustomPropertyValue("UserSpecificSettingsJson");
-                                            var _user_settings = _user_settings_str != null ? JsonHelper.ToObject<List<UserSettings>>(_user_settings_str) : new List<UserSettings>();
-                                            var _user_setting = _user_settings.Where(c => c.userId == userSession.User.Id).FirstOrDefault();
-                                            if (_user_setting != null)
-                                                isEnabled = _user_setting.settingEnabled == 1 ? true : false;
-
-                                            dispatcher.ScreenRecordingSettingSet(isEnabled);
-                                        }
-
-                                        distDbContext.Entry<Host>(host).Reload();
-
-                                        StartUserOperationAsync(dispatcher, Commands.UserOperations.StartSession, isGuest, custom_props, userSession.User.IsInstantLoginEnabled);
-                                    }
-                                }
-
-                            }
-                            else
-                            {
-                                wasmodified = true;
-
-                                let_end_billingType = session.User.BillingOptions;
-                                let_end_presentValue = session.User.Balance;
-                                let_end_presentValue = (decimal)Math.Floor((double)let_end_presentValue);
-
-
-                                let_yl0x_condition = !(session.IsFreeUsage == true || session.HasUsedFreeTime);
-                                let_yl0x_condition = let_yl0x_condition && ((session.User.BillingOptions == BillingOption.CheckFirst) || session.User.BillingOptions == BillingOption.CreditFirst);
-
-                                if (let_yl0x_condition)
-                                {
-                                    decimal previousCreditCommitment = session.User.BillingOptions == BillingOption.CreditFirst ? 0 : (decimal)(((session.EndTime - session.StartTime).TotalMinutes) - 15);
-
-                                    if (AppSettingHelper.GetAppSettingByKeyValue<int>("restriction-minute30") > 0)
-                                        previousCreditCommitment = 0;
-
-                                    long bubbleTimeout = (long)Service.Configuration.Service.General.BubbleTimeout;
-
-                                    if (previousCreditCommitment < 0 && (DateTime.Now < session.User.LastLogoffTime.Add(TimeSpan.FromMilliseconds(bubbleTimeout))))
-                                    {
-                                        previousCreditCommitment = 0;
-                                    }
-
-                                    if (previousCreditCommitment < 0)
-                                        previousCreditCommitment = 0;
-
-                                    if (let_end_presentValue > previousCreditCommitment)
-                                        let_end_presentValue = let_end_presentValue - previousCreditCommitment;
-                                    else
-                                        let_end_presentValue = previousCreditCommitment - let_end_presentValue;
-
-                                    session.User.Balance = let_end_presentValue; ;
-                                }
-                                else
-                                {
-                                    if (session.HasUsedFreeTime == true)
-                                    {
-                                        let_end_presentValue = 0;
-                                        session.User.Balance = 0;
-                                    }
-                                }
-
-                                DateTime endOfMonth;
-                                DateTime serverTimeNow = GetTimeNowE(distDbContext);
-                                endOfMonth = serverTimeNow.AddSeconds(2);
-
-                                if (trackedUser is UserGuest)
-                                {
-                                    if (session.HasUsedFreeTime == false)
-                                    {
-                                        if (session.EndTime == DateTime.MaxValue)
-                                            endOfMonth = new DateTime(endOfMonth.Ticks).AddMonths(1).AddTicks(-1);
-                                        else if(session.EndTime != default(DateTime))
-                                            endOfMonth = session.EndTime;
-                                    }
-                                }
-                                else
-                                {
-                                    if (session.EndTime == DateTime.MaxValue)
-                                        endOfMonth = new DateTime(endOfMonth.Ticks).AddMonths(1).AddTicks(-1);
-                                    else if (session.EndTime != default(DateTime))
-                                        endOfMonth = session.EndTime;
-                                }
-
-
-                                var wastedTimeOnOrigin = 500;
-                                var GeneralWastedTimeLimit = AppSettingHelper.GetAppSettingByKeyValue<int>("WastedMilliseconds-onmove");
-                                if (GeneralWastedTimeLimit > 0)
-                                    wastedTimeOnOrigin = GeneralWastedTimeLimit;
-
-                                session.StartTime = endOfMonth.AddMilliseconds(-wastedTimeOnOrigin);
-
-
-                                if (hostComputer != null)
-                                {
-                                    session.HostId = hostComputer.Id;
-                                    session.HostName = hostComputer.Name;
-                                    session.Slot = newSlot;
-                                    session.HostComputerId = hostComputer.Id;
-
-                                }
-                                else if (host is HostPrinter)
-                                {
-                                    session.HostId = host.Id;
-                                    session.HostName = host.Name;
-                                    session.Slot = newSlot;
-                                    session.HostComputerId = null;
-                                    session.HostComputerName = null;
-                                }
-
-                                if (host is HostEndpoint)
-                                {
-                                    session.HostId = host.Id;
-                                    session.HostName = host.Name;
-                                    session.Slot = newSlot;
-                                }
-
-                                session.HostUpTime = host.Uptime;
-                                session.HasUsedFreeTime = false;
-                                if ((trackedUser.IsNegativeBalanceAllowed == false))
-                                {
-                                    session.EndTime = GetCalculatedSessionEndTimeDateTime(session.StartTime, (int)session.User.Balance);
-
-
-                                    DateTime endTime = host.ReservedEndDateTime;
-                                    if (endTime > DateTime.MinValue.Add(OldProtocolLimitPeriod))
-                                    {
-                                        if (endTime < session.EndTime)
-                                        {
-                                            session.EndTime = endTime;
-                                            result = LoginResult.LoggedInHostWasReserved;
-                                        }
-                                    }
-
-                                    if ((session.HostId > 0) && (session.HostComputerId == null))
-                                    {
-                                        if (session.HostId > 0)
-                                        {
-                                            if (host != null)
-                                            {
-                                                endTime = host.ReservedEndDateTime;
-                                                if (endTime > DateTime.MinValue.Add(OldProtocolLimitPeriod))
-                                                {
-                                                    if (endTime < session.EndTime)
-                                                    {
-                                                        session.EndTime = endTime;
-                                                        result = LoginResult.LoggedInHostWasReserved;
-                                                    }
-                                                }
-                                            }
-                                        }
-                                    }
-                                }
-                                else
-                                {
-                                    session.EndTime = GetCalculatedSessionEndTimeDateTime(session.StartTime, (int)session.User.Balance);
-                                }
-                                session.IsFreeUsage = false;
-                                session.FreeDuration = 0;
-                                session.IsOnFree = false;
-
-#if !VIP
-                                if (!keepSession)
-                                {
-                                    if (trackedUser.IsNegativeBalanceAllowed == false)
-                                    {
-                                        session.User.Balance = trackedUser.Balance;
-                                    }
-
-                                    if ((trackedUser.IsNegativeBalanceAllowed == false) || session.IsFreeUsage == true)
-                                    {
-                                        trackedUser.Balance = session.User.Balance - (((decimal)session.EndTime.Subtract(session.StartTime).TotalSeconds) / 60);
-                                        var delta = (int)(trackedUser.Balance * 60);
-
-                                        if (user.BillingOptions != BillingOption.CreditFirst)
-                                            delta = (int)trackedUser.Balance * 60;
-
-                                        if (bubblePeriod == false)
-                                        {
-                                            session.EndTime = GetCalculatedSessionEndTimeDateTime(session.StartTime, delta);
-
-
-                                            var endTimeFromHostRestrictionOptions = session.EndTime;
-                                            if (AppSettingHelper.GetAppSettingByKeyValue<int>("restriction-minutes") > 0
-                                                && (DateTime.Compare(session.User.StartTime.Add(user.IsNegativeBalanceAllowed == true ? new TimeSpan(BILLING_BUBBLE_INTERVAL_IN_MINS, 0, 0) : TimeSpan.FromSeconds(5)), GetTimeNow()) <= 0))
-                                            {
-                                                endTimeFromHostRestrictionOptions = user.StartTime.Add(new TimeSpan(0, AppSettingHelper.GetAppSettingByKeyValue<int>("restriction-minutes") > 0 ? AppSettingHelper.GetAppSettingByKeyValue<int>("restriction-minutes") : LockInPeriodAfterDeposit, 0));
-                                            }
-                                            if (AppSettingHelper.GetAppSettingByKeyValue<int>("restriction-minute10") > 0
-                                                && (DateTime.Compare(session.User.StartTime.Add(user.IsNegativeBalanceAllowed == true ? new TimeSpan(0, AppSettingHelper.GetAppSettingByKeyValue<int>("restriction-minute10"), 0) : TimeSpan.FromSeconds(10)), GetTimeNow()) <= 0))
-                                            {
-                                                endTimeFromHostRestrictionOptions = user.StartTime.Add(new TimeSpan(0, AppSettingHelper.GetAppSettingByKeyValue<int>("restriction-minute10") > 0 ? AppSettingHelper.GetAppSettingByKeyValue<int>("restriction-minute10") : LockInPeriodAfterDeposit, 0));
-
-                                                if (session.User.Balance > 10)
-                                                    session.User.Balance = 10;
-
-                                                var let_end_presentValue_new = AppSettingHelper.GetAppSettingByKeyValue<int>("restriction-minute10") > 0 ? AppSettingHelper.GetAppSettingByKeyValue<int>("restriction-minute10") : LockInPeriodAfterDeposit;
-                                                let_end_presentValue = let_end_presentValue > let_end_presentValue_new ? let_end_presentValue_new : let_end_presentValue;
-                                            }
-
-                                            if (AppSettingHelper.GetAppSettingByKeyValue<int>("restriction-minute30") > 0 
-                                                && (DateTime.Compare(session.User.StartTime.Add(user.IsNegativeBalanceAllowed == true ? new TimeSpan(0, AppSettingHelper.GetAppSettingByKeyValue<int>("restriction-minute30"), 0) : TimeSpan.FromSeconds(30)) , GetTimeNow()) <= 0))
-                                            {
-                                                endTimeFromHostRestrictionOptions = user.StartTime.Add(new TimeSpan(0, AppSettingHelper.GetAppSettingByKeyValue<int>("restriction-minute30") > 0 ? AppSettingHelper.GetAppSettingByKeyValue<int>("restriction-minute30") : LockInPeriodAfterDeposit, 0));
-
-                                                if (session.User.Balance > 30)
-                                                    session.User.Balance = 30;
-
-                                                var let_end_presentValue_new = AppSettingHelper.GetAppSettingByKeyValue<int>("restriction-minute30") > 0 ? AppSettingHelper.GetAppSettingByKeyValue<int>("restriction-minute30") : LockInPeriodAfterDeposit;
-                                                let_end_presentValue = let_end_presentValue > let_end_presentValue_new ? let_end_presentValue_new : let_end_presentValue;
-                                            }
-
-                                            if (endTimeFromHostRestrictionOptions < session.EndTime)
-                                            {
-                                                session.EndTime = endTimeFromHostRestrictionOptions;
-                                            }
-                                        }
-
-                                        if ((AppSettingHelper.GetAppSettingByKeyValue<int>("restriction-minutes") <= 0
-                                        && AppSettingHelper.GetAppSettingByKeyValue<int>("restriction-minute10") <= 0
-                                        && AppSettingHelper.GetAppSettingByKeyValue<int>("restriction-minute30") <= 0) 
-                                        || ((Double)(session.User.Balance)) > (DateTime.Now - session.StartTime).TotalMinutes)
-                                        {
-                                            session.User.Balance = let_end_presentValue;
-                                        }
-
-                                        trackedUser.Balance = session.User.Balance;
-
-                                    }
-                                }
-#endif
-
-                                if (wasmodified)
-                                {
-                                    try
-                                    {
-
-                                        distDbContext.UserSessions.Attach(session);
-                                        distDbContext.Entry<UserSession>(session).State = EntityState.Modified;
-
-                                        distDbContext.SaveChanges();
-                                        wasmodified = false;
-                                    }
-                                    catch (Exception e)
-                                    {
-                                        TraceException(e, "OnUserMove2");
-                                    }
-                                }
-
-
-                                if (session.HostComputerId == null)
-                                {
-                                    LogAddError("u0000102e u1031u103cu1014u1039u1019u103bu102du102fu1038u1019u103bu102c u1021u101cu102fu1015u103a u1018u102fu102cu1019u1030u102c u101eu102du104bu1015u102b u101eu102fu1036u1038u1005u103du1036 u1001u103bu102du102f u101bu101eu102bu101eu1032u102eu1038u104b u1000u1030u102du102f u101eu108du101cu1038u107f", new Log($"host[{ hostId} {host.Name}] slot:[{slot}] user move proc"), LogCategories.General);
-
-                                    LogAddError("u0000102e u1031u103cu1014u1039u1019u103bu102du102fu1038u1019u103bu102c u1021u101cu102fu1015u103a u1018u102fu102cu1019u1030u102c u101eu102du104bu1015u102b u101eu102fu1036u1038u1005u103du1036 u1001u103bu102du102f u101bu101eu102bu101eu1032u102eu1038u104b u1000u1030u102du102f u101eu108du101cu1038u107f", new Log($"host[{ hostId} {host.Name}] slot:[{slot}] user move proc"), LogCategories.General);
-
-                                }
-                            }
-
-
-                            if (session != null && session.HostId != hostId && user.BillingOptions == BillingOption.CheckFirst)
-                            {
-                                DebitTransactionOld(user.Id, GetTimeNow(), host switch
-                                {
-                                    var h when h is HostPrinter hp => CurrencyBillingRate.ByMinuteUsagePrinterValue,
-                                    var h when h is HostComputer hc => CurrencyBillingRate.ByMinuteUsageValue,
-                                    _ => CurrencyBillingRate.ByMinuteUsageValue
-                                },
-                                                    (int)session.EndTime.Subtract(session.StartTime).TotalMinutes,
-                                                    billingCategory: host switch
-                                                    {
-                                                        var h when h is HostPrinter hp => (int)DebitCategories.PrinterUsage,
-                                                        _ => (int)DebitCategories.ComputerUsage
-                                                    },
-                                                    remark: $"Move|{session.Host.Name}|{host.Name}",
-                                                    distDbContext: distDbContext,
-                                                    transaction: trans,
-                                                    sessionId: session.Id,
-                                                    hostId: session.HostId);
-                            }
-                        }
-                        trans.Commit();
+                        result = LoginResult.Failed;
+                        return;
                     }
+
+                    previousHostId = session.HostId;
+                    previousSlot = session.Slot;
+
+                    if (session.HostId == hostId && (slot == null || slot.Value == session.Slot))
+                    {
+                        result = LoginResult.SameUserInSameSlot;
+                        return;
+                    }
+
+                    var usedSlots = context.Sessions.Where(s => s.HostId == hostId && s.Id != session.Id && s.State.HasFlag(SessionState.Active)).Select(s => s.Slot).ToList();
+                    if (slot != null)
+                    {
+                        if (usedSlots.Contains(slot.Value))
+                        {
+                            result = LoginResult.ESlotAlreadyActive;
+                            return;
+                        }
+                        newSlot = slot.Value;
+                    }
+                    else
+                    {
+                        //find first empty slot
+                        var freeSlots = Enumerable.Range(0, hostMaximumSessions).Where(i => !usedSlots.Contains(i)).ToList();
+                        if (freeSlots.Count == 0)
+                        {
+                            result = LoginResult.ENoFreeSlots;
+                            return;
+                        }
+                        newSlot = freeSlots[0];
+                    }
+
+                    session.HostId = hostId;
+                    session.Slot = newSlot;
+                    context.SaveChanges();
+                    trans.Commit();
                 },
                 10,
                 100,
@@ -725,7 +172,7 @@ namespace ServerService
 
                     if (prevHostDispatcher != null && prevHostDispatcher.IsValid)
                     {
-                        var prevHostTask = StartUserOperationAsync(prevHostDispatcher, Commands.UserOperations.Logout);
+                        var prevHostTask = StartUserOperationAsync(prevHostDispatcher, SharedLib.Commands.UserOperations.Logout);
                         prevHostTask.ContinueWith(LogoutTaskCompletedHandler, new KeyValuePair<int, IMessageDispatcher>(user.Id, prevHostDispatcher));
                         if (waitForClient)
                         {
@@ -817,7 +264,7 @@ namespace ServerService
                             settings = GetSettingsForHost(hostComputer);
                             dispatcher.SetSettings(settings);
 
-                            var task = StartUserOperationAsync(dispatcher, Commands.UserOperations.Login, identity, profile);
+                            var task = StartUserOperationAsync(dispatcher, SharedLib.Commands.UserOperations.Login, identity, profile);
                             task.ContinueWith((t) => LoginTaskCompletedHandler(t));
                             if (waitForClient)
                             {
@@ -931,7 +378,7 @@ namespace ServerService
             if (hostComputer != null)
             {
                 dispatcher = HostGetDispatcher(hostId);
-                var task = StartUserOperationAsync(dispatcher, Commands.UserOperations.Grace, enter, gracePeriodTime);
+                var task = StartUserOperationAsync(dispatcher, SharedLib.Commands.UserOperations.Grace, enter, gracePeriodTime);
                 task.ContinueWith((task, state) =>
                 {
                     if (task.IsFaulted)
@@ -1017,7 +464,7 @@ namespace ServerService
                         if (TraceEnabled)
                             TraceMessage($"{nameof(OnUserSessionDestroyed)} logging out from client [username {user.Username}] [user id {user.Id}]");
 
-                        var task = StartUserOperationAsync(dispatcher, Commands.UserOperations.Logout, flags);
+                        var task = StartUserOperationAsync(dispatcher, SharedLib.Commands.UserOperations.Logout, flags);
                         task.ContinueWith((task, state) =>
                         {
                             var objState = (KeyValuePair<int, IMessageDispatcher>)state;

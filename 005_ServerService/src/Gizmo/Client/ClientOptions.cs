@@ -1,3 +1,4 @@
+using MessagePack;
 using System.Collections.Generic;
 using System.Text.Json;
 using System.Text.Json.Serialization;
@@ -6,8 +7,9 @@ namespace Gizmo.Client
 {
     /// <summary>
     /// The client program's options (options/skin/[group id/]options.json), handed to the client as read,
-    /// with the sections the server sets from its own configuration.
+    /// with the sections the server sets from its own configuration (only these go to the client).
     /// </summary>
+    [MessagePackObject(true)]
     public class ClientOptions
     {
         public ClientReservationOptions Reservations { get; set; } = new ClientReservationOptions();
@@ -17,6 +19,7 @@ namespace Gizmo.Client
         public ClientShopOptions Shop { get; set; } = new ClientShopOptions();
 
         [JsonExtensionData]
+        [IgnoreMember]
         public Dictionary<string, JsonElement> Values { get; set; } = new Dictionary<string, JsonElement>();
 
         /// <summary>
@@ -37,6 +40,7 @@ namespace Gizmo.Client
         }
     }
 
+    [MessagePackObject(true)]
     public class ClientReservationOptions
     {
         public bool EnableLoginBlock { get; set; }
@@ -48,11 +52,13 @@ namespace Gizmo.Client
         public int LoginUnblockTime { get; set; }
     }
 
+    [MessagePackObject(true)]
     public class ClientInterfaceOptions
     {
         public string PreferedLanguage { get; set; } = "en-us";
     }
 
+    [MessagePackObject(true)]
     public class ClientShopOptions
     {
         public bool Disabled { get; set; }

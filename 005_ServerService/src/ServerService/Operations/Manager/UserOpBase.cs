@@ -472,7 +472,8 @@ sealed class UserMoveOp : ManagerOpBase
                 override_ = tmp2;
             }
 
-            var result = Service.OnUserMove(srHostId, destHostId, userId, override_);
+            // Without a user id the first active session of the source host moves.
+            var result = Service.OnUserMove(userId ?? Service.UserSessionGetActiveHostSession(srHostId).First().UserId, destHostId);
             RaiseCompleted(result);
         }
         catch (Exception ex)

@@ -2,6 +2,7 @@ using ServerService;
 using Gizmo.DAL.Contexts;
 using Gizmo.DAL.Entities;
 using Gizmo.Server.Exceptions;
+using Gizmo.Shared;
 using Gizmo.Web.Api.Messaging;
 using Gizmo.Web.Api.Models;
 using Microsoft.Extensions.DependencyInjection;

@@ -9,6 +9,7 @@ using Newtonsoft.Json.Serialization;
 using ServerService;
 using ServerService.Reporting;
 using ServerService.Web.Api.Controllers.Models;
+using SharedLib;
 using SharedLib.Configuration;
 using System;
 using System.Collections.Generic;

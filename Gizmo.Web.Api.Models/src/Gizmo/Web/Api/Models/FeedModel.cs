@@ -1,3 +1,4 @@
+using MessagePack;
 using Gizmo.Web.Api.Models.Abstractions;
 
 namespace Gizmo.Web.Api.Models;
@@ -5,6 +6,7 @@ namespace Gizmo.Web.Api.Models;
 /// <summary>
 /// A feed as the web API returns it.
 /// </summary>
+[MessagePackObject(true)]
 public class FeedModel : IWebApiModel
 {
     public int Id { get; set; }

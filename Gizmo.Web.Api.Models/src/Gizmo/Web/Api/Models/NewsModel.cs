@@ -1,3 +1,4 @@
+using MessagePack;
 using Gizmo.Web.Api.Models.Abstractions;
 
 namespace Gizmo.Web.Api.Models;
@@ -5,6 +6,7 @@ namespace Gizmo.Web.Api.Models;
 /// <summary>
 /// A news as the web API returns it.
 /// </summary>
+[MessagePackObject(true)]
 public class NewsModel : IWebApiModel
 {
     public byte[] Data { get; set; }

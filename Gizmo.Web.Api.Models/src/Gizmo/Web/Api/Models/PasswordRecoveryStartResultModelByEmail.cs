@@ -1,5 +1,7 @@
+using MessagePack;
 namespace Gizmo.Web.Api.Models;
 
+[MessagePackObject(true)]
 public class PasswordRecoveryStartResultModelByEmail
 {
     public int CodeLength { get; set; }

@@ -1,7 +1,9 @@
+using MessagePack;
 using Gizmo;
 
 namespace Gizmo.Web.Api.Models;
 
+[MessagePackObject(true)]
 public class PasswordRecoveryStartResultModelByMobile
 {
     public int CodeLength { get; set; }

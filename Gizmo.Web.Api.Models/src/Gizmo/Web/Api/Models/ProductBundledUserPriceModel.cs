@@ -9,7 +9,7 @@ public class ProductBundledUserPriceModel
 
     public int Id { get; set; }
 
-    public decimal Price { get; set; }
+    public decimal? Price { get; set; }
 
     public int? UserGroupId { get; set; }
 }

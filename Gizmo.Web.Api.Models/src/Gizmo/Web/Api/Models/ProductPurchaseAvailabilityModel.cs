@@ -1,8 +1,10 @@
+using MessagePack;
 namespace Gizmo.Web.Api.Models;
 
 /// <summary>
 /// A product purchase availability as the web API returns it.
 /// </summary>
+[MessagePackObject(true)]
 public class ProductPurchaseAvailabilityModel
 {
     public bool DateRange { get; set; }

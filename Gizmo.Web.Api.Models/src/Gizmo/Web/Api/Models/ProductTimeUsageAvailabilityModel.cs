@@ -1,8 +1,10 @@
+using MessagePack;
 namespace Gizmo.Web.Api.Models;
 
 /// <summary>
 /// A product time usage availability as the web API returns it.
 /// </summary>
+[MessagePackObject(true)]
 public class ProductTimeUsageAvailabilityModel
 {
     public bool DateRange { get; set; }

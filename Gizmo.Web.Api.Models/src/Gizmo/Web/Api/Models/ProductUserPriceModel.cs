@@ -7,7 +7,7 @@ public class ProductUserPriceModel
 {
     public int Id { get; set; }
 
-    public decimal Price { get; set; }
+    public decimal? Price { get; set; }
 
     public int ProductId { get; set; }
 

@@ -1,8 +1,10 @@
+using MessagePack;
 namespace Gizmo.Web.Api.Models;
 
 /// <summary>
 /// A user balance as the web API returns it.
 /// </summary>
+[MessagePackObject(true)]
 public class UserBalanceModel
 {
     public int? AvailableCreditedTime { get; set; }

@@ -1,3 +1,4 @@
+using MessagePack;
 using Gizmo.Web.Api.Models.Abstractions;
 using SharedLib;
 
@@ -6,6 +7,7 @@ namespace Gizmo.Web.Api.Models;
 /// <summary>
 /// A user product as the web API returns it.
 /// </summary>
+[MessagePackObject(true)]
 public class UserProductModel : IWebApiModel
 {
     public UserProductBundleModel Bundle { get; set; }

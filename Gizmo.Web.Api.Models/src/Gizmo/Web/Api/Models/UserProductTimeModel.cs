@@ -1,3 +1,4 @@
+using MessagePack;
 using SharedLib;
 
 namespace Gizmo.Web.Api.Models;
@@ -5,9 +6,10 @@ namespace Gizmo.Web.Api.Models;
 /// <summary>
 /// A user product time as the web API returns it.
 /// </summary>
+[MessagePackObject(true)]
 public class UserProductTimeModel
 {
-    public IEnumerable<int?> DisallowedHostGroups { get; set; }
+    public IEnumerable<int> DisallowedHostGroups { get; set; }
 
     public ProductTimeExpirationOptionType ExpirationOptions { get; set; }
 

@@ -1,3 +1,4 @@
+using MessagePack;
 using SharedLib;
 
 namespace Gizmo.Web.Api.Models;
@@ -5,6 +6,7 @@ namespace Gizmo.Web.Api.Models;
 /// <summary>
 /// A user profile as the web API returns it.
 /// </summary>
+[MessagePackObject(true)]
 public class UserProfileModel
 {
     public string Address { get; set; }

@@ -1,3 +1,4 @@
+using MessagePack;
 using Gizmo;
 
 namespace Gizmo.Web.Api.Models;
@@ -5,6 +6,7 @@ namespace Gizmo.Web.Api.Models;
 /// <summary>
 /// A user usage session as the web API returns it.
 /// </summary>
+[MessagePackObject(true)]
 public class UserUsageSessionModel
 {
     public UsageType CurrentUsageType { get; set; }
