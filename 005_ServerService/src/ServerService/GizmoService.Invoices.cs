@@ -144,7 +144,7 @@ namespace ServerService
                     }
                 }
 
-                var pointsAwardOptions = user?.PointsAwardOptions ?? TimePointAwardOptionType.None;
+                var pointsAwardOptions = (TimePointAwardOptionType?)user?.PointsAwardOptions ?? TimePointAwardOptionType.None;
                 var pointsMoneyRatio = user?.PointsMoneyRatio ?? 0M;
                 var minute = 60;
                 var points = user?.Points;

@@ -156,7 +156,7 @@ public partial class Service : IHostService
             throw new EntityNotFoundException(hostDevice.DeviceId, typeof(DeviceHdmiModel));
         }
 
-        var deviceHost = new DeviceHost(dbDevice, dbHost);
+        var deviceHost = new DeviceHost { Device = dbDevice, HostId = dbHost.Id };
         provider.DevicesHosts.Add(deviceHost);
 
         await provider.SaveChangesAsync();

@@ -9,6 +9,5 @@ namespace ServerService
     /// </summary>
     public interface ISettingsService
     {
-        Task<List<UserAgreement>> GetUserAgreements(CancellationToken ct);
     }
 }

@@ -1,3 +1,4 @@
+using SharedLib;
 using CommandLine;
 using Gizmo;
 using Gizmo.DAL;

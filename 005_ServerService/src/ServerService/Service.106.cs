@@ -26,7 +26,7 @@ namespace ServerService
         {
             LicenseReportDTO result = new LicenseReportDTO() { DateFrom = filters.DateFrom, DateTo = filters.DateTo };
 
-            using (GizmoDbNonProxyContext db = GetDbNonProxyContext())
+            using (DefaultDbContext db = GetDbNonProxyContext())
             {
                 License license = await db.Licenses.Where(a => a.Id == filters.LicenseId).FirstOrDefaultAsync();
                 if (license == null)

@@ -86,14 +86,14 @@ namespace ServerService
                 }).ToListAsync();
             }
 
-            var models = productRawStock.Select(productStockInfoConverter).ToList();
+            var models = productRawStock.Select(product => CalculateStockInfo(product, productRawStock)).ToList();
             // Only the requested product's converted entry is used; the other rows exist so the
             // converter can resolve targeted or bundled stock for it.
             var result = models.Where(a => a.Id == id).SingleOrDefault();
             var m = new Gizmo.Web.Api.Models.ProductStockModel()
             {
                 Id = result.Id,
-                OnHand = result.OnHand,
+                OnHand = result.OnHand ?? 0,
             };
 
             return m;
@@ -156,7 +156,7 @@ namespace ServerService
                 }).ToListAsync();
             }
 
-            var models = productRawStock.Select(productStockInfoConverter).ToList();
+            var models = productRawStock.Select(product => CalculateStockInfo(product, productRawStock)).ToList();
 
 
 
@@ -169,9 +169,9 @@ namespace ServerService
                 List = models.Select(item => new Gizmo.Web.Api.Models.ProductStockModel()
                 {
                     Id = item.Id,
-                    Name = item.Name,
-                    OnHand = item.OnHand,
-                    StockOptions = (Gizmo.Web.Api.Models.StockOptionType)item.StockOptions
+                    Name = products.Where(p => p.Id == item.Id).Select(p => p.Name).FirstOrDefault(),
+                    OnHand = item.OnHand ?? 0,
+                    StockOptions = products.Where(p => p.Id == item.Id).Select(p => p.StockOptions).FirstOrDefault()
                 }).ToList()
             };
         }

@@ -99,7 +99,7 @@ namespace ServerService
                                 // Example: start 10:00, end 11:30 gives 90 minutes; the cast below
                                 // drops any fractional part before formatting.
                                 previous.TotalMinutes = previous.EndTime.HasValue
-                                    ? (decimal)previous.EndTime.Value.Subtract(previous.StartTime).TotalMinutes
+                                    ? (decimal)previous.EndTime.Value.Subtract(previous.StartTime.Value).TotalMinutes
                                     : decimal.Zero;
                                 previous.Duration = DateConverters.MinutesToHoursString((long)previous.TotalMinutes);
 

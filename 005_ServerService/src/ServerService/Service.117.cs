@@ -81,8 +81,8 @@ namespace ServerService
                             {
                                 Id = n.Key.UserId,
                                 Name = n.Key.UserName,
-                                Score = n.Sum(item => (decimal)item.EndTime.Value.Subtract(item.StartTime).TotalMinutes),
-                                ScoreText = DateConverters.MinutesToHoursString(n.Sum(item => (long)item.EndTime.Value.Subtract(item.StartTime).TotalMinutes))
+                                Score = n.Sum(item => (decimal)item.EndTime.Value.Subtract(item.StartTime.Value).TotalMinutes),
+                                ScoreText = DateConverters.MinutesToHoursString(n.Sum(item => (long)item.EndTime.Value.Subtract(item.StartTime.Value).TotalMinutes))
                             }).ToList();
                         // The cut-off is the Nth highest score. With N = 3 and scores 50, 40, 40,
                         // 30, the cut-off is 40 and the list is 50, 40, 40. When a group has fewer
@@ -104,8 +104,8 @@ namespace ServerService
                             {
                                 Id = n.Key.UserId,
                                 Name = n.Key.UserName,
-                                Score = n.Max(item => (decimal)item.EndTime.Value.Subtract(item.StartTime).TotalMinutes),
-                                ScoreText = DateConverters.MinutesToHoursString(n.Max(item => (long)item.EndTime.Value.Subtract(item.StartTime).TotalMinutes))
+                                Score = n.Max(item => (decimal)item.EndTime.Value.Subtract(item.StartTime.Value).TotalMinutes),
+                                ScoreText = DateConverters.MinutesToHoursString(n.Max(item => (long)item.EndTime.Value.Subtract(item.StartTime.Value).TotalMinutes))
                             }).ToList();
                         var lastLongestSession = longestSessions.OrderByDescending(a => a.Score).Take(filters.TopUsersNumber).LastOrDefault();
                         if (lastLongestSession != null)

@@ -407,6 +407,29 @@ namespace ServerService
 #pragma warning restore IDE0060 // Remove unused parameter
         }
 
+        async Task<GizmoServerSettings?> GetWebAppSettings(CancellationToken ct)
+        {
+            using (var c = GetDbNonProxyContext())
+            {
+                // Server settings are stored as a row named after the settings type; when no such
+                // row exists, null is returned.
+                var si = await c.ServerSettings.Where(s => s.Name == nameof(GizmoServerSettings)).FirstOrDefaultAsync();
+                return si?.GetSchema<GizmoServerSettings>();
+            }
+        }
+        async Task<DbTableColumn[]> GetSchema(CancellationToken ct)
+        {
+            using (var c = GetDbNonProxyContext())
+            {
+                // Each result row carries a list of columns, and these are flattened into a single
+                // array.
+                var stringResults = await c.SqlStatement(Gizmo.Server.Models.TableModel.Query).ToListAsync();
+                if (stringResults == null)
+                    return [];
+                var columns = stringResults.SelectMany(s => s.Columns)?.ToList() ?? new List<DbTableColumn>();
+                return columns.ToArray() ?? [];
+            }
+        }
 
         async Task<List<UserAgreement>> ISettingsService.GetUserAgreements(CancellationToken ct)
         {

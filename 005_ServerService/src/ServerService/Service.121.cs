@@ -100,7 +100,7 @@ namespace ServerService
                 report.Logins = query1.Count;
                 // Each session's span in seconds is divided by BILL_CYCLE_SECONDS before being
                 // formatted as minutes to hours. EndTime.Value throws if a clamped end is null.
-                report.LoginTime = ReportEngine.Converters.DateConverters.MinutesToHoursString((long)(query1.Sum(item => item.EndTime.Value.Subtract(item.StartTime).TotalSeconds) / BILL_CYCLE_SECONDS));
+                report.LoginTime = ReportEngine.Converters.DateConverters.MinutesToHoursString((long)(query1.Sum(item => item.EndTime.Value.Subtract(item.StartTime.Value).TotalSeconds) / BILL_CYCLE_SECONDS));
                 var query2 =
                     await cx.DepositTransactions.Where(dp => dp.IsVoided == false &&
                                        dp.CreatedTime >= report.DateFrom && dp.CreatedTime < report.DateTo &&
@@ -225,7 +225,7 @@ namespace ServerService
                     // past midnight.
                     session.TotalMinutes = (decimal)(query1.Where(a =>
                                                a.StartTime >= period.From &&
-                                               a.StartTime < period.To).Sum(a => a.EndTime.Value.Subtract(a.StartTime).TotalSeconds) / BILL_CYCLE_SECONDS);
+                                               a.StartTime < period.To).Sum(a => a.EndTime.Value.Subtract(a.StartTime.Value).TotalSeconds) / BILL_CYCLE_SECONDS);
                     hoursSessions.Add(session);
 
                     InvoiceLineDTO il = new InvoiceLineDTO();

@@ -1,3 +1,4 @@
+using SharedLib;
 using System.Collections.Generic;
 using Microsoft.EntityFrameworkCore;
 using System.Linq;

@@ -231,7 +231,7 @@ namespace ServerService
                     {
                         Cashier = cashier,
                         Payments = receiptPayments,
-                        Entries = allEntries,
+                        Items = allEntries,
                         ReceiptType = FiscalPrinterReceiptTypes.Sales,
                         ElectronicReceiptData = null,
                         TaxSystemType = productsTaxSystem
@@ -358,7 +358,7 @@ namespace ServerService
                         {
                             Cashier = cashier,
                             Payments = e,
-                            Entries = serviceEntries,
+                            Items = serviceEntries,
                             ReceiptType = FiscalPrinterReceiptTypes.Sales,
                             ElectronicReceiptData = null,
                             TaxSystemType = servicesTaxSystem
@@ -380,7 +380,7 @@ namespace ServerService
                     {
                         Cashier = cashier,
                         Payments = payments,
-                        Entries = productEntries,
+                        Items = productEntries,
                         ReceiptType = FiscalPrinterReceiptTypes.Sales,
                         ElectronicReceiptData = null,
                         TaxSystemType = productsTaxSystem

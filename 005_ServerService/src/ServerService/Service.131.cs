@@ -74,7 +74,7 @@ namespace ServerService
 												IsNegativeBalanceAllowed = session.User.UserGroup.IsNegativeBalanceAllowed,
 												BillingOptions = session.User.BillingOptions,
 												IsUserNegativeBalanceAllowed = session.User.IsNegativeBalanceAllowed,
-												CreditLimit = session.User.UserGroup.CreditLimit,
+												CreditLimit = session.User.UserGroup.CreditLimit ?? 0,
 												CreditLimitOptions = session.User.UserGroup.CreditLimitOptions,
 												UserGroupBillingOptions = session.User.UserGroup.BillingOptions,
 												HostGroupBillingProfileId =
@@ -177,7 +177,7 @@ namespace ServerService
 				{
 					try
 					{
-						OnUserSessionGrace(id, sendClientCloseMessage: true, Configuration.Client.Shell.GracePeriodTime, UserSessionActionSource.ServiceTimer, null, true);
+						OnUserSessionGrace(id, true, Configuration.Client.Shell.GracePeriodTime, UserSessionActionSource.ServiceTimer, null, true);
 					}
 					catch (Exception e)
 					{

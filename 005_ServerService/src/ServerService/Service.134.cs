@@ -92,8 +92,7 @@ namespace ServerService
                     // in this pass.
                     await DefaultDbContext.RetryBeforeThrow(async () =>
                     {
-                        await GenerateSessionInvoice(usageState.UserId, autoPayUsageSession, joinedGuestId,
-                        openUsageStates: new List<OpenUsageState>() { usageState });
+                        await UsageSessionsInvoiceAsync(usageState, autoPayUsageSession, ct);
                     }, retryDelay: 100);
                 }
             }

@@ -341,15 +341,14 @@ namespace ServerService
             {
                 // Blocks on the async cached read since this method is synchronous.
                 byte[] buffer = FileCacheService.CachedReadFileAsync(executableFileName).GetAwaiter().GetResult();
-                PeNet.PeFile peFile = new PeNet.PeFile(buffer);
                 // The first string table's FileVersion is used; a missing resource chain leaves
                 // version null and returns false.
-                PeNet.Header.Resource.StringTable info = peFile.Resources?.VsVersionInfo?.StringFileInfo?.StringTable?.FirstOrDefault();
-                if (!string.IsNullOrWhiteSpace(info?.FileVersion))
+                string fileVersion = PeFileVersionGet(buffer);
+                if (!string.IsNullOrWhiteSpace(fileVersion))
                 {
                     // A FileVersion string that Version cannot parse throws, is logged below and
                     // gives false.
-                    version = new Version(info.FileVersion);
+                    version = new Version(fileVersion);
                     return true;
                 }
 

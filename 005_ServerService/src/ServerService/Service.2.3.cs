@@ -75,8 +75,8 @@ namespace ServerService
                     // of the range open.
                     if (fld.FieldType == ExportFieldTypes.DateTime || fld.FieldType == ExportFieldTypes.Date)
                     {
-                        fromDate = string.IsNullOrEmpty(filter.ValueFrom) ? (DateTime?)null : Convert.ToDateTime(filter.ValueFrom);
-                        toDate = string.IsNullOrEmpty(filter.ValueTo) ? (DateTime?)null : Convert.ToDateTime(filter.ValueTo);
+                        fromDate = string.IsNullOrEmpty(filter.ValueFrom) ? (DateTime?)null : System.Convert.ToDateTime(filter.ValueFrom);
+                        toDate = string.IsNullOrEmpty(filter.ValueTo) ? (DateTime?)null : System.Convert.ToDateTime(filter.ValueTo);
                     }
                     switch (fld.FieldName)
                     {

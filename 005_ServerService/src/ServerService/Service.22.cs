@@ -193,7 +193,7 @@ namespace ServerService
 
         private Gizmo.Server.Web.Hubs.CompanionHubRequestHandler CompanionRequestHandler { get => _companionHubRequestHandler; }
 
-        private bool IsPrintingFiscalReceipts => FinancialConfiguration.EnableFiscalPrinter && FinancialConfiguration.GlobalTaxSystem != TaxSystemTypes.None;
+        private bool IsPrintingFiscalReceipts => FinancialConfiguration.EnableFiscalPrinter && FinancialConfiguration.GlobalTaxSystem != GlobalTaxSystems.None;
         private bool IsFiscalPrinterEnabled => FinancialConfiguration.EnableFiscalPrinter;
 
         public bool IsDualTaxSystem => FinancialConfiguration.ProductsTaxSystemType != FinancialConfiguration.ServicesTaxSystemType;
@@ -258,8 +258,6 @@ namespace ServerService
         {
             var invoice = await cx.Invoices
                 .Include(x => x.CreatedBy)
-                .Include(x => x.Discounts).ThenInclude(x => x.DiscountAssignment).ThenInclude(x => x.Discount)
-                .Include(x => x.InvoiceLines).ThenInclude(x => x.Taxes).ThenInclude(x => x.Tax)
                 .SingleAsync(h => h.Id == invoiceId);
 
             // Sale receipts are issued only for closed invoices. An open invoice reports
@@ -286,7 +284,7 @@ namespace ServerService
             {
                 var mainReceipt = new POSReceipt
                 {
-                    TaxSystemType = FinancialConfiguration.ProductsTaxSystemType,
+                    TaxSystemType = (FiscalPrinterTaxSystemTypes)FinancialConfiguration.ProductsTaxSystemType,
                     CustomerCashierName = invoiceCashierName,
                     CustomerCashierTin = invoiceCashierTin,
                     DiscountCash = 0,
@@ -304,7 +302,7 @@ namespace ServerService
             {
                 var servicesReceipt = new POSReceipt
                 {
-                    TaxSystemType = FinancialConfiguration.ServicesTaxSystemType,
+                    TaxSystemType = (FiscalPrinterTaxSystemTypes)FinancialConfiguration.ServicesTaxSystemType,
                     CustomerCashierName = invoiceCashierName,
                     CustomerCashierTin = invoiceCashierTin,
                     DiscountCash = 0,
@@ -317,7 +315,7 @@ namespace ServerService
                 servicesReceipt.Items.AddRange(SplitInvoiceLines(invoice, ItemEntryType.Service));
                 var productsReceipt = new POSReceipt
                 {
-                    TaxSystemType = FinancialConfiguration.ProductsTaxSystemType,
+                    TaxSystemType = (FiscalPrinterTaxSystemTypes)FinancialConfiguration.ProductsTaxSystemType,
                     CustomerCashierName = invoiceCashierName,
                     CustomerCashierTin = invoiceCashierTin,
                     DiscountCash = 0,
@@ -342,7 +340,7 @@ namespace ServerService
                 }
             }
 
-            return ReceiptGenerateResult.Create(receipts);
+            return ReceiptGenerateResult.Create(Models.ReceiptGenerateState.Sucess, receipts);
         }
 
         /// <summary>
@@ -357,8 +355,6 @@ namespace ServerService
         private async Task<ReceiptGenerateResult> InvoiceReturnReceiptAsync(int invoiceId, DefaultDbContext cx, CancellationToken ct = default)
         {
             var invoice = await cx.Invoices
-                .Include(x => x.InvoiceLines).ThenInclude(x => x.Taxes).ThenInclude(x => x.Tax)
-                .Include(x => x.Discounts).ThenInclude(x => x.DiscountAssignment).ThenInclude(x => x.Discount)
                 .Include(x => x.CreatedBy)
                 .SingleAsync(h => h.Id == invoiceId);
 
@@ -378,7 +374,7 @@ namespace ServerService
             {
                 var mainReceipt = new POSReceipt
                 {
-                    TaxSystemType = FinancialConfiguration.ProductsTaxSystemType,
+                    TaxSystemType = (FiscalPrinterTaxSystemTypes)FinancialConfiguration.ProductsTaxSystemType,
                     CustomerCashierName = invoiceCashierName,
                     CustomerCashierTin = invoiceCashierTin,
                     DiscountCash = 0,
@@ -396,7 +392,7 @@ namespace ServerService
             {
                 var servicesReceipt = new POSReceipt
                 {
-                    TaxSystemType = FinancialConfiguration.ServicesTaxSystemType,
+                    TaxSystemType = (FiscalPrinterTaxSystemTypes)FinancialConfiguration.ServicesTaxSystemType,
                     CustomerCashierName = invoiceCashierName,
                     CustomerCashierTin = invoiceCashierTin,
                     DiscountCash = 0,
@@ -409,7 +405,7 @@ namespace ServerService
                 servicesReceipt.Items.AddRange(SplitInvoiceLines(invoice, ItemEntryType.Service));
                 var productsReceipt = new POSReceipt
                 {
-                    TaxSystemType = FinancialConfiguration.ProductsTaxSystemType,
+                    TaxSystemType = (FiscalPrinterTaxSystemTypes)FinancialConfiguration.ProductsTaxSystemType,
                     CustomerCashierName = invoiceCashierName,
                     CustomerCashierTin = invoiceCashierTin,
                     DiscountCash = 0,
@@ -431,7 +427,7 @@ namespace ServerService
                     receipts.Add(productsReceipt);
                 }
             }
-            return ReceiptGenerateResult.Create(receipts);
+            return ReceiptGenerateResult.Create(Models.ReceiptGenerateState.Sucess, receipts);
         }
 
         /// <summary>
@@ -480,7 +476,7 @@ namespace ServerService
             // if all close-lines are deposits - then group them all into single service item
             var receipt = new POSReceipt
             {
-                TaxSystemType = FinancialConfiguration.ServicesTaxSystemType,
+                TaxSystemType = (FiscalPrinterTaxSystemTypes)FinancialConfiguration.ServicesTaxSystemType,
                 CustomerCashierName = invoiceCashierName,
                 CustomerCashierTin = invoiceCashierTin,
                 DiscountCash = 0,
@@ -548,7 +544,7 @@ namespace ServerService
             // if all close-lines are deposits - then group them all into single service item
             var receipt = new POSReceipt
             {
-                TaxSystemType = FinancialConfiguration.ServicesTaxSystemType,
+                TaxSystemType = (FiscalPrinterTaxSystemTypes)FinancialConfiguration.ServicesTaxSystemType,
                 CustomerCashierName = invoiceCashierName,
                 CustomerCashierTin = invoiceCashierTin,
                 DiscountCash = 0,
@@ -746,14 +742,14 @@ namespace ServerService
 
             var res = await FiscalReceiptGenerateAsync(entityId, receiptType, cx, ct);
 
-            if (res.Status != Models.ReceiptGenerateState.Generated)
+            if (res.Status != Models.ReceiptGenerateState.Sucess)
             {
                 Logger.LogTrace("Fiscal receipt generated with status : {status}", res.Status);
             }
 
             switch (res.Status)
             {
-                case Models.ReceiptGenerateState.Generated:
+                case Models.ReceiptGenerateState.Sucess:
                     {
                         // Only invoice sales and returns may split into several receipts, one per
                         // tax system. For any other type, more than one receipt breaks that rule
@@ -766,7 +762,7 @@ namespace ServerService
                         // All receipts of an invoice are sent to the printer at once. A failed
                         // print is skipped when records are made, but the entity is still marked
                         // Printed afterwards.
-                        Task<ReceiptPrintResult>[] printTasks = res.Receipts.Select(receipt => FiscalReceiptPrintAsync(receipt, ensureOpenShift: true, ct: ct)).ToArray();
+                        Task<ReceiptPrintResult>[] printTasks = res.Receipts.Select(receipt => FiscalReceiptPrintAsync(receipt, ct: ct)).ToArray();
                         var results = await Task.WhenAll(printTasks);
                         foreach (var result in results)
                         {
@@ -781,7 +777,7 @@ namespace ServerService
                                 // A fiscal receipt record is created for each receipt that
                                 // printed. Its tax system is known only for cashier receipts, and
                                 // stays null for register transactions.
-                                var fiscalReceipt = await FiscalReceiptCreateAsync(receiptType, taxSystemType, taxData.DocumentNumber, taxData.FiscalSign, shiftId, registerId, operatorId, null, cx, ct: ct);
+                                var fiscalReceipt = await FiscalReceiptCreateAsync(receiptType, taxSystemType, taxData.DocumentNumber, taxData.FiscalSign, shiftId, registerId, operatorId, null, cx, true, ct: ct);
 
                                 switch (receiptType)
                                 {

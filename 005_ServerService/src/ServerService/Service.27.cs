@@ -30,6 +30,7 @@ using Microsoft.AspNetCore.Hosting;
 using Microsoft.Extensions.FileProviders;
 using System.Net.WebSockets;
 using Gizmo.Server.Services;
+using Gizmo.Server.Services.Reports;
 using System.Runtime.CompilerServices;
 
 namespace ServerService
@@ -78,12 +79,12 @@ namespace ServerService
                     CreatedById = shiftEntity.CreatedById,
                     CreatedBy = shiftEntity.CreatedBy == null ? null : shiftEntity.CreatedBy.Username,
                     PayIns = shiftEntity.RegisterTransactions
-                            .Where(transaction => transaction.Type == RegisterTransactionCashType.PayIn)
+                            .Where(transaction => transaction.Type == SharedLib.RegisterTransactionType.PayIn)
                             .Select(transaction => transaction.Amount)
                             .DefaultIfEmpty()
                             .Sum(), //There is an EF Core bug that prevents doing Sum(lambda) for decimals
                     PayOuts = shiftEntity.RegisterTransactions
-                            .Where(transaction => transaction.Type == RegisterTransactionCashType.PayOut)
+                            .Where(transaction => transaction.Type == SharedLib.RegisterTransactionType.PayOut)
                             .Select(transaction => transaction.Amount)
                             .DefaultIfEmpty()
                             .Sum(), //There is an EF Core bug that prevents doing Sum(lambda) for decimals

@@ -122,9 +122,9 @@ namespace ServerService
             if (!string.IsNullOrEmpty(dayStartHour))
             {
                 var split = dayStartHour.Split(':');
-                sessionStartHour = Convert.ToInt32(split[0]);
-                sessionStartMin = Convert.ToInt32(split[1]);
-                sessionStartSec = Convert.ToInt32(split[2]);
+                sessionStartHour = System.Convert.ToInt32(split[0]);
+                sessionStartMin = System.Convert.ToInt32(split[1]);
+                sessionStartSec = System.Convert.ToInt32(split[2]);
             }
             //If cashiersession start time is set we use that as day start
             DateTime dateStart = new DateTime(dateFrom.Year, dateFrom.Month, dateFrom.Day, sessionStartHour, sessionStartMin, sessionStartSec);

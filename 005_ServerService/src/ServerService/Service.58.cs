@@ -187,7 +187,7 @@ namespace ServerService
 					orderLineAS.PointsAward, 
 					LoyalityPointsTransactionType.AwardPurchase,
 					cx, 
-					saveChangesNow: true,
+					saveChanges: true,
 					ensureShift: ensureShift, ct: ct);
 			}
 			await cx.SaveChangesAsync(ct);

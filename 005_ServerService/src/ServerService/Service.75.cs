@@ -266,13 +266,8 @@ namespace ServerService
         /// <param name="state">The state.</param>
         private async void OnUpdateSessionsCallBackAsync(object state)
         {
-            await OnAutomaticGracePolicyAsync();
-            await TryAutoInvoiceAsync();
-            await TryWaitingLineReprocessAsync();
-            // The enable pass is also called from TryUserBalanceReprocessAsync; its lock and
-            // stopwatch gate keep the second call in the same tick from doing the work twice.
-            await TryUserEnableReprocessAsync();
-            await TryUserBalanceReprocessAsync();
+            // The session pass ends with the auto invoice, balance, enable and waiting-line passes.
+            await OnSessionCallback();
         }
         /// <summary>
         /// Tries the automatic invoice asynchronous.
@@ -281,56 +276,7 @@ namespace ServerService
         /// <returns></returns>
         private async Task TryAutoInvoiceAsync(CancellationToken ct = default(CancellationToken))
         {
-            Gizmo.DAL.Entities.AutoInvoice auto_invoice = _autoInvoice;
-            TimingPolicy policy = _timingPolicy;
-
-            bool is_reset = false;
-            // The || short-circuits, so when the first key reports a reset the second key's
-            // DemandReset is not called on this tick.
-            is_reset = is_reset || NowTime.DemandReset(Gizmo.DAL.Constants.CacheKey.AUTO_INVOICE_POLICY);
-            is_reset = is_reset || NowTime.DemandReset(Gizmo.DAL.Constants.CacheKey.BIND_TIMING_POLICY);
-            if (is_reset)
-            {
-                // The cached invoice settings and timing policy are reloaded only after a cache
-                // reset; otherwise the copies taken above are used.
-                auto_invoice = _autoInvoice = GetAutoInvoice();
-                policy = _timingPolicy = RetrieveBindedTimingPolicy();
-            }
-
-            if (auto_invoice == null)
-            {
-                return;
-            }
-            if(!auto_invoice.Enable)
-            {
-                return;
-            }
-
-            DateTime now = SharedLib.InternalDate.Now;
-            // At most one auto invoice per calendar day: a previous run dated today ends the
-            // attempt here.
-            if (Last_AutoInvoice != null)
-            {
-                if (Last_AutoInvoice.Date.Date == now.Date)
-                {
-                    return;
-                }
-            }
-                        
-            // At is read as an hour of the day. For example, At = 6 means invoicing can start from
-            // 06:00 local internal time.
-            DateTime date = now.Date.Add(new TimeSpan(auto_invoice.At, 0, 0));
-            if (now < date)
-            {
-                return;
-            }
-            // The timing policy captured above is fixed into the validator, so a reload on a later
-            // tick does not change this run.
-            TimingPolicyValidFrom validation_ctx =
-                (cx) => ValidateWithTimingPolicy(now, cx, policy);
-            Invoice invoice =  GenerateAutoInvoice(auto_invoice, validation_ctx);
-
-            await AddPastDueNotificationsAsync();
+            await AutoInvoiceIfAvailableProcess(ct);
         }
 
         private async Task TryWaitingLineReprocessAsync(CancellationToken ct = default(CancellationToken))

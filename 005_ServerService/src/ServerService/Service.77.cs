@@ -8,6 +8,7 @@ using Gizmo.Server.Exceptions;
 using Gizmo.Server.Services;
 using Gizmo.Server.Services.Repositories;
 using SharedLib;
+using Microsoft.EntityFrameworkCore;
 
 namespace ServerService
 {
@@ -211,7 +212,7 @@ namespace ServerService
                         // Events are held back while the transaction runs and raised only after
                         // the commit. This way listeners never see changes that were rolled back.
                         cx.IsEventsCached = true;
-                        REMOVED_USER_ENTRIES = WaitingLineRemoveUser(userId: userId, hostGroupId: hostGroupId, removeAll: true, cx: cx, saveChanges: true);
+                        REMOVED_USER_ENTRIES = WaitingLineRemoveUser(userId: userId, hostGroupId: hostGroupId, cancel: true, cx: cx, saveChanges: true);
 
                         TRANSACTION.Commit();
 

@@ -149,7 +149,7 @@ WHERE State & 1 = 1;
                         var outstanding = (await cx.Invoices
                             .Where(x => x.UserId == usageState.UserId)
                             .Where(x => x.Status != InvoiceStatus.Paid)
-                            .Select(x => x.Outstanding)
+                            .Select(x => (decimal?)x.Outstanding)
                             .SumAsync(ct)).GetValueOrDefault();
 
                         var hasActiveAssets = await cx.AssetTransactions.AnyAsync(at => at.UserId == usageState.UserId && at.IsActive, ct);

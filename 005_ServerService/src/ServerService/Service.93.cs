@@ -190,7 +190,7 @@ namespace ServerService
                         UnitPrice = refundTotal,
                         Quantity = 1,
                         ItemType = ItemEntryType.Service,
-                        PaymentType = dontWriteReceiptSignatureToDb ? Gizmo.PointOfService.Enums.FiscalPrinters.FiscalPrinterPaymentTypes.Credit : Gizmo.PointOfService.Enums.FiscalPrinters.FiscalPrinterPaymentTypes.Full
+                        PaymentType = dontWriteReceiptSignatureToDb ? Gizmo.PointOfService.Enums.FiscalPrinters.FiscalPrinterPaymentTypes.Credit : Gizmo.PointOfService.Enums.FiscalPrinters.FiscalPrinterPaymentTypes.FullPayment
                     }
                 };
 
@@ -199,7 +199,7 @@ namespace ServerService
                 {
                     Cashier = cashier,
                     Payments = fiscalPayment,
-                    Entries = entries,
+                    Items = entries,
                     ReceiptType = Gizmo.PointOfService.Enums.FiscalPrinterReceiptTypes.Refund,
                     ElectronicReceiptData = null,
                     ReturnedReceiptFiscalSign = receiptSignature,

@@ -111,7 +111,7 @@ namespace ServerService
                 {
                     Cashier = cashier,
                     Payments = paymentEntries,
-                    Entries = orderEntries,
+                    Items = orderEntries,
                     ReceiptType = FiscalPrinterReceiptTypes.Sale,
                     ElectronicReceiptData = null,
                     TaxSystemType = taxSystemType

@@ -137,7 +137,7 @@ public partial class Service : IApplicationExecutablesRepository, IProductsRepos
             throw new EntityNotFoundException(productDisallowedUserGroup.UserGroupId, typeof(UserGroupModel));
        }
 
-       var disallowedUserGroupEntity = new ProductUserDisallowed();
+       var disallowedUserGroupEntity = new ProductUserGroupDisallowed();
        disallowedUserGroupEntity.UserGroupId = productDisallowedUserGroup.UserGroupId;
        disallowedUserGroupEntity.IsDisallowed = productDisallowedUserGroup.IsDisallowed;
        // Adding through the navigation collection lets Entity Framework set ProductId from the
@@ -249,7 +249,7 @@ public partial class Service : IApplicationExecutablesRepository, IProductsRepos
                     .FirstOrDefaultAsync();
         if (product is null)
         {
-            throw new EntityNotFoundException(id, typeof(Gizmo.Web.Api.Models.ProductTime));
+            throw new EntityNotFoundException(id, typeof(Gizmo.DAL.Entities.ProductTime));
         }
 
         // The projection runs over the loaded in-memory collection, so it stays usable after the
@@ -274,7 +274,7 @@ public partial class Service : IApplicationExecutablesRepository, IProductsRepos
         var product = await cx.Products.Where(a=> a.Id == id).FirstOrDefaultAsync();
         if (product is null)
         {
-            throw new EntityNotFoundException(id, typeof(Gizmo.Web.Api.Models.ProductTime));
+            throw new EntityNotFoundException(id, typeof(Gizmo.DAL.Entities.ProductTime));
         }
 
         // Products is queried by the base type, so a product that exists but is not a time product
@@ -289,7 +289,7 @@ public partial class Service : IApplicationExecutablesRepository, IProductsRepos
             // same group is rejected before the group's existence is checked.
             if (productTime.DisallowedHostsGroup.Where(a => a.HostGroupId == timeProductDisallowedHostGroup.HostGroupId).Count() > 0)
             {
-                throw new EntityAlreadyReferencedException<HostGroupModel, Gizmo.Web.Api.Models.ProductTime>(
+                throw new EntityAlreadyReferencedException<HostGroupModel, Gizmo.DAL.Entities.ProductTime>(
                                    timeProductDisallowedHostGroup.HostGroupId, id);
             }
 

@@ -120,8 +120,8 @@ namespace ServerService
                                            select new StockTransactionDTO
                                            {
                                                OnHand = gpst.OnHand,
-                                               Quantity = gpst.Quantity,
-                                               QuantityBeforeTransaction = gpst.QuantityBeforeTransaction,
+                                               Quantity = gpst.Amount,
+                                               QuantityBeforeTransaction = gpst.OnHand - gpst.Amount,
                                                CreatedTime = gpst.CreatedTime,
                                                Type = gpst.ReasonId
                                            }).ToListAsync();

@@ -1,3 +1,4 @@
+using Gizmo.DAL.Contexts;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -50,7 +51,7 @@ namespace ServerService
             var yearFirstDay = new DateTime(filters.DateFrom.Year, 1, 1);
             var currentDay = new DateTime(filters.DateFrom.Year, 1, 1);
 
-            using (GizmoDbNonProxyContext context = GetDbNonProxyContext())
+            using (DefaultDbContext context = GetDbNonProxyContext())
             {
                 // The company name is set only when the setting exists and is non-empty. Otherwise
                 // the report keeps whatever default the DTO has.
@@ -251,9 +252,9 @@ namespace ServerService
 
             List<FinancialSummaryRecordDTO> financialSummaryRecords = null;
             List<string> userGroupNames = null;
-            List<GroupSalesDTO> groupInvoices = null;
-            List<GroupSalesDTO> groupVoidInvoices = null;
-            using (GizmoDbNonProxyContext context = GetDbNonProxyContext())
+            List<FinancialReportUserGroupInvoicesDTO> groupInvoices = null;
+            List<FinancialReportUserGroupInvoicesDTO> groupVoidInvoices = null;
+            using (DefaultDbContext context = GetDbNonProxyContext())
             {
                 // Pay-later records are invoices in the period whose payments inside the same
                 // period, excluding method -4, add up to less than the invoice total. Value is the

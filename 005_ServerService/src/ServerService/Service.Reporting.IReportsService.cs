@@ -13,8 +13,6 @@ namespace ServerService
     /// </summary>
     public partial interface IReportsService
     {
-        Task<InvoiceReportDTO> GetInvoiceReport(long iD);
-        Task<InvoicesLogReportDTO> GetInvoicesLogReport(InvoicesLogReportFilterDTO filters);
         Task<ExportDTO> GetUserExportData(UserExportFilterDTO filters);
     }
 }

@@ -64,14 +64,14 @@ namespace ServerService
         public string InvoicesByMopAndOperator { get; set; }
         public string InvoicesByPaymentMethod { get; set; }
         public string WithdrawalsByPaymentMethod { get; set; }
-        public string WithdrawalsByOperator { get; set; }
+        public Dictionary<int, OperatorBasicSummary> WithdrawalsByOperator { get; set; }
         public List<object> Refunds { get; set; }
         public List<object> OperatorsRefunds { get; set; }
         public string ChargingsByPaymentMethod { get; set; }
         public string ChargingsByOperator { get; set; }
         public decimal DepositsByPaymentMethod { get; set; }
         public decimal InvoicedWithCashTotal { get; set; }
-        public decimal TotalsByOperator { get; set; }
+        public Dictionary<int, OperatorBasicSummary> TotalsByOperator { get; set; }
         public decimal Invoiced { get; set; }
         public int InvoiceCount { get; set; }
         public decimal InvoicePaymentTotal { get; set; }
@@ -86,21 +86,21 @@ namespace ServerService
         public decimal Tax { get; set; }
         public decimal Outstanding { get; set; }
         public decimal Cost { get; set; }
-        public string PaymentsByMethod { get; set; }
-        public string InvoicedByOperator { get; set; }
-        public string VoidsByOperator { get; set; }
-        public List<object> Withdrawals { get; set; }
+        public Dictionary<int, InvoicePaymentSummary> PaymentsByMethod { get; set; }
+        public Dictionary<int, OperatorInvoicePaymentSummary> InvoicedByOperator { get; set; }
+        public Dictionary<int, OperatorBasicSummary> VoidsByOperator { get; set; }
+        public decimal Withdrawals { get; set; }
         public decimal PayInsOutsTotal { get; set; }
-        public string PayInsOutsByOperator { get; set; }
+        public Dictionary<int, OperatorBasicSummary> PayInsOutsByOperator { get; set; }
         public decimal RefundsTotal { get; set; }
         public decimal CashRefunds { get; set; }
         public decimal DepositRefunds { get; set; }
-        public string RefundsByMethod { get; set; }
-        public string RefundsByOperator { get; set; }
+        public Dictionary<int, InvoicePaymentSummary> RefundsByMethod { get; set; }
+        public Dictionary<int, OperatorBasicSummary> RefundsByOperator { get; set; }
         public decimal NonDepositSales { get; set; }
-        public List<object> Proceeds { get; set; }
-        public string ProceedsByMethod { get; set; }
-        public string ProceedsByOperator { get; set; }
+        public decimal Proceeds { get; set; }
+        public Dictionary<int, InvoicePaymentSummary> ProceedsByMethod { get; set; }
+        public Dictionary<int, OperatorInvoicePaymentSummary> ProceedsByOperator { get; set; }
         public decimal ProceedsCurrent { get; set; }
         public decimal ProceedsPrevious { get; set; }
     }
@@ -196,5 +196,41 @@ namespace ServerService
         public decimal Actual { get; set; }
         public decimal Difference { get; set; }
         public string Note { get; set; }
+    }
+}
+
+namespace ServerService
+{
+    public class InvoicePaymentSummary
+    {
+        public int PaymentMethodId { get; set; }
+        public string PaymentMethodName { get; set; }
+        public int InvoicePaymentCount { get; set; }
+        public decimal InvoicePaymentTotal { get; set; }
+        public int DepositPaymentCount { get; set; }
+        public decimal DepositPaymentTotal { get; set; }
+    }
+
+    public class OperatorInvoicePaymentSummary
+    {
+        public int OperatorId { get; set; }
+        public string OperatorName { get; set; }
+        public int InvoiceCount { get; set; }
+        public int InvoicePaymentCount { get; set; }
+        public decimal InvoicePaymentTotal { get; set; }
+        public int DepositPaymentCount { get; set; }
+        public decimal DepositPaymentTotal { get; set; }
+        /// <summary>
+        /// Invoice and deposit payments together.
+        /// </summary>
+        public decimal PaymentTotal => InvoicePaymentTotal + DepositPaymentTotal;
+    }
+
+    public class OperatorBasicSummary
+    {
+        public int OperatorId { get; set; }
+        public string OperatorName { get; set; }
+        public int Count { get; set; }
+        public decimal Total { get; set; }
     }
 }

@@ -37,9 +37,35 @@ namespace ServerService
             return GetInvoiceReportDataAsync(filters);
         }
 
-        public Task<InvoicesLogReportDTO> GetInvoicesLogReportAsync(InvoicesLogReportFilterDTO filters)
+        public async Task<InvoicesLogReportDTO> GetInvoicesLogReportAsync(InvoicesLogReportFilterDTO filters)
         {
-            return ((IReportsService)this).GetInvoicesLogReport(filters);
+            // Invoices created in [DateFrom, DateTo), optionally of one operator and/or register.
+            using var cx = GetDbNonProxyContext();
+            return new InvoicesLogReportDTO
+            {
+                DateFrom = filters.DateFrom,
+                DateTo = filters.DateTo,
+                Invoices = await cx.Invoices
+                    .Where(a => a.CreatedTime >= filters.DateFrom && a.CreatedTime < filters.DateTo &&
+                        (!filters.OperatorId.HasValue || a.CreatedById == filters.OperatorId) &&
+                        (!filters.RegisterId.HasValue || a.RegisterId == filters.RegisterId))
+                    .OrderBy(a => a.CreatedTime)
+                    .Select(a => new InvoiceDTO
+                    {
+                        InvoiceId = a.Id,
+                        CreatedTime = a.CreatedTime,
+                        UserId = a.UserId,
+                        UserName = a.User.Username,
+                        OperatorId = a.CreatedById,
+                        OperatorName = a.CreatedBy.Username,
+                        RegisterId = a.RegisterId,
+                        RegisterName = a.Register.Name,
+                        Tax = a.TaxTotal,
+                        Value = a.Total,
+                        Outstanding = a.Outstanding,
+                        IsVoided = a.IsVoided
+                    }).ToListAsync()
+            };
         }
 
         public Task<List<AccountTransactionDTO>> GetAccountTransactionsWithinPeriodAsync(DateTime dateFrom, DateTime dateTo, int? operatorId = null, int? registerId = null)

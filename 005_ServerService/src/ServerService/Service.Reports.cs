@@ -216,7 +216,7 @@ namespace ServerService
                 CompanyName = a.CompanyName,
                 FileDescription = a.FileDescription,
                 LegalCopyright = a.LegalCopyright,
-                Categories = a.Categories.Select(c => c.Name).ToList()
+                Categories = new List<string>()
             }).ToDictionary(k => k.Id);
 
 
@@ -224,7 +224,7 @@ namespace ServerService
             var licenses = cx.AppExeLicense.Where(a => licenseIds.Contains(a.Id)).Select(a => new AppExeLicenseDTO
             {
                 Id = a.Id,
-                AppExeId = a.AppExeId ?? 0,
+                AppExeId = a.AppExeId,
                 Title = a.Title,
                 Description = a.Description,
                 ExpirationTime = a.ExpirationTime,

@@ -174,11 +174,11 @@ namespace ServerService
                                 Amount = group.Sum(e => e.Amount),
                                 Count = group.Count()
                             }).ToList(),
-                        PayIns = a.RegisterTransactions.Where(rt => rt.Type == RegisterTransactionTypes.Cashin)
+                        PayIns = a.RegisterTransactions.Where(rt => rt.Type == SharedLib.RegisterTransactionType.PayIn)
                             .Select(rt => rt.Amount)
                             .DefaultIfEmpty()
                             .Sum(),
-                        PayOuts = a.RegisterTransactions.Where(rt => rt.Type == RegisterTransactionTypes.Cashout)
+                        PayOuts = a.RegisterTransactions.Where(rt => rt.Type == SharedLib.RegisterTransactionType.PayOut)
                             .Select(rt => rt.Amount)
                             .DefaultIfEmpty()
                             .Sum()

@@ -412,8 +412,7 @@ namespace ServerService
         /// <inheritdoc />
         public async Task<CreateResult> PointTransactionCreateAsync(PointTransactionModelCreate pointTransaction, System.Threading.CancellationToken ct = default)
         {
-            using IDefaultDbContext cx = GetDbNonProxyContext();
-            var result = await cx.CreatePointTransactionAsync(pointTransaction, ct);
+            var result = await PointsTransactionAsync(pointTransaction.UserId, pointTransaction.Amount, pointTransaction.Type, ct);
             return new CreateResult { Id = result.Id };
         }
 
@@ -429,7 +428,7 @@ namespace ServerService
             var bundle = await cx.ProductBundles.Include(a => a.BundledProducts).Where(a => a.Id == id).FirstOrDefaultAsync();
             if (bundle is null)
             {
-                throw new EntityNotFoundException(id, typeof(Bundle));
+                throw new EntityNotFoundException(id, typeof(ProductBundle));
             }
 
             // The projection runs in memory after the context is disposed; it works because the
@@ -452,7 +451,7 @@ namespace ServerService
             var entity = await cx.Products.Where(a => a.Id == id).FirstOrDefaultAsync();
             if (entity is null)
             {
-                throw new EntityNotFoundException(id, typeof(Bundle));
+                throw new EntityNotFoundException(id, typeof(ProductBundle));
             }
 
             if (entity is ProductBundle pb)
@@ -463,7 +462,7 @@ namespace ServerService
                 // the existing item.
                 if (pb.BundledProducts.Where(a => a.ProductId == bundledProduct.ProductId).Count() > 0)
                 {
-                    throw new EntityAlreadyReferencedException<ProductModel, Bundle>(bundledProduct.ProductId, id);
+                    throw new EntityAlreadyReferencedException<ProductModel, ProductBundle>(bundledProduct.ProductId, id);
                 }
 
                 ProductBase bundledProductEntity = await cx.Products.Where(a => a.Id == bundledProduct.ProductId).FirstOrDefaultAsync();

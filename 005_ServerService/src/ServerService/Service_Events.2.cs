@@ -37,7 +37,7 @@ namespace ServerService
                 // The balance of each user is read once here, and every later phase reuses these
                 // args. A duplicate id in the batch yields duplicate args and duplicate
                 // notifications.
-                users_ARGS = users.Select(USER_ID => UserBalanceGet(USER_ID, true)).ToList();
+                users_ARGS = users.Select(USER_ID => new UserBalanceEventArgs(USER_ID, UserBalanceGet(USER_ID))).ToList();
 
                 users_ARGS.ForEach(USER_ARGS => UserBalanceChange?.Invoke(this, USER_ARGS));
 
@@ -70,7 +70,7 @@ namespace ServerService
                         // credited time, or credited time that is null, which the code treats as
                         // unlimited. A session whose user is missing from users_ARGS would make
                         // balance null here.
-                        if (balance.Balance.TimeProductBalance > 0 || balance.Balance.AvailableCreditedTime > 0 || balance.Balance.AvailableCreditedTime == null)
+                        if (balance.Balance.TimeProduct > 0 || balance.Balance.AvailableCreditedTime > 0 || balance.Balance.AvailableCreditedTime == null)
                         {
 
                             // The state is set to Active before OnUserSessionGrace is called. If

@@ -42,7 +42,7 @@ namespace ServerService
                 .Where(buffer => buffer.Count > 0)
                 .Select(buffer => buffer.Distinct())
                 .ObserveOn(ThreadPoolScheduler.Instance)
-                .Subscribe(OnBalanceBufferProcess);
+                .Subscribe(buffer => OnBalanceBufferProcess(buffer.ToList()));
 
             _ = _managerEventSubject
                 .Buffer(_defaultEventBufferSpan, ThreadPoolScheduler.Instance)

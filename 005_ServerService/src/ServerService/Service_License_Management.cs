@@ -106,7 +106,7 @@ namespace ServerService
 
                     foreach (var i in licenses)
                     {
-                        var keys = LicenseKeyStates.GetOrAdd(i.Key, new());
+                        var keys = LicenseKeyStates.GetOrAdd(i.Key, new HashSet<int>());
                         keys.Add(i.Value.ID);
                     }
 
@@ -187,7 +187,7 @@ namespace ServerService
                     // the reservation itself is dropped.
                     foreach (var i in reservation.Licenses)
                     {
-                        var keys = LicenseKeyStates.GetOrAdd(i.Key, new());
+                        var keys = LicenseKeyStates.GetOrAdd(i.Key, new HashSet<int>());
                         keys.Remove(i.Value.ID);
                     }
 

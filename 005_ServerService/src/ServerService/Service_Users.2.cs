@@ -168,7 +168,9 @@ namespace ServerService
                     if (session == null)
                     {
 
-                        session = new UserSession(context);
+                        session = new UserSession();
+
+                        context.Sessions.Add(session);
                         session.UserId = userId;
                         session.HostId = hostId;
                         session.Slot = slot ?? 0;
@@ -523,7 +525,9 @@ namespace ServerService
                     context.SaveChanges();
                     createdNewGuest = true;
 
-                    var session = new UserSession(context);
+                    var session = new UserSession();
+
+                    context.Sessions.Add(session);
                     session.UserId = guestUser.Id;
                     session.HostId = hostId;
                     session.Slot = slot ?? 0;

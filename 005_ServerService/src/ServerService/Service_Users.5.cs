@@ -13,9 +13,9 @@ namespace ServerService
     {
         void OnProcessUserHostConnect(int hostId, bool remoteIsLoggedIn, bool allowLocalSession, int? userIdToLogin)
         {
-            HostComputer hostComputer = null;
+            HostComputer hostComputer = HostGet(hostId) as HostComputer;
 
-            UserMember localUser = null;
+            UserMember localUser = userIdToLogin.HasValue ? UserGet(userIdToLogin.Value) : null;
             var remoteLogout = false;
             UserSession activatedSession = null, terminatedSession = null, createdSession = null;
             // Runs in the background. Failures are only traced, and the result variables are not
@@ -141,7 +141,7 @@ namespace ServerService
         }
         void ClearUserHostConnections(int hostId)
         {
-            HostComputer hostComputer = null;
+            HostComputer hostComputer = HostGet(hostId) as HostComputer;
 
             using (var scope = GetDbNonProxyContext())
             {

@@ -201,6 +201,11 @@ namespace SharedLib.Configuration
         public const int DEFAULT_MAX_FILES = 10;
 
         /// <summary>
+        /// Whether the daily backup runs.
+        /// </summary>
+        public bool IsEnabled { get; set; }
+
+        /// <summary>
         /// Time of day the daily backup runs; none means no scheduled backup.
         /// </summary>
         public TimeSpan? Time { get; set; }

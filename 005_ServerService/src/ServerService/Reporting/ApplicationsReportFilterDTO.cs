@@ -2,10 +2,8 @@ using System;
 
 namespace ServerService.Reporting
 {
-    public class ApplicationsReportFilterDTO
+    public class ApplicationsReportFilterDTO : ServerService.Reporting.Reports.Applications.DateRangeReportFilterBaseDTO
     {
-        public DateTime DateFrom { get; set; }
-        public DateTime DateTo { get; set; }
         public int? UserId { get; set; }
         public bool HideUnused { get; set; }
     }

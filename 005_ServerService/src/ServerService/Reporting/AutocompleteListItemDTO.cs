@@ -2,7 +2,7 @@ namespace ServerService.Reporting
 {
     public class AutocompleteListItemDTO
     {
-        public string value { get; set; }
+        public object value { get; set; }
         public string label { get; set; }
     }
 }

@@ -13,9 +13,9 @@ namespace ServerService.Reporting
         public decimal Outstanding { get; set; }
         public bool IsVoided { get; set; }
         public int Quantity { get; set; }
-        public int OperatorId { get; set; }
+        public int? OperatorId { get; set; }
         public string OperatorName { get; set; }
-        public int RegisterId { get; set; }
+        public int? RegisterId { get; set; }
         public string RegisterName { get; set; }
         public string UserName { get; set; }
         public string OrderSource { get; set; }

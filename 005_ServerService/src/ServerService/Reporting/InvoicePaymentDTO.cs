@@ -42,5 +42,9 @@ namespace ServerService.Reporting
         public int RefundMethodId { get; set; }
         public decimal Value { get; set; }
         public decimal ValueRefunded { get; set; }
+        public SharedLib.RefundStatus RefundStatus { get; set; }
+        public bool InvoiceIsVoided { get; set; }
+        public decimal InvoiceTotal { get; set; }
+        public decimal InvoiceOutstanding { get; set; }
     }
 }

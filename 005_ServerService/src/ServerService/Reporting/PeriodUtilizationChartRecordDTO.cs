@@ -6,7 +6,7 @@ namespace ServerService.Reporting
         public int TotalSeconds { get; set; }
         public int UsedSeconds { get; set; }
         public decimal Value { get; set; }
-        public string Maximum { get; set; }
-        public decimal Total { get; set; }
+        public long Maximum => TotalSeconds;
+        public long Total => UsedSeconds;
     }
 }

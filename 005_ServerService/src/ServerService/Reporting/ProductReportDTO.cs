@@ -31,7 +31,7 @@ namespace ServerService.Reporting
         public decimal StockWasteTotalChange { get; set; }
         public decimal StockSalesTotalChange { get; set; }
         public decimal StockCorrectionTotalChange { get; set; }
-        public string StockCurrentCount { get; set; }
+        public decimal StockCurrentCount { get; set; }
         public DateTime DateFrom { get; set; }
         public DateTime DateTo { get; set; }
         public string Product { get; set; }

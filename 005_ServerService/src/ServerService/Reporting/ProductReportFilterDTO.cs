@@ -12,7 +12,7 @@ namespace ServerService.Reporting
         public DayOfWeek BusinessStartWeekDay { get; set; }
         public int ProductId { get; set; }
         public List<StockTransactionDTO> StockTransactions { get; set; }
-        public int LastQuantity { get; set; }
+        public decimal LastQuantity { get; set; }
         public bool IncludeBundles { get; set; }
         public int? Start { get; set; }
         public int? End { get; set; }

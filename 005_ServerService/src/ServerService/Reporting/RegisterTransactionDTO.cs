@@ -10,9 +10,9 @@ namespace ServerService.Reporting
         public string PaymentMethodName { get; set; }
         public RegisterTransactionType TransactionType { get; set; }
         public int Quantity { get; set; }
-        public int Total { get; set; }
-        public int Amount { get; set; }
-        public int Value { get; set; }
+        public decimal Total { get; set; }
+        public decimal Amount { get; set; }
+        public decimal Value { get; set; }
         public int OperatorId { get; set; }
         public DateTime CreatedTime { get; set; }
     }

@@ -4,12 +4,12 @@ namespace ServerService.Reporting
 {
     public class StockTransactionDTO
     {
-        public DateTime CreatedTime { get; set; }
-        public string OnHand { get; set; }
-        public int Quantity { get; set; }
-        public string QuantityBeforeTransaction { get; set; }
-        public string Type { get; set; }
-        public string Before { get; set; }
-        public string After { get; set; }
+        public DateTime? CreatedTime { get; set; }
+        public decimal OnHand { get; set; }
+        public decimal Quantity { get; set; }
+        public decimal QuantityBeforeTransaction { get; set; }
+        public int Type { get; set; }
+        public decimal Before { get; set; }
+        public decimal After { get; set; }
     }
 }

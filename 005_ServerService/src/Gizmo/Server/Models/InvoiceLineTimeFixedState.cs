@@ -5,4 +5,11 @@ namespace Gizmo.Server.Models;
 /// </summary>
 internal class InvoiceLineTimeFixedState : InvoiceLineTimeStateBase
 {
+    public int InvoiceLineTimeId { get; init; }
+
+    public int? BillTimeFixedId { get; init; }
+
+    public int? PackageTimePurchaseId { get; init; }
+
+    public DateTime PeriodExpires { get; init; }
 }

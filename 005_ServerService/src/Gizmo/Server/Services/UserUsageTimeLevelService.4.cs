@@ -52,7 +52,7 @@ namespace Gizmo.Server.Services
                         .OfType<InvoiceLineSession>()
                         .Where(invoiceLine => !invoiceLine.IsVoided)
                         .Where(invoiceLine => !invoiceLine.Invoice.IsVoided)
-                        .Where(invoiceLine => invoiceLine.Invoice.Status != SharedLib.OperationStatus.Closed)
+                        .Where(invoiceLine => invoiceLine.Invoice.Status != SharedLib.InvoiceStatus.Closed)
                         .Select(invoiceLine => invoiceLine.Total)
                         .DefaultIfEmpty()
                         .Sum(),
@@ -62,7 +62,7 @@ namespace Gizmo.Server.Services
                         .DefaultIfEmpty()
                         .Sum(),
                     UnpaidInvoices = user.Invoices
-                        .Where(a => !a.InvoiceLines.Any(b => b is InvoiceLineSession) && !a.IsVoided && a.Status != SharedLib.OperationStatus.Closed)
+                        .Where(a => !a.InvoiceLines.Any(b => b is InvoiceLineSession) && !a.IsVoided && a.Status != SharedLib.InvoiceStatus.Closed)
                         .Select(a => a.Outstanding)
                         .DefaultIfEmpty()
                         .Sum(),
@@ -143,7 +143,7 @@ namespace Gizmo.Server.Services
             Dictionary<int, double> currentRates = userParameters.ActiveUsageSession?.Rates
                 .ToDictionary(x => x.BillRateId, x => x.Span) ?? new Dictionary<int, double>();
 
-            var timeProductState = await TimeProductStateGetAsync(userId, null, currentTime, dbContext, cancellationToken);
+            var timeProductState = await GetUserUnusedInvoiceLineTimesAndTotalSecondsAsync(userId, null, currentTime, dbContext, cancellationToken);
 
             var timeFixedState = await TimeFixedStateGetAsync(userId, dbContext, cancellationToken);
 
@@ -168,7 +168,7 @@ namespace Gizmo.Server.Services
                 var usableItems = timeProductState
                     .Where(x => x.AvailableSeconds > 0)
                     .OrderBy(x => x.UseOrder).ThenBy(x => x.PurchaseDate)
-                    .Select(x => new { x.StartAfter, x.RangeExpiresAfter, x.UseRangeExpiresAfter, x.ProductExpireAfter, InvoiceLine = x })
+                    .Select(x => new { StartAfter = InvoiceLineTimeWillValidateAfter(x, currentTime, out var rangeExpiresAfter, out var useRangeExpiresAfter, out var productExpireAfter), RangeExpiresAfter = rangeExpiresAfter, UseRangeExpiresAfter = useRangeExpiresAfter, ProductExpireAfter = productExpireAfter, InvoiceLine = x })
                     .Where(x => x.StartAfter != -1);
 
                 // Time offers are consumed here unless Time billing is set. If Time billing is
@@ -490,7 +490,7 @@ namespace Gizmo.Server.Services
             var liset2 = timeProductState
                 .Where(x => x.AvailableSeconds > 0)
                 .OrderBy(x => x.UseOrder).ThenBy(x => x.PurchaseDate)
-                .Select(x => new { x.StartAfter, x.RangeExpiresAfter, x.UseRangeExpiresAfter, x.ProductExpireAfter, InvoiceLine = x })
+                .Select(x => new { StartAfter = InvoiceLineTimeWillValidateAfter(x, currentTime, out var rangeExpiresAfter, out var useRangeExpiresAfter, out var productExpireAfter), RangeExpiresAfter = rangeExpiresAfter, UseRangeExpiresAfter = useRangeExpiresAfter, ProductExpireAfter = productExpireAfter, InvoiceLine = x })
                 .Where(x => x.StartAfter != -1);
 
             foreach (var state in liset2)

@@ -45,7 +45,7 @@ namespace Gizmo.Server.Services
                                           .Select(e => new InvoiceLineTimeFixedState
                                           {
                                               Id = e.Id,
-                                              UserId = e.UserId,
+                                              UserId = (int)e.UserId,
                                               TotalSeconds = e.TotalSeconds,
                                               UsedSeconds = e.SecondsUsed,
                                               InitialUsedSeconds = e.SecondsUsed,

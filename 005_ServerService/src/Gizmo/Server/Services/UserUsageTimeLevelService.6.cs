@@ -38,10 +38,11 @@ namespace Gizmo.Server.Services
                     FirstUsageDate = il.Usages.Select(x => (DateTime?)x.CreatedTime).FirstOrDefault(),
                     IsUsedOnMultipleSessions = il.Usages.Any(usage => !usage.UsageSession.IsActive),
                     HasUsePeriod = il.Product.UsePeriod != null,
-                    UsePeriodStart = il.Product.UsePeriod != null ? il.Product.UsePeriod.StartDate : null,
-                    UsePeriodEnd = il.Product.UsePeriod != null ? il.Product.UsePeriod.EndDate : null,
+                    UsePeriodStart = il.Product.UsePeriod != null ? (DateTime?)il.Product.UsePeriod.StartDate : null,
+                    UsePeriodEnd = il.Product.UsePeriod != null ? (DateTime?)il.Product.UsePeriod.EndDate : null,
                     UsePeriodOptions = il.Product.UsePeriod != null ? il.Product.UsePeriod.Options : default(PeriodOptionType),
-                    DisallowedHostsGroups = il.Product.DisallowedHostsGroup.Where(x => x.IsDisallowed).Select(x => x.HostGroupId)
+                    DisallowedHostsGroups = il.Product.DisallowedHostsGroup.Where(x => x.IsDisallowed).Select(x => x.HostGroupId),
+                    UsePeriodDays = il.Product.UsePeriod.Days.SelectMany(day => day.Times.Select(time => new { day.Day, time.StartSecond, time.EndSecond }))
                 });
 
             if (hostGroupId != null)
@@ -75,6 +76,54 @@ namespace Gizmo.Server.Services
             // by callers.
             var unused = states.ToList();
             return unused;
+        }
+
+        /// <summary>
+        /// Day-time windows of the use period that the lines of one product time share, by weekday; a weekday without windows has no entry.
+        /// </summary>
+        private static Dictionary<DayOfWeek, IEnumerable<InvoiceLineTimeDayTimePeriod>> GetProductTimePeriodStates(IEnumerable<dynamic> productTimeLines)
+        {
+            IEnumerable<dynamic> periodDays = productTimeLines.First().UsePeriodDays;
+            return periodDays
+                .GroupBy(time => (DayOfWeek)time.Day)
+                .ToDictionary(day => day.Key, day => (IEnumerable<InvoiceLineTimeDayTimePeriod>)day
+                    .Select(time => new InvoiceLineTimeDayTimePeriod((int)time.StartSecond, (int)time.EndSecond))
+                    .ToList());
+        }
+
+        /// <summary>
+        /// State of one time product line as loaded by <see cref="GetUserUnusedInvoiceLineTimesAndTotalSecondsAsync"/>.
+        /// </summary>
+        private static InvoiceLineTimeState GetInvoiceLineTimeState(Gizmo.DAL.Entities.UserMember user,
+            Dictionary<DayOfWeek, IEnumerable<InvoiceLineTimeDayTimePeriod>> timePeriod,
+            DateTime currentTime,
+            dynamic x)
+        {
+            IEnumerable<int> disallowedHostsGroups = x.DisallowedHostsGroups;
+            return new InvoiceLineTimeState
+            {
+                Id = x.Id,
+                UserId = user?.Id ?? (int)x.UserId,
+                ProductTimeId = x.ProductTimeId,
+                ProductName = x.ProductName,
+                TotalSeconds = x.TotalSeconds,
+                UsedSeconds = x.UsedSeconds,
+                InitialUsedSeconds = x.UsedSeconds,
+                PurchaseDate = x.CreatedTime,
+                FirstUsageDate = x.FirstUsageDate,
+                IsUsedOnMultipleSessions = x.IsUsedOnMultipleSessions,
+                UseOrder = x.UseOrder,
+                ExpirationOptions = x.ExpirationOptions,
+                ExpireFromOptions = x.ExpireFromOptions,
+                ExpireAfterType = x.ExpireAfterType,
+                ExpireAfter = x.ExpiresAfter,
+                ExpireAtDayTimeMinute = x.ExpireAtDayTimeMinute,
+                UsePeriodOptions = x.UsePeriodOptions,
+                UsePeriodStart = x.UsePeriodStart,
+                UsePeriodEnd = x.UsePeriodEnd,
+                UsePeriods = timePeriod ?? new Dictionary<DayOfWeek, IEnumerable<InvoiceLineTimeDayTimePeriod>>(),
+                DisallowedHostsGroups = disallowedHostsGroups.ToHashSet()
+            };
         }
     }
 }

@@ -92,5 +92,13 @@ namespace System.Linq.Expressions
         {
             return source.ToList();
         }
+
+        /// <summary>
+        /// The matching items, read at once; <paramref name="totalCount"/> is the row count of the whole set the items were taken from.
+        /// </summary>
+        public static List<T> ToResultSet<T>(this IEnumerable<T> source, IEnumerable<Filter> filters, int totalCount)
+        {
+            return source.ToResultSet(filters);
+        }
     }
 }

@@ -121,7 +121,7 @@ namespace Gizmo.Server.Services.Repositories
 
             // Picks the host of a logged-in session for this user; a null result means the user
             // has no logged-in session, and the request cannot be tied to a host.
-            var user = await cx.Sessions.Where(x => x.State == Constants.State.UserSessionState.LOGGED).Where(x => x.UserId == userId).Select(x => x.HostId).FirstOrDefaultAsync(cancellationToken);
+            var user = await cx.Sessions.Where(x => x.State == Constants.State.UserSessionState.LOGGED).Where(x => x.UserId == userId).Select(x => (int?)x.HostId).FirstOrDefaultAsync(cancellationToken);
 
             if (user is null) throw new AssistanceRequestException(AssistanceRequestErrorCode.UserHasNoIssuedSession);
 

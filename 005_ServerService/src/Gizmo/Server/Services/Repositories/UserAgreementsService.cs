@@ -106,7 +106,7 @@ public sealed class UserAgreementsService : IUserAgreementsService
         // its Options equal exactly IgnoreState (other flags set alongside it do not match this
         // branch), or when it is not rejectable and the user's state is anything other than
         // Accepted. A rejectable agreement the user has rejected is therefore not returned.
-        qry = qry.Where(a => !a.UserAgreementStates.Any(b => b.UserId == userId) || a.Options == UserAgreementOptions.IgnoreState || (!a.Options.HasFlag(UserAgreementOptions.IsRejectable) && a.UserAgreementStates.Any(b => b.UserId == userId && b.AcceptState != (byte)UserAgreementState.UserAgreementAcceptance.Accepted)));
+        qry = qry.Where(a => !a.UserAgreementStates.Any(b => b.UserId == userId) || a.Options == UserAgreementOptions.IgnoreState || (!a.Options.HasFlag(UserAgreementOptions.IsRejectable) && a.UserAgreementStates.Any(b => b.UserId == userId && b.AcceptState != UserAgreementAcceptState.Accepted)));
 
         var pp = await ServerService.Pagination.PaginateAsync<UserAgreement, UserAgreementModel>(qry, filter, default);
         var response = new List<UserAgreementModel>();

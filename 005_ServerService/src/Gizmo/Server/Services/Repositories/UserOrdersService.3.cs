@@ -145,12 +145,12 @@ namespace Gizmo.Server.Services.Repositories
                 if (userGroupPrice is not null)
                 {
                     // The list price is recorded only when a group price exists. The group
-                    // purchase options always replace the product's options, even when the group
-                    // price fields are null.
+                    // purchase options replace the product's options when the group sets them,
+                    // even when the group price fields are null.
                     primaryLine.UnitListPrice = price;
                     price = userGroupPrice.Price ?? price;
                     pricePoints = (int?)userGroupPrice.PointsPrice ?? pricePoints;
-                    purchaseOptions = userGroupPrice.PurchaseOptions;
+                    purchaseOptions = userGroupPrice.PurchaseOptions ?? purchaseOptions;
                 }
             }
 

@@ -19,7 +19,7 @@ public sealed partial class UserOrdersService : IUserOrdersService
 
 		var userGroupId = context.UsersMember
 			.Where(user => user.Id == userId)
-			.Select(user => user.UserGroupId)
+			.Select(user => (int?)user.UserGroupId)
 			.FirstOrDefault();
 
 		// A missing user and a user without a group both give null here, so both return
@@ -86,7 +86,7 @@ public sealed partial class UserOrdersService : IUserOrdersService
 		if (product.StockOptions.HasFlag(StockOptionType.Enabled | StockOptionType.PrepaidBalanceRequired)
 			|| product.StockOptions.HasFlag(StockOptionType.Enabled | StockOptionType.VirtualStockUsageSet))
 		{
-			var stock = await StockGetLogicalAsync(productId, context, ct);
+			var stock = await GetDefaultProductOrderAmount(context, productId, ct);
 
 			if (!stock.HasValue)
 			{

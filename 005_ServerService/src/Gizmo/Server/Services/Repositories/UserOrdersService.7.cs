@@ -20,7 +20,7 @@ public sealed partial class UserOrdersService :
     /// </summary>
     public async Task DemandCheckIfUserCanOrderProduct(DefaultDbContext cx, int productId, CancellationToken ct)
     {
-        if (!await CheckIfUserCanOrderProduct(cx, productId, ct))
+        if (!(await GetUserProductAvailabilityCheckResult(cx, productId, ct)).IsAvailable)
         {
             throw new ArgumentException("Cant order unavailable product");
         }
@@ -51,8 +51,8 @@ public sealed partial class UserOrdersService :
                         IsTargetDifferent = bundleProduct.Product.StockOptions.HasFlag(StockOptionType.IncreaseStockProduct),
                         StockProductAmount = bundleProduct.Product.StockProductAmount,
                         Multiplier = bundleProduct.Quantity,
-                        OnHand = bundleProduct.Product.StockOptions.HasFlag(StockOptionType.IncreaseStockProduct) ? bundleProduct.Product.StockProduct.StockTransactions.OrderByDescending(x => x.Id).Select(trx => trx.OnHand).FirstOrDefault() ?? 0
-                                : bundleProduct.Product.StockTransactions.OrderByDescending(x => x.Id).Select(trx => trx.OnHand).FirstOrDefault() ?? 0,
+                        OnHand = bundleProduct.Product.StockOptions.HasFlag(StockOptionType.IncreaseStockProduct) ? bundleProduct.Product.StockProduct.StockTransactions.OrderByDescending(x => x.Id).Select(trx => (decimal?)trx.OnHand).FirstOrDefault() ?? 0
+                                : bundleProduct.Product.StockTransactions.OrderByDescending(x => x.Id).Select(trx => (decimal?)trx.OnHand).FirstOrDefault() ?? 0,
                     }
                 );
             var productBundles = await productBundlesQry.ToListAsync(ct);
@@ -99,7 +99,7 @@ public sealed partial class UserOrdersService :
                 .StockTransactions
                 .OrderByDescending(x => x.Id)
                 .Where(x => x.ProductId == targetProductId)
-                .Select(x => x.OnHand)
+                .Select(x => (decimal?)x.OnHand)
                 .FirstOrDefaultAsync(ct)
             ) ?? 0;
 
@@ -143,11 +143,11 @@ public sealed partial class UserOrdersService :
                         IsTargetDifferent = bundleProduct.Product.StockOptions.HasFlag(StockOptionType.IncreaseStockProduct),
                         StockProductAmount = bundleProduct.Product.StockOptions.HasFlag(StockOptionType.IncreaseStockProduct)
                             ? bundleProduct.Product.StockProductAmount
-                            : (bundleProduct.Product.StockOptions.HasFlag(StockOptionType.IncreaseStockProduct) ? bundleProduct.Product.StockProduct.StockTransactions.OrderByDescending(x => x.Id).Select(trx => trx.OnHand).FirstOrDefault() ?? 0
-                            : bundleProduct.Product.StockTransactions.OrderByDescending(x => x.Id).Select(trx => trx.OnHand).FirstOrDefault() ?? 0),
+                            : (bundleProduct.Product.StockOptions.HasFlag(StockOptionType.IncreaseStockProduct) ? bundleProduct.Product.StockProduct.StockTransactions.OrderByDescending(x => x.Id).Select(trx => (decimal?)trx.OnHand).FirstOrDefault() ?? 0
+                            : bundleProduct.Product.StockTransactions.OrderByDescending(x => x.Id).Select(trx => (decimal?)trx.OnHand).FirstOrDefault() ?? 0),
                         Multiplier = (int?)bundleProduct.Quantity,
-                        OnHand = bundleProduct.Product.StockOptions.HasFlag(StockOptionType.IncreaseStockProduct) ? bundleProduct.Product.StockProduct.StockTransactions.OrderByDescending(x => x.Id).Select(trx => trx.OnHand).FirstOrDefault() ?? 0
-                            : bundleProduct.Product.StockTransactions.OrderByDescending(x => x.Id).Select(trx => trx.OnHand).FirstOrDefault() ?? 0,
+                        OnHand = bundleProduct.Product.StockOptions.HasFlag(StockOptionType.IncreaseStockProduct) ? bundleProduct.Product.StockProduct.StockTransactions.OrderByDescending(x => x.Id).Select(trx => (decimal?)trx.OnHand).FirstOrDefault() ?? 0
+                            : bundleProduct.Product.StockTransactions.OrderByDescending(x => x.Id).Select(trx => (decimal?)trx.OnHand).FirstOrDefault() ?? 0,
                     }
                 );
             var productBundles = await productBundlesQry.ToListAsync(ct);
@@ -183,7 +183,7 @@ public sealed partial class UserOrdersService :
                 .StockTransactions
                 .OrderByDescending(x => x.Id)
                 .Where(x => x.ProductId == targetProductId)
-                .Select(x => x.OnHand)
+                .Select(x => (decimal?)x.OnHand)
                 .FirstOrDefaultAsync(ct)
             ) ?? 0;
         // This is the raw stock of the product stock is drawn from, before dividing by the amount

@@ -155,13 +155,13 @@ namespace Gizmo.Server.Services.Repositories
         public async Task<UserProductAvailabilityCheckResult> UserProductAvailabilityCheckAsync(int userId, int? hostGroupId, UserOrderLineModelCreate userOrderLineModelCreate, CancellationToken ct = default)
         {
             // The host group is accepted here but not passed on to the availability check.
-            var result = await ProductOrderPassAsync(userId, userOrderLineModelCreate.ProductId, null, userOrderLineModelCreate.Quantity, ct);
+            var result = await CheckProductAvailabilityAsync(userId, userOrderLineModelCreate.ProductId, userOrderLineModelCreate.Quantity, ct);
             return result;
         }
 
         public async Task<UserOrderCreateResultModel> CreateUserOrderAsync(int userId, int? hostGroupId, UserOrderModelCreate userOrderModelCreate, CancellationToken ct = default)
         {
-            var result = await ProductOrderCreateAsync(userId, userOrderModelCreate, userOrderModelCreate.PreferredPaymentMethodId, ct);
+            var result = await UserOrderCreateAsync(userId, userOrderModelCreate, userOrderModelCreate.PreferredPaymentMethodId, ct);
             return result;
         }
 

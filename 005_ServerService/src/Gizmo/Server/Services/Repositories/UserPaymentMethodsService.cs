@@ -147,7 +147,7 @@ public sealed class UserPaymentMethodsService : IUserPaymentMethodsService
         // UserGroupId is null both end up here, because FirstOrDefault yields null in each case.
         if (!cx.UsersMember
                 .Where(user => user.Id == userId)
-                .Select(user => user.UserGroupId)
+                .Select(user => (int?)user.UserGroupId)
                 .FirstOrDefault().HasValue)
         {
             // The exception carries the user id and the user model type, not the payment method

@@ -4,11 +4,9 @@ namespace ServerService.Reporting.Reports.Applications
 {
     public class DateRangeReportFilterBaseDTO
     {
-        public DateTime DateFromUtc { get; set; }
-        public DateTime DateToUtc { get; set; }
-        public int HostGroupId { get; set; }
-        public int HostId { get; set; }
-        public string DateFrom { get; set; }
-        public string DateTo { get; set; }
+        public DateTime DateFrom { get; set; }
+        public DateTime DateTo { get; set; }
+        public DateTime DateFromUtc => DateFrom.ToUniversalTime();
+        public DateTime DateToUtc => DateTo.ToUniversalTime();
     }
 }

@@ -6,16 +6,18 @@ namespace ServerService.Reporting.Reports.Applications
     {
         public int ApplicationId { get; set; }
         public string ApplicationName { get; set; }
-        public string UserSession { get; set; }
+        public Gizmo.DAL.Entities.UserSession UserSession { get; set; }
         public DateTime StartTime { get; set; }
         public DateTime StopTime { get; set; }
-        public int? UserId { get; set; }
+        public int UserId { get; set; }
         public string Username { get; set; }
         public double Span { get; set; }
-        public string SpanInMinutes { get; set; }
-        public int LicenseId { get; set; }
+        public double SpanInMinutes { get; set; }
+        public int? LicenseId { get; set; }
         public int ExecutableId { get; set; }
         public bool IsGuest { get; set; }
+        public Gizmo.Web.Api.Models.UserInfoModel User { get; set; }
+        public ServerService.Reporting.AppExeLicenseDTO License { get; set; }
         public int TotalExecutions { get; set; }
         public double TotalSeconds { get; set; }
         public DateTime EndTime { get; set; }
@@ -23,7 +25,7 @@ namespace ServerService.Reporting.Reports.Applications
         public int UniqueUsers { get; set; }
         public int UniqueSessions { get; set; }
         public int UserGroupId { get; set; }
-        public int HostGroupId { get; set; }
+        public int? HostGroupId { get; set; }
         public string ProductName { get; set; }
         public string OriginalFilename { get; set; }
         public string FileDescription { get; set; }
@@ -36,7 +38,7 @@ namespace ServerService.Reporting.Reports.Applications
         public int ExecutionsCount { get; set; }
         public int Id { get; set; }
         public string Duration { get; set; }
-        public string Executable { get; set; }
+        public ExecutableExtendedInfoDTO Executable { get; set; }
         public string AliasName { get; set; }
         public string Timestamp { get; set; }
     }

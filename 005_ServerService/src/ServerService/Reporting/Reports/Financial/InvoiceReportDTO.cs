@@ -10,9 +10,9 @@ namespace ServerService.Reporting.Reports.Financial
         public DateTime DateTo { get; set; }
         public int InvoiceId { get; set; }
         public InvoiceDTO Invoice { get; set; }
-        public List<object> SoldProducts { get; set; }
-        public List<object> Payments { get; set; }
-        public List<object> Refunds { get; set; }
+        public List<SoldProductDTO> SoldProducts { get; set; }
+        public List<InvoicePaymentDTO> Payments { get; set; }
+        public List<RefundDTO> Refunds { get; set; }
         public string Content { get; set; }
         public string GamingMachineLabel { get; set; }
         public string InvoicePrimaryCurrencyName { get; set; }

@@ -1,3 +1,5 @@
+using ServerService.Reporting;
+using System;
 using System.Collections.Generic;
 
 namespace ServerService.Reporting.Reports.Financial
@@ -6,6 +8,8 @@ namespace ServerService.Reporting.Reports.Financial
     {
         public string UserOperator { get; set; }
         public string Register { get; set; }
-        public List<object> Invoices { get; set; }
+        public DateTime DateFrom { get; set; }
+        public DateTime DateTo { get; set; }
+        public List<InvoiceDTO> Invoices { get; set; }
     }
 }

@@ -2,10 +2,8 @@ using System;
 
 namespace ServerService.Reporting.Reports.Users
 {
-    public class ApplicationReportFilterDTO
+    public class ApplicationReportFilterDTO : ServerService.Reporting.Reports.Applications.DateRangeReportFilterBaseDTO
     {
-        public DateTime DateFrom { get; set; }
-        public DateTime DateTo { get; set; }
         public int? UserId { get; set; }
         public int? ApplicationId { get; set; }
     }

@@ -25,7 +25,7 @@ namespace ServerService.Reporting.Reports.Users
         public string Sex { get; set; }
         public int ProfileImageId { get; set; }
         public string ImageUrl { get; set; }
-        public List<UserSessionDTO> Sessions { get; set; }
+        public decimal Sessions { get; set; }
         public List<object> Reports { get; set; }
         public List<object> OrganizationSettings { get; set; }
         public DateTime? DateFrom { get; set; }

@@ -1,6 +1,0 @@
-namespace ServerService.Reporting
-{
-    public class GroupSalesDTO
-    {
-    }
-}
