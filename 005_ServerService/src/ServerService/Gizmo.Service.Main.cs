@@ -64,7 +64,7 @@ namespace ServerService
             var lunchStart = "";
             var lunchEnd = "";
 
-            var userSessions = await this.GetSessionChangesWithinPeriodAsync(filters.DateFrom, filters.DateTo);
+            var userSessions = await this.GetUserSessionDetailsAsync(filters.DateFrom.Value, filters.DateTo.Value, null, null, null);
 
             // set endtime for active sessions.
             foreach(var session in userSessions.Where(a => !a.EndTime.HasValue))
@@ -73,7 +73,7 @@ namespace ServerService
                 // clipped and summed like finished ones. This changes the loaded objects
                 // themselves, and later steps see the new EndTime.
                 session.EndTime = DateTime.Now < filters.DateTo ? DateTime.Now : filters.DateTo;
-                session.TotalMinutes = (decimal)session.EndTime.Value.Subtract(session.StartTime).TotalMinutes;
+                session.TotalMinutes = (decimal)session.EndTime.Value.Subtract(session.StartTime.Value).TotalMinutes;
                 session.Duration = DateConverters.MinutesToHoursString((long)session.TotalMinutes);
             }
 
@@ -155,7 +155,7 @@ namespace ServerService
                                 a.sessions.CreatedTime < report.DateTo).Select(a => new UserSessionCostDTO
                     {
                         Id = a.usageTime.UserSessionId,
-                        Quantity = a.usageTime.InvoiceLine.Quantity * a.usageTime.InvoiceLine.Product.Minutes,
+                        Quantity = a.usageTime.InvoiceLine.Quantity * ((InvoiceLineTime)a.usageTime.InvoiceLine).Product.Minutes,
                         Value = a.usageTime.InvoiceLine.Total,
                         BilledSpan = a.usageTime.Seconds,
                     }).ToListAsync();
@@ -235,7 +235,7 @@ namespace ServerService
                         // Clipping to the range keeps billed spans outside the period out of the
                         // totals. A change from 23:00 to 01:00 in a report starting at midnight
                         // counts one hour.
-                        var billedSpan = endTime.Value.Subtract(startTime).TotalSeconds;
+                        var billedSpan = endTime.Value.Subtract(startTime.Value).TotalSeconds;
 
                         // Value is scaled by the share of billed cycles this change covers. With
                         // Value 10, Quantity 60 and a clipped span of 30 cycles, the result is 10
@@ -251,8 +251,8 @@ namespace ServerService
                             Value = sessionCost.Quantity > 0 ? sessionCost.Value / sessionCost.Quantity * (decimal)(billedSpan / BILL_CYCLE_SECONDS) : 0,
                             BilledSpan = billedSpan,
 
-                            StartTime = session.StartTime,
-                            EndTime = session.EndTime,
+                            StartTime = session.StartTime.Value,
+                            EndTime = session.EndTime.Value,
                         };
 
                         proportionalSessionCosts.Add(newCost);
@@ -263,7 +263,7 @@ namespace ServerService
             // This is the length of the report range in whole minutes, rounded, despite its name.
             // It serves as the available time per seat in utilization and as the divisor of
             // per-host HoursPercentage.
-            var HOURS_PER_DAY = Math.Round(report.DateTo.Subtract(report.DateFrom).TotalMinutes);
+            var HOURS_PER_DAY = Math.Round(report.DateTo.Value.Subtract(report.DateFrom.Value).TotalMinutes);
             long totalHoursUsed = 0;
             decimal totalEstimatedRevenue = 0;
             foreach (var hostGroup in hostList.OrderBy(a => a.Name))
@@ -319,7 +319,7 @@ namespace ServerService
                         HostGroupName = hostGroup.Name,
                         TotalEstimatedRevenue = groupEstimatedRevenue,
                         TotalMinutesUsed = groupSecondsUsed,
-                        TotalMinutes = totalMinutes,
+                        TotalMinutes = totalMinutes.ToString(),
                         TotalHoursUsed = DateConverters.MinutesToHoursString(groupSecondsUsed),
                         UtilizationPercentage = totalMinutes == 0 ? 0 : (decimal)Math.Round((double)groupSecondsUsed / totalMinutes * 100, 2)
                     };
@@ -415,8 +415,8 @@ namespace ServerService
 
                     // The day count is rounded up, so a partial day counts as a whole one. A span
                     // of 3.2 days becomes 4 and selects the weekly chart.
-                    var diff1 = (int)report.DateTo.Subtract(report.DateFrom).TotalDays;
-                    if (report.DateTo.Subtract(report.DateFrom).TotalDays > diff1)
+                    var diff1 = (int)report.DateTo.Value.Subtract(report.DateFrom.Value).TotalDays;
+                    if (report.DateTo.Value.Subtract(report.DateFrom.Value).TotalDays > diff1)
                     {
                         diff1++;
                     }
@@ -440,7 +440,7 @@ namespace ServerService
                     // sessions already closed, rather than the clipped cost rows.
                     var reportUserSessions = userSessions.Where(a => groupHosts.Contains(a.HostId)).ToList();
 
-                    hostGroupUsageInfo.UtilizationChart = GetUtilizationChart(report.DateFrom, report.DateTo, reportUserSessions,
+                    hostGroupUsageInfo.UtilizationChart = GetUtilizationChart(report.DateFrom.Value, report.DateTo.Value, reportUserSessions,
                         periodType, firstDay, totalHoursAvailable, lunchStart, lunchEnd);
 
                     report.HostGroups.Add(hostGroupUsageInfo);

@@ -68,7 +68,7 @@ namespace ServerService
         {
             // Wraps the single key in a one-element array and reuses the multi-license report.
             // Returns null when no record matches that key in the period.
-            return (await this._GetLicensesReport(new LicensesReportFilterDTO()
+            return (await this.GetLicensesReportAsync(new LicensesReportFilterDTO()
             {
                 LicenseKey = new string[1]{ filters.LicenseKey},
                 StartDate = filters.StartDate,

@@ -119,7 +119,7 @@ namespace ServerService
 
             PagedList<ReservationModel> prepareResult()
             {
-                var pagedItems = items.Paginate(filter);
+                var pagedItems = items.PaginateAsync<Gizmo.DAL.Entities.Reservation, ReservationModel>(filter).GetAwaiter().GetResult();
 
                 // Data is materialized before mapping because ReservationEntityToDTO cannot be
                 // translated into SQL. Hosts and Users must already be loaded through the Include

@@ -147,7 +147,7 @@ public partial class Service : IApplicationExecutablesRepository, IProductsRepos
                 {
                     Cashier = cashier,
                     Payments = totalPaymentsRefund,
-                    Entries = allList,
+                    Items = allList,
                     ReceiptType = FiscalPrinterReceiptTypes.ReturnOfSell,
                     ElectronicReceiptData = null, ReturnedReceiptFiscalSign = signature,
                     TaxSystemType = goodsTaxSystemType
@@ -219,7 +219,7 @@ public partial class Service : IApplicationExecutablesRepository, IProductsRepos
 
                 // Each split receipt is tied to the original receipt with the same tax regime. The
                 // first match is used.
-                var signature = invoice.FiscalReceipts.Where(a => a.FiscalReceipt.TaxSystemType == servicesTaxSystemType)
+                var signature = invoice.FiscalReceipts.Where(a => a.FiscalReceipt.TaxSystem == (int)servicesTaxSystemType)
                     .Select(a => a.FiscalReceipt.Signature).FirstOrDefault();
 
                 if (string.IsNullOrWhiteSpace(signature))
@@ -231,7 +231,7 @@ public partial class Service : IApplicationExecutablesRepository, IProductsRepos
                 {
                     Cashier = cashier,
                     Payments = newPaymentEntries1,
-                    Entries = servicesLines,
+                    Items = servicesLines,
                     ReceiptType = FiscalPrinterReceiptTypes.ReturnOfSell,
                     ElectronicReceiptData = null,
                     ReturnedReceiptFiscalSign = signature,
@@ -249,7 +249,7 @@ public partial class Service : IApplicationExecutablesRepository, IProductsRepos
                     return ReceiptGenerateResult.Create(ReceiptGenerateState.InternalError);
                 }
 
-                var signature = invoice.FiscalReceipts.Where(a => a.FiscalReceipt.TaxSystemType == goodsTaxSystemType)
+                var signature = invoice.FiscalReceipts.Where(a => a.FiscalReceipt.TaxSystem == (int)goodsTaxSystemType)
                     .Select(a => a.FiscalReceipt.Signature).FirstOrDefault();
 
 
@@ -262,7 +262,7 @@ public partial class Service : IApplicationExecutablesRepository, IProductsRepos
                 {
                     Cashier = cashier,
                     Payments = totalPaymentsRefund,
-                    Entries = goodsLines,
+                    Items = goodsLines,
                     ReceiptType = FiscalPrinterReceiptTypes.ReturnOfSell,
                     ElectronicReceiptData = null,
                     ReturnedReceiptFiscalSign = signature,

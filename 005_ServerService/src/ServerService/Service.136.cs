@@ -130,7 +130,7 @@ namespace ServerService
                         entity.BillRateSteps.Add(entityStep);
                     }
                     entityStep.Minute = step.Minute;
-                    entityStep.Action = step.Action;
+                    entityStep.Action = (BillRateStepAction)step.Action;
                     entityStep.Charge = step.Charge;
                     entityStep.Rate = step.Rate;
                     entityStep.TargetMinute = step.TargetMinute;

@@ -151,13 +151,13 @@ namespace ServerService
             // The outer key is the user id and the inner key is the invoice line id. Users with no
             // remaining lines do not appear. UsedSeconds also seeds InitialUsedSeconds.
             return list1
-                .GroupBy(x => x.UserId)
+                .GroupBy(x => (int)x.UserId)
                 .ToDictionary(user => user.Key, y => y.ToDictionary(
                     il => il.Id,
                     il => new InvoiceLineTimeState()
                     {
                         Id = il.Id,
-                        UserId = il.UserId,
+                        UserId = il.UserId ?? 0,
                         ProductTimeId = il.ProductTimeId,
                         ProductName = il.ProductName,
                         UseOrder = il.UseOrder,

@@ -82,7 +82,7 @@ namespace ServerService
             var dic =
                 query
                     .ToList()
-                    .GroupBy(x => x.UserId)
+                    .GroupBy(x => (int)x.UserId)
                     .ToDictionary(
                         x => x.Key,
                         y => y.ToDictionary(
@@ -90,7 +90,7 @@ namespace ServerService
                             il => new InvoiceLineTimeFixedState()
                             {
                                 Id = il.Id,
-                                UserId = il.UserId,
+                                UserId = il.UserId ?? 0,
                                 TotalSeconds = il.TotalSeconds,
                                 UsedSeconds = il.SecondsUsed,
                                 InitialUsedSeconds = il.SecondsUsed,

@@ -31,7 +31,7 @@ namespace ServerService
                 // splits.
                 var invoicePaymentQuery = context.InvoicePayments.Where(x => x.Payment.PaymentMethodId != -3).Where(x => x.Payment.PaymentMethodId != -4).AsQueryable();
                 var depositPaymentQuery = context.DepositPayments.AsQueryable();
-                var depositTransactions = context.DepositTransactions.Where(x => x.Type == DepositTransaction.DepositTransactionType.Withdraw).AsQueryable();
+                var depositTransactions = context.DepositTransactions.Where(x => x.Type == SharedLib.DepositTransactionType.Withdraw).AsQueryable();
                 var registerTransactions = context.RegisterTransactions.AsQueryable();
                 // Refunds and register transactions get only the period filters below; the
                 // employee and register filters are not applied to them.
@@ -219,7 +219,7 @@ namespace ServerService
                 report.Withdrawals = depositTransactions.Select(x => x.Amount).DefaultIfEmpty(0).Sum();
 
                 report.WithdrawalsByOperator = depositTransactions.Where(x => x.CreatedById != null).Select(x => new { x.CreatedById, x.Amount }).ToList()
-                    .GroupBy(x => x.CreatedById.GetValueOrDefault())
+                    .GroupBy(x => ((int?)x.CreatedById).GetValueOrDefault())
                     .ToDictionary(withdrawal => withdrawal.Key, withdrawal => new OperatorBasicSummary()
                     {
                         Count = withdrawal.Count(),
@@ -230,7 +230,7 @@ namespace ServerService
 
                 // Pay-outs are subtracted from pay-ins. Example: pay-ins 150 and pay-outs 40 give
                 // 110.
-                report.PayInsOutsTotal = registerTransactions.Where(a => a.Type == RegisterTransaction.RegisterTransactionType.PayIn).Select(a => a.Amount).DefaultIfEmpty(0).Sum() - registerTransactions.Where(a => a.Type == RegisterTransaction.RegisterTransactionType.PayOut).Select(a => a.Amount).DefaultIfEmpty(0).Sum();
+                report.PayInsOutsTotal = registerTransactions.Where(a => a.Type == SharedLib.RegisterTransactionType.PayIn).Select(a => a.Amount).DefaultIfEmpty(0).Sum() - registerTransactions.Where(a => a.Type == SharedLib.RegisterTransactionType.PayOut).Select(a => a.Amount).DefaultIfEmpty(0).Sum();
 
                 // Pay-outs are negated so that a single Sum per operator nets them against
                 // pay-ins. Rows with a null creator are filtered out, which is what makes the
@@ -238,10 +238,10 @@ namespace ServerService
                 report.PayInsOutsByOperator = registerTransactions.Where(a => a.CreatedBy != null).Select(a => new
                 {
                     a.CreatedById,
-                    Amount = a.Type == RegisterTransaction.RegisterTransactionType.PayOut ? (a.Amount * -1) : (a.Amount)
+                    Amount = a.Type == SharedLib.RegisterTransactionType.PayOut ? (a.Amount * -1) : (a.Amount)
                 }).GroupBy(a => new { a.CreatedById }).Select(y => new
                 {
-                    CreatedById = y.Key.CreatedById!.Value,
+                    CreatedById = ((int?)y.Key.CreatedById)!.Value,
                     Count = y.Count(),
                     Total = y.Sum(item => item.Amount)
                 })
@@ -271,7 +271,7 @@ namespace ServerService
 
                 report.RefundsByOperator = refundsQuery.Where(refund => refund.CreatedBy != null)
                     .GroupBy(refund => refund.CreatedById).Select(refund => new { CreatedById = refund.Key, Count = refund.Count(), Total = refund.Select(rf => rf.Amount).DefaultIfEmpty(0).Sum() }).ToList()
-                    .Select(refund => new { CreatedById = refund.CreatedById.GetValueOrDefault(), refund.Count, refund.Total })
+                    .Select(refund => new { CreatedById = ((int?)refund.CreatedById).GetValueOrDefault(), refund.Count, refund.Total })
                     .ToDictionary(refund => refund.CreatedById, refund => new OperatorBasicSummary()
                     {
                         OperatorId = refund.CreatedById,
@@ -414,7 +414,7 @@ namespace ServerService
                          .ForEach(
                     refund =>
                     {
-                        var refundCreatedById = refund.CreatedById.GetValueOrDefault();
+                        var refundCreatedById = ((int?)refund.CreatedById).GetValueOrDefault();
                         if (report.TotalsByOperator.TryGetValue(refundCreatedById, out var item))
                         {
                             item.Total -= refund.Total;

@@ -111,7 +111,7 @@ namespace ServerService
                 Products = res,
                 DeletedTimeProducts = deletedTime.ToList(),
                 FixedTime = fixedTime.ToList(),
-                SessionTime = sessionQuantity,
+                SessionTime = (int)sessionQuantity,
                 SessionTimeTotal = Math.Round(sessionTime, 2)
             };
         }

@@ -2,6 +2,7 @@ using Gizmo.DAL.Contexts;
 using SharedLib;
 using Gizmo.DAL.Entities;
 using System;
+using PointTransactionType = SharedLib.LoyalityPointsTransactionType;
 using System.Linq;
 using Gizmo.Shared;
 using Gizmo.Web.Api.Models;

@@ -48,7 +48,7 @@ namespace ServerService
                     DateTime from = period.From;
                     DateTime to = period.To;
                     if (sessionPart.StartTime > from)
-                        from = sessionPart.StartTime;
+                        from = sessionPart.StartTime.Value;
                     if (sessionPart.EndTime < to)
                         to = (DateTime)sessionPart.EndTime;
                     usedSeconds += (int)to.Subtract(from).TotalSeconds;

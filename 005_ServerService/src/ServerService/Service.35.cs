@@ -127,12 +127,12 @@ namespace ServerService
             // A zero id means no filter on that column, so id 0 can never be matched on its own.
             if (appId != 0)
             {
-                filters.Add(new Filter { Operation = Op.Equals, Value = appId, PropertyName = nameof(AppRating.AppId) });
+                filters.Add(new Filter(nameof(AppRating.AppId), appId, Op.Equals));
             }
 
             if (userId != 0)
             {
-                filters.Add(new Filter { Operation = Op.Equals, Value = userId, PropertyName = nameof(AppRating.UserId) });
+                filters.Add(new Filter(nameof(AppRating.UserId), userId, Op.Equals));
             }
 
             var groups = AppRatingGet(filters).GroupBy(x => x.AppId);

@@ -123,7 +123,7 @@ namespace ServerService
                     var billRateStep = new BillRateStep();
                     entity.BillRateSteps.Add(billRateStep);
                     billRateStep.Minute = step.Minute;
-                    billRateStep.Action = step.Action;
+                    billRateStep.Action = (BillRateStepAction)step.Action;
                     billRateStep.Charge = step.Charge;
                     billRateStep.Rate = step.Rate;
                     billRateStep.TargetMinute = step.TargetMinute;

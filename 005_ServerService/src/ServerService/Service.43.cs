@@ -177,8 +177,7 @@ namespace ServerService
             // Validation is turned off because a detached entity may have only some of its fields
             // filled, and only IsDeleted is written.
 
-            var set = cx.Set(entity.GetType());
-            set.Attach(entity);
+            cx.Attach((object)entity);
 
             var entry = cx.Entry(entity);
 
@@ -210,7 +209,7 @@ namespace ServerService
                     .Include(x => x.Assets)
                     .Where(exp);
 
-                return Extensions.ToResultSet(assetTypes, filters);
+                return ExpressionBuilder.ToResultSet(assetTypes, filters);
             }
         }
 
@@ -370,7 +369,7 @@ namespace ServerService
             using (var context = GetDbNonProxyContext())
             {
                 var assets = context.Assets.AsNoTracking().Where(exp);
-                return Extensions.ToResultSet(assets, filters);
+                return ExpressionBuilder.ToResultSet(assets, filters);
             }
         }
 

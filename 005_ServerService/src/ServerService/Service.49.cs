@@ -49,7 +49,7 @@ namespace ServerService
                 {
                     // Each attempt opens its own context, so a retry rereads the order instead of
                     // reusing tracked state from a failed attempt.
-                    using (var dbContext = GetNewDbContext())
+                    using (var dbContext = GetDbContext())
                     {
                         var or = dbContext.ProductsSold.FirstOrDefault(x => x.Id == entityId);
 
@@ -109,7 +109,7 @@ namespace ServerService
                 .RetryBeforeThrow(
                 () =>
                 {
-                    using (var dbContext = GetNewDbContext())
+                    using (var dbContext = GetDbContext())
                     {
                         var or = dbContext.ProductsSold.FirstOrDefault(x => x.Id == entityId);
 

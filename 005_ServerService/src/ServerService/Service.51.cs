@@ -18,7 +18,7 @@ partial class Service : IProductsRepository
     public ClientOrderingData OrderingDataGetByUserId(int userId, int? hostGroupId)
     {
         using var db = GetDbNonProxyContext();
-        var userGroupId = db.UsersMember.Where(user => user.Id == userId).Select(user => user.UserGroupId).FirstOrDefault();
+        var userGroupId = db.UsersMember.Where(user => user.Id == userId).Select(user => (int?)user.UserGroupId).FirstOrDefault();
         // A user row with no group and a missing user both yield null here, so both are reported
         // as not found.
         if (!userGroupId.HasValue)

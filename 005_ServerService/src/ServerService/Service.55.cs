@@ -103,7 +103,7 @@ namespace ServerService
 
             // Newest invoices come first, and ToResultSet applies the paging or limits carried in
             // the same filters.
-            ResultSet<Invoice> result = dbset.OrderByDescending(x => x.CreatedTime).ToResultSet(filters);
+            List<Invoice> result = dbset.OrderByDescending(x => x.CreatedTime).ToResultSet(filters);
             return result;
         }
 

@@ -121,7 +121,7 @@ namespace ServerService
 
             var usageSession = cx.DemandFind<Gizmo.DAL.Entities.UsageSession>(usageSessionId);
 
-            var seconds = cx.UsageRate.Where(x => x.UsageSessionId == usageSession.Id).Sum(usageRate => usageRate.Seconds) ?? 0;
+            var seconds = cx.UsageRate.Where(x => x.UsageSessionId == usageSession.Id).Sum(usageRate => (double?)usageRate.Seconds) ?? 0;
             // Rounds the billed seconds to whole cycles, with midpoints going to the even count.
             // For example, 150 s at a 60 s cycle is 2.5, which gives 2, and 210 s gives 4. Whether
             // the division is integer depends on the type of BILL_CYCLE_SECONDS.

@@ -149,7 +149,7 @@ namespace ServerService
                     unitPointsPrice = userGroupPrice.PointsPrice ?? unitPointsPrice;
                     // The group's purchase options replace the product's options, even though
                     // price and points price fall back to the product's values when null.
-                    productPurchaseOptions = userGroupPrice.PurchaseOptions;
+                    productPurchaseOptions = userGroupPrice.PurchaseOptions.GetValueOrDefault();
                 }
 
             }

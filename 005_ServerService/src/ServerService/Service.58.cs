@@ -183,7 +183,7 @@ namespace ServerService
 				// Each transaction is saved as it is created, and the final save stores the links
 				// from the lines to their transactions.
 				orderLineAS.PointsTransaction = await this.PointsTransactionAsync(
-					orderLineAS.UserId, 
+					(int)orderLineAS.UserId, 
 					orderLineAS.PointsAward, 
 					LoyalityPointsTransactionType.AwardPurchase,
 					cx, 

@@ -88,20 +88,13 @@ namespace ServerService
 
             // This reads the invoice after the commit. It returns null once the order is CLOSED,
             // and then no payment events are scheduled.
-            var invoiceInfo = multiThreadedContext.Invoices.Where(x => x.Id == invoiceId).Where(invoice => invoice.ProductOrder.Status != ProductOrderStatus.CLOSED).Select(invoice => new { invoice.ProductOrderId, invoice.Outstanding, invoice.OutstandngPoints }).SingleOrDefault();
+            var invoiceInfo = multiThreadedContext.Invoices.Where(x => x.Id == invoiceId).Where(invoice => invoice.ProductOrder.Status != OrderStatus.Completed).Select(invoice => new { invoice.ProductOrderId, invoice.Outstanding, invoice.OutstandngPoints }).SingleOrDefault();
 
             if (invoiceInfo != null)
             {
                 // One event is scheduled per recorded payment. Every event carries the same final
                 // outstanding values, not the values after that single payment.
-                retVal.Select(invoicePayment => new OrderInvoicePaymentEventArgs()
-                {
-                    invoiceId = invoiceId,
-                    invoicePayment = invoicePayment,
-                    orderId = invoiceInfo.ProductOrderId,
-                    invoiceOutstanding = invoiceInfo.Outstanding,
-                    invoiceOutstandingPoints = invoiceInfo.OutstandngPoints,
-                }).ToList().ForEach(arg =>
+                retVal.Select(invoicePayment => new OrderInvoicePaymentEventArgs(invoiceInfo.ProductOrderId, invoicePayment.UserId.GetValueOrDefault(), invoiceId, invoicePayment.Payment.PaymentMethodId, invoicePayment.Amount, invoiceInfo.Outstanding)).ToList().ForEach(arg =>
                 {
                     ScheduleManagerEvent(arg);
                 });
@@ -117,7 +110,7 @@ namespace ServerService
             var paymentMethod = cx.DemandFind<STEntities.PaymentMethod>(paymentMethodId);
             var invoice = cx.DemandFind<STEntities.Invoice>(invoiceId);
             var payments = cx.InvoicePayments.Where(x => x.InvoiceId == invoiceId).Select(x => x.Payment).Where(x => x.PaymentMethodId == paymentMethodId);
-            var paymentTotal = payments.Select(x => x.Amount).Sum() ?? 0;
+            var paymentTotal = payments.Select(x => x.Amount).Sum();
             return paymentTotal;
         }
 
@@ -128,7 +121,7 @@ namespace ServerService
             // Every method except POINTS counts toward the money total. Cash, deposit and the
             // other methods share one money balance.
             var payments = cx.InvoicePayments.Where(x => x.InvoiceId == invoiceId).Select(x => x.Payment).Where(x => x.PaymentMethodId != (int)PaymentMethodType.POINTS);
-            var paymentTotal = payments.Select(x => x.Amount).Sum() ?? 0;
+            var paymentTotal = payments.Select(x => x.Amount).Sum();
             return paymentTotal;
         }
 
@@ -311,7 +304,7 @@ namespace ServerService
                 Amount = amount,
                 UserId = userId,
                 InvoiceId = invoiceId,
-                Payment = await PaymentTransactionAsync(userId, amount, amountReceived, paymentMethodId, cx, ensureShift, ct)
+                Payment = await CreatePaymentAsync(userId, paymentMethodId, amount, amountReceived, cx, ct, ensureShift)
             };
 
             if (ensureShift)

@@ -301,7 +301,7 @@ namespace ServerService
         {
             // Blocks on the async version; callers must not hold a context that would deadlock on
             // sync waits.
-            return PaymentTransactionAsync(userId, amount, amountReceived, paymentMethodId, cx, ensureShift).GetAwaiter().GetResult();
+            return CreatePaymentAsync(userId, paymentMethodId, amount, amountReceived, cx, default, ensureShift).GetAwaiter().GetResult();
         }
 
 

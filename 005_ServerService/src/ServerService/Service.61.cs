@@ -41,7 +41,7 @@ namespace ServerService
                     tr.UserId, 
                     Username = tr.User.Username, 
                     RegisterName = tr.RegisterId != null ? tr.Register.Name : null,
-                    PaymentMethodId = cx.DepositPayments.Where(dp => dp.DepositTransactionId == transactionId).Select(payment => payment.Payment.PaymentMethodId).FirstOrDefault<int?>(),
+                    PaymentMethodId = cx.DepositPayments.Where(dp => dp.DepositTransactionId == transactionId).Select(payment => (int?)payment.Payment.PaymentMethodId).FirstOrDefault<int?>(),
                     PaymentMethodName = cx.DepositPayments.Where(dp => dp.DepositTransactionId == transactionId).Select(payment => payment.Payment.PaymentMethod.Name).FirstOrDefault<string>(),
                     tr.Amount
                 }).Take(2).ToList();

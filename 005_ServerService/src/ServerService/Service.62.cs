@@ -114,9 +114,9 @@ public partial class Service : IApplicationExecutablesRepository, IProductsRepos
         // both methods are refused.
         switch (paymentMethodId)
         {
-            case (int)PaymentMethod.Id.DepositCredit:
+            case (int)PaymentMethodType.Deposit:
                 throw new PaymentException(PaymentExceptionErrorCode.Error, paymentMethodId);
-            case (int)PaymentMethod.Id.Discount:
+            case (int)PaymentMethodType.Points:
                 throw new PaymentException(PaymentExceptionErrorCode.Error, paymentMethodId);
         }
 
@@ -127,7 +127,7 @@ public partial class Service : IApplicationExecutablesRepository, IProductsRepos
             UserId = userId,
             ShiftId = shiftId,
             RegisterId = registerId,
-            Payment = (await PaymentTransactionAsync(userId, amount, amount, paymentMethodId, cx, true, ct)),
+            Payment = (await CreatePaymentAsync(userId, paymentMethodId, amount, amount, cx, ct, true)),
             DepositTransaction = (await DepositTransactionAsync(userId, amount, DepositTransactionType.Received, cx, true, true, false, ct))
         };
         cx.DepositPayments.Add(depositPayment);
@@ -432,7 +432,7 @@ public partial class Service : IApplicationExecutablesRepository, IProductsRepos
                         new Payment
                         {
                             UserId = userId,
-                            PaymentMethodId = PaymentMethod.DepositId,
+                            PaymentMethodId = (int)PaymentMethodType.Deposit,
                             Amount = autoPaidAmount,
                             AmountReceived = autoPaidAmount
                         }
@@ -460,7 +460,7 @@ public partial class Service : IApplicationExecutablesRepository, IProductsRepos
         // rather than failing at once.
         DefaultDbContext.RetryBeforeThrow(() =>
         {
-            InvoicePayments(userId, payments, specificInvoices, false);
+            ((IGizmoService)this).UserBalanceClose(userId, null, payments, null, false, false, null, specificInvoices);
         }, MOBILE_PHONE_LENGTH, 100, 1000);
     }
 

@@ -43,8 +43,8 @@ namespace ServerService
                 FirstUsageDate = il.Usages.Select(x => (DateTime?)x.CreatedTime).FirstOrDefault(), //find first usage date
                 IsUsedOnMultipleSessions = il.Usages.Any(usage => !usage.UsageSession.IsActive),
 
-                UsePeriodStart = il.Product.UsePeriod != null ? il.Product.UsePeriod.StartDate : null,
-                UsePeriodEnd   = il.Product.UsePeriod != null ? il.Product.UsePeriod.EndDate   : null,
+                UsePeriodStart = il.Product.UsePeriod != null ? (DateTime?)il.Product.UsePeriod.StartDate : null,
+                UsePeriodEnd   = il.Product.UsePeriod != null ? (DateTime?)il.Product.UsePeriod.EndDate   : null,
                 UsePeriodOptions = il.Product.UsePeriod != null ? il.Product.UsePeriod.Options  : PeriodOptionType.None
             });
 

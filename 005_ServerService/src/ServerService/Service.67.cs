@@ -104,7 +104,7 @@ namespace ServerService
                 // invoice owing 10 give 20.
                 Dictionary<int, decimal> unpaidUsageSessions = invoiceLines
                     .Where(il => !il.IsVoided && !il.Invoice.IsVoided && il.Invoice.Status != InvoiceStatus.Paid)
-                    .Select(x => new { x.UserId, x.Invoice.Outstanding })
+                    .Select(x => new { UserId = (int)x.UserId, x.Invoice.Outstanding })
                     .GroupBy(x => x.UserId)
                     .ToDictionary(x => x.Key, x => x.Sum(x => x.Outstanding));
 
@@ -223,9 +223,9 @@ namespace ServerService
 
                 var billRatesMap = billProfiles.ToDictionary(x => x.BillProfileId, x => GetUserBillRate(x.BillProfileId));
 
-                var billRatesWeeklyMap = billRatesMap.ToDictionary(x => x.Key, x => BillRatesWeeklyMapGet(x.Value));
+                var billRatesWeeklyMap = billRatesMap.ToDictionary(x => x.Key, x => BillRateWeeklyMap(x.Value.Values));
 
-                var billRateMaxMap = billRatesMap.ToDictionary(x => x.Key, x => BillRatesMaxMapGet(x.Value));
+                var billRateMaxMap = billRatesMap.ToDictionary(x => x.Key, x => BillRateMaxMap(x.Value.Values));
 
                 userBalanceMap = userBillRates.ToDictionary(x => x.UserId, x =>
                 {
@@ -233,8 +233,8 @@ namespace ServerService
                     var onInvoices = unpaidInvoices.GetValueOrDefault(x.UserId);
                     var onInvoicedUsage = unpaidUsageSessions.GetValueOrDefault(x.UserId);
                     var onUncommitedUsage = unpaidUsageActiveSessions.GetValueOrDefault(x.UserId);
-                    var timeProduct = productTimeBalance.Where(p => p.UserId == x.UserId).Sum(p => p.SecondsLeft);
-                    var timeFixed = productTimeFixedBalance.Where(p => p.UserId == x.UserId).Sum(p => p.SecondsLeft);
+                    var timeProduct = productTimeBalance.Where(p => p.Key == x.UserId).Sum(p => p.Value.Values.Sum(v => v.AvailableSeconds));
+                    var timeFixed = productTimeFixedBalance.Where(p => p.Key == x.UserId).Sum(p => p.Value.Values.Sum(v => v.AvailableSeconds));
                     // With no active session, UsageSessionId is null and no usage row matches, so
                     // usageSeconds is 0.
                     var usageSeconds = userUsageList.Where(u => u.UsageSessionId == x.UsageSessionId).Sum(u => u.Seconds);

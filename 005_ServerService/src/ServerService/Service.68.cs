@@ -372,7 +372,7 @@ namespace ServerService
                 entry.IsConnected = ManagerDispatcherConnectedGet().Where(x =>
                 {
                     int? x_registerId = (x.Principal as Gizmo.Web.Hubs.ManagerDispatcherPrincipal)?.RegisterId;
-                    int y_registerId = entry.RegisterId;
+                    int y_registerId = entry.RegisterId ?? 0;
 
                     return x_registerId == y_registerId;
 

@@ -93,7 +93,7 @@ namespace ServerService
 				// locked for the whole reservation.
 				if (resCfg.EnableLoginUnblock)
 				{
-					var t = res.Date.AddMinutes(resCfg.LoginUnblockTime);
+					var t = res.Date.Value.AddMinutes(resCfg.LoginUnblockTime);
 					if (t > currentTime)
 					{
 						return ReservationPassResult.UnblockTimeNotPassed;
@@ -133,7 +133,7 @@ namespace ServerService
 
 				if (resCfg.EnableLoginBlock)
 				{
-					var t = nextRes.Date.AddMinutes(resCfg.LoginBlockTime * -1);
+					var t = nextRes.Date.Value.AddMinutes(resCfg.LoginBlockTime * -1);
 
 					// Blocks from LoginBlockTime minutes before the next reservation starts, e.g.
 					// a 10-minute block time and a 14:00 start block other users from 13:50.

@@ -179,7 +179,7 @@ namespace ServerService
                 // createdNewGuest and result from scratch.
                 DefaultDbContext.RetryBeforeThrow(() =>
                 {
-                    using (var context = this.CreateContext(null))
+                    using (var context = this.GetDbContext())
                     {
                         if (hostId.HasValue)
                         {
@@ -200,7 +200,7 @@ namespace ServerService
                                 guestUserId = context.UserSessions
                                     .AsNoTracking()
                                     .Where(SESSION => SESSION.HostId == hostId.Value
-                                        && (SESSION.User.Group.Options & UserGroupOptionType.GUEST) != 0
+                                        && (SESSION.User.UserGroup.Options & UserGroupOptionType.GUEST) != 0
                                         && SESSION.SessionType.HasFlag(UserSessionType.INDIVIDUAL)
                                         && SESSION.State == SessionState.ACTIVE)
                                     .OrderByDescending(SESSION => SESSION.DateStarted)
@@ -220,9 +220,9 @@ namespace ServerService
                         // The guest is topped up to the group's starting balance and is never
                         // reduced. For example, a group balance of 10 and a user balance of 3 adds
                         // a FILL of 7, while a user balance of 12 adds nothing.
-                        if (guestUser.Group.Balance > guestUser.Balance)
+                        if (guestUser.UserGroup.Balance > guestUser.Balance)
                         {
-                            var transferResult = this.BalanceAdd(guestUserId.Value, guestUser.Group.Balance - guestUser.Balance,
+                            var transferResult = this.BalanceAdd(guestUserId.Value, guestUser.UserGroup.Balance - guestUser.Balance,
                                 BalanceTransactionReason.FILL,
                                 null, null, null, false, null, context);
                             // Throwing here, instead of returning a result, lets the retry wrapper
@@ -251,7 +251,7 @@ namespace ServerService
                                     Timeleft = 0,
                                     DateStarted = DateTime.Now,
                                     State = SessionState.RESERVED,
-                                    SessionType = this.DemandFind<Host>(hostId.Value, context).SessionType.AddFlag(UserSessionType.INDIVIDUAL),
+                                    SessionType = context.DemandFind<Host>(hostId.Value).SessionType.AddFlag(UserSessionType.INDIVIDUAL),
                                     Slot = slot.Value
                                 };
 
@@ -271,7 +271,7 @@ namespace ServerService
                                     {
                                         UserId = guestUserId.Value,
                                         State = SessionState.ACTIVE,
-                                        SessionType = this.DemandFind<Host>(hostId.Value, context).SessionType.AddFlag(UserSessionType.INDIVIDUAL),
+                                        SessionType = context.DemandFind<Host>(hostId.Value).SessionType.AddFlag(UserSessionType.INDIVIDUAL),
                                         HostId = hostId.Value,
                                         Slot = slot ?? 0,
                                     };
@@ -293,8 +293,8 @@ namespace ServerService
                 if (result == UserReserveResult.OK)
                 {
                     if (createdNewGuest)
-                        this.OnPostUserCreate(guestUser);
-                    else this.OnPostUserUpdate(guestUser);
+                        this.OnPostUserCreate((UserMember)guestUser);
+                    else this.OnPostUserUpdate((UserMember)guestUser);
                 }
 
                 // If no guest id was resolved, only the status is returned.

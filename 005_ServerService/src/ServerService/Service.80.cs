@@ -138,7 +138,7 @@ namespace ServerService
             };
             // A Guid's 16 bytes encode to 24 Base64 characters, the last two always "==" padding;
             // cutting to 22 drops the padding, leaving a name unique per Guid.
-            string newUsername = Convert.ToBase64String(u.Guid.ToByteArray());
+            string newUsername = System.Convert.ToBase64String(u.Guid.ToByteArray());
             // Swapping '/' and '+' for '_' and '-' keeps the name to letters, digits, '_' and '-'.
             newUsername = newUsername.Replace("/", "_");
             newUsername = newUsername.Replace("+", "-");

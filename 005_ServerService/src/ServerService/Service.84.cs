@@ -141,9 +141,9 @@ namespace ServerService
                     {
                         // Withholding mode limits the deposit-kind payments to the user's current
                         // deposit balance.
-                        var currentDeposit = DepositBalanceGet(userId, cx, inNonProxyContext: false);
+                        var currentDeposit = DepositBalanceGet(userId, cx, false);
 
-                        var reservedDeposits = payments.Where(x => x is { IsKind: Payment.PaymentKind.Deposit }).ToList();
+                        var reservedDeposits = payments.Where(x => x.PaymentMethodId == (int)PaymentMethodType.Deposit).ToList();
                         var totalCharge = reservedDeposits.Sum(x => x.Amount);
 
                         if (totalCharge > currentDeposit)
@@ -189,14 +189,14 @@ namespace ServerService
 
                     // Each payment is stamped with the balance owner's id. ToDictionary throws if
                     // two payments share an Id.
-                    paymentComponents = payments.Select(x => x with { UserId = userId }).ToDictionary(x => x.Id);
+                    paymentComponents = payments.Select(x => { x.UserId = userId; return x; }).ToDictionary(x => x.Id);
                     paymentsOutstanding = paymentComponents.Values.ToDictionary(x => x.Id, x => x.Amount);
 
                     foreach (var invoice in invoices)
                     {
                         // Points are awarded for every selected invoice, including ones with
                         // nothing outstanding.
-                        InvoiceAwardPoints(invoice.Id, cx, proxied: true);
+                        InvoiceAwardPoints(invoice.Id, cx, true);
 
                         if (invoice.Outstanding > 0)
                         {
@@ -268,7 +268,7 @@ namespace ServerService
                     {
                         // Receipts are printed inside the database transaction, so a print failure
                         // that throws rolls back the whole settlement.
-                        this.PrintFiscalReceiptWithinDbTransactionAsync(invoice.Id, FiscalReceiptType.SalesReceipt, dryRun: false, forceCancelError: true, forcePrint: true, cx).GetAwaiter().GetResult();
+                        this.PrintFiscalReceiptWithinDbTransactionAsync(invoice.Id, FiscalReceiptType.SalesReceipt, false, true, true, cx).GetAwaiter().GetResult();
                     }
 
                     transaction.Commit();

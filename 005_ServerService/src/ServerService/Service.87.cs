@@ -48,7 +48,7 @@ namespace ServerService
                     return;
 
                 var entryInfos = WaitingLineInfoGet(null, context)
-                    .ToDictionary(ENTRY => ENTRY.EntryId, ENTRY => ENTRY);
+                    .ToDictionary(ENTRY => ENTRY.Id, ENTRY => ENTRY);
                 var changedGroups = new HashSet<int>();
 
                 using (IDbContextTransaction transaction = context.Database.BeginTransaction(IsolationLevel.RepeatableRead))

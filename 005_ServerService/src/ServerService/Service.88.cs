@@ -232,7 +232,7 @@ namespace ServerService
 
             if (hostId != null)
             {
-                var host = await GetHost(hostId.Value);
+                var host = HostGet(hostId.Value);
 
                 if (host == null)
                 {
@@ -242,7 +242,7 @@ namespace ServerService
 
                 // A host with no MaximumSessions value counts as 0. Without an explicit slot, that
                 // host always returns MaximumSessionsReached.
-                hostMaximumSessions = host.MaximumSessions ?? 0;
+                hostMaximumSessions = (int?)host.MaximumSessions ?? 0;
             }
 
             int? guestUserId = 0;
@@ -420,7 +420,7 @@ namespace ServerService
 
             if (hostId != null)
             {
-                var host = await GetHost(hostId.Value);
+                var host = HostGet(hostId.Value);
 
                 if (host == null)
                 {
@@ -428,7 +428,7 @@ namespace ServerService
                     return result;
                 }
 
-                hostMaximumSessions = host.MaximumSessions ?? 0;
+                hostMaximumSessions = (int?)host.MaximumSessions ?? 0;
             }
 
             int? guestUserId = 0;
@@ -514,10 +514,10 @@ namespace ServerService
                 using (var cx = GetDbNonProxyContext())
                 {
                     return cx.Users
-                    .GetUserInfoQuery()
                     .Where(user => !user.IsDeleted)
                     .Where(user => user.GetType() == typeof(UserGuest))
                     .Where(user => ((UserGuest)user).IsReserved)
+                    .GetUserInfoQuery()
                     .ToList();
                 }
             });
@@ -550,9 +550,9 @@ namespace ServerService
                 cx.UserBanNotes.Add(new UserBanNote()
                 {
                     Notes = notes,
-                    BannedOn = GetCurrentTime(),
+                    BannedOn = InternalDate.Now,
                     UserId = memberUserId,
-                    UserOperatorId = GetAppUserIdFromThread()
+                    UserOperatorId = CurrentThreadOperatorId ?? 0
                 });
 
                 await cx.SaveChangesAsync();

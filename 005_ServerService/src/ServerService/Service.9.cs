@@ -78,7 +78,7 @@ namespace ServerService
                     // in the same bundle is refused.
                     if (bundleso.BundledProducts.Where(a => a.ProductId == bundledProduct.ProductId).Count() > 0)
                     {
-                        throw new EntityAlreadyReferencedException<ProductModel, Bundle>(bundledProduct.ProductId, entity.ProductBundleId);
+                        throw new EntityAlreadyReferencedException<ProductModel, ProductBundleModel>(bundledProduct.ProductId, entity.ProductBundleId);
                     }
                     var productBase = await cx.Products.Where(a => a.Id == bundledProduct.ProductId).FirstOrDefaultAsync();
 

@@ -95,7 +95,7 @@ namespace ServerService
       using (DefaultDbContext db = GetDbNonProxyContext())
       {
         // Deleted accounts and employee accounts are left out; the list is sorted by username.
-        return await db.UsersMember.Where(a => !a.IsDeleted && !(a is UserEmployee)).OrderBy(a => a.Username).Select(a => new ServerService.Reporting.ListItemDTO { Id = a.Id, Name = a.Username }).ToListAsync();
+        return await db.UsersMember.Where(a => !a.IsDeleted && !(a is UserOperator)).OrderBy(a => a.Username).Select(a => new ServerService.Reporting.ListItemDTO { Id = a.Id, Name = a.Username }).ToListAsync();
       }
     }
 

@@ -16,7 +16,7 @@ public partial class Service
     /// </summary>
     public async Task<List<ExecutableExecutionInfoDTO>> GetAppHistory(DateTime startDate)
     {
-        var context = this.GetDB();
+        var context = this.GetDbContext();
         // The HasValue filter must stay before the projection because it keeps Duration.Value from
         // being read on entries that have no duration.
         return await context

@@ -148,7 +148,7 @@ public partial class Service
 
             // The receipt is printed inside the database transaction, so a failure here rolls back
             // the withdrawal too.
-            await PrintFiscalReceiptWithinDbTransactionAsync(depositPaymentRefund.Id, FiscalReceiptType.Refund, receiptOverride, usePrintingQueue: true, silent: true, cx, ct);
+            await PrintFiscalReceiptWithinDbTransactionAsync(depositPaymentRefund.Id, FiscalReceiptType.Refund, receiptOverride, true, true, cx, ct);
 
             trx.Commit();
             cx.IsEventsCached = false;

@@ -374,7 +374,7 @@ namespace ServerService
             }
             else
             {
-                targetLine = OrderLineCreate(productId: productId, userId: userId, userGroupId: userGroupId, quantity: quantity, orderLinePayType: orderLinePayType, customPrice: customPrice, cx: cx);
+                targetLine = OrderLineCreate(productId: productId, userId: userId, userGroupId: userGroupId, quantity: quantity, payType: orderLinePayType, customPrice: customPrice, cx: cx);
             }
 
             // The target line always comes first, followed by any bundle components.

@@ -191,7 +191,7 @@ namespace ServerService
                         {
                             // -4 is the method id used to pay the points total. It runs before the
                             // money payment and saves at once.
-                            InvoicePaymentTransaction(invoice.Id, orderPointsTotal, orderPointsTotal, -4, cx, saveChanges: true);
+                            InvoicePaymentTransaction(invoice.Id, orderPointsTotal, orderPointsTotal, -4, cx, true);
                         }
 
                         #region payment transactions
@@ -424,7 +424,7 @@ namespace ServerService
                         #endregion
 
 
-                        invoice = InvoiceCreateFromExistingOrderWithoutPayments(productOrderEntity, cx, satisfy: true);
+                        invoice = InvoiceCreateFromExistingOrderWithoutPayments(productOrderEntity, cx);
 
                         // A zero invoice with no points is marked paid directly and its points are
                         // awarded. No payment transaction is made for it.

@@ -13,12 +13,12 @@ namespace Gizmo.Server.Services.Reports
     {
         public int ShiftId { get; set; }
         public decimal StartCash { get; set; }
-        public List<object> PayIns { get; set; }
-        public List<object> PayOuts { get; set; }
-        public List<object> Payments { get; set; }
-        public List<object> Refunds { get; set; }
-        public decimal DepositPayments { get; set; }
-        public List<object> Withdrawals { get; set; }
+        public decimal PayIns { get; set; }
+        public decimal PayOuts { get; set; }
+        public Dictionary<int, PaymentSummary> Payments { get; set; }
+        public Dictionary<int, PaymentSummary> Refunds { get; set; }
+        public Dictionary<int, PaymentSummary> DepositPayments { get; set; }
+        public Dictionary<int, PaymentSummary> Withdrawals { get; set; }
     }
 }
 
@@ -33,24 +33,24 @@ namespace ServerService
         public int CreatedById { get; set; }
         public string EndedBy { get; set; }
         public int EndedById { get; set; }
-        public string ShiftEnd { get; set; }
+        public DateTime? ShiftEnd { get; set; }
         public bool IsActive { get; set; }
         public bool IsEnding { get; set; }
         public string Operator { get; set; }
         public int OperatorId { get; set; }
         public string RegisterName { get; set; }
-        public string RegisterNumber { get; set; }
+        public int RegisterNumber { get; set; }
         public int RegisterId { get; set; }
-        public string ShiftStart { get; set; }
+        public DateTime ShiftStart { get; set; }
         public int ShiftId { get; set; }
         public decimal StartCash { get; set; }
-        public List<object> PayIns { get; set; }
-        public List<object> PayOuts { get; set; }
-        public List<object> Payments { get; set; }
-        public List<object> Refunds { get; set; }
-        public decimal DepositPayments { get; set; }
-        public List<object> Counts { get; set; }
-        public List<object> Withdrawals { get; set; }
+        public decimal PayIns { get; set; }
+        public decimal PayOuts { get; set; }
+        public Dictionary<int, PaymentSummary> Payments { get; set; }
+        public Dictionary<int, PaymentSummary> Refunds { get; set; }
+        public Dictionary<int, PaymentSummary> DepositPayments { get; set; }
+        public Dictionary<int, ShiftCountSummary> Counts { get; set; }
+        public Dictionary<int, PaymentSummary> Withdrawals { get; set; }
     }
 }
 

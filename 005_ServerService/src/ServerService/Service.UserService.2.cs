@@ -124,14 +124,14 @@ namespace ServerService
         {
             using (var cx = GetDbNonProxyContext())
             {
-                IQueryable<UserNoteModel> userNote = cx
-                    .UserNotes
-                    .Where(a => a.UserId == id)
-                    .ProjectTo<UserNoteModel>();
-
-                // Paging is applied to the projected query, so only the requested page is read
-                // from the database.
-                return await userNote.PaginateAsync(filter);
+                // Paging is applied to the note query, so only the requested page is read from
+                // the database.
+                var userNote = await cx.UserNotes.Where(a => a.UserId == id).PaginateAsync<UserNote, UserNoteModel>(filter);
+                return new PagedList<UserNoteModel>(userNote.Data.Select(a => new UserNoteModel() { Id = a.Id, Text = a.Text, Severity = a.Sevirity }).ToList())
+                {
+                    PrevCursor = userNote.PrevCursor,
+                    NextCursor = userNote.NextCursor
+                };
             }
         }
         public async Task<UserNoteModel> GetUserNoteByIdAsync(int id, int userNoteId)
@@ -141,7 +141,7 @@ namespace ServerService
                 var userNote = await cx
                     .UserNotes
                     .Where(a => a.UserId == id && a.Id == userNoteId)
-                    .ProjectTo<UserNoteModel>()
+                    .Select(a => new UserNoteModel() { Id = a.Id, Text = a.Text, Severity = a.Sevirity })
                     .FirstOrDefaultAsync();
 
                 if (userNote == null)
@@ -161,7 +161,7 @@ namespace ServerService
                     throw new EntityNotFoundException(id, typeof(UserModel));
                 }
                 // The owner is forced to the route id, whatever the mapped model held.
-                var userNoteEntity = AutoMapper.Map<UserNote>(userNote);
+                var userNoteEntity = new UserNote() { Text = userNote.Text, Sevirity = userNote.Severity };
                 userNoteEntity.UserId = id;
                 user.Notes.Add(userNoteEntity);
                 await cx.SaveChangesAsync();
@@ -256,7 +256,7 @@ namespace ServerService
                 // This call is made for its side effect: it throws when the member does not exist.
                 // The result itself is not used.
                 var user = await cx.DemandFindAsync<UserMember, UserModel>(userId, ct);
-                var userUserGrouops = await cx.UsersGroup.Where(a => a.UserId == userId).ToListAsync(ct);
+                var userUserGrouops = await cx.UsersMember.Where(a => a.Id == userId).ToListAsync(ct);
                 var userGroupIds = userUserGrouops.Select(a => a.UserGroupId).ToArray();
                 // Only agreements attached to at least one of the user's groups are listed. A user
                 // with no group rows gets an empty list.

@@ -134,7 +134,7 @@ namespace ServerService
                 }
 
                 //Now consume
-                var devices = await GetDevicesWithHostsAsync();
+                var devices = await GetDevicesWithHosts();
                 Dictionary<int, UserBalance> _cachedBalances = new Dictionary<int, UserBalance>();
                 foreach (var BALANCE_ARG in users_ARGS)
                 {

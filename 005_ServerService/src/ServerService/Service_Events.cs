@@ -216,7 +216,7 @@ namespace ServerService
                         }
                         RaiseUsageSessionChange(
                             new UsageSessionChangedEventArgs(
-                                usage.UserId,
+                                (int)usage.UserId,
                                 type,
                                 productName
                             )

@@ -19,7 +19,7 @@ namespace ServerService
             ThrowIfEntityNull(entity);
 
             var effectiveStart = entity.Date;
-            var effectiveEnd = effectiveStart.AddMinutes(entity.Duration);
+            var effectiveEnd = effectiveStart.Value.AddMinutes(entity.Duration ?? 0);
             // A Duration of zero or less gives an end at or before the start and is rejected
             // before any database access.
             if (effectiveStart >= effectiveEnd)

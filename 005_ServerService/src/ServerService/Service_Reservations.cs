@@ -39,7 +39,7 @@ namespace ServerService
                 // the save fails.
                 OnReservationChanged(entityId);
             }
-            catch (Exceptions.HostReservationException)
+            catch (Gizmo.Server.Exceptions.HostReservationException)
             {
                 throw;
             }
@@ -49,7 +49,7 @@ namespace ServerService
             }
             catch (Exception ex)
             {
-                TraceException(ex, nameof(ReservationStatusSetAsync), MyUtility.SourceInfo());
+                TraceException(ex, nameof(ReservationStatusSetAsync));
 
                 throw;
             }
@@ -263,7 +263,7 @@ namespace ServerService
                 OnReservationChanged(entityId);
 
             }
-            catch (Exceptions.HostReservationException)
+            catch (Gizmo.Server.Exceptions.HostReservationException)
             {
                 throw;
             }
@@ -273,7 +273,7 @@ namespace ServerService
             }
             catch (Exception ex)
             {
-                TraceException(ex, nameof(ReservationStatusSet), MyUtility.SourceInfo());
+                TraceException(ex, nameof(ReservationStatusSet));
 
                 throw;
             }
@@ -303,7 +303,7 @@ namespace ServerService
                 }
                 catch (Exception ex)
                 {
-                    TraceException(ex, nameof(OnReservationChanged), MyUtility.SourceInfo());
+                    TraceException(ex, nameof(OnReservationChanged));
                 }
             }
 

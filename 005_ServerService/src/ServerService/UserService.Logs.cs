@@ -102,7 +102,7 @@ namespace ServerService{
 					Id = CHANGE.Id,
 					CreatedTime = CHANGE.CreatedTime,
 					UserSessionId = CHANGE.UserSession.Id,
-					UserSessionCreatedTime = CHANGE.UserSession.CreatedTime,
+					UserSessionCreatedTime = (DateTime)CHANGE.UserSession.CreatedTime,
 					UserSessionEndTime = CHANGE.UserSession.EndTime,
 					UserSessionEndBalance = CHANGE.UserSession.EndBalance,
 					UserSessionChargesTotal = CHANGE.UserSession.UserSessionSummary.UsageTotal,

@@ -542,7 +542,7 @@ public sealed class UserUsageTimeLevelService
 
                 int[] inactiveUsageSessionIds = usageSessions.Where(x => !x.IsActive).Select(x => x.Id).ToArray();
 
-                if (inactiveUsageSessionIds.Any() && usages.Any(x => inactiveUsageSessionIds.Contains(x.UsageSessionId)))
+                if (inactiveUsageSessionIds.Any() && usages.Any(x => inactiveUsageSessionIds.Contains(x.UsageSessionId ?? 0)))
                 {
                     // Expired
                     return false;
@@ -1067,7 +1067,7 @@ public sealed class UserUsageTimeLevelService
                 Dictionary<int, Gizmo.DAL.Entities.ProductTimePeriodDay[]> productPeriodDaysMap = dbContext.ProductTimePeriodDays.Where(x => productIds.Contains(x.ProductTimePeriodId)).GroupBy(x => x.ProductTimePeriodId).ToDictionary(x => x.Key, x => x.ToArray());
                 IEnumerable<int> productPeriodDayIds = productPeriodDaysMap.Values.SelectMany(x => x).Select(x => x.Id);
                 Gizmo.DAL.Entities.ProductTimePeriodDayTime[] productPeriodDayTimes = dbContext.ProductTimePeriodsTimes.Where(x => productPeriodDayIds.Contains(x.PeriodDayId)).ToArray();
-                Dictionary<int, Gizmo.DAL.Entities.UsageTime[]> invoiceLineUsagesMap = dbContext.UsageTime.Where(x => invoiceLineIds.Contains(x.InvoiceLineId)).GroupBy(x => x.InvoiceLineId).ToDictionary(x => x.Key, x => x.ToArray());
+                Dictionary<int, Gizmo.DAL.Entities.UsageTime[]> invoiceLineUsagesMap = dbContext.UsageTime.Where(x => invoiceLineIds.Contains((int)x.InvoiceLineId)).GroupBy(x => (int)x.InvoiceLineId).ToDictionary(x => x.Key, x => x.ToArray());
                 // Products blocked on a host group are loaded only when a host group is given.
                 Dictionary<int, Gizmo.DAL.Entities.ProductTimeHostDisallowed>? productHostDisallowedMap = hostGroupId == null ? null : dbContext.ProductTimeHostDisallowed.Where(x => x.IsDisallowed && x.HostGroupId == hostGroupId.Value).ToDictionary(x => x.ProductTimeId);
 
@@ -1177,7 +1177,7 @@ public sealed class UserUsageTimeLevelService
                 // whatever state it is in.
                 Gizmo.DAL.Entities.InvoiceLineTimeFixed[] invoiceLines = currentUsage == null ? dbContext.InvoiceLineTimeFixed.Where(x => x.UserId == userId && !x.IsVoided && !x.IsDeleted && !x.IsDepleted).ToArray() : dbContext.InvoiceLineTimeFixed.Where(x => x.Id == currentUsage.InvoiceLineId).ToArray();
                 IEnumerable<int> invoiceLineIds = invoiceLines.Select(x => x.Id);
-                Dictionary<int, Gizmo.DAL.Entities.UsageTimeFixed[]> invoiceLineUsagesMap = dbContext.UsageFixed.Where(x => invoiceLineIds.Contains(x.InvoiceLineId)).GroupBy(x => x.InvoiceLineId).ToDictionary(x => x.Key, x => x.ToArray());
+                Dictionary<int, Gizmo.DAL.Entities.UsageTimeFixed[]> invoiceLineUsagesMap = dbContext.UsageFixed.Where(x => invoiceLineIds.Contains((int)x.InvoiceLineId)).GroupBy(x => (int)x.InvoiceLineId).ToDictionary(x => x.Key, x => x.ToArray());
 
                 return new()
                 {

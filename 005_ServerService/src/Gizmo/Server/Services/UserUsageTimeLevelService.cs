@@ -178,8 +178,8 @@ namespace Gizmo.Server.Services
             // The read runs inside a transaction that is always rolled back afterwards, so nothing
             // done in it persists.
             await using var tsx = await dbContext.Database.BeginTransactionAsync(cancellationToken);
-            var listInvoiceTimesState = await dbContext.InvoiceLineTimes
-                .FromSql(prepSql)
+            var listInvoiceTimesState = await dbContext.Database
+                .SqlQuery<InvoiceLineTimeState>(prepSql)
                 .ToListAsync(cancellationToken);
             await tsx.RollbackAsync(cancellationToken);
             return listInvoiceTimesState;

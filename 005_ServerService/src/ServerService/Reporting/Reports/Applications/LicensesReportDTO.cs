@@ -9,5 +9,6 @@ namespace ServerService.Reporting.Reports.Applications
         public string LicenseType { get; set; }
         public DateTime Date { get; set; }
         public List<object> HostsReports { get; set; }
+        public List<LicenseReportDTO> Records { get; set; } = new List<LicenseReportDTO>();
     }
 }
