@@ -150,7 +150,7 @@ namespace ServerService.Mappings
 namespace ServerService
 {
     /// <summary>
-    /// Backups of the database as SQL files, made with mysqldump and loaded with the mysql client.
+    /// Backups of the database as SQL files, made by the data layer's dump and loaded with the mysql client.
     /// </summary>
     public static class BackupDatabase
     {
@@ -161,7 +161,7 @@ namespace ServerService
             var cs = new MySqlConnector.MySqlConnectionStringBuilder(connectionString);
             System.IO.Directory.CreateDirectory(BackupFolder);
             string file = System.IO.Path.Combine(BackupFolder, $"{cs.Database}_{DateTime.Now:yyyyMMddHHmmss}.sql");
-            await RunAsync("mysqldump", cs, null, "--single-transaction", "--routines", $"--result-file={file}", cs.Database);
+            await Service.Current.Database.BackupAsync(file);
         }
 
         public static System.Threading.Tasks.Task<System.Collections.Generic.List<string>> GetBackupsAsync()
