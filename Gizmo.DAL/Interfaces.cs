@@ -22,6 +22,11 @@ namespace Gizmo.DAL
     {
     }
 
+    public interface IUserNameEmail
+    {
+        string Username { get; }
+    }
+
     public enum AccountType
     {
         Member,

@@ -18,6 +18,7 @@ namespace Gizmo.DAL.Entities
         public decimal Outstanding { get; set; }
         public int OutstandngPoints { get; set; }
         public int PointsTotal { get; set; }
+        public decimal PaymentTotal { get; set; }
         public decimal PreTaxTotal { get; set; }
         public virtual ProductOrder ProductOrder { get; set; }
         public int ProductOrderId { get; set; }
@@ -28,7 +29,7 @@ namespace Gizmo.DAL.Entities
         public virtual Shift Shift { get; set; }
         public int? ShiftId { get; set; }
         public global::SharedLib.InvoiceStatus Status { get; set; }
-        public global::SharedLib.InvoiceStatus Status_Active { get; set; }
+        public const global::SharedLib.InvoiceStatus Status_Active = global::SharedLib.InvoiceStatus.Paid;
         public decimal SubTotal { get; set; }
         public decimal Tax { get; set; }
         public decimal TaxTotal { get; set; }

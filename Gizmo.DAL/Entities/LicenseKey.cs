@@ -8,6 +8,6 @@ namespace Gizmo.DAL.Entities
         public bool IsEnabled { get; set; }
         public virtual License License { get; set; }
         public int LicenseId { get; set; }
-        public string Value { get; set; }
+        public byte[] Value { get; set; }
     }
 }

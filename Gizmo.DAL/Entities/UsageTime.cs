@@ -2,6 +2,6 @@ namespace Gizmo.DAL.Entities
 {
     public partial class UsageTime : UsageUserSession
     {
-        public virtual InvoiceLine InvoiceLine { get; set; }
+        public virtual InvoiceLineTime InvoiceLine { get; set; }
     }
 }

@@ -1,6 +1,6 @@
 namespace Gizmo.DAL.Entities
 {
-    public partial class User : CreatedByOperatorBase, IDeletable
+    public partial class User : CreatedByOperatorBase, IDeletable, IUserNameEmail
     {
         public string Address { get; set; }
         public virtual ICollection<AppRating> AppRatings { get; set; } = new HashSet<AppRating>();
@@ -11,6 +11,8 @@ namespace Gizmo.DAL.Entities
         public string City { get; set; }
         public string Country { get; set; }
         public DateTime CreatedTime { get; set; }
+        [System.ComponentModel.DataAnnotations.Schema.NotMapped]
+        public List<string> BanNotes { get; set; }
         public decimal Credit { get; set; }
         public string CreditEntryId { get; set; }
         public virtual ICollection<DepositTransaction> Deposits { get; set; } = new HashSet<DepositTransaction>();

@@ -6,6 +6,7 @@ namespace Gizmo.DAL.Entities
         public Guid Guid { get; set; }
         public string Identification { get; set; }
         public string Name { get; set; }
+        public string Tin { get; set; }
         public global::SharedLib.ShiftOption ShiftOptions { get; set; }
     }
 }

@@ -238,10 +238,19 @@ namespace ServerService
     }
 
     /// <summary>
+    /// An order event sent to the user the order belongs to.
+    /// </summary>
+    [Serializable]
+    public abstract class OrderEventArgsBase : EventArgs
+    {
+        public abstract int UserId { get; }
+    }
+
+    /// <summary>
     /// An order changed its status.
     /// </summary>
     [Serializable]
-    public class OrderStatusChangeEventArgs : EventArgs
+    public class OrderStatusChangeEventArgs : OrderEventArgsBase
     {
         public OrderStatusChangeEventArgs(int userId, int orderId, OrderStatus newStatus, OrderStatus? oldStatus = null)
         {
@@ -251,7 +260,7 @@ namespace ServerService
             OldStatus = oldStatus;
         }
 
-        public int UserId { get; }
+        public override int UserId { get; }
 
         public int OrderId { get; }
 
@@ -264,7 +273,7 @@ namespace ServerService
     /// An invoice was made for an order.
     /// </summary>
     [Serializable]
-    public class OrderInvoicedEventArgs : EventArgs
+    public class OrderInvoicedEventArgs : OrderEventArgsBase
     {
         public OrderInvoicedEventArgs(int orderId, int userId, int invoiceId)
         {
@@ -275,7 +284,7 @@ namespace ServerService
 
         public int OrderId { get; }
 
-        public int UserId { get; }
+        public override int UserId { get; }
 
         public int InvoiceId { get; }
     }
@@ -284,7 +293,7 @@ namespace ServerService
     /// A payment was made on an order's invoice.
     /// </summary>
     [Serializable]
-    public class OrderInvoicePaymentEventArgs : EventArgs
+    public class OrderInvoicePaymentEventArgs : OrderEventArgsBase
     {
         public OrderInvoicePaymentEventArgs(int orderId, int userId, int invoiceId, int paymentMethodId, decimal amount, decimal invoiceOutstanding)
         {
@@ -298,7 +307,7 @@ namespace ServerService
 
         public int OrderId { get; }
 
-        public int UserId { get; }
+        public override int UserId { get; }
 
         public int InvoiceId { get; }
 

@@ -16,6 +16,7 @@ namespace ServerService
         public int ShiftId { get; set; }
         public bool IsActive { get; set; }
         public bool IsEnding { get; set; }
+        public bool IsConnected { get; set; }
         public int OperatorId { get; set; }
         public string Operator { get; set; }
         public int? RegisterId { get; set; }
@@ -232,6 +233,10 @@ namespace ServerService
         public int? UserId { get; }
 
         public Gizmo.Web.Api.Models.UserReserveResult Result { get; }
+
+        public bool IsNewGuest { get; set; }
+
+        public Gizmo.DAL.Entities.User Entity { get; set; }
     }
 
     /// <summary>

@@ -87,6 +87,14 @@ namespace SharedLib.Commands
     }
 
     /// <summary>
+    /// Operations of CommandType.SettingsManagement (parameter 0).
+    /// </summary>
+    public enum SettingsManagement
+    {
+        Profiles,
+    }
+
+    /// <summary>
     /// Client host operations of CommandType.ApplicationManagement (parameter 0).
     /// </summary>
     public enum ApplicationManagement

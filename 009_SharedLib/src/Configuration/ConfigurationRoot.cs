@@ -171,6 +171,8 @@ namespace SharedLib.Configuration
     public class AgeHourRestrictionConfig
     {
         public int MaximumAge { get; set; }
+        public TimeSpan TimeFrom { get; set; }
+        public TimeSpan TimeTo { get; set; }
     }
 
     public class ServiceWebConfig : ConfigBase

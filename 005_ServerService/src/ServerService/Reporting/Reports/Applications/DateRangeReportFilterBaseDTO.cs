@@ -6,6 +6,8 @@ namespace ServerService.Reporting.Reports.Applications
     {
         public DateTime DateFrom { get; set; }
         public DateTime DateTo { get; set; }
+        public int? HostGroupId { get; set; }
+        public int? HostId { get; set; }
         public DateTime DateFromUtc => DateFrom.ToUniversalTime();
         public DateTime DateToUtc => DateTo.ToUniversalTime();
     }

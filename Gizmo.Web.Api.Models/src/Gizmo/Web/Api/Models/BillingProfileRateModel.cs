@@ -1,9 +1,11 @@
+using Gizmo.Web.Api.Models.Abstractions;
+
 namespace Gizmo.Web.Api.Models;
 
 /// <summary>
 /// A billing profile rate as the web API returns it.
 /// </summary>
-public class BillingProfileRateModel
+public class BillingProfileRateModel : IBillingProfileRateModel
 {
     public int ChargeAfter { get; set; }
 

@@ -1,3 +1,4 @@
+using Gizmo.Web.Api.Models.Abstractions;
 using SharedLib;
 
 namespace Gizmo.Web.Api.Models;
@@ -5,7 +6,7 @@ namespace Gizmo.Web.Api.Models;
 /// <summary>
 /// A product stock as the web API returns it.
 /// </summary>
-public class ProductStockModel
+public class ProductStockModel : IWebApiModel
 {
     public string BundledProducts { get; set; }
 
