@@ -114,6 +114,13 @@ END";
                 {
                     Salt = salt,
                     Password = cx.GetHashedPassword(DEFAULT_OPERATOR_PASSWORD, salt)
+                },
+                // The claims the web API, report and manager access policies demand.
+                Permissions =
+                {
+                    new UserPermission { Type = "WebApi", Value = "*" },
+                    new UserPermission { Type = "Reports", Value = "*" },
+                    new UserPermission { Type = "Manager", Value = "*" }
                 }
             };
             cx.UsersOperator.Add(admin);

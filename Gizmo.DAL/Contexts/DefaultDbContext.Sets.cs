@@ -131,6 +131,7 @@ namespace Gizmo.DAL.Contexts
         public virtual DbSet<ShiftCount> ShiftCounts { get; set; }
         public virtual DbSet<Shift> Shifts { get; set; }
         public virtual DbSet<StockTransaction> StockTransactions { get; set; }
+        public virtual DbSet<SubjectValue> SubjectsValues { get; set; }
         public virtual DbSet<TaskBase> Tasks { get; set; }
         public virtual DbSet<Tax> Taxes { get; set; }
         public virtual DbSet<Token> Tokens { get; set; }

@@ -24,7 +24,7 @@ namespace Gizmo.DAL.Entities
         public virtual AppExeImage Image { get; set; }
         public string LegalCopyright { get; set; }
         public virtual ICollection<AppExeLicense> Licenses { get; set; } = new HashSet<AppExeLicense>();
-        public int MaxUsers { get; set; }
+        public virtual ICollection<AppExeMaxUser> MaxUsers { get; set; } = new HashSet<AppExeMaxUser>();
         public global::SharedLib.ApplicationModes Modes { get; set; }
         public string Name { get; set; }
         public global::SharedLib.ExecutableOptionType Options { get; set; }

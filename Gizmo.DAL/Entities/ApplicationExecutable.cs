@@ -2,7 +2,7 @@ namespace Gizmo.DAL.Entities
 {
     public partial class ApplicationExecutable : EntityBase
     {
-        public byte[] ApplicationInstallData { get; set; }
+        public virtual ApplicationInstallData ApplicationInstallData { get; set; }
         public string AssemblyVersion { get; set; }
         public DateTime? DateLastExecuted { get; set; }
         public int ExecutionsCount { get; set; }

@@ -3,7 +3,6 @@ namespace Gizmo.DAL.Entities
     public partial class BillRate : EntityBase
     {
         public int? BillProfileId { get; set; }
-        public TimeSpan BillRatePeriod { get; set; }
         public virtual ICollection<BillRateStep> BillRateSteps { get; set; } = new HashSet<BillRateStep>();
         public int ChargeAfter { get; set; }
         public int ChargeEvery { get; set; }

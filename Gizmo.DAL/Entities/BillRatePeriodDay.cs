@@ -2,6 +2,15 @@ namespace Gizmo.DAL.Entities
 {
     public partial class BillRatePeriodDay : EntityBase
     {
+        public BillRatePeriodDay()
+        {
+        }
+
+        public BillRatePeriodDay(DayOfWeek day)
+        {
+            Day = day;
+        }
+
         public int BillRateId { get; set; }
         public int BilledMinutes { get; set; }
         public decimal Cost { get; set; }

@@ -3,7 +3,6 @@ namespace Gizmo.DAL.Entities
     public partial class DepositPayment : CreatedByOperatorBase
     {
         public DateTime? CreatedTime { get; set; }
-        public string Deposit { get; set; }
         public virtual DepositTransaction DepositTransaction { get; set; }
         public int DepositTransactionId { get; set; }
         public int? FiscalReceiptId { get; set; }

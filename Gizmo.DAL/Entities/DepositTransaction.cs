@@ -7,6 +7,8 @@ namespace Gizmo.DAL.Entities
         public virtual UserOperator CreatedBy { get; set; }
         public int CreatedById { get; set; }
         public DateTime CreatedTime { get; set; }
+        public virtual Invoice Invoice { get; set; }
+        public int? InvoiceId { get; set; }
         public bool IsVoided { get; set; }
         public int ModifiedById { get; set; }
         public DateTime ModifiedTime { get; set; }

@@ -25,6 +25,7 @@ namespace Gizmo.DAL.Entities
         public int PreferedUserId { get; set; }
         public int ReservationId { get; set; }
         public DateTime ReservedEndDateTime { get; set; }
+        public global::SharedLib.SessionType SessionType { get; set; }
         public global::SharedLib.HostState State { get; set; }
         public global::SharedLib.HostConnectionStatus Status { get; set; }
         public string Token { get; set; }

@@ -4,11 +4,11 @@ namespace Gizmo.DAL.Entities
     {
         public decimal Amount { get; set; }
         public int? DepositPaymentId { get; set; }
+        public virtual DepositTransaction DepositTransaction { get; set; }
         public int DepositTransactionId { get; set; }
         public int FiscalReceiptId { get; set; }
         public string FiscalReceiptStatus { get; set; }
         public int PaymentId { get; set; }
-        public string Refund { get; set; }
         public int RefundMethodId { get; set; }
         public int? RegisterId { get; set; }
         public int? ShiftId { get; set; }

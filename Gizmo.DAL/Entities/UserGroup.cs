@@ -12,7 +12,7 @@ namespace Gizmo.DAL.Entities
         public global::SharedLib.CreditLimitOptionType CreditLimitOptions { get; set; }
         public string Description { get; set; }
         public virtual ICollection<UserGroupHostDisallowed> DissalowedHostGroups { get; set; } = new HashSet<UserGroupHostDisallowed>();
-        public string DissalowedProducts { get; set; }
+        public virtual ICollection<ProductUserGroupDisallowed> DissalowedProducts { get; set; } = new HashSet<ProductUserGroupDisallowed>();
         public int GroupId { get; set; }
         public string GroupName { get; set; }
         public bool IsAgeRatingEnabled { get; set; }
@@ -30,7 +30,7 @@ namespace Gizmo.DAL.Entities
         public int PointsAwardOptions { get; set; }
         public decimal PointsMoneyRatio { get; set; }
         public decimal PointsTimeRatio { get; set; }
-        public string ProductPrices { get; set; }
+        public virtual ICollection<ProductUserPrice> ProductPrices { get; set; } = new HashSet<ProductUserPrice>();
         public global::SharedLib.UserInfoTypes RequiredUserInfo { get; set; }
         public int? SecurityProfileId { get; set; }
         [System.ComponentModel.DataAnnotations.Schema.NotMapped]

@@ -55,7 +55,7 @@ namespace Gizmo.DAL.Entities
         public string UserName { get; set; }
         public string UserNotes { get; set; }
         public virtual ICollection<UserSessionChange> UserSessionChanges { get; set; } = new HashSet<UserSessionChange>();
-        public string UserSessionSummary { get; set; }
+        public virtual UserSessionSummary UserSessionSummary { get; set; }
         public bool WasAGuest { get; set; }
     }
 }

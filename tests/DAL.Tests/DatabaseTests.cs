@@ -72,6 +72,23 @@ namespace DAL.Tests
         }
 
         [Fact]
+        public void AccountTransactionsOfAPeriodCarryTheMethodOfTheirDepositPayment()
+        {
+            OpenEmpty("gizmo_dal_tests_account");
+
+            using var cx = new DefaultDbContext(false);
+            var admin = cx.UsersOperator.Single();
+            var deposit = new DepositTransaction { UserId = admin.Id, CreatedById = admin.Id, Amount = 5, CreatedTime = new DateTime(2024, 1, 2) };
+            cx.DepositPayments.Add(new DepositPayment { UserId = admin.Id, DepositTransaction = deposit, Payment = new Payment { UserId = admin.Id, PaymentMethodId = -1, Amount = 5 } });
+            cx.DepositTransactions.Add(new DepositTransaction { UserId = admin.Id, CreatedById = admin.Id, Amount = 3, CreatedTime = new DateTime(2024, 2, 1) });
+            cx.SaveChanges();
+
+            var row = Assert.Single(cx.GetAccountTransactions(new DateTime(2024, 1, 1), new DateTime(2024, 2, 1), admin.Id, null).ToList());
+            Assert.Equal(-1, row.PaymentMethodId);
+            Assert.Equal(5, row.Amount);
+        }
+
+        [Fact]
         public void EntityEventsAreHeldWhileCachedAndRaisedByRaiseEventCache()
         {
             OpenEmpty("gizmo_dal_tests_events");

@@ -12,6 +12,7 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Serialization;
 using ServerService.Reporting.Reports.Applications;
 using ServerService.Services;
+using ServerService.Reporting.Orders;
 using SharedLib;
 using System;
 using System.Collections;
@@ -157,17 +158,13 @@ namespace ServerService
             // user, operator, then vendor rows.
             ordersLogReportDto1.Records.Add(new ServerService.Reporting.ListItemDTO()
             {
-                {
-                    R.GetString(RK.Additional_ReportTime),
-                    DateTime.Now.Stringify()
-                }
+                Name = GetLocalizedString("REPORTS_REPORT_TIME"),
+                Value = DateTime.Now.ToString()
             });
             ordersLogReportDto1.Records.Add(new ServerService.Reporting.ListItemDTO()
             {
-                {
-                    R.GetString(RK.Additional_ReportingPeriod),
-                    R.GetString(RK.To_Date_Time, filters.DateFrom.Stringify(), filters.DateTo.Stringify())
-                }
+                Name = GetLocalizedString("REPORTS_REPORTING_PERIOD"),
+                Value = string.Format(GetLocalizedString("REPORTS_DATE_TO_DATE"), filters.DateFrom, filters.DateTo)
             });
             // The operator and vendor details are fetched before the header rows that use them are
             // added.
@@ -175,26 +172,20 @@ namespace ServerService
             List<ServerService.Reporting.ListItemDTO> valueAsync = await service.VendorNamePhonePairAsync();
             ordersLogReportDto1.Records.Add(new ServerService.Reporting.ListItemDTO()
             {
-                {
-                    R.GetString(RK.Additional_UserName),
-                    user?.Name ?? R.GetString(RK.All)
-                }
+                Name = GetLocalizedString("REPORTS_USER_NAME"),
+                Value = user?.Name ?? GetLocalizedString("REPORTS_ALL")
             });
             ordersLogReportDto1.Records.Add(new ServerService.Reporting.ListItemDTO()
             {
-                {
-                    R.GetString(RK.Additional_OperatorName),
-                    operatorUser.Name
-                }
+                Name = GetLocalizedString("REPORTS_OPERATOR_NAME"),
+                Value = operatorUser?.Name
             });
             // The vendor name and phone rows follow the operator row.
             ordersLogReportDto1.Records.AddRange((IEnumerable<ServerService.Reporting.ListItemDTO>)valueAsync);
             // An empty key/value row separates the header block from the data.
             ordersLogReportDto1.Records.Add(new ServerService.Reporting.ListItemDTO()
             {
-                {
-                    string.Empty, string.Empty
-                }
+                Name = string.Empty, Value = string.Empty
             });
             // The context is disposed in finally, so MapOrders must be awaited inside the try
             // while the query can still run.
@@ -206,9 +197,8 @@ namespace ServerService
                 // from every buyer are kept.
                 if (filters.Buyer != null)
                     orders = ((IQueryable<ProductOrder>)orders).Where<ProductOrder>((Expression<Func<ProductOrder, bool>>)(n => n.BuyerId == filters.Buyer.Id));
-                // The data is paged with the report filter before mapping, so Data holds one page,
-                // not the whole period.
-                List<ServerService.Reporting.OrderDTO> data = await service.MapOrders(orders.Paginate<ProductOrder, OrderModel>(filters, new OrderModel()));
+                // The report filter carries no page, so Data holds every order of the period.
+                List<ServerService.Reporting.OrderDTO> data = await service.MapOrders(orders);
                 ServerService.Reporting.Reports.Financial.OrdersLogReportDTO reportDto2 = reportDto;
                 reportDto2.Data = data;
                 return reportDto2;

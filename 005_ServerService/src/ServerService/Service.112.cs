@@ -107,7 +107,7 @@ namespace ServerService
             var models = new List<ProductStockModel>();
             // Only Id and OnHand are exposed; the cursors are copied from the paged result.
             foreach (var info in pagedStock.Data)
-                models.Add(new ProductStockModel() { Id = info.Id, OnHand = info.OnHand });
+                models.Add(new ProductStockModel() { Id = info.Id, OnHand = info.OnHand ?? 0 });
 
             return new PagedList<ProductStockModel>(models)
             {

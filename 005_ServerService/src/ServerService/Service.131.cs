@@ -42,6 +42,7 @@ namespace ServerService
 #endif
 					await DefaultDbContext.RetryBeforeThrow(async () =>
 					{
+						await PollSessions(elapsedSeconds, userSessions, endedSessions);
 					}, MOBILE_PHONE_LENGTH, 100, 1000);
 #if DEBUG
 					sw.Stop();

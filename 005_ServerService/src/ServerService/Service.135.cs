@@ -220,14 +220,14 @@ namespace ServerService
                     rateDay.BilledMinutes = (int)profileRateDayPeriod.Minutes;
                     rateDay.StartTime = profileRateDayPeriod.StartTime;
 
-                    // A period with OnePerResourceCycle set gets an end time equal to its start
+                    // A period of a rate with the BillingCycle option gets an end time equal to its start
                     // time, so only the start point is stored; otherwise the profile's end time is
                     // used as given.
-                    rateDay.EndTime = entity.BillRatePeriod.OnePerResourceCycle ? profileRateDayPeriod.StartTime : profileRateDayPeriod.EndTime;
+                    rateDay.EndTime = entity.Options.HasFlag(BillRateOptionType.BillingCycle) ? profileRateDayPeriod.StartTime : profileRateDayPeriod.EndTime;
 
                     rateDay.Cost = profileRateDayPeriod.Cost;
 
-                    entity.BillRatePeriod.Days.Add(rateDay);
+                    entity.Days.Add(rateDay);
                 }
             }
         }

@@ -212,8 +212,6 @@ namespace ServerService
                 entityProductUserPrice.Price = productUserPrice.Price;
 
                 await cx.SaveChangesAsync();
-                // Sent after SaveChanges, so clients that reload see the new price.
-                this.SendMessageToUsers(new[] { XMessageIDs.ProductUpdate });
 
                 UpdateResult result = new UpdateResult();
                 // Id is read after the save, so a newly added row already carries its

@@ -85,25 +85,4 @@ public partial class Service : IGizmoService, IHostService, IGizmoServiceLog, IL
         await db.SaveChangesAsync();
         return new UpdateResult();
     }
-
-    public IEnumerable<UserLoginSessionInfo> GetLoginSessionInfos(int? max, int? userId, int? createdById, int? hostId,
-        DateTime? start, DateTime? end)
-    {
-        using var db = new DefaultDbContext(GetCsBuilder().ConnectionString);
-        // Raw session history is filtered by the given arguments and merged into login sessions,
-        // then materialised before the context is disposed.
-        var aggregateLogins = ISessionService.AggregateLogins(ISessionService.GetSessionHistroy(db, start, end,
-                userId, createdById, max, hostId))
-            .ToList();
-        // The duration is null for a session with no Last time; otherwise it is Last minus Start,
-        // for example 10:00 to 11:30 gives 1h30m.
-        return aggregateLogins.Select(a => new UserLoginSessionInfo()
-        {
-            Start = a.Start,
-            ShiftId = a.ShiftId,
-            UserId = a.UserId,
-            Duration = a.Last != null ? a.Last.Value - a.Start : null,
-            CreatedById = a.CreatedById
-        }).ToList();
-    }
 }

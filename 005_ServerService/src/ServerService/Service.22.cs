@@ -442,9 +442,9 @@ namespace ServerService
         private async Task<ReceiptGenerateResult> DepositSaleReceiptAsync(int depositPaymentId, DefaultDbContext cx, CancellationToken ct = default)
         {
             var payment = await cx.DepositPayments
-                .Include(x => x.Tax)
+                .Include(x => x.Payment)
                 .Include(x => x.CreatedBy)
-                .Include(x => x.Deposit).ThenInclude(x => x.Invoice).ThenInclude(x => x.InvoiceLines)
+                .Include(x => x.DepositTransaction).ThenInclude(x => x.Invoice).ThenInclude(x => x.InvoiceLines)
                 .SingleAsync(h => h.Id == depositPaymentId);
 
             string invoiceCashierTin = null;
@@ -459,18 +459,18 @@ namespace ServerService
             // The deposit is printed under the name of the first time, fixed-time or session line
             // on its invoice. A deposit whose invoice has no such line cannot be described, so the
             // method throws, and the dispatcher turns that into an InternalError result.
-            var servicePayment = payment.Deposit.Invoice.InvoiceLines.Where(IsService)
+            var servicePayment = payment.DepositTransaction.Invoice.InvoiceLines.Where(IsService)
                 .FirstOrDefault(l => l is Entities.InvoiceLineTime || l is Entities.InvoiceLineTimeFixed || l is Entities.InvoiceLineSession);
             if (servicePayment == null)
             {
                 throw new InvalidOperationException();
             }
 
-            decimal taxRate = payment.Tax?.Amount ?? 0;
+            decimal taxRate = payment.Tax;
             // Recovers the net price from a tax-inclusive amount: net = amount - amount * rate /
             // (rate + 100). For example, 120 at a rate of 20 gives 120 - 2400 / 120 = 100. When
             // there is no tax the rate is 0 and the whole amount is the unit price.
-            decimal unitPrice = payment.Amount - (payment.Amount * taxRate / (taxRate + 100));
+            decimal unitPrice = payment.Payment.Amount - (payment.Payment.Amount * taxRate / (taxRate + 100));
             // taxes are included in the payment
 
             // if all close-lines are deposits - then group them all into single service item
@@ -482,7 +482,7 @@ namespace ServerService
                 DiscountCash = 0,
                 AmountCash = 0,
                 AmountCard = 0,
-                AmountTotal = payment.Amount,
+                AmountTotal = payment.Payment.Amount,
                 OperationType = POSReceiptOperationType.Selling,
                 Items = new List<POSReceiptItemEntry>()
                 {
@@ -511,9 +511,8 @@ namespace ServerService
         private async Task<ReceiptGenerateResult> DepositReturnReceiptAsync(int refundDepositPaymentId, DefaultDbContext cx, CancellationToken ct = default)
         {
             var refundDepositPayment = await cx.RefundDepositPayments
-                .Include(x => x.Tax)
                 .Include(x => x.CreatedBy)
-                .Include(x => x.Refund).ThenInclude(x => x.Deposit).ThenInclude(x => x.Invoice).ThenInclude(x => x.InvoiceLines)
+                .Include(x => x.DepositTransaction).ThenInclude(x => x.Invoice).ThenInclude(x => x.InvoiceLines)
                 .SingleAsync(h => h.Id == refundDepositPaymentId);
 
             string invoiceCashierTin = null;
@@ -528,14 +527,14 @@ namespace ServerService
             // The refund names its item after the original deposit's first time-based service
             // line. If there is none, the method throws, which ends in InternalError just as it
             // does for a deposit sale.
-            var servicePayment = refundDepositPayment.Refund.Deposit.Invoice.InvoiceLines.Where(IsService)
+            var servicePayment = refundDepositPayment.DepositTransaction.Invoice.InvoiceLines.Where(IsService)
                 .FirstOrDefault(l => l is Entities.InvoiceLineTime || l is Entities.InvoiceLineTimeFixed || l is Entities.InvoiceLineSession);
             if (servicePayment == null)
             {
                 throw new InvalidOperationException();
             }
 
-            decimal taxRate = refundDepositPayment.Tax?.Amount ?? 0;
+            decimal taxRate = refundDepositPayment.Tax;
             // Uses the same tax-inclusive extraction as the deposit sale. For example, a 60 refund
             // at 20 percent gives a unit price of 50, while AmountTotal stays at the gross 60.
             decimal unitPrice = refundDepositPayment.Amount - (refundDepositPayment.Amount * taxRate / (taxRate + 100));

@@ -278,7 +278,7 @@ namespace ServerService
 
             // The lookups close their context before this call, and it runs with the user id
             // resolved above.
-            report.Sessions = await GetSessionChangesWithinPeriodAsync(filters.DateFrom, filters.DateTo, report.UserId, filters.HostId, filters.OperatorId);
+            report.Sessions = await Task.Run(() => UserLoginSessionInfoGet(filters.UserId, filters.OperatorId, filters.HostId, filters.DateFrom, filters.DateTo).ToList());
 
             return report;
         }

@@ -26,7 +26,7 @@ namespace ServerService
                 //
                 // load our app structure tree
                 //
-                var appsHeirarchly = dbc.Applications.Select(app => new { app.Title, Publisher = app.Publisher.Name, Developer = app.Developer.Name, Executables = app.AppExes.Select(appExe => new { EntrySource = appExe.DefaultDeployment.Source, EntryDestination = appExe.DefaultDeployment.Destination, PersonalFiles = appExe.PersonalFiles.Where(puf => puf.PersonalFile.Type == PersonalFileType.Registered).Select(puf => new { puf.PersonalFileId, puf.PersonalFile.Source }) }) }).ToList();
+                var appsHeirarchly = dbc.Applications.Select(app => new { app.Title, Publisher = app.Publisher.Name, Developer = app.Developer.Name, Executables = app.AppExes.Select(appExe => new { EntrySource = appExe.DefaultDeployment.Source, EntryDestination = appExe.DefaultDeployment.Destination, PersonalFiles = appExe.PersonalFiles.Where(puf => puf.PersonalFile.Type == PersonalUserFileType.Registered).Select(puf => new { puf.PersonalFileId, puf.PersonalFile.Source }) }) }).ToList();
 
                 //
                 // build result

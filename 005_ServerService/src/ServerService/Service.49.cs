@@ -51,7 +51,7 @@ namespace ServerService
                     // reusing tracked state from a failed attempt.
                     using (var dbContext = GetDbContext())
                     {
-                        var or = dbContext.ProductsSold.FirstOrDefault(x => x.Id == entityId);
+                        var or = dbContext.Orders.FirstOrDefault(x => x.Id == entityId);
 
                         if (or == null)
                             throw new Exception(GetLocalizedString("008332_Order_NotFound"));
@@ -61,31 +61,12 @@ namespace ServerService
                         if (or.Status == OrderStatus.Canceled)
                             return;
 
-                        // The old status is kept before it is overwritten, because the refund and
-                        // the income removal depend on it.
-                        var orderPreviousStatus = or.Status;
+                        // The old status is kept before it is overwritten, for the event below.
+                        previousStatus = or.Status;
 
                         or.Status = OrderStatus.Canceled;
 
 
-                        // Only an ongoing order is refunded and has its income records removed.
-                        // Cancelling a completed order changes its status only.
-                        if (orderPreviousStatus == OrderStatus.OnGoing)
-                        {
-                            if (or.FoodExtra.ProductType.HasFlag(ProductType.Package))
-                            {
-                                // The refund amount is the package's additional price. userId is
-                                // assigned only here, so in every other case the event carries 0.
-                                dbContext.UserBalanceChange(userId = LoggedUser.GetValueOrDefault(), or.FoodExtra.AdditionalPrice, GetLocalizedString("101392_RB"), $"({GizmoStore.StoreType}) {or.FoodExtra.Name}", or.Id, null, dbContext.UserBalanceChanges);
-                            }
-
-                            // Income records are matched by Subject against the order id as text,
-                            // so order 42 matches Subject "42".
-                            dbContext.ClosedIncomes.Where(x => x.Subject == or.Id.ToString()).ToList().ForEach(x => dbContext.ClosedIncomes.Remove(x));
-                        }
-
-                        // The status change, refund and income removals are saved together in one
-                        // SaveChanges call.
                         dbContext.SaveChanges();
                     }
 
@@ -111,7 +92,7 @@ namespace ServerService
                 {
                     using (var dbContext = GetDbContext())
                     {
-                        var or = dbContext.ProductsSold.FirstOrDefault(x => x.Id == entityId);
+                        var or = dbContext.Orders.FirstOrDefault(x => x.Id == entityId);
 
                         if (or == null)
                             throw new Exception(GetLocalizedString("008332_Order_NotFound"));

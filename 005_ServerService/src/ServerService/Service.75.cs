@@ -301,23 +301,14 @@ namespace ServerService
                     int NEXT_IN_LINE_TIME = (Configuration?.Global?.WaitingLine?.NextInLineTime ?? 0) * 60;
                     int REMOVE_TIME = (Configuration?.Global?.WaitingLine?.RemoveTime ?? 0) * 60;
                     
-                    await Gizmo.DAL.Contexts.DefaultDbContext.RetryBeforeThrow(() => Task.Run(() =>
+                    await Gizmo.DAL.Contexts.DefaultDbContext.RetryBeforeThrow(() => Task.Run(async () =>
                     {
-                        using (Gizmo.DAL.Contexts.DefaultDbContext cx = new Gizmo.DAL.Contexts.DefaultDbContext())
-                        {
-                            DateTime now = SharedLib.InternalDate.Now;
-                            TimeSpan? notify_span = NEXT_IN_LINE_TIME > 0 ? TimeSpan.FromSeconds(NEXT_IN_LINE_TIME) : (TimeSpan?)null;
-                            TimeSpan? remove_span = REMOVE_TIME > 0 ? TimeSpan.FromSeconds(REMOVE_TIME) : (TimeSpan?)null;
+                        TimeSpan? notify_span = NEXT_IN_LINE_TIME > 0 ? TimeSpan.FromSeconds(NEXT_IN_LINE_TIME) : (TimeSpan?)null;
+                        TimeSpan? remove_span = REMOVE_TIME > 0 ? TimeSpan.FromSeconds(REMOVE_TIME) : (TimeSpan?)null;
 
-                            string sql_query = StatementLoader.Load("Service.set.waiting.statement.sql");
-                            // The values are formatted straight into the SQL text, so the
-                            // statement file must have placeholders 0 to 4 in this order: now,
-                            // notify span, remove span and two char values.
-                            string form_str = string.Format(sql_query, now, notify_span, remove_span, default(char), default(char));
-
-                            cx.Database.ExecuteSqlRaw(form_str);
-                        }
-
+                        // The waiting line times are updated by WaitingLineTimesUpdateAsync; a
+                        // null span never times out or removes an entry.
+                        await WaitingLineTimesUpdateAsync(elapsedSpanSeconds, notify_span?.TotalSeconds ?? double.MaxValue, remove_span?.TotalSeconds ?? double.MaxValue, ct);
                     }), 10, 100, 1000);
                     
                 }
@@ -422,13 +413,15 @@ namespace ServerService
                             foreach (var session in sessions_to_cancel)
                             {
                                 var host = session.Host;
-                                if (host?.HDMIDevice != null)
+                                var hdmiDevice = host?.Devices.Select(a => a.Device).OfType<DeviceHdmi>().FirstOrDefault();
+                                if (hdmiDevice != null)
                                 {
                                     // An HDMI failure is only traced, so one faulty device cannot
                                     // stop the remaining sessions from being locked.
                                     try
                                     {
-                                        host.HDMIDevice.TurnOff();
+                                        // No time left (0) turns the device off.
+                                        HDMIDeviceMessageExchangeService.SendMessageAsync(hdmiDevice.UniqueId, new HDMIDevice.DeviceStateMessage() { TotalTime = 0 }).GetAwaiter().GetResult();
                                     }
                                     catch (Exception ex)
                                     {

@@ -201,7 +201,7 @@ namespace ServerService
                                     .AsNoTracking()
                                     .Where(SESSION => SESSION.HostId == hostId.Value
                                         && (SESSION.User.UserGroup.Options & UserGroupOptionType.GUEST) != 0
-                                        && SESSION.SessionType.HasFlag(UserSessionType.INDIVIDUAL)
+                                        && SESSION.SessionType.HasFlag(SessionType.INDIVIDUAL)
                                         && SESSION.State == SessionState.ACTIVE)
                                     .OrderByDescending(SESSION => SESSION.DateStarted)
                                     .Select(SESSION => (int?)SESSION.UserId)
@@ -251,7 +251,7 @@ namespace ServerService
                                     Timeleft = 0,
                                     DateStarted = DateTime.Now,
                                     State = SessionState.RESERVED,
-                                    SessionType = context.DemandFind<Host>(hostId.Value).SessionType.AddFlag(UserSessionType.INDIVIDUAL),
+                                    SessionType = context.DemandFind<Host>(hostId.Value).SessionType.AddFlag(SessionType.INDIVIDUAL),
                                     Slot = slot.Value
                                 };
 
@@ -271,7 +271,7 @@ namespace ServerService
                                     {
                                         UserId = guestUserId.Value,
                                         State = SessionState.ACTIVE,
-                                        SessionType = context.DemandFind<Host>(hostId.Value).SessionType.AddFlag(UserSessionType.INDIVIDUAL),
+                                        SessionType = context.DemandFind<Host>(hostId.Value).SessionType.AddFlag(SessionType.INDIVIDUAL),
                                         HostId = hostId.Value,
                                         Slot = slot ?? 0,
                                     };

@@ -16,7 +16,7 @@ namespace ServerService
 {
     public partial class Service
     {
-        public async Task PollSessions()
+        public async Task PollSessions(double elapsedSeconds, List<UserSession> polledSessions, HashSet<UserSession> endedSessions)
         {
             using (var cx = GetDbNonProxyContext())
             {
@@ -57,7 +57,8 @@ INSERTED.GraceSpan,
 INSERTED.GraceSpanTotal
 WHERE State & 1 = 1;
 ", new MySqlParameter("span", elapsedSeconds)).ToListAsync();
-                    this.userSessions = userSessions;
+                    polledSessions.Clear();
+                    polledSessions.AddRange(userSessions);
 
                     if (TerminatePending)
                         foreach (var usession in userSessions.Where(x => x.State.HasFlag(SessionState.Pending)))

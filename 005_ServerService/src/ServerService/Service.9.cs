@@ -366,8 +366,8 @@ namespace ServerService
                     if (entity.UsePeriod.Options.HasFlag(PeriodOptionType.DateRange))
                     {
                         dto.DateRange = true;
-                        dto.StartDate = entity.UsePeriod.StartDate;
-                        dto.EndDate = entity.UsePeriod.EndDate;
+                        dto.StartDate = entity.UsePeriod.StartDate.GetValueOrDefault();
+                        dto.EndDate = entity.UsePeriod.EndDate.GetValueOrDefault();
                     }
                     if (entity.UsePeriod.Options.HasFlag(PeriodOptionType.TimeRange))
                     {

@@ -146,7 +146,7 @@ namespace ServerService
 
         if (filters.HostGroupId != null)
         {
-          query = query.Where(a => a.Applicationdata.Host.Groups.Any(a => a.GroupId == filters.HostGroupId));
+          query = query.Where(a => a.Applicationdata.Host.HostGroupId == filters.HostGroupId);
         }
 
         if (filters.HostId != null)

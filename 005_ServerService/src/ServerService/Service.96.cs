@@ -26,7 +26,7 @@ public partial class Service
             {
                 Id = logEntry.Id,
                 Duration = logEntry.Duration.Value,
-                Executable = context.Set<Gizmo.DAL.Entities.ApplicationExecutable>().SingleOrDefault(f => f.Id == logEntry.ApplicationExecutableId)!.Executable!,
+                Executable = context.Set<Gizmo.DAL.Entities.ApplicationExecutable>().Where(f => f.Id == logEntry.ApplicationExecutableId).Select(f => new ExecutableExtendedInfoDTO { Id = f.Id, ExeName = f.Filename, ExecutableFullPath = f.Path, FileDescription = f.FileDescription, LegalCopyright = f.LegalCopyright }).SingleOrDefault(),
                 AliasName = context.Set<Gizmo.DAL.Entities.Product>().SingleOrDefault(f => f.Id == logEntry.ProductId)!.Name!,
                 Timestamp = logEntry.Timestamp
             }).ToListAsync();

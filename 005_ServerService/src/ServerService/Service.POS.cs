@@ -120,7 +120,7 @@ namespace ServerService
             // out of the totals, so a bundle's price is counted once.
             var nonBillableLines = lines.OfType<ProductOLExtended>().Where(line => line.BundleLine != null).ToList();
 
-            var billableLines = lines.Where(line => line.BundleLine == null).ToList();
+            var billableLines = lines.Where(line => (line as ProductOLExtended)?.BundleLine == null).ToList();
 
             billableLines.ForEach(item =>
             {

@@ -74,7 +74,7 @@ namespace ServerService
                     }
                     // Only Charge steps are grouped, one group per bill rate. Groups with a single
                     // step are dropped before materializing.
-                    var duplicateSrs = cx.BillRateSteps.Where(x => x.Action == BillRateAction.Charge).GroupBy(x => x.BillRateId).Select(group => new
+                    var duplicateSrs = cx.BillRateSteps.Where(x => x.Action == BillRateStepAction.Charge).GroupBy(x => x.BillRateId).Select(group => new
                     {
                         Count = group.Count(),
                         Groups = group.ToList()

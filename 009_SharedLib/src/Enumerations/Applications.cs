@@ -73,13 +73,6 @@ namespace SharedLib
     {
         File,
         Directory,
-    }
-
-    /// <summary>
-    /// Kind of a personal file.
-    /// </summary>
-    public enum PersonalFileType
-    {
         Registered,
     }
 

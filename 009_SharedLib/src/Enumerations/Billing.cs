@@ -52,6 +52,7 @@ namespace SharedLib
         Loop,
         Back,
         TransferToNextStep,
+        Charge,
     }
 
     /// <summary>
@@ -61,14 +62,6 @@ namespace SharedLib
     {
         Extend,
         ChangeRate,
-    }
-
-    /// <summary>
-    /// Action of a billing rate.
-    /// </summary>
-    public enum BillRateAction
-    {
-        Charge,
     }
 
     /// <summary>
@@ -208,6 +201,7 @@ namespace SharedLib
         Redeemed = RemoveForUsage,
         Debit = RemoveForUsage,
         REFUND = Refund,
+        Loaded = AddManual,
     }
 
     /// <summary>

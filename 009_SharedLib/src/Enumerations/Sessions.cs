@@ -48,9 +48,19 @@ namespace SharedLib
     /// <summary>
     /// Kind of a session.
     /// </summary>
+    [Flags]
     public enum SessionType
     {
-        Active,
+        Active = 0,
+        INDIVIDUAL = 1,
+    }
+
+    public static class SessionTypeExtensions
+    {
+        /// <summary>
+        /// Returns the type with <paramref name="flag"/> set.
+        /// </summary>
+        public static SessionType AddFlag(this SessionType type, SessionType flag) => type | flag;
     }
 
     /// <summary>

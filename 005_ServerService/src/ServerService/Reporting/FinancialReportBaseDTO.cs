@@ -13,14 +13,14 @@ namespace ServerService.Reporting
         public int RegisterId { get; set; }
         public string RegisterName { get; set; }
         public List<ListItemDTO> PaymentMethods { get; set; }
-        public List<AccountTransactionDTO> Deposits { get; set; }
-        public List<AccountTransactionDTO> Withdrawals { get; set; }
-        public List<AccountTransactionDTO> DepositVoids { get; set; }
-        public List<RegisterTransactionDTO> RegisterTransactions { get; set; }
-        public List<FinancialSummaryRecordDTO> DepositsSummary { get; set; }
-        public List<FinancialSummaryRecordDTO> SalesSummary { get; set; }
-        public List<FinancialSummaryRecordDTO> PastSalesPaymentsSummary { get; set; }
-        public List<FinancialSummaryRecordDTO> VoidInvoicesPaidCash { get; set; }
+        public List<AccountTransactionDTO> Deposits { get; set; } = new();
+        public List<AccountTransactionDTO> Withdrawals { get; set; } = new();
+        public List<AccountTransactionDTO> DepositVoids { get; set; } = new();
+        public List<RegisterTransactionDTO> RegisterTransactions { get; set; } = new();
+        public List<FinancialSummaryRecordDTO> DepositsSummary { get; set; } = new();
+        public List<FinancialSummaryRecordDTO> SalesSummary { get; set; } = new();
+        public List<FinancialSummaryRecordDTO> PastSalesPaymentsSummary { get; set; } = new();
+        public List<FinancialSummaryRecordDTO> VoidInvoicesPaidCash { get; set; } = new();
         public List<FinancialReportUserGroupInvoicesDTO> GroupInvoices { get; set; }
         public List<FinancialReportUserGroupInvoicesDTO> GroupVoidInvoices { get; set; }
         public FinancialSummaryRecordDTO VoidInvoicesNoRefundOrUnpaid { get; set; }

@@ -4,5 +4,6 @@ namespace ServerService.Reporting
     {
         public int Id { get; set; }
         public string Name { get; set; }
+        public string Value { get; set; }
     }
 }

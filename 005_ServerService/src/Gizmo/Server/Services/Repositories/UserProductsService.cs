@@ -195,8 +195,8 @@ namespace Gizmo.Server.Services.Repositories
 							if (timeEntity.UsePeriod.Options.HasFlag(PeriodOptionType.DateCheck))
 							{
 								dto.TimeProduct.UsageAvailability.DateRange = true;
-								dto.TimeProduct.UsageAvailability.StartDate = timeEntity.UsePeriod.StartDate;
-								dto.TimeProduct.UsageAvailability.EndDate = timeEntity.UsePeriod.EndDate;
+								dto.TimeProduct.UsageAvailability.StartDate = timeEntity.UsePeriod.StartDate.GetValueOrDefault();
+								dto.TimeProduct.UsageAvailability.EndDate = timeEntity.UsePeriod.EndDate.GetValueOrDefault();
 							}
 							if (timeEntity.UsePeriod.Options.HasFlag(PeriodOptionType.TimeCheck))
 							{
@@ -311,8 +311,8 @@ namespace Gizmo.Server.Services.Repositories
 					if (timeEntity.UsePeriod.Options.HasFlag(PeriodOptionType.DateCheck))
 					{
 						result.TimeProduct.UsageAvailability.DateRange = true;
-						result.TimeProduct.UsageAvailability.StartDate = timeEntity.UsePeriod.StartDate;
-						result.TimeProduct.UsageAvailability.EndDate = timeEntity.UsePeriod.EndDate;
+						result.TimeProduct.UsageAvailability.StartDate = timeEntity.UsePeriod.StartDate.GetValueOrDefault();
+						result.TimeProduct.UsageAvailability.EndDate = timeEntity.UsePeriod.EndDate.GetValueOrDefault();
 					}
 					if (timeEntity.UsePeriod.Options.HasFlag(PeriodOptionType.TimeCheck))
 					{

@@ -37,9 +37,9 @@ namespace ServerService.Reporting.Reports.Applications
         public string UserName { get; set; }
         public int ExecutionsCount { get; set; }
         public int Id { get; set; }
-        public string Duration { get; set; }
+        public double Duration { get; set; }
         public ExecutableExtendedInfoDTO Executable { get; set; }
         public string AliasName { get; set; }
-        public string Timestamp { get; set; }
+        public DateTime Timestamp { get; set; }
     }
 }

@@ -7,7 +7,7 @@ namespace ServerService.Reporting.Reports.Financial
         public string UserFingerprint { get; set; }
         public DateTime DateFrom { get; set; }
         public DateTime DateTo { get; set; }
-        public string Buyer { get; set; }
+        public ListItemDTO Buyer { get; set; }
         public int? OperatorId { get; set; }
         public int? UserId { get; set; }
     }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 
 namespace ServerService.Reporting.Reports.Users
 {
@@ -12,6 +13,6 @@ namespace ServerService.Reporting.Reports.Users
         public string HostName { get; set; }
         public int? OperatorId { get; set; }
         public string OperatorName { get; set; }
-        public int Sessions { get; set; }
+        public List<UserLoginSessionInfo> Sessions { get; set; }
     }
 }

@@ -1,0 +1,7 @@
+namespace Gizmo.DAL.Entities
+{
+    public partial class UserSessionSummary : EntityBase
+    {
+        public decimal? UsageTotal { get; set; }
+    }
+}
