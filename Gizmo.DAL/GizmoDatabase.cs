@@ -42,7 +42,11 @@ END";
             using (var cx = new DefaultDbContext(connectionString, false))
             {
                 if (cx.Database.EnsureCreated())
+                {
+                    // Operators belong to no user group (UserGroupId 0): only members' groups are rows of UserGroup.
+                    cx.Database.ExecuteSqlRaw("ALTER TABLE `User` DROP FOREIGN KEY `FK_User_UserGroup_UserGroupId`");
                     Seed(cx);
+                }
                 CreateProcedures(cx);
             }
         }
@@ -109,6 +113,7 @@ END";
                 FirstName = "Administrator",
                 Guid = Guid.NewGuid(),
                 UserGroupId = userGroup.Id,
+                ShiftOptions = SharedLib.ShiftOption.SingleUserSingleShift,
                 CreatedTime = DateTime.Now,
                 UserCredential = new UserCredential
                 {

@@ -43,7 +43,7 @@ namespace Gizmo.DAL.Contexts
                     Amount = t.Amount,
                     CreatedTime = t.CreatedTime,
                     IsVoid = t.IsVoided,
-                    OperatorId = t.CreatedById,
+                    OperatorId = t.CreatedById ?? 0,
                     PaymentMethodId = DepositPayments.Where(p => p.DepositTransactionId == t.Id).Select(p => (int?)p.Payment.PaymentMethodId).FirstOrDefault()
                         ?? DepositPaymentRefunds.Where(r => r.DepositTransactionId == t.Id).Select(r => (int?)r.RefundMethodId).FirstOrDefault() ?? 0,
                     TransactionType = t.Type

@@ -39,6 +39,8 @@ namespace Gizmo.DAL.Contexts
             modelBuilder.Entity<BillRatePeriodDay>().HasMany(day => day.Times).WithOne(time => time.Day).HasForeignKey(time => time.PeriodDayId);
             modelBuilder.Entity<ProductPeriodDay>().HasMany(day => day.Times).WithOne(time => time.Day).HasForeignKey(time => time.PeriodDayId);
             modelBuilder.Entity<ProductTimePeriodDay>().HasMany(day => day.Times).WithOne(time => time.Day).HasForeignKey(time => time.PeriodDayId);
+            // A member rates an application once: the rating is keyed on (AppId, UserId).
+            modelBuilder.Entity<AppRating>().HasKey(rating => new { rating.AppId, rating.UserId });
             // A subject value refers to the operator who opened it by OpenedBy.
             modelBuilder.Entity<SubjectValue>().HasOne(value => value.OpenedUserOperator).WithMany().HasForeignKey(value => value.OpenedBy);
         }

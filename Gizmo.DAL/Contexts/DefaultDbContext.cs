@@ -231,6 +231,7 @@ namespace Gizmo.DAL.Contexts
 
         public override int SaveChanges(bool acceptAllChangesOnSuccess)
         {
+            StampAuditColumns();
             var changes = GetPendingChanges();
             int result = base.SaveChanges(acceptAllChangesOnSuccess);
             OnSaved(changes);
@@ -239,10 +240,42 @@ namespace Gizmo.DAL.Contexts
 
         public override async Task<int> SaveChangesAsync(bool acceptAllChangesOnSuccess, CancellationToken cancellationToken = default)
         {
+            StampAuditColumns();
             var changes = GetPendingChanges();
             int result = await base.SaveChangesAsync(acceptAllChangesOnSuccess, cancellationToken);
             OnSaved(changes);
             return result;
+        }
+
+        /// <summary>
+        /// Stamps the audit columns the callers leave to the data layer: time and operator of creation on added
+        /// rows, of modification on changed rows, where the caller set none.
+        /// </summary>
+        private void StampAuditColumns()
+        {
+            int? operatorId = null;
+            foreach (var entry in ChangeTracker.Entries().Where(x => x.State == EntityState.Added || x.State == EntityState.Modified).ToList())
+            {
+                bool added = entry.State == EntityState.Added;
+                string prefix = added ? "Created" : "Modified";
+                // Rows flagged IgnoreCreatedUpdate / IgnoreUpdatedUpdate keep the values their caller wrote.
+                if (entry.Entity.GetType().GetProperty(added ? "IgnoreCreatedUpdate" : "IgnoreUpdatedUpdate")?.GetValue(entry.Entity) is true)
+                    continue;
+
+                if (entry.Metadata.FindProperty(prefix + "Time") is IProperty time)
+                {
+                    var value = entry.Property(time.Name);
+                    if (added ? value.CurrentValue is null || value.CurrentValue is DateTime { Ticks: 0 } : !value.IsModified)
+                        value.CurrentValue = DateTime.Now;
+                }
+
+                if (entry.Metadata.FindProperty(prefix + "ById") is IProperty by)
+                {
+                    var value = entry.Property(by.Name);
+                    if ((added ? value.CurrentValue is null or 0 : !value.IsModified) && (operatorId ??= Extenstions.GetCurrentOperatorId()) != null)
+                        value.CurrentValue = operatorId.Value;
+                }
+            }
         }
 
         /// <summary>

@@ -5,7 +5,7 @@ namespace Gizmo.DAL.Entities
         public decimal Amount { get; set; }
         public decimal Balance { get; set; }
         public virtual UserOperator CreatedBy { get; set; }
-        public int CreatedById { get; set; }
+        public int? CreatedById { get; set; }
         public DateTime CreatedTime { get; set; }
         public virtual Invoice Invoice { get; set; }
         public int? InvoiceId { get; set; }

@@ -16,7 +16,7 @@ namespace Gizmo.DAL.Entities
         public int PointsAward { get; set; }
         public int PointsTotal { get; set; }
         public virtual PointTransaction PointsTransaction { get; set; }
-        public int PointsTransactionId { get; set; }
+        public int? PointsTransactionId { get; set; }
         public decimal PreTaxTotal { get; set; }
         public string ProductName { get; set; }
         public decimal Quantity { get; set; }

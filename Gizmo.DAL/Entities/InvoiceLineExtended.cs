@@ -5,7 +5,7 @@ namespace Gizmo.DAL.Entities
         public virtual InvoiceLineProduct BundleLine { get; set; }
         public int? BundleLineId { get; set; }
         public virtual StockTransaction StockReturnTransaction { get; set; }
-        public int StockReturnTransactionId { get; set; }
-        public int StockTransactionId { get; set; }
+        public int? StockReturnTransactionId { get; set; }
+        public int? StockTransactionId { get; set; }
     }
 }

@@ -8,7 +8,7 @@ namespace Gizmo.DAL.Entities
         public virtual ICollection<DepositPayment> DepositPayments { get; set; } = new HashSet<DepositPayment>();
         public DateTime? EndTime { get; set; }
         public virtual UserOperator EndedBy { get; set; }
-        public int EndedById { get; set; }
+        public int? EndedById { get; set; }
         public bool IsActive { get; set; }
         public bool IsEnding { get; set; }
         public virtual UserOperator Operator { get; set; }

@@ -45,7 +45,7 @@ namespace Gizmo.DAL.Entities
         public double Span { get; set; }
         public DateTime? StartTime { get; set; }
         public DateTime StartTimeUTC { get; set; }
-        public global::SharedLib.SessionState State { get; set; }
+        public global::SharedLib.SessionState State { get; set; } = global::SharedLib.SessionState.Active;
         public int Timeleft { get; set; }
         public virtual ICollection<Usage> Usage { get; set; } = new HashSet<Usage>();
         public int UsageSessionId { get; set; }

@@ -23,7 +23,8 @@ namespace TransformLib
         private static class Cache<T>
         {
             public static readonly IMessagePackFormatter<T> Formatter =
-                typeof(Exception).IsAssignableFrom(typeof(T)) && !typeof(T).IsAbstract ? new ExceptionFormatter<T>()
+                typeof(T) == typeof(System.Security.Claims.Claim) ? (IMessagePackFormatter<T>)(object)new ClaimFormatter()
+                : typeof(Exception).IsAssignableFrom(typeof(T)) && !typeof(T).IsAbstract ? new ExceptionFormatter<T>()
                 : IsFieldSerialized(typeof(T)) ? new SerializableFieldsFormatter<T>() : null;
         }
 
@@ -127,9 +128,43 @@ namespace TransformLib
             var exception = (Exception)(typeof(T).GetConstructor(new[] { typeof(string), typeof(Exception) })?.Invoke(new object[] { message, inner })
                 ?? typeof(T).GetConstructor(new[] { typeof(string) })?.Invoke(new object[] { message })
                 ?? RuntimeHelpers.GetUninitializedObject(typeof(T)));
+            // An exception made without its message constructor still carries the message.
+            typeof(Exception).GetField("_message", BindingFlags.Instance | BindingFlags.NonPublic)?.SetValue(exception, message);
             if (stackTrace != null)
                 System.Runtime.ExceptionServices.ExceptionDispatchInfo.SetRemoteStackTrace(exception, stackTrace);
             return (T)(object)exception;
+        }
+    }
+
+    /// <summary>
+    /// Formats a claim by its type, value, value type and issuers; its Subject (the identity holding it,
+    /// which holds the claim) is left out, so an identity with claims can be written.
+    /// </summary>
+    internal sealed class ClaimFormatter : IMessagePackFormatter<System.Security.Claims.Claim>
+    {
+        public void Serialize(ref MessagePackWriter writer, System.Security.Claims.Claim value, MessagePackSerializerOptions options)
+        {
+            if (value == null)
+            {
+                writer.WriteNil();
+                return;
+            }
+
+            writer.WriteArrayHeader(5);
+            writer.Write(value.Type);
+            writer.Write(value.Value);
+            writer.Write(value.ValueType);
+            writer.Write(value.Issuer);
+            writer.Write(value.OriginalIssuer);
+        }
+
+        public System.Security.Claims.Claim Deserialize(ref MessagePackReader reader, MessagePackSerializerOptions options)
+        {
+            if (reader.TryReadNil())
+                return null;
+
+            reader.ReadArrayHeader();
+            return new System.Security.Claims.Claim(reader.ReadString(), reader.ReadString(), reader.ReadString(), reader.ReadString(), reader.ReadString());
         }
     }
 }

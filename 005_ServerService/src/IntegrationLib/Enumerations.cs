@@ -69,7 +69,7 @@ namespace IntegrationLib
     public enum ReservationPassResult
     {
         Success,
-        Pass,
+        Pass = Success,
         Error,
         UserNotFound,
         UnblockTimeNotPassed

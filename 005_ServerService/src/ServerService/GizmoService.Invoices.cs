@@ -138,7 +138,7 @@ namespace ServerService
                             order.HostId = cx.Sessions
                                 .Where(x => x.UserId == uid)
                                 .Where(x => x.State.HasFlag(SessionState.Open))
-                                .Select(x => x.HostId)
+                                .Select(x => (int?)x.HostId)
                                 .SingleOrDefault();
                         }
                     }

@@ -13,6 +13,8 @@ public static class Pagination
 {
     private const string NullValue = "null";
 
+    private const int DefaultLimit = 20;
+
     /// <summary>
     /// Возвращает отсортированную страничку по данным полям
     /// </summary>
@@ -29,6 +31,8 @@ public static class Pagination
         where TEntity : EntityBase
         where TWebApiModel : class, IWebApiModel
     {
+        // A list asked for without paging parameters gets the first page of the default size.
+        filter.Pagination ??= new ModelFilterPagination { Limit = DefaultLimit };
         var isCursor = filter.Pagination.Cursor != null;
 
         var property = isCursor ? filter.Pagination.Cursor.Name : filter.Pagination.SortBy;

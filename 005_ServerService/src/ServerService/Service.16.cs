@@ -368,7 +368,7 @@ namespace ServerService
                 realSeconds = allseconds * onEvery + required0TimeToAdd;
             }
 
-            decimal charge = ((decimal)realSeconds * (rate / 3600));
+            decimal charge = ((decimal)realSeconds * rate / 3600);
 
             // StartFee and MinimumFee apply only on first use; the minimum is checked after the
             // start fee is added.

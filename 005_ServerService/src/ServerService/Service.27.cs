@@ -160,7 +160,7 @@ namespace ServerService
                     CreatedBy = report.CreatedBy,
                     CreatedById = report.CreatedById,
                     EndedBy = report.EndedBy,
-                    EndedById = report.EndedById,
+                    EndedById = report.EndedById ?? 0,
                     ShiftEnd = report.ShiftEnd,
                     IsActive = report.IsActive,
                     IsEnding = report.IsEnding,

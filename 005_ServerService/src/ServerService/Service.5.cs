@@ -37,7 +37,7 @@ namespace ServerService
                 Type = depositTransaction.Type,
                 Amount = depositTransaction.Amount,
                 Balance = depositTransaction.Balance,
-                OperatorId = depositTransaction.CreatedById,
+                OperatorId = depositTransaction.CreatedById ?? 0,
                 ShiftId = depositTransaction.ShiftId,
                 RegisterId = depositTransaction.RegisterId
             };

@@ -80,9 +80,8 @@ namespace ServerService
                                                        TaxRate = product.Taxes
                                                                                 .Where(tax => tax.IsEnabled)
                                                                                 .OrderByDescending(tax => tax.UseOrder)
-                                                                                .Select(tax => tax.Tax.Value)
-                                                                                .DefaultIfEmpty(0M)
-                                                                                .FirstOrDefault(),
+                                                                                .Select(tax => (decimal?)tax.Tax.Value)
+                                                                                .FirstOrDefault() ?? 0M,
                                                        GroupPrice =
                                                            product.UserGroupPrices
                                                                   .Where(price => price.IsEnabled && price.UserGroupId == userGroupId)

@@ -259,7 +259,7 @@ namespace ServerService
                 // Pay-later records are invoices in the period whose payments inside the same
                 // period, excluding method -4, add up to less than the invoice total. Value is the
                 // unpaid remainder. For example, a total of 50 with 30 paid in the period gives
-                // 20. DefaultIfEmpty makes an invoice with no payments count with its full total.
+                // 20. An empty sum is 0, so an invoice with no payments counts with its full total.
                 financialSummaryRecords = await context.Invoices
                     .Where(invoice => 
                         (invoice.CreatedTime >= filters.DateFrom) 
@@ -270,14 +270,14 @@ namespace ServerService
                                 (payment.CreatedTime >= filters.DateFrom) 
                                 && (payment.CreatedTime < filters.DateTo) 
                                 && (payment.Payment.PaymentMethodId != -4)).Select(payment => 
-                            payment.Amount).DefaultIfEmpty().Sum()) < invoice.Total))
+                            payment.Amount).Sum()) < invoice.Total))
                     .Select(invoice => new FinancialSummaryRecordDTO()
                     {
                         Value = invoice.Total - invoice.InvoicePayments.Where(payment => 
                             (payment.CreatedTime >= filters.DateFrom) 
                             && (payment.CreatedTime < filters.DateTo) 
                             && (payment.Payment.PaymentMethodId != -4)).Select(payment => 
-                                payment.Amount).DefaultIfEmpty().Sum(),
+                                payment.Amount).Sum(),
                         InvoiceIsVoided = invoice.IsVoided
                     })
                     .ToListAsync();

@@ -260,7 +260,7 @@ namespace ServerService
                 var userGroupIds = userUserGrouops.Select(a => a.UserGroupId).ToArray();
                 // Only agreements attached to at least one of the user's groups are listed. A user
                 // with no group rows gets an empty list.
-                var agreements = await cx.UserAgreements.Where(a => a.UserGroups.Any(b => userGroupIds.Contains(b.UserGroupId))).Select(a => new { a.Id, DisplayName = a.Name, Text = a.Agreement, IsMandatory = (a.Options & UserAgreementOptions.IsRejectable) == 0, Options = (int)a.Options }).ToListAsync(ct);
+                var agreements = await cx.UserAgreements.Where(a => a.UserGroups.Any(b => userGroupIds.Contains(b.Id))).Select(a => new { a.Id, DisplayName = a.Name, Text = a.Agreement, IsMandatory = (a.Options & UserAgreementOptions.IsRejectable) == 0, Options = (int)a.Options }).ToListAsync(ct);
                 var agreementIds = agreements.Select(a => a.Id).ToArray();
                 // Agreements with no stored state for this user come back with both IsAccepted and
                 // IsRejected false.

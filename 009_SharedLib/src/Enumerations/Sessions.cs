@@ -211,16 +211,16 @@ namespace SharedLib
     }
 
     /// <summary>
-    /// How shifts are assigned.
+    /// How shifts are assigned (the manager's and the web API's names of the same three rules).
     /// </summary>
     public enum ShiftOption
     {
         None,
-        NoRuleDefined,
+        NoRuleDefined = None,
         PerOperator,
         PerRegister,
-        SingleUserSingleShift,
-        SingleUserManyShifts,
+        SingleUserSingleShift = PerOperator,
+        SingleUserManyShifts = PerRegister,
     }
 
     /// <summary>

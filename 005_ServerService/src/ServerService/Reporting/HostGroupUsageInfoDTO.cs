@@ -11,7 +11,7 @@ namespace ServerService.Reporting
         public string TotalMinutes { get; set; }
         public string TotalHoursUsed { get; set; }
         public decimal UtilizationPercentage { get; set; }
-        public List<GroupSessionsEstimationDTO> GroupSessionsEstimations { get; set; }
+        public List<GroupSessionsEstimationDTO> GroupSessionsEstimations { get; set; } = new();
         public List<PeriodUtilizationChartRecordDTO> UtilizationChart { get; set; }
     }
 }

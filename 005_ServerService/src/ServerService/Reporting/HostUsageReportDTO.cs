@@ -17,7 +17,7 @@ namespace ServerService.Reporting
         public HostUsageReportTypes HostUsageReportType { get; set; }
         public int? HostGroupId { get; set; }
         public string HostGroupName { get; set; }
-        public List<HostGroupUsageInfoDTO> HostGroups { get; set; }
+        public List<HostGroupUsageInfoDTO> HostGroups { get; set; } = new();
         public string TotalHoursUsed { get; set; }
         public decimal TotalEstimatedRevenue { get; set; }
     }

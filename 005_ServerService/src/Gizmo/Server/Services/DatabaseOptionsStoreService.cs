@@ -246,10 +246,11 @@ namespace Gizmo.Server.Services
                         var optionKey = pair.Key;
                         var optionValue = pair.Value;
 
-                        // Name and group are matched without regard to case. SingleOrDefaultAsync
-                        // throws if two rows differ only in casing.
+                        // Name and group are matched without regard to case (the database's collation ignores it).
+                        // SingleOrDefaultAsync throws if two rows differ only in casing.
+                        string groupName = groupAttribute.GroupName;
                         var setting = await cx.Settings
-                            .Where(setting => string.Compare(setting.Name, optionKey, true) == 0 && string.Compare(setting.GroupName, groupAttribute.GroupName, true) == 0)
+                            .Where(setting => setting.Name == optionKey && setting.GroupName == groupName)
                             .SingleOrDefaultAsync(cancellationToken);
 
                         var settingEntity = setting ?? new Setting();

@@ -795,7 +795,7 @@ namespace Gizmo.Server.Services
             }
 
             // Rate is per hour, so 3600 billed seconds cost exactly Rate.
-            var amount = (decimal) test * (rate / 3600);
+            var amount = (decimal) test * rate / 3600;
             if (isFirstUse)
             {
                 amount += billRate.StartFee;

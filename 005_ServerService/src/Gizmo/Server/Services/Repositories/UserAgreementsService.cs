@@ -155,7 +155,7 @@ public sealed class UserAgreementsService : IUserAgreementsService
         using (var cx = _dbContextProvider.GetDbNonProxyContext())
         {
             // Existence check only; the found instance is not used.
-            await cx.DemandFindAsync<UserAgreement, UserAgreementModel>(item.Id, ct);
+            cx.Entry(await cx.DemandFindAsync<UserAgreement, UserAgreementModel>(item.Id, ct)).State = Microsoft.EntityFrameworkCore.EntityState.Detached;
             // The whole entity built from the update model is marked Modified, so every mapped
             // column is written, including Options rebuilt from the two flags alone.
             cx.Entry(entity).State = Microsoft.EntityFrameworkCore.EntityState.Modified;

@@ -8,6 +8,6 @@ namespace ServerService.Reporting.Reports.Financial
         public List<object> RegisterTransactions { get; set; }
         public DateTime DateFrom { get; set; }
         public DateTime? DateTo { get; set; }
-        public List<ZDTO> Zs { get; set; }
+        public List<ZDTO> Zs { get; set; } = new();
     }
 }

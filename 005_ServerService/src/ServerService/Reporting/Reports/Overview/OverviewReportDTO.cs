@@ -10,8 +10,8 @@ namespace ServerService.Reporting.Reports.Overview
         public DateTime DateTo { get; set; }
         public List<PeriodUtilizationChartRecordDTO> UtilizationChart { get; set; }
         public List<ChartRecordDTO> FinancialChart { get; set; }
-        public List<OverviewReportOperatorStatisticsDTO> OperatorsStatistics { get; set; }
-        public List<NamedDecimalContainerDTO> RevenuePerGroup { get; set; }
+        public List<OverviewReportOperatorStatisticsDTO> OperatorsStatistics { get; set; } = new();
+        public List<NamedDecimalContainerDTO> RevenuePerGroup { get; set; } = new();
         public decimal AverageRevenuePerMember { get; set; }
         public decimal AverageRevenuePerGuest { get; set; }
         public int UniqueMembersLogins { get; set; }

@@ -15,7 +15,7 @@ namespace ServerService.Reporting.Reports.Users
         public string ApplicationName { get; set; }
         public ApplicationInfoDTO Application { get; set; }
         public List<ExecutableExecutionSummaryDTO> Executables { get; set; }
-        public List<ChartGroupDTO> HoursPerUserGroupChart { get; set; }
-        public List<ChartGroupDTO> HoursPerHostGroupChart { get; set; }
+        public List<ChartGroupDTO> HoursPerUserGroupChart { get; set; } = new();
+        public List<ChartGroupDTO> HoursPerHostGroupChart { get; set; } = new();
     }
 }

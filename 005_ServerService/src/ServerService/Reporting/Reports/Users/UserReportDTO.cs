@@ -43,7 +43,7 @@ namespace ServerService.Reporting.Reports.Users
         public int CheckOutItems { get; set; }
         public byte[] Photo { get; set; }
         public UserDTO User { get; set; }
-        public List<ChartRecordDTO> SessionTimeChartRecords { get; set; }
-        public List<ChartRecordDTO> InvoicesChartRecords { get; set; }
+        public List<ChartRecordDTO> SessionTimeChartRecords { get; set; } = new();
+        public List<ChartRecordDTO> InvoicesChartRecords { get; set; } = new();
     }
 }

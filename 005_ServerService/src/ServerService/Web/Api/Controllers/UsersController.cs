@@ -411,7 +411,7 @@ namespace ServerService.Web.Api.Controllers
 				ShiftId = d.ShiftId,
 				RegisterId = d.RegisterId,
 
-				CreatedById = d.CreatedById,
+				CreatedById = d.CreatedById ?? 0,
 				CreatedTime = d.CreatedTime,
 
 				ModifiedById = d.ModifiedById,
@@ -987,8 +987,8 @@ namespace ServerService.Web.Api.Controllers
 								i.ProductTimeId = ic.ProductTimeId;
 								i.IsDepleted = ic.IsDepleted;
 								i.BundleLineId = ic.BundleLineId;
-								i.StockTransactionId = ic.StockTransactionId;
-								i.StockReturnTransactionId = ic.StockReturnTransactionId;
+								i.StockTransactionId = ic.StockTransactionId ?? 0;
+								i.StockReturnTransactionId = ic.StockReturnTransactionId ?? 0;
 
 							}
 							else if (c is Gizmo.DAL.Entities.InvoiceLineTimeFixed)
@@ -1012,8 +1012,8 @@ namespace ServerService.Web.Api.Controllers
 								i.OrderLineId = ic.OrderLineId;
 								i.ProductId = ic.ProductId;
 								i.BundleLineId = ic.BundleLineId;
-								i.StockTransactionId = ic.StockTransactionId;
-								i.StockReturnTransactionId = ic.StockReturnTransactionId;
+								i.StockTransactionId = ic.StockTransactionId ?? 0;
+								i.StockReturnTransactionId = ic.StockReturnTransactionId ?? 0;
 							}
 
 							invoiceLine.Id = c.Id;
@@ -1029,7 +1029,7 @@ namespace ServerService.Web.Api.Controllers
 							invoiceLine.TaxRate = c.TaxRate;
 							invoiceLine.TaxTotal = c.TaxTotal;
 							invoiceLine.PreTaxTotal = c.PreTaxTotal;
-							invoiceLine.PointsTransactionId = c.PointsTransactionId;
+							invoiceLine.PointsTransactionId = c.PointsTransactionId ?? 0;
 							invoiceLine.IsDeleted = c.IsDeleted;
 							invoiceLine.IsVoided = c.IsVoided;
 							invoiceLine.ShiftId = c.ShiftId;

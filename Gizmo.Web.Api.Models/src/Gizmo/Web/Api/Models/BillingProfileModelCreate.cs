@@ -7,7 +7,7 @@ namespace Gizmo.Web.Api.Models;
 /// </summary>
 public class BillingProfileModelCreate : IBillingProfileModel
 {
-    public IBillingProfileRateModel DefaultRate { get; set; }
+    public BillingProfileRateModel DefaultRate { get; set; }
 
     public string Name { get; set; }
 }
