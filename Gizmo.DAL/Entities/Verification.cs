@@ -4,6 +4,6 @@ namespace Gizmo.DAL.Entities
     {
         public global::SharedLib.VerificationStatus Status { get; set; }
         public int TokenId { get; set; }
-        public int UserId { get; set; }
+        public int? UserId { get; set; }
     }
 }

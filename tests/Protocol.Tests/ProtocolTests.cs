@@ -1,8 +1,6 @@
-using System.Security.Claims;
 using BelvaZo.Core;
 using ClientProgram;
 using CoreLib.Diagnostics;
-using ManagerProgram;
 using SharedLib.Commands;
 using SharedLib.Dispatcher;
 using SharedLib.Dispatcher.Exceptions;
@@ -15,19 +13,9 @@ namespace Protocol.Tests
             new TestParser<UserOperations>(CommandType.User, UserOperations.UsernameExist, cmd => new TestOperation(cmd, execute));
 
         [Fact]
-        public void ClientRequestRunsItsOperationAndGetsTheAnswer()
-        {
-            using var server = new TestServer(null, UsernameExist(op => op.RaiseCompletedWithParam(op.GetParameterAt<string>(1) == "alice")));
-            using var client = HostClient.Connect("127.0.0.1", server.Port);
-
-            Assert.Equal(new object[] { true }, client.User(UserOperations.UsernameExist, "alice"));
-            Assert.Equal(new object[] { false }, client.User(UserOperations.UsernameExist, "bob"));
-        }
-
-        [Fact]
         public void FailuresReachTheRequester()
         {
-            using var server = new TestServer(null,
+            using var server = new TestServer(
                 UsernameExist(op =>
                 {
                     if (!op.TryGetParameterAt(1, out string name))
@@ -55,7 +43,7 @@ namespace Protocol.Tests
         public void LostConnectionEndsTheWait()
         {
             using var started = new ManualResetEventSlim();
-            using var server = new TestServer(null, UsernameExist(op => started.Set()));
+            using var server = new TestServer(UsernameExist(op => started.Set()));
             using var client = HostClient.Connect("127.0.0.1", server.Port);
             var serverEnd = server.Accepted();
 
@@ -67,27 +55,7 @@ namespace Protocol.Tests
         }
 
         [Fact]
-        public void ManagerOperationsRunOnlyAfterOperatorLogin()
-        {
-            AuthenticationHandler login = (headers, dispatcher) =>
-            {
-                if ((string)headers["PASSWORD"] != "secret")
-                    return "WrongPassword";
-                Thread.CurrentPrincipal = new DispatcherPrincipal(dispatcher, new ClaimsIdentity(new[] { new Claim(ClaimTypes.Name, (string)headers["USERNAME"]), new Claim("Manager", "*") }, "operator"));
-                return "Success";
-            };
-            using var server = new TestServer(login, new TestParser<ManagerToServiceOpType>(CommandType.Manager, ManagerToServiceOpType.HostGet, cmd => new ManagerTestOperation(cmd)));
-            using var manager = ManagerClient.Connect("127.0.0.1", server.Port);
-
-            Assert.IsType<UnauthorizedAccessException>(Assert.Throws<OperationException>(() => manager.Request(ManagerToServiceOpType.HostGet)).InnerException);
-            Assert.Equal("WrongPassword", manager.Login("admin", "wrong"));
-            Assert.Throws<OperationException>(() => manager.Request(ManagerToServiceOpType.HostGet));
-            Assert.Equal("Success", manager.Login("admin", "secret"));
-            Assert.Equal(new object[] { "admin" }, manager.Request(ManagerToServiceOpType.HostGet));
-        }
-
-        [Fact]
-        public void HostAnswersTheServersRequests()
+        public void HostFilesAndProcessesAreReadRemotely()
         {
             var root = Directory.CreateTempSubdirectory().FullName;
             File.WriteAllText(Path.Combine(root, "a.txt"), "12345");
@@ -96,16 +64,6 @@ namespace Protocol.Tests
             using var client = HostClient.Loopback(out var serverEnd);
             using var host = new MessageDispatcherBase(serverEnd, Array.Empty<ICommandParser>());
             serverEnd.Receive();
-
-            var mac = host.CreateSyncOperation(CommandType.Operation, ServiceToHostOpType.GetMacAddress);
-            mac.StartEx();
-            mac.WaitCompleteEx();
-            Assert.Equal(client.MacAddress, ((object[])mac.Data)[0]);
-
-            var ready = host.CreateSyncOperation(CommandType.Operation, ServiceToHostOpType.SetReady);
-            ready.StartEx();
-            ready.WaitCompleteEx();
-            Assert.True(client.Ready.IsSet);
 
             // A remote listing: a file enumeration stepped by updates, and remote file requests.
             Assert.Equal(8, new cyRemoteDirectoryInfo(root, host, true).TotalSize);

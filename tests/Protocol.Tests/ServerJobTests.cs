@@ -9,6 +9,7 @@ using ManagerProgram;
 using MessagePack;
 using MySqlConnector;
 using ServerService;
+using SharedLib;
 using SharedLib.Commands;
 using TransformLib;
 
@@ -19,6 +20,7 @@ namespace Protocol.Tests
     /// </summary>
     public sealed class ServerFixture : IAsyncLifetime
     {
+        public const string PASSWORD = "secret";
         private const string DATABASE = "gizmo_protocol_jobs_test";
         private static readonly string Server = Environment.GetEnvironmentVariable("GIZMO_TEST_MYSQL") ?? "Server=127.0.0.1;Port=3306;User ID=gizmo;Password=gizmo";
         private Microsoft.Extensions.Hosting.IHost host;
@@ -29,6 +31,7 @@ namespace Protocol.Tests
 
         public async Task InitializeAsync()
         {
+            await DropDatabaseAsync();
             string connectionString = new MySqlConnectionStringBuilder(Server) { Database = DATABASE }.ConnectionString;
             File.WriteAllText(Path.Combine(AppContext.BaseDirectory, Service.SETTINGS_CONFIGURATION_FILE_NAME), $$"""
                 {
@@ -47,6 +50,11 @@ namespace Protocol.Tests
         public async Task DisposeAsync()
         {
             await host.StopAsync();
+            await DropDatabaseAsync();
+        }
+
+        private static async Task DropDatabaseAsync()
+        {
             using var connection = new MySqlConnection(Server);
             await connection.OpenAsync();
             using var drop = new MySqlCommand($"DROP DATABASE IF EXISTS `{DATABASE}`", connection);
@@ -58,6 +66,47 @@ namespace Protocol.Tests
             var manager = ManagerClient.Connect("127.0.0.1", ManagerPort);
             Assert.Equal(LoginResult.Ok, ((AuthResult)manager.Login(GizmoDatabase.DEFAULT_OPERATOR_USERNAME, GizmoDatabase.DEFAULT_OPERATOR_PASSWORD)).Result);
             return manager;
+        }
+
+        /// <summary>
+        /// A member of the default group with PASSWORD and some money on deposit, made by the operator.
+        /// </summary>
+        public int Member(ManagerClient manager, string username)
+        {
+            int groupId = Transformation.ProtoDeSerialize<List<UserGroup>>((byte[])manager.Request(ManagerToServiceOpType.UserGroupGet)[0]).Single(group => group.IsDefault).Id;
+            int id = (int)manager.Request(ManagerToServiceOpType.UserAdd, new UserMember { Username = username, UserGroupId = groupId })[0];
+            manager.Request(ManagerToServiceOpType.UserSetPassword, id, PASSWORD, true);
+            manager.Request(ManagerToServiceOpType.DepositAdd, id, 10m, -1, true);
+            return id;
+        }
+
+        /// <summary>
+        /// A host past the licence gate, which no test passes (see C1): the server's dispatcher on a loopback
+        /// connection, bound to a registered host as the server binds a host it lets in.
+        /// </summary>
+        public HostClient Host(string name, out int hostId)
+        {
+            var client = HostClient.Loopback(out var serverEnd);
+            var dispatcher = new ClientDispatcher(serverEnd);
+            serverEnd.Receive();
+            var computer = new HostComputer { Name = name, Hostname = name, MACAddress = name, Number = Service.Current.HostGetNextNumber() };
+            Service.Current.HostAdd(computer);
+            Service.Current.HostSetProperty(computer.Id, new Dictionary<HostPropertyType, object> { [HostPropertyType.HostId] = computer.Id, [HostPropertyType.ConnectionId] = dispatcher.Id, [HostPropertyType.Connected] = true });
+            hostId = computer.Id;
+            return client;
+        }
+
+        /// <summary>
+        /// A new member logged in at a new host through the host's own login request.
+        /// </summary>
+        public HostClient LoggedIn(string username)
+        {
+            using (var manager = Operator())
+                Member(manager, username);
+            var client = Host(username, out _);
+            var login = client.User(UserOperations.ClientSideLogin, new Dictionary<string, object> { ["USERNAME"] = username, ["PASSWORD"] = PASSWORD });
+            Assert.Equal(LoginResult.Ok, ((AuthResult)login[0]).Result);
+            return client;
         }
 
         private static int FreePort()
@@ -81,71 +130,114 @@ namespace Protocol.Tests
 
         private static T Proto<T>(object[] answer) => Transformation.ProtoDeSerialize<T>((byte[])answer[0]);
 
+        private static T Pack<T>(object[] answer) => MessagePackSerializer.Deserialize<T>((byte[])answer[0]);
+
         [Fact]
-        public void C1_HostWithoutLicenceIsDenied()
+        public void C1_HostIsDeniedWithoutLicenceAndItsStateReportsAreKept()
         {
-            using var host = HostClient.Connect("127.0.0.1", server.ClientPort);
-            Assert.True(SpinWait.SpinUntil(() => host.IsDenied, 10000));
+            using (var denied = HostClient.Connect("127.0.0.1", server.ClientPort))
+                Assert.True(SpinWait.SpinUntil(() => denied.IsDenied, 10000));
+
+            using var host = server.Host("c1-host", out int hostId);
+            host.HostEvent(ClientEventTypes.OnLockStateChange, new LockStateEventArgs { IsLocked = true });
+            Assert.True(Service.Current.HostGetProperty<bool>(hostId, HostPropertyType.IsLocked));
+        }
+
+        [Fact]
+        public void C2_MemberLogsInAndOutAtTheHost()
+        {
+            using var host = server.LoggedIn("c2member");
+            Assert.Equal(LogoutResult.Success, host.User(UserOperations.ClientSideLogout)[0]);
+            Assert.True(SpinWait.SpinUntil(() => host.Events.Any(e => e.Type == CommandType.User && Equals(((object[])e.Params)[0], UserOperations.Logout)), 10000));
         }
 
         [Fact]
         public void C3_SignUpChecksTheUsername()
         {
-            // The server's own dispatcher on a loopback connection (TCP hosts stop at the licence gate).
-            using var client = HostClient.Loopback(out var serverEnd);
-            using var dispatcher = new ClientDispatcher(serverEnd);
-            serverEnd.Receive();
+            using (var manager = server.Operator())
+                server.Member(manager, "c3member");
+            using var host = server.Host("c3-host", out _);
 
-            Assert.False(Proto<bool>(client.User(UserOperations.UsernameExist, "nobody")));
+            Assert.True(Proto<bool>(host.User(UserOperations.UsernameExist, "c3member")));
+            Assert.False(Proto<bool>(host.User(UserOperations.UsernameExist, "nobody")));
+        }
+
+        [Fact]
+        public void C4_MemberSeesItsDeposit()
+        {
+            using var host = server.LoggedIn("c4member");
+            Assert.Equal(10m, ((UserBalance)host.User(UserOperations.UserBalanceGet)[0]).Deposits);
+        }
+
+        [Fact]
+        public void C5_MemberSeesTheApps()
+        {
+            using (var manager = server.Operator())
+            {
+                int categoryId = (int)manager.Request(ManagerToServiceOpType.AppCategoryAdd, new AppCategory { Name = "C5 games" })[0];
+                manager.Request(ManagerToServiceOpType.AppAdd, new App { Title = "C5 app", AppCategoryId = categoryId });
+            }
+            using var host = server.LoggedIn("c5member");
+
+            var apps = Pack<PagedList<UserApplicationModel>>(host.Applications(ApplicationManagement.UserApplicationsGet, MessagePackSerializer.Serialize(new UserApplicationsFilter { Pagination = new ModelFilterPagination { Limit = 100 } })));
+            Assert.Contains(apps.Data, app => app.Title == "C5 app");
+        }
+
+        [Fact]
+        public void C6_ShopShowsTheProductGroups()
+        {
+            using (var manager = server.Operator())
+                manager.Request(ManagerToServiceOpType.ProductGroupAdd, new ProductGroup { Name = "C6 drinks" });
+            using var host = server.LoggedIn("c6member");
+
+            Assert.Contains(Proto<ClientOrderingData>(host.User(UserOperations.OrderingDataGet)).ProductGroups, group => group.Name == "C6 drinks");
         }
 
         [Fact]
         public void C7_NewsAreListedToTheHost()
         {
-            using var client = HostClient.Loopback(out var serverEnd);
-            using var dispatcher = new ClientDispatcher(serverEnd);
-            serverEnd.Receive();
+            using (var manager = server.Operator())
+                manager.Request(ManagerToServiceOpType.NewsFeedAdd, new News { Title = "C7 news", Data = Array.Empty<byte>() });
+            using var host = server.Host("c7-host", out _);
 
-            var answer = client.Applications(ApplicationManagement.NewsListGet, MessagePackSerializer.Serialize(new NewsFilter()));
-            Assert.NotNull(MessagePackSerializer.Deserialize<PagedList<NewsModel>>((byte[])answer[0]).Data);
+            var answer = host.Applications(ApplicationManagement.NewsListGet, MessagePackSerializer.Serialize(new NewsFilter { Pagination = new ModelFilterPagination { Limit = 100 } }));
+            Assert.Contains(Pack<PagedList<NewsModel>>(answer).Data, news => news.Title == "C7 news");
         }
 
         [Fact]
         public void M1_OperatorLogsInOnlyWithItsPassword()
         {
             using var manager = ManagerClient.Connect("127.0.0.1", server.ManagerPort);
-            Assert.NotEqual(LoginResult.Ok, ((AuthResult)manager.Login(GizmoDatabase.DEFAULT_OPERATOR_USERNAME, "wrong")).Result);
+            Assert.Throws<SharedLib.Dispatcher.Exceptions.OperationException>(() => manager.Request(ManagerToServiceOpType.UserGroupGet));
+            Assert.Equal(LoginResult.WrongPassword, ((AuthResult)manager.Login(GizmoDatabase.DEFAULT_OPERATOR_USERNAME, "wrong")).Result);
+            Assert.Throws<SharedLib.Dispatcher.Exceptions.OperationException>(() => manager.Request(ManagerToServiceOpType.UserGroupGet));
             Assert.Equal(LoginResult.Ok, ((AuthResult)manager.Login(GizmoDatabase.DEFAULT_OPERATOR_USERNAME, GizmoDatabase.DEFAULT_OPERATOR_PASSWORD)).Result);
+            Assert.NotEmpty(Proto<List<UserGroup>>(manager.Request(ManagerToServiceOpType.UserGroupGet)));
         }
 
         [Fact]
-        public void M4_UserGroupsAreListed()
+        public void M2_SettingsAreStoredAndRead()
         {
             using var manager = server.Operator();
-            Assert.Contains(Proto<List<UserGroup>>(manager.Request(ManagerToServiceOpType.UserGroupGet)), group => group.IsDefault);
+            manager.Request(ManagerToServiceOpType.SettingSet, "M2.Setting", "on", null);
+            Assert.Equal(new object[] { true, "on" }, manager.Request(ManagerToServiceOpType.SettingGet, "M2.Setting"));
         }
 
         [Fact]
-        public void M6_PaymentMethodsAreListed()
-        {
-            using var manager = server.Operator();
-            Assert.Contains(Proto<List<PaymentMethod>>(manager.Request(ManagerToServiceOpType.PaymentMethodGet)), method => method.Id == -1);
-        }
-
-        [Fact]
-        public void M2_NewsAreAddedAndListed()
-        {
-            using var manager = server.Operator();
-            manager.Request(ManagerToServiceOpType.NewsFeedAdd, new News { Title = "M2 news", Data = Array.Empty<byte>() });
-            Assert.Contains((IEnumerable<News>)manager.Request(ManagerToServiceOpType.NewsFeedGet)[0], news => news.Title == "M2 news");
-        }
-
-        [Fact]
-        public void M3_HostsAreAddedAndListed()
+        public void M3_HostsAreAdded()
         {
             using var manager = server.Operator();
             int id = (int)manager.Request(ManagerToServiceOpType.HostAdd, new HostComputer { Name = "M3 host", Number = 3, Hostname = "m3", MACAddress = "02-00-00-00-00-03" })[0];
-            Assert.True(id > 0);
+            Assert.Equal("M3 host", Service.Current.HostGet(id).Name);
+        }
+
+        [Fact]
+        public void M4_MembersAreMadeWithTheirPassword()
+        {
+            using var manager = server.Operator();
+            int id = server.Member(manager, "m4member");
+            Assert.Equal(new object[] { true }, manager.Request(ManagerToServiceOpType.UserCredentialsValid, id, ServerFixture.PASSWORD));
+            Assert.Equal(new object[] { false }, manager.Request(ManagerToServiceOpType.UserCredentialsValid, id, "wrong"));
         }
 
         [Fact]
@@ -154,6 +246,13 @@ namespace Protocol.Tests
             using var manager = server.Operator();
             manager.Request(ManagerToServiceOpType.AppCategoryAdd, new AppCategory { Name = "M5 games" });
             Assert.Contains(Proto<List<AppCategory>>(manager.Request(ManagerToServiceOpType.AppCategoryGet)), category => category.Name == "M5 games");
+        }
+
+        [Fact]
+        public void M6_PaymentMethodsAreListed()
+        {
+            using var manager = server.Operator();
+            Assert.Contains(Proto<List<PaymentMethod>>(manager.Request(ManagerToServiceOpType.PaymentMethodGet)), method => method.Id == -1);
         }
 
         [Fact]

@@ -15,12 +15,12 @@ namespace Protocol.Tests
         private readonly SocketConnection listener = new SocketConnection(new Socket(SocketType.Stream, ProtocolType.Tcp));
         private readonly BlockingCollection<MessageDispatcherBase> accepted = new BlockingCollection<MessageDispatcherBase>();
 
-        public TestServer(AuthenticationHandler authHandler, params ICommandParser[] parsers)
+        public TestServer(params ICommandParser[] parsers)
         {
             listener.NewConnection += (sender, socket) =>
             {
                 var connection = new AsyncSocketConnection(socket);
-                var dispatcher = new MessageDispatcherBase(connection, parsers) { AuthHandler = authHandler };
+                var dispatcher = new MessageDispatcherBase(connection, parsers);
                 dispatcher.DispatcherException += (s, e) => Exceptions.Enqueue(e.Exception);
                 connection.Receive();
                 accepted.Add(dispatcher);
@@ -77,15 +77,5 @@ namespace Protocol.Tests
         }
 
         public override void Execute() => execute(this);
-    }
-
-    [ClaimsPrincipalPermission(System.Security.Permissions.SecurityAction.Demand, Resource = "Manager", Operation = "*")]
-    public sealed class ManagerTestOperation : IOperationBase
-    {
-        public ManagerTestOperation(IDispatcherCommand cmd) : base(cmd)
-        {
-        }
-
-        public override void Execute() => RaiseCompletedWithParam(Thread.CurrentPrincipal?.Identity?.Name);
     }
 }

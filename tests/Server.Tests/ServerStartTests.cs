@@ -11,19 +11,10 @@ namespace Server.Tests;
 
 public class ServerStartTests
 {
-    private static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
-    }
-
     [Fact]
     public async Task Host_starts_against_MariaDB_and_answers_on_web_client_and_manager_ports()
     {
-        int webPort = FreePort(), clientPort = FreePort(), managerPort = FreePort();
+        int webPort = WebFixture.FreePort(), clientPort = WebFixture.FreePort(), managerPort = WebFixture.FreePort();
         string server = Environment.GetEnvironmentVariable("GIZMO_TEST_MYSQL") ?? "Server=127.0.0.1;Port=3306;User ID=gizmo;Password=gizmo";
         string database = "gizmo_server_start_test";
         string connectionString = new MySqlConnectionStringBuilder(server) { Database = database }.ConnectionString;

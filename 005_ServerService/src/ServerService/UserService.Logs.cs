@@ -121,7 +121,6 @@ namespace ServerService{
 				})
 				.OrderByDescending(change => change.Id)
 				.Take(max ?? 500)
-				.DefaultIfEmpty()
 				.ToList();
 
 				// Because of yield, the query runs on the first MoveNext, not when this method is

@@ -138,6 +138,8 @@ namespace Gizmo.Server.Web
             {
                 var fileProvider = new EmbeddedFileProvider(Assembly.GetExecutingAssembly());
                 opt.FileProviders.Add(fileProvider);
+                // The default mail templates are rendered by their full resource name.
+                opt.FileProviders.Add(new EmbeddedFileProvider(Assembly.GetExecutingAssembly(), string.Empty));
             });
 
             b.ConfigureApplicationPartManager((partManager) =>
@@ -446,6 +448,8 @@ namespace Gizmo.Server.Web
 
             try
                 {
+                // Templates copied here while the server runs must be found too.
+                Directory.CreateDirectory(WEB_TEMPLATES_PATH);
                 if (Directory.Exists(WEB_TEMPLATES_PATH))
                     {
                     b.AddRazorRuntimeCompilation((options) =>

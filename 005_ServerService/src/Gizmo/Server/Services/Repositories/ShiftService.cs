@@ -179,14 +179,12 @@ namespace Gizmo.Server.Services.Repositories
                                                      .Where(e => e.Type == RegisterTransactionType.PayIn)
                                                      .Where(e => e.ShiftId == shift.Id)
                                                      .Select(e => e.Amount)
-                                                     .DefaultIfEmpty()
                                                      .SumAsync(cancellationToken);
 
                     var payOutsTotal = await dbContext.RegisterTransactions
                                                       .Where(e => e.Type == RegisterTransactionType.PayOut)
                                                       .Where(e => e.ShiftId == shift.Id)
                                                       .Select(e => e.Amount)
-                                                      .DefaultIfEmpty()
                                                       .SumAsync(cancellationToken);
 
                     // This uses a separate context from the open serializable transaction, so it

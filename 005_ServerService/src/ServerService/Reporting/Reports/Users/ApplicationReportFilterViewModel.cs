@@ -4,6 +4,5 @@ namespace ServerService.Reporting.Reports.Users
     {
         public bool? Pdf { get; set; }
         public bool? Partial { get; set; }
-        public int ApplicationId { get; set; }
     }
 }

@@ -6,8 +6,6 @@ namespace ServerService.Reporting.Reports.Users
 {
     public class HostUsageReportFilterViewModel : HostUsageReportFilterDTO
     {
-        public DateTime DateFrom { get; set; }
-        public DateTime DateTo { get; set; }
         public string BusinessStartWeekDay { get; set; }
         public string BusinessDayStart { get; set; }
         public List<ListItemDTO> HostGroups { get; set; }

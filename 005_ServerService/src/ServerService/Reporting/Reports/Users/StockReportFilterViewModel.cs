@@ -5,8 +5,6 @@ namespace ServerService.Reporting.Reports.Users
 {
     public class StockReportFilterViewModel : StockReportFilterDTO
     {
-        public DateTime DateFrom { get; set; }
-        public DateTime DateTo { get; set; }
         public string BusinessStartWeekDay { get; set; }
         public string BusinessDayStart { get; set; }
         public bool? Pdf { get; set; }

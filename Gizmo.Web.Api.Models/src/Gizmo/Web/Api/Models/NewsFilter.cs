@@ -1,8 +1,11 @@
+using MessagePack;
+
 namespace Gizmo.Web.Api.Models;
 
 /// <summary>
 /// Filter of the news list.
 /// </summary>
+[MessagePackObject(true)]
 public class NewsFilter : IModelFilter<NewsModel>
 {
     public DateTime? EndDate { get; set; }

@@ -1,3 +1,4 @@
+using MessagePack;
 using SharedLib;
 
 namespace Gizmo.Web.Api.Models;
@@ -5,6 +6,7 @@ namespace Gizmo.Web.Api.Models;
 /// <summary>
 /// Data to update a user profile.
 /// </summary>
+[MessagePackObject(true)]
 public class UserProfileModelUpdate
 {
     public DateTime? BirthDate { get; set; }

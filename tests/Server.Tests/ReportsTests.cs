@@ -1,0 +1,104 @@
+using System.Net;
+using System.Text.Json.Nodes;
+
+namespace Server.Tests;
+
+/// <summary>
+/// Reports (JSON API, HTML pages and PDF export) read back from the started server for deposits the
+/// tests make, and the pages' view rendering.
+/// </summary>
+[Collection(WebCollection.Name)]
+public class ReportsTests
+{
+    private readonly WebFixture _web;
+
+    public ReportsTests(WebFixture web)
+    {
+        _web = web;
+    }
+
+    // FinancialReportType 1 (Everyone) lists deposits per payment method and distinct amount.
+    private static string Today(string from = null) =>
+        $"FinancialReportType=1&DateFrom={from ?? DateTime.Today.ToString("yyyy-MM-dd")}&DateTo={DateTime.Today.AddDays(1):yyyy-MM-dd}";
+
+    /// <summary>Tops up a new member's deposit in cash (payment method -1).</summary>
+    private async Task TopUpAsync(decimal amount)
+    {
+        int userId = await _web.CreateMemberAsync();
+        await _web.PostAsync("api/v2/deposittransactions", new { UserId = userId, Amount = amount, PaymentMethodId = -1, Type = 0 });
+    }
+
+    /// <summary>A client signed in as the operator through the cookie login of the report pages.</summary>
+    private async Task<HttpClient> SignInAsync()
+    {
+        var client = new HttpClient(new HttpClientHandler { CookieContainer = new CookieContainer() }) { BaseAddress = _web.Anonymous.BaseAddress };
+        using var response = await client.PostAsync("auth", new FormUrlEncodedContent(new Dictionary<string, string> { ["Username"] = "admin", ["Password"] = "admin" }));
+        Assert.True(response.IsSuccessStatusCode, $"sign-in: {(int)response.StatusCode}");
+        return client;
+    }
+
+    [Fact]
+    public async Task Financial_report_as_json_lists_a_cash_top_up()
+    {
+        await TopUpAsync(31.17m);
+
+        var report = await _web.GetAsync("api/reports/financial?" + Today());
+
+        var row = report["deposits"].AsArray().Single(d => d["paymentMethodId"].GetValue<int>() == -1 && d["amount"].GetValue<decimal>() == 31.17m);
+        Assert.Equal(1, row["quantity"].GetValue<int>());
+        Assert.Equal(31.17m, row["total"].GetValue<decimal>());
+    }
+
+    [Fact]
+    public async Task Financial_report_page_shows_a_cash_top_up()
+    {
+        await TopUpAsync(32.27m);
+        using var client = await SignInAsync();
+
+        string html = await client.GetStringAsync("reports/FinancialReport?" + Today());
+
+        Assert.Contains("<h1>Financial report</h1>", html);
+        Assert.Contains("<td>32.27</td>", html);
+    }
+
+    [Fact]
+    public async Task Financial_report_exports_to_pdf()
+    {
+        await TopUpAsync(33.37m);
+        using var client = await SignInAsync();
+
+        using var response = await client.GetAsync("reports/FinancialReport?Pdf=true&" + Today());
+        byte[] pdf = await response.Content.ReadAsByteArrayAsync();
+
+        Assert.Equal("application/pdf", response.Content.Headers.ContentType?.MediaType);
+        Assert.Equal("%PDF", System.Text.Encoding.ASCII.GetString(pdf, 0, 4));
+    }
+
+    [Fact]
+    public async Task Member_registration_page_renders()
+    {
+        string html = await _web.Anonymous.GetStringAsync("memberregistration");
+
+        Assert.Contains("<h1>Registration", html);
+    }
+
+    [Fact]
+    public async Task Report_page_refuses_a_range_that_ends_before_it_starts()
+    {
+        using var client = await SignInAsync();
+
+        string html = await client.GetStringAsync("reports/FinancialReport?" + Today(DateTime.Today.AddDays(2).ToString("yyyy-MM-dd")));
+
+        Assert.Contains("Invalid Dates!", html);
+    }
+
+    [Fact]
+    public async Task Report_page_sends_an_anonymous_caller_to_the_sign_in()
+    {
+        using var response = await _web.Anonymous.GetAsync("reports/FinancialReport?" + Today());
+
+        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+        Assert.Equal("/auth", response.RequestMessage.RequestUri.AbsolutePath);
+        Assert.DoesNotContain("Financial report", await response.Content.ReadAsStringAsync());
+    }
+}
