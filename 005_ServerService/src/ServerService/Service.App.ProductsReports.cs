@@ -164,9 +164,7 @@ namespace ServerService
                     reportProduct.StockWasteTotalChange = reportProduct.StockWasteTransactions.Sum(a => a.Quantity);
                     reportProduct.StockSalesTotalChange = reportProduct.StockSalesTransactions.Sum(a => a.Quantity);
                     reportProduct.StockCorrectionTotalChange = reportProduct.StockCorrectionTransactions.Sum(a => a.Quantity);
-                    // Last() throws on an empty list. It is reached even when tmpStocks was empty,
-                    // because StockTransactions then stays as the empty list created above.
-                    reportProduct.StockCurrentCount = reportProduct.StockTransactions.Last().OnHand;
+                    reportProduct.StockCurrentCount = reportProduct.StockTransactions.LastOrDefault()?.OnHand ?? 0;
 
                     products.Products.Add(reportProduct);
 

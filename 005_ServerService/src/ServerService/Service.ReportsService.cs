@@ -102,45 +102,33 @@ namespace ServerService
                         EndedBy = a.EndedBy.Username,
                         StartTime = a.Start,
                         EndTime = a.EndTime,
+                        // One line per payment, refund or deposit, not per method: MariaDB cannot
+                        // group inside this projection (no lateral joins), and GetShiftDto sums the
+                        // lines per method anyway.
                         Payments = a.Payments
-                            .GroupBy(p => new
+                            .Select(p => new PaymentSummary
                             {
                                 PaymentMethodId = p.PaymentMethodId,
-                                Name = p.PaymentMethod.Name
-                            })
-                            .Select(group => new PaymentSummary
-                            {
-                                PaymentMethodId = group.Key.PaymentMethodId,
-                                PaymentMethodName = group.Key.Name,
-                                Amount = group.Sum(e => e.Amount),
-                                Count = group.Count()
+                                PaymentMethodName = p.PaymentMethod.Name,
+                                Amount = p.Amount,
+                                Count = 1
                             }).ToList(),
                         Refunds = a.Refunds
                             .Where(refund => !db.DepositPaymentRefunds.Any(x => x.Id == refund.Id && x.DepositPaymentId == null))
-                            .GroupBy(rf => new
+                            .Select(rf => new PaymentSummary
                             {
-                                RefundMethodId = rf.RefundMethodId,
-                                Name = rf.RefundMethod.Name
-                            })
-                            .Select(group => new PaymentSummary
-                            {
-                                PaymentMethodId = group.Key.RefundMethodId,
-                                PaymentMethodName = group.Key.Name,
-                                Amount = group.Sum(e => e.Amount),
-                                Count = group.Count()
+                                PaymentMethodId = rf.RefundMethodId,
+                                PaymentMethodName = rf.RefundMethod.Name,
+                                Amount = rf.Amount,
+                                Count = 1
                             }).ToList(),
                         Deposits = a.DepositPayments
-                            .GroupBy(p => new
+                            .Select(p => new PaymentSummary
                             {
                                 PaymentMethodId = p.Payment.PaymentMethodId,
-                                Name = p.Payment.PaymentMethod.Name
-                            })
-                            .Select(group => new PaymentSummary
-                            {
-                                PaymentMethodId = group.Key.PaymentMethodId,
-                                PaymentMethodName = group.Key.Name,
-                                Amount = group.Sum(e => e.Payment.Amount),
-                                Count = group.Count()
+                                PaymentMethodName = p.Payment.PaymentMethod.Name,
+                                Amount = p.Payment.Amount,
+                                Count = 1
                             }).ToList(),
                         Counts = a.ShiftCounts.Select(count => new ShiftCountSummary
                         {
@@ -162,25 +150,18 @@ namespace ServerService
                         }),
                         Withdrawals = a.Refunds
                             .Where(refund => db.DepositPaymentRefunds.Any(x => x.Id == refund.Id && x.DepositPaymentId == null))
-                            .GroupBy(refund => new
+                            .Select(refund => new PaymentSummary
                             {
-                                RefundMethodId = refund.RefundMethodId,
-                                Name = refund.RefundMethod.Name
-                            })
-                            .Select(group => new PaymentSummary
-                            {
-                                PaymentMethodId = group.Key.RefundMethodId,
-                                PaymentMethodName = group.Key.Name,
-                                Amount = group.Sum(e => e.Amount),
-                                Count = group.Count()
+                                PaymentMethodId = refund.RefundMethodId,
+                                PaymentMethodName = refund.RefundMethod.Name,
+                                Amount = refund.Amount,
+                                Count = 1
                             }).ToList(),
                         PayIns = a.RegisterTransactions.Where(rt => rt.Type == SharedLib.RegisterTransactionType.PayIn)
                             .Select(rt => rt.Amount)
-                            .DefaultIfEmpty()
                             .Sum(),
                         PayOuts = a.RegisterTransactions.Where(rt => rt.Type == SharedLib.RegisterTransactionType.PayOut)
                             .Select(rt => rt.Amount)
-                            .DefaultIfEmpty()
                             .Sum()
                     })
                     .ToListAsync();

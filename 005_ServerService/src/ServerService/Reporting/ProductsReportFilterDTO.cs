@@ -9,6 +9,6 @@ namespace ServerService.Reporting
         public DateTime DateTo { get; set; }
         public DayOfWeek BusinessStartWeekDay { get; set; }
         public string BusinessDayStart { get; set; }
-        public int ProductId { get; set; }
+        public int? ProductId { get; set; }
     }
 }

@@ -179,12 +179,14 @@ namespace Gizmo.Server.Services.Repositories
                                                      .Where(e => e.Type == RegisterTransactionType.PayIn)
                                                      .Where(e => e.ShiftId == shift.Id)
                                                      .Select(e => e.Amount)
+                                                     .DefaultIfEmpty()
                                                      .SumAsync(cancellationToken);
 
                     var payOutsTotal = await dbContext.RegisterTransactions
                                                       .Where(e => e.Type == RegisterTransactionType.PayOut)
                                                       .Where(e => e.ShiftId == shift.Id)
                                                       .Select(e => e.Amount)
+                                                      .DefaultIfEmpty()
                                                       .SumAsync(cancellationToken);
 
                     // This uses a separate context from the open serializable transaction, so it
@@ -500,7 +502,7 @@ namespace Gizmo.Server.Services.Repositories
                                                .GroupBy(transaction => transaction.Type)
                                                .Select(group => new
                                                {
-                                                   Amount = group.Select(a => a.Amount).DefaultIfEmpty().Sum(),
+                                                   Amount = group.Select(a => a.Amount).Sum(),
                                                    PaymentMethodId = -1,
                                                    Count = group.Count()
                                                })
@@ -512,7 +514,7 @@ namespace Gizmo.Server.Services.Repositories
                                                 .GroupBy(transaction => transaction.Type)
                                                .Select(group => new
                                                {
-                                                   Amount = group.Select(a => a.Amount).DefaultIfEmpty().Sum(),
+                                                   Amount = group.Select(a => a.Amount).Sum(),
                                                    PaymentMethodId = -1,
                                                   Count = group.Count()
                                                }).SingleOrDefaultAsync(cancellationToken);
@@ -527,7 +529,7 @@ namespace Gizmo.Server.Services.Repositories
                                                .Select(refund => new
                                                {
                                                    PaymentMethodId = refund.Key,
-                                                   Amount = refund.Select(a => a.Amount).DefaultIfEmpty().Sum(),
+                                                   Amount = refund.Select(a => a.Amount).Sum(),
                                                    Count = refund.Count(),
                                                })
                                                .ToDictionaryAsync(k => k.PaymentMethodId, cancellationToken);
@@ -541,7 +543,7 @@ namespace Gizmo.Server.Services.Repositories
                                                 new
                                                 {
                                                     PaymentMethodId = group.Key,
-                                                    Amount = group.Where(e => e.ShiftId == id).Select(a => a.Amount).DefaultIfEmpty().Sum(),
+                                                    Amount = group.Where(e => e.ShiftId == id).Select(a => a.Amount).Sum(),
                                                     Count = group.Where(e => e.ShiftId == id).Count()
                                                 })
                                      .ToListAsync(cancellationToken);

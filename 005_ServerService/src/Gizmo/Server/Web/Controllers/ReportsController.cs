@@ -381,14 +381,15 @@ public class ReportsController : Controller
             return View(report);
         }
 
-        // A selected product switches to the single-product report. Only the dates and the product
-        // id are forwarded. HideUnused, Pdf and Partial are dropped, so the target opens as a full
-        // page.
+        // A selected product switches to the single-product report. The dates, the business day
+        // start it reads and the product id are forwarded. HideUnused, Pdf and Partial are dropped,
+        // so the target opens as a full page.
         return RedirectToAction("ProductReport", "Reports",
             new ProductReportFilterViewModel
             {
                 DateFrom = filters.DateFrom,
                 DateTo = filters.DateTo,
+                BusinessDayStart = filters.BusinessDayStart,
                 ProductId = filters.ProductId.Value
             });
     }

@@ -8,7 +8,6 @@ namespace ServerService.Reporting.Reports.Users
         public string BusinessStartWeekDay { get; set; }
         public List<ListItemDTO> Products { get; set; }
         public bool HideUnused { get; set; }
-        public int? ProductId { get; set; }
         public bool? Pdf { get; set; }
         public bool? Partial { get; set; }
     }

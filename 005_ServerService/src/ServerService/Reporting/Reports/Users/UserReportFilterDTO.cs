@@ -4,7 +4,6 @@ namespace ServerService.Reporting.Reports.Users
 {
     public class UserReportFilterDTO : UserReportFilterBaseDTO
     {
-        public int? UserId { get; set; }
         public DateTime? FilterDateFrom { get; set; }
         public DateTime? FilterDateTo { get; set; }
         public string? UserName { get; set; }

@@ -11,7 +11,6 @@ namespace ServerService.Reporting.Reports.Users
         public List<ListItemDTO> Users { get; set; }
         public int TopUsersNumber { get; set; }
         public UserReportTypes UserReportType { get; set; }
-        public int? UserId { get; set; }
         public string? UserName { get; set; }
         public bool? Pdf { get; set; }
         public bool? Partial { get; set; }

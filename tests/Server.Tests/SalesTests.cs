@@ -1,0 +1,161 @@
+using System.Net;
+using System.Text.Json.Nodes;
+
+namespace Server.Tests;
+
+/// <summary>
+/// Web jobs W9–W18: shifts, registers, catalogue, stock, orders, invoices, deposits, online payments, points, billing.
+/// </summary>
+[Collection(WebCollection.Name)]
+public sealed class SalesTests(WebFixture web)
+{
+    [Fact]
+    public async Task W9_shift_started_on_a_register_keeps_its_start_cash_and_ends()
+    {
+        int registerId = await CreateRegisterAsync();
+        int shiftId = (await web.PostAsync("api/v2/operators/current/shift/start", new { RegisterId = registerId, StartCash = 100 })).Int("id");
+        try
+        {
+            Assert.Equal(registerId, (await web.GetAsync("api/v2/operators/current/shift/active")).Int("registerId"));
+            Assert.Equal(100m, (await web.GetAsync($"api/v2/shift/{shiftId}")).Dec("startCash"));
+            // The expected drawer totals count the shift's payments and pay-ins/outs, not the start cash.
+            Assert.Equal(0m, (await web.GetAsync("api/v2/operators/current/shift/active/expected")).Dec("expectedTotal"));
+        }
+        finally
+        {
+            await web.PostAsync("api/v2/operators/current/shift/active/end", new { Counts = Array.Empty<object>() });
+        }
+        Assert.False((await web.GetAsync($"api/v2/shift/{shiftId}")).Bool("isActive"));
+    }
+
+    [Fact]
+    public async Task W10_register_update_reads_back()
+    {
+        int id = await CreateRegisterAsync();
+        var register = await web.GetAsync($"api/v2/registers/{id}");
+        register["name"] = "Front desk";
+        await web.PutAsync("api/v2/registers", register);
+
+        Assert.Equal("Front desk", (await web.GetAsync($"api/v2/registers/{id}")).Str("name"));
+        Assert.NotNull((await web.GetAsync("api/v2/registertransactions")).Items());
+    }
+
+    [Fact]
+    public async Task W11_product_keeps_group_price_tax_and_member_price()
+    {
+        int groupId = await CreateProductGroupAsync();
+        int taxId = (await web.PostAsync("api/v2/taxes", new { Name = WebFixture.Unique("vat"), Value = 20m })).Int("id");
+        int productId = await CreateProductAsync(groupId, 4.5m);
+        int userGroupId = await DefaultUserGroupAsync();
+        await web.PostAsync($"api/v2/products/{productId}/userprices", new { UserGroupId = userGroupId, Price = 3.5m, IsEnabled = true });
+
+        var product = await web.GetAsync($"api/v2/products/{productId}");
+        Assert.Equal(groupId, product.Int("productGroupId"));
+        Assert.Equal(4.5m, product.Dec("price"));
+        Assert.Equal(20m, (await web.GetAsync($"api/v2/taxes/{taxId}")).Dec("value"));
+        Assert.Contains((await web.GetAsync($"api/v2/products/{productId}/userprices")).Items(), price => price.Dec("price") == 3.5m && price.Int("userGroupId") == userGroupId);
+        Assert.Equal(product.Str("name"), (await web.GetAsync($"api/products/{productId}")).Str("name"));
+    }
+
+    [Fact]
+    public async Task W12_stock_add_remove_and_set_change_the_level()
+    {
+        int productId = await CreateProductAsync(await CreateProductGroupAsync(), 1m, enableStock: true);
+
+        await web.PutAsync($"api/stock/{productId}/10");
+        await web.DeleteAsync($"api/stock/{productId}/3");
+        Assert.Equal(7m, (await web.GetAsync($"api/stock/{productId}")).GetValue<decimal>());
+
+        await web.PostAsync($"api/stock/{productId}/2");
+        Assert.Equal(2m, (await web.GetAsync($"api/stock/{productId}")).GetValue<decimal>());
+    }
+
+    [Fact]
+    public async Task W13_W14_sold_product_is_invoiced_paid_and_voided()
+    {
+        int userId = await web.CreateMemberAsync();
+        int productId = await CreateProductAsync(await CreateProductGroupAsync(), 6m);
+
+        var invoice = await web.PostAsync($"api/users/{userId}/order/{productId}/2/invoice/payment/-1");
+        int invoiceId = invoice.Int("id");
+        var order = await web.GetAsync($"api/v2/orders/{invoice.Int("productOrderId")}");
+        Assert.Equal(12m, order.Dec("total"));
+        Assert.Equal(userId, order.Int("userId"));
+
+        // The sale route pays the invoice at once with the payment method it names.
+        var paid = await web.GetAsync($"api/v2/invoices/{invoiceId}");
+        Assert.Equal(0m, paid.Dec("outstanding"));
+        Assert.Equal(2, paid.Int("status"));
+
+        await web.PutAsync($"api/v2/invoices/{invoiceId}/void", new { RefundMethodId = -1 });
+        Assert.True((await web.GetAsync($"api/v2/invoices/{invoiceId}")).Bool("isVoided"));
+    }
+
+    [Fact]
+    public async Task W15_deposit_and_withdrawal_change_the_balance()
+    {
+        int userId = await web.CreateMemberAsync();
+
+        await web.PostAsync("api/v2/deposittransactions", new { UserId = userId, Amount = 20m, Type = 0, PaymentMethodId = -1 });
+        await web.DeleteAsync($"api/users/{userId}/deposit/5");
+
+        Assert.Equal(15m, (await web.GetAsync($"api/users/{userId}/balance")).Dec("deposits"));
+        Assert.Contains((await web.GetAsync($"api/v2/deposittransactions?userId={userId}")).Items(), trx => trx.Dec("amount") == 20m);
+    }
+
+    [Fact]
+    public async Task W16_payment_method_lists_providers_and_refuses_an_intent_without_provider()
+    {
+        var providers = (await web.GetAsync("api/v2/paymentproviders")).Items();
+        Assert.NotEmpty(providers);
+        string provider = providers[0].Str("guid");
+        Assert.NotNull(await web.GetAsync($"api/v2/paymentproviders/{provider}/options"));
+
+        int methodId = (await web.PostAsync("api/v2/paymentmethods", new { Name = WebFixture.Unique("online"), IsEnabled = true, AvailableInClient = true })).Int("id");
+        Assert.True((await web.GetAsync($"api/v2/paymentmethods/{methodId}")).Bool("isEnabled"));
+
+        int userId = await web.CreateMemberAsync();
+        var (status, body) = await WebFixture.SendRawAsync(web.Http, HttpMethod.Post, "api/v2/paymentintent/deposit", new { UserId = userId, Amount = 10m, PaymentMethodId = methodId });
+        Assert.Equal(HttpStatusCode.BadRequest, status);
+        Assert.Contains("provider", body.Str("message"));
+    }
+
+    [Fact]
+    public async Task W17_points_awarded_and_redeemed_give_the_balance()
+    {
+        int userId = await web.CreateMemberAsync();
+
+        await web.PutAsync($"api/users/{userId}/points/50");
+        await web.PostAsync("api/v2/pointstransactions", new { UserId = userId, Amount = 20, Type = 3 });
+
+        Assert.Equal(30, (await web.GetAsync($"api/users/{userId}/points")).GetValue<int>());
+    }
+
+    [Fact]
+    public async Task W18_billing_profile_keeps_its_rates_and_prices_time()
+    {
+        string name = WebFixture.Unique("bp");
+        int id = (await web.PostAsync("api/v2/billingprofiles", new { Name = name, DefaultRate = new { Rate = 6m, ChargeEvery = 1 } })).Int("id");
+        await web.PostAsync($"api/v2/billingprofiles/{id}/rates", new { Rate = 3m, ChargeEvery = 1, StartFee = 1m });
+
+        var profile = await web.GetAsync($"api/v2/billingprofiles/{id}");
+        Assert.Equal(name, profile.Str("name"));
+        Assert.Contains((await web.GetAsync($"api/v2/billingprofiles/{id}/rates")).Items(), rate => rate.Dec("rate") == 3m && rate.Dec("startFee") == 1m);
+
+        // The default group's default profile charges 1 per hour: an hour costs 1.
+        int userId = await web.CreateMemberAsync();
+        Assert.Equal(1m, (await web.GetAsync($"api/users/{userId}/time/60/money")).GetValue<decimal>());
+    }
+
+    private async Task<int> CreateRegisterAsync() =>
+        (await web.PostAsync("api/v2/registers", new { Name = WebFixture.Unique("reg"), Number = Random.Shared.Next(1000, 100000), MacAddress = WebFixture.UniqueMac() })).Int("id");
+
+    private async Task<int> CreateProductGroupAsync() =>
+        (await web.PostAsync("api/v2/productgroups", new { Name = WebFixture.Unique("pg") })).Int("id");
+
+    private async Task<int> CreateProductAsync(int groupId, decimal price, bool enableStock = false) =>
+        (await web.PostAsync("api/v2/products", new { Name = WebFixture.Unique("prod"), ProductGroupId = groupId, Price = price, ProductType = 1, EnableStock = enableStock })).Int("id");
+
+    private async Task<int> DefaultUserGroupAsync() =>
+        (await web.GetAsync("api/v2/usergroups")).Items().First(group => group.Bool("isDefault")).Int("id");
+}
