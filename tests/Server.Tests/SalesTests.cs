@@ -1,6 +1,15 @@
 using System.Net;
 using System.Text.Json.Nodes;
 
+using Gizmo.DAL.Entities;
+using Gizmo.PaymentProviders;
+
+using Microsoft.Extensions.Configuration;
+
+using PaymentGateways;
+
+using ServerService;
+
 namespace Server.Tests;
 
 /// <summary>
@@ -104,20 +113,30 @@ public sealed class SalesTests(WebFixture web)
     }
 
     [Fact]
-    public async Task W16_payment_method_lists_providers_and_refuses_an_intent_without_provider()
+    public async Task W16_online_deposit_needs_a_provider_and_is_booked_when_the_gateway_reports_it_paid()
     {
-        var providers = (await web.GetAsync("api/v2/paymentproviders")).Items();
-        Assert.NotEmpty(providers);
-        string provider = providers[0].Str("guid");
-        Assert.NotNull(await web.GetAsync($"api/v2/paymentproviders/{provider}/options"));
-
-        int methodId = (await web.PostAsync("api/v2/paymentmethods", new { Name = WebFixture.Unique("online"), IsEnabled = true, AvailableInClient = true })).Int("id");
-        Assert.True((await web.GetAsync($"api/v2/paymentmethods/{methodId}")).Bool("isEnabled"));
-
+        Assert.Contains((await web.GetAsync("api/v2/paymentproviders")).Items(), provider => provider.Str("guid") == ProviderGuids.Kaspi);
         int userId = await web.CreateMemberAsync();
-        var (status, body) = await WebFixture.SendRawAsync(web.Http, HttpMethod.Post, "api/v2/paymentintent/deposit", new { UserId = userId, Amount = 10m, PaymentMethodId = methodId });
+
+        int plainMethodId = (await web.PostAsync("api/v2/paymentmethods", new { Name = WebFixture.Unique("online"), IsEnabled = true, AvailableInClient = true })).Int("id");
+        var (status, body) = await WebFixture.SendRawAsync(web.Http, HttpMethod.Post, "api/v2/paymentintent/deposit", new { UserId = userId, Amount = 10m, PaymentMethodId = plainMethodId });
         Assert.Equal(HttpStatusCode.BadRequest, status);
         Assert.Contains("provider", body.Str("message"));
+
+        // The gateway calls back on the server's Kaspi route; the setting Kaspi:ApiUrl (service.json) points the provider at the gateway.
+        await using var gateway = await PaymentGatewayStandIn.StartAsync(new PaymentGatewayAccounts { CallbackUrls = { ["kaspi"] = new Uri(web.Http.BaseAddress, "api/payments/kaspi").ToString() } });
+        ((IConfiguration)Service.Current.ServiceProvider.GetService(typeof(IConfiguration)))["Kaspi:ApiUrl"] = gateway.BaseUrl;
+        await web.PutAsync($"api/v2/paymentproviders/{ProviderGuids.Kaspi}/options", new Dictionary<string, string> { ["SERVICE_ID"] = "kaspi-service", ["REFERER_HOST"] = "club.test.example" });
+        // The provider is given to a payment method as the manager adds it.
+        var method = new PaymentMethod { Name = WebFixture.Unique("kaspi"), IsEnabled = true, IsClient = true, PaymentProvider = ProviderGuids.KaspiGuid };
+        Service.Current.PaymentMethodAdd(method);
+
+        var intent = await web.PostAsync("api/v2/paymentintent/deposit", new { UserId = userId, Amount = 10m, PaymentMethodId = method.Id });
+        Assert.Equal(0m, (await web.GetAsync($"api/users/{userId}/balance")).Dec("deposits"));
+
+        var callback = await gateway.MarkPaidAsync(intent.Str("paymentUrl"));
+        Assert.True(callback.Accepted, callback.Body);
+        Assert.Equal(10m, (await web.GetAsync($"api/users/{userId}/balance")).Dec("deposits"));
     }
 
     [Fact]
