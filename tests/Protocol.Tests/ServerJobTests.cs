@@ -149,6 +149,8 @@ namespace Protocol.Tests
             using var host = server.LoggedIn("c2member");
             Assert.Equal(LogoutResult.Success, host.User(UserOperations.ClientSideLogout)[0]);
             Assert.True(SpinWait.SpinUntil(() => host.Events.Any(e => e.Type == CommandType.User && Equals(((object[])e.Params)[0], UserOperations.Logout)), 10000));
+            Assert.DoesNotContain(Service.Current.UserSessionGetActive(), session => session.UserId == Service.Current.UserIdGet("c2member"));
+            Assert.Equal(LogoutResult.NotLoggedIn, host.User(UserOperations.ClientSideLogout)[0]);
         }
 
         [Fact]

@@ -26,6 +26,8 @@ public sealed class SalesTests(WebFixture web)
         try
         {
             Assert.Equal(registerId, (await web.GetAsync("api/v2/operators/current/shift/active")).Int("registerId"));
+            // The operator's current register is the one the token names, before the register of the active shift.
+            Assert.Equal(web.RegisterId, (await web.GetAsync("api/v2/operators/current/registers/current")).Int("id"));
             Assert.Equal(100m, (await web.GetAsync($"api/v2/shift/{shiftId}")).Dec("startCash"));
             // The expected drawer totals count the shift's payments and pay-ins/outs, not the start cash.
             Assert.Equal(0m, (await web.GetAsync("api/v2/operators/current/shift/active/expected")).Dec("expectedTotal"));

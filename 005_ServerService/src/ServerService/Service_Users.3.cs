@@ -324,11 +324,12 @@ namespace ServerService
                     using (var trans = new TransactionScope(TransactionScopeOption.RequiresNew, new TransactionOptions() { IsolationLevel = IsolationLevel.RepeatableRead }))
                     using (var context = GetDbNonProxyContext())
                     {
-                        userSession = context.UserSessions.SingleOrDefault(us => us.UserId == userId);
+                        userSession = context.UserSessions.SingleOrDefault(us => us.UserId == userId && SessionStateHelper.ConditionLoggedOnHost.Contains(us.State));
 
                         if (userSession == null)
                             return;
 
+                        UserSessionSetState(userSession.Id, SessionState.Ended, context);
                         trans.Complete();
                     }
 

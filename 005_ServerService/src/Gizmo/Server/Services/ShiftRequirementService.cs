@@ -13,7 +13,7 @@ namespace Gizmo.Server.Services
 {
     /// <summary>
     /// Resolves the register and open shift the current operator must work on, reading identity
-    /// from the thread principal rather than from an injected request context.
+    /// from the web request's user, else from the thread principal.
     /// </summary>
     [Register(typeof(IShiftRequirementService))]
     public sealed class ShiftRequirementService : IShiftRequirementService
@@ -35,7 +35,7 @@ namespace Gizmo.Server.Services
 
         public int? CurrentThreadOperatorId => Gizmo.DAL.Extenstions.GetCurrentOperatorId();
 
-        public ClaimsPrincipal? User => Thread.CurrentPrincipal as ClaimsPrincipal;
+        public ClaimsPrincipal? User => ServerService.HttpContextIdentityProvider.Current?.CurrentPrincipal ?? Thread.CurrentPrincipal as ClaimsPrincipal;
 
         /// <summary>
         /// Gets id of current thraed operator id.
