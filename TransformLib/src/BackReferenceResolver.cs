@@ -4,19 +4,21 @@ namespace TransformLib
     using System.Collections.Generic;
     using MessagePack;
     using MessagePack.Formatters;
+    using MessagePack.Resolvers;
 
     /// <summary>
     /// Writes an object that is already being written further up the same graph (a back reference, such
     /// as an entity's navigation to its parent) as nil, so a graph with cycles can be written; every other
-    /// value goes to the inner resolver's formatter.
+    /// value goes to the formatter of the serializable-fields resolver, else the typeless standard one.
     /// </summary>
     internal sealed class BackReferenceResolver : IFormatterResolver
     {
-        private static IFormatterResolver inner;
+        public static readonly BackReferenceResolver Instance = new BackReferenceResolver();
 
-        public BackReferenceResolver(IFormatterResolver innerResolver)
+        private static readonly IFormatterResolver inner = CompositeResolver.Create(SerializableFieldsResolver.Instance, TypelessContractlessStandardResolver.Instance);
+
+        private BackReferenceResolver()
         {
-            inner = innerResolver;
         }
 
         public IMessagePackFormatter<T> GetFormatter<T>() => Cache<T>.Formatter;

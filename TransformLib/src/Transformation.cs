@@ -10,7 +10,7 @@ namespace TransformLib
     public static class Transformation
     {
         private static readonly MessagePackSerializerOptions Options = MessagePackSerializer.Typeless.DefaultOptions
-            .WithResolver(new BackReferenceResolver(CompositeResolver.Create(SerializableFieldsResolver.Instance, TypelessContractlessStandardResolver.Instance)));
+            .WithResolver(BackReferenceResolver.Instance);
 
         /// <summary>
         /// Serializes any object graph together with its type names, so DeSerialize gives back the

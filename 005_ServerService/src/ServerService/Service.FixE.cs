@@ -33,20 +33,16 @@ namespace ServerService
         /// <summary>
         /// Report header rows with the business name and phone settings, each only when set.
         /// </summary>
-        public async Task<List<ListItemDTO>> VendorNamePhonePairAsync()
+        public Task<List<ListItemDTO>> VendorNamePhonePairAsync()
         {
-            using var cx = GetDbNonProxyContext();
-            var settings = await cx.Settings.AsNoTracking()
-                .Where(a => a.Name == "BUSINESS_NAME" || a.Name == "BUSINESS_PHONE")
-                .ToListAsync();
             var rows = new List<ListItemDTO>();
             foreach (var (name, label) in new[] { ("BUSINESS_NAME", "REPORTS_VENDOR_NAME"), ("BUSINESS_PHONE", "REPORTS_VENDOR_PHONE") })
             {
-                var value = settings.FirstOrDefault(a => a.Name == name)?.Value;
+                var value = SettingGet<string>(name);
                 if (!string.IsNullOrEmpty(value))
                     rows.Add(new ListItemDTO { Name = GetLocalizedString(label), Value = value });
             }
-            return rows;
+            return Task.FromResult(rows);
         }
 
         /// <summary>
