@@ -75,7 +75,11 @@ public sealed class AccountsTests(WebFixture web)
         string email = WebFixture.Unique("reg") + "@test.example";
         var start = await web.PostAsync($"api/registration/email/{email}");
         Assert.Equal(0, start.Int("result"));
-        Assert.Equal(start.Int("codeLength"), (await ReadCodeAsync(email)).Length);
+        string code = await ReadCodeAsync(email);
+        Assert.Equal(start.Int("codeLength"), code.Length);
+        // The registration page's check of the mailed code.
+        Assert.Equal("true", await web.Anonymous.GetStringAsync($"memberregistration/confirmationcode?token={start.Str("token")}&confirmationCode={code}"));
+        Assert.Equal("false", await web.Anonymous.GetStringAsync($"memberregistration/confirmationcode?token={start.Str("token")}&confirmationCode=x{code}"));
 
         string username = WebFixture.Unique("reg");
         var complete = await web.PostAsync($"api/registration/complete?token={start.Str("token")}&username={username}&password=secret1&email={email}");
@@ -84,9 +88,10 @@ public sealed class AccountsTests(WebFixture web)
     }
 
     [Fact]
-    public async Task W5_email_verification_completes_with_the_mailed_code()
+    public async Task W5_email_verification_completes_with_the_mailed_code_and_phone_verification_with_the_sms_code()
     {
-        int id = await web.CreateMemberAsync();
+        string username = WebFixture.Unique("ver");
+        int id = await web.CreateMemberAsync(username);
         string email = WebFixture.Unique("ver") + "@test.example";
         var start = await web.PostAsync($"api/v2/verifications/email/{id}/{email}");
         Assert.Equal(0, start.Int("result"));
@@ -94,6 +99,15 @@ public sealed class AccountsTests(WebFixture web)
         string code = await ReadCodeAsync(email);
         Assert.Equal(0, (await web.PostAsync($"api/v2/verifications/email/{start.Str("token")}/{code}/complete")).GetValue<int>());
         Assert.Equal(email, (await web.GetAsync($"api/v2/users/{id}")).Str("email"));
+
+        // The member's own phone verification: the provider decides the delivery, a text provider sends an SMS.
+        var member = (await WebFixture.SendRawAsync(web.Anonymous, HttpMethod.Get, $"api/user/v2/auth/accesstoken?username={username}&password=secret1")).Body["result"];
+        using var memberClient = Client(member.Str("token"));
+        string phone = "7999" + Random.Shared.Next(1000000, 10000000);
+        var phoneStart = (await WebFixture.SendRawAsync(memberClient, HttpMethod.Post, $"api/user/v2/verifications/mobilephone/{phone}")).Body["result"];
+        string smsCode = web.Sms.Messages.Single(message => message.To == phone).Text.TrimEnd('.').Split(' ')[^1];
+        Assert.Equal(0, (await WebFixture.SendRawAsync(memberClient, HttpMethod.Post, $"api/user/v2/verifications/mobilephone/{phoneStart.Str("token")}/{smsCode}/complete")).Body.Int("result"));
+        Assert.Equal(phone, (await web.GetAsync($"api/v2/users/{id}")).Str("mobilePhone"));
     }
 
     [Fact]

@@ -17,7 +17,7 @@ public sealed class HostsAppsTests(WebFixture web)
         Assert.Equal(groupId, host.Int("hostGroupId"));
         Assert.Equal("AA-BB-CC-00-11-22", host["hostComputer"].Str("macAddress"));
         Assert.Equal(hostId, (await web.GetAsync($"api/hosts/number/{number}")).AsArray().Single().Int("id"));
-        Assert.Contains((await web.GetAsync($"api/v2/hosts?hostGroupId={groupId}")).Items(), item => item.Int("id") == hostId);
+        Assert.Equal(hostId, (await web.GetAsync($"api/v2/hosts?hostName={host.Str("name")}")).Items().Single().Int("id"));
     }
 
     [Fact]
@@ -42,12 +42,21 @@ public sealed class HostsAppsTests(WebFixture web)
         int userId = await web.CreateMemberAsync();
         int hostId = await CreateHostAsync(Random.Shared.Next(1000, 100000));
         var date = DateTime.Today.AddDays(3).AddHours(18);
-        int id = (await web.PostAsync("api/v2/reservations", new { UserId = userId, Date = date, Duration = 90, Status = 1, Hosts = new[] { new { HostId = hostId } } })).Int("id");
+        int id = (await web.PostAsync("api/v2/reservations", new { UserId = userId, Date = date, Duration = 90, Status = 0, Hosts = new[] { new { HostId = hostId } } })).Int("id");
+
+        // A user joins the reservation the URL names while it is new, a host while it is active.
+        int guestId = await web.CreateMemberAsync();
+        int otherHostId = await CreateHostAsync(Random.Shared.Next(1000, 100000));
+        await web.PutAsync($"api/reservations/{id}/users/{guestId}");
+        await web.PostAsync($"api/reservations/{id}/status/3");
+        await web.PutAsync($"api/reservations/{id}/hosts/{otherHostId}");
 
         var reservation = await web.GetAsync($"api/v2/reservations/{id}");
         Assert.Equal(90, reservation.Int("duration"));
         Assert.Equal(date, reservation["date"].GetValue<DateTime>());
         Assert.Contains(reservation["hosts"].AsArray(), host => host.Int("hostId") == hostId);
+        Assert.Contains(reservation["hosts"].AsArray(), host => host.Int("hostId") == otherHostId);
+        Assert.Contains(reservation["users"].AsArray(), user => user.Int("userId") == guestId);
 
         await web.PostAsync($"api/reservations/{id}/status/2");
         Assert.Equal(2, (await web.GetAsync($"api/reservations/{id}/status")).GetValue<int>());
@@ -70,6 +79,8 @@ public sealed class HostsAppsTests(WebFixture web)
         int userId = await web.CreateMemberAsync();
         await web.PutAsync($"api/users/{userId}/app/{appId}/rating/4");
         Assert.Equal(4, (await web.GetAsync($"api/apps/{appId}/rating/average")).GetValue<double>());
+        foreach (string infos in new[] { "infos", "infos/top/rating", "infos/top/use" })
+            Assert.Contains((await web.GetAsync($"api/apps/{infos}")).AsArray(), info => info.Int("appId") == appId && info.Int("rating") == 4);
     }
 
     [Fact]

@@ -75,6 +75,24 @@ public class ReportsTests
     }
 
     [Fact]
+    public async Task Products_and_invoices_reports_list_a_sale_as_json_and_their_pages_answer()
+    {
+        int userId = await _web.CreateMemberAsync();
+        int groupId = (await _web.PostAsync("api/v2/productgroups", new { Name = WebFixture.Unique("pg") })).Int("id");
+        string name = WebFixture.Unique("prod");
+        int productId = (await _web.PostAsync("api/v2/products", new { Name = name, ProductGroupId = groupId, Price = 2.5m, ProductType = 1 })).Int("id");
+        int invoiceId = (await _web.PostAsync($"api/users/{userId}/order/{productId}/1/invoice/payment/-1")).Int("id");
+        string range = $"DateFrom={DateTime.Today:yyyy-MM-dd}&DateTo={DateTime.Today.AddDays(1):yyyy-MM-dd}";
+
+        Assert.Contains((await _web.GetAsync("api/reports/products?BusinessDayStart=00:00&" + range))["products"].AsArray(), product => product.Int("id") == productId);
+        Assert.Contains((await _web.GetAsync("api/reports/invoiceslog?" + range))["invoices"].AsArray(), invoice => invoice.Int("invoiceId") == invoiceId);
+
+        using var client = await SignInAsync();
+        Assert.Contains(name, await client.GetStringAsync("reports/ProductsReport?" + range));
+        Assert.Contains("<h1>Transactions log</h1>", await client.GetStringAsync("reports/TransactionsLogReport?" + range));
+    }
+
+    [Fact]
     public async Task Member_registration_page_renders()
     {
         string html = await _web.Anonymous.GetStringAsync("memberregistration");

@@ -22,13 +22,13 @@ public sealed class SalesTests(WebFixture web)
     public async Task W9_shift_started_on_a_register_keeps_its_start_cash_and_ends()
     {
         int registerId = await CreateRegisterAsync();
-        int shiftId = (await web.PostAsync("api/v2/operators/current/shift/start", new { RegisterId = registerId, StartCash = 100 })).Int("id");
+        int shiftId = (await web.PostAsync("api/v2/operators/current/shift/start", new { RegisterId = registerId, StartCash = 125.50m })).Int("id");
         try
         {
             Assert.Equal(registerId, (await web.GetAsync("api/v2/operators/current/shift/active")).Int("registerId"));
             // The operator's current register is the one the token names, before the register of the active shift.
             Assert.Equal(web.RegisterId, (await web.GetAsync("api/v2/operators/current/registers/current")).Int("id"));
-            Assert.Equal(100m, (await web.GetAsync($"api/v2/shift/{shiftId}")).Dec("startCash"));
+            Assert.Equal(125.50m, (await web.GetAsync($"api/v2/shift/{shiftId}")).Dec("startCash"));
             // The expected drawer totals count the shift's payments and pay-ins/outs, not the start cash.
             Assert.Equal(0m, (await web.GetAsync("api/v2/operators/current/shift/active/expected")).Dec("expectedTotal"));
         }
@@ -66,6 +66,9 @@ public sealed class SalesTests(WebFixture web)
         Assert.Equal(20m, (await web.GetAsync($"api/v2/taxes/{taxId}")).Dec("value"));
         Assert.Contains((await web.GetAsync($"api/v2/products/{productId}/userprices")).Items(), price => price.Dec("price") == 3.5m && price.Int("userGroupId") == userGroupId);
         Assert.Equal(product.Str("name"), (await web.GetAsync($"api/products/{productId}")).Str("name"));
+        // The member price, created enabled, prices a sale to a member of the group.
+        int userId = await web.CreateMemberAsync();
+        Assert.Equal(7m, (await web.PostAsync($"api/users/{userId}/order/{productId}/2/invoice/payment/-1")).Dec("total"));
     }
 
     [Fact]
@@ -85,13 +88,16 @@ public sealed class SalesTests(WebFixture web)
     public async Task W13_W14_sold_product_is_invoiced_paid_and_voided()
     {
         int userId = await web.CreateMemberAsync();
-        int productId = await CreateProductAsync(await CreateProductGroupAsync(), 6m);
+        int productId = await CreateProductAsync(await CreateProductGroupAsync(), 6m, enableStock: true);
+        await web.PutAsync($"api/stock/{productId}/38");
 
-        var invoice = await web.PostAsync($"api/users/{userId}/order/{productId}/2/invoice/payment/-1");
+        var invoice = await web.PostAsync($"api/users/{userId}/order/{productId}/8/invoice/payment/-1");
         int invoiceId = invoice.Int("id");
         var order = await web.GetAsync($"api/v2/orders/{invoice.Int("productOrderId")}");
-        Assert.Equal(12m, order.Dec("total"));
+        Assert.Equal(48m, order.Dec("total"));
         Assert.Equal(userId, order.Int("userId"));
+        // The sale lowers the stock level by what was sold.
+        Assert.Equal(30m, (await web.GetAsync($"api/stock/{productId}")).GetValue<decimal>());
 
         // The sale route pays the invoice at once with the payment method it names.
         var paid = await web.GetAsync($"api/v2/invoices/{invoiceId}");

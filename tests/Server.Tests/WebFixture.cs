@@ -10,6 +10,8 @@ using MySqlConnector;
 
 using ServerService;
 
+using SmsGateways;
+
 using SmtpStandIn;
 
 // Every server start writes service.json next to the tests and the server is one instance per process.
@@ -31,6 +33,8 @@ public sealed class WebFixture : IAsyncLifetime
 {
     private const string DATABASE = "gizmo_web_test";
 
+    private const string CUSTOM_SMS_PROVIDER = "619929b0-a921-4a84-96a7-11667cbd9f26";
+
     private static readonly string SERVER = Environment.GetEnvironmentVariable("GIZMO_TEST_MYSQL") ?? "Server=127.0.0.1;Port=3306;User ID=gizmo;Password=gizmo";
 
     private IHost _host;
@@ -44,9 +48,13 @@ public sealed class WebFixture : IAsyncLifetime
     /// <summary>The mail server the server sends to (service.json Service:SMTP).</summary>
     public SmtpReceiver Mail { get; } = new SmtpReceiver();
 
+    /// <summary>The SMS gateway the server sends to (service.json Service:SMSGateway names the custom HTTP provider).</summary>
+    public SmsGatewayStandIn Sms { get; private set; }
+
     public async Task InitializeAsync()
     {
         await DropDatabaseAsync();
+        Sms = await SmsGatewayStandIn.StartAsync();
         int webPort = FreePort();
         string connectionString = new MySqlConnectionStringBuilder(SERVER) { Database = DATABASE }.ConnectionString;
         File.WriteAllText(Path.Combine(AppContext.BaseDirectory, Service.SETTINGS_CONFIGURATION_FILE_NAME), $$"""
@@ -55,7 +63,8 @@ public sealed class WebFixture : IAsyncLifetime
                 "Database": { "DbType": 0, "DbConnectionString": "{{connectionString}}" },
                 "Network": { "BindIpAddress": "127.0.0.1", "BindPort": {{FreePort()}}, "ManagerBindPort": {{FreePort()}} },
                 "Web": { "Port": {{webPort}}, "TokenSecret": "{{Guid.NewGuid():N}}{{Guid.NewGuid():N}}" },
-                "SMTP": { "IsEnabled": true, "Host": "127.0.0.1", "Port": {{Mail.Port}}, "ReplyToAddress": "server@test.example" }
+                "SMTP": { "IsEnabled": true, "Host": "127.0.0.1", "Port": {{Mail.Port}}, "ReplyToAddress": "server@test.example" },
+                "SMSGateway": { "IsEnabled": true, "Current": "{{CUSTOM_SMS_PROVIDER}}" }
               },
               "Global": { "Network": {}, "Subscription": {} }
             }
@@ -77,6 +86,8 @@ public sealed class WebFixture : IAsyncLifetime
         RegisterId = (await PostAsync("api/v2/registers", new { Name = "Test register", Number = 1, MacAddress = UniqueMac() })).Int("id");
         (status, body) = await SendRawAsync(Anonymous, HttpMethod.Get, $"api/v2/auth/accesstoken?username=admin&password=admin&registerId={RegisterId}");
         Http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", body["result"].Str("token"));
+
+        await PutAsync($"api/v2/smsproviders/{CUSTOM_SMS_PROVIDER}/options", new Dictionary<string, string> { ["REQUEST_METHOD"] = "Get", ["REQUEST_URL"] = Sms.BaseUrl + "custom/send?to={TO}&from={FROM}&text={MESSAGE}" });
     }
 
     /// <summary>The register the operator token of <see cref="Http"/> names.</summary>
@@ -92,6 +103,8 @@ public sealed class WebFixture : IAsyncLifetime
             _host.Dispose();
         }
         Mail.Dispose();
+        if (Sms != null)
+            await Sms.DisposeAsync();
         await DropDatabaseAsync();
     }
 

@@ -337,7 +337,8 @@ namespace ServerService
                 {
                     ProductId = id,
                     UserGroupId = productUserPrice.UserGroupId,
-                    Price = productUserPrice.Price
+                    Price = productUserPrice.Price,
+                    IsEnabled = productUserPrice.IsEnabled
                 };
 
                 entity.UserGroupPrices.Add(userPriceEntity);

@@ -290,6 +290,7 @@ namespace ServerService
 					break;
 				case StockTransactionType.Write:
 				case StockTransactionType.Out:
+				case StockTransactionType.Order:
 					onHand = onHand - amount;
 
 					targetProductStockProductAmount = sourceProductTargetAmount - sourceProductAmount ?? (decimal?)null;

@@ -9,5 +9,5 @@ public enum ConfirmationCodeDeliveryMethod
     UseResponseConfirmationCode,
     Sms = SMS,
     Text = SMS,
-    Default = Auto,
+    Default = Undefined,
 }

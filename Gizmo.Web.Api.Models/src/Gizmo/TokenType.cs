@@ -4,8 +4,9 @@ public enum TokenType
 {
     Default,
     AccountCreation,
-    AccountActivation,
     EmailVerification,
     PhoneVerification,
     PasswordRecovery,
+    // The registration page's name of the token a registration makes.
+    AccountActivation = AccountCreation,
 }

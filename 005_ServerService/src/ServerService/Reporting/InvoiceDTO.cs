@@ -37,6 +37,5 @@ namespace ServerService.Reporting
         public string InvoiceHash { get; set; }
         public decimal InvoiceTotalAmount { get; set; }
         public string InvoicePrimaryCurrencyName { get; set; }
-        public int InvoiceID { get; set; }
     }
 }

@@ -205,14 +205,14 @@ namespace ServerService.Web.Api.Controllers
                             // count, so it truncates (ratings 4, 5, 5 sum to 14, 14 / 3 sorts as
                             // 4). Ties on the average fall back to the number of ratings, so a
                             // title rated 4 by ten users ranks above one rated 4 by two.
-                            apps = apps.OrderByDescending(app => app.AppRatings.Count > 0 ? app.AppRatings.Select(rating => rating.Value).DefaultIfEmpty().Sum() / app.AppRatings.Count : 0).ThenByDescending(app => app.AppRatings.Count);
+                            apps = apps.OrderByDescending(app => app.AppRatings.Count > 0 ? app.AppRatings.Select(rating => rating.Value).Sum() / app.AppRatings.Count : 0).ThenByDescending(app => app.AppRatings.Count);
                             break;
                         }
                     case AppInfoOrderBy.Use:
                         {
                             // Titles are ranked by summed play time, not by launch count; titles
                             // never launched sum to 0 and sort last.
-                            apps = apps.OrderByDescending(app => app.AppStats.Select(stat => stat.Span).DefaultIfEmpty().Sum());
+                            apps = apps.OrderByDescending(app => app.AppStats.Select(stat => stat.Span).Sum());
                             break;
                         }
                 }
@@ -224,9 +224,9 @@ namespace ServerService.Web.Api.Controllers
                     app.Id,
                     app.Description,
                     TotalRates = app.AppRatings.Count,
-                    TotalRating = app.AppRatings.Select(rating => rating.Value).DefaultIfEmpty().Sum(),
+                    TotalRating = app.AppRatings.Select(rating => rating.Value).Sum(),
                     TotalExecutions = app.AppStats.Count,
-                    TotalExecutionTime = app.AppStats.Select(stat => stat.Span).DefaultIfEmpty().Sum()
+                    TotalExecutionTime = app.AppStats.Select(stat => stat.Span).Sum()
                 });
 
             // Take is applied after any ordering, so max limits the top entries of the chosen

@@ -60,7 +60,7 @@ namespace ServerService.Web.Api.Controllers
         [HttpPut]
         public async Task AddUserAsync(int reservationId, int userId)
         {
-            await Service.ReservationUserAddAsync(reservationId, userId);
+            await Service.ReservationUserAddAsync(userId, reservationId);
         }
 
         /// <summary>
@@ -73,7 +73,7 @@ namespace ServerService.Web.Api.Controllers
         [HttpDelete]
         public async Task RemoveUserAsync(int reservationId, int userId)
         {
-            await Service.ReservationUserRemoveAsync(reservationId, userId);
+            await Service.ReservationUserRemoveAsync(userId, reservationId);
         }
 
         /// <summary>
@@ -87,7 +87,7 @@ namespace ServerService.Web.Api.Controllers
         [HttpPut]
         public async Task AddHostAsync(int reservationId, int hostId)
         {
-            await Service.ReservationHostAddAsync(reservationId, hostId);
+            await Service.ReservationHostAddAsync(hostId, reservationId);
         }
 
         /// <summary>
@@ -100,7 +100,7 @@ namespace ServerService.Web.Api.Controllers
         [HttpDelete]
         public async Task RemoveHostAsync(int reservationId, int hostId)
         {
-            await Service.ReservationHostRemoveAsync(reservationId, hostId);
+            await Service.ReservationHostRemoveAsync(hostId, reservationId);
         }
 
         /// <summary>

@@ -7,5 +7,5 @@ public class ShiftStartModel
 {
     public int RegisterId { get; set; }
 
-    public int StartCash { get; set; }
+    public decimal StartCash { get; set; }
 }
