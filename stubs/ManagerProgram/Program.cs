@@ -3,6 +3,7 @@ namespace ManagerProgram
 {
     using System;
     using System.Linq;
+    using IntegrationLib;
     using SharedLib.Commands;
 
     public static class Program
@@ -19,7 +20,7 @@ namespace ManagerProgram
             }
 
             using var client = ManagerClient.Connect(args[0], int.Parse(args[1]));
-            Console.WriteLine($"Login: {client.Login(args[2], args[3])}");
+            Console.WriteLine($"Login: {(client.Login(args[2], args[3]) as AuthResult)?.Result}");
             if (args.Length > 4)
             {
                 var operation = Enum.Parse<ManagerToServiceOpType>(args[4]);

@@ -165,38 +165,46 @@ namespace Protocol.Tests
         }
 
         [Fact]
-        public void C4_MemberSeesItsDeposit()
+        public void C4_MemberSeesItsDepositAndTimeLevels()
         {
             using var host = server.LoggedIn("c4member");
             Assert.Equal(10m, ((UserBalance)host.User(UserOperations.UserBalanceGet)[0]).Deposits);
+            Assert.NotEmpty(Pack<List<UserUsageTimeLevelModel>>(host.User(UserOperations.UserUsageTimeLevelsGet)));
         }
 
         [Fact]
-        public void C5_MemberSeesTheApps()
+        public void C5_MemberSeesTheAppsAndItsAppStartIsRecorded()
         {
             using (var manager = server.Operator())
             {
                 int categoryId = (int)manager.Request(ManagerToServiceOpType.AppCategoryAdd, new AppCategory { Name = "C5 games" })[0];
-                manager.Request(ManagerToServiceOpType.AppAdd, new App { Title = "C5 app", AppCategoryId = categoryId });
+                manager.Request(ManagerToServiceOpType.AppAdd, new App { Title = "C5 app", AppCategoryId = categoryId, AppExes = { new AppExe { Caption = "C5 exe" } } });
             }
             using var host = server.LoggedIn("c5member");
+            int exeId = Service.Current.AppGet().Single(app => app.Title == "C5 app").AppExes.Single().Id;
+            host.Applications(ApplicationManagement.RecordStart, exeId, 0, 60d, DateTime.Now);
+            Assert.Contains(Service.Current.AppStatGet(), stat => stat.AppExeId == exeId && stat.UserId == Service.Current.UserIdGet("c5member"));
 
             var apps = Pack<PagedList<UserApplicationModel>>(host.Applications(ApplicationManagement.UserApplicationsGet, MessagePackSerializer.Serialize(new UserApplicationsFilter { Pagination = new ModelFilterPagination { Limit = 100 } })));
             Assert.Contains(apps.Data, app => app.Title == "C5 app");
         }
 
         [Fact]
-        public void C6_ShopShowsTheProductGroups()
+        public void C6_ShopShowsTheProductGroupsAndTakesAnOrder()
         {
+            int productId;
             using (var manager = server.Operator())
-                manager.Request(ManagerToServiceOpType.ProductGroupAdd, new ProductGroup { Name = "C6 drinks" });
+                productId = ((ProductBase)manager.Request(ManagerToServiceOpType.ProductAdd, new Product { Name = "C6 cola", Price = 2.50m, ProductGroupId = (int)manager.Request(ManagerToServiceOpType.ProductGroupAdd, new ProductGroup { Name = "C6 drinks" })[0] })[0]).Id;
             using var host = server.LoggedIn("c6member");
 
             Assert.Contains(Proto<ClientOrderingData>(host.User(UserOperations.OrderingDataGet)).ProductGroups, group => group.Name == "C6 drinks");
+            host.User(UserOperations.ProductOrderCreate, new ClientProductOrder { Entries = { new ClientProductOrderEntry { ProductId = productId, Quantity = 2 } } });
+            using var cx = Service.Current.GetDbNonProxyContext();
+            Assert.Equal(5.00m, cx.Orders.Single(order => order.UserId == Service.Current.UserIdGet("c6member")).Total);
         }
 
         [Fact]
-        public void C7_NewsAreListedToTheHost()
+        public void C7_NewsAndAssistanceRequestTypesAreListedToTheHost()
         {
             using (var manager = server.Operator())
                 manager.Request(ManagerToServiceOpType.NewsFeedAdd, new News { Title = "C7 news", Data = Array.Empty<byte>() });
@@ -204,6 +212,10 @@ namespace Protocol.Tests
 
             var answer = host.Applications(ApplicationManagement.NewsListGet, MessagePackSerializer.Serialize(new NewsFilter { Pagination = new ModelFilterPagination { Limit = 100 } }));
             Assert.Contains(Pack<PagedList<NewsModel>>(answer).Data, news => news.Title == "C7 news");
+            using (var manager = server.Operator())
+                manager.Request(ManagerToServiceOpType.AssistanceRequestTypesCreate, MessagePackSerializer.Serialize(new AssistanceRequestTypeModelCreate { Title = "C7 help" }));
+            var types = host.User(UserOperations.AssistanceRequestTypesGet, MessagePackSerializer.Serialize(new AssistanceRequestTypeFilter { Pagination = new ModelFilterPagination { Limit = 100 } }));
+            Assert.Contains(Pack<PagedList<AssistanceRequestTypeModel>>(types).Data, type => type.Title == "C7 help");
         }
 
         [Fact]
@@ -231,6 +243,8 @@ namespace Protocol.Tests
             using var manager = server.Operator();
             int id = (int)manager.Request(ManagerToServiceOpType.HostAdd, new HostComputer { Name = "M3 host", Number = 3, Hostname = "m3", MACAddress = "02-00-00-00-00-03" })[0];
             Assert.Equal("M3 host", Service.Current.HostGet(id).Name);
+            manager.Request(ManagerToServiceOpType.HostPropertiesSet, id, new Dictionary<HostPropertyType, object> { [HostPropertyType.Name] = "M3 renamed" });
+            Assert.Equal("M3 renamed", ((Dictionary<HostPropertyType, object>)manager.Request(ManagerToServiceOpType.HostPropertiesGet, id, new HashSet<HostPropertyType> { HostPropertyType.Name })[0])[HostPropertyType.Name]);
         }
 
         [Fact]
@@ -251,18 +265,21 @@ namespace Protocol.Tests
         }
 
         [Fact]
-        public void M6_PaymentMethodsAreListed()
+        public void M6_PaymentMethodsAndTheSaleSummaryAreRead()
         {
             using var manager = server.Operator();
             Assert.Contains(Proto<List<PaymentMethod>>(manager.Request(ManagerToServiceOpType.PaymentMethodGet)), method => method.Id == -1);
+            Assert.NotNull(Proto<SaleSummaryReport>(manager.Request(ManagerToServiceOpType.SaleSummaryReportGet)));
         }
 
         [Fact]
-        public void M7_AssetCategoriesAreAddedAndListed()
+        public void M7_AssetCategoriesWaitingLineAndAssistanceRequestsAreRead()
         {
             using var manager = server.Operator();
             manager.Request(ManagerToServiceOpType.AssetCategoryAdd, new AssetType { Name = "M7 headsets" });
             Assert.Contains(Proto<List<AssetType>>(manager.Request(ManagerToServiceOpType.AssetCategoryGet)), type => type.Name == "M7 headsets");
+            Assert.Empty(Proto<List<WaitingEntryInfo>>(manager.Request(ManagerToServiceOpType.WaitingLineInfoGet)));
+            Assert.NotNull(Pack<PagedList<AssistanceRequestModel>>(manager.Request(ManagerToServiceOpType.AssistanceRequestsGet, MessagePackSerializer.Serialize(new AssistanceRequestFilter { Pagination = new ModelFilterPagination { Limit = 100 } }))));
         }
     }
 }

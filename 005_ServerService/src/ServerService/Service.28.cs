@@ -101,29 +101,29 @@ namespace ServerService
                 var depositPaymentTable = depositPaymentQuery.Select(payment => new { PaymentMethodId = payment.Payment.PaymentMethodId, Amount = payment.Payment.Amount, CreatedById = payment.CreatedById }).ToList();
 
                 var invoiceCount = invoicesQuery.Count();
-                var invoicedTotal = invoicesQuery.Select(x => x.Total).DefaultIfEmpty(0).Sum();
-                var invoicedSubTotal = invoicesQuery.Select(x => x.SubTotal).DefaultIfEmpty(0).Sum();
+                var invoicedTotal = invoicesQuery.Select(x => x.Total).Sum();
+                var invoicedSubTotal = invoicesQuery.Select(x => x.SubTotal).Sum();
                 // Invoices with no creator are collected for the "Auto Invoice" row added under
                 // key 0 further down.
                 var invoiceListForAutoinvoicing = invoicesQuery.Where(iv => iv.CreatedById == null).Select(iv => iv.Total).ToList();
 
-                var taxTotal = invoices.Select(x => x.TaxTotal).DefaultIfEmpty(0).Sum();
+                var taxTotal = invoices.Select(x => x.TaxTotal).Sum();
                 // Null costs are skipped. DefaultIfEmpty() with no argument yields 0 for an empty
                 // set.
                 var costTotal = invoices.SelectMany(invoice => invoice.InvoiceLines.Where(il => il.Cost != null).Select(il => il.Cost ?? 0)).DefaultIfEmpty().Sum();
 
-                var invoicePaymentTotal = payments.Select(invoicePayment => invoicePayment.Amount).DefaultIfEmpty(0).Sum();
+                var invoicePaymentTotal = payments.Select(invoicePayment => invoicePayment.Amount).Sum();
                 // Example: invoices total 500 and in-period payments on them total 320, so
                 // outstanding is 180.
-                var outstandingTotal = invoices.Select(x => x.Total).DefaultIfEmpty(0).Sum() - invoicePaymentTotal;
+                var outstandingTotal = invoices.Select(x => x.Total).Sum() - invoicePaymentTotal;
                 var invoicePaymentCount = payments.Count();
 
-                var depositPaymentTotal = depositPaymentQuery.Select(payment => payment.Payment.Amount).DefaultIfEmpty(0).Sum();
+                var depositPaymentTotal = depositPaymentQuery.Select(payment => payment.Payment.Amount).Sum();
                 var depositPaymentCount = depositPaymentQuery.Count();
 
                 var voidedInvoicesCount = invoiceVoidQuery.Count();
-                var voidedInvocesSubTotal = invoiceVoidQuery.Select(iv => iv.Invoice.SubTotal).DefaultIfEmpty(0).Sum();
-                var voidedInvocesTotal = invoiceVoidQuery.Select(iv => iv.Invoice.Total).DefaultIfEmpty(0).Sum();
+                var voidedInvocesSubTotal = invoiceVoidQuery.Select(iv => iv.Invoice.SubTotal).Sum();
+                var voidedInvocesTotal = invoiceVoidQuery.Select(iv => iv.Invoice.Total).Sum();
 
                 // Example: invoiced 1000, voided 100, tax 150, cost 300 gives revenue 450.
                 var totalRevenue = invoicedTotal - voidedInvocesTotal - taxTotal - costTotal;
@@ -193,7 +193,7 @@ namespace ServerService
                 report.InvoicedByOperator = invoices
                     .Where(iv => iv.CreatedById != null)
                     .GroupBy(iv => iv.CreatedById)
-                    .Select(iv => new { CreatedById = iv.Key, Count = iv.Count(), Total = iv.Select(ip => ip.Total).DefaultIfEmpty().Sum() })
+                    .Select(iv => new { CreatedById = iv.Key, Count = iv.Count(), Total = iv.Select(ip => ip.Total).Sum() })
                     .ToList()
                     .ToDictionary(iv => iv.CreatedById ?? 0, iv => new OperatorInvoicePaymentSummary()
                     {
@@ -216,7 +216,7 @@ namespace ServerService
                      Total = iv.Select(x => x.Total).DefaultIfEmpty(0).Sum()
                  });
 
-                report.Withdrawals = depositTransactions.Select(x => x.Amount).DefaultIfEmpty(0).Sum();
+                report.Withdrawals = depositTransactions.Select(x => x.Amount).Sum();
 
                 report.WithdrawalsByOperator = depositTransactions.Where(x => x.CreatedById != null).Select(x => new { x.CreatedById, x.Amount }).ToList()
                     .GroupBy(x => ((int?)x.CreatedById).GetValueOrDefault())
@@ -230,7 +230,7 @@ namespace ServerService
 
                 // Pay-outs are subtracted from pay-ins. Example: pay-ins 150 and pay-outs 40 give
                 // 110.
-                report.PayInsOutsTotal = registerTransactions.Where(a => a.Type == SharedLib.RegisterTransactionType.PayIn).Select(a => a.Amount).DefaultIfEmpty(0).Sum() - registerTransactions.Where(a => a.Type == SharedLib.RegisterTransactionType.PayOut).Select(a => a.Amount).DefaultIfEmpty(0).Sum();
+                report.PayInsOutsTotal = registerTransactions.Where(a => a.Type == SharedLib.RegisterTransactionType.PayIn).Select(a => a.Amount).Sum() - registerTransactions.Where(a => a.Type == SharedLib.RegisterTransactionType.PayOut).Select(a => a.Amount).Sum();
 
                 // Pay-outs are negated so that a single Sum per operator nets them against
                 // pay-ins. Rows with a null creator are filtered out, which is what makes the
@@ -254,13 +254,13 @@ namespace ServerService
                     });
 
 
-                report.RefundsTotal = refundsQuery.Select(refund => refund.Amount).DefaultIfEmpty(0).Sum();
+                report.RefundsTotal = refundsQuery.Select(refund => refund.Amount).Sum();
                 // Cash and deposit refunds are the subsets with method ids -1 and -2; RefundsTotal
                 // also includes every other method except -4.
-                report.CashRefunds = refundsQuery.Where(refund => refund.RefundMethodId == -1).Select(refund => refund.Amount).DefaultIfEmpty(0).Sum();
-                report.DepositRefunds = refundsQuery.Where(refund => refund.RefundMethodId == -2).Select(refund => refund.Amount).DefaultIfEmpty(0).Sum();
+                report.CashRefunds = refundsQuery.Where(refund => refund.RefundMethodId == -1).Select(refund => refund.Amount).Sum();
+                report.DepositRefunds = refundsQuery.Where(refund => refund.RefundMethodId == -2).Select(refund => refund.Amount).Sum();
                 report.RefundsByMethod = refundsQuery.GroupBy(refund => refund.RefundMethodId)
-                    .Select(refund => new { Key = refund.Key, Count = refund.Count(), Total = refund.Select(rf => rf.Amount).DefaultIfEmpty(0).Sum() }).ToList()
+                    .Select(refund => new { Key = refund.Key, Count = refund.Count(), Total = refund.Select(rf => rf.Amount).Sum() }).ToList()
                     .ToDictionary(refund => refund.Key, refund => new InvoicePaymentSummary()
                     {
                         PaymentMethodId = refund.Key,
@@ -270,7 +270,7 @@ namespace ServerService
                     });
 
                 report.RefundsByOperator = refundsQuery.Where(refund => refund.CreatedBy != null)
-                    .GroupBy(refund => refund.CreatedById).Select(refund => new { CreatedById = refund.Key, Count = refund.Count(), Total = refund.Select(rf => rf.Amount).DefaultIfEmpty(0).Sum() }).ToList()
+                    .GroupBy(refund => refund.CreatedById).Select(refund => new { CreatedById = refund.Key, Count = refund.Count(), Total = refund.Select(rf => rf.Amount).Sum() }).ToList()
                     .Select(refund => new { CreatedById = ((int?)refund.CreatedById).GetValueOrDefault(), refund.Count, refund.Total })
                     .ToDictionary(refund => refund.CreatedById, refund => new OperatorBasicSummary()
                     {
@@ -410,7 +410,7 @@ namespace ServerService
                 // with a negative total.
                 refundsQuery.Where(refund => refund.CreatedById != null).Where(refund => refund.RefundMethodId == -1 || refund.RefundMethodId == -2 || refund.RefundMethodId > 0)
                         .GroupBy(refund => refund.CreatedById).Select(refund =>
-                         new { CreatedById = refund.Key, Total = refund.Select(rf => rf.Amount).DefaultIfEmpty(0).Sum() }).ToList()
+                         new { CreatedById = refund.Key, Total = refund.Select(rf => rf.Amount).Sum() }).ToList()
                          .ForEach(
                     refund =>
                     {
@@ -432,12 +432,12 @@ namespace ServerService
 
 
 
-                report.ProceedsCurrent = invoicePaymentsQuery.Select(x => x.Amount).DefaultIfEmpty(0).Sum();
+                report.ProceedsCurrent = invoicePaymentsQuery.Select(x => x.Amount).Sum();
                 // Deposits count as current proceeds regardless of the split; ProceedsPrevious
                 // covers invoice payments only.
                 report.ProceedsCurrent += depositPaymentTotal;
 
-                report.ProceedsPrevious = previousPaymentsQuery.Select(x => x.Amount).DefaultIfEmpty(0).Sum();
+                report.ProceedsPrevious = previousPaymentsQuery.Select(x => x.Amount).Sum();
 
                 return report;
             }

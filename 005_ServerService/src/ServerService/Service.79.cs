@@ -71,6 +71,7 @@ namespace ServerService
                     ActiveLineEntries = HOST_GROUP.WaitingLineEntries
                     .Where(ENTRY => ENTRY.State == WaitingLineState.Waiting)
                     .OrderBy(ENTRY => ENTRY.Position)
+                    .ToList()
                 }).ToList().Select(hostGroup => new
                 {
                     HostGroupId = hostGroup.Id,

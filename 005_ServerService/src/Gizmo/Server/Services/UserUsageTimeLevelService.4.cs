@@ -54,17 +54,14 @@ namespace Gizmo.Server.Services
                         .Where(invoiceLine => !invoiceLine.Invoice.IsVoided)
                         .Where(invoiceLine => invoiceLine.Invoice.Status != SharedLib.InvoiceStatus.Closed)
                         .Select(invoiceLine => invoiceLine.Total)
-                        .DefaultIfEmpty()
                         .Sum(),
                     UnpaidActiveUsage = user.UsageSessions
                         .Where(usageSession => usageSession.IsActive == true)
                         .Select(usageSession => usageSession.RatesTotal)
-                        .DefaultIfEmpty()
                         .Sum(),
                     UnpaidInvoices = user.Invoices
                         .Where(a => !a.InvoiceLines.Any(b => b is InvoiceLineSession) && !a.IsVoided && a.Status != SharedLib.InvoiceStatus.Closed)
                         .Select(a => a.Outstanding)
-                        .DefaultIfEmpty()
                         .Sum(),
                     ActiveSessionId = user.UserSessions
                         .Where(session => session.State.HasFlag(SharedLib.SessionState.Active))
@@ -78,11 +75,7 @@ namespace Gizmo.Server.Services
                             usageSession.CurrentUsage,
                             Rates = usageSession.Usage
                                 .OfType<UsageRate>()
-                                .GroupBy(usage => usage.BillRateId).Select(group => new
-                                {
-                                    BillRateId = group.Key,
-                                    Span = group.Select(usage => usage.Seconds).Sum(),
-                                })
+                                .Select(usage => new { usage.BillRateId, Span = usage.Seconds })
                         })
                         .FirstOrDefault()
                 })
@@ -141,7 +134,7 @@ namespace Gizmo.Server.Services
             // are passed on, through the TryAdd result, to decide whether a rate is being entered
             // for the first time.
             Dictionary<int, double> currentRates = userParameters.ActiveUsageSession?.Rates
-                .ToDictionary(x => x.BillRateId, x => x.Span) ?? new Dictionary<int, double>();
+                .GroupBy(x => x.BillRateId).ToDictionary(x => x.Key, x => x.Sum(usage => usage.Span)) ?? new Dictionary<int, double>();
 
             var timeProductState = await GetUserUnusedInvoiceLineTimesAndTotalSecondsAsync(userId, null, currentTime, dbContext, cancellationToken);
 

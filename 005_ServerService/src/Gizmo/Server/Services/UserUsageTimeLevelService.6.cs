@@ -42,7 +42,7 @@ namespace Gizmo.Server.Services
                     UsePeriodEnd = il.Product.UsePeriod != null ? (DateTime?)il.Product.UsePeriod.EndDate : null,
                     UsePeriodOptions = il.Product.UsePeriod != null ? il.Product.UsePeriod.Options : default(PeriodOptionType),
                     DisallowedHostsGroups = il.Product.DisallowedHostsGroup.Where(x => x.IsDisallowed).Select(x => x.HostGroupId),
-                    UsePeriodDays = il.Product.UsePeriod.Days.SelectMany(day => day.Times.Select(time => new { day.Day, time.StartSecond, time.EndSecond }))
+                    UsePeriodDays = il.Product.UsePeriod.Days.SelectMany(day => day.Times, (day, time) => new { day.Day, time.StartSecond, time.EndSecond })
                 });
 
             if (hostGroupId != null)

@@ -687,6 +687,22 @@ namespace ServerService.Operations.Manager
 		/// </summary>
 		/// <param name="cmd">A <see cref="IDispatcherCommand"/> implementation.</param>
 		public HostPropertiesSetOp(IDispatcherCommand cmd) : base(cmd) { }
+
+		/// <summary>
+		/// Inherited.
+		/// </summary>
+		public override void Execute()
+		{
+			RaiseStarted();
+
+			// Index 1 holds the host id and index 2 the properties to set on it.
+			var id = GetParameterAt<int>(1);
+			var properties = GetParameterAt<Dictionary<SharedLib.HostPropertyType, object>>(2);
+
+			Service.HostSetProperty(id, properties);
+
+			RaiseCompleted();
+		}
 	}
 
 	/// <summary>

@@ -1,3 +1,4 @@
+using MessagePack;
 using SharedLib;
 
 namespace Gizmo.Web.Api.Models;
@@ -5,6 +6,7 @@ namespace Gizmo.Web.Api.Models;
 /// <summary>
 /// Filter of the assistance request list.
 /// </summary>
+[MessagePackObject(true)]
 public class AssistanceRequestFilter : IModelFilter<AssistanceRequestModel>
 {
     public ModelFilterPagination Pagination { get; set; }

@@ -1,8 +1,11 @@
+using MessagePack;
+
 namespace Gizmo.Web.Api.Models;
 
 /// <summary>
 /// Data to update an assistance request type.
 /// </summary>
+[MessagePackObject(true)]
 public class AssistanceRequestTypeModelUpdate
 {
     public int DisplayOrder { get; set; }

@@ -15,7 +15,8 @@ namespace IntegrationLib
             Role = role;
             AddClaim(new Claim(ClaimTypes.Name, name ?? string.Empty));
             AddClaim(new Claim(ClaimTypes.NameIdentifier, userId.ToString()));
-            AddClaim(new Claim(ClaimTypes.Role, role.ToString()));
+            // Members and guests take the role the server names its users by (User, "user" on the web).
+            AddClaim(new Claim(ClaimTypes.Role, (role == UserRoles.Operator ? role : UserRoles.User).ToString()));
         }
 
         public int UserId { get; }
