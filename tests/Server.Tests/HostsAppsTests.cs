@@ -58,6 +58,14 @@ public sealed class HostsAppsTests(WebFixture web)
         Assert.Contains(reservation["hosts"].AsArray(), host => host.Int("hostId") == otherHostId);
         Assert.Contains(reservation["users"].AsArray(), user => user.Int("userId") == guestId);
 
+        // The host leaves the active reservation, the user the pending one.
+        await web.DeleteAsync($"api/reservations/{id}/hosts/{otherHostId}");
+        await web.PostAsync($"api/reservations/{id}/status/1");
+        await web.DeleteAsync($"api/reservations/{id}/users/{guestId}");
+        reservation = await web.GetAsync($"api/v2/reservations/{id}");
+        Assert.DoesNotContain(reservation["hosts"].AsArray(), host => host.Int("hostId") == otherHostId);
+        Assert.DoesNotContain(reservation["users"].AsArray(), user => user.Int("userId") == guestId);
+
         await web.PostAsync($"api/reservations/{id}/status/2");
         Assert.Equal(2, (await web.GetAsync($"api/reservations/{id}/status")).GetValue<int>());
     }

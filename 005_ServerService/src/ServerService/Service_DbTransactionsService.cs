@@ -47,14 +47,10 @@ namespace ServerService
                         throw new Gizmo.Server.Exceptions.HostReservationException(Gizmo.Server.Exceptions.ReservationExceptionErrorCode.HostNotPresent);
                     }
 
-                    var deletedReservation = new Gizmo.DAL.Entities.ReservationHost
-                    {
-                        HostId = hostId,
-                        ReservationId = entityId
-                    };
+                    // The link row is keyed by its own Id, so it is found by host and reservation first;
+                    // the checks above guarantee that the row exists.
+                    var deletedReservation = await db.Set<Gizmo.DAL.Entities.ReservationHost>().FirstAsync(host => host.HostId == hostId && host.ReservationId == entityId);
 
-                    // Attaching a stub with only the key values marks the link row for deletion
-                    // without loading it first; the checks above guarantee that the row exists.
                     db.Entry(deletedReservation).State = Microsoft.EntityFrameworkCore.EntityState.Deleted;
 
                     await db.SaveChangesAsync();

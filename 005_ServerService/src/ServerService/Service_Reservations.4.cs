@@ -26,7 +26,7 @@ public partial class Service : IHostedService
                 if (!await dbContext.UsersMember.AnyAsync(user => user.Id == userId))
                     throw new EntityNotFoundException(userId, typeof(UserMember));
 
-                // Set<T>() returns the same tracked sets the context uses, so the stub below is
+                // Set<T>() returns the same tracked sets the context uses, so the row found below is
                 // deleted through this context.
                 var reservations = dbContext.Set<Reservation>();
                 var reservationUsers = dbContext.Set<ReservationUser>();
@@ -58,9 +58,8 @@ public partial class Service : IHostedService
                     throw new HostReservationException(ReservationExceptionErrorCode.UserIsNotOnReservation);
 
                 // remove the user from the reservation
-                ReservationUser reservationUser = new() { UserId = userId, ReservationId = entityId };
-                // A stub with only the key fields is attached as Deleted, so the row is removed by
-                // key without loading it first; SaveChanges fails if no row matches that key.
+                // The link row is keyed by its own Id, so it is found by user and reservation first.
+                ReservationUser reservationUser = await reservationUsers.FirstAsync(user => user.UserId == userId && user.ReservationId == entityId);
                 dbContext.Entry(reservationUser).State = EntityState.Deleted;
                 // save changes to database
                 await dbContext.SaveChangesAsync();
