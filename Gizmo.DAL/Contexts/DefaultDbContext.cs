@@ -6,6 +6,7 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.ChangeTracking;
 using Microsoft.EntityFrameworkCore.Metadata;
 using Microsoft.EntityFrameworkCore.Storage;
+using Microsoft.EntityFrameworkCore.ValueGeneration;
 using SharedLib;
 
 namespace Gizmo.DAL.Contexts
@@ -24,6 +25,7 @@ namespace Gizmo.DAL.Contexts
         private readonly string _connectionString;
         private readonly bool _proxyCreationEnabled;
         private readonly List<IEntityEventArgs> _eventCache = new();
+        private readonly List<object> _found = new();
 
         private const int SALT_SIZE = 32;
         private const int HASH_SIZE = 32;
@@ -171,6 +173,9 @@ namespace Gizmo.DAL.Contexts
                 modelBuilder.Entity(type);
 
             OnModelRelations(modelBuilder);
+
+            // A payment intent is saved without a Guid, which the provider's callback finds it by: each gets a new one on insert.
+            modelBuilder.Entity<PaymentIntent>().Property(intent => intent.Guid).HasValueGenerator<GuidValueGenerator>();
 
             foreach (var entityType in modelBuilder.Model.GetEntityTypes().ToList())
             {
@@ -375,12 +380,12 @@ namespace Gizmo.DAL.Contexts
         /// </summary>
         public T DemandFind<T>(params object[] keyValues) where T : class
         {
-            return Set<T>().Find(keyValues) ?? throw NotFound<T>(keyValues);
+            return Found(Set<T>().Find(keyValues) ?? throw NotFound<T>(keyValues));
         }
 
         public async Task<T> DemandFindAsync<T>(object id, CancellationToken cancellationToken = default) where T : class
         {
-            return await Set<T>().FindAsync(new[] { id }, cancellationToken) ?? throw NotFound<T>(id);
+            return Found(await Set<T>().FindAsync(new[] { id }, cancellationToken) ?? throw NotFound<T>(id));
         }
 
         /// <summary>
@@ -388,7 +393,7 @@ namespace Gizmo.DAL.Contexts
         /// </summary>
         public async Task<T> DemandFindAsync<T, TModel>(object id, CancellationToken cancellationToken = default) where T : class
         {
-            return await Set<T>().FindAsync(new[] { id }, cancellationToken) ?? throw new EntityNotFoundException(id, typeof(TModel));
+            return Found(await Set<T>().FindAsync(new[] { id }, cancellationToken) ?? throw new EntityNotFoundException(id, typeof(TModel)));
         }
 
         public Task<T> DemandFindEntityAsync<T>(object id, CancellationToken cancellationToken = default) where T : class
@@ -416,6 +421,32 @@ namespace Gizmo.DAL.Contexts
         public async Task<IEnumerable<T>> DemandSetEnumerableAsync<T>(CancellationToken cancellationToken = default) where T : class
         {
             return await Set<T>().ToListAsync(cancellationToken);
+        }
+
+        /// <summary>
+        /// Keeps the found entity tracked for callers that change it. Callers that look up only to check existence then track
+        /// another instance with the same key (a stub with the columns to write, or the whole updated entity); the found
+        /// instance gives way to it as long as nothing changed it.
+        /// </summary>
+        private T Found<T>(T entity) where T : class
+        {
+            if (_found.Count == 0)
+                ChangeTracker.Tracking += OnTracking;
+            _found.Add(entity);
+            return entity;
+        }
+
+        private void OnTracking(object sender, EntityTrackingEventArgs e)
+        {
+            var key = e.Entry.Metadata.FindPrimaryKey();
+            foreach (var found in _found.Select(Entry).Where(entry => entry.Metadata.FindPrimaryKey() == key).ToList())
+            {
+                if (!key.Properties.All(property => Equals(found.Property(property.Name).CurrentValue, e.Entry.Property(property.Name).CurrentValue)))
+                    continue;
+                found.DetectChanges();
+                if (found.State == EntityState.Unchanged)
+                    found.State = EntityState.Detached;
+            }
         }
 
         private static EntityNotFoundException NotFound<T>(object[] keyValues)

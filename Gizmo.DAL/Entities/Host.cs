@@ -1,5 +1,8 @@
 namespace Gizmo.DAL.Entities
 {
+    [ProtoBuf.ProtoInclude(100, typeof(HostComputer))]
+    [ProtoBuf.ProtoInclude(101, typeof(HostEndpoint))]
+    [ProtoBuf.ProtoInclude(102, typeof(HostPrinter))]
     public partial class Host : EntityBase, IDeletable
     {
         public int? ActiveSessionId { get; set; }

@@ -6,7 +6,7 @@ namespace Gizmo.DAL.Entities
         public int CreatedById { get; set; }
         public DateTime CreatedTime { get; set; }
         public int? DefaultGuestGroupId { get; set; }
-        public string DisallowedTimeOffers { get; set; }
+        public virtual ICollection<ProductTimeHostDisallowed> DisallowedTimeOffers { get; set; } = new HashSet<ProductTimeHostDisallowed>();
         public virtual ICollection<ProductUserGroupDisallowed> DisallowedUserGroups { get; set; } = new HashSet<ProductUserGroupDisallowed>();
         public virtual ICollection<Host> Hosts { get; set; } = new HashSet<Host>();
         public int ModifiedById { get; set; }

@@ -11,7 +11,8 @@ namespace TransformLib
     /// <summary>
     /// Protocol buffers model of the types that are sent without a [ProtoContract]: each class gets
     /// its public read/write properties as fields, numbered in ordinal name order, so both ends
-    /// of a connection infer the same contract.
+    /// of a connection infer the same contract; the subtypes a class names with [ProtoInclude] are
+    /// sent as themselves.
     /// </summary>
     internal static class ProtoContracts
     {
@@ -53,6 +54,11 @@ namespace TransformLib
 
             lock (SYNC)
             {
+                // A subtype that its base class declares with [ProtoInclude] carries only its own properties.
+                bool isSubType = type.BaseType?.GetCustomAttributes<ProtoIncludeAttribute>(false).Any(include => include.KnownType == type) == true;
+                if (isSubType)
+                    Ensure(type.BaseType);
+
                 if (!Known.Add(type))
                     return;
 
@@ -64,12 +70,18 @@ namespace TransformLib
 
                 var metaType = Model.Add(type, false);
                 int tag = 1;
-                foreach (var property in type.GetProperties(BindingFlags.Public | BindingFlags.Instance)
+                foreach (var property in type.GetProperties(BindingFlags.Public | BindingFlags.Instance | (isSubType ? BindingFlags.DeclaredOnly : 0))
                     .Where(property => property.CanRead && property.CanWrite && property.GetIndexParameters().Length == 0 && IsSupported(property.PropertyType))
                     .OrderBy(property => property.Name, StringComparer.Ordinal))
                 {
                     metaType.Add(tag++, property.Name);
                     Ensure(property.PropertyType);
+                }
+
+                foreach (var include in type.GetCustomAttributes<ProtoIncludeAttribute>(false))
+                {
+                    Ensure(include.KnownType);
+                    metaType.AddSubType(include.Tag, include.KnownType);
                 }
             }
         }

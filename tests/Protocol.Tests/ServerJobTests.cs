@@ -1,5 +1,7 @@
 using System.Net;
+using System.Reflection;
 using System.Net.Sockets;
+using BelvaZo.Core;
 using ClientProgram;
 using Gizmo.DAL;
 using Gizmo.DAL.Entities;
@@ -219,6 +221,28 @@ namespace Protocol.Tests
         }
 
         [Fact]
+        public void P4_HostReceivesThePluginFilesThroughTheSync()
+        {
+            var service = Service.Current;
+            Directory.CreateDirectory(service.SETTINGS_PLUGINS_FOLDER_PATH);
+            string plugin = Path.Combine(service.SETTINGS_PLUGINS_FOLDER_PATH, "p4.plugin");
+            File.WriteAllText(plugin, "p4");
+            using var host = server.Host("p4-host", out int hostId);
+            // The host's data path is the configuration's default; the host runs in this process, which holds the server's
+            // shares, so its data folder is shared to it as a host without shares allows it.
+            string dataPath = cyPath.PlatformNormalize(service.Configuration.Client.General.DataPath);
+            int share = HandleManager.SharesList.Add(dataPath, new BelvaZo.Security.cyAccessList { Access = FileAccess.ReadWrite });
+
+            // The sync the server runs on each host it lets in.
+            typeof(Service).GetMethod("ValidateFileSystem", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(service, new object[] { service.HostGetDispatcher(hostId) });
+
+            Assert.Equal("p4", File.ReadAllText(Path.Combine(dataPath, "Plugins", "p4.plugin")));
+            HandleManager.SharesList.Remove(share);
+            File.Delete(plugin);
+            Directory.Delete(dataPath.Split('/')[0], true);
+        }
+
+        [Fact]
         public void M1_OperatorLogsInOnlyWithItsPassword()
         {
             using var manager = ManagerClient.Connect("127.0.0.1", server.ManagerPort);
@@ -243,6 +267,9 @@ namespace Protocol.Tests
             using var manager = server.Operator();
             int id = (int)manager.Request(ManagerToServiceOpType.HostAdd, new HostComputer { Name = "M3 host", Number = 3, Hostname = "m3", MACAddress = "02-00-00-00-00-03" })[0];
             Assert.Equal("M3 host", Service.Current.HostGet(id).Name);
+            Assert.Contains(Proto<List<Host>>(manager.Request(ManagerToServiceOpType.HostGet)), host => host is HostComputer { Name: "M3 host" });
+            manager.Request(ManagerToServiceOpType.HostGroupAdd, new HostGroup { Name = "M3 group" });
+            Assert.Contains(Proto<List<HostGroup>>(manager.Request(ManagerToServiceOpType.HostGroupGet)), group => group.Name == "M3 group");
             manager.Request(ManagerToServiceOpType.HostPropertiesSet, id, new Dictionary<HostPropertyType, object> { [HostPropertyType.Name] = "M3 renamed" });
             Assert.Equal("M3 renamed", ((Dictionary<HostPropertyType, object>)manager.Request(ManagerToServiceOpType.HostPropertiesGet, id, new HashSet<HostPropertyType> { HostPropertyType.Name })[0])[HostPropertyType.Name]);
         }

@@ -9,6 +9,12 @@ public sealed class HostsAppsTests(WebFixture web)
     [Fact]
     public async Task W19_host_in_a_group_reads_back_by_id_and_number()
     {
+        int deviceId = (await web.PostAsync("api/v2/devices", new { DeviceType = 1, Name = WebFixture.Unique("dev"), HdmiDevice = new { UniqueId = WebFixture.Unique("hdmi") }, IsEnabled = true })).Int("id");
+        await web.PutAsync($"api/v2/devices/{deviceId}/disable");
+        Assert.False((await web.GetAsync("api/v2/devices")).Items().Single(device => device.Int("id") == deviceId).Bool("isEnabled"));
+        await web.PutAsync($"api/v2/devices/{deviceId}/enable");
+        Assert.True((await web.GetAsync("api/v2/devices")).Items().Single(device => device.Int("id") == deviceId).Bool("isEnabled"));
+
         int groupId = (await web.PostAsync("api/v2/hostgroups", new { Name = WebFixture.Unique("hg") })).Int("id");
         int number = Random.Shared.Next(1000, 100000);
         int hostId = await CreateHostAsync(number, groupId, "AA-BB-CC-00-11-22");

@@ -48,6 +48,10 @@ public sealed class SalesTests(WebFixture web)
         await web.PutAsync("api/v2/registers", register);
 
         Assert.Equal("Front desk", (await web.GetAsync($"api/v2/registers/{id}")).Str("name"));
+        await web.DeleteAsync($"api/v2/registers/{id}");
+        Assert.True((await web.GetAsync($"api/v2/registers/{id}")).Bool("isDeleted"));
+        await web.PutAsync($"api/v2/registers/{id}");
+        Assert.False((await web.GetAsync($"api/v2/registers/{id}")).Bool("isDeleted"));
         Assert.NotNull((await web.GetAsync("api/v2/registertransactions")).Items());
     }
 
@@ -139,12 +143,16 @@ public sealed class SalesTests(WebFixture web)
         var method = new PaymentMethod { Name = WebFixture.Unique("kaspi"), IsEnabled = true, IsClient = true, PaymentProvider = ProviderGuids.KaspiGuid };
         Service.Current.PaymentMethodAdd(method);
 
-        var intent = await web.PostAsync("api/v2/paymentintent/deposit", new { UserId = userId, Amount = 10m, PaymentMethodId = method.Id });
+        // Two intents in a row, each booked by its own callback.
+        var intents = new[] { await web.PostAsync("api/v2/paymentintent/deposit", new { UserId = userId, Amount = 10m, PaymentMethodId = method.Id }), await web.PostAsync("api/v2/paymentintent/deposit", new { UserId = userId, Amount = 5m, PaymentMethodId = method.Id }) };
         Assert.Equal(0m, (await web.GetAsync($"api/users/{userId}/balance")).Dec("deposits"));
 
-        var callback = await gateway.MarkPaidAsync(intent.Str("paymentUrl"));
-        Assert.True(callback.Accepted, callback.Body);
-        Assert.Equal(10m, (await web.GetAsync($"api/users/{userId}/balance")).Dec("deposits"));
+        foreach (var intent in intents)
+        {
+            var callback = await gateway.MarkPaidAsync(intent.Str("paymentUrl"));
+            Assert.True(callback.Accepted, callback.Body);
+        }
+        Assert.Equal(15m, (await web.GetAsync($"api/users/{userId}/balance")).Dec("deposits"));
     }
 
     [Fact]

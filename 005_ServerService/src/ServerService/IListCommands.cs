@@ -1,4 +1,5 @@
 using Gizmo.Web.Api.Model;
+using SharedLib.Commands;
 using System.Collections.Generic;
 using System.Security.Cryptography;
 

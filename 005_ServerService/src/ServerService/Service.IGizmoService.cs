@@ -297,6 +297,8 @@ namespace ServerService
                 throw new ArgumentNullException("Database connection string is invalid");
             if (!Enum.IsDefined(typeof(DatabaseType), database.DbType))
                 throw new ArgumentException("Database Type is invalid");
+            // Contexts opened before OnDbInitialize (the options-folder pass of the start) use the configured database, created on first start.
+            new GizmoDatabase(database.DbType, database.DbConnectionString, database.CommandTimeout);
             // Each section is recreated when it is null and then has its invalid values reset.
             // Some sections also get SetDefaults when they are new, because a freshly constructed
             // object of those types is not given defaults here otherwise.

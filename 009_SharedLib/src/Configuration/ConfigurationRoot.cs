@@ -443,8 +443,8 @@ namespace SharedLib.Configuration
     {
         public ClientShellConfig Shell { get; set; }
         public ClientGeneralConfig General { get; set; }
-        public string MounterPath { get; set; }
-        public string MounterOptions { get; set; }
+        public string MounterPath { get; set; } = @"C:\Program Files\DAEMON Tools Lite\daemon.exe";
+        public string MounterOptions { get; set; } = "-mount";
         public bool IsPersonalStorageEnabled { get; set; }
         public int PersonalStorageSize { get; set; }
         public string PersonalStorageDriveLetter { get; set; }
@@ -475,7 +475,7 @@ namespace SharedLib.Configuration
     {
         public bool IsGracePeriodEnabled { get; set; }
         public int GracePeriodTime { get; set; }
-        public string SkinName { get; set; }
+        public string SkinName { get; set; } = "default";
         public bool IsDesktopEnabled { get; set; }
         public string Language { get; set; }
         public LogoutAction LogoutAction { get; set; }
@@ -491,7 +491,7 @@ namespace SharedLib.Configuration
 
     public class ClientGeneralConfig : ConfigBase
     {
-        public string DataPath { get; set; }
+        public string DataPath { get; set; } = @"%ALLUSERSPROFILE%\Application Data\CyreLia\Gizmo Client\";
         public string ManagerPassword { get; set; }
         public bool IsAgeRatingsEnabled { get; set; }
         public bool IsOrderingEnabled { get; set; }

@@ -128,7 +128,7 @@ namespace Gizmo.Server.Services.Repositories
             {
                 // Existence is checked first, so a missing id throws here rather than Modified
                 // updating zero rows.
-                cx.Entry(await cx.DemandFindAsync<Register, RegisterModel>(item.Id, cancellationToken)).State = EntityState.Detached;
+                await cx.DemandFindAsync<Register, RegisterModel>(item.Id, cancellationToken);
                 // Rows other than the one being updated are checked, so keeping the same MAC
                 // address on the same register is allowed. Deleted registers still count as
                 // clashes.
