@@ -5,10 +5,6 @@ using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Hosting.Server;
 using Microsoft.AspNetCore.Hosting.Server.Features;
-using Microsoft.AspNetCore.Http;
-using Microsoft.AspNetCore.Mvc;
-using Microsoft.AspNetCore.Mvc.Abstractions;
-using Microsoft.AspNetCore.Routing;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using PaymentGateways;
@@ -84,19 +80,13 @@ public sealed class PaymentProvidersTests : IAsyncLifetime
         builder.Services.ConfigurePaymentProviders(builder.Configuration);
         _server = builder.Build();
         _server.MapControllers();
-        // Stripe, Tinkoff, PaySelection and OPay have no callback controller; the test server hands their callbacks on.
-        _server.MapPost("/test/callback/{guid}", async (HttpContext context, Guid guid) =>
-        {
-            var result = await context.RequestServices.GetService<IPaymentProvider>(guid).HandleCallbackAsync(context);
-            await result.ExecuteResultAsync(new ActionContext(context, context.GetRouteData(), new ActionDescriptor()));
-        });
         await _server.StartAsync();
         _serverUrl = _server.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>().Addresses.First().TrimEnd('/') + "/";
 
-        _accounts.CallbackUrls["stripe"] = _serverUrl + "test/callback/" + ProviderGuids.Stripe;
-        _accounts.CallbackUrls["tinkoff"] = _serverUrl + "test/callback/" + ProviderGuids.Tinkoff;
-        _accounts.CallbackUrls["payselection"] = _serverUrl + "test/callback/" + ProviderGuids.PaySelection;
-        _accounts.CallbackUrls["opay"] = _serverUrl + "test/callback/" + ProviderGuids.OPay;
+        _accounts.CallbackUrls["stripe"] = _serverUrl + "api/payments/stripe";
+        _accounts.CallbackUrls["tinkoff"] = _serverUrl + "api/payments/tinkoff";
+        _accounts.CallbackUrls["payselection"] = _serverUrl + "api/payments/payselection";
+        _accounts.CallbackUrls["opay"] = _serverUrl + "api/payments/opay";
         _accounts.CallbackUrls["cloudpayments"] = _serverUrl + "api/payments/cloudpayments";
         _accounts.CallbackUrls["kaspi"] = _serverUrl + "api/payments/kaspi";
         _accounts.CallbackUrls["click"] = _serverUrl + "api/payments/click";

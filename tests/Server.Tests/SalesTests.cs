@@ -156,6 +156,40 @@ public sealed class SalesTests(WebFixture web)
     }
 
     [Fact]
+    public async Task W16_Stripe_Tinkoff_PaySelection_and_OPay_callbacks_on_their_routes_book_the_deposit_once()
+    {
+        var accounts = new PaymentGatewayAccounts { StripeApiVersion = Stripe.StripeConfiguration.ApiVersion };
+        await using var gateway = await PaymentGatewayStandIn.StartAsync(accounts);
+        var configuration = (IConfiguration)Service.Current.ServiceProvider.GetService(typeof(IConfiguration));
+        int userId = await web.CreateMemberAsync();
+        (string Section, Guid Provider, string ApiPath, Dictionary<string, string> Options)[] providers =
+        [
+            ("Stripe", ProviderGuids.StripeGuid, "stripe", new() { ["SECRET_KEY"] = accounts.StripeSecretKey, ["WEB_HOOK_SECRET_KEY"] = accounts.StripeWebhookSecret }),
+            ("Tinkoff", ProviderGuids.TinkoffGuid, "", new() { ["TERMINAL_ID"] = accounts.TinkoffTerminalKey, ["PASSWORD"] = accounts.TinkoffPassword }),
+            ("PaySelection", ProviderGuids.PaySelectionGuid, "", new() { ["SITE_ID"] = accounts.PaySelectionSiteId, ["SECRET_KEY"] = accounts.PaySelectionSecretKey }),
+            ("OPay", ProviderGuids.OPayGuid, "opay/api/v1/international/", new() { ["PUBLIC_KEY"] = accounts.OPayPublicKey, ["PRIVATE_KEY"] = accounts.OPayPrivateKey, ["MERCHANT_ID"] = accounts.OPayMerchantId }),
+        ];
+        decimal booked = 0m;
+        foreach (var (section, provider, apiPath, options) in providers)
+        {
+            // Each gateway calls back on the server's route /api/payments/<provider>.
+            accounts.CallbackUrls[section.ToLowerInvariant()] = new Uri(web.Http.BaseAddress, "api/payments/" + section.ToLowerInvariant()).ToString();
+            configuration[section + ":ApiUrl"] = gateway.BaseUrl + apiPath;
+            await web.PutAsync($"api/v2/paymentproviders/{provider}/options", options);
+            var method = new PaymentMethod { Name = WebFixture.Unique(section), IsEnabled = true, IsClient = true, PaymentProvider = provider };
+            Service.Current.PaymentMethodAdd(method);
+
+            var intent = await web.PostAsync("api/v2/paymentintent/deposit", new { UserId = userId, Amount = 10m, PaymentMethodId = method.Id });
+            Assert.Equal(booked, (await web.GetAsync($"api/users/{userId}/balance")).Dec("deposits"));
+
+            var callback = await gateway.MarkPaidAsync(intent.Str("paymentUrl"));
+            Assert.True(callback.Accepted, section + ": " + callback.StatusCode + " " + callback.Body);
+            booked += 10m;
+            Assert.Equal(booked, (await web.GetAsync($"api/users/{userId}/balance")).Dec("deposits"));
+        }
+    }
+
+    [Fact]
     public async Task W17_points_awarded_and_redeemed_give_the_balance()
     {
         int userId = await web.CreateMemberAsync();
