@@ -40,19 +40,7 @@ public static class PointTransactionQueries
             query = query.Where(a => a.CreatedTime <= filter.DateTo.Value);
 
         var page = await query.PaginateAsync<Gizmo.DAL.Entities.PointTransaction, Gizmo.Web.Api.Models.PointTransactionModel>(filter, ct);
-        var list = page.Data.Select(entity => new Gizmo.Web.Api.Models.PointTransactionModel()
-        {
-            Amount = entity.Amount,
-            Balance = entity.Balance,
-            OperatorId = entity.CreatedById,
-            Date = entity.CreatedTime,
-            RegisterId = entity.RegisterId,
-            ShiftId = entity.ShiftId,
-            Id = entity.Id,
-            IsVoided = entity.IsVoided,
-            Type = entity.Type,
-            UserId = entity.UserId
-        }).ToList();
+        var list = page.Data.Select(Service.PointTransactionEntityToDTO).ToList();
 
         return new Gizmo.Web.Api.Models.PagedList<Gizmo.Web.Api.Models.PointTransactionModel>(list) { PrevCursor = page.PrevCursor, NextCursor = page.NextCursor };
     }

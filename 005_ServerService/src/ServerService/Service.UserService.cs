@@ -377,7 +377,7 @@ namespace ServerService
 
         #region Point Transaction
 
-        private PointTransactionModel PointTransactionEntityToDTO(PointTransaction entity)
+        internal static PointTransactionModel PointTransactionEntityToDTO(PointTransaction entity)
         {
             return new PointTransactionModel()
             {
