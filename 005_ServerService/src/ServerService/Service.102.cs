@@ -53,7 +53,7 @@ public partial class Service : IApplicationExecutablesRepository, IProductsRepos
         invoice.PrimaryCurrency is Currency primaryCurrency &&
         invoice.Activity is Activity activity &&
         activity.Customer is Customer customer
-        ? new InvoiceReportDTO { GamingMachineLabel = gm.Label!, InvoicePrimaryCurrencyName = primaryCurrency.Name, InvoiceHash = invoice.Hash!, InvoiceID = invoice.ID, CustomerFirstName = customer.FirstName, CustomerLastName = customer.LastName, InvoiceTotalAmount = invoice.TotalAmount!.Value, InvoiceDate = invoice.InvoiceDate!.Value }
+        ? new InvoiceReportDTO { GamingMachineLabel = gm.Label!, InvoicePrimaryCurrencyName = primaryCurrency.Name, InvoiceHash = invoice.Hash!, InvoiceId = invoice.ID, CustomerFirstName = customer.FirstName, CustomerLastName = customer.LastName, InvoiceTotalAmount = invoice.TotalAmount!.Value, InvoiceDate = invoice.InvoiceDate!.Value }
         : throw new ArgumentNullException(nameof(result));
 
         return result;

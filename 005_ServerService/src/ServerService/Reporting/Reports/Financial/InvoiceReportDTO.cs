@@ -17,7 +17,6 @@ namespace ServerService.Reporting.Reports.Financial
         public string GamingMachineLabel { get; set; }
         public string InvoicePrimaryCurrencyName { get; set; }
         public string InvoiceHash { get; set; }
-        public int InvoiceID { get; set; }
         public string CustomerFirstName { get; set; }
         public string CustomerLastName { get; set; }
         public decimal InvoiceTotalAmount { get; set; }
