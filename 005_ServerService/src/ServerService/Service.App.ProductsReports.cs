@@ -188,6 +188,7 @@ namespace ServerService
         {
             ProductReportDTO reportProduct = new ProductReportDTO()
             {
+                Id = filters.ProductId,
                 StockTransactions = filters.StockTransactions
             };
 

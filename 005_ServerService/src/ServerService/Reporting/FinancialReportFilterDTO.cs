@@ -8,7 +8,7 @@ namespace ServerService.Reporting
         public FinancialReportTypes FinancialReportType { get; set; }
         public DateTime DateFrom { get; set; }
         public DateTime DateTo { get; set; }
-        public int? OperatorId { get; set; }
-        public int? RegisterId { get; set; }
+        [FromRouteOrQuery] public int? OperatorId { get; set; }
+        [FromRouteOrQuery] public int? RegisterId { get; set; }
     }
 }

@@ -8,6 +8,6 @@ namespace ServerService.Reporting
         public DateTime? DateTo { get; set; }
         public DateTime? DateFrom { get; set; }
         public HostUsageReportTypes HostUsageReportType { get; set; }
-        public int? HostGroupId { get; set; }
+        [FromRouteOrQuery] public int? HostGroupId { get; set; }
     }
 }

@@ -6,8 +6,8 @@ namespace ServerService.Reporting
     {
         public int UserOperatorID { get; set; }
         public int RegisterID { get; set; }
-        public int? OperatorId { get; set; }
-        public int? RegisterId { get; set; }
+        [FromRouteOrQuery] public int? OperatorId { get; set; }
+        [FromRouteOrQuery] public int? RegisterId { get; set; }
         public DateTime DateTimeFrom { get; set; }
         public DateTime DateTimeTo { get; set; }
         public DateTime DateFrom { get; set; }

@@ -10,7 +10,7 @@ namespace ServerService.Reporting
         public ReportChartPeriodType ChartPeriodType { get; set; }
         public string BusinessDayStart { get; set; }
         public DayOfWeek BusinessStartWeekDay { get; set; }
-        public int ProductId { get; set; }
+        [FromRouteOrQuery] public int ProductId { get; set; }
         public List<StockTransactionDTO> StockTransactions { get; set; }
         public decimal LastQuantity { get; set; }
         public bool IncludeBundles { get; set; }

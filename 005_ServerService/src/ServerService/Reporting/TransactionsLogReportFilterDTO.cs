@@ -11,7 +11,7 @@ namespace ServerService.Reporting
         public string BusinessDayStart { get; set; }
         public string Range { get; set; }
         public object UserId { get; set; }
-        public int? RegisterId { get; set; }
+        [FromRouteOrQuery] public int? RegisterId { get; set; }
         public int? PaymentMethodId { get; set; }
         public int TransactionType { get; set; }
     }

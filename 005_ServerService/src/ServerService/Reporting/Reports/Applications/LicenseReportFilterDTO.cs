@@ -9,7 +9,7 @@ namespace ServerService.Reporting.Reports.Applications
         public List<int> PartnerIds { get; set; }
         public DateTime DateFrom { get; set; }
         public DateTime DateTo { get; set; }
-        public int LicenseId { get; set; }
+        [FromRouteOrQuery] public int LicenseId { get; set; }
         public string LicenseKey { get; set; }
         public DateTime StartDate { get; set; }
         public DateTime EndDate { get; set; }

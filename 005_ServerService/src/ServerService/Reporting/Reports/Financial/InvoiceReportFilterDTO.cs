@@ -6,6 +6,6 @@ namespace ServerService.Reporting.Reports.Financial
     {
         public DateTime DateFrom { get; set; }
         public DateTime DateTo { get; set; }
-        public int InvoiceId { get; set; }
+        [FromRouteOrQuery] public int InvoiceId { get; set; }
     }
 }

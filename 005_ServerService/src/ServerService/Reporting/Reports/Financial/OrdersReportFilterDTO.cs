@@ -8,7 +8,7 @@ namespace ServerService.Reporting.Reports.Financial
         public DateTime DateFrom { get; set; }
         public DateTime DateTo { get; set; }
         public ListItemDTO Buyer { get; set; }
-        public int? OperatorId { get; set; }
-        public int? UserId { get; set; }
+        [FromRouteOrQuery] public int? OperatorId { get; set; }
+        [FromRouteOrQuery] public int? UserId { get; set; }
     }
 }

@@ -10,7 +10,7 @@ namespace ServerService.Reporting.Reports.Shifts
         public DateTime DateFrom { get; set; }
         public DateTime DateTo { get; set; }
         public ShiftsLogReportTypes ShiftsLogReportType { get; set; }
-        public int? OperatorId { get; set; }
-        public int? RegisterId { get; set; }
+        [FromRouteOrQuery] public int? OperatorId { get; set; }
+        [FromRouteOrQuery] public int? RegisterId { get; set; }
     }
 }

@@ -4,7 +4,7 @@ namespace ServerService.Reporting.Reports.Users
 {
     public class ApplicationReportFilterDTO : ServerService.Reporting.Reports.Applications.DateRangeReportFilterBaseDTO
     {
-        public int? UserId { get; set; }
-        public int? ApplicationId { get; set; }
+        [FromRouteOrQuery] public int? UserId { get; set; }
+        [FromRouteOrQuery] public int? ApplicationId { get; set; }
     }
 }

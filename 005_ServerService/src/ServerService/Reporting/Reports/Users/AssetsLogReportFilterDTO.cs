@@ -6,8 +6,8 @@ namespace ServerService.Reporting.Reports.Users
     {
         public DateTime DateFrom { get; set; }
         public DateTime DateTo { get; set; }
-        public int? AssetTypeId { get; set; }
-        public int? AssetId { get; set; }
+        [FromRouteOrQuery] public int? AssetTypeId { get; set; }
+        [FromRouteOrQuery] public int? AssetId { get; set; }
         public int? OperatorId { get; set; }
     }
 }

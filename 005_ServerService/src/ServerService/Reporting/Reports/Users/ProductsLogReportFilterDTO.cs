@@ -6,7 +6,7 @@ namespace ServerService.Reporting.Reports.Users
     {
         public DateTime DateFrom { get; set; }
         public DateTime DateTo { get; set; }
-        public int? ProductId { get; set; }
-        public int? OperatorId { get; set; }
+        [FromRouteOrQuery] public int? ProductId { get; set; }
+        [FromRouteOrQuery] public int? OperatorId { get; set; }
     }
 }

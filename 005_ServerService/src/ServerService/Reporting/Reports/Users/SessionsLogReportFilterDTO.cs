@@ -6,9 +6,9 @@ namespace ServerService.Reporting.Reports.Users
     {
         public DateTime DateFrom { get; set; }
         public DateTime DateTo { get; set; }
-        public int? UserId { get; set; }
+        [FromRouteOrQuery] public int? UserId { get; set; }
         public string? UserName { get; set; }
-        public int? HostId { get; set; }
-        public int? OperatorId { get; set; }
+        [FromRouteOrQuery] public int? HostId { get; set; }
+        [FromRouteOrQuery] public int? OperatorId { get; set; }
     }
 }

@@ -12,7 +12,7 @@ namespace ServerService.Reporting.Reports.Users
         public int User2GroupId { get; set; }
         public DateTime DateFrom { get; set; }
         public DateTime DateTo { get; set; }
-        public int TopUsersNumber { get; set; }
+        [FromRouteOrQuery] public int TopUsersNumber { get; set; }
         public string Range { get; set; }
         public string Group { get; set; }
         public List<int> FilterCategoryIds { get; set; }

@@ -4,7 +4,7 @@ namespace ServerService.Reporting.Reports.Users
 {
     public class UserReportFilterBaseDTO
     {
-        public int? UserId { get; set; }
+        [FromRouteOrQuery] public int? UserId { get; set; }
         public DateTime DateFrom { get; set; }
         public DateTime DateTo { get; set; }
     }

@@ -211,8 +211,8 @@ namespace ServerService.Web.Api.Controllers
 
         /// <summary>
         /// The variants of each web report with extra route segments all call the same service
-        /// method with the filter bound from the query string. The only difference between them is
-        /// the route template.
+        /// method with the filter bound from the query string; the ids the route template names
+        /// come from the route.
         /// </summary>
         [Route("financial/operator/{OperatorId}")]
         [HttpGet]
@@ -580,7 +580,7 @@ namespace ServerService.Web.Api.Controllers
 
 
         /// <summary>
-        /// TopUsersNumber appears in the route template, and the filter is bound from the query
+        /// TopUsersNumber comes from the route template, the rest of the filter from the query
         /// string.
         /// </summary>
         [Route("topusers/{TopUsersNumber}")]
