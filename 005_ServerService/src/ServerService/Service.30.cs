@@ -12,9 +12,8 @@ namespace ServerService
     public partial class Service : IGizmoService
     {
         /// <summary>
-        /// Builds one customer's totals in a single query. Every sum uses DefaultIfEmpty, so a
-        /// customer with no deposits, points, sessions or invoice lines gets zero instead of a
-        /// failed aggregate.
+        /// Builds one customer's totals in a single query. An empty sum is 0, so a customer with
+        /// no deposits, points, sessions or invoice lines gets zero.
         /// </summary>
         public UserGeneralReport UserGeneralReportGet(int userId)
         {
@@ -33,20 +32,20 @@ namespace ServerService
                     UserId = user.Id,
                     Created = user.CreatedTime,
 
-                    TotalDeposits = user.Deposits.Where(tr => tr.Type == DepositTransactionType.Deposit).Select(tr => tr.Amount).DefaultIfEmpty().Sum()
-                    + dbContext.Refunds.Where(refund => refund.Payment.UserId == user.Id && refund.RefundMethodId == -3 && refund.Payment.PaymentMethodId != -3).Select(a => a.Amount).DefaultIfEmpty().Sum(),
-                    TotalWitdrawals = user.Deposits.Where(tr => tr.Type == DepositTransactionType.Withdraw).Select(tr => tr.Amount).DefaultIfEmpty().Sum(),
-                    TotalPoints = user.LoayalityPoints.Where(tr => tr.Type == PointTransactionType.Loaded).Select(tr => tr.Amount).DefaultIfEmpty().Sum(),
-                    TotalPointsRedeemed = user.LoayalityPoints.Where(tr => tr.Type == PointTransactionType.Redeemed).Select(tr => tr.Amount).DefaultIfEmpty().Sum(),
+                    TotalDeposits = user.Deposits.Where(tr => tr.Type == DepositTransactionType.Deposit).Select(tr => tr.Amount).Sum()
+                    + dbContext.Refunds.Where(refund => refund.Payment.UserId == user.Id && refund.RefundMethodId == -3 && refund.Payment.PaymentMethodId != -3).Select(a => a.Amount).Sum(),
+                    TotalWitdrawals = user.Deposits.Where(tr => tr.Type == DepositTransactionType.Withdraw).Select(tr => tr.Amount).Sum(),
+                    TotalPoints = user.LoayalityPoints.Where(tr => tr.Type == PointTransactionType.Loaded).Select(tr => tr.Amount).Sum(),
+                    TotalPointsRedeemed = user.LoayalityPoints.Where(tr => tr.Type == PointTransactionType.Redeemed).Select(tr => tr.Amount).Sum(),
 
-                    TotalSessionTime = user.UserSessions.Select(session => session.Span).DefaultIfEmpty().Sum(),
+                    TotalSessionTime = user.UserSessions.Select(session => session.Span).Sum(),
 
-                    TotalSpent = user.InvoiceLines.Where(il => !il.IsVoided && dbContext.InvoiceLineProduct.Where(a => a.Id == il.Id && a.Product is ProductBundle).Count() == 0).Select(il => il.Total).DefaultIfEmpty().Sum(),
+                    TotalSpent = user.InvoiceLines.Where(il => !il.IsVoided && dbContext.InvoiceLineProduct.Where(a => a.Id == il.Id && a.Product is ProductBundle).Count() == 0).Select(il => il.Total).Sum(),
 
-                    TotalProductSpent = user.InvoiceLines.OfType<InvoiceLineProduct>().Where(il => !il.IsVoided).Select(il => il.Total).DefaultIfEmpty().Sum(),
-                    TotalSessionSpent = user.InvoiceLines.OfType<InvoiceLineSession>().Where(il => !il.IsVoided).Select(il => il.Total).DefaultIfEmpty().Sum(),
-                    TotalTimeProductSpent = user.InvoiceLines.OfType<InvoiceLineTime>().Where(il => !il.IsVoided).Select(il => il.Total).DefaultIfEmpty().Sum(),
-                    TotalFixedTimeSpent = user.InvoiceLines.OfType<InvoiceLineTimeFixed>().Where(il => !il.IsVoided).Select(il => il.Total).DefaultIfEmpty().Sum(),
+                    TotalProductSpent = user.InvoiceLines.OfType<InvoiceLineProduct>().Where(il => !il.IsVoided).Select(il => il.Total).Sum(),
+                    TotalSessionSpent = user.InvoiceLines.OfType<InvoiceLineSession>().Where(il => !il.IsVoided).Select(il => il.Total).Sum(),
+                    TotalTimeProductSpent = user.InvoiceLines.OfType<InvoiceLineTime>().Where(il => !il.IsVoided).Select(il => il.Total).Sum(),
+                    TotalFixedTimeSpent = user.InvoiceLines.OfType<InvoiceLineTimeFixed>().Where(il => !il.IsVoided).Select(il => il.Total).Sum(),
 
                     TotalSessions = user.UserSessions.Count,
                 }).First();

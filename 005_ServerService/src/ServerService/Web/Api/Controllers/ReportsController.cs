@@ -96,21 +96,20 @@ namespace ServerService.Web.Api.Controllers
 
             // Users are ranked by the sum of all their invoice payments except those with method
             // id -4, the id that is summed into Points below. Points therefore never push a user
-            // up the list. Users with equal sums have no defined order between them. Each sum ends
-            // in DefaultIfEmpty().Sum() so that a group with no matching payments yields 0 rather
-            // than an empty sum that could not be put into a non-nullable total. Ordering must
-            // come before Take, so that max keeps the top spenders and not an arbitrary subset.
+            // up the list. Users with equal sums have no defined order between them. An empty sum
+            // is 0, so a group with no matching payments yields 0. Ordering must come before
+            // Take, so that max keeps the top spenders and not an arbitrary subset.
             IQueryable<UserSpending> spending = invoices
                 .GroupBy(INVOICE => new {INVOICE.UserId, INVOICE.User.Username})
-                .OrderByDescending(GROUP => GROUP.SelectMany(INVOICE => INVOICE.InvoicePayments.Where(PAYMENT => PAYMENT.Payment.PaymentMethodId != -4)).Select(PAYMENT => PAYMENT.Amount).DefaultIfEmpty().Sum())
+                .OrderByDescending(GROUP => GROUP.SelectMany(INVOICE => INVOICE.InvoicePayments.Where(PAYMENT => PAYMENT.Payment.PaymentMethodId != -4)).Select(PAYMENT => PAYMENT.Amount).Sum())
                 .Select(GROUP => new UserSpending
                 {
                     UserId = GROUP.Key.UserId,
                     Username = GROUP.Key.Username,
-                    Deposits = GROUP.SelectMany(INVOICE => INVOICE.InvoicePayments.Where(IVP => IVP.Payment.PaymentMethodId == -3).Select(IVP => IVP.Amount)).DefaultIfEmpty().Sum(),
-                    Cash = GROUP.SelectMany(INVOICE => INVOICE.InvoicePayments.Where(IVP => IVP.Payment.PaymentMethodId == -1 || IVP.Payment.PaymentMethodId > 0).Select(IVP => IVP.Amount)).DefaultIfEmpty().Sum(),
-                    CreditCard = GROUP.SelectMany(INVOICE => INVOICE.InvoicePayments.Where(IVP => IVP.Payment.PaymentMethodId == -2).Select(IVP => IVP.Amount)).DefaultIfEmpty().Sum(),
-                    Points = (int) GROUP.SelectMany(INVOICE => INVOICE.InvoicePayments.Where(IVP => IVP.Payment.PaymentMethodId == -4).Select(IVP => IVP.Amount)).DefaultIfEmpty().Sum()
+                    Deposits = GROUP.SelectMany(INVOICE => INVOICE.InvoicePayments.Where(IVP => IVP.Payment.PaymentMethodId == -3).Select(IVP => IVP.Amount)).Sum(),
+                    Cash = GROUP.SelectMany(INVOICE => INVOICE.InvoicePayments.Where(IVP => IVP.Payment.PaymentMethodId == -1 || IVP.Payment.PaymentMethodId > 0).Select(IVP => IVP.Amount)).Sum(),
+                    CreditCard = GROUP.SelectMany(INVOICE => INVOICE.InvoicePayments.Where(IVP => IVP.Payment.PaymentMethodId == -2).Select(IVP => IVP.Amount)).Sum(),
+                    Points = (int) GROUP.SelectMany(INVOICE => INVOICE.InvoicePayments.Where(IVP => IVP.Payment.PaymentMethodId == -4).Select(IVP => IVP.Amount)).Sum()
                 })
             ;
 
@@ -150,18 +149,18 @@ namespace ServerService.Web.Api.Controllers
             if (end != null)
                 invoiceLines = invoiceLines.Where(IVL => IVL.CreatedTime <= end);
 
-            // Users are ranked by the total PointsAward of their lines. DefaultIfEmpty makes a
-            // group with nothing to sum count as 0. Take is applied after this ordering, so max
+            // Users are ranked by the total PointsAward of their lines. A group with nothing to
+            // sum counts as 0. Take is applied after this ordering, so max
             // returns the highest earners. Users with equal totals have no defined order between
             // them.
             var topPointsEarners = invoiceLines
                 .GroupBy(IVL => new {IVL.UserId, IVL.User.Username})
-                .OrderByDescending(GROUP => GROUP.Select(IVL => IVL.PointsAward).DefaultIfEmpty().Sum())
+                .OrderByDescending(GROUP => GROUP.Select(IVL => IVL.PointsAward).Sum())
                 .Select(GROUP => new
                 {
                     GROUP.Key.UserId,
                     GROUP.Key.Username,
-                    PointsAward = GROUP.Select(IVL => IVL.PointsAward).DefaultIfEmpty().Sum()
+                    PointsAward = GROUP.Select(IVL => IVL.PointsAward).Sum()
                 });
 
             // The result is an anonymous type holding UserId, Username and PointsAward, which is
