@@ -10,7 +10,7 @@ namespace Gizmo.DAL.Entities
         public DateTime ModifiedTime { get; set; }
         public decimal OnHand { get; set; }
         public int ProductId { get; set; }
-        public int ReasonId { get; set; }
+        public int ReasonId { get => (int)Type; set => Type = (global::SharedLib.StockTransactionType)value; }
         public int? RegisterId { get; set; }
         public int? ShiftId { get; set; }
         public decimal? SourceProductAmount { get; set; }
