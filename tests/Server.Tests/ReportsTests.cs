@@ -77,15 +77,32 @@ public class ReportsTests
     [Fact]
     public async Task Products_and_invoices_reports_list_a_sale_as_json_and_their_pages_answer()
     {
-        int userId = await _web.CreateMemberAsync();
+        int userId = await _web.CreateMemberAsync(), otherId = await _web.CreateMemberAsync();
         int groupId = (await _web.PostAsync("api/v2/productgroups", new { Name = WebFixture.Unique("pg") })).Int("id");
         string name = WebFixture.Unique("prod");
-        int productId = (await _web.PostAsync("api/v2/products", new { Name = name, ProductGroupId = groupId, Price = 2.5m, ProductType = 1 })).Int("id");
-        int invoiceId = (await _web.PostAsync($"api/users/{userId}/order/{productId}/1/invoice/payment/-1")).Int("id");
+        int productId = (await _web.PostAsync("api/v2/products", new { Name = name, ProductGroupId = groupId, Price = 2.5m, ProductType = 1, Points = 5, EnableStock = true })).Int("id");
+        var sale = await _web.PostAsync($"api/users/{userId}/order/{productId}/1/invoice/payment/-1");
+        await _web.PostAsync($"api/users/{otherId}/order/{productId}/2/invoice/payment/-1");
+        int invoiceId = sale.Int("id"), operatorId = sale.Int("createdById");
         string range = $"DateFrom={DateTime.Today:yyyy-MM-dd}&DateTo={DateTime.Today.AddDays(1):yyyy-MM-dd}";
 
-        Assert.Contains((await _web.GetAsync("api/reports/products?BusinessDayStart=00:00&" + range))["products"].AsArray(), product => product.Int("id") == productId);
+        var products = (await _web.GetAsync("api/reports/products?BusinessDayStart=00:00&" + range))["products"].AsArray();
+        Assert.Equal(3m, products.Single(product => product.Int("id") == productId).Dec("stockSalesTotalChange"));
         Assert.Contains((await _web.GetAsync("api/reports/invoiceslog?" + range))["invoices"].AsArray(), invoice => invoice.Int("invoiceId") == invoiceId);
+        Assert.Equal(invoiceId, (await _web.GetAsync($"api/reports/invoice/{invoiceId}?" + range))["invoice"].Int("invoiceId"));
+        Assert.Equal(productId, (await _web.GetAsync($"api/reports/product/{productId}?BusinessDayStart=00:00&" + range)).Int("id"));
+        Assert.Equal(userId, (await _web.GetAsync($"api/reports/user/{userId}?" + range))["user"].Int("id"));
+        Assert.Equal(operatorId, (await _web.GetAsync($"api/reports/financial/operator/{operatorId}?" + Today())).Int("operatorId"));
+
+        // Each member's spending, earned points (5 a unit) and general totals.
+        var spending = (await _web.GetAsync("api/reports/users/spending")).AsArray();
+        var earning = (await _web.GetAsync("api/reports/users/points/earning")).AsArray();
+        foreach (var (id, spent) in new[] { (userId, 2.5m), (otherId, 5m) })
+        {
+            Assert.Equal(spent, spending.Single(user => user.Int("userId") == id).Dec("cash"));
+            Assert.Equal((int)(spent * 2), earning.Single(user => user.Int("userId") == id).Int("pointsAward"));
+            Assert.Equal(spent, (await _web.GetAsync($"api/reports/users/{id}/general")).Dec("totalSpent"));
+        }
 
         using var client = await SignInAsync();
         Assert.Contains(name, await client.GetStringAsync("reports/ProductsReport?" + range));
