@@ -47,6 +47,6 @@ namespace Gizmo.DAL.Entities
     /// </summary>
     public interface IOrderLineReference
     {
-        int? OrderLineId { get; set; }
+        int OrderLineId { get; set; }
     }
 }

@@ -1,6 +1,6 @@
 namespace Gizmo.DAL.Entities
 {
-    public partial class InvoiceLineProduct : InvoiceLineExtended
+    public partial class InvoiceLineProduct : InvoiceLineExtended, IOrderLineReference
     {
         public virtual ProductOLProduct OrderLine { get; set; }
         public int OrderLineId { get; set; }

@@ -1,6 +1,6 @@
 namespace Gizmo.DAL.Entities
 {
-    public partial class InvoiceLineSession : InvoiceLine
+    public partial class InvoiceLineSession : InvoiceLine, IOrderLineReference
     {
         public virtual ProductOLSession OrderLine { get; set; }
         public int OrderLineId { get; set; }

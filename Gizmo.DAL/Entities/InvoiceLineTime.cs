@@ -1,6 +1,6 @@
 namespace Gizmo.DAL.Entities
 {
-    public partial class InvoiceLineTime : InvoiceLineExtended
+    public partial class InvoiceLineTime : InvoiceLineExtended, IOrderLineReference
     {
         public int? BillTimeFixedId { get; set; }
         public bool IsDepleted { get; set; }

@@ -1,6 +1,6 @@
 namespace Gizmo.DAL.Entities
 {
-    public partial class InvoiceLineTimeFixed : InvoiceLineExtended
+    public partial class InvoiceLineTimeFixed : InvoiceLineExtended, IOrderLineReference
     {
         public bool IsDepleted { get; set; }
         public virtual ProductOLTimeFixed OrderLine { get; set; }

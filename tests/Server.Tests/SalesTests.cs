@@ -56,7 +56,7 @@ public sealed class SalesTests(WebFixture web)
     }
 
     [Fact]
-    public async Task W11_product_keeps_group_price_tax_and_member_price()
+    public async Task W11_product_keeps_group_price_tax_and_member_price_and_sells_in_a_bundle()
     {
         int groupId = await CreateProductGroupAsync();
         int taxId = (await web.PostAsync("api/v2/taxes", new { Name = WebFixture.Unique("vat"), Value = 20m })).Int("id");
@@ -73,6 +73,14 @@ public sealed class SalesTests(WebFixture web)
         // The member price, created enabled, prices a sale to a member of the group.
         int userId = await web.CreateMemberAsync();
         Assert.Equal(7m, (await web.PostAsync($"api/users/{userId}/order/{productId}/2/invoice/payment/-1")).Dec("total"));
+
+        // A bundle of the product and a second one sells; the invoice links the two bundled lines to the bundle's line.
+        int bundleId = (await web.PostAsync("api/v2/products", new { Name = WebFixture.Unique("bundle"), ProductGroupId = groupId, Price = 9m, ProductType = 4, Bundle = new { } })).Int("id");
+        foreach (int bundled in new[] { productId, await CreateProductAsync(groupId, 2m) })
+            await web.PostAsync($"api/v2/products/bundle/{bundleId}/bundledproducts", new { ProductId = bundled, Quantity = 1, UnitPrice = 4.5m });
+        var lines = (await web.GetAsync($"api/v2/invoices/{(await web.PostAsync($"api/users/{userId}/order/{bundleId}/1/invoice/payment/-1")).Int("id")}"))["invoiceLines"].AsArray();
+        int bundleLineId = lines.Single(line => line["bundleLineId"] == null).Int("id");
+        Assert.Equal(2, lines.Count(line => line["bundleLineId"]?.GetValue<int>() == bundleLineId));
     }
 
     [Fact]
