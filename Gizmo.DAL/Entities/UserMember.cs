@@ -6,7 +6,7 @@ namespace Gizmo.DAL.Entities
         public decimal Discount { get; set; }
         public string Email { get; set; }
         public DateTime? EnableDate { get; set; }
-        public Guid Guid { get; set; }
+        public Guid Guid { get; set; } = Guid.NewGuid();
         public string Identification { get; set; }
         public bool IsBlocked { get; set; }
         public bool IsPersonalInfoRequested { get; set; }

@@ -84,7 +84,9 @@ public sealed class AccountsTests(WebFixture web)
         string username = WebFixture.Unique("reg");
         var complete = await web.PostAsync($"api/registration/complete?token={start.Str("token")}&username={username}&password=secret1&email={email}");
         Assert.Equal(0, complete.Int("result"));
-        Assert.Equal(username, (await web.GetAsync($"api/v2/users/{complete.Int("createdUserId")}")).Str("username"));
+        var member = await web.GetAsync($"api/v2/users/{complete.Int("createdUserId")}");
+        Assert.Equal(username, member.Str("username"));
+        Assert.NotEqual(Guid.Empty, Guid.Parse(member.Str("guid")));
     }
 
     [Fact]
