@@ -267,17 +267,23 @@ namespace Gizmo.DAL.Contexts
                 if (entry.Entity.GetType().GetProperty(added ? "IgnoreCreatedUpdate" : "IgnoreUpdatedUpdate")?.GetValue(entry.Entity) is true)
                     continue;
 
+                // A row attached as modified from a request has every column marked modified with its original value equal to
+                // the current one: its creation stamps keep the stored values and its modification stamps count as unset.
+                if (!added)
+                    foreach (var created in entry.Properties.Where(p => p.Metadata.Name is "CreatedTime" or "CreatedById" && Equals(p.OriginalValue, p.CurrentValue)))
+                        created.IsModified = false;
+
                 if (entry.Metadata.FindProperty(prefix + "Time") is IProperty time)
                 {
                     var value = entry.Property(time.Name);
-                    if (added ? value.CurrentValue is null || value.CurrentValue is DateTime { Ticks: 0 } : !value.IsModified)
+                    if (added ? value.CurrentValue is null || value.CurrentValue is DateTime { Ticks: 0 } : !value.IsModified || Equals(value.OriginalValue, value.CurrentValue))
                         value.CurrentValue = DateTime.Now;
                 }
 
                 if (entry.Metadata.FindProperty(prefix + "ById") is IProperty by)
                 {
                     var value = entry.Property(by.Name);
-                    if ((added ? value.CurrentValue is null or 0 : !value.IsModified) && (operatorId ??= Extenstions.GetCurrentOperatorId()) != null)
+                    if ((added ? value.CurrentValue is null or 0 : !value.IsModified || Equals(value.OriginalValue, value.CurrentValue)) && (operatorId ??= Extenstions.GetCurrentOperatorId()) != null)
                         value.CurrentValue = operatorId.Value;
                 }
             }

@@ -24,6 +24,13 @@ public sealed class HostsAppsTests(WebFixture web)
         Assert.Equal("AA-BB-CC-00-11-22", host["hostComputer"].Str("macAddress"));
         Assert.Equal(hostId, (await web.GetAsync($"api/hosts/number/{number}")).AsArray().Single().Int("id"));
         Assert.Equal(hostId, (await web.GetAsync($"api/v2/hosts?hostName={host.Str("name")}")).Items().Single().Int("id"));
+
+        // An update keeps the host's creation time and stamps its own.
+        var created = await web.GetAsync($"api/hosts/{hostId}");
+        await web.PutAsync("api/v2/hosts", host);
+        var updated = await web.GetAsync($"api/hosts/{hostId}");
+        Assert.Equal(created["createdTime"].GetValue<DateTime>(), updated["createdTime"].GetValue<DateTime>());
+        Assert.True(updated["modifiedTime"].GetValue<DateTime>() >= created["createdTime"].GetValue<DateTime>());
     }
 
     [Fact]
