@@ -13,6 +13,8 @@ namespace Gizmo.DAL.Contexts
             // Credentials and picture share the key of their user.
             modelBuilder.Entity<User>().HasOne(user => user.UserCredential).WithOne().HasForeignKey<UserCredential>(credential => credential.Id);
             modelBuilder.Entity<User>().HasOne(user => user.UserPicture).WithOne().HasForeignKey<UserPicture>(picture => picture.Id);
+            // A waiting line shares the key of its host group.
+            modelBuilder.Entity<HostGroup>().HasOne(group => group.WaitingLine).WithOne().HasForeignKey<HostGroupWaitingLine>(line => line.Id);
             // Application and executable images share the key of their owner.
             modelBuilder.Entity<App>().HasOne(app => app.Image).WithOne(image => image.App).HasForeignKey<AppImage>(image => image.Id);
             modelBuilder.Entity<AppExe>().HasOne(exe => exe.Image).WithOne().HasForeignKey<AppExeImage>(image => image.Id);
