@@ -7,7 +7,7 @@ namespace Gizmo.DAL.Entities
         public DateTime CreatedTime { get; set; }
         public int? DefaultGuestGroupId { get; set; }
         public virtual ICollection<ProductTimeHostDisallowed> DisallowedTimeOffers { get; set; } = new HashSet<ProductTimeHostDisallowed>();
-        public virtual ICollection<ProductUserGroupDisallowed> DisallowedUserGroups { get; set; } = new HashSet<ProductUserGroupDisallowed>();
+        public virtual ICollection<UserGroupHostDisallowed> DisallowedUserGroups { get; set; } = new HashSet<UserGroupHostDisallowed>();
         public virtual ICollection<Host> Hosts { get; set; } = new HashSet<Host>();
         public int ModifiedById { get; set; }
         public DateTime ModifiedTime { get; set; }

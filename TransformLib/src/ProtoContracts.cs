@@ -12,7 +12,7 @@ namespace TransformLib
     /// Protocol buffers model of the types that are sent without a [ProtoContract]: each class gets
     /// its public read/write properties as fields, numbered in ordinal name order, so both ends
     /// of a connection infer the same contract; the subtypes a class names with [ProtoInclude] are
-    /// sent as themselves.
+    /// sent as themselves; a property marked [ProtoIgnore] (a back reference) is left out.
     /// </summary>
     internal static class ProtoContracts
     {
@@ -71,7 +71,7 @@ namespace TransformLib
                 var metaType = Model.Add(type, false);
                 int tag = 1;
                 foreach (var property in type.GetProperties(BindingFlags.Public | BindingFlags.Instance | (isSubType ? BindingFlags.DeclaredOnly : 0))
-                    .Where(property => property.CanRead && property.CanWrite && property.GetIndexParameters().Length == 0 && IsSupported(property.PropertyType))
+                    .Where(property => property.CanRead && property.CanWrite && property.GetIndexParameters().Length == 0 && IsSupported(property.PropertyType) && !property.IsDefined(typeof(ProtoIgnoreAttribute)))
                     .OrderBy(property => property.Name, StringComparer.Ordinal))
                 {
                     metaType.Add(tag++, property.Name);
