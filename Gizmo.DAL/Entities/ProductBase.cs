@@ -1,5 +1,8 @@
 namespace Gizmo.DAL.Entities
 {
+    [ProtoBuf.ProtoInclude(100, typeof(Product))]
+    [ProtoBuf.ProtoInclude(101, typeof(ProductTime))]
+    [ProtoBuf.ProtoInclude(102, typeof(ProductBundle))]
     public partial class ProductBase : EntityBase, IDeletable
     {
         public string Barcode { get; set; }

@@ -1,5 +1,7 @@
 namespace Gizmo.DAL.Entities
 {
+    [ProtoBuf.ProtoInclude(100, typeof(UserMember))]
+    [ProtoBuf.ProtoInclude(101, typeof(UserOperator))]
     public partial class User : CreatedByOperatorBase, IDeletable, IUserNameEmail
     {
         public string Address { get; set; }

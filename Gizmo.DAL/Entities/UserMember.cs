@@ -1,5 +1,6 @@
 namespace Gizmo.DAL.Entities
 {
+    [ProtoBuf.ProtoInclude(100, typeof(UserGuest))]
     public partial class UserMember : User
     {
         public DateTime? DisabledDate { get; set; }

@@ -141,6 +141,10 @@ namespace ServerService
     [Serializable]
     public class WaitingEntryInfo
     {
+        public WaitingEntryInfo()
+        {
+        }
+
         internal WaitingEntryInfo(Gizmo.DAL.Entities.HostGroupWaitingLineEntry entry, IEnumerable<Gizmo.Server.Models.HostWaitTime> hosts, WaitingLineTimeoutOption timeOutOptions)
         {
             Id = entry.Id;
