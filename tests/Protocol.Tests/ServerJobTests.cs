@@ -297,6 +297,8 @@ namespace Protocol.Tests
             using var manager = server.Operator();
             Assert.Contains(Proto<List<PaymentMethod>>(manager.Request(ManagerToServiceOpType.PaymentMethodGet)), method => method.Id == -1);
             Assert.NotNull(Proto<SaleSummaryReport>(manager.Request(ManagerToServiceOpType.SaleSummaryReportGet)));
+            manager.Request(ManagerToServiceOpType.ProductAdd, new Product { Name = "M6 cola", ProductGroupId = (int)manager.Request(ManagerToServiceOpType.ProductGroupAdd, new ProductGroup { Name = "M6 drinks" })[0] });
+            Assert.Contains(Proto<List<ProductBase>>(manager.Request(ManagerToServiceOpType.ProductGet)), product => product is Product { Name: "M6 cola" });
         }
 
         [Fact]
@@ -305,7 +307,15 @@ namespace Protocol.Tests
             using var manager = server.Operator();
             manager.Request(ManagerToServiceOpType.AssetCategoryAdd, new AssetType { Name = "M7 headsets" });
             Assert.Contains(Proto<List<AssetType>>(manager.Request(ManagerToServiceOpType.AssetCategoryGet)), type => type.Name == "M7 headsets");
-            Assert.Empty(Proto<List<WaitingEntryInfo>>(manager.Request(ManagerToServiceOpType.WaitingLineInfoGet)));
+            int memberId = server.Member(manager, "m7member");
+            int open = ((HostGroup)manager.Request(ManagerToServiceOpType.HostGroupAdd, new HostGroup { Name = "M7 open" })[0]).Id;
+            int barred = ((HostGroup)manager.Request(ManagerToServiceOpType.HostGroupAdd, new HostGroup { Name = "M7 barred" })[0]).Id;
+            Service.Current.UserGroupHostDisallowedSet(Service.Current.UserGet(memberId).UserGroupId, barred, true);
+            Assert.Contains(Proto<List<HostGroup>>(manager.Request(ManagerToServiceOpType.HostGroupGet)), group => group.Id == barred && group.DisallowedUserGroups.Single().IsDisallowed);
+            Assert.Contains(Proto<List<HostGroupWaitingLineEntry>>(manager.Request(ManagerToServiceOpType.WaitingLineAddUser, memberId)), entry => entry.HostGroupId == open);
+            var waiting = Proto<List<WaitingEntryInfo>>(manager.Request(ManagerToServiceOpType.WaitingLineInfoGet)).Where(entry => entry.UserId == memberId).Select(entry => entry.HostGroupId);
+            Assert.Contains(open, waiting);
+            Assert.DoesNotContain(barred, waiting);
             Assert.NotNull(Pack<PagedList<AssistanceRequestModel>>(manager.Request(ManagerToServiceOpType.AssistanceRequestsGet, MessagePackSerializer.Serialize(new AssistanceRequestFilter { Pagination = new ModelFilterPagination { Limit = 100 } }))));
         }
     }
