@@ -5,6 +5,7 @@ namespace Gizmo.DAL.Entities
         public int Count { get; set; }
         public decimal Price { get; set; }
         public virtual Product Product { get; set; }
+        [ProtoBuf.ProtoIgnore]
         public virtual ProductBundle ProductBundle { get; set; }
         public int ProductBundleId { get; set; }
         public int ProductId { get; set; }

@@ -297,8 +297,12 @@ namespace Protocol.Tests
             using var manager = server.Operator();
             Assert.Contains(Proto<List<PaymentMethod>>(manager.Request(ManagerToServiceOpType.PaymentMethodGet)), method => method.Id == -1);
             Assert.NotNull(Proto<SaleSummaryReport>(manager.Request(ManagerToServiceOpType.SaleSummaryReportGet)));
-            manager.Request(ManagerToServiceOpType.ProductAdd, new Product { Name = "M6 cola", ProductGroupId = (int)manager.Request(ManagerToServiceOpType.ProductGroupAdd, new ProductGroup { Name = "M6 drinks" })[0] });
-            Assert.Contains(Proto<List<ProductBase>>(manager.Request(ManagerToServiceOpType.ProductGet)), product => product is Product { Name: "M6 cola" });
+            int groupId = (int)manager.Request(ManagerToServiceOpType.ProductGroupAdd, new ProductGroup { Name = "M6 drinks" })[0];
+            int colaId = ((ProductBase)manager.Request(ManagerToServiceOpType.ProductAdd, new Product { Name = "M6 cola", ProductGroupId = groupId })[0]).Id;
+            manager.Request(ManagerToServiceOpType.ProductAdd, new ProductBundle { Name = "M6 pack", ProductGroupId = groupId, BundledProducts = { new BundleProduct { ProductId = colaId, Quantity = 1 } } });
+            var products = Proto<List<ProductBase>>(manager.Request(ManagerToServiceOpType.ProductGet));
+            Assert.Contains(products, product => product is Product { Name: "M6 cola" });
+            Assert.Contains(products, product => product is ProductBundle { Name: "M6 pack", BundledProducts.Count: 1 });
         }
 
         [Fact]
