@@ -2,7 +2,7 @@ namespace Gizmo.DAL.Entities
 {
     public partial class ProductTime : ProductBase
     {
-        public int AppGroupId { get; set; }
+        public int? AppGroupId { get; set; }
         public virtual ICollection<ProductTimeHostDisallowed> DisallowedHostsGroup { get; set; } = new HashSet<ProductTimeHostDisallowed>();
         public global::SharedLib.ProductTimeExpirationOptionType ExpirationOptions { get; set; }
         public global::SharedLib.ExpireAfterType ExpireAfterType { get; set; }

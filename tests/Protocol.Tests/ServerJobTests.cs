@@ -300,7 +300,9 @@ namespace Protocol.Tests
             int groupId = (int)manager.Request(ManagerToServiceOpType.ProductGroupAdd, new ProductGroup { Name = "M6 drinks" })[0];
             int colaId = ((ProductBase)manager.Request(ManagerToServiceOpType.ProductAdd, new Product { Name = "M6 cola", ProductGroupId = groupId })[0]).Id;
             manager.Request(ManagerToServiceOpType.ProductAdd, new ProductBundle { Name = "M6 pack", ProductGroupId = groupId, BundledProducts = { new BundleProduct { ProductId = colaId, Quantity = 1 } } });
+            manager.Request(ManagerToServiceOpType.ProductAdd, new ProductTime { Name = "M6 hour", ProductGroupId = groupId, Minutes = 60 });
             var products = Proto<List<ProductBase>>(manager.Request(ManagerToServiceOpType.ProductGet));
+            Assert.Contains(products, product => product is ProductTime { Name: "M6 hour", Minutes: 60 });
             Assert.Contains(products, product => product is Product { Name: "M6 cola" });
             Assert.Contains(products, product => product is ProductBundle { Name: "M6 pack", BundledProducts.Count: 1 });
         }

@@ -74,6 +74,10 @@ public sealed class SalesTests(WebFixture web)
         int userId = await web.CreateMemberAsync();
         Assert.Equal(7m, (await web.PostAsync($"api/users/{userId}/order/{productId}/2/invoice/payment/-1")).Dec("total"));
 
+        // A time product is created beside the others.
+        int timeId = (await web.PostAsync("api/v2/products", new { Name = WebFixture.Unique("hour"), ProductGroupId = groupId, Price = 3m, ProductType = 2, TimeProduct = new { Minutes = 60 } })).Int("id");
+        Assert.Equal(60, (await web.GetAsync($"api/v2/products/{timeId}"))["timeProduct"].Int("minutes"));
+
         // A bundle of the product and a second one sells; the invoice links the two bundled lines to the bundle's line.
         int bundleId = (await web.PostAsync("api/v2/products", new { Name = WebFixture.Unique("bundle"), ProductGroupId = groupId, Price = 9m, ProductType = 4, Bundle = new { } })).Int("id");
         foreach (int bundled in new[] { productId, await CreateProductAsync(groupId, 2m) })

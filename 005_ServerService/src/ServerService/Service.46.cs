@@ -131,7 +131,7 @@ public partial class Service : IApplicationExecutablesRepository, IProductsRepos
 
         using var dbContext = GetDbNonProxyContext();
         if (entity is ProductTime time)
-            time.UseOrder = dbContext.ProductTimes.Select(x => x.UseOrder).DefaultIfEmpty().Max() + 1;
+            time.UseOrder = (dbContext.ProductTimes.Max(x => (int?)x.UseOrder) ?? 0) + 1;
         dbContext.Products.Add(entity);
         dbContext.SaveChanges();
     }

@@ -565,12 +565,10 @@ public sealed class ProductsService(
         if (entity is ProductTime spt)
         {
             // Each new time product goes after all existing ones: with stored UseOrder values 1, 4
-            // and 2 the new one gets 5, and with none it gets 1. DefaultIfEmpty keeps Max from
-            // failing on an empty table. The UseOrder copied from the request is discarded here.
+            // and 2 the new one gets 5, and with none it gets 1. The nullable Max is null on an
+            // empty table, counted as 0. The UseOrder copied from the request is discarded here.
             spt.UseOrder = (cx.ProductTimes
-                                .Select(x => x.UseOrder)
-                                .DefaultIfEmpty(0)
-                                .Max()) + 1;
+                                .Max(x => (int?)x.UseOrder) ?? 0) + 1;
         }
 
         cx.Products.Add(entity);

@@ -2,7 +2,7 @@ namespace ServerService.Web.Api.Controllers.Models
 {
     public class ProductTime : ProductBase
     {
-        public int AppGroupId { get; set; }
+        public int? AppGroupId { get; set; }
 
         public global::SharedLib.ProductTimeExpirationOptionType ExpirationOptions { get; set; }
 
