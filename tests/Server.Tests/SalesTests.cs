@@ -122,6 +122,11 @@ public sealed class SalesTests(WebFixture web)
 
         await web.PutAsync($"api/v2/invoices/{invoiceId}/void", new { RefundMethodId = -1 });
         Assert.True((await web.GetAsync($"api/v2/invoices/{invoiceId}")).Bool("isVoided"));
+
+        // Time sold for money answers with its invoice, paid at once.
+        var timeInvoice = await web.PostAsync($"api/users/{userId}/order/time/money/5/invoice/payment/-1");
+        Assert.Equal(5m, timeInvoice.Dec("total"));
+        Assert.Equal(0m, (await web.GetAsync($"api/v2/invoices/{timeInvoice.Int("id")}")).Dec("outstanding"));
     }
 
     [Fact]

@@ -719,7 +719,7 @@ namespace ServerService.Web.Api.Controllers
 				return BadRequest();
 			}
 
-			return Ok(invoice);
+			return Ok(InvoiceToDTO(invoice));
 		}
 
 		[HttpPut]
