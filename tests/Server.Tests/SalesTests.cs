@@ -215,6 +215,18 @@ public sealed class SalesTests(WebFixture web)
         await web.PostAsync("api/v2/pointstransactions", new { UserId = userId, Amount = 20, Type = 3 });
 
         Assert.Equal(30, (await web.GetAsync($"api/users/{userId}/points")).GetValue<int>());
+
+        // A sale awards 3 points a unit; its void takes back exactly that award, for each member.
+        int productId = (await web.PostAsync("api/v2/products", new { Name = WebFixture.Unique("prod"), ProductGroupId = await CreateProductGroupAsync(), Price = 1m, ProductType = 1, Points = 3 })).Int("id");
+        int otherId = await web.CreateMemberAsync();
+        await web.PutAsync($"api/users/{otherId}/points/4");
+        foreach (var (member, quantity, before) in new[] { (userId, 2, 30), (otherId, 4, 4) })
+        {
+            int invoiceId = (await web.PostAsync($"api/users/{member}/order/{productId}/{quantity}/invoice/payment/-1")).Int("id");
+            Assert.Equal(before + 3 * quantity, (await web.GetAsync($"api/users/{member}/points")).GetValue<int>());
+            await web.PutAsync($"api/v2/invoices/{invoiceId}/void", new { RefundMethodId = -1 });
+            Assert.Equal(before, (await web.GetAsync($"api/users/{member}/points")).GetValue<int>());
+        }
     }
 
     [Fact]

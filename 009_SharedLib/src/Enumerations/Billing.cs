@@ -196,7 +196,7 @@ namespace SharedLib
         RemoveForUsage,
         Refund,
         Gift,
-        INVOICE_VOID,
+        INVOICE_VOID = RemoveForUsage,
         AwardPurchase = AddForPurchase,
         Awarded = AddForPurchase,
         Redeemed = RemoveForUsage,
