@@ -41,14 +41,14 @@ public sealed class ServerApiTests(WebFixture web)
     }
 
     [Fact]
-    public async Task W28_event_channel_delivers_the_assistance_request_created_after_it_opened()
+    public async Task W28_event_channels_deliver_the_assistance_request_and_hosts_created_after_they_opened()
     {
         int typeId = (await web.PostAsync("api/v2/assistancerequesttype", new { Title = WebFixture.Unique("evt") })).Int("id");
         int hostId = (await web.PostAsync("api/v2/hosts", new { Name = WebFixture.Unique("pc"), Number = Random.Shared.Next(100000, 200000), HostComputer = new { MacAddress = WebFixture.UniqueMac() } })).Int("id");
         Assert.NotEmpty((await web.GetAsync("api/v2/events/metadata")).AsArray());
 
         string channel = "api/v2/events/channel/" + WebFixture.Unique("chl");
-        using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(20));
+        using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(30));
         var firstPoll = web.Http.GetStringAsync(channel, cts.Token);
         await Task.Delay(1000);
         int requestId = (await web.PostAsync("api/v2/assistancerequest", new { AssistanceRequestTypeId = typeId, HostId = hostId, Note = "event" })).Int("id");
@@ -56,6 +56,18 @@ public sealed class ServerApiTests(WebFixture web)
         var messages = new List<JsonNode> { JsonNode.Parse(await firstPoll)?["result"] };
         while (!messages.Any(message => message?["assistanceRequestId"]?.GetValue<int>() == requestId))
             messages.Add(JsonNode.Parse(await web.Http.GetStringAsync(channel, cts.Token))?["result"]);
+
+        // The entity channel opened before two hosts are created delivers their additions.
+        string entity = "api/v2/events/entity?connectionId=" + WebFixture.Unique("ent");
+        var entityPoll = web.Http.GetStringAsync(entity, cts.Token);
+        await Task.Delay(1000);
+        var hostIds = new List<int>();
+        for (int i = 0; i < 2; i++)
+            hostIds.Add((await web.PostAsync("api/v2/hosts", new { Name = WebFixture.Unique("pc"), Number = Random.Shared.Next(100000, 200000), HostComputer = new { MacAddress = WebFixture.UniqueMac() } })).Int("id"));
+
+        var changes = new List<JsonNode> { JsonNode.Parse(await entityPoll)?["result"] };
+        while (!hostIds.All(id => changes.Any(change => change?["entityId"]?.GetValue<int>() == id && change.Str("entityType") == "HostComputer")))
+            changes.Add(JsonNode.Parse(await web.Http.GetStringAsync(entity, cts.Token))?["result"]);
     }
 
     [Fact]

@@ -111,6 +111,9 @@ namespace Gizmo.Server.Web
             services.AddSingleton<ISheduledTaskProcessorService, DatabaseBackupTaskProcessorService>();
             services.AddSingleton<ISheduledTaskProcessorService, ReportMailTaskProcessorService>();
             services.AddHostedService<SchedulerService>();
+
+            // Entity changes of the data context sent as real-time messages.
+            services.AddHostedService<Gizmo.Server.Services.EntityEventMessageGeneratorService>();
             services.AddSignalR((options) =>
             {
                 options.EnableDetailedErrors = true;
