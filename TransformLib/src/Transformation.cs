@@ -18,12 +18,26 @@ namespace TransformLib
         /// </summary>
         public static byte[] Serialize(this object value)
         {
-            return MessagePackSerializer.Typeless.Serialize(value, Options);
+            try
+            {
+                return MessagePackSerializer.Typeless.Serialize(value, Options);
+            }
+            finally
+            {
+                BackReferenceResolver.Reset();
+            }
         }
 
         public static T DeSerialize<T>(this byte[] buffer)
         {
-            return (T)MessagePackSerializer.Typeless.Deserialize(buffer, Options);
+            try
+            {
+                return (T)MessagePackSerializer.Typeless.Deserialize(buffer, Options);
+            }
+            finally
+            {
+                BackReferenceResolver.Reset();
+            }
         }
 
         /// <summary>

@@ -298,13 +298,36 @@ namespace Protocol.Tests
             Assert.Contains(Proto<List<PaymentMethod>>(manager.Request(ManagerToServiceOpType.PaymentMethodGet)), method => method.Id == -1);
             Assert.NotNull(Proto<SaleSummaryReport>(manager.Request(ManagerToServiceOpType.SaleSummaryReportGet)));
             int groupId = (int)manager.Request(ManagerToServiceOpType.ProductGroupAdd, new ProductGroup { Name = "M6 drinks" })[0];
-            int colaId = ((ProductBase)manager.Request(ManagerToServiceOpType.ProductAdd, new Product { Name = "M6 cola", ProductGroupId = groupId })[0]).Id;
-            manager.Request(ManagerToServiceOpType.ProductAdd, new ProductBundle { Name = "M6 pack", ProductGroupId = groupId, BundledProducts = { new BundleProduct { ProductId = colaId, Quantity = 1 } } });
+            int colaId = ((ProductBase)manager.Request(ManagerToServiceOpType.ProductAdd, new Product { Name = "M6 cola", ProductGroupId = groupId, Price = 2m })[0]).Id;
+            int chipsId = ((ProductBase)manager.Request(ManagerToServiceOpType.ProductAdd, new Product { Name = "M6 chips", ProductGroupId = groupId, Price = 1.5m })[0]).Id;
+            int packId = ((ProductBase)manager.Request(ManagerToServiceOpType.ProductAdd, new ProductBundle { Name = "M6 pack", ProductGroupId = groupId, Price = 3m, BundledProducts = { new BundleProduct { ProductId = colaId, Quantity = 1 }, new BundleProduct { ProductId = chipsId, Quantity = 1 } } })[0]).Id;
             manager.Request(ManagerToServiceOpType.ProductAdd, new ProductTime { Name = "M6 hour", ProductGroupId = groupId, Minutes = 60 });
             var products = Proto<List<ProductBase>>(manager.Request(ManagerToServiceOpType.ProductGet));
             Assert.Contains(products, product => product is ProductTime { Name: "M6 hour", Minutes: 60 });
             Assert.Contains(products, product => product is Product { Name: "M6 cola" });
-            Assert.Contains(products, product => product is ProductBundle { Name: "M6 pack", BundledProducts.Count: 1 });
+            Assert.Contains(products, product => product is ProductBundle { Name: "M6 pack", BundledProducts.Count: 2 });
+
+            // The manager sells a product, then the bundle with its two products, paid in cash.
+            int memberId = server.Member(manager, "m6member");
+            ProductOLProduct Line(int productId, decimal total, ProductOLProduct bundle = null) => new ProductOLProduct { ProductId = productId, UserId = memberId, Quantity = 1, UnitPrice = total, UnitListPrice = total, SubTotal = total, PreTaxTotal = total, Total = total, BundleLine = bundle };
+            Invoice Sell(decimal total, params ProductOL[] lines)
+            {
+                var order = new ProductOrder { UserId = memberId, SubTotal = total, Total = total };
+                order.OrderLines.UnionWith(lines);
+                var cash = new List<Payment> { new Payment { UserId = memberId, PaymentMethodId = -1, Amount = total, AmountReceived = total } };
+                return (Invoice)manager.Request(ManagerToServiceOpType.ChargeProductOrderInvoice, order, cash, false)[0];
+            }
+            var sale = Sell(2m, Line(colaId, 2m));
+            Assert.Equal((2m, InvoiceStatus.Paid), (sale.Total, sale.Status));
+            Assert.Equal(new[] { colaId }, sale.InvoiceLines.Cast<InvoiceLineProduct>().Select(line => line.ProductId));
+            var pack = Line(packId, 3m);
+            var bundleSale = Sell(3m, pack, Line(colaId, 0m, pack), Line(chipsId, 0m, pack));
+            Assert.Equal((3m, InvoiceStatus.Paid), (bundleSale.Total, bundleSale.Status));
+            var lines = bundleSale.InvoiceLines.Cast<InvoiceLineProduct>().ToList();
+            Assert.Equal(new[] { chipsId, colaId, packId }.OrderBy(id => id), lines.Select(line => line.ProductId).OrderBy(id => id));
+            var packLine = lines.Single(line => line.ProductId == packId);
+            Assert.Equal(3m, packLine.Total);
+            Assert.All(lines.Where(line => line != packLine), line => Assert.Equal(packLine.Id, line.BundleLineId));
         }
 
         [Fact]
