@@ -68,8 +68,7 @@ namespace TransformLib
         // as they are read back, so another reference to one is written as its number and read back
         // as the same object (a bundle line and the lines that name it as their BundleLine).
         // Framework classes and anonymous types are left out: the typeless formatter reads some of them without their formatter.
-        private static readonly string AssemblyName = typeof(T).Assembly.GetName().Name;
-        private static readonly bool Numbered = typeof(T).IsClass && typeof(T).Assembly != typeof(object).Assembly && !AssemblyName.StartsWith("System.") && !AssemblyName.StartsWith("Microsoft.") && !AssemblyName.StartsWith("MessagePack")
+        private static readonly bool Numbered = typeof(T).IsClass && !SerializableFieldsResolver.IsFrameworkType(typeof(T))
             && !typeof(T).IsDefined(typeof(CompilerGeneratedAttribute), false);
 
         [ThreadStatic]

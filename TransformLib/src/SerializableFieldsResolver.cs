@@ -33,8 +33,13 @@ namespace TransformLib
             if (!type.IsSerializable || type.IsEnum || type.IsPrimitive || type.IsArray || type.IsAbstract || type.IsInterface)
                 return false;
             // Framework types keep their MessagePack formatters.
+            return !IsFrameworkType(type);
+        }
+
+        internal static bool IsFrameworkType(Type type)
+        {
             var assemblyName = type.Assembly.GetName().Name;
-            return !(type.Assembly == typeof(object).Assembly || assemblyName.StartsWith("System.") || assemblyName.StartsWith("Microsoft.") || assemblyName.StartsWith("MessagePack"));
+            return type.Assembly == typeof(object).Assembly || assemblyName.StartsWith("System.") || assemblyName.StartsWith("Microsoft.") || assemblyName.StartsWith("MessagePack");
         }
     }
 
