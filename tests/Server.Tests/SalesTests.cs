@@ -227,6 +227,21 @@ public sealed class SalesTests(WebFixture web)
             await web.PutAsync($"api/v2/invoices/{invoiceId}/void", new { RefundMethodId = -1 });
             Assert.Equal(before, (await web.GetAsync($"api/users/{member}/points")).GetValue<int>());
         }
+
+        // Only redemptions count as redeemed, not the points a void took back.
+        Assert.Equal(20m, (await web.GetAsync($"api/reports/users/{userId}/general")).Dec("totalPointsRedeemed"));
+        Assert.Equal(0m, (await web.GetAsync($"api/reports/users/{otherId}/general")).Dec("totalPointsRedeemed"));
+
+        // A void gives a points payment back, also when fewer points are left than it took.
+        int pointsProductId = (await web.PostAsync("api/v2/products", new { Name = WebFixture.Unique("prod"), ProductGroupId = await CreateProductGroupAsync(), Price = 1m, ProductType = 1, PointsPrice = 8 })).Int("id");
+        await web.PutAsync($"api/users/{otherId}/points/6");
+        int paidId = (await web.PostAsync($"api/users/{otherId}/order/{pointsProductId}/1/invoice/payment/-4")).Int("id");
+        Assert.Equal(2, (await web.GetAsync($"api/users/{otherId}/points")).GetValue<int>());
+        await web.PutAsync($"api/v2/invoices/{paidId}/void", new { RefundMethodId = -1 });
+        Assert.Equal(10, (await web.GetAsync($"api/users/{otherId}/points")).GetValue<int>());
+        var types = (await web.GetAsync($"api/v2/pointstransactions?UserId={otherId}")).Items().Select(row => (SharedLib.LoyalityPointsTransactionType)row.Int("type")).ToList();
+        Assert.Contains(SharedLib.LoyalityPointsTransactionType.INVOICE_VOID, types);
+        Assert.Contains(SharedLib.LoyalityPointsTransactionType.REFUND, types);
     }
 
     [Fact]

@@ -202,8 +202,10 @@ public partial class Service
                 break;
 
             case LoyalityPointsTransactionType.RemoveForUsage:
+            case LoyalityPointsTransactionType.INVOICE_VOID:
             case LoyalityPointsTransactionType.AddForPurchase:
             case LoyalityPointsTransactionType.Refund:
+            case LoyalityPointsTransactionType.REFUND:
             case LoyalityPointsTransactionType.AddManual:
                 if (amount <= 0) { throw new PointTransactionException(PointTransactionExceptionErrorCode.AmountMustBeNonNegative); }
                 break;
@@ -215,7 +217,7 @@ public partial class Service
 
         // Only the types that build on the previous balance read it. Adjust ignores it.
         PointTransaction? lastTransaction = null;
-        if (type is LoyalityPointsTransactionType.RemoveForUsage or LoyalityPointsTransactionType.AddManual or LoyalityPointsTransactionType.AddForPurchase or LoyalityPointsTransactionType.Refund)
+        if (type is LoyalityPointsTransactionType.RemoveForUsage or LoyalityPointsTransactionType.INVOICE_VOID or LoyalityPointsTransactionType.AddManual or LoyalityPointsTransactionType.AddForPurchase or LoyalityPointsTransactionType.Refund or LoyalityPointsTransactionType.REFUND)
         {
             lastTransaction = await PointsTransactionGetLastAsync(userId, cx, ct);
         }
@@ -239,11 +241,13 @@ public partial class Service
         {
             case LoyalityPointsTransactionType.AddForPurchase:
             case LoyalityPointsTransactionType.AddManual:
+            case LoyalityPointsTransactionType.REFUND:
                 //May result with dublicate key, if 2 products are added in the same db context, apply increments instead of transaction save
                 trx.Balance = lastTransaction is not null ? (lastTransaction.Balance + amount) : amount;
                 break;
 
             case LoyalityPointsTransactionType.RemoveForUsage:
+            case LoyalityPointsTransactionType.INVOICE_VOID:
                 // This may go below zero, since removal is not checked against the balance. With
                 // no earlier transaction, the result is -amount.
                 trx.Balance = lastTransaction is not null ? lastTransaction.Balance - (amount) : trx.Balance -= amount;

@@ -196,12 +196,12 @@ namespace SharedLib
         RemoveForUsage,
         Refund,
         Gift,
-        INVOICE_VOID = RemoveForUsage,
+        INVOICE_VOID,
+        REFUND,
         AwardPurchase = AddForPurchase,
         Awarded = AddForPurchase,
         Redeemed = RemoveForUsage,
         Debit = RemoveForUsage,
-        REFUND = Refund,
         Loaded = AddManual,
     }
 
