@@ -37,7 +37,7 @@ namespace Gizmo.PointOfService.Devices.FiscalPrinters.FiscalPrinterDrivers
 
             if (_driver is null)
                 _driver = new Fptr();
-            else
+            else if (_driver.isOpened())
                 return;
 
             //Пытаемся установить соединение с устройством несколько раз
@@ -54,18 +54,19 @@ namespace Gizmo.PointOfService.Devices.FiscalPrinters.FiscalPrinterDrivers
                 if (_driver.isOpened()) return;
             }
 
-            // Reached only after all 11 attempts fail; later ConnectAsync calls return immediately
-            // because _driver is no longer null.
+            // Reached only after all 11 attempts fail; later ConnectAsync calls retry the open with
+            // the same instance.
             throw new Exception(_driver.errorDescription());
         }
 
         public Task DisconnectAsync()
         {
             // Both calls dereference _driver directly, so DisconnectAsync requires a prior
-            // ConnectAsync. The field is not reset afterwards, so a later ConnectAsync will not
-            // create a new instance.
+            // ConnectAsync. The field is reset afterwards, so a later ConnectAsync creates a new
+            // instance.
             _driver.close();
             _driver.destroy();
+            _driver = null;
 
             return Task.CompletedTask;
         }
@@ -133,14 +134,16 @@ namespace Gizmo.PointOfService.Devices.FiscalPrinters.FiscalPrinterDrivers
             _driver.setParam(65696, 0);
 
             _driver.openReceipt();
+            _driver.cancelReceipt();
 
-            // The report parameters are set while the receipt opened above is still open, and
+            // The report parameters are set after the receipt opened above is cancelled, and
             // report() must run before closeReceipt for them to apply.
             _driver.setParam(8047, "Z - отчет");
             _driver.setParam(8031, 0);
             _driver.setParam(8030, 1);
             _driver.setParam(8048, 0);
 
+            _driver.setParam(FPTR_LIBFPTR_PARAM_REPORT_TYPE, FPTR_LIBFPTR_RT_CLOSE_SHIFT);
             _driver.report();
 
             _driver.closeReceipt();
@@ -311,8 +314,6 @@ namespace Gizmo.PointOfService.Devices.FiscalPrinters.FiscalPrinterDrivers
             // Пробивает чек на выбранном кассире
             _driver.setParam(65696, 0);
 
-            _driver.openReceipt();
-
             // Параметры кассовой операции (обязательные)
             _driver.setParam(1021, "Кассир /" + CashierName + "/"); // Кассир
             _driver.setParam(1203, CashierINN);                     // ИНН кассира
@@ -386,8 +387,8 @@ namespace Gizmo.PointOfService.Devices.FiscalPrinters.FiscalPrinterDrivers
                     }
             }
 
-            // This is the second openReceipt in this method; tag 1054 and the correction tag only
-            // take effect on this call, after the earlier open.
+            // This is the only openReceipt in this method; tag 1054 and the correction tag take
+            // effect on this call.
             _driver.openReceipt();
 
             // The tax system, operator login and agent tags must follow the open so they attach to
@@ -445,8 +446,8 @@ namespace Gizmo.PointOfService.Devices.FiscalPrinters.FiscalPrinterDrivers
         /// </summary>
         public async Task PrintReceiptPositionLineAsync(POSReceiptItemEntry positionLine, FiscalPrinterTaxSystemTypes taxSyemType)
         {
-            // Error results in this method are fetched but never checked, so device errors do not
-            // stop position registration.
+            // Error results fetched in this method are never checked; only a failed registration()
+            // raises an exception.
             await GetErrorMessageAsync();
 
             _driver.setParam(65633, (double)positionLine.Quantity);  // Кол-во товара
@@ -507,7 +508,7 @@ namespace Gizmo.PointOfService.Devices.FiscalPrinters.FiscalPrinterDrivers
             // consumes every pending position parameter.
             int positionTaxValue = await GetPositionTaxAsync(positionLine);
             _driver.setParam(1199, positionTaxValue);
-            _driver.registration();
+            await CheckResultCodeAsync(() => _driver.registration());
 
             GetErrorMessageAsync();
         }
@@ -531,7 +532,7 @@ namespace Gizmo.PointOfService.Devices.FiscalPrinters.FiscalPrinterDrivers
             // driver code 0.
             _driver.setParam(65569, (long)paymentMethod - 1);           // Метод оплаты
 
-            _driver.payment();
+            await CheckResultCodeAsync(() => _driver.payment());
 
             GetErrorMessageAsync();
         }
