@@ -99,9 +99,9 @@ public class CloudPaymentsProvider
             if (parameters.TaxSystem != null)
                 receiptTaxationSystem = parameters.TaxSystem switch
                 {
-                    TaxSystems.Simplification_Income => 0,
-                    TaxSystems.SimplifiedExpense_Income => 1,
-                    TaxSystems.Unified => 2,
+                    TaxSystems.Simplification_Income => 1,
+                    TaxSystems.SimplifiedExpense_Income => 2,
+                    TaxSystems.Unified => 3,
                     TaxSystems.Patent => 5,
                     _ => receiptTaxationSystem
                 };
@@ -297,7 +297,7 @@ public class CloudPaymentsProvider
             return OkResult();
         }
 
-        if (!decimal.TryParse(paymentAmountString, out var paymentAmount))
+        if (!decimal.TryParse(paymentAmountString, NumberStyles.Number, CultureInfo.InvariantCulture, out var paymentAmount))
         {
             Logger.LogError("Payment amount is invalid, request amount: {amount}.", paymentAmountString);
             return OkResult();
@@ -356,7 +356,7 @@ public class CloudPaymentsProvider
                 var recurrentResult =
                     await CreateSubscription(recurrent);
                 
-                var recurrentId = recurrentResult.Model.Id;
+                var recurrentId = recurrentResult?.Model?.Id;
             }
 
         var @event = new PaymentEvent
@@ -434,8 +434,16 @@ public class CloudPaymentsProvider
         var result = await _httpClient.PostAsJsonAsync(CreateSubscriptionEndpoint, request, new JsonSerializerOptions() { PropertyNameCaseInsensitive = true,
                 DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull }
             , cancellationToken );
-        var jsonResult = await result.Content.ReadFromJsonAsync<CloudPaymentsCreateSubscriptionResponse>(cancellationToken: cancellationToken);
-        // A null body gives a blank response whose Model is null.
+        CloudPaymentsCreateSubscriptionResponse jsonResult = null;
+        try
+        {
+            jsonResult = await result.Content.ReadFromJsonAsync<CloudPaymentsCreateSubscriptionResponse>(cancellationToken: cancellationToken);
+        }
+        catch (JsonException ex)
+        {
+            Logger.LogError(ex, "Failed to read subscription response.");
+        }
+        // A null, empty or unreadable body gives a blank response whose Model is null.
         return jsonResult ?? new CloudPaymentsCreateSubscriptionResponse();
     }
 }
