@@ -219,6 +219,7 @@ public class StripePaymentProvider : PaymentProviderBase<StripePaymentProviderOp
         var evt = new PaymentEvent
         {
             Amount = (session.AmountTotal ?? 0) / 100m,
+            Currency = session.Currency.ToUpperInvariant(),
             Type = eventType,
             MetaData = session.Metadata,
             PaymentIntent = paymentIntentId,
