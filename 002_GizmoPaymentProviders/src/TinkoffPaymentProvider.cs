@@ -136,6 +136,18 @@ public class TinkoffPaymentProvider : PaymentProviderBase<TinkoffPaymentProvider
         {
             Logger.LogWarning("Internal server error, assuming demo terminal.");
         }
+        catch (HttpRequestException ex)
+        {
+            Logger.LogWarning(ex, "Failed to obtain native QR image.");
+        }
+        catch (TaskCanceledException ex) when (!cancellationToken.IsCancellationRequested)
+        {
+            Logger.LogWarning(ex, "Failed to obtain native QR image.");
+        }
+        catch (JsonException ex)
+        {
+            Logger.LogWarning(ex, "Failed to read native QR image response.");
+        }
 
         // When the QR step threw or returned null, the provider status code and message are
         // reported as "Unspecified".
