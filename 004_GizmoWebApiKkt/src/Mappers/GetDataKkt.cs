@@ -68,7 +68,7 @@ internal static class GetDataKkt
             InnOrganization = command.InnOrganization,
             InternetMode = command.InternetMode,
             KktNumber = command.KktNumber,
-            NameOrganization = command.InnOrganization,
+            NameOrganization = command.NameOrganization,
             OfdName = command.NameOFD,
             OfdInn = command.InnOfd,
             OfdDateErrorDoc = command.OFD_DateErrorDoc,
