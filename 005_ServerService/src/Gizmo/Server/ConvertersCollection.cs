@@ -31,7 +31,7 @@ namespace Gizmo.Server
                 AllowSwitchOffOnly = hostRep.AllowSwitchOffOnly,
                 PowerOptions = hostRep.PowerOptions,
                 IsBlockedByAdmin = hostRep.Disallow,
-                IsDayLimitReached = sessionRep.IsDayLimitReached,
+                IsDayLimitReached = sessionRep?.IsDayLimitReached ?? false,
                 UserId = userRep?.Id ?? 0,
                 UserBalance = (userRep?.Balance)?.ToString() ?? "",
                 UserTime = userRep?.Time ?? null,
@@ -112,7 +112,7 @@ namespace Gizmo.Server
                 ClientVersion = networkedComputer.ClientVersion,
                 TimeContract = sessionCounters?.TimeCounter?.CounterMode == CounterMode.Contract ? sessionCounters.TimeCounter.CalculatePrice(ServerModelConvert.SessionCountersConvert(sessionCounters, 0, false)) : default(decimal),
                 TimeContractRemained = sessionCounters?.TimeCounter?.CounterMode == CounterMode.Contract ? sessionCounters.TimeCounter.GetRemainedAmount(ServerModelConvert.SessionCountersConvert(sessionCounters, 0, false)) : default(decimal),
-                DayLimitExpires = DateTime.Now >= sessionCounters?.DayLimitExpiresUtc,
+                DayLimitExpires = DateTime.UtcNow >= sessionCounters?.DayLimitExpiresUtc,
                 AlterDayLimitExpiresToken = sessionCounters?.AlterDayLimitExpiresToken,
                 GuestAccessible = sessionCounters?.GuestSessionStarted == ActivationState.Active,
                 IsOvertimeDisabled = !(!sessionCounters?.GetCountersSettings().IsDisabled()
