@@ -240,10 +240,10 @@ namespace Gizmo.Server.Services
                 foreach (var pair in optionsPack.Values)
                 {
                     // Keys not declared on the options type are skipped without error. The match
-                    // ignores case, and the row keeps the casing sent in the pack.
+                    // ignores case, and the row takes the casing of the declared option key.
                     if (optionKeyNames.Contains(pair.Key, StringComparer.InvariantCultureIgnoreCase))
                     {
-                        var optionKey = pair.Key;
+                        var optionKey = optionKeyNames.First(k => string.Equals(k, pair.Key, StringComparison.InvariantCultureIgnoreCase));
                         var optionValue = pair.Value;
 
                         // Name and group are matched without regard to case (the database's collation ignores it).
