@@ -228,19 +228,19 @@ namespace Gizmo.Server.Services.Repositories
         {
             using var cx = _dbContextProvider.GetDbNonProxyContext();
 
-            // Only the key of the first pending row is fetched; if the user has none, NotFound is
-            // thrown.
+            // Only the key and host of the first pending row are fetched; if the user has none,
+            // NotFound is thrown.
             var id = await cx.AssistanceRequests
                 .Where(x => x.UserId == userId && x.Status == AssistanceRequestStatus.Pending)
-                .Select(x => (int?)x.Id)
+                .Select(x => new { x.Id, x.HostId })
                 .FirstOrDefaultAsync(cancellationToken);
 
             if (id is null) throw new AssistanceRequestException(AssistanceRequestErrorCode.NotFound);
 
-            // The stub carries only the key; UserId, HostId and ModifiedTime are never loaded from
-            // the database, so the event below is built from whatever the attach and save leave on
-            // this instance rather than from the stored row.
-            var entity = new AssistanceRequest { Id = id.Value };
+            // The stub carries the key, UserId and HostId of the stored row; ModifiedTime is never
+            // loaded from the database, so the event below reads it from whatever the attach and
+            // save leave on this instance.
+            var entity = new AssistanceRequest { Id = id.Id, UserId = userId, HostId = id.HostId };
 
             // Automatic change detection and save validation are turned off so that attaching a
             // stub with unset required members does not mark them changed or fail validation; only
