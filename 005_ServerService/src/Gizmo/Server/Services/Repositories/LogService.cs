@@ -80,7 +80,8 @@ namespace Gizmo.Server.Services.Repositories
                         query = query.Where(e => EF.Functions.Like(e.Message, likeQuery));
                         break;
                     case CompareStringOptions.Equals:
-                        query = query.Where(e => e.Message!.Equals(filter.Message, StringComparison.InvariantCultureIgnoreCase));
+                        var equalsQuery = filter.Message;
+                        query = query.Where(e => e.Message == equalsQuery);
                         break;
                     case CompareStringOptions.StartsWith:
                         var startsWithQuery = $"{filter.Message}%";
