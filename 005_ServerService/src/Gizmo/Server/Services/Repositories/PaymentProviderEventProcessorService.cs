@@ -99,8 +99,17 @@ public sealed class PaymentProviderEventProcessorService : IPaymentProviderEvent
             // Events raised while saving are held back until RaiseEventCache, so listeners only
             // hear about changes after the transaction has committed.
             cx.IsEventsCached = true;  // start events cache
-            using (var transaction = cx.Database.BeginTransaction())
+            using (var transaction = cx.Database.BeginTransaction(System.Data.IsolationLevel.Serializable))
             {
+                // Read the state again under the transaction's locks, so an intent that another
+                // request has completed in the meantime is not applied a second time.
+                PaymentIntentState currentState = await cx.PaymentIntents
+                    .Where(intent => intent.Guid == paymentEvent.PaymentIntent)
+                    .Select(intent => intent.State)
+                    .SingleAsync(cancellationToken);
+
+                if (currentState != PaymentIntentState.New)
+                    return PaymentEventProcessResult.PaymentAlreadyCompleted;
                 // Only a completed payment of a deposit intent records a deposit; any other event
                 // type just marks the intent Failed.
                 if (paymentEvent.Type == PaymentEventType.Completed)
