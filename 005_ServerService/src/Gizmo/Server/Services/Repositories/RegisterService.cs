@@ -140,10 +140,11 @@ namespace Gizmo.Server.Services.Repositories
                         typeof(RegisterModelUpdate)
                         );
                 }
-                // Marking the mapped entity Modified writes every mapped column from the model.
-                // IsDeleted is not set by the entity map, so it is written as false, and an update
-                // also restores a deleted register.
+                // Marking the mapped entity Modified writes the mapped columns from the model.
+                // IsDeleted is not set by the entity map, so it is excluded, and an update
+                // keeps the deleted flag as it is.
                 cx.Entry(entity).State = EntityState.Modified;
+                cx.Entry(entity).Property(e => e.IsDeleted).IsModified = false;
                 await cx.SaveChangesAsync(cancellationToken);
                 return UpdateResult.Default;
             }
