@@ -27,7 +27,7 @@ namespace ServerService
                     pr.Points,
                     pr.PurchaseOptions,
                     pr.Cost,
-                    TaxRate = pr.Taxes.OrderByDescending(tax => tax.UseOrder).Where(tax => tax.IsEnabled == true).Select(tax => tax.Tax.Value).FirstOrDefault(),
+                    TaxRate = pr.Taxes.OrderBy(tax => tax.UseOrder).Where(tax => tax.IsEnabled == true).Select(tax => tax.Tax.Value).FirstOrDefault(),
                     UserGroupPrice = productBundleId == null ? pr.UserGroupPrices.Where(up => up.IsEnabled == true && up.UserGroupId == userGroupId).Select(up => new { up.PurchaseOptions, up.PointsPrice, up.Price }).FirstOrDefault() : null,
                     Type = (pr is ProductBundle ? ProductType.Bundle : (pr is ProductTime ? ProductType.Time : ProductType.Product))
                 })

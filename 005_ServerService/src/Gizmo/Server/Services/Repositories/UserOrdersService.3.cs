@@ -37,7 +37,7 @@ namespace Gizmo.Server.Services.Repositories
                 pr.Points,
                 pr.PurchaseOptions,
                 pr.Cost,
-                TaxRate = pr.Taxes.OrderByDescending(tax => tax.UseOrder).Where(tax => tax.IsEnabled).Select(tax => tax.Tax!.Value).FirstOrDefault(),
+                TaxRate = pr.Taxes.OrderBy(tax => tax.UseOrder).Where(tax => tax.IsEnabled).Select(tax => tax.Tax!.Value).FirstOrDefault(),
                 UserGroupPrice = productBundleId == null ? pr.UserGroupPrices.Where(up => up.IsEnabled && up.UserGroupId == userGroupId).Select(up => new { up.PurchaseOptions, up.PointsPrice, up.Price }).FirstOrDefault() : null,
                 Type = pr is ProductBundle ? ProductType.Bundle : pr is ProductTime ? ProductType.Time : ProductType.Product
             }).FirstOrDefaultAsync(ct);
