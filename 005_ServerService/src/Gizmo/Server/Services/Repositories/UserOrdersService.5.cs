@@ -33,6 +33,14 @@ public sealed partial class UserOrdersService : IUserOrdersService
                                            })
                               .FirstOrDefaultAsync(ct);
 
+        if (qt == null)
+        {
+            return new UserProductAvailabilityCheckResult
+                   {
+                       CanBook = false
+                   };
+        }
+
         // Only an entry for this user, this product and this exact price interval counts. An entry
         // tied to another interval of the same product does not.
         if (!await context.UserProductEntries
