@@ -88,15 +88,13 @@ public sealed partial class UserOrdersService : IUserOrdersService
 		{
 			var stock = await GetDefaultProductOrderAmount(context, productId, ct);
 
-			if (!stock.HasValue)
+			if (stock.HasValue)
 			{
-				return UserProductAvailabilityCheckResult.Ok;
-			}
-
-			// Stock 5 with quantity 5 passes at zero; quantity 6 gives -1 and fails.
-			if (stock - quantity is < 0)
-			{
-				return UserProductAvailabilityCheckResult.NotEnoughStock;
+				// Stock 5 with quantity 5 passes at zero; quantity 6 gives -1 and fails.
+				if (stock - quantity is < 0)
+				{
+					return UserProductAvailabilityCheckResult.NotEnoughStock;
+				}
 			}
 		}
 
