@@ -252,6 +252,7 @@ namespace Gizmo.Server.Services.Repositories
 			var entity = await context.Products.
 					Include(a => a.DisallowedUserGroups).//Include user restrictions for product
 					Include(a => a.Period).//Include Product availability period
+					Include(a => a.Period.Days).Include("Period.Days.Times").//Include Product availability day times
 					Include(a => a.UserGroupPrices).//Include user group availability/prices for product
 					Include(a => a.HiddenHostGroups).//Include hosts group hidden for product
 					Where(a => a.Id == id).//Filter by product
@@ -294,7 +295,7 @@ namespace Gizmo.Server.Services.Repositories
 			}
 			if (entity is ProductTime time)
 			{
-				var timeEntity = await context.ProductTimes.Include(a => a.DisallowedHostsGroup).Include(a => a.UsePeriod).
+				var timeEntity = await context.ProductTimes.Include(a => a.DisallowedHostsGroup).Include(a => a.UsePeriod).Include(a => a.UsePeriod.Days).
 					Where(a => a.Id == entity.Id).FirstOrDefaultAsync(ct);
 				result.TimeProduct = new UserProductTimeModel()
 				{
@@ -323,7 +324,7 @@ namespace Gizmo.Server.Services.Repositories
 							foreach (var day in timeEntity.UsePeriod.Days)
 							{
 								// Each day's times are loaded explicitly because only UsePeriod
-								// was included for this single product.
+								// and its days were included for this single product.
 								await context.Entry(day).Collection(a => a.Times).LoadAsync(ct);
 								var dayModel = new ProductModelAvailabilityDay()
 								{
