@@ -248,13 +248,13 @@ namespace Gizmo.Server.Services.Repositories
                     using (var transaction = cx.Database.BeginTransaction(IsolationLevel.Serializable))
                     {
                         // Only a token whose value, confirmation code and type all match is found.
-                        // That token is disabled, and its pending verification is marked OK, in
-                        // the same serializable transaction. A second request with the same code
-                        // therefore finds the token already disabled.
+                        // That token is disabled in the serializable transaction, and its pending
+                        // verification is marked OK only once the e-mail is applied. A second
+                        // request with the same code therefore finds the token already disabled.
                         tokenInfo = await TokenCompleteTransactionAsync(token, confirmationCode, TokenType.EmailVerification, invalidate: true, cx, cancellationToken);
                         // The verification row is looked up only when a token matched. A null here
                         // means the token has no verification row of this kind.
-                        emailVerificationInfo = tokenInfo != null ? await EmailVerificationCompleTransactionAsync(tokenId: tokenInfo.Id, complete: true, cx, cancellationToken) : null;
+                        emailVerificationInfo = tokenInfo != null ? await EmailVerificationCompleTransactionAsync(tokenId: tokenInfo.Id, complete: false, cx, cancellationToken) : null;
 
                         await cx.SaveChangesAsync(cancellationToken);
 
@@ -308,7 +308,7 @@ namespace Gizmo.Server.Services.Repositories
                         return VerificationCompleteResultCode.DatabaseObjectNotFound;
                     }
 
-                    // This is the status read before it was set to OK, so OK here means the
+                    // This is the status read before it is set to OK, so OK here means the
                     // verification was completed by an earlier call.
                     if (emailVerificationInfo.Status == VerificationStatus.OK)
                     {
@@ -361,6 +361,13 @@ namespace Gizmo.Server.Services.Repositories
                         var user = new UserMember { Email = emailVerificationInfo!.Email, Id = userId };
                         cx.UsersMember.Attach(user);
                         cx.Entry(user).Property(e => e.Email).IsModified = true;
+                    }
+
+                    if (emailVerificationInfo.Status == VerificationStatus.Pending)
+                    {
+                        var verification = new VerificationEmail { Id = emailVerificationInfo.Id, Status = VerificationStatus.OK };
+                        vrs.Attach(verification);
+                        cx.Entry(verification).Property(e => e.Status).IsModified = true;
                     }
 
                     await cx.SaveChangesAsync(cancellationToken);
@@ -559,9 +566,9 @@ namespace Gizmo.Server.Services.Repositories
                     {
                         // This uses the same consumption rule as e-mail completion. A matching
                         // code disables the token inside the transaction, before any result
-                        // checks.
+                        // checks; the verification is marked OK only once the number is applied.
                         tokenInfo = await TokenCompleteTransactionAsync(token, confirmationCode, TokenType.PhoneVerification, invalidate: true, cx, cancellationToken);
-                        mobileVerificationInfo = tokenInfo != null ? await MobilePhoneVerificationCompleTransactionAsync(tokenId: tokenInfo.Id, complete: true, cx, cancellationToken) : null;
+                        mobileVerificationInfo = tokenInfo != null ? await MobilePhoneVerificationCompleTransactionAsync(tokenId: tokenInfo.Id, complete: false, cx, cancellationToken) : null;
 
                         await cx.SaveChangesAsync(cancellationToken);
 
@@ -606,7 +613,7 @@ namespace Gizmo.Server.Services.Repositories
                         return VerificationCompleteResultCode.DatabaseObjectNotFound;
                     }
 
-                    // The status was read before this call marked it OK, so OK means it was
+                    // The status was read before this call marks it OK, so OK means it was
                     // already completed.
                     if (mobileVerificationInfo.Status == VerificationStatus.OK)
                     {
@@ -656,6 +663,13 @@ namespace Gizmo.Server.Services.Repositories
                         var user = new UserMember() { MobilePhone = mobileVerificationInfo!.PhoneNumber, Id = userId };
                         cx.UsersMember.Attach(user);
                         cx.Entry(user).Property(e => e.MobilePhone).IsModified = true;
+                    }
+
+                    if (mobileVerificationInfo.Status == VerificationStatus.Pending)
+                    {
+                        var verification = new VerificationMobilePhone { Id = mobileVerificationInfo.Id, Status = VerificationStatus.OK };
+                        vrs.Attach(verification);
+                        cx.Entry(verification).Property(e => e.Status).IsModified = true;
                     }
 
                     await cx.SaveChangesAsync(cancellationToken);
