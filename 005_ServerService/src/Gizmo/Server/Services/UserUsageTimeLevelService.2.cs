@@ -218,7 +218,7 @@ public sealed partial class UserUsageTimeLevelService
 
             if (isFirst)
             {
-                value += (int)TimeSpan.FromMinutes(chargeAfter).TotalSeconds;
+                value += (int)chargeAfter;
             }
 
             return value;
