@@ -58,8 +58,8 @@ public sealed partial class UserUsageTimeLevelService
         return productTimes.Where(il =>
         {
             // A null UsePeriodEnd never drops the line. The end is checked only with this flag
-            // set.
-            if (il.UsePeriodOptions.HasFlag(PeriodOptionType.AddCurrentBalanceAfterPeriod))
+            // unset.
+            if (!il.UsePeriodOptions.HasFlag(PeriodOptionType.AddCurrentBalanceAfterPeriod))
             {
                 if (il.UsePeriodEnd is DateTime usePeriodEnd && currentTime >= usePeriodEnd)
                 {
