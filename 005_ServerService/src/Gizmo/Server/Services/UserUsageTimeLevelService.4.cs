@@ -209,6 +209,7 @@ namespace Gizmo.Server.Services
                                 state.UseRangeExpiresAfter == null &&
                                 state.ProductExpireAfter == null &&
                                 state.InvoiceLine.Id != currentState.InvoiceLine.Id &&
+                                state.StartAfter >= 0 &&
                                 state.StartAfter < usableSeconds)
                             .OrderBy(x => x.StartAfter);
 
@@ -219,7 +220,7 @@ namespace Gizmo.Server.Services
                         }
 
                         // The break also covers the case where a candidate offer has a StartAfter
-                        // of zero or less, which cuts usableSeconds to zero.
+                        // of zero, which cuts usableSeconds to zero.
                         if (usableSeconds <= 0)
                             break;
 
@@ -252,8 +253,7 @@ namespace Gizmo.Server.Services
                             ActivationTime = currentTime.ToUniversalTime(),
                             UsageType = UsageType.TimeOffer
                         });
-                        // Only this time-offer branch converts its times to UTC. The fixed-time
-                        // and rate levels report local ActivationTime values.
+                        // Activation times are reported in UTC for every level kind.
                         currentTime = currentTime.AddSeconds(usableSeconds);
                         lastZeroAvailable = 0;
                         continue;
@@ -310,7 +310,7 @@ namespace Gizmo.Server.Services
                             },
                             UsableMinutes = UserUsageTimeLevelService.ToMinutes(usableSeconds),
                             ActivationOrder = index,
-                            ActivationTime = currentTime,
+                            ActivationTime = currentTime.ToUniversalTime(),
                             UsageType = UsageType.TimeFixed
                         });
                         currentTime = currentTime.AddSeconds(usableSeconds);
@@ -467,7 +467,7 @@ namespace Gizmo.Server.Services
                         InCredit = inCredit,
                     },
                     UsableMinutes = startMinte,
-                    ActivationTime = currentTime,
+                    ActivationTime = currentTime.ToUniversalTime(),
                     ActivationOrder = index,
                     UsageType = UsageType.Rate,
                 });
