@@ -399,7 +399,7 @@ public sealed class UserUsageTimeLevelService
 
         private static IEnumerable<UserUsageTimeOfferModelWrapper> CreateTimeOffers(DateTime startTime, Gizmo.DAL.Entities.InvoiceLineTime invoiceLine, Gizmo.DAL.Entities.UsageTime[] usages, Gizmo.DAL.Entities.UsageSession[] usageSessions, Gizmo.DAL.Entities.ProductTimeHostDisallowed? hostDisallowed, Dictionary<DayOfWeek, Gizmo.DAL.Entities.ProductTimePeriodDayTime[]>? periodDayTimesMap)
         {
-            DateTime? firstUsage = usages.FirstOrDefault()?.CreatedTime.WithoutMilliSeconds();
+            DateTime? firstUsage = usages.OrderBy(x => x.CreatedTime).FirstOrDefault()?.CreatedTime.WithoutMilliSeconds();
 
             // Each usage is rounded to minutes on its own, with midpoint-to-even rounding. Both 90
             // s and 150 s therefore count as 2 minutes.

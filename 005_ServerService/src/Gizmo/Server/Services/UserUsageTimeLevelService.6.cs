@@ -35,7 +35,7 @@ namespace Gizmo.Server.Services
                     il.ProductName,
                     TotalSeconds = il.Product.Minutes * (double)il.Quantity * 60.0,
                     UsedSeconds = il.Usages.Any() ? il.Usages.Sum(x => x.Seconds) : 0.0,
-                    FirstUsageDate = il.Usages.Select(x => (DateTime?)x.CreatedTime).FirstOrDefault(),
+                    FirstUsageDate = il.Usages.OrderBy(x => x.CreatedTime).Select(x => (DateTime?)x.CreatedTime).FirstOrDefault(),
                     IsUsedOnMultipleSessions = il.Usages.Any(usage => !usage.UsageSession.IsActive),
                     HasUsePeriod = il.Product.UsePeriod != null,
                     UsePeriodStart = il.Product.UsePeriod != null ? (DateTime?)il.Product.UsePeriod.StartDate : null,
