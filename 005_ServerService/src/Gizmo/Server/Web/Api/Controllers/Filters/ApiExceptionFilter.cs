@@ -151,9 +151,10 @@ namespace Gizmo.Server.Web.Api.Controllers.Filters
                 else
                 {
                     statusCode = HttpStatusCode.InternalServerError;
-                    // The full exception text, including the SQL details, is placed in the
-                    // response message.
-                    errorResponse = WebApiErrorResponse.Create((int)statusCode, $"Request data could not be updated, check the data you are passing as parameters.\n Full exception : {dbUpdateException}");
+                    // The full exception text, including the SQL details, is written to the
+                    // log; the response carries a generic message.
+                    Logger?.LogError(dbUpdateException, "Request data could not be updated.");
+                    errorResponse = WebApiErrorResponse.Create((int)statusCode, "Request data could not be updated, check the data you are passing as parameters.");
                 }
             }
             // Anything not matched above, including coded exceptions that produced no response,
