@@ -66,10 +66,11 @@ namespace Gizmo.Server.Web.Api.Controllers.Filters
 
                 var statusCode = badRequestObjectResult.StatusCode ?? 400;
 
-                // Any non-ValidationProblemDetails payload, including the error built in
-                // OnActionExecuting, is discarded here; only the title and errors from problem
-                // details survive.
-                WebApiErrorResponse error = WebApiErrorResponse.CreateBadRequestResponse(title, (Enum)ExceptionCode.HttpBadRequest, null, errors);
+                // An existing WebApiErrorResponse payload, such as the error built in
+                // OnActionExecuting, is kept as is; any other non-ValidationProblemDetails payload
+                // is discarded and only the title and errors from problem details survive.
+                WebApiErrorResponse error = badRequestObjectResult.Value as WebApiErrorResponse
+                    ?? WebApiErrorResponse.CreateBadRequestResponse(title, (Enum)ExceptionCode.HttpBadRequest, null, errors);
 
                 context.Result = new ObjectResult(error)
                 {
