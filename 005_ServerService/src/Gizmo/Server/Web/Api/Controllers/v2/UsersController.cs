@@ -165,7 +165,6 @@ namespace Gizmo.Server.Web.Api.Controllers.v2
             return usersService.RecoveryMethodGetAsync(username, cancellationToken);
         }
         
-        [AllowAnonymous]
         [HttpGet("{id:int}/userusagetime")]
         public Task<IEnumerable<UserUsageTimeLevelModel>> GetUserUsageTimeLevelsAsync(int id, int? hostGroupId, DateTime? startTime)
         {
