@@ -51,13 +51,13 @@ namespace ServerService
         {
             var hosts = HostsGet();
 
-            // Skip(index - index) always skips zero, so every pass yields the same first matching
-            // host.
+            // Skip(index) advances past the hosts already yielded, so each pass yields the next
+            // matching host.
             for (var i = 0; i < hosts.Count; i++)
             {
                 var index = i;
 
-                var host = FirstFound(hosts.Where(host => host.IsActive && hosts.Any(h => h.State.ClientStarted && h.IpAddress == host.IpAddress)).Skip(index - index));
+                var host = FirstFound(hosts.Where(host => host.IsActive && hosts.Any(h => h.State.ClientStarted && h.IpAddress == host.IpAddress)).Skip(index));
 
 
                 if (host != default)
@@ -98,7 +98,7 @@ namespace ServerService
                 var index = i;
 
                 // Picks hosts whose client is not started but share an IP with one that is.
-                var host = FirstFound(hosts.Where(host => !host.State.ClientStarted && hosts.Any(h => h.State.ClientStarted && h.IpAddress == host.IpAddress)).Skip(index - index));
+                var host = FirstFound(hosts.Where(host => !host.State.ClientStarted && hosts.Any(h => h.State.ClientStarted && h.IpAddress == host.IpAddress)).Skip(index));
 
                 if (host != default)
                 {
@@ -119,7 +119,7 @@ namespace ServerService
                 var index = i;
 
                 // Targets hosts whose client has not started.
-                var host = FirstFound(hosts.Where(host => !host.State.ClientStarted).Skip(index - index));
+                var host = FirstFound(hosts.Where(host => !host.State.ClientStarted).Skip(index));
 
                 if (host != default)
                 {
