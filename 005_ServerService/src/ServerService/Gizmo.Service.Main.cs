@@ -206,16 +206,16 @@ namespace ServerService
                 }
             }
 
-            // Usage rows never set HostId, so this groups by session Id alone. Max rather than Sum
-            // keeps one figure per session when a session has several usage rows of the same kind.
+            // Usage rows never set HostId, so this groups by session Id alone. Sum adds up all
+            // usage rows of a session, of whatever kind.
             var sessionCosts = list
                 .GroupBy(g => new { g.Id, g.HostId })
                 .Select(hostGroups =>
                     new
                     {
-                        Value = hostGroups.Max(a => a.Value),
-                        Quantity = hostGroups.Max(a => a.Quantity),
-                        BilledSpan = hostGroups.Max(a => a.BilledSpan),
+                        Value = hostGroups.Sum(a => a.Value),
+                        Quantity = hostGroups.Sum(a => a.Quantity),
+                        BilledSpan = hostGroups.Sum(a => a.BilledSpan),
                         SessionChanges = userSessions.Where(a => a.Id == hostGroups.Key.Id).ToList(),
                     }
                 ).ToList();
