@@ -372,6 +372,10 @@ namespace ServerService
 
                                         }
                                     }
+                                    // A loop that costs nothing never uses up the money, so the
+                                    // time is unlimited.
+                                    if (totalMoney == 0)
+                                        return null;
                                     var loopTimes = money /
                                          totalMoney;
 
