@@ -260,6 +260,30 @@ namespace ServerService
                     taskType = TaskType.TaskScript;
                 }
 
+                if (taskType == TaskType.TaskJunction && item.TaskJunction is null)
+                {
+                    throw new InvalidPropertyException(nameof(item.TaskJunction),
+                        $"Field {nameof(item.TaskJunction)} is required.");
+                }
+
+                if (taskType == TaskType.TaskNotification && item.TaskNotification is null)
+                {
+                    throw new InvalidPropertyException(nameof(item.TaskNotification),
+                        $"Field {nameof(item.TaskNotification)} is required.");
+                }
+
+                if (taskType == TaskType.TaskProcess && item.TaskProcess is null)
+                {
+                    throw new InvalidPropertyException(nameof(item.TaskProcess),
+                        $"Field {nameof(item.TaskProcess)} is required.");
+                }
+
+                if (taskType == TaskType.TaskScript && item.TaskScript is null)
+                {
+                    throw new InvalidPropertyException(nameof(item.TaskScript),
+                        $"Field {nameof(item.TaskScript)} is required.");
+                }
+
                 // Every mapped column is overwritten from the request, so fields left empty in it
                 // are saved as empty.
                 TaskBase entity = ApplicationTaskDTOToEntity(item, taskType);
