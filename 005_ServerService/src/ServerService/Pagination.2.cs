@@ -35,11 +35,12 @@ namespace ServerService
         {
             // The first declared enum member stands in for both a null input value and a null
             // property value.
-            var defaultValue = Enum.GetValues(property.PropertyType).GetValue(0);
-            var value = propertyValue is null ? Expression.Constant(defaultValue, property.PropertyType) : Expression.Constant(Enum.Parse(property.PropertyType, propertyValue, true), property.PropertyType);
+            var enumType = Nullable.GetUnderlyingType(property.PropertyType) ?? property.PropertyType;
+            var defaultValue = Enum.GetValues(enumType).GetValue(0);
+            var value = propertyValue is null ? Expression.Constant(defaultValue, property.PropertyType) : Expression.Constant(Enum.Parse(enumType, propertyValue, true), property.PropertyType);
             // Both sides are converted to the underlying integer type so greater/less compare by
             // numeric value, which plain enum operands do not support.
-            var type = Enum.GetUnderlyingType(property.PropertyType);
+            var type = Enum.GetUnderlyingType(enumType);
             var convertedValue = Expression.Convert(value, type);
             var parameter = Expression.Parameter(typeof(T));
             BinaryExpression condition;
@@ -377,10 +378,10 @@ namespace ServerService
                 return newType;
             }
 
-            // A nullable enum is not in the table and is not itself an enum, so it throws here.
-            if (type.IsEnum)
+            // A nullable enum is not in the table, so it maps to its underlying enum type here.
+            if ((Nullable.GetUnderlyingType(type) ?? type).IsEnum)
             {
-                return type;
+                return Nullable.GetUnderlyingType(type) ?? type;
             }
 
             throw new NotSupportedException("The type " + type.Name + " is not supported.");
