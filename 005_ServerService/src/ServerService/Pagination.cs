@@ -232,7 +232,8 @@ public static class Pagination
         }
 
 
-        // Cursors carry pagination.SortBy as Name, while PaginateAsync reads Cursor.Name when a
+        // Cursors carry the name of the property the page was sorted by (the incoming cursor's Name,
+        // or pagination.SortBy without a cursor), while PaginateAsync reads Cursor.Name when a
         // cursor is given. Changing which of the two names is written here changes which property
         // the next request sorts by.
         var pagedList = new PagedList<T>(queryResultLimited)
@@ -241,7 +242,7 @@ public static class Pagination
                 ? new PaginationCursor
                 {
                     Id = lastItem.Id,
-                    Name = pagination.SortBy,
+                    Name = withCursor ? pagination.Cursor.Name : pagination.SortBy,
                     Value = lastItemCursor,
                     IsForward = isAscFirst,
                     IsAsc = isAscFirst
@@ -251,7 +252,7 @@ public static class Pagination
                 ? new PaginationCursor
                 {
                     Id = firstItem.Id,
-                    Name = pagination.SortBy,
+                    Name = withCursor ? pagination.Cursor.Name : pagination.SortBy,
                     Value = firstItemCursor,
                     IsForward = !isAscFirst,
                     IsAsc = isAscFirst
@@ -286,7 +287,7 @@ public static class Pagination
             return ((DateTime)origValue).ToString("yyyy-MM-dd HH:mm:ss:fffffff", CultureInfo.CurrentCulture);
 
         if (type != null && type == typeof(Decimal))
-            return ((Decimal)origValue).ToString("#,##0.00", CultureInfo.CurrentCulture);
+            return ((Decimal)origValue).ToString(CultureInfo.CurrentCulture);
 
         return origValue.ToString();
     }
