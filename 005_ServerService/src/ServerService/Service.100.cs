@@ -71,7 +71,7 @@ namespace ServerService
                 // inner joins, so a refund whose host has no signed-in user returns no row.
                 // Customer and cash register use outer joins and may come back null, which is why
                 // their ids are read as nullable ints.
-                var refundRow = await dc.ExecuteReaderAsync(@$"select r.id, r.ref_date, idu.ID, (idu.first_name || ' ' || idu.last_name) as issued_by_user_name, cu.id, (cu.first_name || ' ' || cu.last_name) as customer_user_name, ch.ID_HOST, r.grandtotal, r.processing_end_date, r.is_fiscal, r.idsession, r.comment, r.refund_lines
+                var refundRow = await dc.ExecuteReaderAsync(@$"select r.id, r.ref_date, idu.ID, (idu.first_name || ' ' || idu.last_name) as issued_by_user_name, cu.id, (cu.first_name || ' ' || cu.last_name) as customer_user_name, ch.id as cash_register_id, r.grandtotal, r.processing_end_date, r.is_fiscal, r.idsession, r.comment, r.refund_lines
                                     from public.refund r 
                                     inner join public.hosts ih on ih.id_host = r.idhost
                                     inner join public.users idu on idu.id = ih.id_active_user_signin 
@@ -85,8 +85,8 @@ namespace ServerService
 
                 // Each refund row starts two more queries on the same context: one for every
                 // payment of the refund's session, one for the payments listed in refund_lines.
-                // The columns id1, id2 and id_host are the names the reader gives the repeated id
-                // columns: issued-by user, customer user and the cash register's host.
+                // The columns id1 and id2 are the names the reader gives the repeated id
+                // columns: issued-by user and customer user. The cash register id is aliased.
                 var refundRowData =
                     await refundRow
                     .ToDynamicListAsync(async x =>
@@ -98,7 +98,7 @@ namespace ServerService
                         issued_by_user_name = (string)x.issued_by_user_name,
                         customer_user_id = (int?)x.id2,
                         customer_user_name = (string)x.customer_user_name,
-                        cash_register_id = (int?)x.id_host,
+                        cash_register_id = (int?)x.cash_register_id,
                         grandtotal = (decimal)x.grandtotal,
                         processing_end_date = (DateTime)x.processing_end_date,
                         is_fiscal = (bool)x.is_fiscal,
