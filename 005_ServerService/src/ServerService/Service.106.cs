@@ -50,7 +50,7 @@ namespace ServerService
                             NumberOfExecutables = license.AppExes.Count,
                         },
                         Executables = license.AppExes
-                                .OrderBy(a => new { a.AppExe.App.Title, a.AppExe.Caption })
+                                .OrderBy(a => a.AppExe.App.Title).ThenBy(a => a.AppExe.Caption)
                                 .Select(exe => new ExecutableInfoDTO()
                                 {
                                     ApplicationId = exe.AppExe.AppId,
