@@ -124,7 +124,7 @@ namespace ServerService
 
                     // The duplicate check ignores the record being updated, so keeping the same
                     // host group does not count as a clash.
-                    var alreadyReferenced = productTime.DisallowedHostsGroup.Where(a => a.HostGroupId == timeProductDisallowedHostGroup.HostGroupId && a.Id != timeProductDisallowedHostGroup.Id).Count() > 0;
+                    var alreadyReferenced = await cx.ProductTimeHostDisallowed.Where(a => a.ProductTimeId == timeProductDisallowedHostGroup.TimeProductId && a.HostGroupId == timeProductDisallowedHostGroup.HostGroupId && a.Id != timeProductDisallowedHostGroup.Id).AnyAsync();
 
                     if (alreadyReferenced)
                     {
@@ -264,7 +264,7 @@ namespace ServerService
                 // one of them changes.
                 if (productHostGroupHiddenEntity.ProductId != productHiddenHostGroup.ProductId || productHostGroupHiddenEntity.HostGroupId != productHiddenHostGroup.HostGroupId)
                 {
-                    var product = await cx.Products.Where(a => a.Id == productHiddenHostGroup.ProductId).FirstOrDefaultAsync();
+                    var product = await cx.Products.Include(a => a.HiddenHostGroups).Where(a => a.Id == productHiddenHostGroup.ProductId).FirstOrDefaultAsync();
 
                     if (productHostGroupHiddenEntity.ProductId != productHiddenHostGroup.ProductId)
                     {
@@ -280,7 +280,7 @@ namespace ServerService
                     }
 
                     // The duplicate check ignores the record being updated. It reads the product's
-                    // HiddenHostGroups without an Include, on a non-proxy context.
+                    // HiddenHostGroups, which are loaded eagerly on this non-proxy context.
                     var alreadyReferenced = product.HiddenHostGroups.Where(a => a.HostGroupId == productHiddenHostGroup.HostGroupId && a.Id!= productHiddenHostGroup.Id).Count() > 0;
 
                     if (alreadyReferenced)
