@@ -143,14 +143,13 @@ public partial class Service : IApplicationExecutablesRepository, IProductsRepos
                     }
                 }
             }
-            if (filters.Start.HasValue)
+            if (filters.Start.HasValue && filters.End.HasValue)
             {
-                // Once a start date is given, the product is reloaded through this context by its
+                // Once a start and end date are given, the product is reloaded through this context by its
                 // Id. This replaces the one found before, and is null when no ProductId is set.
                 product = await context.ProductsBase.FindAsync(filters.ProductId);
                 dates.Add(filters.Start.Value);
-                // End is read without a HasValue check, so a filter with Start but no End throws
-                // here.
+                // End is known to be set here, as the block requires both Start and End.
                 dates.Add(filters.End.Value);
                 var quarters = Reporting.Graph.CalculateQuarters(filters.Start.Value, filters.End.Value);
 
