@@ -33,7 +33,7 @@ namespace ServerService
                             where (session.EndTime >= dateFrom || !session.EndTime.HasValue)
                                   && session.CreatedTime < dateTo
                                   && (!userId.HasValue || userId.Value == session.UserId)
-                                  && (!operatorId.HasValue || operatorId.Value == change.CreatedById)
+                                  && (!operatorId.HasValue || cx.SessionsChanges.Any(c => c.UserSessionId == session.Id && c.CreatedById == operatorId.Value))
                             select new UserSessionDetailsDTO
                             {
                                 Id = session.Id,
@@ -128,7 +128,8 @@ namespace ServerService
                                     current.LoginOperatorName = previous.LoginOperatorName;
                                 }
 
-                                result.Add(current);
+                                if (!operatorId.HasValue || current.LoginOperatorId == operatorId.Value)
+                                    result.Add(current);
                             }
                         }
 
