@@ -182,7 +182,8 @@ namespace ServerService
                             UserId = n.Key.UserId,
                             UserName = n.Key.UserName,
                             UserGroupId = n.Key.UserGroupId,
-                            PointsAward = n.Max(item => item.PointsAward)
+                            PointsAward = n.Max(item => item.PointsAward),
+                            Outstanding = n.Max(item => item.Outstanding)
                         }).ToList();
 
                     // These are invoices that are fully settled but have no payment rows and no
