@@ -55,7 +55,7 @@ namespace ServerService
                 r[i] = new TopUsersReportDTO();
                 // The group name is matched case-insensitively by lowering it and searching the
                 // enum names, so a group counts as a month only when the enum names are
-                // lower-case; -1 means the group is not a month.
+                // lower-case; an index below 1 means the group is not a month.
                 var month = Array.IndexOf(Enum.GetNames(typeof(GizmoEnums.Months)), filters.Group?[i].ToLower() ?? "");
                 IGizmoDbContextProviderExtensions.TransactionType? type =
                     Enum.TryParse(filters.Group?[i] ?? "", true, out IGizmoDbContextProviderExtensions.TransactionType parsedType)
@@ -69,7 +69,7 @@ namespace ServerService
                 // month group also replaces Range, which then stays in effect for the groups after
                 // it.
                 filters.Month = null;
-                if (month > -1)
+                if (month > 0)
                 {
                     // Accumulation is decided by comparing the range before it is overwritten with
                     // the month's own range.
@@ -85,6 +85,7 @@ namespace ServerService
                         EndDate = new(year, month, DateTime.DaysInMonth(year, month)).ToShortDateString()
                     };
                 }
+                var accumulative = filters.Accumulative;
                 tasks[i] = ReportsService
                     .GetTopUsersAsync(filters.Range.StartDate, filters.Range.EndDate, month > 0, filterCategoryIds, type?.ToString().ToUpper(), filters.Month, this, ct)
                 .ContinueWith((t, o) =>
@@ -107,7 +108,7 @@ namespace ServerService
                             // its own entry, its user id is cleared and the customer name is
                             // replaced by the category label, so rows group by category rather
                             // than by person.
-                            if (filters.Accumulative != true || up.UserId == null)
+                            if (accumulative != true || up.UserId == null)
                             {
                                 up.UserId = null;
                                 up.CustomerName = up.FilterCategory;
@@ -285,7 +286,7 @@ namespace ServerService
                                 CreatedAt = data.CreatedAt,
                                 CreatedBy = data.CreatedBy,
                                 Level = data.Level,
-                                TotalSpent = data.TotalSpent.ToString(),
+                                TotalSpent = data.TotalSpent?.ToString(),
                                 Complaiments = data.Complaiments,
                                 UserType = data.UserType,
                                 ReferralLevelOne = data.ReferralLevelOne,
@@ -398,8 +399,9 @@ namespace ServerService
         {
             using (var c = GetDbNonProxyContext())
             {
-                // When userId is null, -1 is looked up.
-                var user = await c.DemandFindAsync<User, UserModel>(userId ?? -1, ct);
+                // When userId is given, that user must exist.
+                if (userId != null)
+                    _ = await c.DemandFindAsync<User, UserModel>(userId.Value, ct);
                 // The final true and the nulls are passed through to the paging query as they
                 // stand.
                 return await c.PagedOperatorTransactionsListAsync(startDate, endDate, userId, null, null, null, registerId, paymentMethodId, null, true);
