@@ -40,6 +40,7 @@ namespace ServerService
         {
             Id = reservation.Id,
             Date = reservation.Date,
+            UserId = reservation.UserId,
             Duration = reservation.Duration,
             ContactPhone = reservation.ContactPhone,
             ContactEmail = reservation.ContactEmail,

@@ -26,5 +26,7 @@ public class ReservationModel : IWebApiModel
 
     public ReservationStatus Status { get; set; }
 
+    public int? UserId { get; set; }
+
     public List<ReservationModelUser> Users { get; set; }
 }
