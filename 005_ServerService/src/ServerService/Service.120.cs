@@ -177,14 +177,15 @@ namespace ServerService
                         To = (DateTime?)a.EndProcessingDateTime,
                     }).ToListAsync();
 
-                // Sums are grouped per transaction type over the whole range, not per day; the day
-                // rows below reuse these totals.
+                // Sums are grouped per day and transaction type; the day rows below join them by
+                // date.
                 var depositTransactions = await dbContext.NonProxyDepositTransactions.Where(a => ((a.UserId == filters.UserId)
                    && (a.ProcessDateTime >= filters.FilterDateFrom
-                   && a.ProcessDateTime < filters.FilterDateTo))).GroupBy(a => a.TransactionType).Select(
+                   && a.ProcessDateTime < filters.FilterDateTo))).GroupBy(a => new { a.ProcessDateTime.Date, a.TransactionType }).Select(
                    a => new
                    {
-                       TransactionType = a.Key,
+                       Date = a.Key.Date,
+                       TransactionType = a.Key.TransactionType,
                        Amount = a.Sum(b => b.Amount)
                    }).ToListAsync();
 
@@ -270,12 +271,13 @@ namespace ServerService
                              where depositTransaction.TransactionType == DepositTransactionType.GuaranteeIn
                              select new
                              {
-                                 // depositTransactions holds at most one row per TransactionType,
-                                 // so this join adds one match or, through DefaultIfEmpty, a
-                                 // single null per day.
+                                 // depositTransactions holds at most one row per TransactionType
+                                 // and day, so this join adds one match or, through
+                                 // DefaultIfEmpty, a single null per day.
+                                 Date = depositTransaction.Date,
                                  Amount = depositTransaction.Amount
                              })
-                            on true equals true
+                            on day.Date equals guaranteeIn.Date
                             into guaranteeInOuter
                             from guaranteeIn in guaranteeInOuter.DefaultIfEmpty()
 
@@ -284,9 +286,10 @@ namespace ServerService
                              where depositTransaction.TransactionType == DepositTransactionType.GuaranteeOut
                              select new
                              {
+                                 Date = depositTransaction.Date,
                                  Amount = depositTransaction.Amount
                              })
-                            on true equals true
+                            on day.Date equals guaranteeOut.Date
                             into guaranteeOutOuter
                             from guaranteeOut in guaranteeOutOuter.DefaultIfEmpty()
 
@@ -295,9 +298,10 @@ namespace ServerService
                              where depositTransaction.TransactionType == DepositTransactionType.AdjustIn
                              select new
                              {
+                                 Date = depositTransaction.Date,
                                  Amount = depositTransaction.Amount
                              })
-                            on true equals true
+                            on day.Date equals adjustIn.Date
                             into adjustInOuter
                             from adjustIn in adjustInOuter.DefaultIfEmpty()
 
@@ -306,9 +310,10 @@ namespace ServerService
                              where depositTransaction.TransactionType == DepositTransactionType.AdjustOut
                              select new
                              {
+                                 Date = depositTransaction.Date,
                                  Amount = depositTransaction.Amount
                              })
-                            on true equals true
+                            on day.Date equals adjustOut.Date
                             into adjustOutOuter
                             from adjustOut in adjustOutOuter.DefaultIfEmpty()
 
@@ -317,9 +322,10 @@ namespace ServerService
                              where depositTransaction.TransactionType == DepositTransactionType.IncomeByCard
                              select new
                              {
+                                 Date = depositTransaction.Date,
                                  Amount = depositTransaction.Amount
                              })
-                            on true equals true
+                            on day.Date equals depCard.Date
                             into depCardOuter
                             from depCard in depCardOuter.DefaultIfEmpty()
 
@@ -328,9 +334,10 @@ namespace ServerService
                              where depositTransaction.TransactionType == DepositTransactionType.Refund
                              select new
                              {
+                                 Date = depositTransaction.Date,
                                  Amount = depositTransaction.Amount
                              })
-                            on true equals true
+                            on day.Date equals refundDepOuter.Date
                             into refundDepOuterOuter
                             from refundDep in refundDepOuterOuter.DefaultIfEmpty()
 
@@ -373,8 +380,8 @@ namespace ServerService
                     AddressStreet = member.AddressStreet,
                     AddressNumber = member.AddressNumber,
                     Sex = member.Sex,
-                    ProfileImageId = member.ProfileImage.Id,
-                    ImageUrl = member.ProfileImage.ImageUrl,
+                    ProfileImageId = member.ProfileImage != null ? member.ProfileImage.Id : default,
+                    ImageUrl = member.ProfileImage?.ImageUrl,
                     Sessions = userSessions,
                     Reports = dates.Select(a => new ServerService.Reporting.Reports.Users.UserDayReportDTO(
                         a.Date,
@@ -495,8 +502,8 @@ namespace ServerService
         #region Backup management
 
         /// <summary>
-        /// Writes a vacuumed copy of the database to the backup file, zips it over the dbName path
-        /// in the data directory and returns the bytes, named with a .zip extension.
+        /// Writes a vacuumed copy of the database to the backup file, zips it to the dbName path
+        /// with a .zip extension in the data directory and returns the bytes, named with a .zip extension.
         /// </summary>
         public async Task<ExportDTO> ExportDbAsync()
         {
@@ -504,19 +511,21 @@ namespace ServerService
             var labelIOService = Program.service.Container.GetExportedValue<ILabelIOService>();
             var dbName = "Gizmo.db3";
             var backupDbName = "Gizmo_backup.db3";
+            var zipName = Path.ChangeExtension(dbName, ".zip");
             using (IGraphicalContext db = new GraphicalDefaultContext())
             {
+                File.Delete(Path.Combine(db.DataDir, backupDbName));
                 // VACUUM INTO produces a consistent compact copy while the live database stays
                 // open; SQLite fails if the target file already exists.
                 var task = await Task.Factory.StartNew(() => db.Database.ExecuteSqlRaw("vacuum main into {0}", Path.Combine(db.DataDir, backupDbName)));
-                // The zip is written to the path named Gizmo.db3, so the MIME type below is looked
-                // up from that name rather than from .zip.
-                labelIOService.ZipFile(Path.Combine(db.DataDir, backupDbName), Path.Combine(db.DataDir, dbName));
-                FileInfo info = new FileInfo(Path.Combine(db.DataDir, dbName));
+                // The zip is written to the path named by zipName, so the MIME type below is looked
+                // up from that .zip name.
+                labelIOService.ZipFile(Path.Combine(db.DataDir, backupDbName), Path.Combine(db.DataDir, zipName));
+                FileInfo info = new FileInfo(Path.Combine(db.DataDir, zipName));
                 var mime = MimeMapping.MimeUtility.GetMimeMapping(info.Name);
                 // The file name sent back is the base name with .zip, while the bytes are read
                 // from the path that holds the archive.
-                exportDTO = new ExportDTO() { FileData = File.ReadAllBytes(Path.Combine(db.DataDir, dbName)), FileType = mime, FileName = Path.ChangeExtension(Path.GetFileNameWithoutExtension(info.Name), ".zip") };
+                exportDTO = new ExportDTO() { FileData = File.ReadAllBytes(Path.Combine(db.DataDir, zipName)), FileType = mime, FileName = Path.ChangeExtension(Path.GetFileNameWithoutExtension(info.Name), ".zip") };
             }
             return exportDTO;
         }
