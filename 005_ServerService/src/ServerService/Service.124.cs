@@ -86,6 +86,7 @@ namespace ServerService
             // expression.
             var invoices = context.Invoices
                             .Include(m => m.RecievedCash)
+                            .Include(m => m.TransactionType)
                             .Where(m => productIds.Contains(m.Id))
                             .AsNoTracking();
 
@@ -192,6 +193,7 @@ namespace ServerService
             // line.
             linesQuery = linesQuery.Include(m => m.Invoice).ThenInclude(m => m.TransactionType);
             linesQuery = linesQuery.Include(m => m.ProductValue);
+            linesQuery = linesQuery.Include(m => m.CustomsData);
 
             var operatorNames = context.Users.Where(m => m.AccessLevel == AccessLevel.Cashier).AsNoTracking();
 
