@@ -37,8 +37,7 @@ namespace ServerService
         /// </summary>
         private async Task<ZLogReportDTO> LoadZLog(ZLogReportFilterDTO filters)
         {
-            // The report is created before the try so a valid object, tagged with the requested
-            // register, can be returned even when loading fails.
+            // The report is created before the try and is tagged with the requested register.
             ZLogReportDTO rvalue = new ZLogReportDTO(filters.RegisterNamber);
 
             try
@@ -175,14 +174,13 @@ namespace ServerService
             }
             catch (Exception e)
             {
-                // Errors are logged and swallowed, so callers always get a report; on failure it
-                // carries the register number but may hold no register transactions, which looks
-                // the same as a day with no activity.
+                // Errors are logged and then rethrown, so a failed load is not mistaken for a day
+                // with no activity.
                 _logger.LogError(e);
+                throw;
             }
 
-            // If the failure happens inside AddRange nothing partial is kept, but any rows added
-            // before an exception remain, so the result reflects how far the work got.
+            // The report is returned only when every query and the helper succeed.
             return rvalue;
 
         }
@@ -197,12 +195,10 @@ namespace ServerService
         /// </summary>
         public async Task<List<InvoicePaymentDTO>> LoadInvoicePayments(InvoicePaymentFilter filters)
         {
-            // Starting with an empty list means an unknown method or a failure both return empty
-            // rather than null.
+            // Starting with an empty list means an unknown method returns empty rather than null.
             List<InvoicePaymentDTO> rvalue = new List<InvoicePaymentDTO>();
 
-            // A null Method on the filter throws inside the try and is therefore logged, not
-            // propagated.
+            // A null Method on the filter throws inside the try and is logged, then propagated.
             try
             {
                 using (var context = CreateAccountsDbContext())
@@ -236,11 +232,12 @@ namespace ServerService
             catch (Exception e)
             {
 
-                // Failures are logged and an empty or previously assigned list is returned, so
-                // callers cannot tell an error from a period with no payments.
+                // Failures are logged and then rethrown, so callers can tell an error from a
+                // period with no payments.
                 _logger.LogError(e);
+                throw;
             }
-            // The using block has already disposed the context by here, also on the error path.
+            // The using block has already disposed the context by here; it also does so on the error path.
             return rvalue;
         }
     }
