@@ -66,6 +66,7 @@ namespace ServerService
       foreach (FiscalPrinterTaxSystemTypes taxEntry in Enum.GetValues<FiscalPrinterTaxSystemTypes>())
         if (ValidTaxSystem && suppotedReceiptTaxSystemTypes.HasFlag(taxEntry) &&
           taxEntry != FiscalPrinterTaxSystemTypes.AutoSelect &&
+          taxEntry != FiscalPrinterTaxSystemTypes.None &&
           invoice.InvoicePayments.Any(x => x.Amount > 0 && x.Amount - x.CreditAmount > 0)
         ) receipts.Add(MapToPOSReceipt(cashier, invoice, null, taxEntry, payAllEntries, payByCreditsEntries, null, false));
 
