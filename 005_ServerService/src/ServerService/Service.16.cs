@@ -94,6 +94,9 @@ namespace ServerService
                         decimal weekCost = 0;
                         for (int i = 0; i < billRateWeeklyMap.Count; i++)
                         {
+                            if (i == 0 && billRateWeeklyMap.First().Value == billRateWeeklyMap.Last().Value)
+                                continue;
+
                             BillRateGetWeeklyGet(billRateWeeklyMap, billRateWeeklyMap.Select(x => x.Key).ToList()[i], out var nrDuration);
                             BillRate r = billRates[billRateWeeklyMap.Select(x => x.Value).ToList()[i]];
                             decimal c = BillRateGetMoneyForTime(r, nrDuration.Value, isFirstUse);
@@ -244,7 +247,7 @@ namespace ServerService
                             // inserted there so the cycle starts at the target.
                             if (loopStep == null)
                             {
-                                var alternativeTargetMinuteStep = orderedSteps.Where(x => x.Minute <= loopToMinute).FirstOrDefault();
+                                var alternativeTargetMinuteStep = orderedSteps.Where(x => x.Minute <= loopToMinute).LastOrDefault();
                                 var newBillRateStep = new BillRateStep { Minute = loopToMinute };
                                 if (alternativeTargetMinuteStep is not null)
                                 {
