@@ -44,7 +44,7 @@ namespace ServerService
                 il.ProductName,
                 TotalSeconds = (double)il.Product.Minutes * (double)il.Quantity * BILL_CYCLE_SECONDS,
                 UsedSeconds = il.Usages.Any() ? il.Usages.Sum(x => x.Seconds) : 0,
-                FirstUsageDate = il.Usages.Select(x => (DateTime?)x.CreatedTime).FirstOrDefault(),
+                FirstUsageDate = il.Usages.OrderBy(x => x.CreatedTime).Select(x => (DateTime?)x.CreatedTime).FirstOrDefault(),
                 IsUsedOnMultipleSessions = il.Usages.Any(usage => !usage.UsageSession.IsActive),
                 HasUsePeriod = il.Product.UsePeriod != null,
                 UsePeriodStart = il.Product.UsePeriod != null ? il.Product.UsePeriod.StartDate : default(DateTime?),

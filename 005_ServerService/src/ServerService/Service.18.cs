@@ -60,7 +60,7 @@ namespace ServerService
                     il.IsVoided,
                     il.UserId,
                     il.CreatedTime,
-                    FirstUsageDate = il.Usages.Select(x => x.CreatedTime).FirstOrDefault(),
+                    FirstUsageDate = il.Usages.OrderBy(x => x.CreatedTime).Select(x => x.CreatedTime).FirstOrDefault(),
                     TotalSeconds = (double)il.Quantity * BILL_CYCLE_SECONDS,
                     SecondsUsed = il.Usages.Any() ? il.Usages.Sum(x => x.Seconds) : 0
                 };

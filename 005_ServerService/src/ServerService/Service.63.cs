@@ -46,7 +46,7 @@ namespace ServerService
                         il.InvoiceId,
                         TotalSeconds = il.Product.Minutes * (double)il.Quantity * BILL_CYCLE_SECONDS,
                         UsedSeconds = il.Usages.Count > 0 ? il.Usages.Sum(x => x.Seconds) : 0,
-                        FirstUsageDate = il.Usages.Select(x => (DateTime?)x.CreatedTime).FirstOrDefault(),
+                        FirstUsageDate = il.Usages.OrderBy(x => x.CreatedTime).Select(x => (DateTime?)x.CreatedTime).FirstOrDefault(),
                         IsUsedOnMultipleSessions = il.Usages.Any(usage => !usage.UsageSession.IsActive),
                         UsePeriodStart = il.Product.UsePeriod != null ? il.Product.UsePeriod.StartDate : (DateTime?)null,
                         UsePeriodEnd = il.Product.UsePeriod != null ? il.Product.UsePeriod.EndDate : (DateTime?)null,

@@ -40,7 +40,7 @@ namespace ServerService
                 TotalSeconds = il.Product.Minutes * (double)il.Quantity * BILL_CYCLE_SECONDS,
                 //never should get null ?
                 UsedSeconds = il.Usages.Count > 0? il.Usages.Sum(x => x.Seconds): 0d,
-                FirstUsageDate = il.Usages.Select(x => (DateTime?)x.CreatedTime).FirstOrDefault(), //find first usage date
+                FirstUsageDate = il.Usages.OrderBy(x => x.CreatedTime).Select(x => (DateTime?)x.CreatedTime).FirstOrDefault(), //find first usage date
                 IsUsedOnMultipleSessions = il.Usages.Any(usage => !usage.UsageSession.IsActive),
 
                 UsePeriodStart = il.Product.UsePeriod != null ? (DateTime?)il.Product.UsePeriod.StartDate : null,

@@ -54,7 +54,7 @@ namespace ServerService
                               il.Product.ExpireAtDayTimeMinute,
                               il.Product.UseOrder,
                               il.CreatedTime,
-                              FirstUsageDate = il.Usages.Select(x => (DateTime?)x.CreatedTime).FirstOrDefault(),
+                              FirstUsageDate = il.Usages.OrderBy(x => x.CreatedTime).Select(x => (DateTime?)x.CreatedTime).FirstOrDefault(),
                               IsUsedOnMultipleSessions = il.Usages.Any(usage => !usage.UsageSession.IsActive),
                               HasUsePeriod = il.Product.UsePeriod != null,
                               UsePeriodStart = il.Product.UsePeriod != null ? il.Product.UsePeriod.StartDate : default(DateTime?),

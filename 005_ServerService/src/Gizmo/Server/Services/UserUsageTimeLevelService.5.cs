@@ -34,7 +34,7 @@ namespace Gizmo.Server.Services
                                               e.IsVoided,
                                               e.UserId,
                                               e.CreatedTime,
-                                              FirstUsageDate = e.Usages.Select(x => (DateTime?)x.CreatedTime).FirstOrDefault(),
+                                              FirstUsageDate = e.Usages.OrderBy(x => x.CreatedTime).Select(x => (DateTime?)x.CreatedTime).FirstOrDefault(),
                                               TotalSeconds = (double)e.Quantity * 60,
                                               SecondsUsed = e.Usages.Any() ? e.Usages.Sum(x => x.Seconds) : 0
                                           })
