@@ -282,9 +282,8 @@ namespace ServerService
                             // already expired
                             return -1;
                         }
-                        // This path returns before use periods and day time periods are checked,
-                        // so those limits are not applied to lines with a day time expiration.
-                        return -2;
+                        // Not expired yet; use periods and day time periods are still checked
+                        // below.
                     }
                     else
                     {
@@ -377,7 +376,7 @@ namespace ServerService
                 if (foundDayTimePeriodInProgress)
                 {
                     dayTimePeriodExpiresAfter = foundDayTimePeriod.EndSecond - daySecond;
-                    ret = -2;
+                    ret = ret > 0 ? ret : -2;
                 }
                 else
                 {
@@ -386,7 +385,7 @@ namespace ServerService
                         // After a full loop dayOfWeek is back at the first day searched; this
                         // retries it as a day one week ahead, using its earliest period even if
                         // that start is before the current time of day.
-                        i = 6;
+                        i = 7;
                         foundDayTimePeriod = invoiceLineTime
                        .UsePeriods[dayOfWeek]
                        .OrderBy(x => x.StartSecond)
@@ -404,9 +403,9 @@ namespace ServerService
                     DateTime nextDate = new DateTime(currentTime.Year, currentTime.Month, currentTime.Day);
                     nextDate = nextDate.AddDays(i);
                     nextDate = nextDate.AddSeconds(foundDayTimePeriod.StartSecond);
-                    // currentTime may have been moved forward to the use period start, so the
-                    // result is relative to that moment, not to the original time.
-                    ret = nextDate.Subtract(currentTime).TotalSeconds;
+                    // currentTime may have been moved forward to the use period start, so that
+                    // shift is added back to give a result relative to the original time.
+                    ret = (ret > 0 ? ret : 0) + nextDate.Subtract(currentTime).TotalSeconds;
                 }
             }
             return ret;
