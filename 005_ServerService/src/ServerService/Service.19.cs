@@ -116,11 +116,11 @@ namespace ServerService
                 throw new ArgumentNullException(nameof(skinName));
 
             string skinPath = Path.Combine(SETTINGS_SKINS_FOLDER_PATH, skinName);
-            // A skin counts as existing only when its folder has neither config.xml nor
+            // A skin counts as existing only when its folder has config.xml or
             // config.json.
             return Directory.Exists(skinPath)
-                && !File.Exists(Path.Combine(skinPath, "config.xml"))
-                && !File.Exists(Path.Combine(skinPath, "config.json"));
+                && (File.Exists(Path.Combine(skinPath, "config.xml"))
+                || File.Exists(Path.Combine(skinPath, "config.json")));
         }
 
         ///<inheritdoc/>
