@@ -206,7 +206,7 @@ namespace ServerService
                                     {
                                         hostComputer.IsDeleted = false;
                                         hostComputer.HostGroupId = null;
-                                        hostComputer.Number = ctx.HostComputers.Select(host => host.Number).DefaultIfEmpty(1).Max();
+                                        hostComputer.Number = ctx.HostComputers.Select(host => host.Number).DefaultIfEmpty(0).Max() + 1;
                                         ctx.HostComputers.Attach(hostComputer);
                                         ctx.Entry(hostComputer).Property(host => host.Number).IsModified = true;
                                         ctx.Entry(hostComputer).Property(host => host.HostGroupId).IsModified = true;
@@ -284,7 +284,7 @@ namespace ServerService
                                 if (TryGetClientModuleInfo(out var currentModuleInfo))
                                 {
                                     var currentVersionInfo = currentModuleInfo.Version;
-                                    var lockAcquired = true;
+                                    var lockAcquired = !IS_IN_CONTAINER;
                                     try
                                     {
                                         if (IS_IN_CONTAINER)
