@@ -74,13 +74,13 @@ namespace ServerService
                     invoicePaymentQuery = invoicePaymentQuery.Where(transaction => transaction.RegisterId == registerId);
                 }
 
-                // A voided invoice drops out only when it has a void inside both bounds. If start
-                // or end is null the condition is false, so voided invoices stay in. Invoice count
+                // A voided invoice drops out only when it has a void inside both bounds. A null
+                // start or end is not applied as a bound. Invoice count
                 // and the invoiced totals use invoicesQuery, which keeps voided invoices; tax,
                 // cost, outstanding and per-operator figures use this narrower set.
                 var invoices = invoicesQuery
-                    .Where(invoice => !invoice.IsVoided || !invoice.Voids.Any(invoiceVoid => (start != null ? invoiceVoid.CreatedTime >= start : false)
-                    && (end != null ? invoiceVoid.CreatedTime <= end : false)));
+                    .Where(invoice => !invoice.IsVoided || !invoice.Voids.Any(invoiceVoid => (start != null ? invoiceVoid.CreatedTime >= start : true)
+                    && (end != null ? invoiceVoid.CreatedTime <= end : true)));
 
                 // A payment counts here only if its invoice passed the filters above and the
                 // payment itself falls in the period. A payment made today on an invoice from last
