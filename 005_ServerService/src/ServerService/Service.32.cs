@@ -168,9 +168,9 @@ namespace ServerService
                     break;
                 case ReportChartPeriodType.Month:
                     var weekStartDate = dateStart;
-                    // The walk back to weekStartDay runs only when dateStart is not a Monday; a
-                    // Monday dateStart is used as the week start whatever weekStartDay is.
-                    if (weekStartDate.DayOfWeek != DayOfWeek.Monday)
+                    // The walk back to weekStartDay runs only when dateStart is not already on
+                    // weekStartDay.
+                    if (weekStartDate.DayOfWeek != weekStartDay)
                         for (; weekStartDate.DayOfWeek != weekStartDay; weekStartDate = weekStartDate.AddDays(-1)) ;
 
                     var elapsedWeeks = dateTo.Subtract(weekStartDate).TotalDays;
