@@ -326,6 +326,8 @@ namespace ServerService
             // Blank or whitespace-only keys are rejected before any database access.
             if (string.IsNullOrWhiteSpace(key))
                 throw new ArgumentNullException(nameof(key));
+            if (string.IsNullOrWhiteSpace(group))
+                group = null;
 
             using (DefaultDbContext db = GetDbNonProxyContext())
             {
