@@ -120,7 +120,7 @@ namespace ServerService
                                                PointsPrice = product?.GroupPrice?.PointsPrice ?? product.PointsPrice,
                                                Award = product.Points,
                                                PurchaseOptions = product?.GroupPrice?.PurchaseOptions ?? product.PurchaseOptions,
-                                               IsOutOfStock = product.StockOptions.HasFlag(StockOptionType.EnableStock) && product.StockAmount > 0,
+                                               IsOutOfStock = product.StockOptions.HasFlag(StockOptionType.EnableStock) && product.StockAmount <= 0,
                                                ProductImageId = product.ProductImageId,
                                                TaxRate = product.TaxRate,
                                                Type = product.Type,
