@@ -273,7 +273,8 @@ namespace ServerService
             //users outstanding invoiced unpaid session time
             decimal unpaidUsage = await cx.InvoiceLineSession.AsNoTracking()
                 .Where(a => a.UserId == userId && !a.IsVoided && !a.Invoice.IsVoided && a.Invoice.Status != InvoiceStatus.Paid)
-                .Select(a => a.Invoice.Outstanding).DefaultIfEmpty().SumAsync(ct);
+                .Select(a => new { a.Invoice.Id, a.Invoice.Outstanding }).Distinct()
+                .Select(a => a.Outstanding).DefaultIfEmpty().SumAsync(ct);
 
             //add user unpaid sessions
             decimal currentActiveSessionTotal = await cx.UsageSessions.AsNoTracking()
