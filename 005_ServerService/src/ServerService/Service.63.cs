@@ -184,13 +184,12 @@ namespace ServerService
                             if (ExpireTimeMinutesBefore <= ExpireTimeHoursBefore)
                                 UserProductTime.IsExpired = true;
 
-                            // The reported date is built from today's date, not the start date.
-                            // One day is added when the start time of day is at or after the
-                            // cut-off. Example: now 07:00 with the 22:00 start above gives
-                            // tomorrow 06:00.
+                            // The reported date is built from the start date. One day is added
+                            // when the start time of day is at or after the cut-off. Example: the
+                            // 22:00 start above gives 06:00 on the day after the start.
                             var appendDays = expireHour >= expiryMinutes ? 1 : 0;
 
-                            var expiryDate1 = new DateTime(currentTime.Year, currentTime.Month, currentTime.Day, 0, 0, 0);
+                            var expiryDate1 = new DateTime(expireFrom.Value.Year, expireFrom.Value.Month, expireFrom.Value.Day, 0, 0, 0);
 
                             expiryDate1 = expiryDate1.Add(expiryMinutes).AddDays(appendDays);
 

@@ -164,11 +164,11 @@ namespace ServerService
                             //calculate expiration date
                             double dayStep = dateTimeOfDay >= targetTimeOfDay ? 1 : 0;
 
-                            // The expiry date is built from the current date, not the base date.
+                            // The expiry date is built from the base date, not the current date.
                             // One day is added when the base time of day is at or after the
                             // target. For example, with base 22:00 and target 06:00, the result is
-                            // 06:00 on the day after the current date.
-                            var dt = new DateTime(currentTime.Year, currentTime.Month, currentTime.Day, 0, 0, 0);
+                            // 06:00 on the day after the base date.
+                            var dt = new DateTime(baseValue.Year, baseValue.Month, baseValue.Day, 0, 0, 0);
                             dt = dt.Add(targetTimeOfDay);
                             dt = dt.AddDays(dayStep);
 

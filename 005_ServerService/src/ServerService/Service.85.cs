@@ -186,10 +186,9 @@ namespace ServerService
                             // When the start time of day is at or past the expiry time of day, the
                             // expiry falls on the next calendar day.
                             var add = fromTimeSpan >= pkgTimeSpan ? 1 : 0;
-                            // The expiry date is built from the current date, not from the start
-                            // date. After midnight with add = 1, it lands one day later than the
-                            // wrapped comparison above.
-                            DateTime dateTime = new DateTime(currentTime.Year, currentTime.Month, currentTime.Day, 0, 0, 0);
+                            // The expiry date is built from the start date, as in the wrapped
+                            // comparison above.
+                            DateTime dateTime = new DateTime(from.Value.Year, from.Value.Month, from.Value.Day, 0, 0, 0);
                             dateTime = dateTime.Add(pkgTimeSpan);
                             dateTime = dateTime.AddDays(add);
                             // Only ever shortens the expiry date. The earliest of period end, time
@@ -307,7 +306,7 @@ namespace ServerService
                             // Start time of day at or past the expiry minute moves the expiry to
                             // the next day.
                             var add = fromTimeSpan >= pkgTimeSpan ? 1 : 0;
-                            DateTime dateTime = new DateTime(currentTime.Year, currentTime.Month, currentTime.Day, 0, 0, 0);
+                            DateTime dateTime = new DateTime(from.Value.Year, from.Value.Month, from.Value.Day, 0, 0, 0);
                             dateTime = dateTime.Add(pkgTimeSpan);
                             dateTime = dateTime.AddDays(add);
                             if (!pkg1ExpiryDate.HasValue || dateTime < pkg1ExpiryDate)
