@@ -246,6 +246,7 @@ namespace ServerService
 
             cx.Entry(shift).Property(x => x.IsActive).IsModified = true;
             cx.Entry(shift).Property(x => x.EndTime).IsModified = true;
+            cx.Entry(shift).Property(x => x.EndedById).IsModified = true;
             cx.Entry(shift).Property(x => x.IsEnding).IsModified = true;
 
             //links shift id for all provided shift counts
