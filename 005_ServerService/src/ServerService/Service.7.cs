@@ -165,9 +165,9 @@ namespace ServerService
 
             created = InvoicePayment(userInvoicePayment.InvoiceId, userInvoicePayment.Amount, userInvoicePayment.AmountReceived, userInvoicePayment.PaymentMethodId);
 
-            // The returned id is the PaymentId of the created record, not the InvoicePayment's own
-            // Id.
-            return new CreateResult() { Id = created.PaymentId }; ;
+            // The returned id is the InvoicePayment's own Id, not the PaymentId of the created
+            // record.
+            return new CreateResult() { Id = created.Id }; ;
         }
 
         InvoiceModel InvoiceEntityToDTO(Invoice invoice, bool includePayments, bool includeRefunds, IEnumerable<RefundInvoicePayment>? refunds)
