@@ -146,7 +146,7 @@ namespace ServerService
 				// This overload works the other way round: the money amount is fixed and the
 				// minutes are derived from the user's bill profile.
 				var minutes = BillProfileGetTimeForUser(userId, amount, DateTime.Now, context, true);
-				var roundedMinutes = minutes ?? double.MaxValue;
+				var roundedMinutes = minutes ?? 0;
 				if (roundedMinutes <= 0)
 					return null;
 				var total = amount;
@@ -216,12 +216,6 @@ namespace ServerService
 
 					if (filter.End.HasValue)
 						query = query.Where(tr => tr.CreatedTime <= filter.End);
-
-					if (filter.Skip.HasValue)
-						query = query.Skip(filter.Skip.Value);
-
-					if (filter.Take.HasValue)
-						query = query.Take(filter.Take.Value);
 				}
 
 				// Without the ViewPastDaysRegisterTransactions claim, a manager sees only rows
@@ -252,6 +246,15 @@ namespace ServerService
 
 						query = query.Where(a => a.CreatedTime >= businessDayStart);
 					}
+				}
+
+				if (filter is { })
+				{
+					if (filter.Skip.HasValue)
+						query = query.Skip(filter.Skip.Value);
+
+					if (filter.Take.HasValue)
+						query = query.Take(filter.Take.Value);
 				}
 
 				var projection = query.Select(rt => new RegisterTransactionInfo

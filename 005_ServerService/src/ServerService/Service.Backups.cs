@@ -46,14 +46,6 @@ namespace ServerService
                     {
                         query = query.Where(tr => tr.CreatedTime <= filter.End);
                     }
-                    if (filter.Take.HasValue)
-                    {
-                        query = query.Take(filter.Take.Value);
-                    }
-                    if (filter.Skip.HasValue)
-                    {
-                        query = query.Skip(filter.Skip.Value);
-                    }
                 }
                 // The business-day restriction applies only when a manager principal is set.
                 // Without one, past days stay visible.
@@ -85,6 +77,17 @@ namespace ServerService
                         // This is combined with any filter.Start by AND, so the later of the two
                         // bounds wins.
                         query = query.Where(a => a.CreatedTime >= businessDayStart);
+                    }
+                }
+                if (filter != null)
+                {
+                    if (filter.Take.HasValue)
+                    {
+                        query = query.Take(filter.Take.Value);
+                    }
+                    if (filter.Skip.HasValue)
+                    {
+                        query = query.Skip(filter.Skip.Value);
                     }
                 }
                 // The projection runs as one database query with a subquery per field. Type 0 rows
