@@ -106,12 +106,12 @@ namespace ServerService
 			}
 
 			// Reached when no reservation is running, or when the running one has passed its
-			// unlock period. Picks the first future reservation on this host, which is not ordered
-			// by date.
+			// unlock period. Picks the nearest future reservation on this host, ordered by date.
 			var nextRes = cx.Reservations
 						.Where(reservation => reservation.Status == ReservationStatus.Active)
 						.Where(reservation => reservation.Hosts.Any(host => host.HostId == hostId))
 						.Where(reservation => reservation.Date > currentTime)
+						.OrderBy(reservation => reservation.Date)
 						.Select(reservation => new { reservation.Id, reservation.Pin, reservation.UserId, reservation.Date, Users = reservation.Users.Select(user => user.UserId).ToList() })
 						.FirstOrDefault();
 			if (nextRes != null)
@@ -379,9 +379,9 @@ namespace ServerService
 							.Where(userGroup => userGroup.Id == user.UserGroupId)
 							.Select(userGroup => userGroup.RequiredUserInfo)
 							.Single();
-						// XOR with the group's flags clears SetPassword if the group also requires
+						// OR with the group's flags keeps SetPassword if the group also requires
 						// it.
-						requiredUserInfo ^= res;
+						requiredUserInfo |= res;
 					}
 				}
 			}
