@@ -113,7 +113,7 @@ namespace ServerService
                 // Active is matched as a flag, so sessions holding Active together with other
                 // states are included.
                 var openSessions = dbContext.Sessions.Where(session => session.State.HasFlag(SessionState.Active));
-                // LastActivation takes the Span of the lowest-Id change whose state is exactly
+                // LastActivation takes the Span of the highest-Id change whose state is exactly
                 // Active. If there is no such change, it gets the type's default value.
                 return openSessions.Select(session => new OpenSessionInfo()
                 {
@@ -123,7 +123,7 @@ namespace ServerService
                     State = session.State,
                     Slot = session.Slot,
                     Span = session.Span,
-                    LastActivation = session.UserSessionChanges.OrderBy(change => change.Id).Where(change => change.State == SessionState.Active).Select(activation => activation.Span).FirstOrDefault(),
+                    LastActivation = session.UserSessionChanges.OrderByDescending(change => change.Id).Where(change => change.State == SessionState.Active).Select(activation => activation.Span).FirstOrDefault(),
                 }).ToList();
             }
         }
