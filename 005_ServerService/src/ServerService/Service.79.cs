@@ -150,9 +150,9 @@ namespace ServerService
 
                     if (slot.HasValue)
                     {
-                        // The slot must lie between 0 and hostMaximumSessions inclusive. For
-                        // example, with 4 users, slots 0 to 4 pass this check and 5 is rejected.
-                        if (slot.Value > hostMaximumSessions)
+                        // The slot must lie between 0 and hostMaximumSessions - 1. For
+                        // example, with 4 users, slots 0 to 3 pass this check and 4 is rejected.
+                        if (slot.Value >= hostMaximumSessions)
                         {
                             return new GuestReserveResult(UserReserveResult.INVALID_DATA);
                         }

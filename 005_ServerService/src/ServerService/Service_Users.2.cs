@@ -94,10 +94,9 @@ namespace ServerService
                 int hostMaximumSessions = (host as HostEndpoint)?.MaximumUsers ?? 1;
                 if (hostMaximumSessions <= 0)
                     return LoginResult.HostPassiveForLogin;
-                // Only the upper bound of the slot is checked here, so a slot equal to the maximum
-                // passes. For example, with MaximumUsers 4, slot 4 is accepted and slot 5 is
-                // rejected.
-                if (slot.HasValue && slot.Value > hostMaximumSessions)
+                // Only the upper bound of the slot is checked here. Slots are zero-based, so with
+                // MaximumUsers 4, slot 3 is accepted and slot 4 is rejected.
+                if (slot.HasValue && slot.Value >= hostMaximumSessions)
                     return LoginResult.SlotUnavailable;
 
                 int? hostGroupId = host.HostGroupId;
@@ -494,7 +493,7 @@ namespace ServerService
                     return LoginResult.AccessDeniedHost;
                 if (slot.HasValue)
                 {
-                    if (slot.Value > hostMaximumSessions)
+                    if (slot.Value >= hostMaximumSessions)
                         return LoginResult.SlotUnavailable;
                     // Guest logins also reject negative slot numbers, which OnUserLogin does not
                     // check.

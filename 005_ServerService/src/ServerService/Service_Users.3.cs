@@ -54,7 +54,7 @@ namespace ServerService
 
                 if (slot != null)
                 {
-                    if (slot.Value > hostMaximumSessions)
+                    if (slot.Value >= hostMaximumSessions)
                         return LoginResult.InvalidSlot;
 
                     if (slot.Value < 0)
