@@ -554,8 +554,8 @@ namespace ServerService
                             item.Restore();
                         }
                         // Example: balance -5 with a credit limit of 20 gives 15 to spend before
-                        // invoicing. Unpaid invoices are taken off again under AllInvoices.
-                        var userBalanceAfterInvoice = userBalance + user.CreditLimit;
+                        // invoicing. Unpaid invoices are then taken off once under AllInvoices.
+                        var userBalanceAfterInvoice = userDeposit - userUnpaidClosedUsageSessions - userUnpaidActiveUsageSessions + user.CreditLimit;
 
                         if (user.CreditLimitOptions?.HasFlag(CreditLimitOptionType.AllInvoices) ?? false)
                         {
