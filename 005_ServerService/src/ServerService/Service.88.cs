@@ -573,13 +573,13 @@ namespace ServerService
         public IQueryable<FinancialsReportData> GetFinancialReports()
         {
             var users = this.DBProvider.Users.Where(_x => _x.UserType == SharedLib.UserType.Self);
-            // DefaultIfEmpty keeps invoices that have no non-membership discount. For those rows d
-            // is null, which the null checks on d.Amount turn into 0.
+            // d holds the summed non-membership discounts of each invoice. For invoices without
+            // any, d.Amount is null, which the null checks on d.Amount turn into 0.
             var reportData =
                 (from i in
                      (
                          from i in this.DBProvider.Invoices
-                         from d in i.Discounts.Where(_x => _x.ForMembership == false).DefaultIfEmpty()
+                         let d = new { Amount = i.Discounts.Where(_x => _x.ForMembership == false).Sum(_x => (decimal?)_x.Amount) }
                          join u in users on i.UserId equals u.Id
 
                          group new { i, d } by new { GroupId = u.UserGroupId, u.UserGroup.Name } into g
