@@ -106,9 +106,8 @@ namespace ServerService
 				else
 				{
 					// An operator who only has refunds gets an entry with a negative total; the
-					// name lookup throws KeyNotFoundException if the id is missing from the
-					// working-operator list.
-					operatorTotal = new OperatorBasicSummary() { OperatorId = refundOperatorId, OperatorName = operators[refundOperatorId] };
+					// name is left empty if the id is missing from the working-operator list.
+					operatorTotal = new OperatorBasicSummary() { OperatorId = refundOperatorId, OperatorName = operators.GetValueOrDefault(refundOperatorId) };
 					operatorTotal.Total = operatorTotal.Total - refund.Total;
 					report.TotalsByOperator.Add(refundOperatorId, operatorTotal);
 				}
@@ -581,7 +580,7 @@ namespace ServerService
                 var report = new RevenueSummaryReport();
 
                 report.TotalsByProduct = invoicesLines.GroupBy(x => x.Key.ProductId)
-                .ToDictionary(g => new { ProductName = g.First().Key.ProductName, ProductId = g.First().Key.ProductId }, g => new RevenueSummaryByProduct()
+                .ToDictionary(g => new { ProductName = products.FirstOrDefault(p => p.Id == g.Key)?.Name ?? g.First().Key.ProductName, ProductId = g.First().Key.ProductId }, g => new RevenueSummaryByProduct()
                 {
                     Quantity = g.Select(s => s.Value.Quantity).DefaultIfEmpty().Sum(),
                     Value = g.Select(s => s.Value.Value).DefaultIfEmpty().Sum(),
@@ -650,7 +649,7 @@ namespace ServerService
             return new PaymentsTransferReportDTO()
             {
                 Values = cx.Queryable<FinantialActivity>().Select(PaymentsTransferReportRow.Init)
-                .Select(x => { x.PaymentMethodName = paymentmethodData[x.PaymentMethodId!.Value]; return x; })
+                .Select(x => { x.PaymentMethodName = paymentmethodData.GetValueOrDefault(x.PaymentMethodId.GetValueOrDefault()); return x; })
                 .ApplyFilter(filters)
                 .ApplyOrder(filters)
                 .ToList()
