@@ -172,7 +172,7 @@ namespace ServerService
             {
                 new()
                 {
-                    PaymentMethod = (methodFiscalId == -2 || cashMethods.Contains(methodFiscalId)) ? Gizmo.PointOfService.Enums.FiscalPrinterPaymentMethods.Card : Gizmo.PointOfService.Enums.FiscalPrinterPaymentMethods.Cash,
+                    PaymentMethod = (methodFiscalId == -2 || (methodFiscalId > 0 && !cashMethods.Contains(methodFiscalId))) ? Gizmo.PointOfService.Enums.FiscalPrinterPaymentMethods.Card : Gizmo.PointOfService.Enums.FiscalPrinterPaymentMethods.Cash,
                     Amount = refundTotal
                 }
             };
