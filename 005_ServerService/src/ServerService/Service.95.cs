@@ -165,7 +165,7 @@ namespace ServerService
           a.data.LegalCopyright,
           a.data.AssemblyVersion,
 
-          UserName = a.Applicationdata.Sessions.Select(a => a.User.Username).FirstOrDefault(),
+          UserName = a.Applicationdata.Sessions.Where(a => userId == null || a.UserId == userId).Select(a => a.User.Username).FirstOrDefault(),
           executionsCount = a.data.ExecutionsCount
         });
         return await queryFinal.Select(a => new ExecutableExecutionInfoDTO()
