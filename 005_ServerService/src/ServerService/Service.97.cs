@@ -56,7 +56,7 @@ namespace ServerService
                         UniqueDeviceId = group.Key.uniqueId,
                         Hosts = group.Select(a => a.HostId).ToList()
                     })
-                    .SingleOrDefault();
+                    .FirstOrDefault();
 
                 // there's no hdmi device with such hostId
                 if (deviceWithHosts is not null)
