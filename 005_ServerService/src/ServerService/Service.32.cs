@@ -197,11 +197,10 @@ namespace ServerService
                     {
                         dateStart = new DateTime(dateStart.Year, dateStart.Month, 1, sessionStartHour, sessionStartMin, sessionStartSec);
                     }
-                    // Months are estimated as 31-day blocks and rounded up, so this is a count of
-                    // AddMonths steps rather than an exact calendar month difference. Example: 45
-                    // days gives 1 plus a remainder, so 2 months.
-                    int totalElapsedMonths = (int)dateTo.Subtract(dateStart).TotalDays / 31;
-                    if ((int)dateTo.Subtract(dateStart).TotalDays % 31 != 0)
+                    // Months are the calendar months the range touches. Example: 1 Feb to 3 Apr
+                    // gives 3 months.
+                    int totalElapsedMonths = (dateTo.Year - dateStart.Year) * 12 + dateTo.Month - dateStart.Month;
+                    if (dateTo > dateStart.AddMonths(totalElapsedMonths))
                         totalElapsedMonths = totalElapsedMonths + 1;
                     for (int i = 0; i < totalElapsedMonths; i++)
                     {

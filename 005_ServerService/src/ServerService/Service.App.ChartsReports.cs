@@ -107,9 +107,9 @@ namespace ServerService
                 case ReportChartPeriodType.Week:
 
                     int weeksCount = 0;
-                    // The walk back to startDay is skipped when dateFrom falls on a Monday,
-                    // whatever startDay is.
-                    if (tmpFirstBusinessDayOfWeekDate.DayOfWeek != DayOfWeek.Monday)
+                    // The walk back to startDay is skipped when dateFrom already falls on
+                    // startDay.
+                    if (tmpFirstBusinessDayOfWeekDate.DayOfWeek != startDay)
                     {
                         // This finishes within 6 steps, because every weekday is reached going
                         // backwards.
@@ -120,7 +120,7 @@ namespace ServerService
                     }
                     // Any remaining partial week adds one more bucket. For example, 10 days from
                     // the week start gives 1 + 1 = 2 buckets.
-                    int tmpDays = (int)dateTo.Subtract(tmpFirstBusinessDayOfWeekDate).TotalDays;
+                    int tmpDays = (int)Math.Ceiling(dateTo.Subtract(tmpFirstBusinessDayOfWeekDate).TotalDays);
                     weeksCount += tmpDays / 7;
                     if (tmpDays % 7 != 0)
                     {
@@ -162,18 +162,18 @@ namespace ServerService
                     {
                         tmpFirstBusinessDayOfWeekDate = new DateTime(dateFrom.Year, dateFrom.Month, 1);
                     }
-                    // The bucket count treats a month as 31 days and rounds any remainder up. For
-                    // example, 45 days gives 2 buckets.
-                    int monthsCount = ((int)dateTo.Subtract(tmpFirstBusinessDayOfWeekDate).TotalDays / 31);
-                    if ((int)dateTo.Subtract(tmpFirstBusinessDayOfWeekDate).TotalDays % 31 != 0)
+                    // The bucket count is the number of calendar months the range touches. For
+                    // example, 1 Feb to 3 Apr gives 3 buckets.
+                    int monthsCount = (dateTo.Year - tmpFirstBusinessDayOfWeekDate.Year) * 12 + dateTo.Month - tmpFirstBusinessDayOfWeekDate.Month;
+                    if (dateTo > tmpFirstBusinessDayOfWeekDate.AddMonths(monthsCount))
                     {
                         monthsCount++;
                     }
 
                     for (int i = 0; i < monthsCount; i++)
                     {
-                        // AddMonths on the 1st gives true calendar months, while the count above
-                        // uses 31-day steps.
+                        // AddMonths on the 1st gives true calendar months, matching the count
+                        // above.
                         DateTime tmpDateFrom = new DateTime(tmpFirstBusinessDayOfWeekDate.Year, tmpFirstBusinessDayOfWeekDate.Month, tmpFirstBusinessDayOfWeekDate.Day).AddMonths(i);
                         DateTime tmpDateTo = new DateTime(tmpFirstBusinessDayOfWeekDate.Year, tmpFirstBusinessDayOfWeekDate.Month, tmpFirstBusinessDayOfWeekDate.Day).AddMonths(i + 1);
 
@@ -242,12 +242,11 @@ namespace ServerService
 
                     for (int i = 0; i < hours; i++)
                     {
-                        // Unlike the sales chart, hourly buckets here start at midnight of
-                        // dateFrom. Buckets before dateFrom are clamped to it and can end up empty
-                        // or zero-length.
-                        DateTime tmpDateFrom = new DateTime(dateFrom.Year, dateFrom.Month, dateFrom.Day)
+                        // As in the sales chart, hourly buckets step from dateFrom itself, keeping
+                        // its minutes and seconds.
+                        DateTime tmpDateFrom = new DateTime(dateFrom.Year, dateFrom.Month, dateFrom.Day, dateFrom.Hour, dateFrom.Minute, dateFrom.Second)
                                                     .AddHours(i);
-                        DateTime tmpDateTo = new DateTime(dateFrom.Year, dateFrom.Month, dateFrom.Day)
+                        DateTime tmpDateTo = new DateTime(dateFrom.Year, dateFrom.Month, dateFrom.Day, dateFrom.Hour, dateFrom.Minute, dateFrom.Second)
                                                     .AddHours(i + 1);
 
                         if (tmpDateFrom < dateFrom)
@@ -298,16 +297,16 @@ namespace ServerService
                 case ReportChartPeriodType.Week:
 
                     int weeksCount = 0;
-                    // This has the same Monday rule as the sales chart, so both charts line up
+                    // This has the same start-day rule as the sales chart, so both charts line up
                     // their weeks the same way.
-                    if (tmpFirstBusinessDayOfWeekDate.DayOfWeek != DayOfWeek.Monday)
+                    if (tmpFirstBusinessDayOfWeekDate.DayOfWeek != startDay)
                     {
                         while (tmpFirstBusinessDayOfWeekDate.DayOfWeek != startDay)
                         {
                             tmpFirstBusinessDayOfWeekDate = tmpFirstBusinessDayOfWeekDate.AddDays(-1);
                         }
                     }
-                    int tmpDays = (int)dateTo.Subtract(tmpFirstBusinessDayOfWeekDate).TotalDays;
+                    int tmpDays = (int)Math.Ceiling(dateTo.Subtract(tmpFirstBusinessDayOfWeekDate).TotalDays);
                     weeksCount += tmpDays / 7;
                     if (tmpDays % 7 != 0)
                     {
@@ -348,10 +347,10 @@ namespace ServerService
                     {
                         tmpFirstBusinessDayOfWeekDate = new DateTime(dateFrom.Year, dateFrom.Month, 1);
                     }
-                    // Months are counted with a 31-day step and any remainder rounded up, as in
-                    // the sales chart.
-                    int monthsCount = ((int)dateTo.Subtract(tmpFirstBusinessDayOfWeekDate).TotalDays / 31);
-                    if ((int)dateTo.Subtract(tmpFirstBusinessDayOfWeekDate).TotalDays % 31 != 0)
+                    // Months are counted as the calendar months the range touches, as in the
+                    // sales chart.
+                    int monthsCount = (dateTo.Year - tmpFirstBusinessDayOfWeekDate.Year) * 12 + dateTo.Month - tmpFirstBusinessDayOfWeekDate.Month;
+                    if (dateTo > tmpFirstBusinessDayOfWeekDate.AddMonths(monthsCount))
                     {
                         monthsCount++;
                     }
