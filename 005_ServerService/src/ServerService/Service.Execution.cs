@@ -280,7 +280,7 @@ namespace ServerService
 					// to it.
 					onHand = amount;
 
-					targetProductStockProductAmount = sourceProductTargetAmount ?? null;
+					targetProductStockProductAmount = sourceProductAmount ?? null;
 					break;
 				case StockTransactionType.StockTakingExcess:
 				case StockTransactionType.In:
