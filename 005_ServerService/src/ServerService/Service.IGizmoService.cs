@@ -218,8 +218,8 @@ namespace ServerService
         }
 
         /// <summary>
-        /// Lists the skin folder names. A folder is skipped when it already holds a Config.xml or
-        /// config.json, so only folders without those files are returned. An empty list is returned
+        /// Lists the skin folder names. A folder is skipped when it holds neither a Config.xml nor a
+        /// config.json, so only folders with one of those files are returned. An empty list is returned
         /// if the skins folder is missing.
         /// </summary>
         public IEnumerable<string> Skins
@@ -232,7 +232,7 @@ namespace ServerService
                     var directories = Directory.GetDirectories(SETTINGS_SKINS_FOLDER_PATH);
                     foreach (var skinPath in directories)
                     {
-                        if (File.Exists(Path.Combine(skinPath, "Config.xml")) || File.Exists(Path.Combine(skinPath, "config.json")))
+                        if (!File.Exists(Path.Combine(skinPath, "Config.xml")) && !File.Exists(Path.Combine(skinPath, "config.json")))
                             continue;
 
                         var skinName = Path.GetFileNameWithoutExtension(skinPath);
@@ -308,9 +308,9 @@ namespace ServerService
             if (Configuration.Service == null)
                 Configuration.Service = new ServiceConfig();
             Configuration.Service.ResetInvalidProperties();
-            if (Configuration.Service.Network == null)
-                Configuration.Service.Network = new ServiceNetworkConfig();
-            // Global.Network is reset without a null check of its own.
+            if (Configuration.Global.Network == null)
+                Configuration.Global.Network = new();
+            // Global.Network is recreated when null before it is reset.
             Configuration.Global.Network.ResetInvalidProperties();
             if (Configuration.Service.Network == null)
                 Configuration.Service.Network = new ServiceNetworkConfig();
