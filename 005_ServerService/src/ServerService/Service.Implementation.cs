@@ -112,6 +112,7 @@ namespace ServerService
                     // already proven the row exists.
                     cx.Orders.Attach(updatedOrder);
                     cx.Entry(updatedOrder).Property(x => x.Status).IsModified = true;
+                    cx.Entry(updatedOrder).Property(x => x.IsDelivered).IsModified = true;
                     update.OrderLines.ToList().ForEach(ol =>
                     {
                         var olUpdate = new ProductOL()
@@ -126,7 +127,7 @@ namespace ServerService
                         cx.Entry(olUpdate).Property(e => e.IsDelivered).IsModified = true;
                     });
                     // Only properties flagged as modified are written for attached stubs, so this
-                    // save writes the order's Status and each line's IsDelivered, nothing else.
+                    // save writes the order's Status and IsDelivered and each line's IsDelivered, nothing else.
                     cx.SaveChanges();
 
                     // Cached events are raised only after commit, so listeners never see a
@@ -201,9 +202,9 @@ namespace ServerService
                 try
                 {
                     ctx.IsEventsCached = true;
+                    var processedOrders = new HashSet<int>();
                     // Every requested line delivers its entire order, not only that line. If two
-                    // requested lines belong to the same order, that order's stubs are attached
-                    // twice in one context, which Entity Framework rejects.
+                    // requested lines belong to the same order, that order is handled only once.
                     foreach (var orderLine in request.OrderLines)
                     {
                         // Single throws when a requested line id does not exist, which rolls back
@@ -215,6 +216,9 @@ namespace ServerService
                                                         line.ProductOrder.UserId
                                                     })
                                                     .Single();
+
+                        if (!processedOrders.Add(result.ProductOrderId))
+                            continue;
 
                         // These states are read before this iteration's updates are saved, so they
                         // reflect the order as it was before this call delivered it.
