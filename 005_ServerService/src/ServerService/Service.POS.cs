@@ -84,8 +84,8 @@ namespace ServerService
                                                                                   method.IsEnabled,
                                                                                   method.Options,
                                                                                   method.Id
-                                                                              });
-            if (paymentMethodId != null && preferedPaymentMethodData == null)
+                                                                              }).SingleOrDefault();
+            if (paymentMethodId != null && (preferedPaymentMethodData == null || !preferedPaymentMethodData.IsEnabled))
             {
                 return new ProductOrderResult() { FailReason = OrderFailReason.PreferedPaymentMethodNotFound };
             }
