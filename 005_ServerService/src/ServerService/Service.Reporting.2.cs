@@ -194,7 +194,7 @@ namespace ServerService
                     var lstBusinessDayInvoicesLines = allInvoices.Where(x => x.CreatedTime >= currentDay && x.CreatedTime < nextDay);
                     var lstBusinessDayInvoicesLinesProducts = allVoidedInvoicesLines.Where(x => x.CreatedTime >= currentDay && x.CreatedTime < nextDay);
                     var lstBusinessDayTransactions = allTransactions.Where(x => x.CreatedTime >= currentDay && x.CreatedTime < nextDay);
-                    var lstBusinessDayRegisterTransactions = allTransactions.Where(x => x.CreatedTime >= currentDay && x.CreatedTime < nextDay);
+                    var lstBusinessDayRegisterTransactions = allRegisterTransactions.Where(x => x.CreatedTime >= currentDay && x.CreatedTime < nextDay);
 
                     if ((lstBusinessDayInvoicesLines.Count() > 0) 
                         || (lstBusinessDayInvoicesLinesProducts.Count() > 0) 
@@ -229,7 +229,7 @@ namespace ServerService
                             (financialReport as ZReportDTO).Z.InvoiceCount = lstBusinessDayInvoicesLines.Count();
                             (financialReport as ZReportDTO).Z.TotalTax = lstBusinessDayInvoicesLines.Sum(a => a.Tax) - lstBusinessDayInvoicesLinesProducts.Sum(a => a.Tax);
                             (financialReport as ZReportDTO).Z.TotalValue = lstBusinessDayInvoicesLines.Sum(a => a.Value) - lstBusinessDayInvoicesLinesProducts.Sum(a => a.Value);
-                            (financialReport as ZReportDTO).Z.ItemCount = lstBusinessDayInvoicesLines.Sum(a => a.Quantity) - (int)((filteredVoidedInvoicesLines.Where(a => !a.IsFixedTime && !a.IsSession).Sum(a => a.Quantity)) + lstBusinessDayInvoicesLinesProducts.Where(a => a.IsFixedTime || a.IsSession).Count());
+                            (financialReport as ZReportDTO).Z.ItemCount = lstBusinessDayInvoicesLines.Sum(a => a.Quantity) - (int)((lstBusinessDayInvoicesLinesProducts.Where(a => !a.IsFixedTime && !a.IsSession).Sum(a => a.Quantity)) + lstBusinessDayInvoicesLinesProducts.Where(a => a.IsFixedTime || a.IsSession).Count());
 
                         }
                     }
