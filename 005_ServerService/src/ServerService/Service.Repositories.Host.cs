@@ -259,7 +259,7 @@ namespace ServerService
                 }
                 if (props.TryGetValue(type, out object toCompare))
                 {
-                    changed = value != toCompare;
+                    changed = !object.Equals(value, toCompare);
                 }
                 if (changed)
                 {
