@@ -88,10 +88,10 @@ public partial class Service
         switch (type)
         {
             case StockTransactionType.Set:
-                // Set takes the scaled amount as the stock product's on hand, while the source
-                // figure stays at its previous value.
+                // Set takes the scaled amount as the stock product's on hand, and the unscaled
+                // amount as the source product's on hand.
                 onHand = amount;
-                sourceProductOnHand = sourceProductLastOnHand;
+                sourceProductOnHand = sourceProductAmount;
                 break;
 
             case StockTransactionType.Add:
