@@ -76,9 +76,9 @@ namespace ServerService
                         LoggedInById = ACTIVE_CHANGE.CreatedById
                     };
                     // This takes the lowest-Id Suspended or Hold change on the same host among all
-                    // of the session's changes. Its position relative to this Active change is not
-                    // checked.
+                    // of the session's changes that come after this Active change in Id order.
                     var state_changes_only = session.Changes
+                            .Where(CHANGE => CHANGE.Id > ACTIVE_CHANGE.Id)
                             .Where(CHANGE => CHANGE.State == SessionState.Suspended || CHANGE.State == SessionState.Hold)
                             .Where(CHANGE => CHANGE.HostId == ACTIVE_CHANGE.HostId)
                             .FirstOrDefault();
