@@ -73,12 +73,11 @@ namespace ServerService
                         // Opens a new context for each subsection, so each query uses its own
                         // connection.
                         var _results = await dc.ItemPropertyString.Where(i => i.OwnerId == (int)item.Key).ToListAsync();
-                        if (_results != null && _results.Count > 0)
+                        results.Clear();
+                        if (_results != null)
                         {
-                            // The list is shared across subsections and cleared only when rows
-                            // exist, so a subsection with no stored rows is saved with the
-                            // previous subsection's list.
-                            results.Clear();
+                            // The list is shared across subsections and cleared for each one,
+                            // so a subsection with no stored rows starts from an empty list.
                             results.AddRange(_results);
                             foreach (var value in item.Value.EnumValues)
                             {
