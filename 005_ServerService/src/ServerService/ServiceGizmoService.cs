@@ -75,7 +75,7 @@ namespace ServerService
                 EntityId = 1,
                 EntityType = typeof(HostDeviceEntity).FullName,
                 Message = $"HostDevice activated [ID: {1} : Host: [ID: {hostId}]",
-                User = new UserEntity { Id = null },
+                User = null,
                 UserId = null,
                 EventName = DataChangeEvent.HostDeviceActivated,
                 CreatedTime = DateTime.Now,
