@@ -13,14 +13,16 @@ namespace ServerService
         #region Client Server Version Info
 
         /// <summary>
-        /// Only the first row the query returns is used; with an empty ClientVersion table entity
-        /// is null and building the result throws.
+        /// Only the first row the query returns is used; with an empty ClientVersion table null
+        /// is returned.
         /// </summary>
         public async Task<Gizmo.Web.Api.Models.VersionInfo> GetClientVersionInfoAsync()
         {
             using var cx = GetDbNonProxyContext();
             var entities = await cx.ClientVersion.AsNoTracking().ToListAsync();
             var entity = entities.FirstOrDefault();
+            if (entity == null)
+                return null;
             var versionInfo = new Gizmo.Web.Api.Models.VersionInfo {
                 AchiveName = entity.AchiveName,
                 FullName = entity.FullName,
@@ -49,9 +51,14 @@ namespace ServerService
             if (file != null)
             {
                 var data = new byte[file.Length];
-                // A single Read is not promised to fill the whole buffer, so the stored data may
-                // be partly zero for large uploads.
-                file.OpenReadStream().Read(data, 0, data.Length);
+                // A single Read is not promised to fill the whole buffer, so reading repeats
+                // until the buffer is full or the stream ends.
+                using (var stream = file.OpenReadStream())
+                {
+                    int offset = 0, read;
+                    while (offset < data.Length && (read = stream.Read(data, offset, data.Length - offset)) > 0)
+                        offset += read;
+                }
                 entity.File = new AttachedFileEntity { 
                     Name = file.FileName, 
                     ContentType = file.ContentType ?? "application/x-zip-compressed", 
