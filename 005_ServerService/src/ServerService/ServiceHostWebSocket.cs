@@ -23,9 +23,8 @@ namespace ServerService
                 foreach (var hostState in state.GroupBy(x => x.HostId, (hostId, hosts) => hosts.LastOrDefault()))
                 {
                     var host = hosts.First(x => x.Id == hostState.HostId);
-                    // This is a query object and never null, so the check below always returns
-                    // before any host is changed or saved.
-                    var lastOtherSource = hosts.Where(x => x.EventSource != 0 && x.EventSource != eventSource);
+                    // A host last updated by another event source stops the update.
+                    var lastOtherSource = hosts.Where(x => x.EventSource != 0 && x.EventSource != eventSource).FirstOrDefault();
 
                     if (lastOtherSource != null) return;
 
