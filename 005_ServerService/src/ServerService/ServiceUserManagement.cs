@@ -90,13 +90,13 @@ namespace ServerService
             using var cx = GetDbNonProxyContext();
             var creditList = await cx.Credits.ToListAsync();
 
-            var BALANCES = creditList.Select(x => new UserBalance()
+            var BALANCES = creditList.ToDictionary(x => x.UserId, x => new UserBalance()
             {
                 AvailableBalance = x.Credit,
                 Balance = x.Credit,
                 MaximumOverdraft = x.MaximumOverdraft ?? 0,
                 MinimumOverdraft = ((x.MinimumOverdraft ?? 0) == 0) ? x.Credit : (x.MinimumOverdraft ?? 0)
-            }).ToDictionary(x => x.User.Id)
+            })
                 .Select(x => new KeyValuePair<int, UserBalance>(x.Key, x.Value)).ToList();
 
             return BALANCES;
