@@ -212,7 +212,7 @@ namespace ServerService
                      })
                     .ToDictionary(x => x.UserId, x => x.State);
             if (states.Count > 0)
-                ACTIVE_CHANGE = cx.SessionStates.Where(x => x.UserId > 0).Max(Id => Id);
+                MinimumId = cx.SessionStates.Where(x => x.UserId > 0).OrderByDescending(x => x.Id).First();
             return states;
         }
 
