@@ -148,11 +148,10 @@ namespace ServerService
                         // target without the IsStock flag.
                         if (stockProduct?.StockOptions.HasFlag(StockOptionType.IsStock) != true)
                         {
-                            // The filter guarantees StockControlled is set, so the XOR clears it.
-                            // IsStock is flipped whichever way it stood.
-                            product.StockOptions = product.StockOptions ^
-                                                   StockOptionType.IsStock ^
-                                                   StockOptionType.StockControlled;
+                            // StockControlled is cleared.
+                            // IsStock is left as it stood.
+                            product.StockOptions = product.StockOptions &
+                                                   ~StockOptionType.StockControlled;
                             product.StockProductId = null;
                             cx.Entry(product).Property(x => x.StockOptions).IsModified = true;
                             cx.Entry(product).Property(x => x.StockProductId).IsModified = true;
