@@ -124,12 +124,19 @@ namespace ServerService
 
                         var paidAndPausedGroups = paidGroups.Union(sessionsInPause).ToList();
 
-                        paidAndPausedGroups.ForEach(paidAndPausedGroup =>
+                        foreach (var paidAndPausedGroup in paidAndPausedGroups)
                         {
-                            // The tasks are fire-and-forget but share _gizmoDbContext, which is
-                            // disposed when this using block ends.
-                            _ = HandleWaitersForGroup(_gizmoDbContext, paidAndPausedGroup);
-                        });
+                            // The groups are handled one at a time because they share
+                            // _gizmoDbContext, which is disposed when this using block ends.
+                            try
+                            {
+                                await HandleWaitersForGroup(_gizmoDbContext, paidAndPausedGroup).ConfigureAwait(false);
+                            }
+                            catch (Exception z)
+                            {
+                                TraceException(z, nameof(OnBalanceBufferProcess));
+                            }
+                        }
                     }
                 }
 
