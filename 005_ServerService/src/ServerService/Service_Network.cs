@@ -316,10 +316,9 @@ namespace ServerService
                                     {
                                         host.IsDeleted = false;
                                         host.HostGroupId = null;
-                                        // A revived host takes the current highest Number in the
-                                        // table, or 1 when the table is empty, so it may share a
-                                        // number with another host.
-                                        host.Number = dbc.HostComputers.Select(host => host.Number).DefaultIfEmpty(1).Max();
+                                        // A revived host takes one more than the current highest
+                                        // Number in the table, or 1 when the table is empty.
+                                        host.Number = dbc.HostComputers.Select(host => host.Number).DefaultIfEmpty(0).Max() + 1;
                                         // Attach plus explicit IsModified flags writes only
                                         // Number, HostGroupId and IsDeleted; other columns on the
                                         // detached entity are not saved.
