@@ -113,14 +113,14 @@ namespace ServerService
                 }
 
 
-                if (filter.Skip.HasValue)
-                    baseQuery = baseQuery.Skip(filter.Skip.Value);
-                if (filter.Take.HasValue)
-                    baseQuery = baseQuery.Take(filter.Take.Value);
-
                 // Both sides are compared as int so the enum comparison translates to SQL.
                 if (filter.Status != null)
                     baseQuery = baseQuery.Where(reservation => (int)reservation.Status == (int)filter.Status);
+
+                if (filter.Skip.HasValue)
+                    baseQuery = baseQuery.OrderBy(reservation => reservation.Id).Skip(filter.Skip.Value);
+                if (filter.Take.HasValue)
+                    baseQuery = baseQuery.Take(filter.Take.Value);
 
 
                 var query = baseQuery.Select(reservation => new ReservationInfo()
@@ -213,13 +213,13 @@ namespace ServerService
                         || reservation.Users.Any(user => user.UserId == filter.UserId));
                 }
 
-                if (filter.Skip.HasValue)
-                    baseQuery = baseQuery.Skip(filter.Skip.Value);
-                if (filter.Take.HasValue)
-                    baseQuery = baseQuery.Take(filter.Take.Value);
-
                 if (filter.Status != null)
                     baseQuery = baseQuery.Where(reservation => (int)reservation.Status == (int)filter.Status);
+
+                if (filter.Skip.HasValue)
+                    baseQuery = baseQuery.OrderBy(reservation => reservation.Id).Skip(filter.Skip.Value);
+                if (filter.Take.HasValue)
+                    baseQuery = baseQuery.Take(filter.Take.Value);
 
 
                 var query = baseQuery.Select(reservation => new ReservationInfo()
