@@ -176,6 +176,11 @@ namespace ServerService
                         session.ReservationTime = DateTime.UtcNow;
                         createSession = true;
                     }
+                    else if (session.HostId != hostId)
+                    {
+                        result = LoginResult.Failed;
+                        return;
+                    }
 
                     if (createSession)
                     {
