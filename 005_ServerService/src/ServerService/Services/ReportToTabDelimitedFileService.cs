@@ -1,4 +1,5 @@
 using System.IO;
+using System.Text;
 using Microsoft.Extensions.DependencyInjection;
 using ServerService.Reporting;
 
@@ -12,7 +13,7 @@ namespace ServerService.Services
             var stream = new MemoryStream();
             // The header line comes first, then one line per row, with each line's values joined
             // by tab characters.
-            using (var w = new StreamWriter(stream))
+            using (var w = new StreamWriter(stream, new UTF8Encoding(false, true), 1024, true))
             {
                 w.WriteLine(string.Join("\t", export.Headers));
                 foreach (var r in export.Rows)
@@ -20,6 +21,7 @@ namespace ServerService.Services
                     w.WriteLine(string.Join("\t", r.Columns));
                 }
             }
+            stream.Position = 0;
             return stream;
         }
     }
