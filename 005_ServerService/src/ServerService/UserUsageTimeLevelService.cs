@@ -142,10 +142,9 @@ public sealed class UserUsageTimeLevelService
                         billRateCollection.RemoveAt(ii--);
                     }
 
-                    // An entry is added only when the rate is unlimited or still has minutes after
-                    // this gap. If it lands on exactly zero, no entry is added and the cursor does
-                    // not move.
-                    if (!remainingTime.HasValue || remainingTime.Value != 0)
+                    // An entry is added only when the rate is unlimited or gives minutes to this
+                    // gap. If it gives none, no entry is added and the cursor does not move.
+                    if (!remainingTime.HasValue || availableMinutes != 0)
                     {
                         result.Add(new()
                         {
@@ -561,8 +560,7 @@ public sealed class UserUsageTimeLevelService
                     if (invoiceLine.Product.UsePeriod?.StartDate != null)
                     {
                         // A start date in the future moves availability to that date. When an
-                        // expiry is known, the minutes are recalculated as the span up to the
-                        // expiry.
+                        // expiry is known, the minutes are capped at the span up to the expiry.
                         DateTime start = invoiceLine.Product.UsePeriod.StartDate.Value.WithoutMilliSeconds();
 
                         if (start > availableTime)
@@ -571,7 +569,7 @@ public sealed class UserUsageTimeLevelService
 
                             if (expirationTime != null)
                             {
-                                availableMinutes = GetMinutesDifference(availableTime, expirationTime.Value);
+                                availableMinutes = Math.Min(availableMinutes, GetMinutesDifference(availableTime, expirationTime.Value));
                             }
                         }
                     }
@@ -580,12 +578,12 @@ public sealed class UserUsageTimeLevelService
                     {
                         DateTime end = invoiceLine.Product.UsePeriod.EndDate.Value.WithoutMilliSeconds();
 
-                        // An end date only tightens the expiry. The available minutes become the
-                        // span from availableTime up to that end.
+                        // An end date only tightens the expiry. The available minutes are capped at
+                        // the span from availableTime up to that end.
                         if (expirationTime == null || end < expirationTime)
                         {
                             expirationTime = end;
-                            availableMinutes = GetMinutesDifference(availableTime, expirationTime.Value);
+                            availableMinutes = Math.Min(availableMinutes, GetMinutesDifference(availableTime, expirationTime.Value));
                         }
                     }
                 }
@@ -599,7 +597,7 @@ public sealed class UserUsageTimeLevelService
                 if (invoiceLine.Product.UsePeriod.Options.HasFlag(SharedLib.PeriodOptionType.DayTime))
                 {
                     // Day-time periods with no windows at all leave nothing to use.
-                    if (periodDayTimesMap == null || !periodDayTimesMap.Any())
+                    if (periodDayTimesMap == null || !periodDayTimesMap.Values.Any(x => x.Length > 0))
                     {
                         return false;
                     }
@@ -1434,9 +1432,9 @@ public sealed class UserUsageTimeLevelService
                 return Enumerable.Empty<Gizmo.Web.Api.Models.UserUsageRateModel>();
             }
 
-            // The leftover part of a block stays in billableSeconds and is carried over by the
-            // caller.
-            billableSeconds = billableSeconds % chargeEvery;
+            // The part of the time that was not charged stays in billableSeconds and is carried
+            // over by the caller.
+            billableSeconds = Math.Max(0.0, billableSeconds - times * chargeEvery);
             decimal amount = times * hourlyBalance;
             List<Gizmo.Web.Api.Models.UserUsageRateModel> result = new(2);
 
@@ -1747,7 +1745,7 @@ public sealed class UserUsageTimeLevelService
 
                 // Usage is the outstanding amount of unpaid invoices that have session lines.
                 // Remaining is the outstanding amount of all other unpaid invoices.
-                decimal usage = invoices.Join(invoiceLineSessions, x => x.Key, y => y, (x,y) => x.Value).Sum();
+                decimal usage = invoices.Join(invoiceLineSessions.Distinct(), x => x.Key, y => y, (x,y) => x.Value).Sum();
                 decimal remaining = invoices.Sum(x => x.Value) - usage;
                 decimal balance = topUp != null ? topUp.Balance : 0;
                 decimal currentUsage = activeUsageSession != null ? activeUsageSession.RatesTotal : 0;
