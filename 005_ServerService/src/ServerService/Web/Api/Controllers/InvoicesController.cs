@@ -117,7 +117,8 @@ namespace ServerService.Web.Api.Controllers
             return baseQuery
                 .Select(invoice => new InvoiceInfo
                 {
-                  
+                    Id = invoice.Id,
+                    UserId = invoice.UserId,
                     IsVoided = invoice.IsVoided,
                     Total = invoice.Total,
                     Outstanding = invoice.Outstanding,

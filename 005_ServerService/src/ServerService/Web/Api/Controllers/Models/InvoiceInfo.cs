@@ -6,6 +6,8 @@ namespace ServerService.Web.Api.Controllers.Models
 
         public DateTime? CreatedTime { get; set; }
 
+        public int Id { get; set; }
+
         public bool IsVoided { get; set; }
 
         public int ModifiedById { get; set; }
@@ -31,5 +33,7 @@ namespace ServerService.Web.Api.Controllers.Models
         public decimal TaxTotal { get; set; }
 
         public decimal Total { get; set; }
+
+        public int UserId { get; set; }
     }
 }
