@@ -128,7 +128,7 @@ namespace ServerService.Web.Api.Controllers
             // kept once.
             entity.Users.UnionWith(reservation.Users?.Select(user => new ReservationUser()
             {
-                Id = user.UserId
+                UserId = user.UserId
             }) ?? Enumerable.Empty<ReservationUser>());
             // A null Hosts list likewise adds no hosts. Each host keeps its preferred user
             // identifier as sent.
@@ -167,7 +167,7 @@ namespace ServerService.Web.Api.Controllers
             // A null Users list becomes an empty sequence instead of throwing.
             entity.Users.UnionWith(reservation.Users?.Select(user => new ReservationUser()
             {
-                Id = user.UserId
+                UserId = user.UserId
             }) ?? Enumerable.Empty<ReservationUser>());
             // A null Hosts list becomes an empty sequence instead of throwing.
             entity.Hosts.UnionWith(reservation.Hosts?.Select(host => new ReservationHost
