@@ -161,11 +161,10 @@ namespace ServerService.Web.Api.Controllers
                 IQueryable<Gizmo.DAL.Entities.UserSession> query = db.Sessions.AsNoTracking().AsQueryable();
                 if (hostGroupId.HasValue) query = query.Where(SESSION => SESSION.Host.HostGroupId == hostGroupId.Value);
                 if (userGroupId.HasValue) query = query.Where(SESSION => SESSION.User.UserGroupId == userGroupId.Value);
-                if (start.HasValue) query = query.Where(SESSION => SESSION.CreatedTime >= start.Value);
-                // Only sessions that ended strictly before end are kept, while start keeps
-                // sessions created at or after it. So with a range, a session still running at
-                // end, or one that started before start, is never counted.
-                if (end.HasValue) query = query.Where(SESSION => SESSION.EndTime < end.Value);
+                if (start.HasValue) query = query.Where(SESSION => SESSION.EndTime == null || SESSION.EndTime > start.Value);
+                // Sessions that overlap the range are kept: created before end, and ended after
+                // start or still running. Their time is clipped to the range below.
+                if (end.HasValue) query = query.Where(SESSION => SESSION.CreatedTime < end.Value);
 
                 var span = 0d;
                 if (!start.HasValue && !end.HasValue)
@@ -186,9 +185,9 @@ namespace ServerService.Web.Api.Controllers
                         // the session's own creation time.
                         var start2 = start > SI.CreatedTime ? start : SI.CreatedTime;
                         // A missing bound keeps the session's end. A null end on the session falls
-                        // back to local now. For example, a session from 10:00 to 12:00 with start
-                        // 11:00 counts 3600 seconds.
-                        var end2 = end < SI.EndTime ? end : SI.EndTime; end2 = end2 ?? DateTime.Now;
+                        // back to local now, or to end if that is earlier. For example, a session
+                        // from 10:00 to 12:00 with start 11:00 counts 3600 seconds.
+                        var end2 = end < SI.EndTime ? end : SI.EndTime; end2 = end2 ?? (end < DateTime.Now ? end : DateTime.Now);
                         var span2 = end2.Value.Subtract(start2.Value);
                         return (span2.TotalSeconds);
                     }).DefaultIfEmpty().Sum();
