@@ -51,11 +51,11 @@ public sealed class CustomSmsProvider : SmsProviderBase<CustomSmsProviderOptions
         {
             throw new ArgumentNullException(nameof(message));
         }
-        // Placeholders are replaced as literal text. A template without a placeholder leaves the
+        // Placeholders are replaced with URL-encoded values. A template without a placeholder leaves the
         // URL unchanged for that value.
-        apiUrl = apiUrl.Replace("{MESSAGE}", message);
-        apiUrl = apiUrl.Replace("{FROM}", from);
-        apiUrl = apiUrl.Replace("{TO}", to);
+        apiUrl = apiUrl.Replace("{MESSAGE}", Uri.EscapeDataString(message));
+        apiUrl = apiUrl.Replace("{FROM}", Uri.EscapeDataString(from));
+        apiUrl = apiUrl.Replace("{TO}", Uri.EscapeDataString(to));
 
         // Only a success status code is checked; the response body is not inspected.
         (await HttpClient.SendAsync(new HttpRequestMessage(Options.RequestMethod == HttpRequestMethod.Get ? HttpMethod.Get : HttpMethod.Post, apiUrl), cancellationToken)).EnsureSuccessStatusCode();
