@@ -406,7 +406,7 @@ namespace GizmoShell
                     // Tick count minus the last-input tick gives the idle span. For example,
                     // TickCount 50000 and dwTime 38000 give 12000 ms, which passes the default 10
                     // second timeout.
-                    return TimeSpan.FromMilliseconds(Environment.TickCount - (long)(ulong)lastInputInfo.dwTime);
+                    return TimeSpan.FromMilliseconds(unchecked((uint)Environment.TickCount - (uint)lastInputInfo.dwTime));
                 }
                 else
                 {
@@ -503,7 +503,7 @@ namespace GizmoShell
             var lshell = CurrentShellPath;
             var cshell = CurrentUserShellPath;
 
-            var cPath = $"{Process.GetCurrentProcess().MainModule.FileName} {parameters}";
+            var cPath = string.IsNullOrWhiteSpace(parameters) ? Process.GetCurrentProcess().MainModule.FileName : $"{Process.GetCurrentProcess().MainModule.FileName} {parameters}";
             var gname = Path.GetFileName(cPath);
 
             // Both hives must hold a shell value. An empty value in either one returns false.
@@ -529,7 +529,7 @@ namespace GizmoShell
         {
             get
             {
-                using (var logon = Registry.LocalMachine.OpenSubKey(WIN_LOGON_PATH, true))
+                using (var logon = Registry.LocalMachine.OpenSubKey(WIN_LOGON_PATH, false))
                 {
                    // A missing key or a non-string value yields an empty string or null rather
                    // than an exception.
@@ -709,7 +709,7 @@ namespace GizmoShell
             shellOP.fFlags = FOF.SIMPLEPROGRESS;
             shellOP.hNameMappings = nint.Zero;
 
-            return Shell32.SHFileOperation(ref shellOP) == 0 && shellOP.fAnyOperationsAborted != 0;
+            return Shell32.SHFileOperation(ref shellOP) == 0 && shellOP.fAnyOperationsAborted == 0;
         }
 
         public static IAsyncResult AsyncShellFileOperation(string[] pFrom, string[] pTo, FO opType, nint dialogOwner)
