@@ -201,11 +201,11 @@ public partial class ShellFileInfo : ShellItemBase
 
 	public void Refresh(bool byFileName = false)
 	{
-		// The default re-reads from the stored pidl; true parses FileName again.
+		// The default re-reads from the stored pidl; true parses the full path (or FileName) again.
 		if (!byFileName)
 			Refresh(this.Pidl);
 		else
-			Refresh(this.FileName!);
+			Refresh(this.FullPath ?? this.FileName!);
 	}
 
 	/// <summary>
