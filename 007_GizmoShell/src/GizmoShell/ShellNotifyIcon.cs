@@ -327,9 +327,9 @@ namespace GizmoShell
             if ((iconData.uFlags & ShellConstants.NIF_STATE) == ShellConstants.NIF_STATE)
             {
                 // Visibility
-                if ((iconData.dwState & 1) == 1 && (iconData.dwStateMask & 1) == 1)
+                if ((iconData.dwStateMask & 1) == 1)
                 {
-                    IsHidden = true;
+                    IsHidden = (iconData.dwState & 1) == 1;
                 }
                 // Supports Windows XP intro Shared Icons
                 if ((iconData.dwState & 2) == 2 && (iconData.dwStateMask & 2) == 2)
