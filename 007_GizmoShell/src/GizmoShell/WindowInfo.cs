@@ -95,7 +95,7 @@ public partial class WindowInfo : SharedLib.PropertyChangedNotificator, IWin32Wi
 		{
 			// EnableWindow returns whether the window was disabled before the call, not whether
 			// the call succeeded, so false is returned for a window that was already enabled.
-			if (!User32.EnableWindow(Handle, value)) Shell.ThrowLastException();
+			User32.EnableWindow(Handle, value);
 		}
 	}
 
@@ -137,7 +137,11 @@ public partial class WindowInfo : SharedLib.PropertyChangedNotificator, IWin32Wi
 		set
 		{
 			// Apply region to window
-			if (null != value) User32.SetWindowRgn(Handle, value.GetHrgn(null), true);
+			if (null != value)
+			{
+				using var graphics = System.Drawing.Graphics.FromHwnd(Handle);
+				User32.SetWindowRgn(Handle, value.GetHrgn(graphics), true);
+			}
 		}
 	}
 
@@ -241,9 +245,15 @@ public partial class WindowInfo : SharedLib.PropertyChangedNotificator, IWin32Wi
 			var buffer = new StringBuilder(256);
 
 			// Try Win32 API
-			if (PsApi.GetModuleFileNameEx(Process.Handle, IntPtr.Zero, buffer, (uint)buffer.Capacity) != 0)
+			try
 			{
-				return buffer.ToString();
+				if (PsApi.GetModuleFileNameEx(Process.Handle, IntPtr.Zero, buffer, (uint)buffer.Capacity) != 0)
+				{
+					return buffer.ToString();
+				}
+			}
+			catch (System.ComponentModel.Win32Exception)
+			{
 			}
 
 			buffer.Clear();
@@ -653,7 +663,7 @@ public partial class WindowInfo : SharedLib.PropertyChangedNotificator, IWin32Wi
 	/// </summary>
 	public void ForceForeground()
 	{
-		ForceForeground(Handle, 0);
+		ForceForeground(Handle, (int)SW.SHOW);
 	}
 
 	/// <summary>
@@ -661,7 +671,7 @@ public partial class WindowInfo : SharedLib.PropertyChangedNotificator, IWin32Wi
 	/// </summary>
 	/// <param name="hWnd"> </param>
 	/// <param name="cmdShow"> </param>
-	public static void ForceForeground(IntPtr hWnd, int cmdShow = 0)
+	public static void ForceForeground(IntPtr hWnd, int cmdShow = (int)SW.SHOW)
 	{
 		if (IntPtr.Zero == hWnd)
 		{
@@ -716,14 +726,11 @@ public partial class WindowInfo : SharedLib.PropertyChangedNotificator, IWin32Wi
 			throw new ArgumentNullException("Culture");
 		}
 
-		// The culture's LCID is passed as lParam and a code page as wParam. When the culture
-		// reports an ANSI code page of 0, the UTF-8 code page is sent in its place. The request is
-		// posted rather than sent, so this returns before the target window acts on it and gives
+		// The culture's LCID is passed as lParam and no charset flags are set in wParam. The request
+		// is posted rather than sent, so this returns before the target window acts on it and gives
 		// no result.
 		var locale = (IntPtr)culture.LCID;
-		var charset = culture.TextInfo.ANSICodePage;
-		var encoding = charset.Equals(0) ? Encoding.UTF8 : Encoding.GetEncoding(charset);
-		User32.PostMessage(handle, (uint)WindowMessages.WM_INPUTLANGCHANGEREQUEST, (IntPtr)encoding.CodePage, locale);
+		User32.PostMessage(handle, (uint)WindowMessages.WM_INPUTLANGCHANGEREQUEST, IntPtr.Zero, locale);
 	}
 
 	/// <summary>
