@@ -135,8 +135,8 @@ namespace BelvaZo.Core
                     }
                     catch (Exception ex)
                     {
-                        // Any other exception is reported at once, and the loop then tries again
-                        // while retries remain.
+                        // Any other exception is reported at once and is not retried.
+                        remainingRetries = 0;
                         RaiseOrThrow(ex);
                     }
 
