@@ -395,7 +395,7 @@ namespace SharedLib.Applications
             set 
             {
                 options = value;
-                RaisePropertyChanged("options");
+                RaisePropertyChanged("Options");
             }
         }
 
