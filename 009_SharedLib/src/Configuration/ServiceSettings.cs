@@ -71,6 +71,16 @@ namespace SharedLib.Configuration
 
         public ServiceSettings()
         {
+            mintServiceBindPort = 44966;
+            managerBindPort = 44967;
+            mipServiceBindIp = IPAddress.Any;
+            mintBackLog = 50;
+            multicastIp = "224.0.0.0";
+            multicastPort = 47874;
+            apiPort = 8080;
+            autoUpdateClietnt = true;
+            terminatePendingSessions = true;
+            pendingSessionTimeout = 180;
         }
 
         #region Deprecated Database Settings (Kept for backwards compatibility)

@@ -178,6 +178,10 @@ namespace SharedLib.Configuration
         public SharedSettings()
             : base()
         {
+            mlongKeepAliveTimeout = 1000;
+            mboolEnableKeepAlive = true;
+            mlongKeepAlivePeroid = 1000;
+            language = "English";
         }
 
         #region Methods
