@@ -83,6 +83,8 @@ namespace SharedLib.Management
 				}
 				return Name;
 			}
+			// Derived from Name, so a stored value is ignored when read back.
+			private set { }
         }
 	}
 
