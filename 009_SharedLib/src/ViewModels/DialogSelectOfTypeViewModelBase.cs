@@ -27,9 +27,15 @@ namespace SharedLib.ViewModels
             view.MinWidth = 250;
             view.MaxWidth = 800;
             view.WindowStartupLocation = WindowStartupLocation.CenterOwner;
-            // Unlike DialogViewModelBase, an exception from setting Owner here propagates out of
-            // the constructor.
-            view.Owner = System.Windows.Application.Current?.MainWindow;
+            // Owner assignment throws when the main window is this view itself or is not yet shown;
+            // the dialog then opens without an owner.
+            try
+            {
+                view.Owner = System.Windows.Application.Current?.MainWindow;
+            }
+            catch (InvalidOperationException)
+            {
+            }
             view.Closing += OnViewClosing;
             view.Closed += OnViewClosed;
             view.Loaded += OnViewLoaded;
@@ -138,12 +144,18 @@ namespace SharedLib.ViewModels
         }
 
         /// <summary>
-        /// DialogResult may only be set on a window shown with ShowDialog; otherwise this throws
-        /// before Close runs.
+        /// DialogResult may only be set on a window shown with ShowDialog; otherwise the exception
+        /// is swallowed so Close still runs.
         /// </summary>
         protected virtual void OnCancelCommand(object parameter)
         {
-            ViewCore.DialogResult = false;
+            try
+            {
+                ViewCore.DialogResult = false;
+            }
+            catch (InvalidOperationException)
+            {
+            }
             ViewCore.Close();
 
         }
@@ -162,7 +174,13 @@ namespace SharedLib.ViewModels
 
         protected virtual void OnAcceptCommand(object parameter)
         {
-            ViewCore.DialogResult = true;
+            try
+            {
+                ViewCore.DialogResult = true;
+            }
+            catch (InvalidOperationException)
+            {
+            }
             ViewCore.Close();
 
         }

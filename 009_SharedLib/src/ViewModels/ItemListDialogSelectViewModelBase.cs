@@ -28,7 +28,15 @@ namespace SharedLib.ViewModels
             view.WindowStartupLocation = WindowStartupLocation.CenterOwner;
             // Application.Current is not null-checked here, so constructing this outside a running
             // WPF application throws.
-            view.Owner = System.Windows.Application.Current.MainWindow;
+            // Owner assignment throws when the main window is this view itself or is not yet shown;
+            // the dialog then opens without an owner.
+            try
+            {
+                view.Owner = System.Windows.Application.Current.MainWindow;
+            }
+            catch (System.InvalidOperationException)
+            {
+            }
 
         }
 
@@ -99,12 +107,18 @@ namespace SharedLib.ViewModels
         }
 
         /// <summary>
-        /// Throws if the view was not opened with ShowDialog, because DialogResult can only be set
-        /// on a modal window.
+        /// DialogResult is only set when the view was opened with ShowDialog, because it can only be
+        /// set on a modal window.
         /// </summary>
         protected override void OnCancelCommand(object parameter)
         {
-            ViewCore.DialogResult = false;
+            try
+            {
+                ViewCore.DialogResult = false;
+            }
+            catch (System.InvalidOperationException)
+            {
+            }
             ViewCore.Close();
 
         }
@@ -119,7 +133,13 @@ namespace SharedLib.ViewModels
 
         protected override void OnAcceptCommand(object parameter)
         {
-            ViewCore.DialogResult = true;
+            try
+            {
+                ViewCore.DialogResult = true;
+            }
+            catch (System.InvalidOperationException)
+            {
+            }
             ViewCore.Close();
 
         }
