@@ -86,7 +86,12 @@ namespace NetLib
                     {
                         var userToken = eventArgs.UserToken as SendReceiveInfoToken;
 
-                        if (!userToken.IsSizeReceived)
+                        if (!userToken.IsSizeReceived && eventArgs.Offset + eventArgs.BytesTransferred < CONTROL_MESSAGE_SIZE)
+                        {
+                            // Continue reading the remaining bytes of the data size
+                            eventArgs.SetBuffer(eventArgs.Offset + eventArgs.BytesTransferred, CONTROL_MESSAGE_SIZE - eventArgs.Offset - eventArgs.BytesTransferred);
+                        }
+                        else if (!userToken.IsSizeReceived)
                         {
                             // Get data size
                             var buffer = userToken.Buffer;
