@@ -372,7 +372,7 @@ namespace NetLib
                 // No messages received - i.e the server closed the connection
                 lastTransferred = Socket.ReceiveFrom(buff, size, SocketFlags.None, ref remoteEP);
 
-                if (lastTransferred == 0)
+                if (lastTransferred == 0 && Socket.SocketType != SocketType.Dgram)
                 {
                     // Connection closed.
                     IsConnected = false;
@@ -415,7 +415,7 @@ namespace NetLib
                     // Ensure that the buffer is of max lenght so the entire block can be filled.
                     // No messages received - i.e the server closed the connection
 
-                    if (ReceiveFromInternal(null, 0, SocketConnection.MAX_UDP_MESSAGE_SIZE, SocketFlags.None, ref endpoint) == 0)
+                    if (ReceiveFromInternal(null, 0, SocketConnection.MAX_UDP_MESSAGE_SIZE, SocketFlags.None, ref endpoint) == 0 && Socket.SocketType != SocketType.Dgram)
                     {
                         break;
                     }
@@ -446,6 +446,14 @@ namespace NetLib
                 {
                     // Blocking call until connection is closed - will return 0 bytes.
                     var lastTransferred = Socket.Receive(controlBuff, CONTROL_MESSAGE_SIZE, SocketFlags.None);
+                    var headerReceived = lastTransferred;
+
+                    // Keep reading until the whole control header has arrived
+                    while (lastTransferred > 0 && headerReceived < CONTROL_MESSAGE_SIZE)
+                    {
+                        lastTransferred = Socket.Receive(controlBuff, headerReceived, CONTROL_MESSAGE_SIZE - headerReceived, SocketFlags.None);
+                        headerReceived += lastTransferred;
+                    }
 
                     // Connection closed
                     if (lastTransferred == 0)
@@ -458,7 +466,7 @@ namespace NetLib
                     }
 
                     ControlBytesReceived += (uint)CONTROL_MESSAGE_SIZE;
-                    RaiseDataReceivingEvent(Socket.RemoteEndPoint, controlBuff, 0, lastTransferred, CONTROL_MESSAGE_SIZE, 0, DataFlags.Chuncking | DataFlags.ControlMessage);
+                    RaiseDataReceivingEvent(Socket.RemoteEndPoint, controlBuff, 0, headerReceived, CONTROL_MESSAGE_SIZE, 0, DataFlags.Chuncking | DataFlags.ControlMessage);
                     RaiseDataReceivedEvent(Socket.RemoteEndPoint, controlBuff, 0, CONTROL_MESSAGE_SIZE, DataFlags.Chuncking | DataFlags.ControlMessage);
 
                     // Convert control bytes back into message size
