@@ -92,7 +92,7 @@ namespace CoreLib.Diagnostics
             set => this.SetProperty(ref this.username, value, nameof(this.Username));
         }
 
-        [DataMember]
+        [IgnoreDataMember]
         public string Password
         {
             get => this.password;
