@@ -80,7 +80,7 @@ namespace CoreLib.Hooking
             if (ShellCommand != null)
             {
                 // The command is in the high word of LParam; for example 0x00050000 >> 16 gives 5.
-                ApplicationCommandType command = (ApplicationCommandType)(m.LParam.ToInt32() >> 16);
+                ApplicationCommandType command = (ApplicationCommandType)(int)((m.LParam.ToInt64() >> 16) & 0x0FFF);
 
                 foreach (ShellCommandDelegate listener in ShellCommand.GetInvocationList())
                 {
