@@ -79,6 +79,10 @@ public sealed class HostsAppsTests(WebFixture web)
         Assert.DoesNotContain(reservation["hosts"].AsArray(), host => host.Int("hostId") == otherHostId);
         Assert.DoesNotContain(reservation["users"].AsArray(), user => user.Int("userId") == guestId);
 
+        // A reservation added with an extra user links that user.
+        int addedId = (await web.PutAsync($"api/reservations?UserId={userId}&Date={date.AddDays(1):s}&Duration=30&Users[0].UserId={guestId}")).GetValue<int>();
+        Assert.Contains((await web.GetAsync($"api/v2/reservations/{addedId}"))["users"].AsArray(), user => user.Int("userId") == guestId);
+
         await web.PostAsync($"api/reservations/{id}/status/2");
         Assert.Equal(2, (await web.GetAsync($"api/reservations/{id}/status")).GetValue<int>());
     }

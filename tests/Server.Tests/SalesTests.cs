@@ -119,6 +119,10 @@ public sealed class SalesTests(WebFixture web)
         var paid = await web.GetAsync($"api/v2/invoices/{invoiceId}");
         Assert.Equal(0m, paid.Dec("outstanding"));
         Assert.Equal(2, paid.Int("status"));
+        // The invoice summary names the invoice and its user.
+        var summary = await web.GetAsync($"api/invoices/{invoiceId}");
+        Assert.Equal(invoiceId, summary.Int("id"));
+        Assert.Equal(userId, summary.Int("userId"));
 
         await web.PutAsync($"api/v2/invoices/{invoiceId}/void", new { RefundMethodId = -1 });
         Assert.True((await web.GetAsync($"api/v2/invoices/{invoiceId}")).Bool("isVoided"));
