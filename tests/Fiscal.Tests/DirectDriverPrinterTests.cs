@@ -38,6 +38,21 @@ public class DirectDriverPrinterTests
     }
 
     [Fact]
+    public async Task Atol_ReceiptOnExpiredShiftFails()
+    {
+        AtolRegister.Current = new AtolRegister();
+        var services = new ServiceCollection().AddLogging().AddSingleton<AtolFiscalPrinterDriver>().BuildServiceProvider();
+        IPOSFiscalPrinter printer = ActivatorUtilities.CreateInstance<AtolFiscalPrinter>(services);
+
+        await printer.ConnectAsync(Cashier);
+        await printer.OpenShiftAsync();
+        AtolRegister.Current.ShiftExpired = true;
+
+        await Assert.ThrowsAsync<FiscalPrinterDriverException>(() => printer.PrintReceiptAsync(Sale(Pay(FiscalPrinterPaymentMethods.Cash, 200))));
+        Assert.Equal(1, AtolRegister.Current.DocumentNumber);
+    }
+
+    [Fact]
     public async Task Shtrih_ShiftReceiptXReportClose()
     {
         var services = new ServiceCollection().AddLogging().Configure<ShtrihConnectionOptions>(_ => { })

@@ -101,7 +101,7 @@ public sealed class PaymentProvidersTests : IAsyncLifetime
     private IPaymentProvider GetProvider(string guid)
         => _server.Services.CreateScope().ServiceProvider.GetService<IPaymentProvider>(Guid.Parse(guid));
 
-    private PaymentProviderRequestCreateParameters NewPayment(decimal amount)
+    private PaymentProviderRequestCreateParameters NewPayment(decimal amount, TaxSystems taxSystem = TaxSystems.Osn)
     {
         var intent = Guid.NewGuid();
         _processor.Intents[intent] = amount;
@@ -116,7 +116,7 @@ public sealed class PaymentProvidersTests : IAsyncLifetime
             CustomerEmail = "member@example.com",
             OnlineReceipt = true,
             IsService = true,
-            TaxSystem = TaxSystems.Osn,
+            TaxSystem = taxSystem,
             VatRate = VatRates.V20,
             AdvancePaymentType = AdvancePaymentTypes.Full,
         };
@@ -148,6 +148,16 @@ public sealed class PaymentProvidersTests : IAsyncLifetime
         var paymentEvent = Assert.Single(_processor.Events);
         Assert.Equal((Guid.Parse(guid), parameters.PaymentIntent, PaymentEventType.Completed, 125.50m),
             (paymentEvent.Provider, paymentEvent.PaymentIntent, paymentEvent.Type, paymentEvent.Amount));
+    }
+
+    [Fact]
+    public async Task CloudPaymentsReceiptCarriesSimplifiedIncomeTaxation()
+    {
+        await GetProvider(ProviderGuids.CloudPayments).CreateAsync(NewPayment(10m, TaxSystems.Simplification_Income), CancellationToken.None);
+
+        var metadata = System.Text.Json.Nodes.JsonNode.Parse(Assert.Single(_gateways.Payments).Metadata);
+        var receipt = System.Text.Json.Nodes.JsonNode.Parse(metadata["CloudPayments"].GetValue<string>());
+        Assert.Equal(1, receipt["CustomerReceipt"]["taxationSystem"].GetValue<int>());
     }
 
     [Fact]

@@ -66,6 +66,14 @@ public sealed class SmsProvidersTests : IAsyncLifetime
         Assert.Equal(new SmsGatewayMessage(gateway, "sms", Phone, sender, "Your code 4711"), message);
     }
 
+    [Fact]
+    public async Task CustomProviderSendsTextWithAmpersandWhole()
+    {
+        await GetProvider(Custom).SendSmsAync("Gizmo", Phone, "Your code 4711 & welcome", CancellationToken.None);
+
+        Assert.Equal("Your code 4711 & welcome", Assert.Single(_gateway.Messages).Text);
+    }
+
     [Theory]
     [InlineData(RedSms, "redsms")]
     [InlineData(Smsc, "smsc")]
