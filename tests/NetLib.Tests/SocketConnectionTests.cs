@@ -112,6 +112,46 @@ public class SocketConnectionTests
     }
 
     [Fact]
+    public void Tcp_LengthPrefixInTwoSegments_KeepsFraming()
+    {
+        // Two bytes of the length prefix, a pause, then the rest with the message and one more message.
+        static void SendSplit(Socket raw)
+        {
+            raw.NoDelay = true;
+            var frames = BitConverter.GetBytes(5).Concat(Encoding.UTF8.GetBytes("hello")).Concat(BitConverter.GetBytes(2)).Concat(Encoding.UTF8.GetBytes("ok")).ToArray();
+            raw.Send(frames, 0, 2, SocketFlags.None);
+            Thread.Sleep(200);
+            raw.Send(frames, 2, frames.Length - 2, SocketFlags.None);
+        }
+
+        // The server side (AsyncSocketConnection).
+        var (listener, port, accepted) = Listen();
+        using var _ = new DisposeAction(listener.Close);
+        using var rawClient = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+        rawClient.Connect(IPAddress.Loopback, port);
+        Assert.True(accepted.TryTake(out var server, Timeout));
+        var serverMessages = Collect(server);
+        server.Receive();
+        SendSplit(rawClient);
+        Assert.Equal("hello", Encoding.UTF8.GetString(Take(serverMessages)));
+        Assert.Equal("ok", Encoding.UTF8.GetString(Take(serverMessages)));
+
+        // The client side (SocketConnection).
+        var rawListener = new TcpListener(IPAddress.Loopback, 0);
+        rawListener.Start();
+        using var __ = new DisposeAction(rawListener.Stop);
+        var client = new SocketConnection();
+        using var ___ = new DisposeAction(client.Close);
+        var clientMessages = Collect(client);
+        client.Connect(new Uri($"tcp://127.0.0.1:{((IPEndPoint)rawListener.LocalEndpoint).Port}"));
+        client.Receive();
+        using var rawServer = rawListener.AcceptSocket();
+        SendSplit(rawServer);
+        Assert.Equal("hello", Encoding.UTF8.GetString(Take(clientMessages)));
+        Assert.Equal("ok", Encoding.UTF8.GetString(Take(clientMessages)));
+    }
+
+    [Fact]
     public void Udp_DatagramIsReceived()
     {
         var receiver = new SocketConnection(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
@@ -121,6 +161,9 @@ public class SocketConnectionTests
         receiver.Receive();
 
         var sender = new SocketConnection(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+        // An empty datagram is received as an empty message, and receiving goes on.
+        sender.SendTo(Array.Empty<byte>(), 0, 0, receiver.Socket.LocalEndPoint);
+        Assert.Empty(Take(messages));
         sender.SendTo(Encoding.UTF8.GetBytes("ping"), 0, 4, receiver.Socket.LocalEndPoint);
 
         Assert.Equal("ping", Encoding.UTF8.GetString(Take(messages)));
