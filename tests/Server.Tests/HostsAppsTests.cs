@@ -66,6 +66,7 @@ public sealed class HostsAppsTests(WebFixture web)
 
         var reservation = await web.GetAsync($"api/v2/reservations/{id}");
         Assert.Equal(90, reservation.Int("duration"));
+        Assert.Equal(userId, reservation.Int("userId"));
         Assert.Equal(date, reservation["date"].GetValue<DateTime>());
         Assert.Contains(reservation["hosts"].AsArray(), host => host.Int("hostId") == hostId);
         Assert.Contains(reservation["hosts"].AsArray(), host => host.Int("hostId") == otherHostId);

@@ -77,6 +77,13 @@ public sealed class SalesTests(WebFixture web)
         // A time product is created beside the others.
         int timeId = (await web.PostAsync("api/v2/products", new { Name = WebFixture.Unique("hour"), ProductGroupId = groupId, Price = 3m, ProductType = 2, TimeProduct = new { Minutes = 60 } })).Int("id");
         Assert.Equal(60, (await web.GetAsync($"api/v2/products/{timeId}"))["timeProduct"].Int("minutes"));
+        // A time product's rule moved onto a host group that another of its rules already disallows is refused.
+        int firstHostGroupId = (await web.PostAsync("api/v2/hostgroups", new { Name = WebFixture.Unique("hg") })).Int("id");
+        int secondHostGroupId = (await web.PostAsync("api/v2/hostgroups", new { Name = WebFixture.Unique("hg") })).Int("id");
+        await web.PostAsync($"api/v2/products/time/{timeId}/disallowedhostgroups", new { HostGroupId = firstHostGroupId, IsDisallowed = true });
+        int ruleId = (await web.PostAsync($"api/v2/products/time/{timeId}/disallowedhostgroups", new { HostGroupId = secondHostGroupId, IsDisallowed = true })).Int("id");
+        var (moved, _) = await WebFixture.SendRawAsync(web.Http, HttpMethod.Put, "api/v2/products/time/disallowedhostgroups", new { Id = ruleId, TimeProductId = timeId, HostGroupId = firstHostGroupId, IsDisallowed = true });
+        Assert.True((int)moved >= 400, $"moved rule: {(int)moved}");
 
         // A bundle of the product and a second one sells; the invoice links the two bundled lines to the bundle's line.
         int bundleId = (await web.PostAsync("api/v2/products", new { Name = WebFixture.Unique("bundle"), ProductGroupId = groupId, Price = 9m, ProductType = 4, Bundle = new { } })).Int("id");
