@@ -50,6 +50,10 @@ public sealed class SalesTests(WebFixture web)
         Assert.Equal("Front desk", (await web.GetAsync($"api/v2/registers/{id}")).Str("name"));
         await web.DeleteAsync($"api/v2/registers/{id}");
         Assert.True((await web.GetAsync($"api/v2/registers/{id}")).Bool("isDeleted"));
+        // Updating a deleted register keeps it deleted; only the undelete route brings it back.
+        register["name"] = "Back desk";
+        await web.PutAsync("api/v2/registers", register);
+        Assert.True((await web.GetAsync($"api/v2/registers/{id}")).Bool("isDeleted"));
         await web.PutAsync($"api/v2/registers/{id}");
         Assert.False((await web.GetAsync($"api/v2/registers/{id}")).Bool("isDeleted"));
         Assert.NotNull((await web.GetAsync("api/v2/registertransactions")).Items());
