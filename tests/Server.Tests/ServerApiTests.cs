@@ -38,6 +38,8 @@ public sealed class ServerApiTests(WebFixture web)
 
         foreach (var log in (await web.GetAsync("api/v2/log")).Items().Take(1))
             Assert.Equal(log.Str("message"), (await web.GetAsync($"api/v2/log/{log.Int("id")}")).Str("message"));
+        // A message filter that compares for equality answers with the matching entries.
+        Assert.NotNull((await web.GetAsync("api/v2/log?message=started&messageCompareOption=Equals")).Items());
     }
 
     [Fact]
