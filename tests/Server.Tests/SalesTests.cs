@@ -273,6 +273,13 @@ public sealed class SalesTests(WebFixture web)
         // The default group's default profile charges 1 per hour: an hour costs 1.
         int userId = await web.CreateMemberAsync();
         Assert.Equal(1m, (await web.GetAsync($"api/users/{userId}/time/60/money")).GetValue<decimal>());
+
+        // A member with 1 on a rate of 6 per hour whose first 5 minutes are free has 10 + 5 minutes.
+        int graceId = (await web.PostAsync("api/v2/billingprofiles", new { Name = WebFixture.Unique("bp"), DefaultRate = new { Rate = 6m, ChargeEvery = 1, ChargeAfter = 5 } })).Int("id");
+        int groupId = (await web.PostAsync("api/v2/usergroups", new { Name = WebFixture.Unique("ug"), BillingProfileId = graceId, PointsMoneyRatio = 1m, PointsTimeRatio = 1m })).Int("id");
+        int graceUserId = (await web.PostAsync("api/v2/users", new { Username = WebFixture.Unique("member"), Password = "secret1", UserGroupId = groupId })).Int("id");
+        await web.PostAsync("api/v2/deposittransactions", new { UserId = graceUserId, Amount = 1m, Type = 0, PaymentMethodId = -1 });
+        Assert.Equal(15, (await web.GetAsync($"api/v2/users/{graceUserId}/userusagetime")).AsArray().Single().Int("usableMinutes"));
     }
 
     private async Task<int> CreateRegisterAsync() =>
