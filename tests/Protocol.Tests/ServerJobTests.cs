@@ -194,12 +194,20 @@ namespace Protocol.Tests
         [Fact]
         public void C6_ShopShowsTheProductGroupsAndTakesAnOrder()
         {
-            int productId;
+            int productId, stockedId;
             using (var manager = server.Operator())
-                productId = ((ProductBase)manager.Request(ManagerToServiceOpType.ProductAdd, new Product { Name = "C6 cola", Price = 2.50m, ProductGroupId = (int)manager.Request(ManagerToServiceOpType.ProductGroupAdd, new ProductGroup { Name = "C6 drinks" })[0] })[0]).Id;
+            {
+                int groupId = (int)manager.Request(ManagerToServiceOpType.ProductGroupAdd, new ProductGroup { Name = "C6 drinks" })[0];
+                productId = ((ProductBase)manager.Request(ManagerToServiceOpType.ProductAdd, new Product { Name = "C6 cola", Price = 2.50m, ProductGroupId = groupId })[0]).Id;
+                // A stock-tracked product with stock on hand is offered as in stock.
+                stockedId = ((ProductBase)manager.Request(ManagerToServiceOpType.ProductAdd, new Product { Name = "C6 chips", Price = 1m, ProductGroupId = groupId, StockOptions = StockOptionType.EnableStock })[0]).Id;
+                manager.Request(ManagerToServiceOpType.StockAdd, stockedId, 5m);
+            }
             using var host = server.LoggedIn("c6member");
 
-            Assert.Contains(Proto<ClientOrderingData>(host.User(UserOperations.OrderingDataGet)).ProductGroups, group => group.Name == "C6 drinks");
+            var ordering = Proto<ClientOrderingData>(host.User(UserOperations.OrderingDataGet));
+            Assert.Contains(ordering.ProductGroups, group => group.Name == "C6 drinks");
+            Assert.False(ordering.Products.Single(product => product.ProductId == stockedId).IsOutOfStock);
             host.User(UserOperations.ProductOrderCreate, new ClientProductOrder { Entries = { new ClientProductOrderEntry { ProductId = productId, Quantity = 2 } } });
             using var cx = Service.Current.GetDbNonProxyContext();
             Assert.Equal(5.00m, cx.Orders.Single(order => order.UserId == Service.Current.UserIdGet("c6member")).Total);
