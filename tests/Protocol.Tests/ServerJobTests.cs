@@ -267,6 +267,9 @@ namespace Protocol.Tests
             using var manager = server.Operator();
             manager.Request(ManagerToServiceOpType.SettingSet, "M2.Setting", "on", null);
             Assert.Equal(new object[] { true, "on" }, manager.Request(ManagerToServiceOpType.SettingGet, "M2.Setting"));
+            // A blank group stores the setting without a group, where the plain read finds it.
+            manager.Request(ManagerToServiceOpType.SettingSet, "M2.Blank", "on", "");
+            Assert.Equal(new object[] { true, "on" }, manager.Request(ManagerToServiceOpType.SettingGet, "M2.Blank"));
         }
 
         [Fact]
