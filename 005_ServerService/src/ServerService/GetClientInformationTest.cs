@@ -24,8 +24,8 @@ namespace ServerService
 
             try
             {
-                var clinforet = clientInfo.Result;
-                if (clinforet != null)
+                var clientInformation = clientInfo.Result;
+                if (clientInformation != null)
                 {
                     // Polls at the configured interval; loops forever if info is not a network
                     // context or the client never starts.

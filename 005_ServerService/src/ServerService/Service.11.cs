@@ -66,7 +66,6 @@ using System.Runtime.Loader;
 using Microsoft.AspNetCore.Mvc.ViewFeatures;
 using System.Text.Encodings.Web;
 using Microsoft.AspNetCore.Html;
-using Wassomething = Gizmo.DAL.Entities.ProductHostHidden;
 using TargetType = Gizmo.Web.Api.Models.ProductHiddenHostGroupModel;
 using TargetId = System.Int32;
 using System.Security.Principal;

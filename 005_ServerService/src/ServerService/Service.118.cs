@@ -179,9 +179,9 @@ namespace ServerService
                             ;
                             // Links are built from the listen address with any trailing slash
                             // removed, so appending "/gizmo/users" never yields a double slash.
-                            var isuri = new Uri(new Uri(WebAppSettings?.ListenURL ?? "http://localhost"), "/").ToString();
-                            if (isuri.EndsWith('/'))
-                                isuri = isuri[..(isuri.Length - 1)];
+                            var baseUrl = new Uri(new Uri(WebAppSettings?.ListenURL ?? "http://localhost"), "/").ToString();
+                            if (baseUrl.EndsWith('/'))
+                                baseUrl = baseUrl[..(baseUrl.Length - 1)];
                             var fields = filters.Fields?.AsEnumerable();
                             // Paging happens in the database; the per-record fields below are
                             // computed in memory on the page that was loaded.
@@ -208,7 +208,7 @@ namespace ServerService
                                     Contact = (fields?.Any(f => f.Name == nameof(ExportUserColumn.Contact)) ?? true) ? $"{p.EmailAddress}{ExportListSeperator}{p.PhoneNumber}{ExportListSeperator}{p.QRCode}" : null,
                                     p.UserId,
                                     FullName = (fields?.Any(f => f.Name == nameof(ExportUserColumn.FullName)) ?? true) ? $"{p.FirstName} {p.LastName}" : null,
-                                    Link = (fields?.Any(f => f.Name == nameof(ExportUserColumn.Link)) ?? true) ? $"{isuri}/gizmo/users?q={p.UserId}" : null,
+                                    Link = (fields?.Any(f => f.Name == nameof(ExportUserColumn.Link)) ?? true) ? $"{baseUrl}/gizmo/users?q={p.UserId}" : null,
                                     CreatedAt = (fields?.Any(f => f.Name == nameof(ExportUserColumn.CreatedAt)) ?? true) ? p.DateCreated?.ToString("dd/MM/yyyy", CultureInfo.CurrentCulture)?.Trim() : null,
                                     CreatedBy = (fields?.Any(f => f.Name == nameof(ExportUserColumn.CreatedBy)) ?? true) ? p.OpId?.ToString() : null,
                                     Level = (fields?.Any(f => f.Name == nameof(ExportUserColumn.Level)) ?? true) ? c.Levels.Where(l => p.TotalSpent >= l.MinSpending && p.TotalSpent <= l.MaxSpending)?.FirstOrDefault()?.LevelId.ToString() : null,

@@ -126,7 +126,6 @@ namespace ServerService
                     // Days before DateFrom are only counted for numbering.
                     if (currentDay >= filters.DateFrom)
                     {
-                        var s = currentDay;
                         var firstInvoiceId = 0;
                         var lastInvoiceId = 0;
                         if (invoicesToday.Count() > 0)
@@ -142,7 +141,7 @@ namespace ServerService
                         z.Zs.Add(new ZDTO
                         {
                             ZId = zId,
-                            OpenTime = s,
+                            OpenTime = currentDay,
                             CloseTime = nextDay,
                             FirstInvoiceId = firstInvoiceId,
                             LastInvoiceId = lastInvoiceId,

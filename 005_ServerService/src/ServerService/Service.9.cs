@@ -73,10 +73,10 @@ namespace ServerService
                 // changing quantity or price on the same product skips them.
                 if (entity.ProductId != bundledProduct.ProductId)
                 {
-                    var bundleso = await cx.ProductBundles.Include(a => a.BundledProducts).Where(a => a.Id == entity.ProductBundleId).FirstOrDefaultAsync();
+                    var bundle = await cx.ProductBundles.Include(a => a.BundledProducts).Where(a => a.Id == entity.ProductBundleId).FirstOrDefaultAsync();
                     // A bundle may hold each product once; pointing this row at a product already
                     // in the same bundle is refused.
-                    if (bundleso.BundledProducts.Where(a => a.ProductId == bundledProduct.ProductId).Count() > 0)
+                    if (bundle.BundledProducts.Where(a => a.ProductId == bundledProduct.ProductId).Count() > 0)
                     {
                         throw new EntityAlreadyReferencedException<ProductModel, ProductBundleModel>(bundledProduct.ProductId, entity.ProductBundleId);
                     }

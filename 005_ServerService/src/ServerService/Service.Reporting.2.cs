@@ -107,12 +107,12 @@ namespace ServerService
                             filters.DateTo = new DateTime(filters.DateTo.Year, filters.DateTo.Month, filters.DateTo.Day, System.Convert.ToInt32(timeSplitted[0]), System.Convert.ToInt32(timeSplitted[1]), System.Convert.ToInt32(timeSplitted[2]));
 
                             var localCurrent = DateTime.Now;
-                            DateTime currentden = new DateTime(localCurrent.Year, localCurrent.Month, localCurrent.Day, System.Convert.ToInt32(timeSplitted[0]), System.Convert.ToInt32(timeSplitted[1]), System.Convert.ToInt32(timeSplitted[2]));
+                            DateTime todayStart = new DateTime(localCurrent.Year, localCurrent.Month, localCurrent.Day, System.Convert.ToInt32(timeSplitted[0]), System.Convert.ToInt32(timeSplitted[1]), System.Convert.ToInt32(timeSplitted[2]));
                             // DateTo is capped at today's business-day start, so a day that is
                             // still running never enters a Z report.
-                            if (filters.DateTo > currentden)
+                            if (filters.DateTo > todayStart)
                             {
-                                filters.DateTo = currentden;
+                                filters.DateTo = todayStart;
                             }
 
                             financialReport.DateFrom = filters.DateFrom;
@@ -126,10 +126,10 @@ namespace ServerService
                             filters.DateTo = new DateTime(filters.DateTo.Year, filters.DateTo.Month, filters.DateTo.Day);
 
                             var localCurrent = DateTime.Now;
-                            DateTime currentden = new DateTime(localCurrent.Year, localCurrent.Month, localCurrent.Day);
-                            if (filters.DateTo > currentden)
+                            DateTime todayStart = new DateTime(localCurrent.Year, localCurrent.Month, localCurrent.Day);
+                            if (filters.DateTo > todayStart)
                             {
-                                filters.DateTo = currentden;
+                                filters.DateTo = todayStart;
                             }
 
                             financialReport.DateFrom = filters.DateFrom;
@@ -211,7 +211,6 @@ namespace ServerService
                         {
                             // OpenTime is the business-day start, not the time of the first
                             // invoice. Invoice ids stay 0 when the day has no invoices.
-                            var firstInvoice = currentDay;
                             var firstInvoiceId = 0;
                             var lastInvoiceId = 0;
                             if (lstBusinessDayInvoicesLines.Count() > 0)
@@ -222,7 +221,7 @@ namespace ServerService
                             }
                             
                             (financialReport as ZReportDTO).Z.ZId = total;
-                            (financialReport as ZReportDTO).Z.OpenTime = firstInvoice;
+                            (financialReport as ZReportDTO).Z.OpenTime = currentDay;
                             (financialReport as ZReportDTO).Z.CloseTime = nextDay;
                             (financialReport as ZReportDTO).Z.FirstInvoiceId = firstInvoiceId;
                             (financialReport as ZReportDTO).Z.LastInvoiceId = lastInvoiceId;

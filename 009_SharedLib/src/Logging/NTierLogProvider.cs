@@ -41,9 +41,9 @@ namespace SharedLib.Logging
 		{
             // Sends a Log command with [LogManagement.Add, message] and blocks until the
             // dispatcher completes it, so the caller waits for the round trip.
-            var arrg = MessageDispatcher.CreateSyncOperation(CommandType.Log, new object[] { LogManagement.Add, message });
-            arrg.StartEx();
-            arrg.WaitCompleteEx();
+            var operation = MessageDispatcher.CreateSyncOperation(CommandType.Log, new object[] { LogManagement.Add, message });
+            operation.StartEx();
+            operation.WaitCompleteEx();
 		}
     }
 }

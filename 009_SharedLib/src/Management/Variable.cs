@@ -98,11 +98,11 @@ namespace SharedLib.Management
 		/// </summary>
 		public string ExpandedValue { get { return Environment.ExpandEnvironmentVariables(Value); } }
 
-		public void Set(bool expnad)
+		public void Set(bool expand)
 		{
 			// With expansion, %...% references in Value are resolved before storing. Without it,
 			// the raw text is stored.
-			if (expnad)
+			if (expand)
 			{
 				Environment.SetEnvironmentVariable(Name, Environment.ExpandEnvironmentVariables(Value));
 			}

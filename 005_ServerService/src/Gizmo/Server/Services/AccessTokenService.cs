@@ -413,13 +413,13 @@ namespace Gizmo.Server.Services
             var securityTokenHandler = new JwtSecurityTokenHandler();
             
             var now = DateTime.UtcNow;
-            var novelity = expiresAfterSeconds.HasValue ? now.AddSeconds(expiresAfterSeconds.Value) : (DateTime?)null;
+            var expires = expiresAfterSeconds.HasValue ? now.AddSeconds(expiresAfterSeconds.Value) : (DateTime?)null;
 
             var securityTokenDescriptor = new SecurityTokenDescriptor
             { 
                 Subject = claimsIdentity,
                 SigningCredentials = signingCredentials,
-                Expires = novelity,
+                Expires = expires,
                 IssuedAt = now,
                 NotBefore = null
             };

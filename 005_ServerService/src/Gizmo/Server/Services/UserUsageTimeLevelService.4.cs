@@ -480,13 +480,13 @@ namespace Gizmo.Server.Services
 
             // These are the same filters as the loop uses, but they now reflect the seconds
             // consumed by the simulation. They list the offers left over after the plan.
-            var liset2 = timeProductState
+            var leftOverOffers = timeProductState
                 .Where(x => x.AvailableSeconds > 0)
                 .OrderBy(x => x.UseOrder).ThenBy(x => x.PurchaseDate)
                 .Select(x => new { StartAfter = InvoiceLineTimeWillValidateAfter(x, currentTime, out var rangeExpiresAfter, out var useRangeExpiresAfter, out var productExpireAfter), RangeExpiresAfter = rangeExpiresAfter, UseRangeExpiresAfter = useRangeExpiresAfter, ProductExpireAfter = productExpireAfter, InvoiceLine = x })
                 .Where(x => x.StartAfter != -1);
 
-            foreach (var state in liset2)
+            foreach (var state in leftOverOffers)
             {
                 // RangeExpiresAfter is not part of this minimum, unlike in the active-offer step
                 // above.

@@ -820,15 +820,15 @@ namespace Gizmo.Server.Services
             out double? maxSeconds,
             bool isFirstRateUsage = false)
         {
-            var seps = BillRateGetTimeForMoney(billRate, balance, isFirstRateUsage);
-            if (seps > desiredSeconds)
+            var affordableSeconds = BillRateGetTimeForMoney(billRate, balance, isFirstRateUsage);
+            if (affordableSeconds > desiredSeconds)
             {
                 maxSeconds = desiredSeconds;
                 return BillRateGetMoneyForTime(billRate, desiredSeconds, isFirstRateUsage);
             }
             else
             {
-                maxSeconds = seps;
+                maxSeconds = affordableSeconds;
             }
 
             return balance;

@@ -660,9 +660,9 @@ namespace ServerService.Operations.Manager
 				var id = GetParameterAt<int>(1);
 				// When a host id is given, index 2 must hold the set of property types to fetch.
 				// It is read without a check, so it throws when absent.
-				var srate = GetParameterAt<HashSet<SharedLib.HostPropertyType>>(2);
+				var propertyTypes = GetParameterAt<HashSet<SharedLib.HostPropertyType>>(2);
 
-				res = Service.HostGetProperties(id, srate);
+				res = Service.HostGetProperties(id, propertyTypes);
 			}
 			else
 			{
