@@ -202,7 +202,7 @@ namespace ServerService
             var remainingCash = await InvoiceGetOutstandingTotalAsync(invoiceId, (int)PaymentMethodType.CASH, cx, ct);
 
             int newRmainingPoints = remainingPoints;
-            decimal newRemainingCash = (decimal)remainingCash;
+            decimal newRemainingCash = remainingCash;
 
             switch ((PaymentMethodType)paymentMethodId)
             {

@@ -406,7 +406,7 @@ namespace GizmoShell
                     // Tick count minus the last-input tick gives the idle span. For example,
                     // TickCount 50000 and dwTime 38000 give 12000 ms, which passes the default 10
                     // second timeout.
-                    return TimeSpan.FromMilliseconds(unchecked((uint)Environment.TickCount - (uint)lastInputInfo.dwTime));
+                    return TimeSpan.FromMilliseconds(unchecked((uint)Environment.TickCount - lastInputInfo.dwTime));
                 }
                 else
                 {

@@ -66,9 +66,7 @@ namespace Gizmo.Server.Services.Repositories
             // With no matching sessions the result is an empty list, not null.
             List<PopularApplicationModel> popularExecutables = await query.ToListAsync();
 
-            IEnumerable<PopularApplicationModel> result = popularExecutables;
-
-            return result;
+            return popularExecutables;
         }
     }
 }

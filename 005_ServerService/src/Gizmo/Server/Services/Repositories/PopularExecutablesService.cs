@@ -61,9 +61,7 @@ namespace Gizmo.Server.Services.Repositories
             // The list is materialised before the context is disposed at method exit.
             List<PopularExecutableModel> popularExecutables = await query.ToListAsync();
 
-            IEnumerable<PopularExecutableModel> result = popularExecutables;
-
-            return result;
+            return popularExecutables;
         }
     }
 }

@@ -285,12 +285,11 @@ namespace Gizmo.Server.Services.Repositories
 				else
 				{
 					FlashCallResult result = await ((IFlashCallProvider)smsProvider).FlashCallAsync(mobilePhoneNumber, cancellationToken);
-					FlashCallResult cr = result;
 
 					using (DefaultDbContext db = _dbContextProvider.GetDbNonProxyContext())
 					{
 						db.Tokens.Attach(tokenEntity);
-						tokenEntity.ConfirmationCode = cr.Code;
+						tokenEntity.ConfirmationCode = result.Code;
 						db.Entry(tokenEntity).Property(x => x.ConfirmationCode).IsModified = true;
 						await db.SaveChangesAsync(cancellationToken);
 					}

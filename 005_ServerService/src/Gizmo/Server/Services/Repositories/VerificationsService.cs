@@ -209,9 +209,8 @@ namespace Gizmo.Server.Services.Repositories
                 };
 
                 var formattedMessage = await _templatesService.GetRenderedViewTemplateAsync(ViewTemplates.VerificationByEmail, model);
-                string TEXT_MESSAGE = formattedMessage;
 
-                await _emailDeliveryService.SendAsHtmlAsync(TEXT_MESSAGE, SENDER, SENDER_NAME, emailAddress, emailAddress, SUBJECT, cancellationToken);
+                await _emailDeliveryService.SendAsHtmlAsync(formattedMessage, SENDER, SENDER_NAME, emailAddress, emailAddress, SUBJECT, cancellationToken);
 
                 // The caller gets the token value and code length, never the code itself.
                 return EmailVerificationResult(emailAddress, VerificationStartResultCode.Success, tokenEntity.Value, tokenEntity.ConfirmationCode.Length);
@@ -483,7 +482,7 @@ namespace Gizmo.Server.Services.Repositories
                 {
                     string SENDER = _templatesService.GetTitleTemplate(TitleTemplate.BusinessName);
                     string formattedMessage = await _templatesService.GetTextTemplateAsync(TextTemplates.VerificationByMobile, cancellationToken);
-                    string TEXT_MESSAGE = (string)formattedMessage;
+                    string TEXT_MESSAGE = formattedMessage;
                     // The template takes the code as {0}. Any literal braces in the template must
                     // be doubled, or Format throws.
                     TEXT_MESSAGE = string.Format(TEXT_MESSAGE, tokenEntity.ConfirmationCode);
