@@ -345,13 +345,13 @@ namespace Gizmo.PointOfService.Devices.FiscalPrinters.FiscalPrinterDrivers
             {
                 case FiscalPrinterReceiptTypes.Sale:
                     {
-                        _driver.setParam(1054, 1);
+                        _driver.setParam(1054, FPTR_LIBFPTR_RECEIPT_SELL);
 
                         break;
                     }
                 case FiscalPrinterReceiptTypes.SaleRefund:
                     {
-                        _driver.setParam(1054, 2);
+                        _driver.setParam(1054, FPTR_LIBFPTR_RECEIPT_SELL_RETURN);
 
                         break;
                     }
@@ -381,7 +381,7 @@ namespace Gizmo.PointOfService.Devices.FiscalPrinters.FiscalPrinterDrivers
                     }
                 default:
                     {
-                        _driver.setParam(1054, 1);
+                        _driver.setParam(1054, FPTR_LIBFPTR_RECEIPT_SELL);
 
                         break;
                     }

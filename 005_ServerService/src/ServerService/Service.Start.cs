@@ -84,7 +84,7 @@ namespace ServerService
         /// <summary>
         /// Port of the web server when service.json does not name one (Service.Web.Port).
         /// </summary>
-        public const int DEFAULT_WEB_PORT = 8080;
+        public const int DEFAULT_WEB_PORT = ServiceWebConfig.DEFAULT_PORT;
 
         /// <summary>
         /// Address of the licence server when the configuration (LicenseServer:Url) names none: this machine.

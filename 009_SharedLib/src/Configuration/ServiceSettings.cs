@@ -71,13 +71,13 @@ namespace SharedLib.Configuration
 
         public ServiceSettings()
         {
-            mintServiceBindPort = 44966;
-            managerBindPort = 44967;
+            mintServiceBindPort = ServiceNetworkConfig.DEFAULT_BIND_PORT;
+            managerBindPort = ServiceNetworkConfig.DEFAULT_MANAGER_BIND_PORT;
             mipServiceBindIp = IPAddress.Any;
-            mintBackLog = 50;
+            mintBackLog = ServiceNetworkConfig.DEFAULT_BACKLOG;
             multicastIp = "224.0.0.0";
             multicastPort = 47874;
-            apiPort = 8080;
+            apiPort = ServiceWebConfig.DEFAULT_PORT;
             autoUpdateClietnt = true;
             terminatePendingSessions = true;
             pendingSessionTimeout = 180;
@@ -196,7 +196,7 @@ namespace SharedLib.Configuration
         }
 
         [Category("Network")]
-        [DefaultValue(44967)]
+        [DefaultValue(ServiceNetworkConfig.DEFAULT_MANAGER_BIND_PORT)]
         [DataMember]
         public int ManagerPort
         {
@@ -244,7 +244,7 @@ namespace SharedLib.Configuration
         }
         
         [Category("Network")]
-        [DefaultValue(44966)]
+        [DefaultValue(ServiceNetworkConfig.DEFAULT_BIND_PORT)]
         [DataMember]
         public int BindPort
         {
@@ -257,7 +257,7 @@ namespace SharedLib.Configuration
         }
 
         [Category("Network")]
-        [DefaultValue(50)]
+        [DefaultValue(ServiceNetworkConfig.DEFAULT_BACKLOG)]
         [DataMember]
         public int BackLog
         {
@@ -468,7 +468,7 @@ namespace SharedLib.Configuration
         /// Gets or sets the port on which the API is configured to listen
         /// </summary>
         [Category("Web API")]
-        [DefaultValue(8080)]
+        [DefaultValue(ServiceWebConfig.DEFAULT_PORT)]
         [DataMember]
         public int APIPort
         {
@@ -543,11 +543,11 @@ namespace SharedLib.Configuration
                 DatabasePort = 1433;
 
             //Local Network Interface Defaults
-            BindPort = 44966;
-            ManagerPort = 44967;
+            BindPort = ServiceNetworkConfig.DEFAULT_BIND_PORT;
+            ManagerPort = ServiceNetworkConfig.DEFAULT_MANAGER_BIND_PORT;
             BindAddress = IPAddress.Any.ToString();
-            BackLog = 50;
-            APIPort = 8080;
+            BackLog = ServiceNetworkConfig.DEFAULT_BACKLOG;
+            APIPort = ServiceWebConfig.DEFAULT_PORT;
 
             //Multicast Defaults
             MulticastIp = "224.0.0.0";
@@ -565,11 +565,11 @@ namespace SharedLib.Configuration
         void OnDeserializing(StreamingContext sc)
         {
             //Local Network Interface Defaults
-            BindPort = 44966;
-            ManagerPort = 44967;
+            BindPort = ServiceNetworkConfig.DEFAULT_BIND_PORT;
+            ManagerPort = ServiceNetworkConfig.DEFAULT_MANAGER_BIND_PORT;
             BindAddress = IPAddress.Any.ToString();
-            BackLog = 50;
-            APIPort = 8080;
+            BackLog = ServiceNetworkConfig.DEFAULT_BACKLOG;
+            APIPort = ServiceWebConfig.DEFAULT_PORT;
 
             //Multicast Defaults
             MulticastIp = "224.0.0.0";
