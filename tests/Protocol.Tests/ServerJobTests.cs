@@ -83,8 +83,8 @@ namespace Protocol.Tests
         }
 
         /// <summary>
-        /// A host past the licence gate, which no test passes (see C1): the server's dispatcher on a loopback
-        /// connection, bound to a registered host as the server binds a host it lets in.
+        /// A host past the licence gate, which no test passes (see HostIsDeniedWithoutLicenceAndItsStateReportsAreKept):
+        /// the server's dispatcher on a loopback connection, bound to a registered host as the server binds a host it lets in.
         /// </summary>
         public HostClient Host(string name, out int hostId)
         {
@@ -135,7 +135,7 @@ namespace Protocol.Tests
         private static T Pack<T>(object[] answer) => MessagePackSerializer.Deserialize<T>((byte[])answer[0]);
 
         [Fact]
-        public void C1_HostIsDeniedWithoutLicenceAndItsStateReportsAreKept()
+        public void HostIsDeniedWithoutLicenceAndItsStateReportsAreKept()
         {
             using (var denied = HostClient.Connect("127.0.0.1", server.ClientPort))
                 Assert.True(SpinWait.SpinUntil(() => denied.IsDenied, 10000));
@@ -146,7 +146,7 @@ namespace Protocol.Tests
         }
 
         [Fact]
-        public void C2_MemberLogsInAndOutAtTheHost()
+        public void MemberLogsInAndOutAtTheHost()
         {
             using var host = server.LoggedIn("c2member");
             Assert.Equal(LogoutResult.Success, host.User(UserOperations.ClientSideLogout)[0]);
@@ -156,7 +156,7 @@ namespace Protocol.Tests
         }
 
         [Fact]
-        public void C3_SignUpChecksTheUsername()
+        public void SignUpChecksTheUsername()
         {
             using (var manager = server.Operator())
                 server.Member(manager, "c3member");
@@ -167,7 +167,7 @@ namespace Protocol.Tests
         }
 
         [Fact]
-        public void C4_MemberSeesItsDepositAndTimeLevels()
+        public void MemberSeesItsDepositAndTimeLevels()
         {
             using var host = server.LoggedIn("c4member");
             Assert.Equal(10m, ((UserBalance)host.User(UserOperations.UserBalanceGet)[0]).Deposits);
@@ -175,7 +175,7 @@ namespace Protocol.Tests
         }
 
         [Fact]
-        public void C5_MemberSeesTheAppsAndItsAppStartIsRecorded()
+        public void MemberSeesTheAppsAndItsAppStartIsRecorded()
         {
             using (var manager = server.Operator())
             {
@@ -192,7 +192,7 @@ namespace Protocol.Tests
         }
 
         [Fact]
-        public void C6_ShopShowsTheProductGroupsAndTakesAnOrder()
+        public void ShopShowsTheProductGroupsAndTakesAnOrder()
         {
             int productId, stockedId;
             using (var manager = server.Operator())
@@ -214,7 +214,7 @@ namespace Protocol.Tests
         }
 
         [Fact]
-        public void C7_NewsAndAssistanceRequestTypesAreListedToTheHost()
+        public void NewsAndAssistanceRequestTypesAreListedToTheHost()
         {
             using (var manager = server.Operator())
                 manager.Request(ManagerToServiceOpType.NewsFeedAdd, new News { Title = "C7 news", Data = Array.Empty<byte>() });
@@ -229,7 +229,7 @@ namespace Protocol.Tests
         }
 
         [Fact]
-        public void P4_HostReceivesThePluginFilesThroughTheSync()
+        public void HostReceivesThePluginFilesThroughTheSync()
         {
             var service = Service.Current;
             Directory.CreateDirectory(service.SETTINGS_PLUGINS_FOLDER_PATH);
@@ -251,7 +251,7 @@ namespace Protocol.Tests
         }
 
         [Fact]
-        public void M1_OperatorLogsInOnlyWithItsPassword()
+        public void OperatorLogsInOnlyWithItsPassword()
         {
             using var manager = ManagerClient.Connect("127.0.0.1", server.ManagerPort);
             Assert.Throws<SharedLib.Dispatcher.Exceptions.OperationException>(() => manager.Request(ManagerToServiceOpType.UserGroupGet));
@@ -262,7 +262,7 @@ namespace Protocol.Tests
         }
 
         [Fact]
-        public void M2_SettingsAreStoredAndRead()
+        public void SettingsAreStoredAndRead()
         {
             using var manager = server.Operator();
             manager.Request(ManagerToServiceOpType.SettingSet, "M2.Setting", "on", null);
@@ -273,7 +273,7 @@ namespace Protocol.Tests
         }
 
         [Fact]
-        public void M3_HostsAreAdded()
+        public void HostsAreAdded()
         {
             using var manager = server.Operator();
             int id = (int)manager.Request(ManagerToServiceOpType.HostAdd, new HostComputer { Name = "M3 host", Number = 3, Hostname = "m3", MACAddress = "02-00-00-00-00-03" })[0];
@@ -286,7 +286,7 @@ namespace Protocol.Tests
         }
 
         [Fact]
-        public void M4_MembersAreMadeWithTheirPassword()
+        public void MembersAreMadeWithTheirPassword()
         {
             using var manager = server.Operator();
             int id = server.Member(manager, "m4member");
@@ -295,7 +295,7 @@ namespace Protocol.Tests
         }
 
         [Fact]
-        public void M5_AppCategoriesAreAddedAndListed()
+        public void AppCategoriesAreAddedAndListed()
         {
             using var manager = server.Operator();
             manager.Request(ManagerToServiceOpType.AppCategoryAdd, new AppCategory { Name = "M5 games" });
@@ -303,7 +303,7 @@ namespace Protocol.Tests
         }
 
         [Fact]
-        public void M6_PaymentMethodsAndTheSaleSummaryAreRead()
+        public void PaymentMethodsAndTheSaleSummaryAreRead()
         {
             using var manager = server.Operator();
             Assert.Contains(Proto<List<PaymentMethod>>(manager.Request(ManagerToServiceOpType.PaymentMethodGet)), method => method.Id == -1);
@@ -342,7 +342,7 @@ namespace Protocol.Tests
         }
 
         [Fact]
-        public void M7_AssetCategoriesWaitingLineAndAssistanceRequestsAreRead()
+        public void AssetCategoriesWaitingLineAndAssistanceRequestsAreRead()
         {
             using var manager = server.Operator();
             manager.Request(ManagerToServiceOpType.AssetCategoryAdd, new AssetType { Name = "M7 headsets" });

@@ -9,13 +9,13 @@ using MimeKit;
 namespace Server.Tests;
 
 /// <summary>
-/// Web jobs W1–W8: tokens, members, groups, self-registration, verification, recovery, agreements, operators.
+/// Web jobs: tokens, members, groups, self-registration, verification, recovery, agreements, operators.
 /// </summary>
 [Collection(WebCollection.Name)]
 public sealed class AccountsTests(WebFixture web)
 {
     [Fact]
-    public async Task W1_operator_token_refreshes_once_and_member_token_is_refused_by_operator_api()
+    public async Task Operator_token_refreshes_once_and_member_token_is_refused_by_operator_api()
     {
         var first = (await WebFixture.SendRawAsync(web.Anonymous, HttpMethod.Get, "api/v2/auth/accesstoken?username=admin&password=admin")).Body["result"];
         string refreshUrl = $"api/v2/auth/accesstoken/refresh?token={first.Str("token")}&refreshToken={first.Str("refreshToken")}";
@@ -35,7 +35,7 @@ public sealed class AccountsTests(WebFixture web)
     }
 
     [Fact]
-    public async Task W2_member_profile_notes_and_attributes_read_back()
+    public async Task Member_profile_notes_and_attributes_read_back()
     {
         string username = WebFixture.Unique("w2");
         int id = await web.CreateMemberAsync(username);
@@ -57,7 +57,7 @@ public sealed class AccountsTests(WebFixture web)
     }
 
     [Fact]
-    public async Task W3_user_group_keeps_its_disallowed_host_group()
+    public async Task User_group_keeps_its_disallowed_host_group()
     {
         int hostGroupId = (await web.PostAsync("api/v2/hostgroups", new { Name = WebFixture.Unique("hg") })).Int("id");
         string name = WebFixture.Unique("ug");
@@ -70,7 +70,7 @@ public sealed class AccountsTests(WebFixture web)
     }
 
     [Fact]
-    public async Task W4_registration_by_email_mails_a_code_and_completes_the_account()
+    public async Task Registration_by_email_mails_a_code_and_completes_the_account()
     {
         string email = WebFixture.Unique("reg") + "@test.example";
         var start = await web.PostAsync($"api/registration/email/{email}");
@@ -90,7 +90,7 @@ public sealed class AccountsTests(WebFixture web)
     }
 
     [Fact]
-    public async Task W5_email_verification_completes_with_the_mailed_code_and_phone_verification_with_the_sms_code()
+    public async Task Email_verification_completes_with_the_mailed_code_and_phone_verification_with_the_sms_code()
     {
         string username = WebFixture.Unique("ver");
         int id = await web.CreateMemberAsync(username);
@@ -113,7 +113,7 @@ public sealed class AccountsTests(WebFixture web)
     }
 
     [Fact]
-    public async Task W6_password_recovery_by_email_sets_the_new_password()
+    public async Task Password_recovery_by_email_sets_the_new_password()
     {
         string username = WebFixture.Unique("rec");
         int id = await web.CreateMemberAsync(username);
@@ -130,7 +130,7 @@ public sealed class AccountsTests(WebFixture web)
     }
 
     [Fact]
-    public async Task W7_accepted_agreement_leaves_the_pending_list()
+    public async Task Accepted_agreement_leaves_the_pending_list()
     {
         int id = await web.CreateMemberAsync();
         int agreementId = (await web.PostAsync("api/v2/useragreements", new { Name = WebFixture.Unique("terms"), Agreement = "Be nice.", IsEnabled = true, IsRejectable = true })).Int("id");
@@ -142,7 +142,7 @@ public sealed class AccountsTests(WebFixture web)
     }
 
     [Fact]
-    public async Task W8_new_operator_reads_back_and_signs_in_with_its_password()
+    public async Task New_operator_reads_back_and_signs_in_with_its_password()
     {
         string username = WebFixture.Unique("op");
         int id = (await web.PostAsync("api/v2/operators", new { Username = username, Password = "opsecret", FirstName = "Ann", Email = username + "@test.example" })).Int("id");

@@ -10,13 +10,13 @@ using ServerService;
 namespace Server.Tests;
 
 /// <summary>
-/// P1 fiscal printing: the server asks the companion program on /api/companion, which prints on the KKM server.
+/// Fiscal printing: the server asks the companion program on /api/companion, which prints on the KKM server.
 /// </summary>
 [Collection(WebCollection.Name)]
 public sealed class CompanionTests(WebFixture web)
 {
     [Fact]
-    public async Task W9_shift_start_and_end_print_through_the_companion()
+    public async Task Shift_start_and_end_print_through_the_companion()
     {
         await using var kkm = KkmServer.KkmServerStandIn.Create([], "http://127.0.0.1:0");
         await kkm.StartAsync();

@@ -1,13 +1,13 @@
 namespace Server.Tests;
 
 /// <summary>
-/// Web jobs W19–W24: hosts, host state, reservations, application library, assets, assistance requests.
+/// Web jobs: hosts, host state, reservations, application library, assets, assistance requests.
 /// </summary>
 [Collection(WebCollection.Name)]
 public sealed class HostsAppsTests(WebFixture web)
 {
     [Fact]
-    public async Task W19_host_in_a_group_reads_back_by_id_and_number()
+    public async Task Host_in_a_group_reads_back_by_id_and_number()
     {
         int deviceId = (await web.PostAsync("api/v2/devices", new { DeviceType = 1, Name = WebFixture.Unique("dev"), HdmiDevice = new { UniqueId = WebFixture.Unique("hdmi") }, IsEnabled = true })).Int("id");
         await web.PutAsync($"api/v2/devices/{deviceId}/disable");
@@ -34,7 +34,7 @@ public sealed class HostsAppsTests(WebFixture web)
     }
 
     [Fact]
-    public async Task W20_lock_and_out_of_order_reach_the_host_state()
+    public async Task Lock_and_out_of_order_reach_the_host_state()
     {
         int hostId = await CreateHostAsync(Random.Shared.Next(1000, 100000));
 
@@ -50,7 +50,7 @@ public sealed class HostsAppsTests(WebFixture web)
     }
 
     [Fact]
-    public async Task W21_reservation_keeps_host_user_and_status()
+    public async Task Reservation_keeps_host_user_and_status()
     {
         int userId = await web.CreateMemberAsync();
         int hostId = await CreateHostAsync(Random.Shared.Next(1000, 100000));
@@ -89,7 +89,7 @@ public sealed class HostsAppsTests(WebFixture web)
     }
 
     [Fact]
-    public async Task W22_application_with_executable_and_rating()
+    public async Task Application_with_executable_and_rating()
     {
         int categoryId = (await web.PostAsync("api/v2/applicationcategories", new { Name = WebFixture.Unique("cat") })).Int("id");
         int publisherId = (await web.PostAsync("api/v2/applicationenterprises", new { Name = WebFixture.Unique("pub") })).Int("id");
@@ -110,7 +110,7 @@ public sealed class HostsAppsTests(WebFixture web)
     }
 
     [Fact]
-    public async Task W23_asset_of_a_type_reads_back()
+    public async Task Asset_of_a_type_reads_back()
     {
         int typeId = (await web.PostAsync("api/v2/assettypes", new { Name = WebFixture.Unique("console") })).Int("id");
         string number = WebFixture.Unique("n");
@@ -123,7 +123,7 @@ public sealed class HostsAppsTests(WebFixture web)
     }
 
     [Fact]
-    public async Task W24_assistance_request_is_accepted()
+    public async Task Assistance_request_is_accepted()
     {
         int typeId = (await web.PostAsync("api/v2/assistancerequesttype", new { Title = WebFixture.Unique("help") })).Int("id");
         int hostId = await CreateHostAsync(Random.Shared.Next(1000, 100000));

@@ -13,13 +13,13 @@ using ServerService;
 namespace Server.Tests;
 
 /// <summary>
-/// Web jobs W9–W18: shifts, registers, catalogue, stock, orders, invoices, deposits, online payments, points, billing.
+/// Web jobs: shifts, registers, catalogue, stock, orders, invoices, deposits, online payments, points, billing.
 /// </summary>
 [Collection(WebCollection.Name)]
 public sealed class SalesTests(WebFixture web)
 {
     [Fact]
-    public async Task W9_shift_started_on_a_register_keeps_its_start_cash_and_ends()
+    public async Task Shift_started_on_a_register_keeps_its_start_cash_and_ends()
     {
         int registerId = await CreateRegisterAsync();
         int shiftId = (await web.PostAsync("api/v2/operators/current/shift/start", new { RegisterId = registerId, StartCash = 125.50m })).Int("id");
@@ -40,7 +40,7 @@ public sealed class SalesTests(WebFixture web)
     }
 
     [Fact]
-    public async Task W10_register_update_reads_back()
+    public async Task Register_update_reads_back()
     {
         int id = await CreateRegisterAsync();
         var register = await web.GetAsync($"api/v2/registers/{id}");
@@ -60,7 +60,7 @@ public sealed class SalesTests(WebFixture web)
     }
 
     [Fact]
-    public async Task W11_product_keeps_group_price_tax_and_member_price_and_sells_in_a_bundle()
+    public async Task Product_keeps_group_price_tax_and_member_price_and_sells_in_a_bundle()
     {
         int groupId = await CreateProductGroupAsync();
         int taxId = (await web.PostAsync("api/v2/taxes", new { Name = WebFixture.Unique("vat"), Value = 20m })).Int("id");
@@ -99,7 +99,7 @@ public sealed class SalesTests(WebFixture web)
     }
 
     [Fact]
-    public async Task W12_stock_add_remove_and_set_change_the_level()
+    public async Task Stock_add_remove_and_set_change_the_level()
     {
         int productId = await CreateProductAsync(await CreateProductGroupAsync(), 1m, enableStock: true);
 
@@ -112,7 +112,7 @@ public sealed class SalesTests(WebFixture web)
     }
 
     [Fact]
-    public async Task W13_W14_sold_product_is_invoiced_paid_and_voided()
+    public async Task Sold_product_is_invoiced_paid_and_voided()
     {
         int userId = await web.CreateMemberAsync();
         int productId = await CreateProductAsync(await CreateProductGroupAsync(), 6m, enableStock: true);
@@ -145,7 +145,7 @@ public sealed class SalesTests(WebFixture web)
     }
 
     [Fact]
-    public async Task W15_deposit_and_withdrawal_change_the_balance()
+    public async Task Deposit_and_withdrawal_change_the_balance()
     {
         int userId = await web.CreateMemberAsync();
 
@@ -157,7 +157,7 @@ public sealed class SalesTests(WebFixture web)
     }
 
     [Fact]
-    public async Task W16_online_deposit_needs_a_provider_and_is_booked_when_the_gateway_reports_it_paid()
+    public async Task Online_deposit_needs_a_provider_and_is_booked_when_the_gateway_reports_it_paid()
     {
         Assert.Contains((await web.GetAsync("api/v2/paymentproviders")).Items(), provider => provider.Str("guid") == ProviderGuids.Kaspi);
         int userId = await web.CreateMemberAsync();
@@ -188,7 +188,7 @@ public sealed class SalesTests(WebFixture web)
     }
 
     [Fact]
-    public async Task W16_Stripe_Tinkoff_PaySelection_and_OPay_callbacks_on_their_routes_book_the_deposit_once()
+    public async Task Stripe_Tinkoff_PaySelection_and_OPay_callbacks_on_their_routes_book_the_deposit_once()
     {
         var accounts = new PaymentGatewayAccounts { StripeApiVersion = Stripe.StripeConfiguration.ApiVersion };
         await using var gateway = await PaymentGatewayStandIn.StartAsync(accounts);
@@ -222,7 +222,7 @@ public sealed class SalesTests(WebFixture web)
     }
 
     [Fact]
-    public async Task W17_points_awarded_and_redeemed_give_the_balance()
+    public async Task Points_awarded_and_redeemed_give_the_balance()
     {
         int userId = await web.CreateMemberAsync();
 
@@ -260,7 +260,7 @@ public sealed class SalesTests(WebFixture web)
     }
 
     [Fact]
-    public async Task W18_billing_profile_keeps_its_rates_and_prices_time()
+    public async Task Billing_profile_keeps_its_rates_and_prices_time()
     {
         string name = WebFixture.Unique("bp");
         int id = (await web.PostAsync("api/v2/billingprofiles", new { Name = name, DefaultRate = new { Rate = 6m, ChargeEvery = 1 } })).Int("id");

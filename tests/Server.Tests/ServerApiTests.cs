@@ -6,14 +6,14 @@ using System.Text.Json.Nodes;
 namespace Server.Tests;
 
 /// <summary>
-/// Web jobs W26–W29 (settings, server status and log, real-time events, public pages) and the
+/// Web jobs (settings, server status and log, real-time events, public pages) and the
 /// rules every API call rests on (authentication, error envelope, validation).
 /// </summary>
 [Collection(WebCollection.Name)]
 public sealed class ServerApiTests(WebFixture web)
 {
     [Fact]
-    public async Task W26_variable_currency_and_provider_options_read_back()
+    public async Task Variable_currency_and_provider_options_read_back()
     {
         string name = WebFixture.Unique("VAR");
         int variableId = (await web.PostAsync("api/v2/variables", new { Name = name, Value = "C:\\data", AvailableInServer = true })).Int("id");
@@ -30,7 +30,7 @@ public sealed class ServerApiTests(WebFixture web)
     }
 
     [Fact]
-    public async Task W27_status_version_time_and_log()
+    public async Task Status_version_time_and_log()
     {
         Assert.NotNull(await web.GetAsync("api/service/status"));
         Assert.False(string.IsNullOrEmpty((await web.GetAsync("api/service/version")).GetValue<string>()));
@@ -43,7 +43,7 @@ public sealed class ServerApiTests(WebFixture web)
     }
 
     [Fact]
-    public async Task W28_event_channels_deliver_the_assistance_request_and_hosts_created_after_they_opened()
+    public async Task Event_channels_deliver_the_assistance_request_and_hosts_created_after_they_opened()
     {
         int typeId = (await web.PostAsync("api/v2/assistancerequesttype", new { Title = WebFixture.Unique("evt") })).Int("id");
         int hostId = (await web.PostAsync("api/v2/hosts", new { Name = WebFixture.Unique("pc"), Number = Random.Shared.Next(100000, 200000), HostComputer = new { MacAddress = WebFixture.UniqueMac() } })).Int("id");
@@ -73,7 +73,7 @@ public sealed class ServerApiTests(WebFixture web)
     }
 
     [Fact]
-    public async Task W29_landing_page_registration_page_and_language_switch()
+    public async Task Landing_page_registration_page_and_language_switch()
     {
         string home = await web.Anonymous.GetStringAsync("/");
         Assert.Contains("/memberregistration", home, StringComparison.OrdinalIgnoreCase);
