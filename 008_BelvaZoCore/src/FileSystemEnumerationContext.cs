@@ -8,8 +8,8 @@ using System.Threading;
 namespace BelvaZo.Core
 {
     /// <summary>
-    /// Lists local entries with the managed enumerator. Folders are entered as they are found, so
-    /// the listing covers subfolders too.
+    /// Lists the local entries of one folder with the managed enumerator. Subfolders are listed as
+    /// entries and are not entered.
     /// </summary>
     public class FileSystemEnumerationContext : FileSystemEnumerationContextBase
     {

@@ -333,9 +333,8 @@ namespace Gizmo.Server.Services.Repositories
             }
             else if (bundle is not null)
             {
-                // Content lines of a bundle book their own stock only when the bundle itself does
-                // not. That holds if the bundle has stock disabled, or neither of its overflow
-                // flags is set.
+                // Content lines of a bundle book their own stock only when the bundle has stock
+                // enabled and books none itself, that is when neither of its overflow flags is set.
                 if (!bundle.StockOptions.HasFlag(StockOptionType.Enabled) ||
                      bundle.BundleStockOptions.HasFlag(BundleStockOptionType.BundledEnabledStockOverflow) ||
                      bundle.StockOptions.HasFlag(StockOptionType.OverflowStock))
