@@ -9,7 +9,7 @@ using ServerService.Reporting.Reports.Users;
 namespace ServerService
 {
     /// <summary>
-    /// Report interface members implemented explicitly by Service.102.cs and Service.118.cs (code of another schema);
+    /// Report interface members implemented explicitly by Service.InvoiceReport.cs and Service.ExportAndTransactionsLog.cs (code of another schema);
     /// leave this file out together with those two.
     /// </summary>
     public partial interface IReportsService
