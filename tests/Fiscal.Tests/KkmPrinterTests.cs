@@ -11,7 +11,7 @@ using static Fiscal.Tests.Receipts;
 namespace Fiscal.Tests;
 
 /// <summary>
-/// The KKM printer through 004's client against the KKM server stand-in.
+/// The KKM printer through Gizmo.Web.Api.Kkt's client against the KKM server stand-in.
 /// </summary>
 public class KkmPrinterTests
 {
