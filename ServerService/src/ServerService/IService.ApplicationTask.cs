@@ -187,29 +187,7 @@ namespace ServerService
         /// </summary>
         public async Task<CreateResult> CreateApplicationTaskAsync(ApplicationTaskModelCreate item)
         {
-            if (item.TaskType == TaskType.TaskJunction && item.TaskJunction is null)
-            {
-                throw new InvalidPropertyException(nameof(item.TaskJunction),
-                    $"Field {nameof(item.TaskJunction)} is required.");
-            }
-
-            if (item.TaskType == TaskType.TaskNotification && item.TaskNotification is null)
-            {
-                throw new InvalidPropertyException(nameof(item.TaskNotification),
-                    $"Field {nameof(item.TaskNotification)} is required.");
-            }
-
-            if (item.TaskType == TaskType.TaskProcess && item.TaskProcess is null)
-            {
-                throw new InvalidPropertyException(nameof(item.TaskProcess),
-                    $"Field {nameof(item.TaskProcess)} is required.");
-            }
-
-            if (item.TaskType == TaskType.TaskScript && item.TaskScript is null)
-            {
-                throw new InvalidPropertyException(nameof(item.TaskScript),
-                    $"Field {nameof(item.TaskScript)} is required.");
-            }
+            ApplicationTaskRequiredFieldsCheck(item, item.TaskType);
 
             TaskBase entity = ApplicationTaskDTOToEntity(item, item.TaskType);
             // The Guid is set only on create; updates keep it unchanged.
@@ -226,6 +204,36 @@ namespace ServerService
                 };
 
                 return result;
+            }
+        }
+
+        /// <summary>
+        /// The detail of the task's own type is required; the others may be left out.
+        /// </summary>
+        private static void ApplicationTaskRequiredFieldsCheck(IApplicationTaskModel item, TaskType taskType)
+        {
+            if (taskType == TaskType.TaskJunction && item.TaskJunction is null)
+            {
+                throw new InvalidPropertyException(nameof(item.TaskJunction),
+                    $"Field {nameof(item.TaskJunction)} is required.");
+            }
+
+            if (taskType == TaskType.TaskNotification && item.TaskNotification is null)
+            {
+                throw new InvalidPropertyException(nameof(item.TaskNotification),
+                    $"Field {nameof(item.TaskNotification)} is required.");
+            }
+
+            if (taskType == TaskType.TaskProcess && item.TaskProcess is null)
+            {
+                throw new InvalidPropertyException(nameof(item.TaskProcess),
+                    $"Field {nameof(item.TaskProcess)} is required.");
+            }
+
+            if (taskType == TaskType.TaskScript && item.TaskScript is null)
+            {
+                throw new InvalidPropertyException(nameof(item.TaskScript),
+                    $"Field {nameof(item.TaskScript)} is required.");
             }
         }
 
@@ -260,29 +268,7 @@ namespace ServerService
                     taskType = TaskType.TaskScript;
                 }
 
-                if (taskType == TaskType.TaskJunction && item.TaskJunction is null)
-                {
-                    throw new InvalidPropertyException(nameof(item.TaskJunction),
-                        $"Field {nameof(item.TaskJunction)} is required.");
-                }
-
-                if (taskType == TaskType.TaskNotification && item.TaskNotification is null)
-                {
-                    throw new InvalidPropertyException(nameof(item.TaskNotification),
-                        $"Field {nameof(item.TaskNotification)} is required.");
-                }
-
-                if (taskType == TaskType.TaskProcess && item.TaskProcess is null)
-                {
-                    throw new InvalidPropertyException(nameof(item.TaskProcess),
-                        $"Field {nameof(item.TaskProcess)} is required.");
-                }
-
-                if (taskType == TaskType.TaskScript && item.TaskScript is null)
-                {
-                    throw new InvalidPropertyException(nameof(item.TaskScript),
-                        $"Field {nameof(item.TaskScript)} is required.");
-                }
+                ApplicationTaskRequiredFieldsCheck(item, taskType);
 
                 // Every mapped column is overwritten from the request, so fields left empty in it
                 // are saved as empty.
