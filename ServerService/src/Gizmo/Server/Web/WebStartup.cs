@@ -65,7 +65,8 @@ namespace Gizmo.Server.Web
         private const string DEFAULT_COOKIE_NAME = "_BASE_AUTH_COOKIE";
         private const string DEFAULT_CLAIM_ISSUER = "https://www.vendor.example";
         private const string DEFAULT_REALM = "GizmoServer";
-        public const string DEFAULT_JWT_SECRET = "<JWT_SECRET_PLACEHOLDER>";
+        // Without Service:Web:TokenSecret the tokens are signed with a key made at random for this start only.
+        public static readonly string DEFAULT_JWT_SECRET = Convert.ToBase64String(System.Security.Cryptography.RandomNumberGenerator.GetBytes(32));
 
         public static readonly string WEB_MODULES_PATH = Path.Combine(Service.MOUNT_PATH, "webmodules");
         public static readonly string WEB_TEMPLATES_PATH = Path.Combine(Service.MOUNT_PATH, "templates");
