@@ -96,6 +96,8 @@ namespace NetLib
                             // Get data size
                             var buffer = userToken.Buffer;
                             var dataSize = BitConverter.ToInt32(buffer, 0);
+                            if (dataSize < 0 || dataSize > MAX_MESSAGE_SIZE)
+                                throw new Exception($"Invalid message size {dataSize}.");
                             // Update stats
                             ControlBytesReceived += (ulong)CONTROL_MESSAGE_SIZE;
                             // Raise events

@@ -9,6 +9,7 @@ namespace NetLib
     public class SocketConnection : SocketConnectionBase
     {
         protected static readonly int MAX_UDP_MESSAGE_SIZE = 1024 * 64;
+        protected static readonly int MAX_MESSAGE_SIZE = 1024 * 1024 * 1024;
         private readonly object SEND_LOCK = new object();
 
         /// <summary>
@@ -471,6 +472,8 @@ namespace NetLib
 
                     // Convert control bytes back into message size
                     var dataSize = BitConverter.ToInt32(controlBuff, 0);
+                    if (dataSize < 0 || dataSize > MAX_MESSAGE_SIZE)
+                        throw new Exception($"Invalid message size {dataSize}.");
 
                     // We cannot reuse the same buffer when we have read the control bytes if we do not want to use a large buffer
                     lastTransferred = ReceiveInternal(null, 0, dataSize, SocketFlags.None);
