@@ -306,7 +306,7 @@ public class PaySelectionProvider : PaymentProviderBase<PaySelectionProviderOpti
         // when these equal the URL the provider called.
         var stringToSign = CreateCheckingQuery(orgJson, context.Request.Host.Host, context.Request.Host.Port?.ToString() ?? "", context.Request.Path.Value ?? string.Empty);
         var calculatedSignature = CalcSignature(stringToSign, _options.CurrentValue.SecretKey.Trim());
-        Logger.LogInformation("Calculated signature: {calculatedSignature}", calculatedSignature);
+        Logger.LogInformation("Calculated signature.");
 
         // On mismatch, verification is retried once with the http scheme instead of https; the
         // same body is used both times.
@@ -319,7 +319,7 @@ public class PaySelectionProvider : PaymentProviderBase<PaySelectionProviderOpti
             orgJson = body;
             stringToSign = CreateCheckingQuery(orgJson, context.Request.Host.Host, context.Request.Host.Port?.ToString() ?? "", context.Request.Path.Value ?? string.Empty, "http");
             calculatedSignature = CalcSignature(stringToSign, _options.CurrentValue.SecretKey.Trim());
-            Logger.LogInformation("Calculated signature: {calculatedSignature}", calculatedSignature);
+            Logger.LogInformation("Calculated signature.");
             if (calculatedSignature != webhookSign)
             {
                 Logger.LogWarning("Attempt to fix JSON is unsuccessful");

@@ -7,6 +7,7 @@ using Microsoft.AspNetCore.Hosting.Server;
 using Microsoft.AspNetCore.Hosting.Server.Features;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
 using PaymentGateways;
 
 namespace PaymentProviders.Tests;
@@ -34,8 +35,28 @@ internal sealed class RecordingProcessor : IPaymentProviderEventProcessor
     }
 }
 
+/// <summary>
+/// Keeps every logged message.
+/// </summary>
+internal sealed class RecordingLoggerProvider : ILoggerProvider, ILogger
+{
+    public ConcurrentQueue<string> Messages { get; } = new();
+
+    public ILogger CreateLogger(string categoryName) => this;
+
+    public IDisposable BeginScope<TState>(TState state) where TState : notnull => null;
+
+    public bool IsEnabled(LogLevel logLevel) => true;
+
+    public void Log<TState>(LogLevel logLevel, EventId eventId, TState state, Exception exception, Func<TState, Exception, string> formatter)
+        => Messages.Enqueue(formatter(state, exception));
+
+    public void Dispose() { }
+}
+
 public sealed class PaymentProvidersTests : IAsyncLifetime
 {
+    private readonly RecordingLoggerProvider _log = new();
     private readonly RecordingProcessor _processor = new();
     private readonly PaymentGatewayAccounts _accounts = new() { StripeApiVersion = Stripe.StripeConfiguration.ApiVersion };
     private PaymentGatewayStandIn _gateways;
@@ -74,6 +95,7 @@ public sealed class PaymentProvidersTests : IAsyncLifetime
             ["Click:MerchantId"] = "2002",
             ["Click:SecretKey"] = _accounts.ClickSecretKey,
         });
+        builder.Logging.AddProvider(_log);
         builder.Services.AddSingleton<IPaymentProviderEventProcessor>(_processor);
         builder.Services.AddControllers().AddApplicationPart(typeof(IPaymentProvider).Assembly);
         builder.Services.AddPaymentProviders();
@@ -177,6 +199,26 @@ public sealed class PaymentProvidersTests : IAsyncLifetime
 
         Assert.True(response.IsSuccessStatusCode);
         Assert.Empty(_processor.Events);
+    }
+
+    [Fact]
+    public async Task PaySelectionForgedCallbackDoesNotLogTheValidSignature()
+    {
+        using var client = new HttpClient();
+        var parameters = NewPayment(10m);
+        var url = _serverUrl + "api/payments/payselection";
+        var body = $"{{\"Event\":\"Payment\",\"OrderId\":\"{parameters.PaymentIntent}\",\"Amount\":\"10.00\"}}";
+        var request = new HttpRequestMessage(HttpMethod.Post, url) { Content = new StringContent(body) };
+        request.Headers.Add("X-SITE-ID", _accounts.PaySelectionSiteId);
+        request.Headers.Add("X-WEBHOOK-SIGNATURE", "forged");
+
+        using var response = await client.SendAsync(request);
+
+        using var hmac = new System.Security.Cryptography.HMACSHA256(System.Text.Encoding.UTF8.GetBytes(_accounts.PaySelectionSecretKey));
+        var valid = Convert.ToHexString(hmac.ComputeHash(System.Text.Encoding.UTF8.GetBytes($"POST\n{url}\n{_accounts.PaySelectionSiteId}\n{body}"))).ToLowerInvariant();
+        Assert.True(response.IsSuccessStatusCode);
+        Assert.Empty(_processor.Events);
+        Assert.DoesNotContain(_log.Messages, message => message.Contains(valid));
     }
 
     [Fact]
