@@ -187,6 +187,7 @@ namespace BelvaZo.Core
 
 		private void ParseDriveInfo(System.IO.DriveInfo info)
 		{
+			DriveType = info.DriveType;
 			// Size, format and label are read only when the drive is ready, because DriveInfo
 			// throws for those properties otherwise; a drive that is not ready keeps them at zero
 			// or null.
@@ -195,7 +196,6 @@ namespace BelvaZo.Core
 				DriveFormat = info.DriveFormat;
 				TotalFreeSpace = (ulong)info.TotalFreeSpace;
 				AvailableFreeSpace = (ulong)info.AvailableFreeSpace;
-				DriveType = info.DriveType;
 				VolumeLabel = info.VolumeLabel;
 				TotalSize = (ulong)info.TotalSize;
 				uint lpSectorsPerCluster, lpBytesPerSector, lpNumberOfFreeClusters, lpTotalNumberOfClusters;
