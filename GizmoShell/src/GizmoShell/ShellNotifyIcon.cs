@@ -344,6 +344,12 @@ namespace GizmoShell
                 Guid = iconData.guidItem;
             }
 
+            // Sets Behaviour
+            if ((iconData.uFlags & ShellConstants.NIF_SHOWTIP) == ShellConstants.NIF_SHOWTIP)
+            {
+                IsStandartToolTip = true;
+            }
+
             // Flags for setting the BalloonPopup
             if ((iconData.uFlags & ShellConstants.NIF_INFO) == ShellConstants.NIF_INFO)
             {
@@ -378,12 +384,6 @@ namespace GizmoShell
                     TimeOut = iconData.uTimeoutOrVersion;
                 else
                     TimeOut = 10000;
-
-                // Sets Behaviour
-                if ((iconData.uFlags & ShellConstants.NIF_SHOWTIP) == ShellConstants.NIF_SHOWTIP)
-                {
-                    IsStandartToolTip = true;
-                }
 
                 // Shows the Balloon if there is any content
                 if (!string.IsNullOrWhiteSpace(Info))
