@@ -64,6 +64,14 @@ namespace Gizmo.PointOfService.Devices.FiscalPrinters.FiscalPrinterDrivers
 
         public int PrintReportWithoutCleaning() => Run(() => Register.Reports.Add($"X-отчет смены {Register.SessionNumber}"));
 
+        public int PrintReportWithCleaning() => !Register.ShiftOpen ? Fail(0x16, "Смена не открыта") : Run(() =>
+        {
+            Register.Reports.Add($"Z-отчет смены {Register.SessionNumber}");
+            Register.ShiftOpen = false;
+            Register.ShiftExpired = false;
+            NextDocument();
+        });
+
         public int OpenCheck()
         {
             if (!Register.ShiftOpen)

@@ -3,6 +3,7 @@ using Gizmo.PointOfService;
 using Gizmo.PointOfService.Devices.FiscalPrinters;
 using Gizmo.PointOfService.Devices.FiscalPrinters.FiscalPrinterDrivers;
 using Gizmo.PointOfService.Enums;
+using Gizmo.PointOfService.Enums.FiscalPrinters;
 using Gizmo.PointOfService.Models;
 using Microsoft.Extensions.DependencyInjection;
 using static Fiscal.Tests.Receipts;
@@ -68,11 +69,15 @@ public class DirectDriverPrinterTests
         var cash = await printer.GetCashInRegisterAsync();
         var closed = await printer.CloseShiftAsync();
         var status = await printer.GetPrinterStatus();
+        await printer.OpenShiftAsync();
+        await services.GetRequiredService<ShtrihFiscalPrinterDriver>().PrintReportAsync(FilscalPrinterReportTypes.Z);
+        var afterZ = await printer.GetPrinterStatus();
 
         Assert.Equal(0x16, error.NativeErrorCode);
         Assert.Equal([1, 2, 4], new[] { opened.DocumentNumber, receipt.DocumentNumber, closed.DocumentNumber });
         Assert.False(string.IsNullOrEmpty(receipt.FiscalSign));
         Assert.Equal(300m, cash);
         Assert.Equal(FiscalPrinterShiftStatus.Closed, status.ShiftStatus);
+        Assert.Equal(FiscalPrinterShiftStatus.Closed, afterZ.ShiftStatus);
     }
 }

@@ -272,8 +272,9 @@ namespace Gizmo.PointOfService.Devices.FiscalPrinters.FiscalPrinterDrivers
         /// <returns><see cref="Task"/>, представляющий результат асинхронной операции</returns>
         public async Task PrintReportAsync(FilscalPrinterReportTypes reportType, CancellationToken cancellationToken = default)
         {
-            // Only X sends a command: PrintReportWithoutCleaning is the report without clearing the
-            // shift. Z (the shift is closed by FNCloseSession) and unknown types print nothing.
+            // X is PrintReportWithoutCleaning, the report without clearing the shift; Z is
+            // PrintReportWithCleaning, which clears the totals and closes the shift. Unknown types
+            // print nothing.
             switch (reportType)
             {
                 case FilscalPrinterReportTypes.X:
@@ -284,6 +285,12 @@ namespace Gizmo.PointOfService.Devices.FiscalPrinters.FiscalPrinterDrivers
 
                     break;
                 case FilscalPrinterReportTypes.Z:
+
+                    await ExecuteOnScheduler(() => _driver.Password = _cashierPassword);
+
+                    await CheckResultCodeAsync(() => _driver.PrintReportWithCleaning());
+
+                    break;
                 default:
                     break;
             }
