@@ -763,10 +763,11 @@ namespace Gizmo.PointOfService.Devices.FiscalPrinters.FiscalPrinterDrivers
 
             _driver.beginMarkingCodeValidation();
 
-            // Polls with no delay and ignores the cancellation token; if validation never
-            // completes, this loop never ends.
+            // Polls every 100 ms until the device reports the validation ready. The method has no
+            // cancellation token, so the wait ends only when the device reports ready.
             do
             {
+                await Task.Delay(100);
                 _driver.getMarkingCodeValidationStatus();
             }
             while (!_driver.getParamBool(65850));
