@@ -104,12 +104,13 @@ namespace Gizmo.PointOfService.Devices.FiscalPrinters.FiscalPrinterDrivers
 
             _driver.closeReceipt();
 
-            // Busy-waits with no delay until the device confirms the document is closed.
+            // Polls every 100 ms until the device confirms the document is closed.
             // Cancellation only ends the wait early, and the results below may then belong to an
             // unfinished document.
-            do
+            while (_driver.checkDocumentClosed() < 0 && !cancellationToken.IsCancellationRequested)
             {
-            } while (_driver.checkDocumentClosed() < 0 && !cancellationToken.IsCancellationRequested);
+                await Task.Delay(100);
+            }
 
             // The counters are read after the close so they reflect the document just produced.
             return new FiscalPrinterReceiptResult
@@ -148,9 +149,10 @@ namespace Gizmo.PointOfService.Devices.FiscalPrinters.FiscalPrinterDrivers
 
             _driver.closeReceipt();
 
-            do
+            while (_driver.checkDocumentClosed() < 0 && !cancellationToken.IsCancellationRequested)
             {
-            } while (_driver.checkDocumentClosed() < 0 && !cancellationToken.IsCancellationRequested);
+                await Task.Delay(100);
+            }
 
             return new FiscalPrinterReceiptResult
             {
@@ -192,9 +194,10 @@ namespace Gizmo.PointOfService.Devices.FiscalPrinters.FiscalPrinterDrivers
             // Закрытие чека
             _driver.closeReceipt();
 
-            do
+            while (_driver.checkDocumentClosed() < 0 && !cancellationToken.IsCancellationRequested)
             {
-            } while (_driver.checkDocumentClosed() < 0 && !cancellationToken.IsCancellationRequested);
+                await Task.Delay(100);
+            }
 
             return new FiscalPrinterReceiptResult
             {
@@ -234,9 +237,10 @@ namespace Gizmo.PointOfService.Devices.FiscalPrinters.FiscalPrinterDrivers
             // Закрытие чека
             _driver.closeReceipt();
 
-            do
+            while (_driver.checkDocumentClosed() < 0 && !cancellationToken.IsCancellationRequested)
             {
-            } while (_driver.checkDocumentClosed() < 0 && !cancellationToken.IsCancellationRequested);
+                await Task.Delay(100);
+            }
 
             return new FiscalPrinterReceiptResult
             {
@@ -698,9 +702,10 @@ namespace Gizmo.PointOfService.Devices.FiscalPrinters.FiscalPrinterDrivers
         {
             // The loop waits until the device reports the last document as closed, or until
             // cancellation.
-            do
+            while (_driver.checkDocumentClosed() < 0 && !cancellationToken.IsCancellationRequested)
             {
-            } while (_driver.checkDocumentClosed() < 0 && !cancellationToken.IsCancellationRequested);
+                await Task.Delay(100);
+            }
 
             // If the document was not closed, printing is retried until it succeeds, with each
             // failure written to the console.
@@ -711,6 +716,7 @@ namespace Gizmo.PointOfService.Devices.FiscalPrinters.FiscalPrinterDrivers
                 {
                     // Если не удалось допечатать документ - показываем пользователю сообщение об ошибке и пробуем еще раз.
                     Console.WriteLine(string.Format("Не удалось напечатать документ (Ошибка \"{0}\"). Устраните неполадку и повторите.", _driver.errorDescription()));
+                    await Task.Delay(100);
                 }
             }
 

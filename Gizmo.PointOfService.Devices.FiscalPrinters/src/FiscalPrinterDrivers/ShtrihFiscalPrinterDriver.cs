@@ -665,8 +665,10 @@ namespace Gizmo.PointOfService.Devices.FiscalPrinters.FiscalPrinterDrivers
 
                     isPaperOut = false;
                 }
+
+                await Task.Delay(100);
             }
-            while (await ExecuteOnScheduler(() => _driver.ECRAdvancedMode != 0 || cancellationToken.IsCancellationRequested));
+            while (await ExecuteOnScheduler(() => _driver.ECRAdvancedMode != 0 && !cancellationToken.IsCancellationRequested));
         }
 
         /// <summary>
