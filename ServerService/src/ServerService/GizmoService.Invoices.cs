@@ -332,7 +332,7 @@ namespace ServerService
 
                         if (order.Total > cashPaymentsSum)
                         {
-                            throw new FiscalPrinterException((FiscalPrinterExceptionErrorCode)MOBILE_PHONE_LENGTH);
+                            throw new FiscalPrinterException(nameof(FiscalPrinterErrorCodes.LESS_PAYMENTS), FiscalPrinterExceptionErrorCode.FiscalPrinterError, FiscalPrinterErrorCodes.LESS_PAYMENTS);
                         }
 
                         // A payment with method -3 may not be combined with any other non-account
