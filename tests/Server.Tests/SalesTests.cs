@@ -109,6 +109,12 @@ public sealed class SalesTests(WebFixture web)
 
         await web.PostAsync($"api/stock/{productId}/2");
         Assert.Equal(2m, (await web.GetAsync($"api/stock/{productId}")).GetValue<decimal>());
+
+        // A stock-enabled bundle of 2 of the product has stock for one bundle, also on a listed page that holds only the bundle.
+        string bundleName = WebFixture.Unique("bundle");
+        int bundleId = (await web.PostAsync("api/v2/products", new { Name = bundleName, ProductGroupId = await CreateProductGroupAsync(), Price = 2m, ProductType = 4, Bundle = new { }, EnableStock = true })).Int("id");
+        await web.PostAsync($"api/v2/products/bundle/{bundleId}/bundledproducts", new { ProductId = productId, Quantity = 2, UnitPrice = 1m });
+        Assert.Equal(1m, (await web.GetAsync($"api/v2/productsstock?Query={bundleName}&PageSize=10")).Items().Single(item => item.Int("id") == bundleId).Dec("onHand"));
     }
 
     [Fact]

@@ -123,10 +123,21 @@ namespace ServerService
 
                 if (product.StockOptions.HasFlag(SharedLib.StockOptionType.TargetDifferentProduct) && product.StockProductId.HasValue)
                     requiredProductIds.Add(product.StockProductId.Value);
+                else if (product is ProductBundle)
+                {
+                    // A bundle's items, and the products they target, are needed to work out its
+                    // stock even when they are not on this page.
+                    foreach (var p in await db.BundleProducts.Include(a => a.Product).Where(a => a.ProductBundleId == product.Id).ToListAsync())
+                    {
+                        requiredProductIds.Add(p.ProductId);
 
+                        if (p.Product.StockOptions.HasFlag(SharedLib.StockOptionType.TargetDifferentProduct) && p.Product.StockProductId.HasValue)
+                            requiredProductIds.Add(p.Product.StockProductId.Value);
+                    }
+                }
             }
 
-            // Several products on a page may target the same stock product, so duplicates are
+            // Several products on a page may target or bundle the same product, so duplicates are
             // removed before the query.
             requiredProductIds = requiredProductIds.Distinct().ToList();
             var productRawStock = await db.Products.Where(a => requiredProductIds.Contains(a.Id)).Select(a => new ProductStockInfo()
@@ -160,8 +171,8 @@ namespace ServerService
 
 
 
-            // The list contains both the page's products and any target products pulled in for
-            // them, one entry per distinct id.
+            // The list contains both the page's products and any target or bundled products pulled
+            // in for them, one entry per distinct id.
             return new Gizmo.Web.Api.Models.PagedList<Gizmo.Web.Api.Models.ProductStockModel>()
             {
                 PageSize = filter.PageSize,
