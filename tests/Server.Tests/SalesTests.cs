@@ -115,6 +115,16 @@ public sealed class SalesTests(WebFixture web)
         int bundleId = (await web.PostAsync("api/v2/products", new { Name = bundleName, ProductGroupId = await CreateProductGroupAsync(), Price = 2m, ProductType = 4, Bundle = new { }, EnableStock = true })).Int("id");
         await web.PostAsync($"api/v2/products/bundle/{bundleId}/bundledproducts", new { ProductId = productId, Quantity = 2, UnitPrice = 1m });
         Assert.Equal(1m, (await web.GetAsync($"api/v2/productsstock?Query={bundleName}&PageSize=10")).Items().Single(item => item.Int("id") == bundleId).Dec("onHand"));
+        // With stock decreased on order, the 2 on hand still make the bundle available once.
+        using (var cx = Service.Current.GetDbNonProxyContext())
+        {
+            foreach (var product in cx.Products.Where(product => product.Id == productId || product.Id == bundleId))
+                product.StockOptions |= SharedLib.StockOptionType.DecreaseStock;
+            cx.SaveChanges();
+            var orders = (Gizmo.Server.Services.Repositories.UserOrdersService)Service.Current.ServiceProvider.GetService(typeof(Gizmo.Server.Services.Repositories.IUserOrdersService));
+            Assert.Equal(1m, await orders.GetDefaultProductOrderAmount(cx, bundleId, default));
+            Assert.True((await orders.GetUserProductAvailabilityCheckResult(cx, bundleId, default)).IsAvailable);
+        }
     }
 
     [Fact]

@@ -157,11 +157,11 @@ public sealed partial class UserOrdersService :
                 return result;
             }
 
-            // Each part must have strictly more stock than one bundle takes. A part with quantity
-            // 3 and exactly 3 on hand makes the bundle unavailable.
+            // Each part must have at least the stock one bundle takes. A part with quantity 3 and
+            // exactly 3 on hand still makes the bundle available.
             result.IsAvailable = productBundles.All(stock => stock.IsTargetDifferent
-                ? stock.OnHand - (stock.Multiplier!.Value * stock.StockProductAmount * 1) > 0
-                : stock.OnHand - (stock.Multiplier!.Value * 1) > 0);
+                ? stock.OnHand - (stock.Multiplier!.Value * stock.StockProductAmount * 1) >= 0
+                : stock.OnHand - (stock.Multiplier!.Value * 1) >= 0);
             return result;
         }
 
