@@ -158,6 +158,20 @@ public sealed class SalesTests(WebFixture web)
         var timeInvoice = await web.PostAsync($"api/users/{userId}/order/time/money/5/invoice/payment/-1");
         Assert.Equal(5m, timeInvoice.Dec("total"));
         Assert.Equal(0m, (await web.GetAsync($"api/v2/invoices/{timeInvoice.Int("id")}")).Dec("outstanding"));
+
+        // A client's order of the product, from the host the member is logged in at, is saved to wait for staff, and the client is told it is on hold.
+        int hostId = (await web.PostAsync("api/v2/hosts", new { Name = WebFixture.Unique("pc"), Number = Random.Shared.Next(100000, 200000), HostComputer = new { MacAddress = WebFixture.UniqueMac() } })).Int("id");
+        await web.PostAsync("api/v2/deposittransactions", new { UserId = userId, Amount = 10m, Type = 0, PaymentMethodId = -1 });
+        Assert.Equal(0, (await web.PostAsync($"api/users/{userId}/login/{hostId}")).GetValue<int>());
+        try
+        {
+            var clientOrder = Service.Current.ProductOrderCreate(userId, new ClientProductOrder { Entries = { new ClientProductOrderEntry { ProductId = productId, Quantity = 1 } } }, null);
+            Assert.Equal(Gizmo.Web.Api.Models.OrderResult.OnHold, clientOrder.Result);
+        }
+        finally
+        {
+            await web.PostAsync($"api/users/{userId}/logout");
+        }
     }
 
     [Fact]

@@ -263,6 +263,9 @@ namespace ServerService
                         case OrderStatus.Accepted:
                             result = OrderResult.Pending;
                             break;
+                        case OrderStatus.Initial:
+                            result = OrderResult.OnHold;
+                            break;
                         default:
                             result = OrderResult.Failure;
                             break;
