@@ -70,11 +70,11 @@ namespace ServerService
                             orderLine.BundleLineId = linesDictionary[bundleLine].Id;
                         else
                         {
-                            // Otherwise a further id is taken, and the model built so far is
-                            // copied field by field under that id.
+                            // Otherwise its model is made now under a further id, and is filled in
+                            // when the bundle line itself comes.
                             orderLineId--;
-                            orderLine = new OrderLineModel() { Id = orderLineId, BundleLineId = orderLine.BundleLineId, Cost = orderLine.Cost, DeliveredQuantity = orderLine.DeliveredQuantity, IsDelivered = orderLine.IsDelivered, LineType = orderLine.LineType, PayType = orderLine.PayType, PointsAwardTotal = orderLine.PointsAwardTotal, PointsTotal = orderLine.PointsTotal, PreTaxTotal = orderLine.PreTaxTotal, Product = orderLine.Product, ProductName = orderLine.ProductName, Quantity = orderLine.Quantity, TaxRate = orderLine.TaxRate, TaxTotal = orderLine.TaxTotal, TimeProduct = orderLine.TimeProduct, Total = orderLine.Total, UnitCost = orderLine.UnitCost, UnitPointsAward = orderLine.UnitPointsAward, UnitPointsPrice = orderLine.UnitPointsPrice, UnitPrice = orderLine.UnitPrice };
-                            linesDictionary.Add(productOL, orderLine);
+                            linesDictionary.Add(bundleLine, new OrderLineModel() { Id = orderLineId });
+                            orderLine.BundleLineId = orderLineId;
                         }
                     }
                 }
