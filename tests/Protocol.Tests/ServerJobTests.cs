@@ -153,6 +153,15 @@ namespace Protocol.Tests
             Assert.True(SpinWait.SpinUntil(() => host.Events.Any(e => e.Type == CommandType.User && Equals(((object[])e.Params)[0], UserOperations.Logout)), 10000));
             Assert.DoesNotContain(Service.Current.UserSessionGetActive(), session => session.UserId == Service.Current.UserIdGet("c2member"));
             Assert.Equal(LogoutResult.NotLoggedIn, host.User(UserOperations.ClientSideLogout)[0]);
+            // The last logout of the member and of its host is when the session ended.
+            int userId = Service.Current.UserIdGet("c2member").Value;
+            using (var cx = Service.Current.GetDbNonProxyContext())
+            {
+                var ended = cx.Sessions.Where(session => session.UserId == userId).OrderByDescending(session => session.Id).First();
+                Assert.NotNull(ended.EndTime);
+                Assert.Equal(ended.EndTime, Service.Current.GetLastUserLogout(userId));
+                Assert.Equal(ended.EndTime, Service.Current.GetLastHostUserLogout(ended.HostId));
+            }
         }
 
         [Fact]

@@ -388,15 +388,15 @@ namespace ServerService
         {
             using var context = GetDbNonProxyContext();
 
-            // Only sessions whose state includes Interactive are considered, ordered by Id like
-            // the login query.
+            // Only sessions whose state includes Ended are considered, ordered by Id like the
+            // login query; the end time is when the user logged out.
             var session = context.Sessions.AsNoTracking()
                 .Where(x => x.UserId == userId &&
-                    x.State.HasFlag(SessionState.Interactive))
+                    x.State.HasFlag(SessionState.Ended))
                 .OrderByDescending(x => x.Id)
                 .FirstOrDefault();
 
-            return session?.CreatedTime;
+            return session?.EndTime;
         }
 
         public DateTime? GetLastHostUserLogin(int hostId)

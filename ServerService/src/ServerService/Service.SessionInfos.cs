@@ -41,11 +41,11 @@ namespace ServerService
         {
             using (var dbContext = GetDbNonProxyContext())
             {
-                // State is tested with HasFlag, so a session counts as closed even if other flags
-                // are also set. The newest closed session is picked by highest Id, and its
-                // creation time is returned. The result is null when the host has no closed
+                // State is tested with HasFlag, so a session counts as ended even if other flags
+                // are also set. The newest ended session is picked by highest Id, and its
+                // end time is returned. The result is null when the host has no ended
                 // session.
-                return dbContext.Sessions.AsNoTracking().Where(x => x.HostId == hostId && x.State.HasFlag(SessionState.Closed)).OrderByDescending(x => x.Id).FirstOrDefault()?.CreatedTime;
+                return dbContext.Sessions.AsNoTracking().Where(x => x.HostId == hostId && x.State.HasFlag(SessionState.Ended)).OrderByDescending(x => x.Id).FirstOrDefault()?.EndTime;
             }
         }
         public IEnumerable<UsageSessionInfo> UsageSessionActiveInfoGet()
