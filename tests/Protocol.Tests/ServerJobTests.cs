@@ -165,6 +165,27 @@ namespace Protocol.Tests
         }
 
         [Fact]
+        public void SchedulerReloadsAfterAFailedLoad()
+        {
+            var processor = new FailingFirstLoad();
+            var scheduler = new ServerService.Services.SchedulerService(Service.Current, new[] { processor });
+            var load = typeof(ServerService.Services.SchedulerService).GetMethod("LoadProcessors", BindingFlags.Instance | BindingFlags.NonPublic);
+            Assert.True(((Task)load.Invoke(scheduler, new object[] { CancellationToken.None })).Wait(10000));
+            // A reload after the failed one loads again.
+            Assert.True(((Task)load.Invoke(scheduler, new object[] { CancellationToken.None })).Wait(10000));
+            Assert.Equal(2, processor.Loads);
+        }
+
+        private sealed class FailingFirstLoad : ServerService.Services.ISheduledTaskProcessorService
+        {
+            public int Loads;
+
+            public Task LoadAsync(CancellationToken cancellationToken) => ++Loads == 1 ? throw new InvalidOperationException("unreadable schedule") : Task.CompletedTask;
+
+            public Task ProcessScheduledTasksAsync(CancellationToken cancellationToken) => Task.CompletedTask;
+        }
+
+        [Fact]
         public void SignUpChecksTheUsername()
         {
             using (var manager = server.Operator())

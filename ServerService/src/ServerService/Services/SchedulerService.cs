@@ -95,24 +95,29 @@ namespace ServerService.Services
                 acquired = await LOAD_LOCK.WaitAsync(_waitTime, cancellationToken);
                 if (acquired)
                 {
-                    var loaders = new List<Task>();
-                    foreach (var l in _scheduledTaskProcessorService)
+                    try
                     {
-                        loaders.Add(l.LoadAsync(cancellationToken));
+                        var loaders = new List<Task>();
+                        foreach (var l in _scheduledTaskProcessorService)
+                        {
+                            loaders.Add(l.LoadAsync(cancellationToken));
+                        }
+                        await Task.WhenAll(loaders);
                     }
-                    await Task.WhenAll(loaders);
-
-                    // clear flag
-                    acquired = await LOADFLAG_LOCK.WaitAsync(_waitTime, cancellationToken);
-                    if (acquired)
+                    finally
                     {
-                        _loaders--;
-                        // Only the last overlapping reload re-enables processing.
-                        if (_loaders == 0) { _loaded = true; }
-                        LOADFLAG_LOCK.Release();
-                    }
+                        // clear flag, also after a failed load, so later reloads are not blocked
+                        acquired = await LOADFLAG_LOCK.WaitAsync(_waitTime, cancellationToken);
+                        if (acquired)
+                        {
+                            _loaders--;
+                            // Only the last overlapping reload re-enables processing.
+                            if (_loaders == 0) { _loaded = true; }
+                            LOADFLAG_LOCK.Release();
+                        }
 
-                    LOAD_LOCK.Release();
+                        LOAD_LOCK.Release();
+                    }
                 }
             }
             catch (Exception ex)
