@@ -335,9 +335,9 @@ public class PaySelectionProvider : PaymentProviderBase<PaySelectionProviderOpti
             return OkResult();
         }
 
-        // The amount is parsed with the current culture, so the accepted decimal separator depends
-        // on the server's settings.
-        if (!decimal.TryParse(notificationResponse.Amount, out var amount))
+        // The amount is parsed with the invariant culture, so a dot is the decimal separator
+        // whatever the server's settings.
+        if (!decimal.TryParse(notificationResponse.Amount, NumberStyles.Number, CultureInfo.InvariantCulture, out var amount))
         {
             Logger.LogError("Payment amount: {amount} is invalid.", notificationResponse.Amount);
             return OkResult();

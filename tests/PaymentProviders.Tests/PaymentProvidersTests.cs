@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using System.Globalization;
 using Gizmo.PaymentProviders;
 using Gizmo.PaymentProviders.Models;
 using Microsoft.AspNetCore.Builder;
@@ -164,7 +165,12 @@ public sealed class PaymentProvidersTests : IAsyncLifetime
         Assert.Equal(guid == ProviderGuids.Tinkoff, result.NativeQRImage != null);
         Assert.Empty(_processor.Events);
 
-        var callback = await _gateways.MarkPaidAsync(result.PaymentUrl);
+        // The merchant server runs under a culture whose decimal separator is a comma.
+        var culture = CultureInfo.DefaultThreadCurrentCulture;
+        CultureInfo.DefaultThreadCurrentCulture = new CultureInfo("de-DE");
+        PaymentCallbackResult callback;
+        try { callback = await _gateways.MarkPaidAsync(result.PaymentUrl); }
+        finally { CultureInfo.DefaultThreadCurrentCulture = culture; }
 
         Assert.True(callback.Accepted, callback.StatusCode + " " + callback.Body);
         var paymentEvent = Assert.Single(_processor.Events);
