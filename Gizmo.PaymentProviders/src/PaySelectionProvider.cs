@@ -135,12 +135,12 @@ public class PaySelectionProvider : PaymentProviderBase<PaySelectionProviderOpti
 
             var amountTotal = decimal.Round(parameters.Amount, 2);
 
-            // VAT is taken as a straight share of the rounded total, e.g. 1000.00 at VAT_RATE_20
-            // gives 200.00 and at VAT_RATE_10 gives 100.00; any other rate gives 0.
+            // The total includes VAT, so the VAT is its included part, e.g. 1200.00 at VAT_RATE_20
+            // gives 200.00 and 1100.00 at VAT_RATE_10 gives 100.00; any other rate gives 0.
             var vatSum = parameters.VatRate == VatRates.VAT_RATE_10
-                ? decimal.Round((amountTotal * 0.1m), 2)
+                ? decimal.Round((amountTotal * 10 / 110), 2)
                 : parameters.VatRate == VatRates.VAT_RATE_20
-                    ? decimal.Round((amountTotal * 0.2m), 2)
+                    ? decimal.Round((amountTotal * 20 / 120), 2)
                     : 0;
 
             // Receipt total, item price, sum and payment sum all reuse the amount rounded to two

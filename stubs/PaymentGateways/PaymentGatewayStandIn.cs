@@ -390,7 +390,7 @@ public sealed class PaymentGatewayStandIn : IAsyncDisposable
         }
         var request = JsonNode.Parse(body)["PaymentRequest"];
         var id = NextId();
-        Add("payselection", id, request["OrderId"].GetValue<string>(), decimal.Parse(request["Amount"].GetValue<string>(), CultureInfo.InvariantCulture), request["Currency"].GetValue<string>());
+        Add("payselection", id, request["OrderId"].GetValue<string>(), decimal.Parse(request["Amount"].GetValue<string>(), CultureInfo.InvariantCulture), request["Currency"].GetValue<string>(), body);
         context.Response.StatusCode = 201;
         await context.Response.WriteAsJsonAsync(PayUrl("payselection", id));
     }

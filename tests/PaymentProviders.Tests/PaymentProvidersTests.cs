@@ -189,6 +189,15 @@ public sealed class PaymentProvidersTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task PaySelectionReceiptCarriesTheIncludedVat()
+    {
+        await GetProvider(ProviderGuids.PaySelection).CreateAsync(NewPayment(120m), CancellationToken.None);
+
+        var receipt = System.Text.Json.Nodes.JsonNode.Parse(Assert.Single(_gateways.Payments).Metadata)["ReceiptData"]["receipt"];
+        Assert.Equal(20m, receipt["vats"][0]["sum"].GetValue<decimal>());
+    }
+
+    [Fact]
     public async Task ForgedCallbackIsNotProcessed()
     {
         using var client = new HttpClient();
