@@ -200,8 +200,17 @@ public class CloudPaymentsProvider
 
         var response = await GetPayResponse(requestPayment, cancellationToken);
 
-        // A missing response or model gives an empty PaymentUrl, and the QR code, when requested,
-        // then encodes that empty string.
+        // A failed call or a missing model is reported as an error with the gateway's message.
+        if (!response.Success || response.Model == null)
+        {
+            return new PaymentProviderRequestCreateResult
+            {
+                StatusMessage = "Failed to create a payment link.",
+                StatusCode = PaymentProviderRequestCreateStatusCode.Error,
+                ProviderStatusMessage = response.Message
+            };
+        }
+
         return new PaymentProviderRequestCreateResult
         {
             PaymentUrl = response?.Model?.Url ?? string.Empty,

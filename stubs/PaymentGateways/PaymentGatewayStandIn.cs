@@ -330,6 +330,11 @@ public sealed class PaymentGatewayStandIn : IAsyncDisposable
             return;
         }
         var request = JsonNode.Parse(await ReadBodyAsync(context.Request));
+        if (request["Amount"].GetValue<decimal>() <= 0)
+        {
+            await context.Response.WriteAsJsonAsync(new { Success = false, Message = "Amount must be greater than zero.", Model = (object)null });
+            return;
+        }
         var id = NextId();
         var payment = Add("cloudpayments", id, request["InvoiceId"]?.GetValue<string>(), request["Amount"].GetValue<decimal>(), request["Currency"]?.GetValue<string>() ?? "RUB", request["JsonData"]?.GetValue<string>());
         await context.Response.WriteAsJsonAsync(new

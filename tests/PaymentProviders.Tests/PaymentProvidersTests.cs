@@ -246,5 +246,10 @@ public sealed class PaymentProvidersTests : IAsyncLifetime
         Assert.Equal(PaymentProviderRequestCreateStatusCode.Error, result.StatusCode);
         Assert.Null(result.PaymentUrl);
         Assert.Empty(_gateways.Payments);
+
+        var refused = await GetProvider(ProviderGuids.CloudPayments).CreateAsync(NewPayment(0m), CancellationToken.None);
+
+        Assert.Equal(PaymentProviderRequestCreateStatusCode.Error, refused.StatusCode);
+        Assert.Equal("Amount must be greater than zero.", refused.ProviderStatusMessage);
     }
 }
