@@ -59,6 +59,7 @@ public class DirectDriverPrinterTests
         var services = new ServiceCollection().AddLogging().Configure<ShtrihConnectionOptions>(_ => { })
             .AddSingleton<ShtrihFiscalPrinterDriver>().BuildServiceProvider();
         IPOSFiscalPrinter printer = ActivatorUtilities.CreateInstance<ShtrihFiscalPrinter>(services);
+        ActivatorUtilities.CreateInstance<ShtrihFiscalPrinterDriver>(services).Dispose();
 
         await printer.ConnectAsync(Cashier);
         var error = await Assert.ThrowsAsync<FiscalPrinterDriverException>(() => printer.PrintReceiptAsync(Sale(Pay(FiscalPrinterPaymentMethods.Cash, 200))));
@@ -72,6 +73,7 @@ public class DirectDriverPrinterTests
         await printer.OpenShiftAsync();
         await services.GetRequiredService<ShtrihFiscalPrinterDriver>().PrintReportAsync(FilscalPrinterReportTypes.Z);
         var afterZ = await printer.GetPrinterStatus();
+        await services.DisposeAsync();
 
         Assert.Equal(0x16, error.NativeErrorCode);
         Assert.Equal([1, 2, 4], new[] { opened.DocumentNumber, receipt.DocumentNumber, closed.DocumentNumber });

@@ -553,8 +553,11 @@ namespace Gizmo.PointOfService.Devices.FiscalPrinters.FiscalPrinterDrivers
 
         public void Dispose()
         {
-            // Dispose blocks until the disconnect has run on the driver thread.
-            ExecuteOnScheduler(() => _driver.Disconnect()).GetAwaiter().GetResult();
+            // Dispose blocks until the disconnect, if a driver was ever made, has run on the driver
+            // thread, and then ends that thread.
+            ExecuteOnScheduler(() => _driver?.Disconnect()).GetAwaiter().GetResult();
+
+            _scheduler.Dispose();
 
             GC.SuppressFinalize(this);
         }
