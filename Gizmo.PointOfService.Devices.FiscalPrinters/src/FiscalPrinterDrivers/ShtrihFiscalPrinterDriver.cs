@@ -596,13 +596,14 @@ namespace Gizmo.PointOfService.Devices.FiscalPrinters.FiscalPrinterDrivers
         {
             await CheckPrinterBeforePrintAsync(cancellationToken);
 
-            // The correction follows begin, cashier tags, send tag, set type and sign, then build.
-            // Income maps to calculation sign 1, and every other type maps to 3.
+            // The correction follows begin, cashier tags, the base document number tag (1179), set
+            // type and sign, then build. Income maps to calculation sign 1, and every other type
+            // maps to 3.
             await CheckResultCodeAsync(() => _driver.FNBeginCorrectionReceipt());
 
             await SendCashierDataAsync();
 
-            await CheckResultCodeAsync(() => _driver.FNSendTag());
+            await SendStringTag((FiscalPrinterTags)1179, correctionData.DocumentNumber);
 
             _driver.CorrectionType = (int)correctionData.CorrectionReason;
             _driver.CalculationSign = receiptCorrectionType == FiscalPrinterReceiptCorrectionTypes.Income ? 1 : 3;
