@@ -759,8 +759,8 @@ namespace ServerService
                         }
 
                         // All receipts of an invoice are sent to the printer at once. A failed
-                        // print is skipped when records are made, but the entity is still marked
-                        // Printed afterwards.
+                        // print is skipped when records are made, and the entity is then marked
+                        // Skipped instead of Printed.
                         Task<ReceiptPrintResult>[] printTasks = res.Receipts.Select(receipt => FiscalReceiptPrintAsync(receipt, ct: ct)).ToArray();
                         var results = await Task.WhenAll(printTasks);
                         foreach (var result in results)
@@ -825,9 +825,9 @@ namespace ServerService
                                 }
                             }
                         }
-                        // The print status is written once, after every receipt has been handled.
-                        // Whether it is saved right away depends on saveChanges.
-                        await FiscalReceiptSetPrintStatusAsync(entityId, receiptType, FiscalReceiptPrintStatus.Printed, saveChanges, cx, ct);
+                        // The print status is written once, after every receipt has been handled:
+                        // Printed only when none failed. Whether it is saved right away depends on saveChanges.
+                        await FiscalReceiptSetPrintStatusAsync(entityId, receiptType, results.Any(r => r.IsFailed) ? FiscalReceiptPrintStatus.Skipped : FiscalReceiptPrintStatus.Printed, saveChanges, cx, ct);
                     }
                     break;
 
