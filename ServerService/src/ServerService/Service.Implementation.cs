@@ -220,22 +220,17 @@ namespace ServerService
                         if (!processedOrders.Add(result.ProductOrderId))
                             continue;
 
-                        // These states are read before this iteration's updates are saved, so they
-                        // reflect the order as it was before this call delivered it.
+                        // The lines are read before this iteration's updates are saved, so the
+                        // states carry the delivery that the updates below write.
+                        var deliverTime = DateTime.Now;
                         dto.Add(new OrderDeliveredArgs(result.UserId, result.ProductOrderId)
                         {
-                            IsDelivered = ctx.Orders
-                                            .Where(o => o.Id == result.ProductOrderId)
-                                            .Select(o => o.IsDelivered)
-                                            .Single(),
-                            DeliverTime = ctx.Orders
-                                            .Where(o => o.Id == result.ProductOrderId)
-                                            .Select(o => o.DeliveredTime)
-                                            .Single(),
+                            IsDelivered = true,
+                            DeliverTime = deliverTime,
                             States = ctx.OrderLines.Where(o => o.ProductOrderId == result.ProductOrderId)
                                                 .Select(o => new OrderLineState()
                                                 {
-                                                    IsDelivered = o.IsDelivered,
+                                                    IsDelivered = true,
                                                     DeliveredQuantity = o.DeliveredQuantity,
                                                     DeliverTime = o.DeliveredTime,
                                                     OrderLineId = o.Id
@@ -273,7 +268,7 @@ namespace ServerService
                         {
                             Id = result.ProductOrderId,
                             IsDelivered = true,
-                            DeliveredTime = DateTime.Now
+                            DeliveredTime = deliverTime
                         };
                         ctx.Orders.Attach(updateOrder);
                         ctx.Entry(updateOrder).Property(o => o.IsDelivered).IsModified = true;
