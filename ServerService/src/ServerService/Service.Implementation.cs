@@ -125,9 +125,12 @@ namespace ServerService
                         cx.OrderLines.Attach(olUpdate);
 
                         cx.Entry(olUpdate).Property(e => e.IsDelivered).IsModified = true;
+                        cx.Entry(olUpdate).Property(e => e.DeliveredQuantity).IsModified = true;
+                        cx.Entry(olUpdate).Property(e => e.DeliveredTime).IsModified = true;
                     });
                     // Only properties flagged as modified are written for attached stubs, so this
-                    // save writes the order's Status and IsDelivered and each line's IsDelivered, nothing else.
+                    // save writes the order's Status and IsDelivered and each line's IsDelivered,
+                    // DeliveredQuantity and DeliveredTime, nothing else.
                     cx.SaveChanges();
 
                     // Cached events are raised only after commit, so listeners never see a
@@ -231,8 +234,8 @@ namespace ServerService
                                                 .Select(o => new OrderLineState()
                                                 {
                                                     IsDelivered = true,
-                                                    DeliveredQuantity = o.DeliveredQuantity,
-                                                    DeliverTime = o.DeliveredTime,
+                                                    DeliveredQuantity = o.Quantity,
+                                                    DeliverTime = o.DeliveredTime ?? deliverTime,
                                                     OrderLineId = o.Id
                                 }).ToList()
                         });
@@ -249,16 +252,18 @@ namespace ServerService
                                     Id = line.Id,
                                     IsDelivered = true,
                                     DeliveredQuantity = line.Quantity,
-                                    DeliveredTime = line.DeliveredTime ?? DateTime.Now,
+                                    DeliveredTime = line.DeliveredTime ?? deliverTime,
                                     RegisterId = binding.DAL.Configuration.RuntimeApplication.Id.HasValue &&
                                                  !(binding.DAL.Configuration.RuntimeApplication is BackOfficeConfig) ?
                                                  binding.DAL.Configuration.RuntimeApplication.Id : line.RegisterId
                                 };
                                 ctx.OrderLines.Attach(updateOrderLine);
 
-                                // Only IsDelivered and RegisterId are written for each line; the
-                                // other values set on the stub are not persisted.
+                                // Only IsDelivered, DeliveredQuantity, DeliveredTime and RegisterId
+                                // are written for each line.
                                 ctx.Entry(updateOrderLine).Property(e => e.IsDelivered).IsModified = true;
+                                ctx.Entry(updateOrderLine).Property(e => e.DeliveredQuantity).IsModified = true;
+                                ctx.Entry(updateOrderLine).Property(e => e.DeliveredTime).IsModified = true;
                                 ctx.Entry(updateOrderLine).Property(e => e.RegisterId).IsModified = true;
                             });
 
