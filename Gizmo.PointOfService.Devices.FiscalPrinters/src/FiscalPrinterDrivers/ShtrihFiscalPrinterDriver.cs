@@ -603,7 +603,7 @@ namespace Gizmo.PointOfService.Devices.FiscalPrinters.FiscalPrinterDrivers
 
             await SendCashierDataAsync();
 
-            await SendStringTag((FiscalPrinterTags)1179, correctionData.DocumentNumber);
+            await SendStringTag(FiscalPrinterTags.CorrectionBaseNumber, correctionData.DocumentNumber);
 
             _driver.CorrectionType = (int)correctionData.CorrectionReason;
             _driver.CalculationSign = receiptCorrectionType == FiscalPrinterReceiptCorrectionTypes.Income ? 1 : 3;

@@ -21,5 +21,6 @@ namespace Gizmo.PointOfService.Enums
         ManufacturerINN = 1226,
         CountryCode = 1230,
         ImporterINN = 1231,
+        CorrectionBaseNumber = 1179,
     }
 }
