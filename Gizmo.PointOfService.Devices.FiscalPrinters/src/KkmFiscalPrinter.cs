@@ -597,23 +597,10 @@ namespace Gizmo.PointOfService.Devices.FiscalPrinters
 
         /// <summary>
         /// Reads the fiscal sign from the receipt URL's query, trying "fiscalSign" before "fp"; the
-        /// first non-blank value wins.
+        /// first non-blank value wins, and without one the sign is null.
         /// </summary>
         private string GetRegisterCheckSign(string url)
         {
-            string RandomResult()
-            {
-                Random number = new Random();
-
-                System.Text.StringBuilder result = new System.Text.StringBuilder(10);
-
-                for (int i = 0; i < 10; i++)
-
-                    result.Append(number.Next(0, 10));
-
-                return result.ToString();
-            }
-
             // A null, empty or relative URL makes the Uri constructor throw; that is logged and
             // handled the same way as a URL with neither key.
             try
@@ -629,12 +616,12 @@ namespace Gizmo.PointOfService.Devices.FiscalPrinters
                     }
                 }
 
-                return RandomResult();
+                return null;
             }
             catch (Exception e)
             {
                 _logger.LogError(e, "Error while parsing RegisterCheck Sign from URL: {Url}", url);
-                return RandomResult();
+                return null;
             }
         }
 
