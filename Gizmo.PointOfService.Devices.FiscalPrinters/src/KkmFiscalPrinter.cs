@@ -404,7 +404,7 @@ namespace Gizmo.PointOfService.Devices.FiscalPrinters
 
             PaymentCashRequest POSPaymentReceipt(POSTransactionReceipt receipt)
             {
-                var request = new PaymentCashRequest(_deviceFilter) { Amount = receipt.Amount };
+                var request = new PaymentCashRequest(_deviceFilter) { Amount = Math.Abs(receipt.Amount) };
                 if (_cashier is not null)
                 {
                     request.DeviceFilter.InnKkm = _cashier.KkmInn;

@@ -1,6 +1,7 @@
 using Gizmo.PointOfService;
 using Gizmo.PointOfService.Devices.FiscalPrinters;
 using Gizmo.PointOfService.Enums;
+using Gizmo.PointOfService.Models;
 using Gizmo.Web.Api.Kkt;
 using KkmServer;
 using Microsoft.AspNetCore.Builder;
@@ -35,9 +36,13 @@ public class KkmPrinterTests
         var error = await Assert.ThrowsAsync<FiscalPrinterException>(() => printer.PrintReceiptAsync(Sale(Pay(FiscalPrinterPaymentMethods.Cash, 150))));
         await printer.PrintXReportAsync();
         var status = await printer.GetPrinterStatus();
+        await printer.PrintTransactionReceiptAsync(new POSTransactionReceipt { Amount = 100, Content = "Внесение" });
+        var withdrawal = await printer.PrintTransactionReceiptAsync(new POSTransactionReceipt { Amount = -40, Content = "Выплата" });
+        var cash = await printer.GetCashInRegisterAsync();
         var closed = await printer.CloseShiftAsync();
 
-        Assert.Equal([1, 2, 3], new[] { opened.ReceiptNumber, receipt.ReceiptNumber, closed.ReceiptNumber });
+        Assert.Equal([1, 2, 4, 5], new[] { opened.ReceiptNumber, receipt.ReceiptNumber, withdrawal.ReceiptNumber, closed.ReceiptNumber });
+        Assert.Equal(60, cash);
         Assert.Matches("^[0-9]{10}$", receipt.FiscalSign);
         Assert.Equal(FiscalPrinterErrorCodes.AmountToBeClosedEqualToZero, error.ErrorCode);
         Assert.Equal(FiscalPrinterShiftStatus.Opened, status.ShiftStatus);
