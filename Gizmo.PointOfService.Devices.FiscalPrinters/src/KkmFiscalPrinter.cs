@@ -225,9 +225,7 @@ namespace Gizmo.PointOfService.Devices.FiscalPrinters
                     SignMethodCalculation = PaymentMethodType.Full,
                     GoodCodeData = string.IsNullOrEmpty(x.GoodCode) ? null : new CheckStringRegisterGoodCodeData { BarCode = x.GoodCode },
                     Price = x.UnitPrice,
-                    Tax = ToCustomVatRateType(ToCalculationItemType(request.TypeCheck == RegisterCheckType.SaleReturn
-                        ? ItemEntryType.GoodsReturn
-                        : x.ItemType), _options, receipt.VATSystem),
+                    Tax = ToCustomVatRateType(ToCalculationItemType(x.ItemType), _options, receipt.VATSystem),
                     Amount = x.Total
                 }
             }).ToList();

@@ -16,18 +16,31 @@ namespace Fiscal.Tests;
 /// </summary>
 public class KkmPrinterTests
 {
-    internal static async Task<(WebApplication Server, KkmFiscalPrinter Printer)> StartAsync()
+    internal static async Task<(WebApplication Server, KkmFiscalPrinter Printer)> StartAsync(KkmServerOptions? options = null, List<string>? sent = null)
     {
         var server = KkmServerStandIn.Create([], "http://127.0.0.1:0");
         await server.StartAsync();
-        var client = new KkmServerClient(NullLogger<KkmServerClient>.Instance, new HttpClient { BaseAddress = new Uri(server.Urls.First() + "/") });
-        return (server, new KkmFiscalPrinter(NullLogger<KkmFiscalPrinter>.Instance, client, Options.Create(new KkmServerOptions())));
+        var client = new KkmServerClient(NullLogger<KkmServerClient>.Instance, new HttpClient(new Recorder(sent ?? [])) { BaseAddress = new Uri(server.Urls.First() + "/") });
+        return (server, new KkmFiscalPrinter(NullLogger<KkmFiscalPrinter>.Instance, client, Options.Create(options ?? new KkmServerOptions())));
+    }
+
+    /// <summary>
+    /// Keeps the body of every request sent to the KKM server.
+    /// </summary>
+    private sealed class Recorder(List<string> sent) : DelegatingHandler(new HttpClientHandler())
+    {
+        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
+        {
+            sent.Add(await request.Content!.ReadAsStringAsync(ct));
+            return await base.SendAsync(request, ct);
+        }
     }
 
     [Fact]
     public async Task Kkm_ShiftReceiptXReportClose()
     {
-        var (server, printer) = await StartAsync();
+        List<string> sent = [];
+        var (server, printer) = await StartAsync(new KkmServerOptions { OverrideVat = true, GoodsVat = 20, ServiceVat = 10 }, sent);
         await using var _ = server;
 
         await printer.ConnectAsync(Cashier, 0, default);
@@ -36,13 +49,17 @@ public class KkmPrinterTests
         var error = await Assert.ThrowsAsync<FiscalPrinterException>(() => printer.PrintReceiptAsync(Sale(Pay(FiscalPrinterPaymentMethods.Cash, 150))));
         await printer.PrintXReportAsync();
         var status = await printer.GetPrinterStatus();
+        var refund = Sale(Pay(FiscalPrinterPaymentMethods.Cash, 200));
+        refund.ReceiptType = FiscalPrinterReceiptTypes.SaleReturn;
+        await printer.PrintReceiptAsync(refund);
         await printer.PrintTransactionReceiptAsync(new POSTransactionReceipt { Amount = 100, Content = "Внесение" });
         var withdrawal = await printer.PrintTransactionReceiptAsync(new POSTransactionReceipt { Amount = -40, Content = "Выплата" });
         var cash = await printer.GetCashInRegisterAsync();
         var closed = await printer.CloseShiftAsync();
 
-        Assert.Equal([1, 2, 4, 5], new[] { opened.ReceiptNumber, receipt.ReceiptNumber, withdrawal.ReceiptNumber, closed.ReceiptNumber });
+        Assert.Equal([1, 2, 5, 6], new[] { opened.ReceiptNumber, receipt.ReceiptNumber, withdrawal.ReceiptNumber, closed.ReceiptNumber });
         Assert.Equal(60, cash);
+        Assert.Contains(sent, s => s.Contains("\"typeCheck\":1") && s.Contains("\"tax\":10") && !s.Contains("\"tax\":20"));
         Assert.Matches("^[0-9]{10}$", receipt.FiscalSign);
         Assert.Equal(FiscalPrinterErrorCodes.AmountToBeClosedEqualToZero, error.ErrorCode);
         Assert.Equal(FiscalPrinterShiftStatus.Opened, status.ShiftStatus);
