@@ -743,9 +743,10 @@ namespace Gizmo.PointOfService.Devices.FiscalPrinters
         }
 
         /// <summary>
-        /// Turns every status except Ok into an exception; only one known server error text is
-        /// mapped to a FiscalPrinterException code, and any other error text becomes a
-        /// NotSupportedException that carries the raw message.
+        /// Turns every status except Ok into an exception; only the known server error texts (a
+        /// short payment, a shift already open, a shift not open) are mapped to a
+        /// FiscalPrinterException code, and any other error text becomes a NotSupportedException
+        /// that carries the raw message.
         /// </summary>
         private TResponse ValidateResponse<TResponse>(TResponse response)
             where TResponse : IKkmResponse
@@ -764,9 +765,12 @@ namespace Gizmo.PointOfService.Devices.FiscalPrinters
                 case ResponseStatus.Error:
                     var error = response.Result.Error ?? throw new InvalidOperationException($"KKM command: '{response.Result.Command}'. Id: '{response.Result.CommandId}'. Error is not specified.");
                     // Matching is on the server's message text, case-insensitively; if the wording
-                    // of that message changes, the error falls through to NotSupportedException
-                    // and callers that react to AmountToBeClosedEqualToZero no longer see it.
-                    var errorCode = error.Contains("Сумма указанных оплат меньше", StringComparison.OrdinalIgnoreCase) ? FiscalPrinterErrorCodes.AmountToBeClosedEqualToZero : throw new NotSupportedException($"KKM command: '{response.Result.Command}'. Id: '{response.Result.CommandId}'. Error: {response.Result.Error}");
+                    // of a message changes, the error falls through to NotSupportedException and
+                    // callers that react to its code no longer see it.
+                    var errorCode = error.Contains("Сумма указанных оплат меньше", StringComparison.OrdinalIgnoreCase) ? FiscalPrinterErrorCodes.AmountToBeClosedEqualToZero
+                        : error.Contains("Смена уже открыта", StringComparison.OrdinalIgnoreCase) ? FiscalPrinterErrorCodes.ShiftIsAlreadyOpen
+                        : error.Contains("Смена не открыта", StringComparison.OrdinalIgnoreCase) ? FiscalPrinterErrorCodes.ShiftIsNotOpen
+                        : throw new NotSupportedException($"KKM command: '{response.Result.Command}'. Id: '{response.Result.CommandId}'. Error: {response.Result.Error}");
                     throw new FiscalPrinterException(errorCode);
                 default:
                     throw new NotSupportedException($"KKM command: '{response.Result.Command}'. Id: '{response.Result.CommandId}'. Response status '{response.Result.Status}' is not supported.");

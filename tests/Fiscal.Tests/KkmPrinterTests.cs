@@ -45,6 +45,7 @@ public class KkmPrinterTests
 
         await printer.ConnectAsync(Cashier, 0, default);
         var opened = await printer.OpenShiftAsync();
+        Assert.Null(await printer.OpenShiftAsync());
         var receipt = await printer.PrintReceiptAsync(Sale(Pay(FiscalPrinterPaymentMethods.ElectronicPayment, 200)));
         var error = await Assert.ThrowsAsync<FiscalPrinterException>(() => printer.PrintReceiptAsync(Sale(Pay(FiscalPrinterPaymentMethods.Cash, 150))));
         await printer.PrintXReportAsync();
@@ -57,6 +58,7 @@ public class KkmPrinterTests
         var cash = await printer.GetCashInRegisterAsync();
         var closed = await printer.CloseShiftAsync();
 
+        Assert.Null(await printer.CloseShiftAsync());
         Assert.Equal([1, 2, 5, 6], new[] { opened.ReceiptNumber, receipt.ReceiptNumber, withdrawal.ReceiptNumber, closed.ReceiptNumber });
         Assert.Equal(60, cash);
         Assert.Contains(sent, s => s.Contains("\"typeCheck\":1") && s.Contains("\"tax\":10") && !s.Contains("\"tax\":20"));
