@@ -202,6 +202,22 @@ namespace Protocol.Tests
             using var host = server.LoggedIn("c4member");
             Assert.Equal(10m, ((UserBalance)host.User(UserOperations.UserBalanceGet)[0]).Deposits);
             Assert.NotEmpty(Pack<List<UserUsageTimeLevelModel>>(host.User(UserOperations.UserUsageTimeLevelsGet)));
+            // A free default rate gives the member's money unlimited time.
+            using var cx = Service.Current.GetDbNonProxyContext();
+            var rate = cx.BillRates.Single(billRate => billRate.IsDefault);
+            rate.Rate = 0;
+            cx.SaveChanges();
+            try
+            {
+                Assert.NotEmpty(Pack<List<UserUsageTimeLevelModel>>(host.User(UserOperations.UserUsageTimeLevelsGet)));
+                var levels = new UserUsageTimeLevelService(cx).GetResult(Service.Current.UserIdGet("c4member").Value, null, null).Result;
+                Assert.Null(levels.Single().Rate.RemainingMinutes);
+            }
+            finally
+            {
+                rate.Rate = 1;
+                cx.SaveChanges();
+            }
         }
 
         [Fact]

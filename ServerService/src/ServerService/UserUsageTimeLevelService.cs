@@ -1435,6 +1435,16 @@ public sealed class UserUsageTimeLevelService
             // The part of the time that was not charged stays in billableSeconds and is carried
             // over by the caller.
             billableSeconds = Math.Max(0.0, billableSeconds - times * chargeEvery);
+
+            // A free rate spends nothing, so its time has no end. It is shown as unlimited and the
+            // funds are marked used up, which ends the listing.
+            if (rate.Rate == 0)
+            {
+                balance = 0;
+                creditLimit = 0;
+                return new[] { CreateRateModel(rate.Id, rate.Rate, null, inCredit: false) };
+            }
+
             decimal amount = times * hourlyBalance;
             List<Gizmo.Web.Api.Models.UserUsageRateModel> result = new(2);
 
