@@ -8,8 +8,8 @@ using System.Threading;
 namespace BelvaZo.Core
 {
     /// <summary>
-    /// Lists the local entries of one folder with the managed enumerator. Subfolders are listed as
-    /// entries and are not entered.
+    /// Lists the local entries of one folder that match the search pattern (all entries when none
+    /// is given) with the managed enumerator. Subfolders are listed as entries and are not entered.
     /// </summary>
     public class FileSystemEnumerationContext : FileSystemEnumerationContextBase
     {
@@ -69,7 +69,11 @@ namespace BelvaZo.Core
             // this again throws.
             _enumerator = Interlocked.Exchange(ref _enumerator, null)
                 ?? new DelegateFileSystemEnumeratorEnumerator<IcyFileSystemInfo>(
-                    FileName, FindTransform);
+                    FileName, FindTransform)
+                {
+                    ShouldIncludePredicate = (ref FileSystemEntry entry) => string.IsNullOrEmpty(SearchPattern)
+                        || FileSystemName.MatchesSimpleExpression(SearchPattern, entry.FileName, OsHelper.IsUnderWindows)
+                };
 
             if (_enumerator.MoveNext())
                 return _enumerator.Current;

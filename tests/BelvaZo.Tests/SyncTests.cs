@@ -51,6 +51,19 @@ namespace BelvaZo.Tests
         }
 
         [Fact]
+        public void LocalListingKeepsToItsPattern()
+        {
+            File.WriteAllText(Path.Combine(root, "a.txt"), "a");
+            File.WriteAllText(Path.Combine(root, "b.log"), "b");
+            using var context = new FileSystemEnumerationContext(root, "*.txt");
+            var names = new List<string>();
+            for (var info = context.FindNextEntry(); info != null; info = context.FindNextEntry())
+                names.Add(info.Name);
+
+            Assert.Equal(new[] { "a.txt" }, names);
+        }
+
+        [Fact]
         public void SharesLimitRemoteRequests()
         {
             var shared = Path.Combine(root, "shared");
