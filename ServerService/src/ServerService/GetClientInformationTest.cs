@@ -27,13 +27,13 @@ namespace ServerService
                 var clientInformation = clientInfo.Result;
                 if (clientInformation != null)
                 {
-                    // Polls at the configured interval; loops forever if info is not a network
-                    // context or the client never starts.
+                    // Polls at the configured interval until the network host reports its client
+                    // as started; a context that is not a network one has no host to wait for.
                     do
                     {
                         System.Threading.Thread.Sleep(constants.configList.SendingFastICMPInterval);
                     }
-                    while (info as ExecutionContextInfoNetwork == null || !((info as ExecutionContextInfoNetwork)!.HostInformation as HostInitialStatus)!.State.ClientStarted);
+                    while (info is ExecutionContextInfoNetwork network && !(network.HostInformation as HostInitialStatus)!.State.ClientStarted);
                 }
 
                 // The success path returns default Reply, which is null.
