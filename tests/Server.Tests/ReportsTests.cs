@@ -1,6 +1,8 @@
 using System.Net;
 using System.Text.Json.Nodes;
 
+using ServerService;
+
 namespace Server.Tests;
 
 /// <summary>
@@ -107,6 +109,25 @@ public class ReportsTests
         using var client = await SignInAsync();
         Assert.Contains(name, await client.GetStringAsync("reports/ProductsReport?" + range));
         Assert.Contains("<h1>Transactions log</h1>", await client.GetStringAsync("reports/TransactionsLogReport?" + range));
+    }
+
+    [Fact]
+    public async Task Z_log_numbers_a_day_the_same_whatever_day_the_range_starts()
+    {
+        // Two top-ups moved back to a 1 December and the 1 January after it.
+        int year = DateTime.Today.Year - 1;
+        await TopUpAsync(34.47m);
+        await TopUpAsync(34.57m);
+        using (var cx = Service.Current.GetDbNonProxyContext())
+        {
+            var topUps = cx.DepositTransactions.OrderByDescending(t => t.Id).Take(2).ToList();
+            topUps[0].CreatedTime = new DateTime(year, 1, 1, 12, 0, 0);
+            topUps[1].CreatedTime = new DateTime(year - 1, 12, 1, 12, 0, 0);
+            cx.SaveChanges();
+        }
+
+        foreach (string from in new[] { $"{year}-01-01", $"{year - 1}-12-01" })
+            Assert.Equal(1, (await _web.GetAsync($"api/reports/zlog?DateFrom={from}&DateTo={year}-01-02"))["zs"].AsArray().Last().Int("zId"));
     }
 
     [Fact]

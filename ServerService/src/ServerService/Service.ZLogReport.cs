@@ -106,11 +106,15 @@ namespace ServerService
                 registerTransactions = await GetRegisterTransactionsWithinPeriodAsync(yearFirstDay, filters.DateTo);
             }
 
-            // Z numbers count active days from the start of the year, not from DateFrom, so the
+            // Z numbers count active days from the start of each year, not from DateFrom, so the
             // same day always gets the same number whatever range is requested.
             int zId = 0;
             while (currentDay < filters.DateTo)
             {
+                if (currentDay.DayOfYear == 1)
+                {
+                    zId = 0;
+                }
                 // AddDays keeps the business-day start time, so each day runs from start time to
                 // the same time the next day.
                 var nextDay = currentDay.AddDays(1);
