@@ -161,6 +161,13 @@ namespace Protocol.Tests
                 Assert.NotNull(ended.EndTime);
                 Assert.Equal(ended.EndTime, Service.Current.GetLastUserLogout(userId));
                 Assert.Equal(ended.EndTime, Service.Current.GetLastHostUserLogout(ended.HostId));
+
+                // A host that reports a login the server has no member for is told to log out.
+                Func<int> logouts = () => host.Events.Count(e => e.Type == CommandType.User && Equals(((object[])e.Params)[0], UserOperations.Logout));
+                int before = logouts();
+                typeof(Service).GetMethod("OnProcessUserHostConnect", BindingFlags.Instance | BindingFlags.NonPublic, new[] { typeof(int), typeof(bool), typeof(bool), typeof(int?) })
+                    .Invoke(Service.Current, new object[] { ended.HostId, true, true, null });
+                Assert.True(SpinWait.SpinUntil(() => logouts() > before, 10000));
             }
         }
 

@@ -42,6 +42,7 @@ namespace ServerService
                                 // The client reports a login that has no matching member here, so
                                 // the client is told to log out.
                                 remoteLogout = true;
+                                StartUserOperationAsync(HostGetDispatcher(hostId), SharedLib.Commands.UserOperations.Logout).ContinueWith(task => TraceException(task.Exception), TaskContinuationOptions.OnlyOnFaulted);
                                 return;
                             }
                             if (localSession != null)
@@ -80,6 +81,7 @@ namespace ServerService
                                         // client on this host is logged out instead of getting a
                                         // duplicate session.
                                         remoteLogout = true;
+                                        StartUserOperationAsync(HostGetDispatcher(hostId), SharedLib.Commands.UserOperations.Logout).ContinueWith(task => TraceException(task.Exception), TaskContinuationOptions.OnlyOnFaulted);
                                     }
                                     else if (session.HostId == hostComputer.Id)
                                     {
