@@ -133,7 +133,7 @@ namespace ServerService
 				// Passing null for the operator map means refunds are collected here without
 				// operator names.
 				var refunds = getInvoiceRefundSummary(cx, dateFrom, dateTo, null, operatorId, registerId);
-				var deposits = getDepositSummary(cx, dateFrom, dateTo, operatorId, null);
+				var deposits = getDepositSummary(cx, dateFrom, dateTo, operatorId, registerId);
 				var chargings = getChargingSummary(cx, dateFrom, dateTo, operatorId, registerId);
 				var withdrawals = getWithdrawalSummary(cx, dateFrom, dateTo, operatorId, registerId);
 
