@@ -200,10 +200,14 @@ public sealed class SalesTests(WebFixture web)
         // The gateway calls back on the server's Kaspi route; the setting Kaspi:ApiUrl (service.json) points the provider at the gateway.
         await using var gateway = await PaymentGatewayStandIn.StartAsync(new PaymentGatewayAccounts { CallbackUrls = { ["kaspi"] = new Uri(web.Http.BaseAddress, "api/payments/kaspi").ToString() } });
         ((IConfiguration)Service.Current.ServiceProvider.GetService(typeof(IConfiguration)))["Kaspi:ApiUrl"] = gateway.BaseUrl;
-        await web.PutAsync($"api/v2/paymentproviders/{ProviderGuids.Kaspi}/options", new Dictionary<string, string> { ["SERVICE_ID"] = "kaspi-service", ["REFERER_HOST"] = "club.test.example" });
         // The provider is given to a payment method as the manager adds it.
         var method = new PaymentMethod { Name = WebFixture.Unique("kaspi"), IsEnabled = true, IsClient = true, PaymentProvider = ProviderGuids.KaspiGuid };
         Service.Current.PaymentMethodAdd(method);
+
+        // A gateway that refuses the payment gives an error, not an intent without a payment address.
+        await web.PutAsync($"api/v2/paymentproviders/{ProviderGuids.Kaspi}/options", new Dictionary<string, string> { ["SERVICE_ID"] = "unknown-service", ["REFERER_HOST"] = "club.test.example" });
+        Assert.NotEqual(HttpStatusCode.OK, (await WebFixture.SendRawAsync(web.Http, HttpMethod.Post, "api/v2/paymentintent/deposit", new { UserId = userId, Amount = 10m, PaymentMethodId = method.Id })).Item1);
+        await web.PutAsync($"api/v2/paymentproviders/{ProviderGuids.Kaspi}/options", new Dictionary<string, string> { ["SERVICE_ID"] = "kaspi-service", ["REFERER_HOST"] = "club.test.example" });
 
         // Two intents in a row, each booked by its own callback.
         var intents = new[] { await web.PostAsync("api/v2/paymentintent/deposit", new { UserId = userId, Amount = 10m, PaymentMethodId = method.Id }), await web.PostAsync("api/v2/paymentintent/deposit", new { UserId = userId, Amount = 5m, PaymentMethodId = method.Id }) };

@@ -42,7 +42,7 @@ public enum PaymentProviderRequestCreateStatusCode
 {
     Success = 0,
     Error = 1,
-    Failure = 2,
+    Failure = Error,
 }
 
 /// <summary>
