@@ -99,9 +99,9 @@ namespace ServerService
             try
             {
                 var printerStatus = await CompanionRequestHandler.GetPrinterStatusAsync(ct);
-                // Both known shift states are reported as exceptions, so callers learn the state
-                // through the error code rather than a return value.
-                if (printerStatus.ShiftStatus == PointOfService.Enums.FiscalPrinterShiftStatus.Open)
+                // Only an open shift lets the print go on: a shift open past its 24 hours and a
+                // closed shift are reported as exceptions.
+                if (printerStatus.ShiftStatus == PointOfService.Enums.FiscalPrinterShiftStatus.Expired)
                 {
                     throw new Gizmo.Server.Exceptions.FiscalPrinterException(Gizmo.Server.Exceptions.FiscalPrinterExceptionErrorCode.ShiftAlreadyOpen);
                 }
