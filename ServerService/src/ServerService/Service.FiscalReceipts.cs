@@ -262,7 +262,7 @@ namespace ServerService
 
             // Sale receipts are issued only for closed invoices. An open invoice reports
             // NotRequired, and the print path treats that as success without setting a status.
-            if (invoice.IsClosed == false)
+            if (invoice.Status != InvoiceStatus.CLOSED)
             {
                 return ReceiptGenerateResult.Create(ReceiptGenerateState.NotRequired);
             }
