@@ -45,6 +45,16 @@ public sealed class CompanionTests(WebFixture web)
             int registerId = (await web.PostAsync("api/v2/registers", new { Name = WebFixture.Unique("Fiscal"), Number = 7, MacAddress = WebFixture.UniqueMac() })).Int("id");
             await web.PostAsync("api/v2/operators/current/shift/start", new { RegisterId = registerId, StartCash = 0 });
             var opened = await KkmDataAsync(kkmHttp);
+            // With a tax system set, a paid sale stays paid and the outcome of its receipt is kept on the invoice.
+            configuration.Global.Financial.GlobalTaxSystem = SharedLib.GlobalTaxSystems.Ru54Fz;
+            Service.Current.ConfigurationSet(configuration);
+            for (int i = 0; i < 100 && Service.Current.FinancialConfiguration.GlobalTaxSystem == SharedLib.GlobalTaxSystems.None; i++)
+                await Task.Delay(100);
+            int groupId = (await web.PostAsync("api/v2/productgroups", new { Name = WebFixture.Unique("pg") })).Int("id");
+            int productId = (await web.PostAsync("api/v2/products", new { Name = WebFixture.Unique("prod"), ProductGroupId = groupId, Price = 6m, ProductType = 1 })).Int("id");
+            int invoiceId = (await web.PostAsync($"api/users/{await web.CreateMemberAsync()}/order/{productId}/2/invoice/payment/-1")).Int("id");
+            using (var cx = Service.Current.GetDbNonProxyContext())
+                Assert.NotNull(cx.Invoices.Find(invoiceId).SaleFiscalReceiptStatus);
             await web.PostAsync("api/v2/operators/current/shift/active/end", new { Counts = Array.Empty<object>() });
             var closed = await KkmDataAsync(kkmHttp);
 
@@ -54,6 +64,7 @@ public sealed class CompanionTests(WebFixture web)
         finally
         {
             configuration.Global.Financial.EnableFiscalPrinter = false;
+            configuration.Global.Financial.GlobalTaxSystem = SharedLib.GlobalTaxSystems.None;
             Service.Current.ConfigurationSet(configuration);
             await companion.StopAsync();
             File.Delete(settings);

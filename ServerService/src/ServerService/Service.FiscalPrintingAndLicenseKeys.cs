@@ -83,9 +83,9 @@ namespace ServerService
                     prop = entry.Property(nameof(RefundDepositPayment.FiscalReceiptStatus));
                     break;
             }
-            // The status is stored as its int value. IsModified is set so the column is written
-            // even when the value is unchanged.
-            prop.CurrentValue = (int)status;
+            // The status is stored as the text of its int value, since the status columns are
+            // strings. IsModified is set so the column is written even when the value is unchanged.
+            prop.CurrentValue = ((int)status).ToString();
             prop.IsModified = true;
             // When saveChanges is false, the caller owns the context and must save; otherwise the
             // change is lost.
